@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.ClientSettings.Dto;
+
+/// <summary>
+/// Holds proxy details; Proxy may be null.
+/// </summary>
+public class ClientSettingsConnectionDto
+{
+    public ClientSettingsConnectionProxyDto Proxy { get; set; }
+}

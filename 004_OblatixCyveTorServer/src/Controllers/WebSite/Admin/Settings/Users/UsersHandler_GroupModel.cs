@@ -1,0 +1,14 @@
+using Microsoft.AspNetCore.Mvc.Rendering;
+
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Users
+{
+	/// <summary>
+	/// Group choice for the users page: a numeric id with the title shown for it.
+	/// </summary>
+	public class UsersHandler_GroupModel
+	{
+		public int GroupId { get; set; }
+
+		public string Title { get; set; }
+	}
+}

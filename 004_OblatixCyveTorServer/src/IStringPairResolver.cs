@@ -1,0 +1,7 @@
+/// <summary>
+/// Maps a pair of strings to one ResolvedValue.
+/// </summary>
+internal interface IStringPairResolver
+{
+    ResolvedValue Resolve(string first, string second);
+}

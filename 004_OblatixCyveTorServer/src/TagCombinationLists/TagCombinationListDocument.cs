@@ -1,0 +1,36 @@
+using Oblatix.CyveTor.Shared;
+
+namespace Oblatix.CyveTor.Server.TagCombinationLists;
+
+public record TagCombinationListDocument(
+    string[] TagCombinations,
+    string[] UnparsedTagCombinations,
+    DateTime UpdatedUtcTime,
+    RandomSequence Timestamp)
+{
+    /// <summary>
+    /// The timestamp starts as null and must be assigned before the document is used.
+    /// </summary>
+    public static TagCombinationListDocument CreateNew(string[] tagCombinations,
+        string[] unparsedTagCombinations)
+    {
+        return new TagCombinationListDocument(
+            tagCombinations,
+            unparsedTagCombinations,
+            DateTime.UtcNow,
+            null!);
+    }
+
+    /// <summary>
+    /// Keeps the existing timestamp; only the lists and the update time change.
+    /// </summary>
+    public TagCombinationListDocument Update(string[] tagCombinations, string[] unparsedTagCombinations)
+    {
+        return this with
+        {
+            TagCombinations = tagCombinations,
+            UnparsedTagCombinations = unparsedTagCombinations,
+            UpdatedUtcTime = DateTime.UtcNow,
+        };
+    }
+}

@@ -1,0 +1,53 @@
+using Oblatix.CyveTor.Shared;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.CyveTor.Server.Teams;
+
+public class TeamGarbageCollectorScheduler
+{
+    private readonly TeamGarbageCollector _teamGarbageCollector;
+    private readonly ILogger<TeamGarbageCollectorScheduler> _logger;
+    private readonly AsyncTaskScheduler _taskScheduler;
+
+    public TeamGarbageCollectorScheduler(TeamGarbageCollector teamGarbageCollector, ILogger<TeamGarbageCollectorScheduler> logger)
+    {
+        _teamGarbageCollector = teamGarbageCollector; 
+        _logger = logger;
+
+        _taskScheduler = new AsyncTaskScheduler(DeleteTeamRelatedGarbageAsync);
+    }
+
+    public Task StopAsync()
+    {
+        return _taskScheduler.StopAsync();
+    }
+
+    public void Schedule(TimeSpan time)
+    {
+        _taskScheduler.Schedule(time);
+    }
+
+    /// <summary>
+    /// The returned delay sets the next run: one day after success, one minute after a failure, and
+    /// null to stop when this run's own token was cancelled.
+    /// </summary>
+    private async Task<TimeSpan?> DeleteTeamRelatedGarbageAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            await _teamGarbageCollector.DeleteTeamRelatedGarbageAsync(cancellationToken).ConfigureAwait(false);
+            return TimeSpan.FromDays(1);
+        }
+        catch (OperationCanceledException oce) when (oce.CancellationToken == cancellationToken)
+        {
+            // A cancellation from any other token is caught below, logged as an error, and
+            // retried.
+            return null;
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Error deleting team related garbage");
+            return TimeSpan.FromMinutes(1);
+        }
+    }
+}

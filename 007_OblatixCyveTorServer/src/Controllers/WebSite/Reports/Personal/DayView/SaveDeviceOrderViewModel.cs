@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
+
+public record SaveDeviceOrderViewModel(string EnvironmentId, bool IsVisible);

@@ -1,0 +1,19 @@
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
+using Oblatix.CyveTor.Shared.Time;
+using Oblatix.CyveTor.Shared.Timelines;
+
+namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
+
+/// <summary>
+/// Report parameters; TimelineFilter picks timelines to include, and a null TeamId means no team is
+/// selected.
+/// </summary>
+public record GroupDayWorkSummaryQuery(
+	DateOnly From,
+	DateOnly To,
+	Func<Timeline, bool> TimelineFilter,
+	GroupByUnit GroupBy,
+	IReadOnlySet<DayOfWeek> DaysOfWeek,
+	TimeOnlyHoursInterval HoursOfDay,
+	int? TeamId
+);

@@ -1,0 +1,13 @@
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.Views;
+using Oblatix.CyveTor.Shared.DurationCalculations;
+using Oblatix.CyveTor.Shared.Intervals;
+using Oblatix.CyveTor.Shared.TranslationServices.ContentTranslations;
+using Oblatix.CyveTor.Shared.Utilities;
+
+namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
+
+/// <summary>
+/// Number of days on which the start time or the end time was violated.
+/// </summary>
+public record PersonalReportComparisonStartEndViolations(int StartTimeViolationDays, int EndTimeViolationDays);

@@ -1,0 +1,75 @@
+using Oblatix.CyveTor.Server.ClientSettings;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.DatabaseInitialization;
+using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Multitenancy;
+
+namespace Oblatix.CyveTor.Server.Settings.Migrations;
+
+public class DefaultSettingsMigrationService
+{
+    private readonly GlobalAppSettings _globalAppSettings;
+    private readonly DatabaseUpgrades _databaseUpgrades;
+    private readonly DocumentDatabase _documentDatabase;
+    private readonly IMultitenancySettings _multitenancySettings;
+
+    public DefaultSettingsMigrationService(GlobalAppSettings globalAppSettings,
+        DatabaseUpgrades databaseUpgrades,
+        DocumentDatabase documentDatabase,
+        IMultitenancySettings multitenancySettings)
+    {
+        _globalAppSettings = globalAppSettings;
+        _databaseUpgrades = databaseUpgrades;
+        _documentDatabase = documentDatabase;
+        _multitenancySettings = multitenancySettings;
+    }
+    
+    /// <summary>
+    /// Runs only when the document store has no previous version, so defaults are written once on a
+    /// fresh database and never overwrite settings on an upgraded one.
+    /// </summary>
+    public async Task MigrateAsync(CancellationToken cancellationToken = default)
+    {
+        // This can happen only on first database initialization when the DatabaseInitializer database upgrades.
+        if (_databaseUpgrades.Get(_documentDatabase.ConnectionInfoKey, "Document").FromVersion == null)
+        {
+            using var updater = await _globalAppSettings.GetUpdaterAsync(cancellationToken)
+                                                        .ConfigureAwait(false);
+            // Client settings are seeded only when the global scope has none; an existing value is
+            // left alone even on first initialization.
+            if (_globalAppSettings.GetSnapshotForGlobalScope().GetClientSettings() == null)
+            {
+                var clientSettings = updater.GetClientSettings();
+
+                // Every profile is switched on; a null profile list stays null rather than
+                // becoming empty.
+                clientSettings = clientSettings with
+                {
+                    Profiles = clientSettings.Profiles?.Select(p => p with
+                    {
+                        Enabled = true
+                    }).ToArray(),
+                };
+
+                updater.SetClientSettings(clientSettings);
+            }
+
+            if (_multitenancySettings.Enabled)
+            {
+                updater.SetAllowAppendTags(true);
+            }
+
+            updater.SetWorkTimeActiveTime(new ServerActiveTimeSettings
+            {
+                Source = ActiveTimeSource.Both,
+                Type = ActiveTagsType.All,
+                Tags = Array.Empty<string>()
+            });
+
+            // Commit is not cancellable, so once the updater has collected changes they are either
+            // all saved or the call fails, rather than stopping partway on a cancelled request.
+            await updater.CommitAsync(CancellationToken.None)
+                         .ConfigureAwait(false);
+        }
+    }
+}

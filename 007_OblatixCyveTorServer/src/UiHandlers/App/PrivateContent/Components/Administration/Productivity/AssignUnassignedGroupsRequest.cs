@@ -1,0 +1,8 @@
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
+
+[UiRequest(UiRequestAccess.Authorized)]
+public partial record AssignUnassignedGroupsRequest : IRequest<Unit>;

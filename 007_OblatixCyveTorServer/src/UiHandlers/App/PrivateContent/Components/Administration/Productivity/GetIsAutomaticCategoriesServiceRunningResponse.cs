@@ -1,0 +1,4 @@
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
+
+public partial record GetIsAutomaticCategoriesServiceRunningResponse(
+    bool IsRunning);

@@ -1,0 +1,9 @@
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
+
+[UiRequest(UiRequestAccess.Authorized)]
+public partial record GetProductivityAssignmentsForGroupRequest(
+    int GroupType,
+    string GroupKey) : IRequest<GetProductivityAssignmentsForGroupResponse>;

@@ -1,0 +1,33 @@
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.Leaves;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.Permissions;
+using Oblatix.CyveTor.Server.Security.Users;
+using Oblatix.CyveTor.Shared.Intervals;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Reporting.Models;
+using Oblatix.CyveTor.Shared.Reporting.Payloads.Parameters;
+using Oblatix.CyveTor.Shared.Reporting.Reports.Leaves;
+using Oblatix.CyveTor.Shared.Ui;
+using Oblatix.CyveTor.Shared.UserDefinition;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard
+{
+    /// <summary>
+    /// Carries the translation key alongside the plain name so the client can show a localized
+    /// label, keeping the raw name available.
+    /// </summary>
+    public record LeaveTypeWithTranslatedName(string Name, string NameTranslationKey, string Color)
+    {
+        /// <summary>
+        /// Returns null for a null leave type, so callers can pass an optional leave straight
+        /// through.
+        /// </summary>
+        public static LeaveTypeWithTranslatedName? Create(LeaveType? leaveType)
+        {
+            if (leaveType == null)
+                return null;
+            return new LeaveTypeWithTranslatedName(leaveType.Name, leaveType.NameTranslationKey, leaveType.Color);
+        }
+    }
+}

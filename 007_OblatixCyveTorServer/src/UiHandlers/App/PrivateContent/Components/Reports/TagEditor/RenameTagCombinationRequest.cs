@@ -1,0 +1,12 @@
+using System.Reactive;
+using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Ui;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.TagEditor;
+
+/// <summary>
+/// CommonId identifies the combination in a way shared across users. It is resolved to a per-user
+/// group list id when the rename runs.
+/// </summary>
+[UiRequest(UiRequestAccess.TeamManagement)]
+public record RenameTagCombinationRequest(int CommonId, string NewName, int? UserId, int? TeamId) : IRequest<Unit>, ITagEditorUpdateRequest;

@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.UserDataMoving.Target;
+
+/// <summary>
+/// Tells where a screenshot is stored.
+/// </summary>
+public class ScreenshotLocationResponse
+{
+    public string Location { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace CyveTor.Server.Plugins.Zoom;
+
+public class Urls
+{
+	public const string PluginRoot = "zoom";
+}

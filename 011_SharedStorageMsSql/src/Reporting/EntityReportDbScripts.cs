@@ -1,0 +1,16 @@
+using Oblatix.CyveTor.Shared;
+
+namespace Shared.Storage.MsSql.Reporting
+{
+    /// <summary>
+    /// Schema scripts for the entity report tables, each read once from embedded resources.
+    /// </summary>
+    public static class EntityReportDbScripts
+    {
+        public static readonly string V1_0_0_0 = ResourceHelper.GetStringResource("Reporting.Scripts.V1_0_0_0.sql");
+
+        public static readonly string V1_0_0_0_Drop = ResourceHelper.GetStringResource("Reporting.Scripts.V1_0_0_0_Drop.sql");
+        
+        public static readonly string V2_0_0_0 = ResourceHelper.GetStringResource("Reporting.Scripts.V2_0_0_0.sql");
+    }
+}

@@ -1,0 +1,6 @@
+namespace CyveTor.Server.Plugins.Scoro.Settings;
+
+/// <summary>
+/// Per-user login credentials for the Scoro service, as submitted from the settings form.
+/// </summary>
+public record UserSettingsForm(string Username, string Password);

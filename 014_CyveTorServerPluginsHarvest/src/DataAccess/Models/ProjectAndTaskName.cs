@@ -1,0 +1,8 @@
+namespace CyveTor.Server.Plugins.Harvest.DataAccess.Models;
+
+/// <summary>
+/// Holds names only; value equality compares both strings.
+/// </summary>
+public record ProjectAndTaskName(string ProjectName, string TaskName)
+{
+}
