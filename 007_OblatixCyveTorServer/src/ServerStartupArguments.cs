@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Host.CommandLineParser;
-using Oblatix.CyveTor.Shared.DataContracts;
 using Oblatix.CyveTor.Shared.Helpers;
 
 namespace Oblatix.CyveTor.Server

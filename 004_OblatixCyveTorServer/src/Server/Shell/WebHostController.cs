@@ -30,6 +30,8 @@ namespace Server.Shell
         private IWebHost? _webHost;
         private StartupServiceController? _startupServiceController;
 
+        public ServerStartupArguments StartupArguments { get; init; } = new([]);
+
         public WebHostController(GlobalAppSettings appSettings, FileLoggerWriter fileLoggerWriter, Func<TimeSpan> getAppTime)
         {
             _appSettings = appSettings;
@@ -129,6 +131,15 @@ namespace Server.Shell
                 if (appSettingsSnapshot.MinActivityDate() is { } minDate)
                     ApplicationLog.WriteInfo("Minimum activity date: {0}", minDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             }
+        }
+
+        /// <summary>
+        /// Starts the web server and blocks until the token is cancelled.
+        /// </summary>
+        public void Start(CancellationToken cancellationToken)
+        {
+            Initialize<Oblatix.CyveTor.Server.Hosting.Startup>(StartupArguments, [], start: true);
+            cancellationToken.WaitHandle.WaitOne();
         }
 
         public void Shutdown()

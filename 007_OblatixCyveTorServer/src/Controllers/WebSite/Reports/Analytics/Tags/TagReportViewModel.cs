@@ -54,8 +54,8 @@ public class TagReportViewModel
 						}),
 					Hours = SumByIndex(x.Select(a => a.Hours)),
 					TotalHours = x.Sum(a => a.Hours.Sum()),
-					LastKey = x.First().NameAndColorAndLabels.Item4,
-					IsLast = x.First().NameAndColorAndLabels.Item5,
+					IsLast = x.First().NameAndColorAndLabels.Item4,
+					LastKey = x.First().NameAndColorAndLabels.Item5
 				});
 
 		// Largest total hours first.

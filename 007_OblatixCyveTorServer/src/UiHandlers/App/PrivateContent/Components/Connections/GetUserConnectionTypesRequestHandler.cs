@@ -8,12 +8,6 @@ using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Connections;
 
 /// <summary>
-/// Request to fetch connection types that the user can create.
-/// </summary>
-[UiRequest(UiRequestAccess.Logged)]
-public record GetUserConnectionTypesRequest : IRequest<GetUserConnectionTypesResponse>;
-
-/// <summary>
 /// Response containing available connection types for user.
 /// </summary>
 /// <param name="ConnectionTypes">The connection types.</param>
