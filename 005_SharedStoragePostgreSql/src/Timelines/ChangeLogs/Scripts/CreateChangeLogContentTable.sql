@@ -1,0 +1,4 @@
+create table {TableName} (
+    ContentId integer not null primary key,
+    Content bytea not null
+);

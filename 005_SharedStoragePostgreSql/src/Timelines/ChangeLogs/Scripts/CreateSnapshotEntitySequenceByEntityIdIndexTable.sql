@@ -1,0 +1,4 @@
+create table {TableName} (
+    EntityId integer not null primary key,
+    Sequence integer not null
+);

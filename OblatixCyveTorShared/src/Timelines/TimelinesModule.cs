@@ -1,0 +1,19 @@
+using Autofac;
+using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
+using Oblatix.CyveTor.Shared.Timelines.Locking;
+
+namespace Oblatix.CyveTor.Shared.Timelines;
+
+/// <summary>
+/// Registers the timeline services; the store (ITimelineDatabase, ITimelineEnvironmentStore and
+/// ChangeLogCache) comes from the storage plugin.
+/// </summary>
+public class TimelinesModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterType<TimelineService>().As<ITimelineService>().AsSelf().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
+    }
+}
