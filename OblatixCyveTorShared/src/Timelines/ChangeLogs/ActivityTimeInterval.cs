@@ -42,5 +42,7 @@ public class ActivityTimeInterval
         return value == null ? null : CreateValidOrNull(value.Start, value.Start.AddSeconds(value.Duration));
     }
 
-    public record TimeIntervalValue(DateTimeOffset Start, int Duration);
+    public record TimeIntervalValue(
+        [property: Newtonsoft.Json.JsonProperty("start")] DateTimeOffset Start,
+        [property: Newtonsoft.Json.JsonProperty("duration")] int Duration);
 }
