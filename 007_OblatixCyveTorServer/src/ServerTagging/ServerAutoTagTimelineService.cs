@@ -74,7 +74,7 @@ public class ServerAutoTagTimelineService
             singleInstanceKey: singleInstanceKey,
             sourceEnvironment: _globalAppSettings.GetSnapshot().GetCurrentSystemEnvironment(),
             ownerId: user.UserId,
-            encryptedAccessKey: null,
+            name: null,
             schema: ChangeLogSchemas.AutoTag,
             timelineProperties: timelineProperties,
             createdFromEnvironment: createdFromEnvironment);

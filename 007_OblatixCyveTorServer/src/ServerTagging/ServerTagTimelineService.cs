@@ -107,7 +107,7 @@ public class ServerTagTimelineService
             singleInstanceKey: singleInstanceKey,
             sourceEnvironment: _globalAppSettings.GetSnapshot().GetCurrentSystemEnvironment(),
             ownerId: user.UserId,
-            encryptedAccessKey: null,
+            name: null,
             schema: ChangeLogSchemas.Tag,
             timelineProperties: timelineProperties,
             createdFromEnvironment: createdFromEnvironment);

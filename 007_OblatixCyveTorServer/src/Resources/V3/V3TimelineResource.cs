@@ -123,7 +123,7 @@ namespace Oblatix.CyveTor.Server.Resources.V3
         /// <summary>
         /// Returns timeline resource for specified timeline data and its owner.
         /// </summary>
-        public static V3TimelineResource? Create(IUris uris, IUserAccessor userAccessor, ServerUser? owner, Timeline? timeline, TimelineEnvironment timelineEnvironment, string updateState, Func<TimelineProperty, V3TimelinePropertyResource> createTimelinePropertyResource, Change[]? changes, bool isServerTagTimeline, bool hasEditContentAccess)
+        public static V3TimelineResource? Create(IUris uris, IUserAccessor userAccessor, ServerUser? owner, Timeline? timeline, TimelineEnvironment timelineEnvironment, string updateState, Func<TimelineProperty, V3TimelinePropertyResource> propertyResourceCreator, Change[]? changes = null, bool isServerTagTimeline = false, bool hasAccessToTimeline = false)
         {
             // Returns null only when the timeline is missing; a missing owner still reaches
             // PartialCreate and CreateLinks, which read owner.UserId.
@@ -134,11 +134,11 @@ namespace Oblatix.CyveTor.Server.Resources.V3
 
             // Fills the fields shared by both Create overloads; links and changes are added
             // afterwards because they differ per overload.
-            var result = PartialCreate(owner, timeline, timelineEnvironment, updateState, createTimelinePropertyResource);
+            var result = PartialCreate(owner, timeline, timelineEnvironment, updateState, propertyResourceCreator);
 
             // Links are materialized here so the lazy iterator in CreateLinks runs once, with the
             // access checks taken at this moment.
-            result.Links = CreateLinks(uris, userAccessor.User.UserId, owner.UserId, timeline.TimelineKey, isServerTagTimeline, hasEditContentAccess, timeline.PublicChangeLog != null, timeline.CanGetActivitiesFromTimelineWithViewAccess(userAccessor)).ToArray();
+            result.Links = CreateLinks(uris, userAccessor.User.UserId, owner.UserId, timeline.TimelineKey, isServerTagTimeline, hasAccessToTimeline, timeline.PublicChangeLog != null, timeline.CanGetActivitiesFromTimelineWithViewAccess(userAccessor)).ToArray();
             // A null changes array leaves Changes null rather than empty, so clients can tell "not
             // requested" from "no changes".
             result.Changes = changes?.Select(V3ChangeResource.Create).ToArray();
