@@ -9,6 +9,8 @@ using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
+using ActivityReader = Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
+using ReportQueries = Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
 using System.Globalization;
 using System.Text;

@@ -15,6 +15,8 @@ using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
+using ActivityReader = Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
+using ReportQueries = Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
 

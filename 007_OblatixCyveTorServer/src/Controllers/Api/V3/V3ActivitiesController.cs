@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
+using ActivityReader = Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.TimelineEntities;

@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
+
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave.Models;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave.Models
 {

@@ -1,3 +1,4 @@
+using ActivityReport = Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Time;
 
