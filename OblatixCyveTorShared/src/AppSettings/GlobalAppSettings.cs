@@ -1,0 +1,259 @@
+using System.Reactive.Subjects;
+
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+/// <summary>
+/// The application's settings, read through snapshots and written through updaters.
+/// A snapshot layers, from bottom to top: the defaults, the read-only sources in the order they
+/// were added (a later one overrides an earlier one), then the writable source (in the server the
+/// database): its global settings, then the settings of each of the snapshot's scopes.
+/// </summary>
+public class GlobalAppSettings
+{
+    public const string SettingsFileName = "settings.json";
+
+    private readonly object _sync = new();
+    private readonly List<ISettingsSource> _readOnlySources = new();
+    private readonly Subject<SettingsScope> _scopeUpdated = new();
+    private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
+    private readonly SemaphoreSlim _commitLock = new(1, 1);
+    private ISettingsSourceUpdater? _sourceUpdater;
+
+    /// <summary>
+    /// Settings with the built-in defaults only.
+    /// </summary>
+    public GlobalAppSettings()
+        : this(DefaultAppSettings.Create())
+    {
+    }
+
+    public GlobalAppSettings(DynamicSettings defaults)
+    {
+        Defaults = defaults;
+    }
+
+    /// <summary>
+    /// The built-in defaults, below every source.
+    /// </summary>
+    public DynamicSettings Defaults { get; }
+
+    /// <summary>
+    /// Gives the current request's scopes to <see cref="GetSnapshot"/> and
+    /// <see cref="GetUpdaterAsync(CancellationToken)"/> when they are called without scopes.
+    /// </summary>
+    public ISettingsScopesAccessor? ScopesAccessor { get; set; }
+
+    /// <summary>
+    /// Tells which scope was just written (after each commit; the global scope also when the
+    /// writable source is set).
+    /// </summary>
+    public IObservable<SettingsScope> ScopeUpdatedObservable => _scopeUpdated;
+
+    public bool HasSourceUpdater => _sourceUpdater is not null;
+
+    /// <summary>
+    /// The application's settings: the defaults, then the settings file (settings.json in
+    /// <see cref="Paths.ApplicationDir"/>), read again when it changes.
+    /// </summary>
+    public static GlobalAppSettings Create() => Create(Path.Combine(Paths.ApplicationDir, SettingsFileName));
+
+    public static GlobalAppSettings Create(string settingsFilePath)
+    {
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new FileSettingsSource(settingsFilePath));
+        return appSettings;
+    }
+
+    public void AddReadOnlySource(ISettingsSource source)
+    {
+        lock (_sync)
+        {
+            _readOnlySources.Add(source);
+        }
+
+        Notify(SettingsScope.Global);
+    }
+
+    /// <summary>
+    /// Sets the writable source (null removes it); its stored settings lie above the read-only
+    /// sources, and updaters commit into it.
+    /// </summary>
+    public void SetSourceUpdater(ISettingsSourceUpdater? sourceUpdater)
+    {
+        lock (_sync)
+        {
+            _sourceUpdater = sourceUpdater;
+        }
+
+        Notify(SettingsScope.Global);
+    }
+
+    /// <summary>
+    /// A snapshot for the given scopes. Without scopes, the current request's scopes are used
+    /// (when <paramref name="useCurrentScopes"/> is set and there are any), otherwise the global
+    /// settings.
+    /// </summary>
+    public IGlobalAppSettingsSnapshot GetSnapshot(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = true) =>
+        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes), pending: null);
+
+    /// <summary>
+    /// A snapshot of the global settings alone, whatever the current request's scopes.
+    /// </summary>
+    public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = false) =>
+        GetSnapshot(scopes ?? [], useCurrentScopes);
+
+    /// <summary>
+    /// An updater of the current request's scope (the global scope when there is none).
+    /// </summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken) =>
+        GetUpdaterAsync(null, null, cancellationToken);
+
+    /// <summary>
+    /// An updater of the last of the scopes (the global scope when there are none); without
+    /// scopes the current request's scopes are used.
+    /// </summary>
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(
+        IEnumerable<SettingsScope>? scopes = null,
+        TimeSpan? commitTimeout = null,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var resolved = ResolveScopes(scopes, useCurrentScopes: true);
+        IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, commitTimeout ?? TimeSpan.FromMinutes(1));
+        return Task.FromResult(updater);
+    }
+
+    public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) =>
+        GetUpdaterAsync([], null, cancellationToken);
+
+    /// <summary>
+    /// Calls the action with the global settings after every change, until the returned object is
+    /// disposed.
+    /// </summary>
+    public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
+    {
+        lock (_sync)
+        {
+            _subscribers.Add(onChanged);
+        }
+
+        return new Unsubscriber(() =>
+        {
+            lock (_sync)
+            {
+                _subscribers.Remove(onChanged);
+            }
+        });
+    }
+
+    /// <summary>
+    /// The layered settings for the scopes, without pending changes.
+    /// </summary>
+    internal DynamicSettings Compose(IReadOnlyList<SettingsScope> scopes, SettingsScope? replacedScope = null, DynamicSettings? replacement = null)
+    {
+        ISettingsSource[] readOnlySources;
+        ISettingsSourceUpdater? sourceUpdater;
+        lock (_sync)
+        {
+            readOnlySources = _readOnlySources.ToArray();
+            sourceUpdater = _sourceUpdater;
+        }
+
+        var settings = Defaults;
+        foreach (var source in readOnlySources)
+            settings = settings.Merge(source.GetSettings(SettingsScope.Global));
+
+        foreach (var scope in scopes.Prepend(SettingsScope.Global).Distinct())
+        {
+            var layer = scope == replacedScope
+                ? replacement!
+                : sourceUpdater?.GetSettings(scope) ?? DynamicSettings.Empty;
+            settings = settings.Merge(layer);
+        }
+
+        return settings;
+    }
+
+    internal DynamicSettings GetStoredSettings(SettingsScope scope)
+    {
+        ISettingsSourceUpdater? sourceUpdater;
+        lock (_sync)
+        {
+            sourceUpdater = _sourceUpdater;
+        }
+
+        return sourceUpdater?.GetSettings(scope) ?? DynamicSettings.Empty;
+    }
+
+    /// <summary>
+    /// Applies the changes to the scope's current stored settings and stores them, one commit at
+    /// a time, then tells the subscribers.
+    /// </summary>
+    internal async Task CommitAsync(SettingsScope scope, Func<DynamicSettings, DynamicSettings> applyChanges, TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        if (!await _commitLock.WaitAsync(timeout, cancellationToken).ConfigureAwait(false))
+            throw new TimeoutException("Timed out waiting to store the settings.");
+        try
+        {
+            ISettingsSourceUpdater sourceUpdater;
+            lock (_sync)
+            {
+                sourceUpdater = _sourceUpdater
+                    ?? throw new InvalidOperationException("The settings can't be stored: no writable settings source is set (the database is not initialized).");
+            }
+
+            var updated = applyChanges(sourceUpdater.GetSettings(scope));
+            await sourceUpdater.SaveSettingsAsync(scope, updated, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _commitLock.Release();
+        }
+
+        Notify(scope);
+    }
+
+    private void Notify(SettingsScope scope)
+    {
+        _scopeUpdated.OnNext(scope);
+
+        Action<IGlobalAppSettingsSnapshot>[] subscribers;
+        lock (_sync)
+        {
+            subscribers = _subscribers.ToArray();
+        }
+
+        if (subscribers.Length == 0)
+            return;
+
+        var snapshot = GetSnapshotForGlobalScope();
+        foreach (var subscriber in subscribers)
+        {
+            try
+            {
+                subscriber(snapshot);
+            }
+            catch (Exception exception)
+            {
+                // One failing subscriber must not keep the others from hearing of the change.
+                Logging.ApplicationLog.WriteError(exception);
+            }
+        }
+    }
+
+    private SettingsScope[] ResolveScopes(IEnumerable<SettingsScope>? scopes, bool useCurrentScopes)
+    {
+        if (scopes is not null)
+            return scopes.Where(s => !s.IsGlobal).ToArray();
+        if (useCurrentScopes && ScopesAccessor?.Scopes is { } current)
+            return current.Where(s => !s.IsGlobal).ToArray();
+        return [];
+    }
+
+    private sealed class Unsubscriber(Action dispose) : IDisposable
+    {
+        private Action? _dispose = dispose;
+
+        public void Dispose() => Interlocked.Exchange(ref _dispose, null)?.Invoke();
+    }
+}

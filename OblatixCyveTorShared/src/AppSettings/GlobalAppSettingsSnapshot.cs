@@ -1,0 +1,38 @@
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+/// <summary>
+/// The settings of <see cref="GlobalAppSettings"/> for some scopes, composed once when taken.
+/// </summary>
+internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
+{
+    protected readonly GlobalAppSettings AppSettings;
+    private DynamicSettings _settings;
+
+    public GlobalAppSettingsSnapshot(GlobalAppSettings appSettings, IReadOnlyList<SettingsScope> scopes, DynamicSettings? pending)
+    {
+        AppSettings = appSettings;
+        Scopes = scopes;
+        _settings = pending is null ? appSettings.Compose(scopes) : appSettings.Compose(scopes, TargetScopeOf(scopes), pending);
+    }
+
+    public IReadOnlyList<SettingsScope> Scopes { get; }
+
+    protected DynamicSettings Settings
+    {
+        get => _settings;
+        set => _settings = value;
+    }
+
+    public T Get<T>(string path) => _settings.Get<T>(path);
+
+    public string? Get(string path) => _settings.Get(path);
+
+    public T[] GetArray<T>(string path) => _settings.Get<T[]>(path) ?? [];
+
+    public bool CanUpdate(string path) => AppSettings.HasSourceUpdater;
+
+    public DynamicSettings GetDynamicSettings() => _settings;
+
+    protected static SettingsScope TargetScopeOf(IReadOnlyList<SettingsScope> scopes) =>
+        scopes.Count == 0 ? SettingsScope.Global : scopes[^1];
+}

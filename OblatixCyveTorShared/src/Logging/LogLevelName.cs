@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Shared.Logging;
+
+public enum ApplicationLogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error,
+}
