@@ -37,13 +37,13 @@ public class PrimaryTeamUpdater
             .SelectMany(t => t.Members, (team, member) => (team, member))
             .Where(tm => tm.member.EnvironmentId is null)
             .GroupBy(tm => tm.member.UserId, tm => tm.team.TeamId)
-            .ToDictionary(g => g.Key, g => (IReadOnlySet)g.ToHashSet());
+            .ToDictionary(g => g.Key, g => (IReadOnlySet<int>)g.ToHashSet());
 
         var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
         foreach (var user in users)
         {
             // Users with no such membership get an empty set, which clears their primary team.
-            var userPrimaryTeams = teamIdsByUserId.GetValueOrDefault(user.UserId, (IReadOnlySet)ImmutableHashSet<int>.Empty);
+            var userPrimaryTeams = teamIdsByUserId.GetValueOrDefault(user.UserId, (IReadOnlySet<int>)ImmutableHashSet<int>.Empty);
             await UpdateUserAsync(
                     user: user,
                     teams: userPrimaryTeams,
@@ -53,7 +53,7 @@ public class PrimaryTeamUpdater
         }
     }
 
-    private async Task UpdateUserAsync(ServerUser user, IReadOnlySet teams, CancellationToken cancellationToken)
+    private async Task UpdateUserAsync(ServerUser user, IReadOnlySet<int> teams, CancellationToken cancellationToken)
     {
         int? newUserPrimaryTeamId = user.PrimaryTeamId;
         // A still-valid primary team is kept. Otherwise the lowest eligible id is chosen, or null

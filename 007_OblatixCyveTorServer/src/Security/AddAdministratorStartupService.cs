@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.Security.SecurityPolicies;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Microsoft.Extensions.Logging;
@@ -35,7 +34,7 @@ public class AddAdministratorStartupService(SecurityServiceFactory securityServi
             logger.LogInformation("Admin is being added from startup arguments.");
             // Arguments replace any existing admin; only a successful add reports Started.
             var result = await _securityService.AddAdministratorAsync(startupArguments.Username, startupArguments.Password, replaceExistingAdmin: true, startup: true, cancellationToken).ConfigureAwait(false);
-            return result == SecurityTypes.AddAdministratorResult.Success ? StartupServiceStartResult.Started : StartupServiceStartResult.NotStarted;
+            return result == SecurityTypes.AddAdministratorResult.Created ? StartupServiceStartResult.Started : StartupServiceStartResult.NotStarted;
         }
 
         return StartupServiceStartResult.NotStarted;

@@ -48,7 +48,7 @@ public class AuthorizationReader(AuthorizerCache authorizerCache, TeamDatabase t
                 // A user passes if any one of the resource keys grants the operation.
                 return resourceKeys.Any(resourceKey =>
                 {
-                    var authorized = authorizerCache.GetAuthorizedOperations(u.UserId, u.ActiveStatus == UserActiveStatus.Archived);
+                    var authorized = authorizerCache.GetAuthorizedOperations(u.UserId, u.ActiveStatus == ServerUserStatus.Archived);
                     return authorized.TryGetValue(resourceKey, out var operationSet) && operationSet.Contains(operation);
                 });
             })

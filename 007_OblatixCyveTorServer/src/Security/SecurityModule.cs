@@ -33,6 +33,11 @@ public class SecurityModule : Autofac.Module
         builder.RegisterType<ServerRoles.ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>()
             .SingleInstance();
 
+        // Carries ServerRoleMembersUpdated from the role database to AuthorizerCache.
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<ServerRoles.ServerRoleMembersUpdated>())
+            .As<IObservable<ServerRoles.ServerRoleMembersUpdated>>()
+            .As<IObserver<ServerRoles.ServerRoleMembersUpdated>>();
+
         builder.RegisterType<ServerRoles.ServerRolesGarbageCollector>()
             .SingleInstance();
 

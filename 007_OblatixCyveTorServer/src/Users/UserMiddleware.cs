@@ -38,7 +38,7 @@ public class UserMiddleware
             if (user != null && _returnUserInResponse && !context.Response.HasStarted) context.Response.Headers.Append("CyveTor-Auth-Username", user.Username);
 
             // Inactive users get 403 and the rest of the pipeline is skipped.
-            if (user?.ActiveStatus == ServerUserActiveStatus.Inactive)
+            if (user?.ActiveStatus == ServerUserStatus.Inactive)
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
                 await context.Response.WriteAsync("User not active");

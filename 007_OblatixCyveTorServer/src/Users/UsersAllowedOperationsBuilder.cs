@@ -21,7 +21,7 @@ public class UsersAllowedOperationsBuilder
 
     public IReadOnlySet<ServerUserOperation> GetAllowedOperations(ServerUser user)
     {
-        var key = new AllowedOperationsUser(user.UserId, user.UserType, (ServerUserStatus)user.ActiveStatus, user.Deleted);
+        var key = new AllowedOperationsUser(user.UserId, user.UserType, user.ActiveStatus, user.Deleted);
         if (!_cache.TryGetValue(key, out var value))
         {
             value = _userBuilder.GetAllowedOperations(key).ToHashSet();

@@ -42,9 +42,9 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor
                 return;
             }
 
-            // The claim holds the cookie secret as Base64; it is decoded before comparing with the
+            // The claim holds the plain cookie secret; it is encrypted before comparing with the
             // stored value.
-            var hash = hashClaim.Value.FromBase64();
+            var hash = EncryptionHelper.Encrypt(hashClaim.Value);
             var user = _userCache.GetByUserKey(userKeyClaim.Value);
             if (user == null || user.CookieSecret != hash || user.LockSecret != null)
             {

@@ -129,7 +129,7 @@ public class WindowsSecurity : ISecurityService
 
         // Only newly created users are checked, because an existing archived user was not archived
         // by this call.
-        if (!newAdminResult.ExistingUserFound && newAdminResult.ServerUser.ActiveStatus == ActiveStatus.Archived)
+        if (!newAdminResult.ExistingUserFound && newAdminResult.ServerUser.ActiveStatus == Shared.Users.ServerUserStatus.Archived)
         {
             logger.Log(ConsoleWriterEntryType.Warning, "User was created as archived, because all available licenses are already in use. User can log in and administer settings, but can't send data from CyveTor trackers to CyveTor server.");
         }

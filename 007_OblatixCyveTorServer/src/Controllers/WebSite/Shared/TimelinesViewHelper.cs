@@ -305,7 +305,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
 
             var dayStartShift = _appSettings.GetSnapshot().GetDayStartShift();
             var archivedUserByUserId = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
-                .Where(u => u.ActiveStatus == ServerUser.Status.Archived)
+                .Where(u => u.ActiveStatus == ServerUserStatus.Archived)
                 .ToDictionary(u => u.UserId);
 
             if (!archivedUserByUserId.Any())

@@ -58,7 +58,7 @@ public class ActiveUserReader
     {
         using var _ = Profiler.Task(nameof(ActiveUserReader) + "." + nameof(GetInactiveUserIds));
 
-        var archivedUserIds = users.Where(u => u.ActiveStatus == UserStatus.Archived).Select(u => u.UserId).ToHashSet();
+        var archivedUserIds = users.Where(u => u.ActiveStatus == ServerUserStatus.Archived).Select(u => u.UserId).ToHashSet();
         // With no archived users, skip the settings, timeline and summary reads entirely.
         if (!archivedUserIds.Any())
         {

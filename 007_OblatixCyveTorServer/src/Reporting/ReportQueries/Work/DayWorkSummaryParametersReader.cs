@@ -33,7 +33,7 @@ public class DayWorkSummaryParametersReader(
         // Inactive users are dropped here but their timelines are still returned, so the summary
         // step decides how to treat them.
         var activeUsers = (await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
-                          .Where((ServerUser u) => u.ActiveStatus == UserActiveStatus.Active)
+                          .Where((ServerUser u) => u.ActiveStatus == ServerUserStatus.Active)
                           .Select((ServerUser u) => u.UserId)
                           .ToHashSet();
 

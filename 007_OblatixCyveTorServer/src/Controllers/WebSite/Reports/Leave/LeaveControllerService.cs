@@ -17,7 +17,6 @@ using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Users;
-using Oblatix.CyveTor.Shared.Users.Authentication;
 using Microsoft.AspNetCore.Authorization;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
@@ -497,7 +496,7 @@ public class LeaveControllerService
 				   User = u,
 				   Leaves = leavesByUserIds.GetValueOrDefault(u.UserId)
 			   })
-			   .Where(x => LeaveUserHelper.ShouldDisplayUser(x.User.ActiveStatus == UserActiveStatus.Deleted, false, x.Leaves != null))
+			   .Where(x => LeaveUserHelper.ShouldDisplayUser(x.User.ActiveStatus == ServerUserStatus.Deleted, false, x.Leaves != null))
 			   .Select(x =>
 			   {
 				   var leaveUser = LeaveUserModel.Create(x.User);

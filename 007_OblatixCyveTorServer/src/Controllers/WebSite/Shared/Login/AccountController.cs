@@ -83,7 +83,7 @@ public class AccountController : Controller
             DisplayName: _userAccessor.User.DisplayName,
             Password: changePasswordModel.Password,
             CookieSecret: _tokenGenerator.Generate(),
-            UserKey: _tokenGenerator.Generate()));
+            Token: _tokenGenerator.Generate()));
 
         if (user != null)
         {

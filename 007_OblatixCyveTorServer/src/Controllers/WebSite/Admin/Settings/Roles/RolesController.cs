@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.Mvc.TagHelpers;
 using Oblatix.CyveTor.Server.ScreenshotSettings;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Security.AccessControl;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Users;

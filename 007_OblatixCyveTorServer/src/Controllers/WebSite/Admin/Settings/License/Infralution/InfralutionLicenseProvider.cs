@@ -77,13 +77,13 @@ internal class InfralutionLicenseProvider(EncryptedLicenseProvider licenseProvid
         if (!nameOk)
             return null;
         
-        // The comparison is strict, so an expiry on the release date itself gives FreeSupport
+        // The comparison is strict, so an expiry on the release date itself gives IsExpired
         // false.
         return new LicenseData(
-            FreeSupport: productInfo.FreeUpgradeExpirationDate < prevVersionReleaseDate,
-            FreeSupportDate: productInfo.FreeUpgradeExpirationDate,
-            AllowedUsers: productInfo.Quantity,
-            KeyHash: LicenseKeyHashGenerator.GenerateHash(licenseKey)
+            IsExpired: productInfo.FreeUpgradeExpirationDate < prevVersionReleaseDate,
+            FreeUpgradeExpirationDate: productInfo.FreeUpgradeExpirationDate,
+            Quantity: productInfo.Quantity,
+            LicenseKeyHash: LicenseKeyHashGenerator.GenerateHash(licenseKey)
         );
     }
 }

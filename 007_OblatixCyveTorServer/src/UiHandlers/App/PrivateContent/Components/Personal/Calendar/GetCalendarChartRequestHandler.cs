@@ -109,7 +109,7 @@ public class GetCalendarChartRequestHandler : IRequestHandler<GetCalendarChartRe
         var usersCanBeEditedIds = usersCanBeEdited.Select(u => u.UserId).Append(_userAccessor.User.UserId).Distinct().ToHashSet();
 
         var calendarUsers = serverUsers
-            .Select(u => new { User = u, Position = positionByUserId?.GetValueOrDefault(u.UserId), IsArchived = u.ActiveStatus == ActiveStatus.Archived, CanBeEdited = usersCanBeEditedIds.Contains(u.UserId) })
+            .Select(u => new { User = u, Position = positionByUserId?.GetValueOrDefault(u.UserId), IsArchived = u.ActiveStatus == ServerUserStatus.Archived, CanBeEdited = usersCanBeEditedIds.Contains(u.UserId) })
             .Where(u => !u.IsArchived || u.Position != null || userIdsWithLeave.Contains(u.User.UserId))
             .OrderByDescending(u => u.User.UserId == _userAccessor.User.UserId)
             .ThenBy(x => x.Position ?? int.MaxValue)

@@ -1,0 +1,10 @@
+namespace Oblatix.CyveTor.Shared;
+
+/// <summary>
+/// The kind of licence the server runs under.
+/// </summary>
+public enum LicenseType
+{
+    Trial,
+    Professional,
+}
