@@ -105,7 +105,7 @@ namespace Oblatix.CyveTor.Server.Licensing
     }
 
     [Obfuscation(Exclude = false, Feature = "all", ApplyToMembers = true)]
-    public class LicensingModule : Module
+    public class LicensingModule : Autofac.Module
     {
         /// <summary>
         /// Both are singletons, so each holds one settings instance and one data provider for the

@@ -24,7 +24,7 @@ using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ProductivityAndCategories = Oblatix.CyveTor.Shared.ProductivityAndCategories;
+using SharedProductivityAndCategories = Oblatix.CyveTor.Shared.ProductivityAndCategories;
 
 namespace Oblatix.CyveTor.Server.Users;
 
@@ -48,7 +48,7 @@ public class UserService: IUserService
     private readonly NotificationService _notificationService;
     private readonly TagCombinationListDatabase _tagCombinationListDatabase;
     private readonly AnnualLeaveDatabase _annualLeaveDatabase;
-    private readonly ProductivityAndCategories.Settings.AssignmentUpdaterFactory _assignmentUpdaterFactory;
+    private readonly SharedProductivityAndCategories.Settings.AssignmentUpdaterFactory _assignmentUpdaterFactory;
     private readonly TimeProvider _timeProvider;
     private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
     private readonly LicenseReader _licenseReader;
@@ -73,7 +73,7 @@ public class UserService: IUserService
         IServiceProvider serviceProvider,
         TagCombinationListDatabase tagCombinationListDatabase,
         AnnualLeaveDatabase annualLeaveDatabase,
-        ProductivityAndCategories.Settings.AssignmentUpdaterFactory assignmentUpdaterFactory,
+        SharedProductivityAndCategories.Settings.AssignmentUpdaterFactory assignmentUpdaterFactory,
         TimeProvider timeProvider)
     {
         _userDatabase = userDatabase;
@@ -639,7 +639,7 @@ public class UserService: IUserService
             {
                 using (var updater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    updater.DeleteRange(a => a.Key.Assignee?.Type == ProductivityAndCategories.AssigneeType.User && a.Key.Assignee.Id == user.UserId);
+                    updater.DeleteRange(a => a.Key.Assignee?.Type == SharedProductivityAndCategories.AssigneeType.User && a.Key.Assignee.Id == user.UserId);
                     await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }

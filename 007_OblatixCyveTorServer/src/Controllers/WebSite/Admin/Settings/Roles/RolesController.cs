@@ -1,5 +1,3 @@
-using Oblatix.CyveTor.Server.Mvc.TagHelpers;
-using Oblatix.CyveTor.Server.ScreenshotSettings;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.TranslationServices;

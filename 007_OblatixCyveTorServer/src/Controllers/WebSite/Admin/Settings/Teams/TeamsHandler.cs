@@ -9,7 +9,6 @@ using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Users;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Teams;
