@@ -15,7 +15,7 @@ public class AuthenticationSessionService(AuthenticationApi authenticationApi, I
     /// Sliding one-hour expiry, so a callback more than an hour after the last access finds no
     /// session.
     /// </summary>
-    private readonly LruCache<string, AuthenticationSession> _sessions = new(slidingExpiration: TimeSpan.FromHours(1));
+    private readonly LruCache<string, AuthenticationSession> _sessions = new(expiration: TimeSpan.FromHours(1));
 
     public string StartSession(AuthenticationSession session)
     {

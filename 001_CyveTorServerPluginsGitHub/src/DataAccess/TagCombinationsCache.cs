@@ -14,7 +14,7 @@ public class TagCombinationsCache
     private readonly IMultitenancySettings _multitenancySettings;
     private readonly IUserAccessor _userAccessor;
     private readonly ITagCombinationStore _tagCombinationStore;
-    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(timeToLive: TimeSpan.FromHours(1));
+    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(expiration: TimeSpan.FromHours(1));
     private const int NoTenantUserId = -1;
 
     public TagCombinationsCache(

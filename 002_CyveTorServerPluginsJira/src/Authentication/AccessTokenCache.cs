@@ -12,7 +12,7 @@ public class AccessTokenCache
     /// </summary>
     public AccessTokenCache() =>
         _tokens = new LruCache<string, (string AccessToken, DateTime ExpirationUtcTime)>(
-            ttl: TimeSpan.FromHours(1));
+            expiration: TimeSpan.FromHours(1));
 
     public void Add(string refreshToken, string accessToken, DateTime expirationUtcTime) =>
         _tokens[refreshToken] = (accessToken, expirationUtcTime);

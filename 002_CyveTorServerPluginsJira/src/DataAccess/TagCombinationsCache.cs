@@ -20,7 +20,7 @@ public class TagCombinationsCache
     /// <summary>
     /// Holds one entry per user key, and each entry expires after an hour.
     /// </summary>
-    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(lifetime: TimeSpan.FromHours(1));
+    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(expiration: TimeSpan.FromHours(1));
 
     private const int NoTenantUserId = -1;
 

@@ -22,7 +22,7 @@ public class LeaveService
 	private readonly LeaveNotificationSender _leaveNotificationSender;
 	private readonly IUserDatabase _userDatabase;
 	private readonly AuthorizationReader _authorizationReader;
-	private readonly AsyncLockWithKey _updateLockWithKey = new(enableValueLocking: true);
+	private readonly AsyncLockWithKey _updateLockWithKey = new(true);
 
 	public LeaveService(
 		LeaveDatabase leaveDatabase,

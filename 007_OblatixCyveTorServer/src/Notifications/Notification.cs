@@ -26,12 +26,12 @@ public record Notification(
     /// separately, so they may differ slightly.
     /// </summary>
     public static Notification CreateNew(int userId, string key, NotificationType type, string contentTranslationKey, string? errorContentTranslationKey, string? url, string? cancelKey, IReadOnlyDictionary<string, string> translationValues)
-        => new(0, userId, key, type, contentTranslationKey, errorContentTranslationKey, url, cancelKey, true, translationValues, TimeProviders.Clock.DateTimeUtcNow(), TimeProviders.Clock.DateTimeUtcNow(), null);
+        => new(0, userId, key, type, contentTranslationKey, errorContentTranslationKey, url, cancelKey, true, translationValues, Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow(), Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow(), null);
 
     /// <summary>
     /// Keeps Id, UserId, Key, CancelKey, CreatedUtcTime and Timestamp, sets IsNew back to true, and
     /// ignores canCancelLongTask.
     /// </summary>
     public Notification Update(NotificationType type, string contentTranslationKey, string? errorContentTranslationKey, string? url, bool canCancelLongTask, IReadOnlyDictionary<string, string> translationValues)
-        => new (Id, UserId, Key, type, contentTranslationKey, errorContentTranslationKey, url, CancelKey, true, translationValues, CreatedUtcTime, TimeProviders.Clock.DateTimeUtcNow(), Timestamp);
+        => new (Id, UserId, Key, type, contentTranslationKey, errorContentTranslationKey, url, CancelKey, true, translationValues, CreatedUtcTime, Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow(), Timestamp);
 }

@@ -9,7 +9,7 @@ namespace Oblatix.CyveTor.Server.Screenshots;
 /// longer found.
 /// </summary>
 public class ScreenshotListUpdateStateService {
-    private readonly LruCache<string, ScreenshotListUpdateState> _stateByTimestamp = new LruCache<string, ScreenshotListUpdateState>(maxSize: 100, maxAge: TimeSpan.FromMinutes(15));
+    private readonly LruCache<string, ScreenshotListUpdateState> _stateByTimestamp = new LruCache<string, ScreenshotListUpdateState>(capacity: 100, expiration: TimeSpan.FromMinutes(15));
 
     public (string timestamp, ScreenshotListUpdateDiff[] diff) GetUpdates(ScreenshotListUpdateState? previousState, ScreenshotListUpdateState currentState) {
         // The state the client's previous timestamp replaced is dropped, so only the latest state

@@ -32,12 +32,12 @@ public class TagCombinationListCache
         var tagCombinationListUserCacheMaxAgeSeconds = snapshot.Get<int>("tagCombinations.tagCombinationListUserCache.maxAge");
         
         _tagCombinationHashByUser = new LruCache<int, (UserCacheKey, string)>(
-            maxAge: TimeSpan.FromSeconds(tagCombinationListUserCacheMaxAgeSeconds));
+            expiration: TimeSpan.FromSeconds(tagCombinationListUserCacheMaxAgeSeconds));
         
         var tagCombinationListCacheMaxAgeSeconds = snapshot.Get<int>("tagCombinations.tagCombinationListCache.maxAge");
         
         _tagCombinationByHash = new LruCache<string, string[]>(
-            maxAge: TimeSpan.FromSeconds(tagCombinationListCacheMaxAgeSeconds));
+            expiration: TimeSpan.FromSeconds(tagCombinationListCacheMaxAgeSeconds));
     }
     
     public (string hash, string[] value) GetOrCacheValue(

@@ -20,8 +20,7 @@ public class TranslationCache
     _translationService = translationService;
     _appSettings = appSettings;
     _translationCache = new LruCache<string, (Translation, Translation)>(
-      defaultTTL: TimeSpan.FromHours(1),
-      allowNegativeCache: true);
+      expiration: TimeSpan.FromHours(1));
   }
 
   /// <summary>

@@ -19,7 +19,7 @@ public class TagCombinationsCache
     private readonly IUserAccessor _userAccessor;
     private readonly ITagCombinationStore _tagCombinationStore;
 
-    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(expireAfter: TimeSpan.FromHours(1) );
+    private readonly LruCache<int?, TagCombinationsCacheObject> _cache = new(expiration: TimeSpan.FromHours(1) );
     /// <summary>
     /// Cache key used when multitenancy is off, so all requests share one entry.
     /// </summary>

@@ -25,7 +25,7 @@ public class TagCombinationsCache
     public TagCombinationsCache(IMultitenancySettings multitenancySettings, IUserAccessor userAccessor, ITagCombinationStore tagCombinationStore)
     {
         var cacheTimeOut = TimeSpan.FromHours(1);
-        _cache = new LruCache<int?, TagCombinationsCacheObject>(timeToLive: cacheTimeOut);
+        _cache = new LruCache<int?, TagCombinationsCacheObject>(expiration: cacheTimeOut);
         _multitenancySettings = multitenancySettings;
         _userAccessor = userAccessor;
         _tagCombinationStore = tagCombinationStore;

@@ -24,7 +24,7 @@ public record ConnectWiseSyncReport(
             syncStartUtcTime,
             syncEndUtcTime,
             null!,
-            TimeProviders.Clock.DateTimeUtcNow()
+            Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow()
         );
 
     /// <summary>

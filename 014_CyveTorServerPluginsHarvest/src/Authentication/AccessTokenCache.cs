@@ -8,7 +8,7 @@ namespace CyveTor.Server.Plugins.Harvest.Authentication;
 /// </summary>
 public class AccessTokenCache
 {
-    private readonly LruCache<string, (string, DateTime)> _tokens = new(expirationInterval: TimeSpan.FromDays(12));
+    private readonly LruCache<string, (string, DateTime)> _tokens = new(expiration: TimeSpan.FromDays(12));
 
     public void Add(string refreshToken, string accessToken, DateTime expirationUtcTime)
     {

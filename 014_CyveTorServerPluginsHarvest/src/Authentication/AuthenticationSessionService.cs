@@ -20,7 +20,7 @@ public class AuthenticationSessionService
     private readonly ConnectionUrls _connectionUrls;
 
     private readonly LruCache<string, AuthenticationSession> _sessions = new(
-        expirationInterval: TimeSpan.FromHours(1)
+        expiration: TimeSpan.FromHours(1)
     );
 
     public AuthenticationSessionService(AuthenticationApi authenticationApi,

@@ -44,7 +44,7 @@ public record HarvestSyncReport(
 		HarvestSyncReportItem[] items,
 		DateTime syncStartUtcTime,
 		DateTime syncEndUtcTime)
-		=> new(0, items, null, syncStartUtcTime, syncEndUtcTime, null, TimeProviders.Clock.DateTimeUtcNow());
+		=> new(0, items, null, syncStartUtcTime, syncEndUtcTime, null, Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow());
 
 	/// <summary>
 	/// Items are converted one by one into document form, and Timestamp is stored as its formatted

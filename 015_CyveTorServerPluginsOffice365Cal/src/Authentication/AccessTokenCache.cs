@@ -15,7 +15,7 @@ public class AccessTokenCache
     {
         // Entries also age out of the LRU after an hour regardless of the token's own expiry.
         _tokens = new LruCache<string, (string, DateTime)>(
-            null, TimeSpan.FromHours(1), null, null, null, false);
+            null, TimeSpan.FromHours(1));
     }
 
     public void Add(string refreshToken, string accessToken, DateTime expirationUtcTime)

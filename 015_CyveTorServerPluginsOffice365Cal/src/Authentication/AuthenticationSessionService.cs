@@ -38,7 +38,7 @@ public class AuthenticationSessionService
 	/// Sessions live one hour, so a sign-in finished later finds no session and the callback
 	/// reports an error.
 	/// </summary>
-	private readonly LruCache<string, AuthenticationSession> _sessions = new(timeToLive: TimeSpan.FromHours(1));
+	private readonly LruCache<string, AuthenticationSession> _sessions = new(expiration: TimeSpan.FromHours(1));
 
 	public AuthenticationSessionService(
 		AuthenticationApi authenticationApi,

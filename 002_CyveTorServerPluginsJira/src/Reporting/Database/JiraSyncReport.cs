@@ -33,7 +33,7 @@ public record JiraSyncReport(
             SyncStartUtcTime: syncStartUtcTime,
             SyncEndUtcTime: syncEndUtcTime,
             Timestamp: null!,
-            UpdatedUtcTime: TimeProviders.Clock.DateTimeUtcNow());
+            UpdatedUtcTime: Oblatix.CyveTor.Shared.TimeProviders.Clock.DateTimeUtcNow());
     }
 
     /// <summary>

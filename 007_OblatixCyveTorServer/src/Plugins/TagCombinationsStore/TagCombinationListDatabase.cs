@@ -22,7 +22,7 @@ public class TagCombinationListDatabase :
     /// Saves and deletes are serialized per "pluginId/userId" key, so two writers for the same
     /// plugin and user cannot both see "no document" and both create one.
     /// </summary>
-    private readonly AsyncLockWithKey _updateLock = new(lockPerNormalizedKey: true);
+    private readonly AsyncLockWithKey _updateLock = new(true);
 
     public TagCombinationListDatabase(
         DocumentDatabase documentDatabase,

@@ -40,7 +40,7 @@ public class UserHourGroupTimeReader(
 	/// </summary>
 	private readonly LruCache<AssignmentGroup, int> _commonIdByAssignmentGroupCache = new(
 		capacity: 1_000_000,
-		ttl: TimeSpan.FromMinutes(10));
+		expiration: TimeSpan.FromMinutes(10));
 
 	/// <summary>
 	/// Rows whose activity type maps to null, or whose hour or weekday is filtered out by the

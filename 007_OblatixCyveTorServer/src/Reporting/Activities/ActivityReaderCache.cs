@@ -19,12 +19,12 @@ public class ActivityReaderCache<T>
     public ActivityReaderCache()
     {
         var garbageCollectionDelay = TimeSpan.FromSeconds(10);
-        _cache = new LruCache<string, object>(maxCapacity: 1000, expirationTimeout: garbageCollectionDelay);
+        _cache = new LruCache<string, object>(capacity: 1000, expiration: garbageCollectionDelay);
         _garbageCollector = new ActivityReaderCacheGarbageCollector(() =>
         {
             _cache.CollectGarbage();
-            // Returning true when Capacity is zero tells the collector to stop.
-            return _cache.Capacity == 0;
+            // Returning true when the cache is empty tells the collector to stop.
+            return _cache.Count == 0;
         }, garbageCollectionDelay);
     }
 

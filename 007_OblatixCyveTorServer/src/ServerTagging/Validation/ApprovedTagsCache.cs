@@ -13,7 +13,7 @@ public class ApprovedTagsCache
     {
         // The cache lifetime is read once, in seconds, from the snapshot given at construction.
         // Later changes to the setting take effect only when a new cache is built.
-        _approvedTagsCache = new LruCache<string, ApprovedTag[]>(timeToLiveTime: TimeSpan.FromSeconds(snapshot.Get<int>("tagging.approvedTagsCache.maxAge")));
+        _approvedTagsCache = new LruCache<string, ApprovedTag[]>(expiration: TimeSpan.FromSeconds(snapshot.Get<int>("tagging.approvedTagsCache.maxAge")));
     }
 
     /// <summary>

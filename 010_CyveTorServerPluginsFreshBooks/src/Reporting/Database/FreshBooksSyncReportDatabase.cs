@@ -32,7 +32,7 @@ public class FreshBooksSyncReportDatabase(
     /// Locks are keyed by report id, so saves and deletes of the same report run one at a time
     /// while different reports proceed in parallel.
     /// </summary>
-    private readonly AsyncLockWithKey _updateLock = new(queueByKey: true);
+    private readonly AsyncLockWithKey _updateLock = new(true);
 
     public async Task<FreshBooksSyncReport[]> GetAllAsync(CancellationToken cancellationToken = default)
     {

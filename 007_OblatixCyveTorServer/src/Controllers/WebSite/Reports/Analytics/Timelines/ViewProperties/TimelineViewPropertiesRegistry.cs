@@ -26,11 +26,11 @@ public class TimelineViewPropertiesRegistry : ITimelineViewPropertiesReader, ITi
         _timelineViewProperties = [];
         // The one-day lifetime only limits cached entries; registering a rule clears the whole
         // cache at once.
-        _timelineCache = new LruCache<TimelineViewPropertiesKey, TimelineViewProperties>(timeToLive: TimeSpan.FromDays(1));
+        _timelineCache = new LruCache<TimelineViewPropertiesKey, TimelineViewProperties>(expiration: TimeSpan.FromDays(1));
         _timelineSyncRoot = new object();
 
         _environmentViewProperties = [];
-        _environmentCache = new LruCache<TimelineViewPropertiesKey, EnvironmentViewProperties>(timeToLive: TimeSpan.FromDays(1));
+        _environmentCache = new LruCache<TimelineViewPropertiesKey, EnvironmentViewProperties>(expiration: TimeSpan.FromDays(1));
         _environmentSyncRoot = new object();
     }
 

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.Intervals;
+
+public enum PersonalReportWorkHistoryPeriodEnum
+{
+    Week,
+    Month,
+}
