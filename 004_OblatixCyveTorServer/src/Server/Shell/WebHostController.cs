@@ -18,6 +18,7 @@ using Oblatix.CyveTor.Shared.SystemInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
+using IWebHost = Oblatix.CyveTor.Server.Web.IWebHost;
 
 namespace Server.Shell
 {

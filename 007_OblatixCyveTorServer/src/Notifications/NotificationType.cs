@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Server.Notifications;
+
+public enum NotificationType
+{
+    Info,
+    Success,
+    Error,
+    InProgress,
+    Canceled,
+    Server,
+}
