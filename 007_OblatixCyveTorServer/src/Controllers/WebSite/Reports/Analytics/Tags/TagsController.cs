@@ -24,6 +24,7 @@ using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.Tags;
 using Oblatix.CyveTor.Shared.Security;
 using Oblatix.CyveTor.Shared.Tags;
+using Oblatix.CyveTor.Shared.Tags.Labels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
