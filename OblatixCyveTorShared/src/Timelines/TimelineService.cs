@@ -2,6 +2,7 @@ using System.Data;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes;
 using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Oblatix.CyveTor.Shared.Timelines.Sql;
@@ -28,13 +29,17 @@ public class TimelineService : ITimelineService
     private readonly ITimelineDatabase _timelineDatabase;
     private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
     private readonly ChangeLogCache _changeLogCache;
+    private readonly IChangeLogIndexDatabase[] _indexDatabases;
 
+    /// <param name="indexDatabases">The change log index store, when the storage provides one; its
+    /// real-time indexes are brought up to date after every stored batch.</param>
     public TimelineService(ITimelineDatabase timelineDatabase, TimelineEnvironmentDatabase timelineEnvironmentDatabase,
-        ChangeLogCache changeLogCache)
+        ChangeLogCache changeLogCache, IEnumerable<IChangeLogIndexDatabase> indexDatabases)
     {
         _timelineDatabase = timelineDatabase;
         _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
         _changeLogCache = changeLogCache;
+        _indexDatabases = indexDatabases.ToArray();
     }
 
     public Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken = default) =>
@@ -98,6 +103,8 @@ public class TimelineService : ITimelineService
     {
         await _timelineDatabase.DeleteTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         _changeLogCache.Remove(timelineKey);
+        foreach (var indexDatabase in _indexDatabases)
+            await indexDatabase.DeleteIndexesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         ApplicationLog.WriteInfo($"Timeline '{timelineKey}' deleted ({deleteAction}" +
                                  (environment?.EnvironmentId == null ? ")." : $", from environment '{environment.EnvironmentId}')."));
     }
@@ -170,6 +177,8 @@ public class TimelineService : ITimelineService
         }
 
         _changeLogCache.Set(timeline.TimelineKey, newSnapshot);
+        foreach (var indexDatabase in _indexDatabases)
+            await indexDatabase.UpdateIndexesAsync(timeline.TimelineKey, changes, cancellationToken).ConfigureAwait(false);
         return updated;
     }
 

@@ -1,4 +1,6 @@
 using Autofac;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes.RealTime;
 using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
 
@@ -6,7 +8,7 @@ namespace Oblatix.CyveTor.Shared.Timelines;
 
 /// <summary>
 /// Registers the timeline services; the store (ITimelineDatabase, ITimelineEnvironmentStore and
-/// ChangeLogCache) comes from the storage plugin.
+/// ChangeLogCache, and the change log index databases) comes from the storage plugin.
 /// </summary>
 public class TimelinesModule : Module
 {
@@ -15,5 +17,7 @@ public class TimelinesModule : Module
         builder.RegisterType<TimelineService>().As<ITimelineService>().AsSelf().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
         builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
+        builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
+        builder.RegisterType<SnapshotIndexes>().SingleInstance();
     }
 }

@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.Databases.Sql.Timelines;
+using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Sequences;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
@@ -17,7 +18,7 @@ namespace Oblatix.CyveTor.Shared.Timelines.Sql;
 /// Change row naming the batch's last change sequence. A third table maps legacy device source
 /// ids to entities. Device environments are rows of TimelineEnvironment.
 /// </summary>
-public class SqlTimelineDatabase : ITimelineDatabase, ITimelineEnvironmentStore
+public class SqlTimelineDatabase : ITimelineDatabase, ITimelineEnvironmentStore, IDocumentDatabase, ICacheThingsAsync
 {
     private readonly ISqlDatabaseProvider _databaseProvider;
     private readonly ISqlTimelineDatabaseProvider _provider;
@@ -239,6 +240,13 @@ public class SqlTimelineDatabase : ITimelineDatabase, ITimelineEnvironmentStore
                 DbQueryParameter.Create("Content", TimelineState.SerializeEnvironment(environment)),
             ], cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The timeline store keeps no document types of its own, so there is nothing to configure.
+    /// </summary>
+    public void Configure()
+    {
     }
 
     public Task EnableCacheAsync(bool enabled, CancellationToken cancellationToken)

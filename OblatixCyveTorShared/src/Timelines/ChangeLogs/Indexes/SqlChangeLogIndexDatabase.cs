@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.Databases.Sql.Timelines.Indexes;
+using Oblatix.CyveTor.Shared.DocumentDb;
 
 namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes;
 
@@ -10,7 +11,7 @@ namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Indexes;
 /// The change log index tables on a SQL database. Each index table is created the first time it
 /// is needed; the names of tables known to exist are kept in memory.
 /// </summary>
-public class SqlChangeLogIndexDatabase : IChangeLogIndexDatabase
+public class SqlChangeLogIndexDatabase : IChangeLogIndexDatabase, IDocumentDatabase
 {
     private readonly ISqlDatabaseProvider _databaseProvider;
     private readonly ISqlChangeLogIndexDatabaseProvider _provider;
@@ -63,6 +64,13 @@ public class SqlChangeLogIndexDatabase : IChangeLogIndexDatabase
             await connection.ExecuteNonQueryAsync(_provider.DeleteTableSql(table), cancellationToken).ConfigureAwait(false);
             _existingTables.TryRemove(table, out _);
         }
+    }
+
+    /// <summary>
+    /// The index database keeps no document types of its own, so there is nothing to configure.
+    /// </summary>
+    public void Configure()
+    {
     }
 
     public Task UpdateIndexesAsync(string changeLogKey, IReadOnlyList<Change> changes, CancellationToken cancellationToken) =>
