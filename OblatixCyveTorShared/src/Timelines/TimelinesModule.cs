@@ -19,5 +19,6 @@ public class TimelinesModule : Module
         builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
+        builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
     }
 }

@@ -22,9 +22,9 @@ public class Change
     public DateTime AddedUtcTime { get; }
 
     /// <summary>
-    /// The user who made the change on the server, or null when it came from the timeline's device.
+    /// The user name of who made the change on the server for the timeline's owner, or null when the owner (or the device) made it.
     /// </summary>
-    public int? ChangeBy { get; }
+    public string? ChangeBy { get; }
 
     public Change(
         RandomSequence changeId,
@@ -35,7 +35,7 @@ public class Change
         EntityValues? newValues,
         bool isSnapshot,
         DateTime addedUtcTime,
-        int? changeBy)
+        string? changeBy)
     {
         ChangeId = changeId;
         ChangeType = changeType;
@@ -48,7 +48,7 @@ public class Change
         ChangeBy = changeBy;
     }
 
-    public static Change CreateNew(RandomSequence changeId, string entityType, int entityId, EntityValues values, int? changeBy = null)
+    public static Change CreateNew(RandomSequence changeId, string entityType, int entityId, EntityValues values, string? changeBy = null)
     {
         return new Change(changeId, ChangeType.New, entityType, entityId, null, values, false,
             TimeProviders.Clock.DateTimeUtcNow(), changeBy);
@@ -58,7 +58,7 @@ public class Change
     /// An update from this entity state (a snapshot) to the given values, holding only the
     /// values that differ; null when none differ.
     /// </summary>
-    public Change? CreateUpdate(RandomSequence changeId, EntityValues values, int? changeBy = null)
+    public Change? CreateUpdate(RandomSequence changeId, EntityValues values, string? changeBy = null)
     {
         if (ChangeType == ChangeType.Delete)
             throw new InvalidOperationException($"Entity {EntityType} {EntityId} is deleted.");
@@ -71,7 +71,7 @@ public class Change
             false, TimeProviders.Clock.DateTimeUtcNow(), changeBy);
     }
 
-    public Change CreateDelete(RandomSequence changeId, int? changeBy = null)
+    public Change CreateDelete(RandomSequence changeId, string? changeBy = null)
     {
         if (ChangeType == ChangeType.Delete)
             throw new InvalidOperationException($"Entity {EntityType} {EntityId} is already deleted.");

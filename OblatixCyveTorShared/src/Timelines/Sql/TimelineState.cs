@@ -63,7 +63,7 @@ internal static class TimelineState
         public JObject? OldValues { get; set; }
         public JObject? NewValues { get; set; }
         public DateTime AddedUtcTime { get; set; }
-        public int? ChangeBy { get; set; }
+        public string? ChangeBy { get; set; }
     }
 
     private sealed class EnvironmentData
