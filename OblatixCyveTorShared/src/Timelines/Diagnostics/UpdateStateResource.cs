@@ -11,9 +11,9 @@ public class UpdateStateResource
     public string? UpdateKey { get; set; }
     public string? UpdateData { get; set; }
     public bool IsUpdating { get; set; }
-    public int? TimelineId { get; set; }
+    public string? TimelineId { get; set; }
 
-    public static UpdateStateResource Create(Timeline timeline, bool isUpdating, int? legacyTimelineId)
+    public static UpdateStateResource Create(Timeline timeline, bool isUpdating, string? legacyTimelineId)
     {
         return new UpdateStateResource
         {
