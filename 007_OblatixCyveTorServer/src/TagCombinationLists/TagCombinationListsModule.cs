@@ -16,6 +16,14 @@ namespace Oblatix.CyveTor.Server.TagCombinationLists
             builder.RegisterType<TagCombinationListFileUpdateScheduler>().SingleInstance();
             builder.RegisterType<TagCombinationListFileWatcher>().SingleInstance();
             builder.RegisterType<TagCombinationListCache>().SingleInstance();
+            // One subject carries source settings changes from the service to the startup
+            // service's watcher, and file update checks to whoever waits for them.
+            builder.RegisterInstance(new System.Reactive.Subjects.Subject<TagCombinationListSourceSettingsChanged>())
+                .As<IObservable<TagCombinationListSourceSettingsChanged>>()
+                .As<IObserver<TagCombinationListSourceSettingsChanged>>();
+            builder.RegisterInstance(new System.Reactive.Subjects.Subject<TagCombinationListFileUpdateCheckComplete>())
+                .As<IObservable<TagCombinationListFileUpdateCheckComplete>>()
+                .As<IObserver<TagCombinationListFileUpdateCheckComplete>>();
         }
     }
 }
