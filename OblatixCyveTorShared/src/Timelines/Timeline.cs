@@ -68,7 +68,7 @@ public record Timeline
     public string? GetDeviceDisplayName(TimelineEnvironment? timelineEnvironment)
     {
         return timelineEnvironment?.DeviceDisplayName
-               ?? timelineEnvironment?.Environment?.GetValueOrDefault("deviceName")
-               ?? timelineEnvironment?.Environment?.GetValueOrDefault("deviceSystemName");
+               ?? timelineEnvironment?.Environment?.DeviceName
+               ?? timelineEnvironment?.Environment?.DeviceSystemName;
     }
 }

@@ -58,15 +58,15 @@ public class TimelineEnvironmentDatabase
     }
 
     /// <summary>
-    /// True when both hold the same keys with the same values (both null counts as equal).
+    /// True when both hold the same keys with the same values as text (both null counts as equal).
     /// </summary>
     public static bool EnvironmentsEqual(SystemEnvironment? a, SystemEnvironment? b)
     {
         if (a == null || b == null)
             return a == null && b == null;
-        var left = a.ToDictionary(kv => kv.Key, kv => kv.Value);
-        var right = b.ToDictionary(kv => kv.Key, kv => kv.Value);
-        return left.Count == right.Count && left.All(kv => right.TryGetValue(kv.Key, out var v) && Equals(v, kv.Value));
+        var left = a.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString(), StringComparer.OrdinalIgnoreCase);
+        var right = b.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString(), StringComparer.OrdinalIgnoreCase);
+        return left.Count == right.Count && left.All(kv => right.TryGetValue(kv.Key, out var v) && v == kv.Value);
     }
 }
 
