@@ -1,11 +1,12 @@
 namespace Oblatix.CyveTor.Server.Controllers.Api;
 
 /// <summary>
-/// What a request asks for: the client API, a script file, or anything else.
+/// The kind of caller of a request: a desktop client or other API caller, the web app's scripts,
+/// or anything else (a browser page).
 /// </summary>
 public enum HttpRequestType
 {
     Api,
     Js,
-    Other
+    Other,
 }
