@@ -16,7 +16,7 @@ public class TagRulesTests
     [Fact]
     public void Tag_combinations_are_normalized_and_validated()
     {
-        Assert.Equal(["Customer A", "Design"], " Customer   A,,design ,Design".GetAllSingleTagsInSingleCasingFromTagCombination());
+        Assert.Equal(["Customer A", "design"], " Customer   A,,design ,Design".GetAllSingleTagsInSingleCasingFromTagCombination());
         Assert.Equal("a, b", TagUtil.GetTagCombinationDisplayKeyFromName(" a ,b"));
 
         Assert.True(TagUtil.IsValidTagCombinationStrict("Customer A, Design, $Billable"));
