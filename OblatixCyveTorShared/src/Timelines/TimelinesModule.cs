@@ -20,5 +20,6 @@ public class TimelinesModule : Module
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
         builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
+        builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
     }
 }
