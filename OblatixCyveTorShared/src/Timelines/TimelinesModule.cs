@@ -21,5 +21,7 @@ public class TimelinesModule : Module
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
         builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
         builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
+        builder.RegisterType<Tagging.TagService>().SingleInstance();
+        builder.RegisterType<Tags.Labels.GroupService>().SingleInstance();
     }
 }
