@@ -23,5 +23,6 @@ public class TimelinesModule : Module
         builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
         builder.RegisterType<Tagging.TagService>().SingleInstance();
         builder.RegisterType<Tags.Labels.GroupService>().SingleInstance();
+        builder.RegisterType<UiHandlers.Shared.AddTagDialog.RecentTagsReader>().SingleInstance();
     }
 }
