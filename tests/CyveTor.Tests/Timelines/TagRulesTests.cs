@@ -4,6 +4,7 @@ using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;
 using Oblatix.CyveTor.Shared.Tags.TagsParser;
 using Oblatix.CyveTor.Shared.Tags.Validation;
+using Oblatix.CyveTor.Shared.Time;
 using Xunit;
 
 namespace CyveTor.Tests.Timelines;
@@ -61,5 +62,15 @@ public class TagRulesTests
         Assert.True(container.IsApproved(["Internal", "Meetings"]));
         Assert.False(container.IsApproved(["Internal", TagLabels.Billable]));
         Assert.True(ApprovedTagsContainer.Build([], false).IsApproved(["Anything"]));
+    }
+
+    [Fact]
+    public void Tagging_each_day_repeats_the_time_of_day_on_weekdays()
+    {
+        // Friday 9:00 to Tuesday 17:00, weekdays only: Friday, Monday and Tuesday.
+        var days = SaveTagHelper.GetTagTimeIntervals(new DateTime(2026, 3, 6, 9, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0), true, true)
+            .Select(i => $"{(DateTime)i.Start:ddd HH:mm}-{(DateTime)i.End:HH:mm}").ToArray();
+        Assert.Equal(["Fri 09:00-17:00", "Mon 09:00-17:00", "Tue 09:00-17:00"], days);
+        Assert.Single(SaveTagHelper.GetTagTimeIntervals(new DateTime(2026, 3, 6, 9, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0), false, true));
     }
 }
