@@ -69,7 +69,7 @@ public class TagRulesTests
     {
         // Friday 9:00 to Tuesday 17:00, weekdays only: Friday, Monday and Tuesday.
         var days = SaveTagHelper.GetTagTimeIntervals(new DateTime(2026, 3, 6, 9, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0), true, true)
-            .Select(i => $"{(DateTime)i.Start:ddd HH:mm}-{(DateTime)i.End:HH:mm}").ToArray();
+            .Select(i => ((DateTime)i.Start).ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "-" + ((DateTime)i.End).ToString("HH:mm")).ToArray();
         Assert.Equal(["Fri 09:00-17:00", "Mon 09:00-17:00", "Tue 09:00-17:00"], days);
         Assert.Single(SaveTagHelper.GetTagTimeIntervals(new DateTime(2026, 3, 6, 9, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0), false, true));
     }
