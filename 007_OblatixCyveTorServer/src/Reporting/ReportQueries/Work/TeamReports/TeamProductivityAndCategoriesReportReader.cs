@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.AppSettings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Categories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
 using Oblatix.CyveTor.Server.Security;

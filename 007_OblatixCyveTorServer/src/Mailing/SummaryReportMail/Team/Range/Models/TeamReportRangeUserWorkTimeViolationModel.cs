@@ -13,11 +13,11 @@ public record TeamReportRangeUserWorkTimeViolationModel(string DisplayName, stri
     {
         // Actual and expected times show hours, minutes and seconds, using the given decimal
         // separator.
-        var baseOptions = new FormatTimeSpanOptions(decimalSeparator, AppSettings.TimeSpanFormat.HourMinuteSecond);
+        var baseOptions = new FormatTimeSpanOptions(decimalSeparator, Shared.AppSettings.TimeSpanFormat.HourMinuteSecond);
         return new Daily.Report.Models.TeamReportDailyUserWorkTimeViolationModel(
             violation.DisplayName,
             violation.ActualWorkTime.ToTimeSpanString(baseOptions),
             violation.ExpectedWorkTime.ToTimeSpanString(baseOptions),
-            violation.Difference.ToTimeSpanString(baseOptions with { Format = AppSettings.TimeSpanFormat.HourMinute }));
+            violation.Difference.ToTimeSpanString(baseOptions with { Format = Shared.AppSettings.TimeSpanFormat.HourMinute }));
     }
 }

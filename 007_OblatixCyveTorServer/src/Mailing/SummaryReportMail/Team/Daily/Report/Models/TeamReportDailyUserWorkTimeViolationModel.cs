@@ -15,7 +15,7 @@ public record TeamReportDailyUserWorkTimeViolationModel(string DisplayName, stri
 	{
 		var options = new FormatTimeSpanOptions(
 			decimalSeparator,
-			AppSettings.TimeSpanFormat.Time,
+			Shared.AppSettings.TimeSpanFormat.Time,
 			null,
 			false,
 			false,
@@ -28,7 +28,7 @@ public record TeamReportDailyUserWorkTimeViolationModel(string DisplayName, stri
 			violation.ExpectedWorkTime.ToTimeSpanString(options),
 			violation.Difference.ToTimeSpanString(options with
 			{
-				Format = AppSettings.TimeSpanFormat.Duration
+				Format = Shared.AppSettings.TimeSpanFormat.Duration
 			}));
 	}
 }

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Mvc;
-using Oblatix.CyveTor.Server.AppSettings;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.CyveTor.Server.PrimaryTeams;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Categories;
