@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Server.Database;
+
+public enum DatabaseCommandLoggingLevel
+{
+    None,
+    Commands,
+    CommandsAndStackTraces
+}

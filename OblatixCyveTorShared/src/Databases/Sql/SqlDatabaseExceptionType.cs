@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Shared.Databases.Sql;
+
+public enum SqlDatabaseExceptionType
+{
+    UniqueConstraintViolation
+}

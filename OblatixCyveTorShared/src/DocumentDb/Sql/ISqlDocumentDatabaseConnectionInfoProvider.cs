@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+public interface ISqlDocumentDatabaseConnectionInfoProvider
+{
+    SqlConnectionInfo ConnectionInfo { get; }
+}

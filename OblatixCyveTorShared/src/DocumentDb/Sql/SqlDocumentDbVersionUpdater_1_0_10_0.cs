@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+public class SqlDocumentDbVersionUpdater_1_0_10_0 : SqlDocumentDbVersionUpdater
+{
+    public SqlDocumentDbVersionUpdater_1_0_10_0() : base(new Version(1, 0, 10, 0))
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+public class SqlDocumentDbVersionUpdater_1_0_13_0 : SqlDocumentDbVersionUpdater
+{
+    public SqlDocumentDbVersionUpdater_1_0_13_0(string keyColumn) : base(new Version(1, 0, 13, 0), keyColumn)
+    {
+    }
+}

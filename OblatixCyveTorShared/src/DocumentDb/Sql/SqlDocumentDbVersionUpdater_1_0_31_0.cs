@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+public class SqlDocumentDbVersionUpdater_1_0_31_0 : SqlDocumentDbVersionUpdater
+{
+    public SqlDocumentDbVersionUpdater_1_0_31_0() : base(new Version(1, 0, 31, 0))
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+public class SqlDocumentDbVersionUpdater_1_0_9_0 : SqlDocumentDbVersionUpdater
+{
+    public SqlDocumentDbVersionUpdater_1_0_9_0(string keyColumn) : base(new Version(1, 0, 9, 0), keyColumn)
+    {
+    }
+}
