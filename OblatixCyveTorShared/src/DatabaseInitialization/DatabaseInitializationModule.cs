@@ -9,5 +9,7 @@ public class DatabaseInitializationModule : Module
         builder.RegisterType<DatabaseUpgrades>().AsSelf().SingleInstance();
         builder.RegisterType<DatabaseInitializationService>().AsSelf().SingleInstance();
         builder.RegisterType<DocumentDatabaseConfigurator>().AsSelf().SingleInstance();
+        builder.RegisterType<DatabaseSettingsSource>().AsSelf().SingleInstance();
+        builder.RegisterType<DatabaseInitializationStartupService>().AsSelf().SingleInstance();
     }
 }

@@ -1,0 +1,4 @@
+create table Sequence (
+    Name text not null primary key,
+    Value bigint not null
+);
