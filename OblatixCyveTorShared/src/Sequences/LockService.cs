@@ -16,7 +16,7 @@ public class LockService
         SemaphoreSlim semaphore;
         lock (_locks)
         {
-            var entry = _locks.GetValueOrDefault(name, (new SemaphoreSlim(1, 1), 0));
+            var entry = _locks.TryGetValue(name, out var existing) ? existing : (Semaphore: new SemaphoreSlim(1, 1), Users: 0);
             semaphore = entry.Semaphore;
             _locks[name] = (semaphore, entry.Users + 1);
         }
