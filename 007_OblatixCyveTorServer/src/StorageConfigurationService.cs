@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Databases;
 

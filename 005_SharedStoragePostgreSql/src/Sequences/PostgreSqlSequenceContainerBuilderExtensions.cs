@@ -27,7 +27,7 @@ public static class PostgreSqlSequenceContainerBuilderExtensions
         }
         builder.RegisterPostgreSqlDatabaseUpdater(
             getConnectionInfo,
-            tableName: "Sequence",
+            databaseName: "Sequence",
             new SqlScriptDatabaseVersionUpdater(new Version(1, 0, 0, 0), SequenceScripts.V1_0_0_0)
         );
     }

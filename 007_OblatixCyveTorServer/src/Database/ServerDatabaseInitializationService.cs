@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.Commandline;
 using Oblatix.CyveTor.Shared.StartupServices;
 using System.Threading;
 using System.Threading.Tasks;

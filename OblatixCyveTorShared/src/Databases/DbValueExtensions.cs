@@ -3,15 +3,10 @@ using System.Globalization;
 namespace Oblatix.CyveTor.Shared.Databases;
 
 /// <summary>
-/// Conversions of values read from a database.
+/// Conversions of values read from a database (AsInt32 is in the root namespace).
 /// </summary>
 public static class DbValueExtensions
 {
-    public static int AsInt32(this object? value)
-    {
-        return value.AsNullableInt32() ?? throw new InvalidOperationException("Value is null");
-    }
-
     public static int? AsNullableInt32(this object? value)
     {
         return value is null or DBNull ? null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
@@ -21,11 +16,4 @@ public static class DbValueExtensions
     {
         return value is null or DBNull ? null : Convert.ToInt64(value, CultureInfo.InvariantCulture);
     }
-
-    public static string? AsNullableString(this object? value)
-    {
-        return value is null or DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
-    }
-
-    public static string ToHexString(this byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.Loader;
 using Autofac;
 using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager;
@@ -38,7 +39,7 @@ public class ServiceProviderService
                 var path = Path.GetFullPath(Path.Combine(plugin.RootDir, plugin.Spec.Assembly));
                 if (_loadedAssemblies.ContainsKey(path))
                     continue;
-                var assembly = Assembly.LoadFrom(path);
+                var assembly = LoadAssembly(path);
                 _loadedAssemblies[path] = assembly;
                 loaded.Add(assembly);
             }
@@ -50,6 +51,23 @@ public class ServiceProviderService
                 builder.RegisterType(type).AsSelf().As<IDatabaseServiceProvider>();
         }
         return loaded;
+    }
+
+    /// <summary>
+    /// An assembly that the application itself references (and so may have loaded already) is
+    /// taken from the application, so that its types stay one; any other from the plugin folder.
+    /// </summary>
+    private static Assembly LoadAssembly(string path)
+    {
+        var name = AssemblyName.GetAssemblyName(path);
+        try
+        {
+            return AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName(name.Name!));
+        }
+        catch (FileNotFoundException)
+        {
+            return Assembly.LoadFrom(path);
+        }
     }
 
     public static IEnumerable<Type> GetDatabaseServiceProviderTypes(Assembly assembly)

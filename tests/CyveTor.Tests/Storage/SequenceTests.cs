@@ -1,0 +1,36 @@
+using Autofac;
+using Oblatix.CyveTor.Shared.Databases.Sql;
+using Oblatix.CyveTor.Shared.DocumentDb.Sql;
+using Shared.Storage.PostgreSql;
+using Shared.Storage.PostgreSql.DocumentDb;
+using Shared.Storage.PostgreSql.Sequences;
+using Xunit;
+
+namespace CyveTor.Tests.Storage;
+
+public class SequenceTests : IAsyncLifetime
+{
+    private readonly PostgreSqlTestDatabase _database = new();
+
+    public Task InitializeAsync() => _database.InitializeAsync();
+
+    public Task DisposeAsync() => _database.DisposeAsync();
+
+    [Fact]
+    public async Task NextValuesIncreaseAndReserveTheirRange()
+    {
+        var container = await _database.StartAsync();
+        var sequence = container.Resolve<PostgreSqlSequence>();
+        var connectionInfo = container.Resolve<PostgreSqlDocumentDatabaseConnectionInfoProvider>().ConnectionInfo;
+        using var connection = await container.Resolve<PostgreSqlDatabaseProvider>().GetDatabase(connectionInfo).OpenConnectionAsync(CancellationToken.None);
+
+        Assert.Null(await sequence.GetCurrentValueAsync(connection, "test", CancellationToken.None));
+        Assert.Equal(1, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
+        Assert.Equal(2, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
+        // 3 to 7 are reserved for the caller; the next one after them is 8.
+        Assert.Equal(3, await sequence.GetNextValueAsync(connection, "test", 5, true, CancellationToken.None));
+        Assert.Equal(8, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
+        Assert.Equal(1, await sequence.GetNextValueAsync(connection, "other", 1, true, CancellationToken.None));
+        Assert.Equal(8, await sequence.GetCurrentValueAsync(connection, "test", CancellationToken.None));
+    }
+}
