@@ -1,4 +1,6 @@
 using Autofac;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Shared;
@@ -65,7 +67,10 @@ public sealed class PostgreSqlTestDatabase : IAsyncLifetime
         builder.Register(_ => container!).As<IContainer>().ExternallyOwned().SingleInstance();
         builder.RegisterInstance(appSettings);
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
-        builder.RegisterModule<DatabaseInitializationModule>();
+        // As the server's container configurator does: every module of the shared library.
+        builder.RegisterAssemblyModules(typeof(SharedModule).Assembly);
+        builder.RegisterInstance(NullLoggerFactory.Instance).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
         container = builder.Build();
         _containers.Add(container);
 
@@ -77,7 +82,14 @@ public sealed class PostgreSqlTestDatabase : IAsyncLifetime
             update.UpdateContainer(container);
         }
         if (initialize)
-            await container.Resolve<DatabaseInitializationStartupService>().StartAsync(CancellationToken.None);
+        {
+            // DatabaseInitializationStartupService's steps, less the configuration of every
+            // document store of the server (those need the whole server).
+            await container.Resolve<DatabaseInitializationService>().InitializeAsync();
+            var settingsSource = container.Resolve<DatabaseSettingsSource>();
+            await settingsSource.RefreshAsync(CancellationToken.None);
+            appSettings.SetSourceUpdater(settingsSource);
+        }
         return container;
     }
 

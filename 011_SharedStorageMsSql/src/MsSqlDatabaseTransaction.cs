@@ -1,0 +1,17 @@
+using System.Data.Common;
+using Oblatix.CyveTor.Shared.Databases;
+
+namespace Shared.Storage.MsSql;
+
+public class MsSqlDatabaseTransaction : DatabaseTransaction
+{
+    /// <summary>
+    /// SQL Server takes at most 2100 parameters in one statement.
+    /// </summary>
+    protected override int MaxInsertBatchSize => 50;
+
+    public MsSqlDatabaseTransaction(MsSqlDatabase database, DbTransaction transaction, Action<DbConnection> releaseConnection)
+        : base(database, transaction, DbTypeMap.GetDbType, releaseConnection)
+    {
+    }
+}
