@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.Api;
 using Microsoft.AspNetCore.Http;
+using Oblatix.CyveTor.Shared;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 

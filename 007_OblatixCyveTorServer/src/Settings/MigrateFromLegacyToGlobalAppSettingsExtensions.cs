@@ -141,7 +141,7 @@ public static class MigrateFromLegacyToGlobalAppSettingsExtensions
                 defaultSettings);
     }
 
-    public static string? GetDeviceNameFromUrl(string? url)
+    public static string? GetDeviceNameFromUrl(this string? url)
     {
         if (url == null)
         {
