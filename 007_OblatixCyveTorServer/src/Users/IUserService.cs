@@ -18,33 +18,33 @@ public interface IUserService
 	/// </summary>
 	bool CanEditUsers { get; }
 
-	Task DeleteAsync(int userId, CancellationToken cancellationToken);
+	Task DeleteAsync(int userId, CancellationToken cancellationToken = default);
 	/// <summary>
 	/// Cleans up references that are still left from users already deleted.
 	/// </summary>
-	Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken);
-	Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken);
+	Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default);
+	Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken = default);
 	/// <summary>
 	/// Renames users so that usernames become unique again.
 	/// </summary>
-	Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken);
-	Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> user, CancellationToken cancellationToken);
+	Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken = default);
+	Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> user, CancellationToken cancellationToken = default);
 	/// <summary>
 	/// Gives back the existing user when there is one, and creates one otherwise.
 	/// </summary>
-	Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource user, CancellationToken cancellationToken);
-	Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken);
-	Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken);
-	Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken);
+	Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource user, CancellationToken cancellationToken = default);
+	Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken = default);
+	Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken = default);
+	Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken = default);
 	Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default);
-	Task<ServerUser> ForgetPasswordAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken);
-	Task<ServerUser> ResetPasswordAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken);
-	Task<ServerUser> ResetPasswordHardAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken);
-	Task<ServerUser> GetAsync(IUserSource user, CancellationToken cancellationToken);
-	Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken);
-	Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken);
-	Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken);
-	Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken);
+	Task<ServerUser> ForgetPasswordAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken = default);
+	Task<ServerUser> ResetPasswordAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken = default);
+	Task<ServerUser> ResetPasswordHardAsync(CyveTorUser cyveTorUser, CancellationToken cancellationToken = default);
+	Task<ServerUser> GetAsync(IUserSource user, CancellationToken cancellationToken = default);
+	Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken = default);
+	Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken = default);
+	Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken = default);
+	Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken = default);
 	/// <summary>
 	/// Check this before creating users, so the license limit is kept.
 	/// </summary>

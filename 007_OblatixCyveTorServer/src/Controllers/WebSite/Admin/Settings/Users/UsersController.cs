@@ -163,7 +163,7 @@ public class UsersController(
 
 		// A new lock secret is generated for every created user. Its decrypted form below becomes
 		// the set-password link shown to the administrator.
-		var cyveTorUser = userService.CreateUserSource(username, name, email: null, timeZone: null, workingDaysSettings: null, lockSecret: tokenGenerator.Generate(), team: null);
+		var cyveTorUser = userService.CreateUserSource(username, name, lockSecret: tokenGenerator.Generate());
 		// Validation runs before CreateUserAsync, so a rejected source never writes a user.
 		if (!cyveTorUser.ValidateEmail())
 		{
@@ -219,10 +219,10 @@ public class UsersController(
 		// PasswordRestNeeded gets a reset mail, and any other status throws.
 		switch (user.ActiveStatus)
 		{
-			case ActiveStatus.Inactive:
+			case ServerUserStatus.Inactive:
 				await userAccountMail.SendActivationMailAsync(user.UserId, user.Username, decryptedSecret);
 				break;
-			case ActiveStatus.PasswordRestNeeded:
+			case ServerUserStatus.PasswordRestNeeded:
 				await userAccountMail.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, decryptedSecret);
 				break;
 			default:
@@ -318,7 +318,7 @@ public class UsersController(
 
 		// Locking replaces the user's lock secret with the new one. A null result means the lock
 		// did not happen.
-		user = await userService.LockUserAsync(new CyveTorUser(user.Username, user.DisplayName, lockSecret));
+		user = await userService.LockUserAsync(new CyveTorUser(user.Username, user.DisplayName, LockSecret: lockSecret));
 		if (user == null)
 		{
 			return new ObjectResult(null);

@@ -43,13 +43,13 @@ public record UsersHandler_UserModel (
 		string                              username,
 		string                              email,
 		string                              displayName,
-		string                              activationLink,
-		string                              primaryTeam,
-		int?                                activeStatus,
+		string                              lockUrl,
+		string                              teamName,
+		ServerUserStatus?                   activeStatus,
 		string                              userType,
 		string                              mailError,
 		int                                 currentUserId,
-		IReadOnlySet<ServerUserOperation> allowedOperations
+		IReadOnlySet<ServerUserOperation> operations
 	) {
 		// A null email becomes an empty string. Any non-null mail error, even an empty one, sets
 		// HasMailError.
@@ -58,15 +58,15 @@ public record UsersHandler_UserModel (
 			Username: username,
 			Email: email ?? string.Empty,
 			DisplayName: displayName,
-			ActivationLink: activationLink,
+			ActivationLink: lockUrl,
 			Roles: new List<string> (),
 			Teams: new List<string> (),
-			PrimaryTeam: primaryTeam,
-			ActiveStatus: activeStatus,
+			PrimaryTeam: teamName,
+			ActiveStatus: (int?)activeStatus,
 			UserType: userType,
 			HasMailError: mailError != null,
 			IsCurrentUser: userId == currentUserId,
-			AllowedOperations: allowedOperations.Select (o => o.ToString ()).ToArray ()
+			AllowedOperations: operations.Select (o => o.ToString ()).ToArray ()
 		);
 	}
 }
