@@ -85,9 +85,9 @@ public class ConnectionProvider(ConnectionUrls connectionUrls, IE ie, IMultitena
                     ConnectionActionType.Api));
         }
 
-        // Only callers allowed ServerManagementPut may configure. OpenIdConnect uses the API,
+        // Only callers allowed ManagePlugins may configure. OpenIdConnect uses the API,
         // other modes use a form.
-        if (authorizationTokenAccessor.Token.IsAuthorized(Operation.ServerManagementPut))
+        if (authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
         {
             return CreatePluginOnboardingConnection(false,
                 isCloud

@@ -123,7 +123,7 @@ namespace CyveTor.Server.Plugins.Jira.Settings
 
             // Multitenant users get here even without admin rights, so they are always sent to the
             // admin connect flow rather than the contact-administrator message.
-            if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.WriteAdminSettings) ||
+            if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins) ||
                 _multitenancySettings.Enabled)
             {
                 return Create(

@@ -114,7 +114,7 @@ public class ConnectionProvider(
                 context);
         }
 
-        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.AdministrationPluginsConfiguration))
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
         {
             return CreateOnboardingConnection(
                 disableButton: false,

@@ -68,7 +68,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 		{
 			return GetOnboardingConnection(context, disableButton: false, new ConnectionAction(context.Translation["zoom.connect"], _connectionUrls.OAuthUri(), ConnectionActionType.SubmitForm));
 		}
-		if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.AppEdit))
+		if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
 		{
 			return GetOnboardingConnection(context, disableButton: false, flag ? new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ApiAction("adminConnect"), ConnectionActionType.SubmitForm) : new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ConnectionsConfigurationForm("configure"), ConnectionActionType.OpenForm));
 		}

@@ -105,9 +105,9 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
                 ConnectionActionType.Dialog));
         }
 
-        // Unconfigured: only ReadWrite and Admin may configure; OpenIdConnect uses the admin
+        // Unconfigured: only plugin managers may configure; OpenIdConnect uses the admin
         // connect dialog, otherwise the credentials form.
-        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ReadWrite | Operation.Admin))
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
         {
             return GetHelpConnection(false, context.AppSettingsSnapshot.AuthenticationType() == "OpenIdConnect"
                 ? new ConnectionAction(

@@ -102,7 +102,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
 
             // In multitenant mode every user may configure their own connection, so the permission
             // check is bypassed.
-            if (this._authorizationTokenAccessor.Token.IsAuthorized(Operation.ChangePluginSettings)
+            if (this._authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins)
                 || this._multitenancySettings.Enabled)
             {
                 return fw(false, new ConnectionAction(

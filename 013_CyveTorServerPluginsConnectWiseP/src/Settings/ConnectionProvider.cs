@@ -96,7 +96,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 
         // Tenants in multitenant mode configure their own connection; on a single-tenant server
         // only administrators reach the global configuration form.
-        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.Administration) || _multitenancySettings.Enabled)
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins) || _multitenancySettings.Enabled)
         {
             return CreateOnboardingConnection(context, disableButton: false,
                 new ConnectionAction(

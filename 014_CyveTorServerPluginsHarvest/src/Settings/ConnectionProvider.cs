@@ -103,7 +103,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 
         // Only users allowed to change configuration get a configure action; cloud uses an API
         // form, others a redirect.
-        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.AdministrationConfiguration))
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
         {
             return GetOnboardingConnection(false,
                 isCloud

@@ -96,7 +96,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
         }
 
         // Only users allowed to configure plugins get a link to the configuration form.
-        var isAdmin = _authorizationTokenAccessor.Token.IsAuthorized(Operation.ConfigurePlugin);
+        var isAdmin = _authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins);
         if (isAdmin)
         {
             // Not connected and not configured, but has permission to configure
