@@ -71,7 +71,7 @@ namespace Oblatix.CyveTor.Server.Users
             {
                 using (Profiler.NewTask("RemoveUserReferences"))
                 {
-                    await _scopedTaskRunner.ExecuteAsync<IUserService>(service => service.RemoveAllDeletedUserReferencesAsync(CancellationToken.None));
+                    await _scopedTaskRunner.ExecuteAsync<IUserService>(service => service.RemoveAllDeletedUserReferencesAsync(CancellationToken.None), CancellationToken.None);
                 }
             }
             catch (OperationCanceledException)

@@ -73,7 +73,7 @@ namespace Oblatix.CyveTor.Server.Users
             {
                 using (Profiler.NewTask("RemoveAllExpiredPasswordResets"))
                 {
-                    await _scopedTaskRunner.ExecuteAsync<IUserService>(service => service.RemoveAllExpiredPasswordResetsAsync(CancellationToken.None));
+                    await _scopedTaskRunner.ExecuteAsync<IUserService>(service => service.RemoveAllExpiredPasswordResetsAsync(CancellationToken.None), CancellationToken.None);
                 }
             }
             catch (OperationCanceledException)

@@ -69,7 +69,7 @@ namespace Oblatix.CyveTor.Server.Users
             {
                 using (Profiler.NewTask("RemoveUserReferences"))
                 {
-                    await _scopedTaskRunner.ExecuteAsync<IUserService>(s => s.RemoveAllDeletedUserReferencesAsync(CancellationToken.None));
+                    await _scopedTaskRunner.ExecuteAsync<IUserService>(s => s.RemoveAllDeletedUserReferencesAsync(CancellationToken.None), CancellationToken.None);
                 }
             }
             catch (Exception ex)

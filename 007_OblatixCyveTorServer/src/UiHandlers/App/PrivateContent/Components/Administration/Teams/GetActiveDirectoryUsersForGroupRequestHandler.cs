@@ -43,7 +43,8 @@ public class GetActiveDirectoryUsersForGroupRequestHandler(
         var existingAdUsers = group.Users
             .Where(c => allUsers.ContainsKey(c.Sid))
             .OrderBy(u => u.Name)
-            .ToHashSet(u => u.Sid);
+            .Select(u => u.Sid)
+            .ToHashSet();
 
         Dictionary<string, int> indexMap = existingAdUsers
             .Select((sid, index) => new
