@@ -10,5 +10,9 @@ public static class DefaultAppSettings
     public static DynamicSettings Create() =>
         DynamicSettings.Empty
             .Update("web.host.portNumber", DefaultPortNumber)
-            .Update("web.host.protocol", "http");
+            .Update("web.host.protocol", "http")
+            // Users with no role of their own get the regular user's rights (ServerRole 4).
+            .Update("permissions.defaultServerRoleId", 4)
+            .Update("passwordPolicy.minLength", 8)
+            .Update("passwordPolicy.minCharacterGroups", 3);
 }
