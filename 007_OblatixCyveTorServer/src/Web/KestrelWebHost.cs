@@ -71,8 +71,8 @@ public sealed class KestrelWebHost : IWebHost, IDisposable
             .UseUrls(ListeningUrl)
             .ConfigureLogging((context, logging) =>
             {
+                // The file logger writes to the console too.
                 logging.AddConfiguration(context.Configuration.GetSection("Logging"));
-                logging.AddConsole();
                 logging.AddFileLogger(fileLoggerWriter);
             })
             .ConfigureServices(services =>

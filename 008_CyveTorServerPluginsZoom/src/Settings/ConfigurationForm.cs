@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
-using Oblatix.CyveTor.Server.Web.Admin;
 using Oblatix.CyveTor.Server.Web.Forms;
 
 namespace CyveTor.Server.Plugins.Zoom.Settings;

@@ -1,8 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Autofac;
-using Oblatix.CyveTor.Server.Startup;
-using Oblatix.CyveTor.Server.Startup.Authorization.FrontendPolicies;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Oblatix.CyveTor.Server.Plugins.HttpPlugins;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Timelines;
 
