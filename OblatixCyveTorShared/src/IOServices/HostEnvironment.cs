@@ -1,8 +1,15 @@
 namespace Oblatix.CyveTor.Shared.IOServices;
 
+public enum HostEnvironmentType
+{
+    Console,
+    WindowsService,
+    Container,
+    Kubernetes,
+}
+
 /// <summary>
-/// Where the program runs: in Kubernetes (KUBERNETES_SERVICE_HOST is set), in another container
-/// (/.dockerenv exists or DOTNET_RUNNING_IN_CONTAINER is true), or directly on the operating system.
+/// Where the program runs: in Kubernetes, in a container, as a Windows service or in a console.
 /// </summary>
 public static class HostEnvironment
 {
@@ -12,22 +19,10 @@ public static class HostEnvironment
     {
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("KUBERNETES_SERVICE_HOST")))
             return HostEnvironmentType.Kubernetes;
-        if (File.Exists("/.dockerenv") ||
-            string.Equals(Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER"), "true", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER"), "true", StringComparison.OrdinalIgnoreCase))
             return HostEnvironmentType.Container;
-        if (OperatingSystem.IsWindows())
-            return HostEnvironmentType.Windows;
-        if (OperatingSystem.IsMacOS())
-            return HostEnvironmentType.MacOS;
-        return HostEnvironmentType.Linux;
+        if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+            return HostEnvironmentType.WindowsService;
+        return HostEnvironmentType.Console;
     }
-}
-
-public enum HostEnvironmentType
-{
-    Windows,
-    Linux,
-    MacOS,
-    Container,
-    Kubernetes,
 }
