@@ -7,6 +7,7 @@ using Oblatix.CyveTor.Shared.AsyncHelpers;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
+using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.Screenshots

@@ -15,7 +15,7 @@ public record OvertimeViolationsMailModel(
     Translation Translation
 ) : IMailTemplateViewModel
 {
-    public string TemplateName => nameof(OvertimeViolationsMailMjml);
+    public string TemplateName => "OvertimeViolationsMailMjml";
     public IReadOnlyList<Attachment> Attachments => MailAttachmentHelper.GetTemplateImages();
 
     /// <summary>

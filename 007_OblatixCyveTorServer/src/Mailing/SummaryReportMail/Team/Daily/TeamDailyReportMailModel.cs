@@ -16,7 +16,7 @@ public record TeamDailyReportMailModel(
     /// The template is looked up by the Mjml type's name, so renaming that type changes the lookup
     /// key.
     /// </summary>
-    public string TemplateName => nameof(TeamReportDailyMailMjml);
+    public string TemplateName => "TeamReportDailyMailMjml";
 
     public IReadOnlyList<Attachment> Attachments => [..GetAllAttachments()];
 

@@ -1,4 +1,3 @@
-using static Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report.TeamReportDaily;
 
 namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report.Models;
 

@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Shared.TranslationServices;
-using static Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report.TeamReportDaily;
 
 namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report.Models;
 
