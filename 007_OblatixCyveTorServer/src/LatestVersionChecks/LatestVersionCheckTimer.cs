@@ -97,7 +97,7 @@ namespace Oblatix.CyveTor.Server.LatestVersionChecks
             var reportsServerInfo = await GetReportsServerInfoAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            var newVersion = await _latestVersionChecker.GetLatestCyveTorVersionAsync(
+            var newVersion = await _latestVersionChecker.CheckForLatestVersion(
                     GlobalAppSettingsExtensions.InstalledCyveTorComponent(_appSettingsSnapshot),
                     reportsServerInfo)
                 .ConfigureAwait(false);

@@ -1,5 +1,6 @@
 using System.Net.Http;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Http;
 using Oblatix.CyveTor.Shared.Http.HttpRequestSending;
 using Oblatix.CyveTor.Shared.Http.ServicesHttpClient;
@@ -10,26 +11,28 @@ namespace Oblatix.CyveTor.Server.LatestVersionChecks;
 
 /// <summary>
 /// Asks the vendor's version service for the newest server version and keeps the last answer in
-/// LatestVersion.
+/// LatestVersion. The setting "automaticVersionCheck.url" replaces the service's address.
 /// </summary>
 public class LatestVersionChecker
 {
     private const string Url = "https://services.cyvetor.com/ServerVersions/Latest";
 
     private readonly HttpRequestSenderCache _httpRequestSenderCache;
+    private readonly GlobalAppSettings _appSettings;
 
     public Version? LatestVersion { get; private set; }
 
-    public LatestVersionChecker(HttpRequestSenderCache httpRequestSenderCache)
+    public LatestVersionChecker(HttpRequestSenderCache httpRequestSenderCache, GlobalAppSettings appSettings)
     {
         _httpRequestSenderCache = httpRequestSenderCache;
+        _appSettings = appSettings;
     }
 
     public async Task<Version?> CheckForLatestVersion(string coreServer, string reportsServer)
     {
         // The query sends the current version, OS, platform, installed .NET versions, culture,
         // both server addresses and runtime identifiers with each check.
-        var url = Url + "?" + QueryStringHelper.CreateQueryString(new System.Collections.Specialized.NameValueCollection()
+        var url = (_appSettings.GetSnapshot().Get<string?>("automaticVersionCheck.url") is { Length: > 0 } configuredUrl ? configuredUrl : Url) + "?" + QueryStringHelper.CreateQueryString(new System.Collections.Specialized.NameValueCollection()
         {
             { "currentVersion", SystemInfo.Current.ApplicationVersionString },
             { "operatingSystemVersion", System.Environment.OSVersion.Version.ToString() },

@@ -115,7 +115,7 @@ public class JiraReportMailSender
         {
             // Reports are stamped only after the send returns, so a failed or partial send leaves
             // them pending for the next run.
-            await _mailSender.SendAsync(message, isMainPlugin: false, cancellationToken);
+            await _mailSender.SendAsync(message, false, cancellationToken);
 
             var utcNow = Clock.DateTimeUtcNow();
             if (newSyncReports != null)

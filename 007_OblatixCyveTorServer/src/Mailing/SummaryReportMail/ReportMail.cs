@@ -42,7 +42,7 @@ public class ReportMail
                 // Recipients split only on "\n"; a "\r\n" list keeps the trailing "\r" on each
                 // address, and blank lines stay as empty entries.
                 Mail mail = _mailGenerator.GenerateMailMessages(fromEmail, recipients.Split("\n"), mailTemplateViewModel);
-                await _mailSender.SendAsync(mail, includeBatchRecord: true, cancellationToken).ConfigureAwait(false);
+                await _mailSender.SendAsync(mail, true, cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -3,12 +3,14 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Screenshots.Settings;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.StartupServices;
+using Oblatix.CyveTor.Shared.StoredRequests;
 
 namespace Oblatix.CyveTor.Shared.Screenshots.Storage;
 
 /// <summary>
 /// Keeps screenshots no longer than "screenshots.keepDays": at startup and then every hour the
-/// day folders older than that are deleted from every device.
+/// day folders older than that are deleted from every device. It also starts the processing of
+/// stored requests, which carries out the screenshot deletions that clients ask for.
 /// </summary>
 public class ScreenshotStorageStartupService : IStartupService
 {
@@ -18,6 +20,7 @@ public class ScreenshotStorageStartupService : IStartupService
     private readonly ScreenshotDeviceService _deviceService;
     private readonly ScreenshotCaptureDirectoryService _directoryService;
     private readonly IScreenshotStorageProvider _storageProvider;
+    private readonly StoredRequestProcessor _storedRequestProcessor;
     private readonly ILogger<ScreenshotStorageStartupService> _logger;
     private CancellationTokenSource? _stop;
     private Task? _loop;
@@ -27,12 +30,14 @@ public class ScreenshotStorageStartupService : IStartupService
         ScreenshotDeviceService deviceService,
         ScreenshotCaptureDirectoryService directoryService,
         IScreenshotStorageProvider storageProvider,
+        StoredRequestProcessor storedRequestProcessor,
         ILogger<ScreenshotStorageStartupService> logger)
     {
         _appSettings = appSettings;
         _deviceService = deviceService;
         _directoryService = directoryService;
         _storageProvider = storageProvider;
+        _storedRequestProcessor = storedRequestProcessor;
         _logger = logger;
     }
 
@@ -40,11 +45,13 @@ public class ScreenshotStorageStartupService : IStartupService
     {
         _stop = new CancellationTokenSource();
         _loop = RunAsync(_stop.Token);
+        _storedRequestProcessor.Start();
         return Task.FromResult(StartupServiceStartResult.Started);
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
+        await _storedRequestProcessor.StopAsync(cancellationToken).ConfigureAwait(false);
         if (_stop is null || _loop is null)
             return;
         await _stop.CancelAsync().ConfigureAwait(false);

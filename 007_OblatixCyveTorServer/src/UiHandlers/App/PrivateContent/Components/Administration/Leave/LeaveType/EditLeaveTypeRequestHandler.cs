@@ -35,7 +35,7 @@ public class EditLeaveTypeRequestHandler : IRequestHandler<EditLeaveTypeRequest,
         if (!request.Id.HasValue)
         {
             await _leaveTypeDatabase.SaveAsync(
-                LeaveType.CreateNew(request.TypeName, request.Color),
+                LeaveOfAbsence.LeaveType.CreateNew(request.TypeName, request.Color),
                 cancellationToken).ConfigureAwait(false);
 
             return Unit.Value;
