@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.Api;
+using Oblatix.CyveTor.Shared;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
