@@ -20,5 +20,9 @@ public class TimelinesModule : Module
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
         builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
+        builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
+        builder.RegisterType<Tagging.TagService>().SingleInstance();
+        builder.RegisterType<Tags.Labels.GroupService>().SingleInstance();
+        builder.RegisterType<UiHandlers.Shared.AddTagDialog.RecentTagsReader>().SingleInstance();
     }
 }

@@ -1,33 +1,47 @@
 using System.Net;
+using Newtonsoft.Json;
 
 namespace Oblatix.CyveTor.Shared.Workplaces.Settings;
 
 /// <summary>
-/// How a rule recognises the network: by the address the server sees (ExternalIp) or by the
-/// client computer's own address (LocalIp).
+/// A rule "devices at this address (or network) work at this workplace", stored as text:
+/// rule type ("externalIp", "localIp"), address ("10.1.0.0/16" or "10.1.2.3") and workplace.
 /// </summary>
-public enum WorkplaceRuleType
+public sealed record WorkplaceRule
 {
-    ExternalIp,
-    LocalIp,
+    [JsonConstructor]
+    public WorkplaceRule(string ruleType, string ipAddress, string workplace)
+    {
+        RuleType = ruleType;
+        IpAddress = ipAddress;
+        Workplace = workplace;
+    }
+
+    public WorkplaceRule(WorkplaceRuleType ruleType, IPAddress ipAddress, int? prefixLength, string workplace)
+        : this(
+            WorkplaceSettingsFormatter.FormatWorkplaceRuleType(ruleType),
+            prefixLength is null ? ipAddress.ToString() : ipAddress + "/" + prefixLength,
+            workplace)
+    {
+    }
+
+    public string RuleType { get; }
+
+    public string IpAddress { get; }
+
+    public string Workplace { get; }
+
+    /// <summary>
+    /// Whether the address lies in the rule's address or network.
+    /// </summary>
+    public bool Matches(IPAddress address)
+    {
+        if (!WorkplaceSettingsFormatter.TryParseIpAddress(IpAddress, out var ruleAddress, out var prefixLength, null))
+            return false;
+        if (address.IsIPv4MappedToIPv6)
+            address = address.MapToIPv4();
+        if (prefixLength is null)
+            return ruleAddress.Equals(address);
+        return new IPNetwork(ruleAddress, prefixLength.Value).Contains(address);
+    }
 }
-
-/// <summary>
-/// A rule that assigns a workplace to the activities recorded on a network: the address, with the
-/// prefix length of the network when the rule covers one.
-/// </summary>
-public sealed record WorkplaceRule(WorkplaceRuleType RuleType, IPAddress IpAddress, int? SubnetMask, string Workplace)
-{
-    /// <summary>"10.0.0.0/8", or the address alone.</summary>
-    public string FormatIpAddress() => SubnetMask is { } prefix ? $"{IpAddress}/{prefix}" : IpAddress.ToString();
-}
-
-/// <summary>
-/// A rule as stored in "workplace.rules" and sent to the clients.
-/// </summary>
-public sealed record WorkplaceRuleSettings(string RuleType, string IpAddress, string Workplace);
-
-/// <summary>
-/// The whole "workplace" settings section as the clients get it.
-/// </summary>
-public sealed record WorkplaceSettings(bool Enabled, string DefaultWorkplace, WorkplaceRuleSettings[] Rules);
