@@ -25,8 +25,12 @@ public interface IActivityReportDatabase
     /// <summary>Deletes a timeline's report; it is made again from the timeline's changes.</summary>
     Task DeleteReportAsync(string publishKey, CancellationToken cancellationToken);
 
-    /// <summary>Takes the timeline's changes that the report has not seen yet into it.</summary>
-    Task<Report?> UpdateReportAsync(Timelines.Timeline timeline, CancellationToken cancellationToken);
+    /// <summary>
+    /// Makes a timeline's report anew from the timeline's current entities (its change log
+    /// snapshot), up to the given change.
+    /// </summary>
+    Task<Report> ReplaceReportAsync(Timelines.Timeline timeline, IReadOnlyDictionary<int, Timelines.ChangeLogs.Change> snapshot,
+        RandomSequence? position, CancellationToken cancellationToken);
 
     IAsyncEnumerable<ActivityReportActivity> GetActivitiesAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
 
