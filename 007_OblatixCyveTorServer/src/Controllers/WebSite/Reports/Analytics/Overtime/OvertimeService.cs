@@ -35,19 +35,19 @@ public class OvertimeService
     /// Totals per group for the period; each call takes fresh settings and ranges, so results are
     /// not cached between calls.
     /// </summary>
-    public async Task<Shared.Overtime> GetOvertimeAsync(DateOnly from, DateOnly to, int? teamId, string[] userIds, GroupByUnit groupBy, DayOfWeek[] daysOfWeek, DateOnly today, CancellationToken cancellationToken)
+    public async Task<Overtime> GetOvertimeAsync(DateOnly from, DateOnly to, int? teamId, string[] userIds, GroupByUnit groupBy, DayOfWeek[] daysOfWeek, DateOnly today, CancellationToken cancellationToken)
     {
         var overtimeResult = await GetOvertimeResultAsync(from, to, teamId, userIds, groupBy, daysOfWeek, today, cancellationToken);
-        return Shared.Overtime.CreateFromResult(overtimeResult.RangeService, today, overtimeResult.GroupedDayWorkSummaries, overtimeResult.IsTodayFirstInRange);
+        return Overtime.CreateFromResult(overtimeResult.RangeService, today, overtimeResult.GroupedDayWorkSummaries, overtimeResult.IsTodayFirstInRange);
     }
  
-    public async Task<Dictionary<DayWorkSummaryGroup, Shared.OvertimeDetails[]>> GetOvertimeDetailsAsync(DateOnly from, DateOnly to, int? teamId, string[] userIds,
+    public async Task<Dictionary<DayWorkSummaryGroup, OvertimeDetails[]>> GetOvertimeDetailsAsync(DateOnly from, DateOnly to, int? teamId, string[] userIds,
         GroupByUnit groupBy, DayOfWeek[] daysOfWeek, DateOnly today, bool includeLeaveType, CancellationToken cancellationToken)
     {
         var overtimeResult = await GetOvertimeResultAsync(from, to, teamId, userIds,
             groupBy, daysOfWeek, today, cancellationToken);
  
-        var result = new Dictionary<DayWorkSummaryGroup, Shared.OvertimeDetails[]>();
+        var result = new Dictionary<DayWorkSummaryGroup, OvertimeDetails[]>();
  
         var settings = _globalAppSettings.GetSnapshot();
         foreach (var (g, summaries) in overtimeResult.GroupedDayWorkSummaries)
@@ -55,7 +55,7 @@ public class OvertimeService
             // Each group is wrapped in its own single-entry dictionary so its details are computed
             // in isolation; work-free and extra work days come from one settings snapshot, shared
             // by all groups.
-            result.Add(g, Shared.OvertimeDetails.CreateFromResult(overtimeResult.RangeService, daysOfWeek, settings.GetWorkFreeDays(), settings.GetAdditionalWorkDays(),
+            result.Add(g, OvertimeDetails.CreateFromResult(overtimeResult.RangeService, daysOfWeek, settings.GetWorkFreeDays(), settings.GetAdditionalWorkDays(),
                 new Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> {{g, summaries}}, from, overtimeResult.ToDate, today, overtimeResult.IsTodayFirstInRange, includeLeaveType));
         }
  
@@ -78,7 +78,7 @@ public class OvertimeService
             translation.Mapper["administration.worktime.title"],
             translation.Mapper["overtime.title"]
         ];
-        var result = new Dictionary<DayWorkSummaryGroup, Shared.OvertimeDetails[]>();
+        var result = new Dictionary<DayWorkSummaryGroup, OvertimeDetails[]>();
         if (teamId is not null)
         {
             // With a team filter the details are expected to come back as exactly one group;

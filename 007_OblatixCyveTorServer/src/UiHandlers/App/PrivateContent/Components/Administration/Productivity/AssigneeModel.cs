@@ -127,7 +127,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 		}
 
 		/// <summary>
-		/// Only User and Team are accepted; other report group types throw
+		/// User, Team, application and web site groups are accepted; other report group types throw
 		/// ArgumentOutOfRangeException.
 		/// </summary>
 		public static AssignmentGroupType ToAssignmentGroupType(this Shared.Reporting.ReportGroupType groupType)
@@ -136,6 +136,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 			{
 				Shared.Reporting.ReportGroupType.User => AssignmentGroupType.Users,
 				Shared.Reporting.ReportGroupType.Team => AssignmentGroupType.Teams,
+				Shared.Reporting.ReportGroupType.Application or Shared.Reporting.ReportGroupType.Application0000Shift => AssignmentGroupType.Application,
+				Shared.Reporting.ReportGroupType.Web or Shared.Reporting.ReportGroupType.Document0000Shift => AssignmentGroupType.WebSite,
 				_ => throw new ArgumentOutOfRangeException(nameof(groupType), groupType, null),
 			};
 		}

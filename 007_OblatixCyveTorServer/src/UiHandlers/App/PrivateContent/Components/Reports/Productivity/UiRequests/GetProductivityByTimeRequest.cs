@@ -5,7 +5,7 @@ using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Ui;
-using static Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests.ProductivityByTimeRowFactory;
+using static Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.ProductivityByTimeRowFactory;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests
 {
