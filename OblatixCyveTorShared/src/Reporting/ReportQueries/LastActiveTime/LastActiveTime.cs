@@ -24,7 +24,7 @@ public class LastActiveTimeReport : ReportQueryBase
     {
         var commonQuery = query.CommonReportQuery;
         var summaries = await Database.GetTimelineActivitySummaries(commonQuery.PublishKeys, cancellationToken)
-            .ToDictionaryAsync(s => s.TimelinePublishKey, cancellationToken).ConfigureAwait(false);
+            .ToDictionaryAsync(s => s.TimelinePublishKey, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         return ReportGrouping.GroupTimelines(commonQuery, query.GroupBy)
             .Select(g => new GetLastActiveTimeGroup(g.Id,
