@@ -96,15 +96,9 @@ public class PostgreSqlActivityReportDatabaseServiceProvider : IDatabaseServiceP
                 TeamReportingScripts.V1_0_0_0.Replace("{tablePrefix}", "Ar_") +
                 CategoryReportingScripts.V1_0_0_0.Replace("{tablePrefix}", "Ar_"),
                 null,
-                (queryable, registryTable) =>
-                {
-                    // After the tables are recreated, registry entries under
-                    // "Database/GroupReport" are deleted one by one, and the code waits on each
-                    // delete before going on.
-                    registryTable
-                        .GetByKeyStart(queryable, "Database/GroupReport")
-                        .Each(e => registryTable.DeleteAsync(queryable, e.Key, e.Timestamp, CancellationToken.None).Wait());
-                }),
+                // After the tables are recreated, the registry entries under "Database/GroupReport"
+                // (the old report database's versions) are deleted.
+                "delete from Registry where RegistryKey like 'Database/GroupReport%'"),
             new PostgreSqlActivityReportDbVersionUpdater_2_1_0_0(ActivityReportDbScripts.V2_1_0_0.Replace("{tablePrefix}", "Ar_")),
             new PostgreSqlActivityReportDbVersionUpdater_2_2_0_0(ActivityReportDbScripts.V2_2_0_0.Replace("{tablePrefix}", "Ar_")),
             new PostgreSqlActivityReportDbVersionUpdater_2_3_0_0(ActivityReportDbScripts.V2_3_0_0.Replace("{tablePrefix}", "Ar_")),

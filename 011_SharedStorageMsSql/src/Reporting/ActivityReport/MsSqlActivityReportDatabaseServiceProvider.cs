@@ -1,7 +1,7 @@
 using System;
 using Autofac;
 using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.DatabaseInitialization.Sql.Updaters;
+using Oblatix.CyveTor.Shared.DatabaseInitialization.Sql;
 using Oblatix.CyveTor.Shared.DatabaseRegistry;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Helpers;
@@ -93,13 +93,9 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
                     UserReportingScripts.V1_0_0_0.Replace("{tablePrefix}", "Ar_") +
                     TeamReportingScripts.V1_0_0_0.Replace("{tablePrefix}", "Ar_") +
                     CategoryReportingScripts.V1_0_0_0.Replace("{tablePrefix}", "Ar_"),
-                    null, (queryable, registryTable) =>
-                    {
-                        // Registry entries for the dropped group reports are removed in the same
-                        // step; each delete is waited on before the next starts.
-                        registryTable.GetByKeyStart(queryable, "Database/GroupReport")
-                            .Each(e => registryTable.DeleteAsync(queryable, e.Key, e.Timestamp).Wait());
-                    }),
+                    null,
+                    // Registry entries for the dropped group reports are removed in the same step.
+                    "delete from Registry where RegistryKey like 'Database/GroupReport%'"),
                 new MsSqlActivityReportDbVersionUpdater_2_1_0_0(ActivityReportDbScripts.V2_1_0_0.Replace("{tablePrefix}", "Ar_")),
                 new MsSqlActivityReportDbVersionUpdater_2_2_0_0(ActivityReportDbScripts.V2_2_0_0.Replace("{tablePrefix}", "Ar_")),
                 new MsSqlActivityReportDbVersionUpdater_2_3_0_0(ActivityReportDbScripts.V2_3_0_0.Replace("{tablePrefix}", "Ar_")),

@@ -69,9 +69,9 @@ public class PostgreSqlActivityReportDbVersionUpdater_2_5_0_0 : SqlActivityRepor
     {
         // Blocks on the query. If the version string does not parse, the result is null.
         Version.TryParse(queryable
-            .ExecuteScalarAsync("show server_version")
+            .ExecuteScalarAsync("show server_version", CancellationToken.None)
             .Result
-            .AsString(), out Version result);
+            ?.ToString(), out Version result);
         return result;
     }
 }
