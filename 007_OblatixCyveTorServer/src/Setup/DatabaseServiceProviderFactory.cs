@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Ioc.Autofac;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.TimeProviders;
@@ -50,7 +51,7 @@ namespace Oblatix.CyveTor.Server.Setup
         /// </summary>
         /// /// <param name="databaseSettings">Database settings separate from the application ones. If given the settings are overridden by these database settings.</param>
         /// <returns>A new instance of <see cref="IDisposableServiceProvider"/>.</returns>
-        public IDisposableServiceProvider Create(IGlobalAppSettingsSnapshot? databaseSettings = null)
+        public IDisposableServiceProvider Create(DynamicSettings? databaseSettings = null)
         {
             // Register Autofac ContainerBuilder
             var containerBuilder = new ContainerBuilder();
@@ -62,7 +63,7 @@ namespace Oblatix.CyveTor.Server.Setup
                 settings = settings
                     .Delete("database")
                     .Delete("reporting.database")
-                    .Merge(databaseSettings.GetDynamicSettings());
+                    .Merge(databaseSettings);
             }
 
             // Merge provided settings with the existing ones
@@ -129,7 +130,7 @@ namespace Oblatix.CyveTor.Server.Setup
             // Select database storage ONLY after plugins are loaded - otherwise it won't be selected correctly
             var storageUpdateBuilder = new ContainerBuilder();
             StorageConfigurationService.Configure(storageUpdateBuilder, settings, "SQLite");
-            storageUpdateBuilder.Update(container);
+            storageUpdateBuilder.UpdateContainer(container);
 
             return new AutofacDisposableServiceProvider(container);
         }
