@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Shared.Diagnostics;
 using System;
 
 namespace Oblatix.CyveTor.Server.Web

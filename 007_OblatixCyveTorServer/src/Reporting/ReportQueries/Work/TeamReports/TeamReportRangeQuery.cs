@@ -7,7 +7,6 @@ using Oblatix.CyveTor.Server.Organization.Violations.Model;
 using Oblatix.CyveTor.Server.Reporting.QueryUtilities;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Common.User;
 using Oblatix.CyveTor.Server.Work.CurrentTimeOverview;
-using Oblatix.CyveTor.Shared.Extensions;
 using Oblatix.CyveTor.Shared.Queries;
 using Oblatix.CyveTor.Shared.Work;
 using Oblatix.CyveTor.Shared.Work.TimeEntities;

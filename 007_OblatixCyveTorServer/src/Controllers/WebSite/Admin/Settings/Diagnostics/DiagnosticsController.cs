@@ -21,7 +21,6 @@ using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Server.Screenshots;
-using Oblatix.CyveTor.Shared.Diagnostics;
 using Oblatix.CyveTor.Shared.Logging;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Diagnostics

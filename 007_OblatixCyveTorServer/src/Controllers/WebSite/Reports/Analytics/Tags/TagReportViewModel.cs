@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Server.ActivityReporting;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Date;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
