@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Shared.CyveTorGrammar.QueryEvaluation;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Shared.TimeSheet;
@@ -6,7 +7,7 @@ namespace Oblatix.CyveTor.Shared.TimeSheet;
 /// One tagged activity as a timesheet row source: its tag combination (DisplayName), time, notes,
 /// user, device (Source) and tag labels.
 /// </summary>
-public class TimeSheetActivity
+public class TimeSheetActivity : IParsableActivity
 {
     public string DisplayName { get; set; } = string.Empty;
 
