@@ -1,24 +1,19 @@
 namespace Oblatix.CyveTor.Shared;
 
-public static class Disposable
+/// <summary>A disposable that runs an action once, on the first Dispose.</summary>
+public sealed class Disposable : IDisposable
 {
     /// <summary>A disposable that does nothing.</summary>
-    public static readonly IDisposable Empty = new EmptyDisposable();
+    public static readonly IDisposable Empty = new Disposable(() => { });
 
-    /// <summary>A disposable that runs <paramref name="dispose"/> once, on the first Dispose.</summary>
-    public static IDisposable Create(Action dispose) => new ActionDisposable(dispose);
+    private Action? _dispose;
 
-    private sealed class EmptyDisposable : IDisposable
+    public Disposable(Action dispose)
     {
-        public void Dispose()
-        {
-        }
+        _dispose = dispose;
     }
 
-    private sealed class ActionDisposable(Action dispose) : IDisposable
-    {
-        private Action? _dispose = dispose;
+    public static IDisposable Create(Action dispose) => new Disposable(dispose);
 
-        public void Dispose() => Interlocked.Exchange(ref _dispose, null)?.Invoke();
-    }
+    public void Dispose() => Interlocked.Exchange(ref _dispose, null)?.Invoke();
 }

@@ -45,4 +45,13 @@ public static class EnumerableExtensions
             yield return (int)i;
         }
     }
+
+    /// <summary>Removes each of the items from the collection (items not in it are ignored).</summary>
+    public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+        foreach (var item in items.ToArray())
+        {
+            collection.Remove(item);
+        }
+    }
 }

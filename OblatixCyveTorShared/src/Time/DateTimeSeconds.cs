@@ -56,6 +56,20 @@ public readonly struct DateTimeSeconds : IEquatable<DateTimeSeconds>, IComparabl
     public static bool operator <=(DateTimeSeconds a, DateTimeSeconds b) => a._value <= b._value;
     public static bool operator >=(DateTimeSeconds a, DateTimeSeconds b) => a._value >= b._value;
 
+    // Comparisons with a DateTime compare the whole DateTime (not truncated).
+    public static bool operator ==(DateTimeSeconds a, DateTime b) => a._value == b;
+    public static bool operator !=(DateTimeSeconds a, DateTime b) => a._value != b;
+    public static bool operator <(DateTimeSeconds a, DateTime b) => a._value < b;
+    public static bool operator >(DateTimeSeconds a, DateTime b) => a._value > b;
+    public static bool operator <=(DateTimeSeconds a, DateTime b) => a._value <= b;
+    public static bool operator >=(DateTimeSeconds a, DateTime b) => a._value >= b;
+    public static bool operator ==(DateTime a, DateTimeSeconds b) => a == b._value;
+    public static bool operator !=(DateTime a, DateTimeSeconds b) => a != b._value;
+    public static bool operator <(DateTime a, DateTimeSeconds b) => a < b._value;
+    public static bool operator >(DateTime a, DateTimeSeconds b) => a > b._value;
+    public static bool operator <=(DateTime a, DateTimeSeconds b) => a <= b._value;
+    public static bool operator >=(DateTime a, DateTimeSeconds b) => a >= b._value;
+
     public bool Equals(DateTimeSeconds other) => _value == other._value;
     public override bool Equals(object? obj) => obj is DateTimeSeconds other && Equals(other);
     public override int GetHashCode() => _value.GetHashCode();

@@ -40,6 +40,9 @@ public readonly struct DayStartShift : IEquatable<DayStartShift>, IComparable<Da
 
     public static implicit operator TimeSpan(DayStartShift shift) => shift.ToTimeSpan();
 
+    /// <summary>The shift in hours.</summary>
+    public static implicit operator int(DayStartShift shift) => shift.Hours;
+
     public bool Equals(DayStartShift other) => Hours == other.Hours;
     public override bool Equals(object? obj) => obj is DayStartShift other && Equals(other);
     public override int GetHashCode() => Hours;

@@ -28,6 +28,7 @@ public readonly struct TimeOnlyHours : IEquatable<TimeOnlyHours>, IComparable<Ti
     /// <summary>The hour that contains the time.</summary>
     public static explicit operator TimeOnlyHours(TimeOnlySeconds time) => new(time.Hour);
     public static implicit operator TimeOnlySeconds(TimeOnlyHours hours) => hours.ToTimeOnlySeconds();
+    public static implicit operator TimeOnly(TimeOnlyHours hours) => new(hours.Hour, 0);
 
     public static bool operator ==(TimeOnlyHours a, TimeOnlyHours b) => a.Hour == b.Hour;
     public static bool operator !=(TimeOnlyHours a, TimeOnlyHours b) => a.Hour != b.Hour;

@@ -51,7 +51,8 @@ public readonly struct TimeSpanSeconds : IEquatable<TimeSpanSeconds>, IComparabl
 
     public static implicit operator TimeSpan(TimeSpanSeconds value) => value.ToTimeSpan();
     public static explicit operator TimeSpanSeconds(TimeSpan value) => FromTimeSpan(value);
-    public static explicit operator long(TimeSpanSeconds value) => value.TotalSeconds;
+    /// <summary>The number of seconds.</summary>
+    public static implicit operator long(TimeSpanSeconds value) => value.TotalSeconds;
     public static explicit operator int(TimeSpanSeconds value) => checked((int)value.TotalSeconds);
     public static explicit operator double(TimeSpanSeconds value) => value.TotalSeconds;
     public static explicit operator TimeSpanSeconds(long seconds) => new(seconds);
@@ -68,6 +69,14 @@ public readonly struct TimeSpanSeconds : IEquatable<TimeSpanSeconds>, IComparabl
     public static bool operator >(TimeSpanSeconds a, TimeSpanSeconds b) => a.TotalSeconds > b.TotalSeconds;
     public static bool operator <=(TimeSpanSeconds a, TimeSpanSeconds b) => a.TotalSeconds <= b.TotalSeconds;
     public static bool operator >=(TimeSpanSeconds a, TimeSpanSeconds b) => a.TotalSeconds >= b.TotalSeconds;
+
+    // Comparisons with a number of seconds.
+    public static bool operator ==(TimeSpanSeconds a, long seconds) => a.TotalSeconds == seconds;
+    public static bool operator !=(TimeSpanSeconds a, long seconds) => a.TotalSeconds != seconds;
+    public static bool operator <(TimeSpanSeconds a, long seconds) => a.TotalSeconds < seconds;
+    public static bool operator >(TimeSpanSeconds a, long seconds) => a.TotalSeconds > seconds;
+    public static bool operator <=(TimeSpanSeconds a, long seconds) => a.TotalSeconds <= seconds;
+    public static bool operator >=(TimeSpanSeconds a, long seconds) => a.TotalSeconds >= seconds;
 
     public bool Equals(TimeSpanSeconds other) => TotalSeconds == other.TotalSeconds;
     public override bool Equals(object? obj) => obj is TimeSpanSeconds other && Equals(other);

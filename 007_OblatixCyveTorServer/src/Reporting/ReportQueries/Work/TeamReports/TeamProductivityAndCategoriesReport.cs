@@ -2,6 +2,7 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 using Oblatix.CyveTor.Shared.TranslationServices;

@@ -12,7 +12,6 @@ using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DataExport;
-using Oblatix.CyveTor.Shared.DateTimeWithZone;
 using Oblatix.CyveTor.Shared.DayViewSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Json;
