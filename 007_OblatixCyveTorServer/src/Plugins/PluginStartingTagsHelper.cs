@@ -4,7 +4,7 @@ namespace Oblatix.CyveTor.Server.Plugins;
 
 public static class PluginStartingTagsHelper
 {
-    public static string[]? SplitStringOrNull(string? input)
+    public static string[]? SplitStringOrNull(this string? input)
     {
         // A null, empty or whitespace-only input yields null rather than an empty array, so
         // callers can tell "no tags" apart.
@@ -16,7 +16,7 @@ public static class PluginStartingTagsHelper
         return SplitString(input);
     }
 
-    public static string[] SplitString(string input)
+    public static string[] SplitString(this string input)
     {
         // Entries are trimmed and blanks dropped, so "a, ,b," gives ["a","b"].
         return input.Trim()

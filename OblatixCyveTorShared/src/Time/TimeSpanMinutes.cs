@@ -33,7 +33,7 @@ public readonly struct TimeSpanMinutes : IEquatable<TimeSpanMinutes>, IComparabl
     public static explicit operator TimeSpanMinutes(TimeSpan value) => new(value.Ticks / TimeSpan.TicksPerMinute);
     /// <summary>Whole minutes; a partial minute is dropped.</summary>
     public static explicit operator TimeSpanMinutes(TimeSpanSeconds value) => new(value.TotalSeconds / 60);
-    public static explicit operator TimeSpanSeconds(TimeSpanMinutes value) => new(value.TotalSeconds);
+    public static implicit operator TimeSpanSeconds(TimeSpanMinutes value) => new(value.TotalSeconds);
     public static explicit operator TimeSpan(TimeSpanMinutes value) => value.ToTimeSpan();
     public static explicit operator long(TimeSpanMinutes value) => value.TotalMinutes;
     public static explicit operator int(TimeSpanMinutes value) => checked((int)value.TotalMinutes);

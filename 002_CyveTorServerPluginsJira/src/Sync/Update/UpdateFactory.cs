@@ -1,5 +1,6 @@
 using CyveTor.Server.Plugins.Jira.DataAccess.Models;
 using CyveTor.Server.Plugins.Jira.Sync.LocalTime;
+using Oblatix.CyveTor.Shared.Helpers;
 
 namespace CyveTor.Server.Plugins.Jira.Sync.Update;
 

@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.TimeProviders;
+
 namespace CyveTor.Server.Plugins.Harvest.Sync.SyncedTimeEntries;
 
 using System.Threading;
