@@ -1,0 +1,108 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
+using Server.Shell;
+using Xunit;
+
+namespace CyveTor.Tests.Host;
+
+/// <summary>
+/// Starts the server as the program does (WebHostController, the whole container, the startup
+/// services) on a free loopback port, without a database: the storage services fail, are logged,
+/// and the server serves.
+/// </summary>
+public sealed class WebHostStartTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-host-").FullName;
+    private readonly int _port = FreeLoopbackPort();
+    private readonly FileLoggerWriter _logWriter;
+    private readonly WebHostController _controller;
+    private readonly HttpClient _client;
+
+    public WebHostStartTests()
+    {
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        {
+            ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
+            ["paths"] = new Dictionary<string, object> { ["dataDir"] = Path.Combine(_dir, "Data"), ["logsDir"] = Path.Combine(_dir, "Logs") },
+            ["automaticVersionCheck"] = new Dictionary<string, object> { ["enabled"] = false },
+        })));
+        _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
+        _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero) { StartupArguments = new ServerStartupArguments([]) };
+        _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
+    }
+
+    [Fact]
+    public async Task TheServerAnswersTheApiAndTheUiRequestsOnItsPort()
+    {
+        Assert.NotNull(_controller.Initialize<Startup>(_controller.StartupArguments, [], start: true));
+        await WaitUntilStartedAsync();
+
+        // The API home needs a signed-in client: its bearer challenge answers.
+        var api = await _client.SendAsync(Get("api", "application/vnd.cyvetor.v3+json"));
+        Assert.Equal(HttpStatusCode.Unauthorized, api.StatusCode);
+        // A version the server does not speak is not acceptable.
+        Assert.Equal(HttpStatusCode.NotAcceptable, (await _client.SendAsync(Get("api", "application/vnd.cyvetor.v9+json"))).StatusCode);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostUiRequestAsync("GetFavoriteLinksRequest")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await PostUiRequestAsync("NoSuchRequest")).StatusCode);
+    }
+
+    private async Task WaitUntilStartedAsync()
+    {
+        var until = DateTime.UtcNow.AddMinutes(1);
+        while (DateTime.UtcNow < until)
+        {
+            var state = await _client.GetStringAsync("serverStarting/getState");
+            if (state.Contains(nameof(StartupServicesState.Started)) || state.Contains(((int)StartupServicesState.Started).ToString()))
+                return;
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException("The startup services did not finish.");
+    }
+
+    private Task<HttpResponseMessage> PostUiRequestAsync(string name)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "ui-api/requests/" + name)
+        {
+            Content = new StringContent("{\"type\":0}", new MediaTypeHeaderValue("application/json")),
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        return _client.SendAsync(request);
+    }
+
+    private static HttpRequestMessage Get(string path, string accept)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, path);
+        request.Headers.Accept.ParseAdd(accept);
+        return request;
+    }
+
+    private static int FreeLoopbackPort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public void Dispose()
+    {
+        _client.Dispose();
+        _controller.Stop("test done");
+        _logWriter.Dispose();
+        try
+        {
+            Directory.Delete(_dir, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
