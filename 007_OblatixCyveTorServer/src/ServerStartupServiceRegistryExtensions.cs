@@ -71,6 +71,7 @@ namespace Oblatix.CyveTor.Server
                 .Add<PrimaryTeamsStartupService>()
                 .Add<TeamGarbageCollectorStartupService>()
                 .Add<DataRetentionStartupService>()
+                .Add<Shared.StoredRequests.StoredRequestsStartupService>()
                 ;
         }
     }
