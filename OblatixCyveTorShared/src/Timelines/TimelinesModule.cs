@@ -20,10 +20,6 @@ public class TimelinesModule : Module
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
         builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
-        builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
         builder.RegisterType<DataRetention.DataRetentionStartupService>().AsSelf().SingleInstance();
-        builder.RegisterType<Tagging.TagService>().SingleInstance();
-        builder.RegisterType<Tags.Labels.GroupService>().SingleInstance();
-        builder.RegisterType<UiHandlers.Shared.AddTagDialog.RecentTagsReader>().SingleInstance();
     }
 }
