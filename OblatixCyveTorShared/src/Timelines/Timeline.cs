@@ -65,7 +65,7 @@ public record Timeline
     /// The name the timeline's device is shown under: its environment's display name, or else the
     /// device name the environment reported.
     /// </summary>
-    public string? GetDeviceDisplayName(TimelineEnvironment? timelineEnvironment)
+    public string? GetDeviceDisplayName(TimelineEnvironment? timelineEnvironment = null)
     {
         return timelineEnvironment?.DeviceDisplayName
                ?? timelineEnvironment?.Environment?.DeviceName

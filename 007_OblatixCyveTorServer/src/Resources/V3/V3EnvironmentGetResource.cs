@@ -25,7 +25,7 @@ public class V3EnvironmentGetResource
         x.UpdatedUtcTime = (DateTimeOffset)t.UpdatedUtcTime;
         // Null-forgiving: Timestamp is assumed set, and a null here throws on ToString.
         x.TimeStamp = t.Timestamp!.ToString();
-        x.Environment = t.Environment.ToDictionary();
+        x.Environment = t.Environment.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString()!);
         x.Owner = V3UserResource.Create(owner);
         x.Links = new[]
         {
