@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.CyveTor.Shared.Timelines;
 
@@ -39,6 +40,13 @@ public interface ITimelineDatabase
         int[] entityIds, CancellationToken cancellationToken);
 
     Task DeleteTimelineAsync(string timelineKey, CancellationToken cancellationToken);
+
+    Task<TimelineEnvironment[]> GetEnvironmentsAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Stores the environment in place of the one with its environment id.
+    /// </summary>
+    Task SaveEnvironmentAsync(TimelineEnvironment environment, CancellationToken cancellationToken);
 
     /// <summary>
     /// A short text about the timelines held: how many, and when the latest was last updated.

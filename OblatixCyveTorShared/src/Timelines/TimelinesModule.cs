@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Timelines.Locking;
 namespace Oblatix.CyveTor.Shared.Timelines;
 
 /// <summary>
-/// Registers the timeline services; the store (ITimelineDatabase, ITimelineEnvironmentStore and
+/// Registers the timeline services; the store (ITimelineDatabase and
 /// ChangeLogCache, and the change log index databases) comes from the storage plugin.
 /// </summary>
 public class TimelinesModule : Module

@@ -7,9 +7,9 @@ namespace Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 /// </summary>
 public class TimelineEnvironmentDatabase
 {
-    private readonly ITimelineEnvironmentStore _store;
+    private readonly ITimelineDatabase _store;
 
-    public TimelineEnvironmentDatabase(ITimelineEnvironmentStore store)
+    public TimelineEnvironmentDatabase(ITimelineDatabase store)
     {
         _store = store;
     }
@@ -68,11 +68,4 @@ public class TimelineEnvironmentDatabase
         var right = b.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString(), StringComparer.OrdinalIgnoreCase);
         return left.Count == right.Count && left.All(kv => right.TryGetValue(kv.Key, out var v) && v == kv.Value);
     }
-}
-
-public interface ITimelineEnvironmentStore
-{
-    Task<TimelineEnvironment[]> GetEnvironmentsAsync(CancellationToken cancellationToken);
-
-    Task SaveEnvironmentAsync(TimelineEnvironment environment, CancellationToken cancellationToken);
 }

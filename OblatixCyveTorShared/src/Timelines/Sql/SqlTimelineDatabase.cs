@@ -18,7 +18,7 @@ namespace Oblatix.CyveTor.Shared.Timelines.Sql;
 /// Change row naming the batch's last change sequence. A third table maps legacy device source
 /// ids to entities. Device environments are rows of TimelineEnvironment.
 /// </summary>
-public class SqlTimelineDatabase : ITimelineDatabase, ITimelineEnvironmentStore, IDocumentDatabase, ICacheThingsAsync
+public class SqlTimelineDatabase : ITimelineDatabase, IDocumentDatabase, ICacheThingsAsync
 {
     private readonly ISqlDatabaseProvider _databaseProvider;
     private readonly ISqlTimelineDatabaseProvider _provider;
