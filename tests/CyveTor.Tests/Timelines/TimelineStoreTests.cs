@@ -59,6 +59,8 @@ public sealed class TimelineStoreTests : IAsyncLifetime
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().SingleInstance();
         builder.RegisterModule<DatabaseInitializationModule>();
         builder.RegisterModule<TimelinesModule>();
+        builder.RegisterModule<TimelineEntitiesModule>();
+        builder.RegisterModule<TaggingModule>();
         builder.RegisterGeneric(typeof(Microsoft.Extensions.Logging.Abstractions.NullLogger<>)).As(typeof(Microsoft.Extensions.Logging.ILogger<>));
         new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
         new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
