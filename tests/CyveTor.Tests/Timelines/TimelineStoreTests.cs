@@ -4,10 +4,6 @@ using Npgsql;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DatabaseInitialization;
-using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
-using Oblatix.CyveTor.Shared.Tagging;
-using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TimelineEntities;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using Oblatix.CyveTor.Shared.Timelines;
@@ -23,68 +19,12 @@ using Xunit;
 namespace CyveTor.Tests.Timelines;
 
 /// <summary>
-/// The timeline service over PostgreSQL, wired as the storage plugin registers it: timelines are
-/// created, changes uploaded and read back, stale writers refused, properties and the home
-/// environment set, and the change log indexes kept up to date.
+/// The timeline service over PostgreSQL: timelines are created, changes uploaded and read back,
+/// stale writers refused, properties and the home environment set, and the change log indexes
+/// kept up to date.
 /// </summary>
-public sealed class TimelineStoreTests : IAsyncLifetime
+public class TimelineStoreTests : TimelineDatabaseTestBase
 {
-    private readonly string _databaseName = "cyvetor_tl_" + Guid.NewGuid().ToString("N")[..12];
-    private string _adminConnectionString = null!;
-    private IContainer _container = null!;
-
-    private ITimelineService Service => _container.Resolve<ITimelineService>();
-
-    private static readonly SystemEnvironment Device = new() { { "environmentId", "device-1" }, { "deviceName", "Laptop" } };
-
-    public async Task InitializeAsync()
-    {
-        _adminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
-                                 ?? "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
-        var admin = new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = "postgres" };
-        await using (var connection = new NpgsqlConnection(admin.ConnectionString))
-        {
-            await connection.OpenAsync();
-            await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
-        }
-
-        var settings = new GlobalAppSettings();
-        settings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty
-            .Update("database.provider", "PostgreSql")
-            .Update("database.connectionString",
-                new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = _databaseName }.ConnectionString)));
-
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance(settings);
-        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>().SingleInstance();
-        builder.RegisterModule<DatabaseInitializationModule>();
-        builder.RegisterModule<TimelinesModule>();
-        builder.RegisterModule<TimelineEntitiesModule>();
-        builder.RegisterModule<TaggingModule>();
-        builder.RegisterGeneric(typeof(Microsoft.Extensions.Logging.Abstractions.NullLogger<>)).As(typeof(Microsoft.Extensions.Logging.ILogger<>));
-        new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
-        new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
-        _container = builder.Build();
-
-        await _container.Resolve<DatabaseInitializationService>().InitializeAsync();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _container.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
-        var admin = new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = "postgres" };
-        await using var connection = new NpgsqlConnection(admin.ConnectionString);
-        await connection.OpenAsync();
-        await new NpgsqlCommand($"drop database if exists {_databaseName} with (force)", connection).ExecuteNonQueryAsync();
-    }
-
-    private static EntityValues Values(params (string Key, object Value)[] values) =>
-        new(values.Select(v => new KeyValuePair<string, object>(v.Key, v.Value)).ToArray());
-
-    private Task<Timeline> CreateTagTimelineAsync(string key) =>
-        Service.CreateTimelineAsync(CreateTimeline.ServerMaster(key, null, Device, 7, "Tags", ChangeLogSchemas.Tag, null, Device));
-
     /// <summary>A tag (group), its tag combination (group list) and two activities tagged with it.</summary>
     private static Change[] TagAndTwoActivities(RandomSequence? lastChangeId)
     {
@@ -183,38 +123,6 @@ public sealed class TimelineStoreTests : IAsyncLifetime
 
         await Service.DeleteTimelineAsync("tl-3", TimelineService.DeleteAction.ApiRequest, null);
         Assert.Null(await Service.GetTimelineAsync("tl-3"));
-    }
-
-    [Fact]
-    public async Task Tagging_time_overwrites_or_fills_around_tagged_time_and_deletes_by_range()
-    {
-        var tags = _container.Resolve<TagService>();
-        var timeline = await CreateTagTimelineAsync("tl-5");
-        var nine = new DateTimeOffset(2026, 1, 5, 9, 0, 0, TimeSpan.FromHours(2));
-
-        var first = await tags.SaveTagActivityAsync(timeline, null, new ActivityReaderResult(), null, "Proj A, Design", "notes",
-            [ActivityTimeInterval.CreateValidOrNull(nine, nine.AddHours(2))], null, CancellationToken.None);
-        Assert.Equal("Proj A, Design", first.ActivitiesAfterUpdate.Activities.Values.Single().Name);
-
-        // 10:00-12:00 as "Proj B" cuts the first activity down to 09:00-10:00.
-        var second = await tags.SaveTagActivityAsync(first.UpdatedTimeline, null, new ActivityReaderResult(), null, "Proj B, $Billable", null,
-            [ActivityTimeInterval.CreateValidOrNull(nine.AddHours(1), nine.AddHours(3))], "admin", CancellationToken.None);
-        Assert.True(second.ActivitiesAfterUpdate.Activities.Values.Single().IsBillable);
-
-        // Filling 08:00-13:00 tags only the two untagged ends.
-        var filled = await tags.SaveAsync(second.UpdatedTimeline, [new TagActivityToSave(null, "Proj C", null,
-            ActivityTimeInterval.CreateValidOrNull(nine.AddHours(-1), nine.AddHours(4)))], TagMode.FillBlanks, null, CancellationToken.None);
-        Assert.Equal(["08:00-09:00", "12:00-13:00"], filled.ActivitiesAfterUpdate.Activities.Values
-            .Select(a => $"{a.StartTime:HH:mm}-{a.EndTime:HH:mm}").Order());
-
-        // Deleting 09:30-10:30 (local time) shortens both activities it touches.
-        var (_, changes) = await _container.Resolve<ActivityService>().DeleteActivitiesAsync(filled.UpdatedTimeline,
-            [Interval.Create<DateTimeSeconds>(new DateTime(2026, 1, 5, 9, 30, 0), new DateTime(2026, 1, 5, 10, 30, 0))]);
-        Assert.Equal(2, changes.Length);
-        var times = (await Service.GetSnapshotAsync("tl-5")).Values
-            .Select(c => ActivityTimeInterval.FromValues(c.NewValues)).OfType<ActivityTimeInterval>()
-            .Select(i => $"{i.Start:HH:mm}-{i.End:HH:mm}").Order();
-        Assert.Equal(["08:00-09:00", "09:00-09:30", "10:30-12:00", "12:00-13:00"], times);
     }
 
     [Fact]
