@@ -71,7 +71,6 @@ namespace Oblatix.CyveTor.Server
                 .Add<PrimaryTeamsStartupService>()
                 .Add<TeamGarbageCollectorStartupService>()
                 .Add<DataRetentionStartupService>()
-                .Add<Shared.StoredRequests.StoredRequestsStartupService>()
                 ;
         }
     }

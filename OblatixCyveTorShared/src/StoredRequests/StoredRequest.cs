@@ -1,28 +1,33 @@
 using Newtonsoft.Json;
+using Oblatix.CyveTor.Shared.Mediator;
 
 namespace Oblatix.CyveTor.Shared.StoredRequests;
 
 /// <summary>
-/// A mediator request kept in the database to be run later (and again after a failure), e.g.
-/// deleting screenshot files.
+/// A mediator request kept to be run later, in the background: its type and its JSON.
 /// </summary>
-public class StoredRequest
+public sealed record StoredRequest(string Id, string RequestType, string RequestJson, DateTime CreatedUtcTime)
 {
-    public int Id { get; set; }
-    public string RequestType { get; set; } = null!;
-    public string Content { get; set; } = null!;
-    public DateTime CreatedUtcTime { get; set; }
-    public int Attempts { get; set; }
-    public string? LastError { get; set; }
-
-    public static StoredRequest Create(object request) => new()
+    public static StoredRequest Create<TResponse>(IRequest<TResponse> request)
     {
-        RequestType = request.GetType().AssemblyQualifiedName!,
-        Content = JsonConvert.SerializeObject(request),
-        CreatedUtcTime = TimeProviders.Clock.DateTimeUtcNow(),
-    };
+        ArgumentNullException.ThrowIfNull(request);
+        var type = request.GetType();
+        return new StoredRequest(
+            Guid.NewGuid().ToString("N"),
+            type.AssemblyQualifiedName ?? type.FullName!,
+            JsonConvert.SerializeObject(request),
+            DateTime.UtcNow);
+    }
 
-    public object GetRequest() =>
-        JsonConvert.DeserializeObject(Content, Type.GetType(RequestType, throwOnError: true)!)
-        ?? throw new InvalidOperationException($"Stored request {Id} has no content.");
+    /// <summary>
+    /// The request again; throws when its type is no longer known.
+    /// </summary>
+    public object GetRequest()
+    {
+        var type = Type.GetType(RequestType, throwOnError: false)
+                   ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(RequestType.Split(',')[0])).FirstOrDefault(t => t is not null)
+                   ?? throw new InvalidOperationException("Unknown stored request type " + RequestType);
+        return JsonConvert.DeserializeObject(RequestJson, type)
+               ?? throw new InvalidOperationException("Empty stored request " + Id);
+    }
 }

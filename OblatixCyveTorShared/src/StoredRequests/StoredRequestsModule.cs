@@ -1,5 +1,4 @@
 using Autofac;
-using Oblatix.CyveTor.Shared.DocumentDb;
 
 namespace Oblatix.CyveTor.Shared.StoredRequests;
 
@@ -7,7 +6,7 @@ public class StoredRequestsModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        builder.RegisterType<StoredRequestDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterType<StoredRequestsStartupService>().AsSelf().SingleInstance();
+        builder.RegisterType<StoredRequestDatabase>().UsingConstructor(typeof(AppSettings.GlobalAppSettings)).SingleInstance();
+        builder.RegisterType<StoredRequestProcessor>().SingleInstance();
     }
 }
