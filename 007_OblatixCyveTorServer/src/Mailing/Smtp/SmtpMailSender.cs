@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Extensions;
 using Oblatix.CyveTor.Shared.Helpers;
 using MailKit.Net.Smtp;
 using MailKit.Security;

@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Helpers;
 

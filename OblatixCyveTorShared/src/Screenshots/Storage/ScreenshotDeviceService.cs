@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.Logging;
+using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Helpers;

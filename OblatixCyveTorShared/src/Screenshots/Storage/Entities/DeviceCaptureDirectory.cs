@@ -1,10 +1,9 @@
+using Oblatix.CyveTor.Shared.Helpers;
+
 namespace Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
 
-/// <summary>
-/// The folder of one device's captures, "{userId}/{storageId}". UserId is null when the user
-/// folder's name is not a number.
-/// </summary>
-public sealed record DeviceCaptureDirectory(int? UserId, string StorageId, string Path);
+// The folder of one device's captures, "{userId}/{storageId}", is Helpers.DeviceCaptureDirectory
+// (UserId is null when the user folder's name is not a number).
 
 /// <summary>
 /// The folder of one user's devices, "{userId}".

@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Protocol;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 
