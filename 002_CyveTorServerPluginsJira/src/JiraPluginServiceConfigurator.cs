@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Server.Plugins.Connections.SyncReports;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using CyveTor.Server.Plugins.Jira.Authentication;
 using CyveTor.Server.Plugins.Jira.DataAccess;
-using CyveTor.Server.Plugins.Jira.Reporting.Database.Documents;
 using CyveTor.Server.Plugins.Jira.Reporting.Database;
 using CyveTor.Server.Plugins.Jira.Reporting.EmailReports;
 using CyveTor.Server.Plugins.Jira.Reporting;

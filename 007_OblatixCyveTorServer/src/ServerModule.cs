@@ -1,6 +1,4 @@
 using Autofac;
-using Oblatix.CyveTor.Server.Activities.Filters.TagCombinations;
-using Oblatix.CyveTor.Server.Activities.Filters.Users;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;

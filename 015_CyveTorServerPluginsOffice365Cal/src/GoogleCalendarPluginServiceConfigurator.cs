@@ -1,4 +1,3 @@
-using CyveTor.Api;
 using CyveTor.Server.Plugins.Office365Calendar.Authentication;
 using CyveTor.Server.Plugins.Office365Calendar.DataAccess;
 using Oblatix.CyveTor.Server.Plugins.Connections;

@@ -1,11 +1,9 @@
 using System.Text.Json.Nodes;
 using System.Web;
-using CyveTor.Api;
 using CyveTor.Office365Calendar;
 using CyveTor.Server.Plugins.Office365Calendar.Authentication;
 using CyveTor.Server.Plugins.Office365Calendar.Settings;
 using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Server.Plugins.App.Providers;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
 using Oblatix.CyveTor.Server.Security;

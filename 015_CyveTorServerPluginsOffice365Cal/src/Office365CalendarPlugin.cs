@@ -1,7 +1,5 @@
-using CyveTor.Api;
 using CyveTor.Server.Plugins.Office365Calendar.Authentication;
 using CyveTor.Server.Plugins.Office365Calendar.DataAccess;
-using Oblatix.CyveTor.Server.Plugins.App.Providers;
 using CyveTor.Server.Plugins.Office365Calendar.Settings;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;

@@ -7,7 +7,6 @@ using Oblatix.CyveTor.Server.Plugins.Scheduler;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.AppSettings.LayeredSettings;
 using Oblatix.CyveTor.Shared.Http.Exceptions;
 
 namespace CyveTor.Server.Plugins.Jira.Settings;

@@ -7,8 +7,6 @@ using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Servers;
-using Oblatix.CyveTor.Shared.Startup;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using Microsoft.Extensions.Logging;

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.LegacyTimelines;
-using Oblatix.CyveTor.Server.TimelineUpdates.Reports;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Timelines;

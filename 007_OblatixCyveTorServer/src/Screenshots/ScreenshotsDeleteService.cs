@@ -7,7 +7,6 @@ using Oblatix.CyveTor.Server.Screenshots.ScreenshotsDeleteRequestHandling;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
-using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.StoredRequests;
 using Oblatix.CyveTor.Shared.Time;
 using Microsoft.Extensions.Logging;

@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.DocumentDb.Sql;
 using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Screenshots.Storage.FileSystem;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

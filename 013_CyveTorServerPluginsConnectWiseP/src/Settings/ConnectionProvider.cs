@@ -1,5 +1,3 @@
-using CyveTor.Server.Plugins.ConnectWisePSA.Connection;
-using CyveTor.Server.Plugins.ConnectWisePSA.Models;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Server.Security;

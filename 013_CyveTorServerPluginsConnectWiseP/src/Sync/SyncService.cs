@@ -17,7 +17,6 @@ using Oblatix.CyveTor.Shared.TimeProviders;
 using Oblatix.CyveTor.Shared.Users;
 using CyveTor.Server.Plugins.ConnectWisePSA.DataAccess;
 using CyveTor.Server.Plugins.ConnectWisePSA.Settings;
-using CyveTor.Server.Plugins.ConnectWisePSA.Sync.LocalTime;
 using CyveTor.Server.Plugins.ConnectWisePSA.Sync.SyncedTimeEntries;
 using CyveTor.Server.Plugins.ConnectWisePSA.Sync.TagDaySummaries;
 using CyveTor.Server.Plugins.ConnectWisePSA.Sync.Update;

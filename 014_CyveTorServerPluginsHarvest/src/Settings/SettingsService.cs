@@ -23,7 +23,6 @@ using CyveTor.Server.Plugins.Harvest.DataAccess.Models;
 using CyveTor.Server.Plugins.Harvest.Reporting.Database;
 using CyveTor.Server.Plugins.Harvest.Sync;
 using CyveTor.Server.Plugins.Harvest.Sync.SyncedTimeEntries;
-using CyveTor.Server.Plugins.Harvest.Validation;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using IE = Oblatix.CyveTor.Server.IE;

@@ -6,13 +6,11 @@ using System.Threading;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
-using Oblatix.CyveTor.Shared.Reporting.ActivityReport.TagFilter;
 using Oblatix.CyveTor.Shared.Timelines;
 using Microsoft.Extensions.Logging;
 using CyveTor.Server.Plugins.Jira.Settings;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
-using Oblatix.CyveTor.Server.Extensions;
 using Oblatix.CyveTor.Server.ServerTagging;
 
 namespace CyveTor.Server.Plugins.Jira.Sync.TagDaySummaries;

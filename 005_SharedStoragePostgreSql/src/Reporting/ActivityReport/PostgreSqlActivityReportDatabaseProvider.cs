@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.DocumentDb.Sql;
-using Oblatix.CyveTor.Shared.Functions;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;

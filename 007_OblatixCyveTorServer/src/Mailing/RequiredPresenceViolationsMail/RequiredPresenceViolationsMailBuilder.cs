@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.StartEnd;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Summary;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;

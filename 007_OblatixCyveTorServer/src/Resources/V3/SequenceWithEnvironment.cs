@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Shared.RavenShared;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 
 namespace Oblatix.CyveTor.Server.Resources.V3

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Models.Server;
 using Oblatix.CyveTor.Shared.Tags.Validation;
 
 namespace Oblatix.CyveTor.Server.ServerTagging.Validation;

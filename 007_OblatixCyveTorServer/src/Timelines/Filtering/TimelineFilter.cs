@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.Controllers.WebSite.Queries.DayViewQuery;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;

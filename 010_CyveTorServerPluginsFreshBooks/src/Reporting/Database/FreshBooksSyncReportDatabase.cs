@@ -9,9 +9,6 @@ using Oblatix.CyveTor.Shared.AsyncHelpers;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Profiling;
-using CyveTor.Server.Plugins.FreshBooks.FreshBooks;
-using CyveTor.Server.Plugins.FreshBooks.FreshBooks.Models;
-using CyveTor.Server.Plugins.FreshBooks.Reporting.Entities;
 
 #region database
 

@@ -2,8 +2,6 @@
 
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Time;
-using CyveTor.Server.Plugins.FreshBooks.FreshBooks;
-using CyveTor.Server.Plugins.FreshBooks.Reporting.Entities;
 
 namespace CyveTor.Server.Plugins.FreshBooks.Reporting.Database;
 

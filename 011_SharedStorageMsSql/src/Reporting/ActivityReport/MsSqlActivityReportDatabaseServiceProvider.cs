@@ -1,7 +1,6 @@
 using System;
 using Autofac;
 using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.DatabaseInitialization.Sql.Updaters;
 using Oblatix.CyveTor.Shared.DatabaseRegistry;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Helpers;

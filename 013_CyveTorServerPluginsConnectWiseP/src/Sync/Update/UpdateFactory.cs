@@ -1,5 +1,4 @@
 using Connectwise.Model;
-using CyveTor.Server.Plugins.ConnectWisePSA.Sync.LocalTime;
 using Newtonsoft.Json;
 
 namespace CyveTor.Server.Plugins.ConnectWisePSA.Sync.Update;

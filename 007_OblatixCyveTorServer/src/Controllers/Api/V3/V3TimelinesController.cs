@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Extensions.AspNet.Migrated.Mvc;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.SystemInformation;

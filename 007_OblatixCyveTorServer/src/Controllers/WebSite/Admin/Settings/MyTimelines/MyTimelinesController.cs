@@ -12,7 +12,6 @@ using Oblatix.CyveTor.Shared.SystemInformation;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
-using Oblatix.CyveTor.Shared.Timelines.Schema;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,11 +1,9 @@
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Categories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Alerts;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.ChartLayerOptions;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Timeline;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatix.CyveTor.Server.Client;
-using Oblatix.CyveTor.Server.ActivityReporting;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Shared;

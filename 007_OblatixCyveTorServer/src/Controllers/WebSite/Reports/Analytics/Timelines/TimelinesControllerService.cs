@@ -19,7 +19,6 @@ using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Screenshots.Settings;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
-using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Helpers;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TeamReports;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.UserReports;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.TranslationServices;
 

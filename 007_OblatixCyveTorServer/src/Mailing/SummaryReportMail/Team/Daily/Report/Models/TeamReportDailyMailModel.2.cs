@@ -1,5 +1,3 @@
-using Oblatix.CyveTor.Server.Extensions;
-using Oblatix.CyveTor.Server.Helpers.Extensions;
 
 namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report.Models;
 

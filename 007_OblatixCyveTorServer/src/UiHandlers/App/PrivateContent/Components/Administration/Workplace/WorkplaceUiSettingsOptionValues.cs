@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Shared.Ui.App;
 using Oblatix.CyveTor.Shared.Workplaces.Settings;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Workplace;

@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories.Database;
 using Oblatix.CyveTor.Shared.Time;
-using Oblatix.CyveTor.Shared.Ui.Client;
 using Oblatix.CyveTor.Shared.Workplaces.Settings;
 using System;
 using System.Threading;

@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Time;
-using Oblatix.CyveTor.Shared.Ui.Client;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,15 +1,8 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Leaves;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Security.Permissions;
-using Oblatix.CyveTor.Server.Security.Users;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Reporting.Models;
-using Oblatix.CyveTor.Shared.Reporting.Payloads.Parameters;
-using Oblatix.CyveTor.Shared.Reporting.Reports.Leaves;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.UserDefinition;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard
 {

@@ -1,7 +1,5 @@
 using System;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.GdprUtilities;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.UiRequests;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;

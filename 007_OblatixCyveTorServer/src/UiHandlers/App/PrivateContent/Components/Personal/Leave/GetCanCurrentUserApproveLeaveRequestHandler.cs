@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Mediators;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.Mediator;
 

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
-using Oblatix.CyveTor.Server.Mediators;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Mediator;

@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.SupportingClasses;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 using Oblatix.CyveTor.Shared.Mediator;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;

@@ -1,14 +1,8 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
-using Oblatix.CyveTor.Shared.Models.Leave.Requests;
 using Microsoft.AspNetCore.Components;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Configuration.Calendar;
-using Oblatix.CyveTor.Shared.Models.Calendar;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave.Models;
-using Oblatix.CyveTor.Server.SupportingClasses;
-using Oblatix.CyveTor.Server.Service;
-using Oblatix.CyveTor.Server.Common;
 
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave;

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Shared.AutoTags.Dto.Export;
-using Oblatix.CyveTor.Shared.AutoTags.Dto.Models;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Client.Plugins.Translations;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AutoTags;

@@ -1,14 +1,10 @@
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.Ui.Menus;
 using Oblatix.CyveTor.Shared.AutoTags;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.UiCommands.LeftMenu;
-using Oblatix.CyveTor.Shared.UiModels.Tag;
 using Oblatix.CyveTor.Shared.Users;
 
 // ReSharper disable CheckNamespace

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Client.Plugins.Tags.TagEditor;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Tags;

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.CyveTor.Server.ServerTagging;
-using Oblatix.CyveTor.Server.UiMenus.App;
 using Oblatix.CyveTor.Shared.AutoTags;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;

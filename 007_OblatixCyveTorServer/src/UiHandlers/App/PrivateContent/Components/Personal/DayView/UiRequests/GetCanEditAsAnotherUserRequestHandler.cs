@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Common;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
-using Oblatix.CyveTor.Server.UiMenus.App;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;

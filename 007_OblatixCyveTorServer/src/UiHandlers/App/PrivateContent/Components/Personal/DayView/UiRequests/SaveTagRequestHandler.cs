@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Shared.Scripts;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.ServerTagging.Validation;
@@ -15,7 +14,6 @@ using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
-using Oblatix.CyveTor.Shared.Rest;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.Tagging;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;

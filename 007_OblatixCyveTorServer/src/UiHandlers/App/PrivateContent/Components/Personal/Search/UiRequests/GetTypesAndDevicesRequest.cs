@@ -1,9 +1,7 @@
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.ServerData;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Ui.Language;
 using System.Collections.Concurrent;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Search.UiRequests;

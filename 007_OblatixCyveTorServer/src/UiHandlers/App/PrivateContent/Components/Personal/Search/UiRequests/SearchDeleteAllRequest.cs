@@ -1,13 +1,9 @@
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.ServerData;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Models;
-using Oblatix.CyveTor.Shared.Models.SearchRequest;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Ui.Language;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Search.UiRequests;
 
