@@ -1,7 +1,8 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Views;
+using Oblatix.CyveTor.Shared.DurationCalculations;
 using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.Utilities;
+using Oblatix.CyveTor.Shared.TranslationServices.ContentTranslations;
 
 namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
 

@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.Date;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
