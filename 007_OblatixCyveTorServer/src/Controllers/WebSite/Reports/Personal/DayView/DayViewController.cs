@@ -18,7 +18,6 @@ using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.UntaggedTime;
-using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;
