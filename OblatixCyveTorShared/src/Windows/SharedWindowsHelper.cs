@@ -1,10 +1,16 @@
+using System.Runtime.Versioning;
+
 namespace Oblatix.CyveTor.Shared.Windows;
 
 public static class SharedWindowsHelper
 {
     /// <summary>
-    /// The NetBIOS name of the domain the program runs in (the machine name outside a domain), as
-    /// put before a user name: DOMAIN\user.
+    /// The NetBIOS name of the domain the machine's accounts belong to (the machine name for a
+    /// computer outside a domain), which qualifies a bare Windows user name as "DOMAIN\name".
     /// </summary>
-    public static string GetMachineNetBiosDomain() => Environment.UserDomainName;
+    [SupportedOSPlatform("windows")]
+    public static string GetMachineNetBiosDomain()
+    {
+        return Environment.UserDomainName;
+    }
 }
