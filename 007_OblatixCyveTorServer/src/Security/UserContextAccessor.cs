@@ -38,7 +38,7 @@ public class UserContextAccessor : IUserContextScopeFactory, IUserAccessor, IAut
 
         // Disposes in reverse order of creation: the tenant scope first, then the user context
         // scope.
-        return new Disposable(() =>
+        return Disposable.Create(() =>
         {
             tenantScope.Dispose();
             userContextScope.Dispose();

@@ -1,5 +1,6 @@
 using System.Data;
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Json;
 
 namespace Oblatix.CyveTor.Shared.Teams;
 
@@ -127,7 +128,7 @@ public class TeamDatabase : IDocumentDatabase
             Name = team.Name,
             Members = team.Members.Select(m => new MemberDocument { UserId = m.UserId, EnvironmentId = m.EnvironmentId }).ToArray(),
             SourceName = team.Source?.Name,
-            SourceDetails = team.Source?.Details,
+            SourceDetails = team.Source?.Details?.ToJson(),
             Timestamp = team.Timestamp,
         };
 
@@ -136,7 +137,7 @@ public class TeamDatabase : IDocumentDatabase
             TeamId = TeamId,
             Name = Name,
             Members = (Members ?? []).Select(m => new TeamMember(m.UserId, m.EnvironmentId)).ToArray(),
-            Source = SourceName == null ? null : new TeamSource(SourceName, SourceDetails ?? ""),
+            Source = SourceName == null ? null : new TeamSource(SourceName, ReadOnlyJsonObject.Parse(SourceDetails) ?? new ReadOnlyJsonObject()),
             Timestamp = Timestamp,
         };
     }

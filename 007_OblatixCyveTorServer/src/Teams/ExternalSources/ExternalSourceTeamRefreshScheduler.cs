@@ -45,7 +45,7 @@ public class ExternalSourceTeamRefreshScheduler
 			_forceAllOnNextRefresh = false;
 			// LastOrDefaultAsync drains the whole stream, since the refresh runs as it is
 			// enumerated.
-			_ = await _teamRefreshService.RefreshAllTeamsAsync(minRefreshAge, cancellationToken).LastOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+			await _teamRefreshService.RefreshAllTeamsAsync(minRefreshAge, cancellationToken).LastOrDefaultAsync(cancellationToken).ConfigureAwait(false);
 		}
 		catch (OperationCanceledException ex) when (ex.CancellationToken == cancellationToken)
 		{
