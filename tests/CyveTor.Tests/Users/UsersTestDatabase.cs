@@ -1,4 +1,3 @@
-using System.Reactive.Subjects;
 using Autofac;
 using CyveTor.Tests.Storage;
 using Microsoft.Extensions.Logging;
@@ -6,7 +5,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
-using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
@@ -35,17 +34,29 @@ public sealed class UsersTestDatabase : IAsyncLifetime
         Container = await _database.StartAsync(registerStorage: builder =>
         {
             builder.RegisterModule<UsersModule>();
+            builder.RegisterModule<SecurityModule>();
+            builder.RegisterModule<MultitenancyModule>();
             builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>));
-            builder.RegisterInstance(new Subject<ServerRoleMembersUpdated>())
-                .As<IObservable<ServerRoleMembersUpdated>>()
-                .As<IObserver<ServerRoleMembersUpdated>>();
-            builder.RegisterType<ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-            builder.RegisterType<AuthorizerCache>().SingleInstance();
-            builder.RegisterType<AuthorizationReader>().SingleInstance();
-            builder.RegisterType<UserContextFactory>().SingleInstance();
-            builder.RegisterType<PasswordHasher>().SingleInstance();
-            builder.RegisterType<TokenGenerator>().SingleInstance();
         });
+    }
+
+    /// <summary>
+    /// Makes the user the current one, as UserMiddleware does for a request, until disposed.
+    /// </summary>
+    public async Task<IDisposable> SignInAsync(ServerUser user)
+    {
+        var userContext = await Container.Resolve<UserContextFactory>().CreateAsync(user);
+        return Container.Resolve<IUserContextScopeFactory>().Create(userContext);
+    }
+
+    /// <summary>
+    /// A user holding the server's Administrator role.
+    /// </summary>
+    public async Task<ServerUser> AddAdministratorAsync(string email = "boss@example.com")
+    {
+        var admin = await AddCyveTorUserAsync(email);
+        await Roles.AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), default, admin.UserId);
+        return admin;
     }
 
     public Task DisposeAsync() => _database.DisposeAsync();
