@@ -13,6 +13,7 @@ namespace CyveTor.Tests.Users;
 /// <summary>
 /// A desktop client asks POST /api/token for its bearer token with the OAuth2 password grant (A1).
 /// </summary>
+[Collection(UsersTestDatabase.Collection)]
 public sealed class ApiTokenTests : IAsyncLifetime
 {
     private readonly UsersTestDatabase _db = new();

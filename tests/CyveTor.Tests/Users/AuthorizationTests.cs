@@ -12,6 +12,7 @@ namespace CyveTor.Tests.Users;
 /// The rights a request's user gets (A7): UserContextFactory builds the token from the role
 /// memberships (W21), the default role, team roles and the archived state.
 /// </summary>
+[Collection(UsersTestDatabase.Collection)]
 public sealed class AuthorizationTests : IAsyncLifetime
 {
     private readonly UsersTestDatabase _db = new();

@@ -17,6 +17,7 @@ namespace CyveTor.Tests.Users;
 /// API calls carry the token as "Authorization: Bearer ..." (A2); the OAuth scheme finds its user
 /// through the user cache.
 /// </summary>
+[Collection(UsersTestDatabase.Collection)]
 public sealed class BearerAuthenticationTests : IAsyncLifetime
 {
     private readonly UsersTestDatabase _db = new();

@@ -13,6 +13,7 @@ namespace CyveTor.Tests.Users;
 /// Teams in the administration: the team list (U23) and a user's teams with the primary team (U24),
 /// kept in the document database.
 /// </summary>
+[Collection(UsersTestDatabase.Collection)]
 public sealed class TeamsTests : IAsyncLifetime
 {
     private readonly UsersTestDatabase _db = new();
@@ -30,13 +31,13 @@ public sealed class TeamsTests : IAsyncLifetime
         await _db.Teams.SaveAsync(Team.CreateNew("Sales", new TeamSource("ActiveDirectory", ReadOnlyJsonObject.Parse("""{"domainName":"corp","groupSid":"S-1-5-21-9"}""")!)));
         var handler = new GetTeamsRequestHandler(_db.Teams, _db.Container.Resolve<IAuthorizationTokenAccessor>());
 
-        using (await _db.SignInAsync(admin))
+        using (_db.SignIn(admin))
         {
             var teams = (await handler.Handle(new GetTeamsRequest(), CancellationToken.None)).TeamWithUsers;
             Assert.Equal([("Dev", 2, false), ("Sales", 0, true)], teams.Select(t => (t.Name, t.Count, t.IsExternal)).OrderBy(t => t.Name));
         }
 
-        using (await _db.SignInAsync(ann))
+        using (_db.SignIn(ann))
             await Assert.ThrowsAsync<SecurityException>(() => handler.Handle(new GetTeamsRequest(), CancellationToken.None));
     }
 
@@ -51,7 +52,7 @@ public sealed class TeamsTests : IAsyncLifetime
         var handler = new GetUserTeamsRequestHandler(_db.Container.Resolve<IAuthorizationTokenAccessor>(), _db.Users, _db.Teams);
 
         await _db.Users.SaveAsync(ann.SetPrimaryTeamId(ops.TeamId));
-        using (await _db.SignInAsync(admin))
+        using (_db.SignIn(admin))
         {
             var response = await handler.Handle(new GetUserTeamsRequest(ann.UserId), CancellationToken.None);
             Assert.Equal(["Dev", "Ops"], response.Teams.Select(t => t.Name));

@@ -1,11 +1,9 @@
 using Autofac;
 using CyveTor.Tests.Storage;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
-using Oblatix.CyveTor.Shared.Multitenancy;
+using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
@@ -13,11 +11,14 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// A PostgreSQL database of its own with the user, team and role stores and the authorisation
-/// classes registered as the server's modules register them.
+/// A PostgreSQL database of its own, with the shared library's modules (user and team stores) and
+/// the server's security module registered as the server registers them.
 /// </summary>
 public sealed class UsersTestDatabase : IAsyncLifetime
 {
+    /// <summary>The test classes over this database run one after another.</summary>
+    public const string Collection = "Users database";
+
     private readonly PostgreSqlTestDatabase _database = new();
 
     public IContainer Container { get; private set; } = null!;
@@ -33,19 +34,21 @@ public sealed class UsersTestDatabase : IAsyncLifetime
         await _database.InitializeAsync();
         Container = await _database.StartAsync(registerStorage: builder =>
         {
-            builder.RegisterModule<UsersModule>();
             builder.RegisterModule<SecurityModule>();
-            builder.RegisterModule<MultitenancyModule>();
-            builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>));
         });
+        // As the database initialisation does at a server start for every document store (the
+        // other stores need the whole server).
+        foreach (var store in new IDocumentDatabase[] { (IDocumentDatabase)Users, Teams, Roles })
+            store.Configure();
     }
 
     /// <summary>
-    /// Makes the user the current one, as UserMiddleware does for a request, until disposed.
+    /// Makes the user the current one, as UserMiddleware does for a request, until disposed. Call it
+    /// in the test method itself: the scope flows into what the method calls after it.
     /// </summary>
-    public async Task<IDisposable> SignInAsync(ServerUser user)
+    public IDisposable SignIn(ServerUser user)
     {
-        var userContext = await Container.Resolve<UserContextFactory>().CreateAsync(user);
+        var userContext = Container.Resolve<UserContextFactory>().CreateAsync(user).GetAwaiter().GetResult();
         return Container.Resolve<IUserContextScopeFactory>().Create(userContext);
     }
 
