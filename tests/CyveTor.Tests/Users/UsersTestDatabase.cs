@@ -1,8 +1,13 @@
 using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Autofac.Features.ResolveAnything;
 using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.PasswordPolicy;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Server.Web.ScopedTasks;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
@@ -11,8 +16,8 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// A PostgreSQL database of its own, with the shared library's modules (user and team stores) and
-/// the server's security module registered as the server registers them.
+/// A PostgreSQL database of its own, with the modules of the shared library and the server and the
+/// user services registered as the server registers them.
 /// </summary>
 public sealed class UsersTestDatabase : IAsyncLifetime
 {
@@ -29,12 +34,23 @@ public sealed class UsersTestDatabase : IAsyncLifetime
 
     public ServerRoleDatabase Roles => Container.Resolve<ServerRoleDatabase>();
 
+    public IUserService UserService => Container.Resolve<IUserService>();
+
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
         Container = await _database.StartAsync(registerStorage: builder =>
         {
-            builder.RegisterModule<SecurityModule>();
+            // As the server's container configurator does: every module of the server, then the
+            // user services (RegisterUsers) and what the web module and the host add.
+            builder.RegisterAssemblyModules(typeof(SecurityModule).Assembly);
+            builder.RegisterType<UserService>().As<IUserService>().AsSelf().SingleInstance();
+            builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+            builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
+            builder.RegisterType<PasswordValidator>().SingleInstance();
+            builder.RegisterInstance(TimeProvider.System);
+            builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
         });
         // As the database initialisation does at a server start for every document store (the
         // other stores need the whole server).
