@@ -11,6 +11,8 @@ using Oblatix.CyveTor.Server.Web.ScopedTasks;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
+using Shared.Storage.PostgreSql.Timelines;
+using Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 using Xunit;
 
 namespace CyveTor.Tests.Users;
@@ -51,6 +53,9 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
+            // The timeline store that the storage plugin gives the timeline service.
+            new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
+            new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
         });
         // As the database initialisation does at a server start for every document store (the
         // other stores need the whole server).
