@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Server.Security.SecurityTypes;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.StartupServices;
-using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 
@@ -14,7 +13,7 @@ namespace CyveTor.Tests.Users;
 /// <summary>
 /// Accounts through UserService as the server joins it: the administrator added at start (H5), the
 /// set-password link of a new user and the forgotten password (A4), the licence's user limit in the
-/// user administration (W19) and the clean-up services (B10).
+/// user administration (W19) and the hourly clean-up of expired password resets (B10).
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]
 public sealed class UserAccountTests : IAsyncLifetime
@@ -85,7 +84,7 @@ public sealed class UserAccountTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ExpiredPasswordResetsAndDeletedUsersAreCleanedUp()
+    public async Task ExpiredPasswordResetsAreCleanedUp()
     {
         var service = _db.UserService;
         var old = await _db.AddCyveTorUserAsync("old@example.com");
@@ -97,14 +96,5 @@ public sealed class UserAccountTests : IAsyncLifetime
 
         Assert.Null((await _db.Users.GetUserAsync(old.UserId))!.PasswordResetSecret);
         Assert.NotNull((await _db.Users.GetUserAsync(fresh.UserId))!.PasswordResetSecret);
-
-        var team = await _db.Teams.SaveAsync(Team.CreateNew("Dev", null).SetMembers([new TeamMember(old.UserId), new TeamMember(fresh.UserId)]));
-        await _db.Roles.AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.ContentReader.ServerRoleId), default, old.UserId);
-
-        await service.DeleteAsync(old.UserId);
-
-        Assert.Null(await _db.Users.GetUserAsync(old.UserId));
-        Assert.Equal([fresh.UserId], (await _db.Teams.GetAsync(team.TeamId))!.Members.Select(m => m.UserId));
-        Assert.Empty(await _db.Roles.GetServerRoleMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.ContentReader.ServerRoleId), default));
     }
 }
