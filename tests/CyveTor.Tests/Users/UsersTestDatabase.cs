@@ -1,24 +1,31 @@
-using System.Reactive.Subjects;
 using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Autofac.Features.ResolveAnything;
 using CyveTor.Tests.Storage;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.PasswordPolicy;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Server.Web.ScopedTasks;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
+using Shared.Storage.PostgreSql.Timelines;
+using Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 using Xunit;
 
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// A PostgreSQL database of its own with the user, team and role stores and the authorisation
-/// classes registered as the server's modules register them.
+/// A PostgreSQL database of its own, with the modules of the shared library and the server and the
+/// user services registered as the server registers them.
 /// </summary>
 public sealed class UsersTestDatabase : IAsyncLifetime
 {
+    /// <summary>The test classes over this database run one after another.</summary>
+    public const string Collection = "Users database";
+
     private readonly PostgreSqlTestDatabase _database = new();
 
     public IContainer Container { get; private set; } = null!;
@@ -29,23 +36,51 @@ public sealed class UsersTestDatabase : IAsyncLifetime
 
     public ServerRoleDatabase Roles => Container.Resolve<ServerRoleDatabase>();
 
+    public IUserService UserService => Container.Resolve<IUserService>();
+
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
         Container = await _database.StartAsync(registerStorage: builder =>
         {
-            builder.RegisterModule<UsersModule>();
-            builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>));
-            builder.RegisterInstance(new Subject<ServerRoleMembersUpdated>())
-                .As<IObservable<ServerRoleMembersUpdated>>()
-                .As<IObserver<ServerRoleMembersUpdated>>();
-            builder.RegisterType<ServerRoleDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-            builder.RegisterType<AuthorizerCache>().SingleInstance();
-            builder.RegisterType<AuthorizationReader>().SingleInstance();
-            builder.RegisterType<UserContextFactory>().SingleInstance();
-            builder.RegisterType<PasswordHasher>().SingleInstance();
-            builder.RegisterType<TokenGenerator>().SingleInstance();
+            // As the server's container configurator does: every module of the server, then the
+            // user services (RegisterUsers) and what the web module and the host add.
+            builder.RegisterAssemblyModules(typeof(SecurityModule).Assembly);
+            builder.RegisterType<UserService>().As<IUserService>().AsSelf().SingleInstance();
+            builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+            builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
+            builder.RegisterType<PasswordValidator>().SingleInstance();
+            builder.RegisterInstance(TimeProvider.System);
+            builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
+            // The timeline store that the storage plugin gives the timeline service.
+            new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
+            new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
         });
+        // As the database initialisation does at a server start for every document store (the
+        // other stores need the whole server).
+        foreach (var store in new IDocumentDatabase[] { (IDocumentDatabase)Users, Teams, Roles })
+            store.Configure();
+    }
+
+    /// <summary>
+    /// Makes the user the current one, as UserMiddleware does for a request, until disposed. Call it
+    /// in the test method itself: the scope flows into what the method calls after it.
+    /// </summary>
+    public IDisposable SignIn(ServerUser user)
+    {
+        var userContext = Container.Resolve<UserContextFactory>().CreateAsync(user).GetAwaiter().GetResult();
+        return Container.Resolve<IUserContextScopeFactory>().Create(userContext);
+    }
+
+    /// <summary>
+    /// A user holding the server's Administrator role.
+    /// </summary>
+    public async Task<ServerUser> AddAdministratorAsync(string email = "boss@example.com")
+    {
+        var admin = await AddCyveTorUserAsync(email);
+        await Roles.AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), default, admin.UserId);
+        return admin;
     }
 
     public Task DisposeAsync() => _database.DisposeAsync();
