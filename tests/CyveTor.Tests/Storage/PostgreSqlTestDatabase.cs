@@ -56,24 +56,8 @@ public sealed class PostgreSqlTestDatabase : IAsyncLifetime
     public async Task<IContainer> StartAsync(bool initialize = true, Action<ContainerBuilder>? registerStorage = null)
     {
         LoadStoragePlugin();
-        var appSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty
-            .Update("database.provider", "PostgreSql")
-            .Update("database.connectionString", ConnectionString)));
-
-        var builder = new ContainerBuilder();
-        IContainer? container = null;
-        builder.EnableContainerUpdates();
-        builder.Register(_ => container!).As<IContainer>().ExternallyOwned().SingleInstance();
-        builder.RegisterInstance(appSettings);
-        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
-        // As the server's container configurator does: every module of the shared library.
-        builder.RegisterAssemblyModules(typeof(SharedModule).Assembly);
-        builder.RegisterInstance(NullLoggerFactory.Instance).As<ILoggerFactory>();
-        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
-        container = builder.Build();
-        _containers.Add(container);
-
+        var container = Build();
+        var appSettings = container.Resolve<GlobalAppSettings>();
         await new StorageConfigurationStartupService(container, appSettings).StartAsync(CancellationToken.None);
         if (registerStorage != null)
         {
@@ -94,14 +78,43 @@ public sealed class PostgreSqlTestDatabase : IAsyncLifetime
     }
 
     /// <summary>
+    /// A server's root container as the container configurator builds it: the settings, every
+    /// module of the shared library, and whatever else is given.
+    /// </summary>
+    public IContainer Build(Action<ContainerBuilder>? register = null)
+    {
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty
+            .Update("database.provider", "PostgreSql")
+            .Update("database.connectionString", ConnectionString)));
+
+        var builder = new ContainerBuilder();
+        IContainer? container = null;
+        builder.EnableContainerUpdates();
+        builder.Register(_ => container!).As<IContainer>().ExternallyOwned().SingleInstance();
+        builder.RegisterInstance(appSettings);
+        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        // As the server's container configurator does: every module of the shared library.
+        builder.RegisterAssemblyModules(typeof(SharedModule).Assembly);
+        builder.RegisterInstance(NullLoggerFactory.Instance).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
+        register?.Invoke(builder);
+        container = builder.Build();
+        _containers.Add(container);
+        return container;
+    }
+
+    /// <summary>
     /// Loads the PostgreSQL storage plugin as PluginLoadService does, from a plugin folder laid out
     /// as the build lays it out beside the server.
     /// </summary>
     public static Assembly[] LoadStoragePlugin() => StoragePlugin.Value;
 
+    public static string PluginsDir => Path.Combine(Path.GetTempPath(), "cyvetor-test-plugins-" + Environment.ProcessId);
+
     private static readonly Lazy<Assembly[]> StoragePlugin = new(() =>
     {
-        var pluginsDir = Path.Combine(Path.GetTempPath(), "cyvetor-test-plugins-" + Environment.ProcessId);
+        var pluginsDir = PluginsDir;
         var pluginDir = Path.Combine(pluginsDir, "Storage.PostgreSql");
         Directory.CreateDirectory(pluginDir);
         var bin = Path.GetDirectoryName(typeof(PostgreSqlTestDatabase).Assembly.Location)!;
