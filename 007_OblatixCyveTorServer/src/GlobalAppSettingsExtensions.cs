@@ -26,6 +26,18 @@ public static class GlobalAppSettingsExtensions
     /// </summary>
     public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot appSettingsSnapshot) => appSettingsSnapshot.Get<DateTimeOffset?>("postChanges.minActivityDate")?.DateTime;
 
+    /// <summary>
+    /// This server keeps the timelines: a core database is configured.
+    /// </summary>
+    public static bool IsCoreServer(this IGlobalAppSettingsSnapshot appSettingsSnapshot) => appSettingsSnapshot.GetDatabaseProvider() != null;
+
+    /// <summary>
+    /// This server builds the reports: a reports database, or the core database it then uses, is
+    /// configured.
+    /// </summary>
+    public static bool IsReportsServer(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string>("reporting.database.provider") != null || appSettingsSnapshot.IsCoreServer();
+
     public static string[] AllowOrigins(this IGlobalAppSettingsSnapshot appSettingsSnapshot) => appSettingsSnapshot.Get<string[]>("web.allowOrigins");
 
     /// <summary>

@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.ErrorReports;
 using Oblatix.CyveTor.Shared.Logging;
-using Oblatix.CyveTor.Shared.PublicServer;
 using Oblatix.CyveTor.Shared.SystemInformation;
 
 namespace Oblatix.CyveTor.Server.ErrorReports;

@@ -7,8 +7,6 @@ using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Servers;
-using Oblatix.CyveTor.Shared.Startup;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Oblatix.CyveTor.Shared.SystemInformation;
 using Microsoft.Extensions.Logging;
@@ -97,9 +95,10 @@ namespace Oblatix.CyveTor.Server.LatestVersionChecks
             var reportsServerInfo = await GetReportsServerInfoAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            var newVersion = await _latestVersionChecker.GetLatestCyveTorVersionAsync(
-                    GlobalAppSettingsExtensions.InstalledCyveTorComponent(_appSettingsSnapshot),
-                    reportsServerInfo)
+            var coreServerInfo = await GetCoreServerInfoAsync(cancellationToken)
+                .ConfigureAwait(false);
+
+            var newVersion = await _latestVersionChecker.CheckForLatestVersion(coreServerInfo, reportsServerInfo)
                 .ConfigureAwait(false);
 
             await CreateNewVersionNotification(newVersion, cancellationToken)

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Oblatix.CyveTor.Server.Mailing.EmailReport;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
-using Oblatix.CyveTor.Server.Settings.Configuration;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.Settings

@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.Time;
+
 namespace Oblatix.CyveTor.Server.Settings
 {
     /// <summary>

@@ -52,10 +52,20 @@ public class GlobalAppSettings
     public bool HasSourceUpdater => _sourceUpdater is not null;
 
     /// <summary>
+    /// How long a commit waits for the commit before it.
+    /// </summary>
+    public TimeSpan CommitTimeout { get; set; } = TimeSpan.FromMinutes(1);
+
+    /// <summary>
     /// The application's settings: the defaults, then the settings file (settings.json in
     /// <see cref="Paths.ApplicationDir"/>), read again when it changes.
     /// </summary>
-    public static GlobalAppSettings Create() => Create(Path.Combine(Paths.ApplicationDir, SettingsFileName));
+    public static GlobalAppSettings Create()
+    {
+        var appSettings = Create(Path.Combine(Paths.ApplicationDir, SettingsFileName));
+        ServiceUrls.Settings = appSettings;
+        return appSettings;
+    }
 
     public static GlobalAppSettings Create(string settingsFilePath)
     {
@@ -94,7 +104,7 @@ public class GlobalAppSettings
     /// settings.
     /// </summary>
     public IGlobalAppSettingsSnapshot GetSnapshot(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = true) =>
-        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes), pending: null);
+        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes));
 
     /// <summary>
     /// A snapshot of the global settings alone, whatever the current request's scopes.
@@ -110,16 +120,18 @@ public class GlobalAppSettings
 
     /// <summary>
     /// An updater of the last of the scopes (the global scope when there are none); without
-    /// scopes the current request's scopes are used.
+    /// scopes the current request's scopes are used. <paramref name="allManualSettings"/>, when
+    /// given, stands in for the read-only sources (the settings set by hand) in what the updater
+    /// reads.
     /// </summary>
     public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(
         IEnumerable<SettingsScope>? scopes = null,
-        TimeSpan? commitTimeout = null,
+        DynamicSettings? allManualSettings = null,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var resolved = ResolveScopes(scopes, useCurrentScopes: true);
-        IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, commitTimeout ?? TimeSpan.FromMinutes(1));
+        IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, allManualSettings, CommitTimeout);
         return Task.FromResult(updater);
     }
 
@@ -149,7 +161,7 @@ public class GlobalAppSettings
     /// <summary>
     /// The layered settings for the scopes, without pending changes.
     /// </summary>
-    internal DynamicSettings Compose(IReadOnlyList<SettingsScope> scopes, SettingsScope? replacedScope = null, DynamicSettings? replacement = null)
+    internal DynamicSettings Compose(IReadOnlyList<SettingsScope> scopes, SettingsScope? replacedScope = null, DynamicSettings? replacement = null, DynamicSettings? manualSettings = null)
     {
         ISettingsSource[] readOnlySources;
         ISettingsSourceUpdater? sourceUpdater;
@@ -160,8 +172,11 @@ public class GlobalAppSettings
         }
 
         var settings = Defaults;
-        foreach (var source in readOnlySources)
-            settings = settings.Merge(source.GetSettings(SettingsScope.Global));
+        if (manualSettings is not null)
+            settings = settings.Merge(manualSettings);
+        else
+            foreach (var source in readOnlySources)
+                settings = settings.Merge(source.GetSettings(SettingsScope.Global));
 
         foreach (var scope in scopes.Prepend(SettingsScope.Global).Distinct())
         {

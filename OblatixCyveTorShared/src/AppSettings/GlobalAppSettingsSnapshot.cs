@@ -8,12 +8,15 @@ internal class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
     protected readonly GlobalAppSettings AppSettings;
     private DynamicSettings _settings;
 
-    public GlobalAppSettingsSnapshot(GlobalAppSettings appSettings, IReadOnlyList<SettingsScope> scopes, DynamicSettings? pending)
+    public GlobalAppSettingsSnapshot(GlobalAppSettings appSettings, IReadOnlyList<SettingsScope> scopes, DynamicSettings? manualSettings = null)
     {
         AppSettings = appSettings;
         Scopes = scopes;
-        _settings = pending is null ? appSettings.Compose(scopes) : appSettings.Compose(scopes, TargetScopeOf(scopes), pending);
+        ManualSettings = manualSettings;
+        _settings = appSettings.Compose(scopes, manualSettings: manualSettings);
     }
+
+    protected DynamicSettings? ManualSettings { get; }
 
     public IReadOnlyList<SettingsScope> Scopes { get; }
 

@@ -13,8 +13,8 @@ internal sealed partial class GlobalAppSettingsUpdater : GlobalAppSettingsSnapsh
     private DynamicSettings _pending;
     private bool _disposed;
 
-    public GlobalAppSettingsUpdater(GlobalAppSettings appSettings, IReadOnlyList<SettingsScope> scopes, TimeSpan commitTimeout)
-        : base(appSettings, scopes, null)
+    public GlobalAppSettingsUpdater(GlobalAppSettings appSettings, IReadOnlyList<SettingsScope> scopes, DynamicSettings? manualSettings, TimeSpan commitTimeout)
+        : base(appSettings, scopes, manualSettings)
     {
         _commitTimeout = commitTimeout;
         TargetScope = TargetScopeOf(scopes);
@@ -75,7 +75,7 @@ internal sealed partial class GlobalAppSettingsUpdater : GlobalAppSettingsSnapsh
         ObjectDisposedException.ThrowIf(_disposed, this);
         _changes.Add(change);
         _pending = change(_pending);
-        Settings = AppSettings.Compose(Scopes, TargetScope, _pending);
+        Settings = AppSettings.Compose(Scopes, TargetScope, _pending, ManualSettings);
     }
 
     [GeneratedRegex(@"^[A-Za-z0-9_\-]+(\.[A-Za-z0-9_\-]+)*$")]

@@ -65,7 +65,7 @@ public class ActiveUserReader
             return ReadOnlySet<int>.Empty;
         }
 
-        using var appSettingsSnapshot = _appSettings.GetSnapshot();
+        var appSettingsSnapshot = _appSettings.GetSnapshot();
         var activeTimeSettings = appSettingsSnapshot.GetWorkTimeActiveTime();
         var timelineSchemaFilter = activeTimeSettings.Source.GetTimelineSchemaFilter(false);
 
