@@ -1,6 +1,8 @@
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.Api;
+using Oblatix.CyveTor.Shared;
 using Microsoft.AspNetCore.Http;
+using Oblatix.CyveTor.Shared;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 

@@ -217,8 +217,20 @@ public class GlobalAppSettings
                     ?? throw new InvalidOperationException("The settings can't be stored: no writable settings source is set (the database is not initialized).");
             }
 
-            var updated = applyChanges(sourceUpdater.GetSettings(scope));
-            await sourceUpdater.SaveSettingsAsync(scope, updated, cancellationToken).ConfigureAwait(false);
+            // A source shared by several servers refuses a write over settings that changed since
+            // it read them (and reads them again); the changes are then replayed on the new ones.
+            for (var attempt = 1; ; attempt++)
+            {
+                var updated = applyChanges(sourceUpdater.GetSettings(scope));
+                try
+                {
+                    await sourceUpdater.SaveSettingsAsync(scope, updated, cancellationToken).ConfigureAwait(false);
+                    break;
+                }
+                catch (System.Data.DBConcurrencyException) when (attempt < 3)
+                {
+                }
+            }
         }
         finally
         {
