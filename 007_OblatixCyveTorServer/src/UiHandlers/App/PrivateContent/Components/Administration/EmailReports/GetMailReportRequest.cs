@@ -12,12 +12,12 @@ public record GetMailReportResponse(EmailReportModel EmailReport);
 
 public class GetMailReportRequestHandler : IRequestHandler<GetMailReportRequest, GetMailReportResponse>
 {
-	private readonly Shared.AppSettings.GlobalAppSettings _appSettings;
+	private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
 	private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 	private readonly EmailReportModelFactory _emailReportModelFactory;
 
 	public GetMailReportRequestHandler(
-		Shared.AppSettings.GlobalAppSettings appSettings,
+		Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
 		IAuthorizationTokenAccessor authorizationTokenAccessor,
 		EmailReportModelFactory emailReportModelFactory)
 	{

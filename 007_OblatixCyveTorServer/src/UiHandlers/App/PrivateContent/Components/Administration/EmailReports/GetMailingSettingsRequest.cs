@@ -20,13 +20,13 @@ public record GetMailingSettingsResponse(
 /// </summary>
 public class GetMailingSettingsRequestHandler : IRequestHandler<GetMailingSettingsRequest, GetMailingSettingsResponse>
 {
-	private readonly Shared.AppSettings.GlobalAppSettings _appSettings;
+	private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
 	private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 	private readonly UserPickerUsersAndTeamsProvider _userPickerUsersAndTeamsProvider;
 	private readonly EmailReportModelFactory _emailReportModelFactory;
 
 	public GetMailingSettingsRequestHandler(
-		Shared.AppSettings.GlobalAppSettings appSettings,
+		Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
 		IAuthorizationTokenAccessor authorizationTokenAccessor,
 		UserPickerUsersAndTeamsProvider userPickerUsersAndTeamsProvider,
 		EmailReportModelFactory emailReportModelFactory)

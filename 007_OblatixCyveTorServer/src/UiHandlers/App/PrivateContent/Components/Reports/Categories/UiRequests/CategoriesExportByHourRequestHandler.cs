@@ -22,7 +22,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
     public class CategoriesExportByHourRequestHandler
         : IRequestHandler<CategoriesExportByHourRequest, FileStreamResult>
     {
-        private readonly Shared.AppSettings.GlobalAppSettings _appSettings;
+        private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _appSettings;
         private readonly TranslationCache _translationCache;
         private readonly FileDataExportService _fileDataExportService;
         private readonly IUserDatabase _userDatabase;
@@ -30,7 +30,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
         private readonly CategoriesSourceDataService _categoriesSourceDataService;
 
         public CategoriesExportByHourRequestHandler(
-            Shared.AppSettings.GlobalAppSettings appSettings,
+            Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings appSettings,
             TranslationCache translationCache,
             FileDataExportService fileDataExportService,
             IUserDatabase userDatabase,
