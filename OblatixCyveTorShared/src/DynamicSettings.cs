@@ -153,6 +153,9 @@ public sealed class DynamicSettings
     {
         if (other.IsEmpty)
             return this;
+        // Both are immutable, so an empty side needs no copy.
+        if (IsEmpty)
+            return other;
         var root = (JObject)_root.DeepClone();
         MergeInto(root, other._root);
         return new DynamicSettings(root);

@@ -18,6 +18,7 @@ public class GlobalAppSettings
     private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
     private readonly SemaphoreSlim _commitLock = new(1, 1);
     private ISettingsSourceUpdater? _sourceUpdater;
+    private ReadOnlyLayers? _readOnlyLayers;
 
     /// <summary>
     /// Settings with the built-in defaults only.
@@ -171,12 +172,9 @@ public class GlobalAppSettings
             sourceUpdater = _sourceUpdater;
         }
 
-        var settings = Defaults;
-        if (manualSettings is not null)
-            settings = settings.Merge(manualSettings);
-        else
-            foreach (var source in readOnlySources)
-                settings = settings.Merge(source.GetSettings(SettingsScope.Global));
+        var settings = manualSettings is not null
+            ? Defaults.Merge(manualSettings)
+            : ComposeReadOnlyLayers(readOnlySources);
 
         foreach (var scope in scopes.Prepend(SettingsScope.Global).Distinct())
         {
@@ -186,6 +184,25 @@ public class GlobalAppSettings
             settings = settings.Merge(layer);
         }
 
+        return settings;
+    }
+
+    /// <summary>
+    /// The defaults with the read-only sources over them; kept while every source gives the same
+    /// settings instance as before (the settings file gives a new one only when it changed).
+    /// </summary>
+    private DynamicSettings ComposeReadOnlyLayers(ISettingsSource[] readOnlySources)
+    {
+        var layers = readOnlySources.Select(source => source.GetSettings(SettingsScope.Global)).ToArray();
+        var cached = _readOnlyLayers;
+        if (cached is not null && cached.Layers.Length == layers.Length &&
+            cached.Layers.Zip(layers).All(pair => ReferenceEquals(pair.First, pair.Second)))
+        {
+            return cached.Settings;
+        }
+
+        var settings = layers.Aggregate(Defaults, (composed, layer) => composed.Merge(layer));
+        _readOnlyLayers = new ReadOnlyLayers(layers, settings);
         return settings;
     }
 
@@ -276,6 +293,8 @@ public class GlobalAppSettings
             return current.Where(s => !s.IsGlobal).ToArray();
         return [];
     }
+
+    private sealed record ReadOnlyLayers(DynamicSettings[] Layers, DynamicSettings Settings);
 
     private sealed class Unsubscriber(Action dispose) : IDisposable
     {
