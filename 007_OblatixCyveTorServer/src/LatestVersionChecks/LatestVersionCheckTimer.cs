@@ -95,9 +95,10 @@ namespace Oblatix.CyveTor.Server.LatestVersionChecks
             var reportsServerInfo = await GetReportsServerInfoAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            var newVersion = await _latestVersionChecker.CheckForLatestVersion(
-                    GlobalAppSettingsExtensions.InstalledCyveTorComponent(_appSettingsSnapshot),
-                    reportsServerInfo)
+            var coreServerInfo = await GetCoreServerInfoAsync(cancellationToken)
+                .ConfigureAwait(false);
+
+            var newVersion = await _latestVersionChecker.CheckForLatestVersion(coreServerInfo, reportsServerInfo)
                 .ConfigureAwait(false);
 
             await CreateNewVersionNotification(newVersion, cancellationToken)

@@ -82,10 +82,4 @@ public static class DisplayAppSettingsExtensions
     public static string? GetAuthenticationType(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.Get<string?>("web.authentication.type") is { Length: > 0 } type ? type : null;
 
-    /// <summary>
-    /// "web.authentication.type", or the default of the system when none is set: Windows sign-in
-    /// on Windows, CyveTor sign-in elsewhere.
-    /// </summary>
-    public static string GetAuthenticationTypeOrDefault(this IGlobalAppSettingsSnapshot snapshot) =>
-        snapshot.GetAuthenticationType() ?? (OperatingSystem.IsWindows() ? "Windows" : "CyveTor");
 }

@@ -18,6 +18,7 @@ public class GlobalAppSettings
     private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
     private readonly SemaphoreSlim _commitLock = new(1, 1);
     private ISettingsSourceUpdater? _sourceUpdater;
+    private ReadOnlyLayers? _readOnlyLayers;
 
     /// <summary>
     /// Settings with the built-in defaults only.
@@ -52,10 +53,20 @@ public class GlobalAppSettings
     public bool HasSourceUpdater => _sourceUpdater is not null;
 
     /// <summary>
+    /// How long a commit waits for the commit before it.
+    /// </summary>
+    public TimeSpan CommitTimeout { get; set; } = TimeSpan.FromMinutes(1);
+
+    /// <summary>
     /// The application's settings: the defaults, then the settings file (settings.json in
     /// <see cref="Paths.ApplicationDir"/>), read again when it changes.
     /// </summary>
-    public static GlobalAppSettings Create() => Create(Path.Combine(Paths.ApplicationDir, SettingsFileName));
+    public static GlobalAppSettings Create()
+    {
+        var appSettings = Create(Path.Combine(Paths.ApplicationDir, SettingsFileName));
+        ServiceUrls.Settings = appSettings;
+        return appSettings;
+    }
 
     public static GlobalAppSettings Create(string settingsFilePath)
     {
@@ -94,7 +105,7 @@ public class GlobalAppSettings
     /// settings.
     /// </summary>
     public IGlobalAppSettingsSnapshot GetSnapshot(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = true) =>
-        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes), pending: null);
+        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes));
 
     /// <summary>
     /// A snapshot of the global settings alone, whatever the current request's scopes.
@@ -110,16 +121,18 @@ public class GlobalAppSettings
 
     /// <summary>
     /// An updater of the last of the scopes (the global scope when there are none); without
-    /// scopes the current request's scopes are used.
+    /// scopes the current request's scopes are used. <paramref name="allManualSettings"/>, when
+    /// given, stands in for the read-only sources (the settings set by hand) in what the updater
+    /// reads.
     /// </summary>
     public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(
         IEnumerable<SettingsScope>? scopes = null,
-        TimeSpan? commitTimeout = null,
+        DynamicSettings? allManualSettings = null,
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
         var resolved = ResolveScopes(scopes, useCurrentScopes: true);
-        IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, commitTimeout ?? TimeSpan.FromMinutes(1));
+        IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, allManualSettings, CommitTimeout);
         return Task.FromResult(updater);
     }
 
@@ -149,7 +162,7 @@ public class GlobalAppSettings
     /// <summary>
     /// The layered settings for the scopes, without pending changes.
     /// </summary>
-    internal DynamicSettings Compose(IReadOnlyList<SettingsScope> scopes, SettingsScope? replacedScope = null, DynamicSettings? replacement = null)
+    internal DynamicSettings Compose(IReadOnlyList<SettingsScope> scopes, SettingsScope? replacedScope = null, DynamicSettings? replacement = null, DynamicSettings? manualSettings = null)
     {
         ISettingsSource[] readOnlySources;
         ISettingsSourceUpdater? sourceUpdater;
@@ -159,9 +172,9 @@ public class GlobalAppSettings
             sourceUpdater = _sourceUpdater;
         }
 
-        var settings = Defaults;
-        foreach (var source in readOnlySources)
-            settings = settings.Merge(source.GetSettings(SettingsScope.Global));
+        var settings = manualSettings is not null
+            ? Defaults.Merge(manualSettings)
+            : ComposeReadOnlyLayers(readOnlySources);
 
         foreach (var scope in scopes.Prepend(SettingsScope.Global).Distinct())
         {
@@ -171,6 +184,25 @@ public class GlobalAppSettings
             settings = settings.Merge(layer);
         }
 
+        return settings;
+    }
+
+    /// <summary>
+    /// The defaults with the read-only sources over them; kept while every source gives the same
+    /// settings instance as before (the settings file gives a new one only when it changed).
+    /// </summary>
+    private DynamicSettings ComposeReadOnlyLayers(ISettingsSource[] readOnlySources)
+    {
+        var layers = readOnlySources.Select(source => source.GetSettings(SettingsScope.Global)).ToArray();
+        var cached = _readOnlyLayers;
+        if (cached is not null && cached.Layers.Length == layers.Length &&
+            cached.Layers.Zip(layers).All(pair => ReferenceEquals(pair.First, pair.Second)))
+        {
+            return cached.Settings;
+        }
+
+        var settings = layers.Aggregate(Defaults, (composed, layer) => composed.Merge(layer));
+        _readOnlyLayers = new ReadOnlyLayers(layers, settings);
         return settings;
     }
 
@@ -202,8 +234,20 @@ public class GlobalAppSettings
                     ?? throw new InvalidOperationException("The settings can't be stored: no writable settings source is set (the database is not initialized).");
             }
 
-            var updated = applyChanges(sourceUpdater.GetSettings(scope));
-            await sourceUpdater.SaveSettingsAsync(scope, updated, cancellationToken).ConfigureAwait(false);
+            // A source shared by several servers refuses a write over settings that changed since
+            // it read them (and reads them again); the changes are then replayed on the new ones.
+            for (var attempt = 1; ; attempt++)
+            {
+                var updated = applyChanges(sourceUpdater.GetSettings(scope));
+                try
+                {
+                    await sourceUpdater.SaveSettingsAsync(scope, updated, cancellationToken).ConfigureAwait(false);
+                    break;
+                }
+                catch (System.Data.DBConcurrencyException) when (attempt < 3)
+                {
+                }
+            }
         }
         finally
         {
@@ -249,6 +293,8 @@ public class GlobalAppSettings
             return current.Where(s => !s.IsGlobal).ToArray();
         return [];
     }
+
+    private sealed record ReadOnlyLayers(DynamicSettings[] Layers, DynamicSettings Settings);
 
     private sealed class Unsubscriber(Action dispose) : IDisposable
     {
