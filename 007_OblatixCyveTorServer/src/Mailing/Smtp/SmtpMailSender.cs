@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using MailKit.Net.Smtp;
 using MailKit.Security;
+using SmtpClient = MailKit.Net.Smtp.SmtpClient;
 
 namespace Oblatix.CyveTor.Server.Mailing.Smtp
 {
