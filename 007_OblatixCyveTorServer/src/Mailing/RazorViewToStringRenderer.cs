@@ -1,3 +1,5 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
@@ -20,11 +22,15 @@ public class RazorViewToStringRenderer
     private readonly ITempDataProvider _tempDataProvider;
     private readonly IServiceProvider _serviceProvider;
 
-    public RazorViewToStringRenderer(IRazorViewEngine viewEngine, ITempDataProvider tempDataProvider, IServiceProvider serviceProvider)
+    /// <summary>
+    /// The views get their services from the container (an IServiceProvider is not registered in
+    /// every container, the setup wizard's one lacks it).
+    /// </summary>
+    public RazorViewToStringRenderer(IRazorViewEngine viewEngine, ITempDataProvider tempDataProvider, ILifetimeScope lifetimeScope)
     {
         _viewEngine = viewEngine;
         _tempDataProvider = tempDataProvider;
-        _serviceProvider = serviceProvider;
+        _serviceProvider = new AutofacServiceProvider(lifetimeScope);
     }
 
     public static string GetViewPath(string viewName) => $"/Views/{viewName}.cshtml";
