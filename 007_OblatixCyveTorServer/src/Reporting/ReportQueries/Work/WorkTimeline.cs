@@ -60,7 +60,7 @@ public record WorkTimeline(int OwnerId, string EnvironmentId, WorkTimelineTimes 
 	/// start.
 	/// </summary>
 	private static IEnumerable<Interval<DateTimeSeconds>> GetJoinedOrderedIntervals(IEnumerable<ActivityTime> activityTimes) => activityTimes
-		.Select(a => Interval.Create(a.StartTime, a.EndTime)).JoinIntervals()
+		.Select(a => Interval.Create((DateTimeSeconds)a.StartTime.DateTime, (DateTimeSeconds)a.EndTime.DateTime)).JoinIntervals()
 		.OrderBy(a => a.Start);
 
 	/// <summary>

@@ -136,7 +136,7 @@ public partial class GetSingleGroupDetailsRequestHandler
                                                              x.Activity.Name,
                                                              x.Activity.StartTime.DateTime,
                                                              x.Activity.EndTime.DateTime,
-                                                             x.Activity.EndTime.DateTime - x.Activity.StartTime.DateTime))
+                                                             (TimeSpanSeconds)(x.Activity.EndTime.DateTime - x.Activity.StartTime.DateTime)))
                          .OrderBy(a => a.Start.Date)
                          .ToArray();
     }
