@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.LeaveRequests;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Tenants;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.AsyncHelpers;

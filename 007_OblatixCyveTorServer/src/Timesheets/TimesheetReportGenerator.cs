@@ -71,11 +71,11 @@ public class TimesheetReportGenerator
         }
 
         var totalsColumnGenerator = new TotalsColumnGenerator(
-            weekStart: timesheetParameters.GeneralFirstDayOfWeek,
-            totalBy: timesheetParameters.TotalBy,
-            includeZeroValues: false,
-            fromDate: timesheetParameters.From,
-            toDate: timesheetParameters.To);
+            firstDayOfWeek: timesheetParameters.GeneralFirstDayOfWeek,
+            totalType: timesheetParameters.TotalBy,
+            includeNotRounded: timesheetParameters.Rounding?.IncludeNotRounded ?? false,
+            from: timesheetParameters.From,
+            to: timesheetParameters.To);
         var timeStampTreeBuilder = await GetTimesheetTreeBuilderAsync(timesheetParameters, totalsColumnGenerator, cancellationToken).ConfigureAwait(false);
         var translation = await _translationCache.GetTranslationAsync(false, cancellationToken);
         var treeTags = timeStampTreeBuilder.GetTreeList(true, false, translation);

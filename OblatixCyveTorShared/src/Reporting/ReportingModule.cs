@@ -1,5 +1,6 @@
 using System.Reactive.Subjects;
 using Autofac;
+using Oblatix.CyveTor.Shared.Categories;
 using Oblatix.CyveTor.Shared.DataExport.Exporter;
 using Oblatix.CyveTor.Shared.DataExport.File;
 using Oblatix.CyveTor.Shared.DocumentDb;
@@ -64,5 +65,6 @@ public class ReportingModule : Module
         builder.RegisterType<TimesheetDatabase>().As<ITimesheetDatabase>().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<InvoiceDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<InvoicingClientDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterType<CategoryDatabase>().AsSelf().As<ICategoryDatabase>().As<IDocumentDatabase>().SingleInstance();
     }
 }

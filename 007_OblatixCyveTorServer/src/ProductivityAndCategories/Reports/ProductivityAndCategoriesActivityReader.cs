@@ -1,10 +1,7 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.CyveTor.Server.ProductivityAndCategories.Database;
 using Oblatix.CyveTor.Server.Timelines.Filtering;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
-using Oblatix.CyveTor.Shared.Collections;
-using Oblatix.CyveTor.Shared.Extensions;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;

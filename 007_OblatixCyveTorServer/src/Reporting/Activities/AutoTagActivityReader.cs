@@ -1,6 +1,3 @@
-using Oblatix.CyveTor.Shared.AutoTags;
-using Oblatix.CyveTor.Shared.AutoTags.AutoTagFactory;
-using Oblatix.CyveTor.Shared.AutoTags.AutoTagFactory.Helpers;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.CyveTorGrammar.QueryEvaluation;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;

@@ -1,7 +1,5 @@
-using Oblatix.CyveTor.Shared.AutoTags.AutoTagFactory;
 using Oblatix.CyveTor.Shared.Timelines.ExternalSources;
 using Oblatix.CyveTor.Shared.CyveTorGrammar;
-using Oblatix.CyveTor.Shared.Activities.Display.TrackedProperties;
 
 namespace Oblatix.CyveTor.Server.Reporting.Activities;
 

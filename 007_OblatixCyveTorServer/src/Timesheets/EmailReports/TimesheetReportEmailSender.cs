@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Mailing;
-using Oblatix.CyveTor.Server.Mailing.ConfigTemplates.Timesheets;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Users;

@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.ProductivityAndCategories.Mapping;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;

@@ -14,7 +14,6 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
-using Oblatix.CyveTor.Shared.Reporting.CommonQueries.Queries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.ActiveTime;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.LastActiveTime;

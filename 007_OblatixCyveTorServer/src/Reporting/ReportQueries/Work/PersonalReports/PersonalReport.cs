@@ -1,11 +1,5 @@
-using Oblatix.CyveTor.Server.Exceptions.DataIntegrity;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.GroupReports;
-using Oblatix.CyveTor.Server.Work;
-using Oblatix.CyveTor.Server.Work.History;
 using Oblatix.CyveTor.Server.Workplaces;
-using Oblatix.CyveTor.Server.WorkRestrictions;
 using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.ObjectValidation;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;

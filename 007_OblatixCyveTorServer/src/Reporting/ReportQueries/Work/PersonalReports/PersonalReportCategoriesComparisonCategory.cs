@@ -1,10 +1,7 @@
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Categories;
 using Oblatix.CyveTor.Server.Views;
-using Oblatix.CyveTor.Shared.DurationCalculations;
 using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.TranslationServices.ContentTranslations;
-using Oblatix.CyveTor.Shared.Utilities;
 
 namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.PersonalReports;
 

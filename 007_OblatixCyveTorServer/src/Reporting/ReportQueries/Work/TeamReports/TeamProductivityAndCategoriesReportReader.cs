@@ -5,7 +5,6 @@ using Oblatix.CyveTor.Server.Timelines.Filtering;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.AppSettings.UiModels;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Profiling;

@@ -1,16 +1,4 @@
-using Oblatix.CyveTor.Server.Authorization;
 using Oblatix.CyveTor.Server.Database;
-using Oblatix.CyveTor.Server.Model;
-using Oblatix.CyveTor.Server.Organization;
-using Oblatix.CyveTor.Server.Organization.Violations.Evaluators;
-using Oblatix.CyveTor.Server.Organization.Violations.Model;
-using Oblatix.CyveTor.Server.Reporting.QueryUtilities;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Common.User;
-using Oblatix.CyveTor.Server.Work.CurrentTimeOverview;
-using Oblatix.CyveTor.Shared.Extensions;
-using Oblatix.CyveTor.Shared.Queries;
-using Oblatix.CyveTor.Shared.Work;
-using Oblatix.CyveTor.Shared.Work.TimeEntities;
 
 namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.Work.TeamReports;
 

@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Timelines.Filtering;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.SharedUtil.Collections;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Authorization;

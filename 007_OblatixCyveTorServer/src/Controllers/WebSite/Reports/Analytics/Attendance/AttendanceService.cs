@@ -11,7 +11,6 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TranslationServices;
-using Oblatix.CyveTor.Shared.Extensions;
 using System.Runtime.CompilerServices;
 using Oblatix.CyveTor.Server.Settings;
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Attendance;

@@ -1,13 +1,10 @@
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Categories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Alerts;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.ChartLayerOptions;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
-using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Timeline;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productivity
 {

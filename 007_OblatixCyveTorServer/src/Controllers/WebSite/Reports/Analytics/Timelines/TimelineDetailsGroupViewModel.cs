@@ -1,11 +1,7 @@
 using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.HashCodes;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Tags;
-using Oblatix.CyveTor.Shared.Tags.Derivations;
-using Oblatix.CyveTor.Shared.Tags.Derivations.Parsers;
-using Oblatix.CyveTor.Shared.Tags.Derivations.Scores;
 using Oblatix.CyveTor.Shared.Timelines.ExternalSources;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
-using Oblatix.CyveTor.Shared.Reporting.Common;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 

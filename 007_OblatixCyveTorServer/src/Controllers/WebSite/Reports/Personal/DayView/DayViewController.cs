@@ -11,7 +11,6 @@ using Oblatix.CyveTor.Server.ServerTagging.Validation;
 using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.DateTimes;
 using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;

@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.ClientStates;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
-using Oblatix.CyveTor.Server.Helpers;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.TranslationServices;

@@ -1,7 +1,5 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
-using Oblatix.CyveTor.Server.Net.Results;
-using Oblatix.CyveTor.Server.Net.Results.Analytics.StartEnd;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.Settings;

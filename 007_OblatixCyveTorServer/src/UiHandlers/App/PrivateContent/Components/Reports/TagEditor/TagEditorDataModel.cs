@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
-using Oblatix.CyveTor.Server.UiHandlers.App.Utils;
 using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.TagEditor;

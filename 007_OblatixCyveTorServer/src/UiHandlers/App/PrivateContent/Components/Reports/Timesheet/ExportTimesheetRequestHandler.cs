@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.TimeSheet;
 using Oblatix.CyveTor.Server.DataExport;
-using Oblatix.CyveTor.Server.DependencyInjection;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Timesheets;
 using Oblatix.CyveTor.Server.Timesheets.EmailReports;

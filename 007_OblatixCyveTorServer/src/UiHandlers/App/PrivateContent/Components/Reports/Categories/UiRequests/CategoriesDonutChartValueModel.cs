@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.Services.ReportService.Models;
 
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;

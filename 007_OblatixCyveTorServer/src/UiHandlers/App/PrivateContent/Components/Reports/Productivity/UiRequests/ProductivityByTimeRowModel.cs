@@ -1,6 +1,4 @@
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
-using Oblatix.CyveTor.Shared.Assertions;
-using Oblatix.CyveTor.Shared.Files;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 using Microsoft.AspNetCore.Mvc;

@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
-using Oblatix.CyveTor.Shared.Assertions;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.AppSettings;

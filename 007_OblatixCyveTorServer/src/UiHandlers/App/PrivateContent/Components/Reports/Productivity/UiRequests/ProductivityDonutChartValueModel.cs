@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
-using Oblatix.CyveTor.Shared.Assertions;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests;
 

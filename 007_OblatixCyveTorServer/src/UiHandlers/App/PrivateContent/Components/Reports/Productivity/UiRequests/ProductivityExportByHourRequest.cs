@@ -1,4 +1,3 @@
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Category.UiRequests;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Ui;
 using Microsoft.AspNetCore.Mvc;

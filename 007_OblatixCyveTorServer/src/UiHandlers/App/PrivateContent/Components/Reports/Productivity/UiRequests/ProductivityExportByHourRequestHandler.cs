@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Server.PrimaryTeams;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
 using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Summary;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DataExport;
 using Oblatix.CyveTor.Shared.DataExport.File;
