@@ -8,6 +8,7 @@ using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
+using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using CyveTor.Tests.Storage;
 using Xunit;
 
@@ -30,7 +31,10 @@ public class ActivityReportDatabaseTests : IAsyncLifetime
     [Fact]
     public async Task A_report_made_from_a_timeline_gives_its_activities_and_time_per_group()
     {
-        var container = await _database.StartAsync();
+        // The timeline database also stores the timelines' environments; the storage plugin does
+        // not register it as that store yet, so the test does.
+        var container = await _database.StartAsync(registerStorage: b =>
+            b.Register(c => (ITimelineEnvironmentStore)c.Resolve<ITimelineDatabase>()).As<ITimelineEnvironmentStore>());
         var reports = container.Resolve<IActivityReportDatabase>();
         var timeline = new Timeline
         {

@@ -138,7 +138,7 @@ public class ReportBuilder
     ];
 
     public DbRow GroupRow(int reportId, ReportGroup g) => DbRow.Create(
-        reportId, g.GroupId, (short)g.ReportGroupType, g.KeyHash, g.Key, g.Name, g.Color, g.SkipColor, g.Icon16, g.Icon32, g.FolderId, g.GroupType,
+        reportId, g.GroupId, (int)g.ReportGroupType, g.KeyHash, g.Key, g.Name, g.Color, g.SkipColor, g.Icon16, g.Icon32, g.FolderId, g.GroupType,
         g.IsBillable, g.CommonId, g.SourceId, g.CurrentChangeSequence, g.CurrentChangeRandomValue, SqlEntityReportDatabase.WriteOther(g.Other));
 
     public DbQueryParameter[] GroupListParameters(int reportId, ReportGroupList g) =>

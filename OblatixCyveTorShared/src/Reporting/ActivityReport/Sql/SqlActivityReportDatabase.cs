@@ -297,7 +297,7 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
                 null, cancellationToken).ConfigureAwait(false));
             await queryable.InsertRowsAsync(_provider.CommonGroupTable,
             [
-                DbRow.Create(commonId, (short)reportGroupType, group.KeyHash, group.Key, ReportHelper.CreateUpperKey(group.Key), group.Name, group.Color,
+                DbRow.Create(commonId, (int)reportGroupType, group.KeyHash, group.Key, ReportHelper.CreateUpperKey(group.Key), group.Name, group.Color,
                     group.GroupType, group.Icon16, group.Icon32, group.IsBillable)
             ], cancellationToken).ConfigureAwait(false);
         }
@@ -351,7 +351,7 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
                 null, cancellationToken).ConfigureAwait(false));
             await queryable.InsertRowsAsync(_provider.CommonGroupListTable,
             [
-                DbRow.Create(commonId, (short)groupList.ReportGroupType, groupList.KeyHash, groupList.Key, ReportHelper.CreateUpperKey(groupList.Key),
+                DbRow.Create(commonId, (int)groupList.ReportGroupType, groupList.KeyHash, groupList.Key, ReportHelper.CreateUpperKey(groupList.Key),
                     groupList.Name, groupList.Color, groupList.IsBillable)
             ], cancellationToken).ConfigureAwait(false);
         }
