@@ -8,7 +8,8 @@ public static class SharedConfigurationExtensions
 {
     /// <summary>
     /// Registers what the shared library needs beside its modules: when asked, an
-    /// IHttpClientFactory for the classes that call outside services.
+    /// IHttpClientFactory for the classes that call outside services. (The settings snapshot is
+    /// registered by the server's module.)
     /// </summary>
     public static ContainerBuilder RegisterShared(this ContainerBuilder builder, IGlobalAppSettingsSnapshot appSettingsSnapshot, bool registerHttpClient = true)
     {
