@@ -7,7 +7,7 @@ using Oblatix.CyveTor.Shared.Timelines.Locking;
 namespace Oblatix.CyveTor.Shared.Timelines;
 
 /// <summary>
-/// Registers the timeline services; the store (ITimelineDatabase, ITimelineEnvironmentStore and
+/// Registers the timeline services; the store (ITimelineDatabase and
 /// ChangeLogCache, and the change log index databases) comes from the storage plugin.
 /// </summary>
 public class TimelinesModule : Module
@@ -20,9 +20,6 @@ public class TimelinesModule : Module
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();
         builder.RegisterType<SnapshotIndexes>().SingleInstance();
         builder.RegisterType<ExternalSources.TimelineSourceRegistry>().SingleInstance();
-        builder.RegisterType<TimelineEntities.ActivityService>().SingleInstance();
-        builder.RegisterType<Tagging.TagService>().SingleInstance();
-        builder.RegisterType<Tags.Labels.GroupService>().SingleInstance();
-        builder.RegisterType<UiHandlers.Shared.AddTagDialog.RecentTagsReader>().SingleInstance();
+        builder.RegisterType<DataRetention.DataRetentionStartupService>().AsSelf().SingleInstance();
     }
 }
