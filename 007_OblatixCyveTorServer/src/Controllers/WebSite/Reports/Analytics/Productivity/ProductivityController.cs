@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Alerts;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
-using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Timeline;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productivity
 {

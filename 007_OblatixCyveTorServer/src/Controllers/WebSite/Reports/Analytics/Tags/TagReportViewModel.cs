@@ -6,6 +6,7 @@ using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
