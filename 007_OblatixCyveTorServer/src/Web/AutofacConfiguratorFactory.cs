@@ -15,7 +15,7 @@ public static class AutofacConfiguratorFactory
             .WithRegistration(
                 builder => builder.RegisterServer(
                     appSettings.GetSnapshot(),
-                    isWebServer: true
+                    registerHttpClient: true
                 )
             )
             .WithInstance(new WebHostConfiguration(

@@ -135,11 +135,13 @@ namespace Server.Shell
         }
 
         /// <summary>
-        /// Starts the web server and blocks until the token is cancelled.
+        /// Starts the web server and blocks until the token is cancelled; returns at once when the
+        /// server could not start listening.
         /// </summary>
         public void Start(CancellationToken cancellationToken)
         {
-            Initialize<Oblatix.CyveTor.Server.Hosting.Startup>(StartupArguments, [], start: true);
+            if (Initialize<Oblatix.CyveTor.Server.Hosting.Startup>(StartupArguments, [], start: true) is null)
+                return;
             cancellationToken.WaitHandle.WaitOne();
         }
 
