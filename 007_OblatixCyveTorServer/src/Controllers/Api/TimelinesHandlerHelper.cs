@@ -14,6 +14,7 @@ using Oblatix.CyveTor.Shared.Users;
 
 namespace Oblatix.CyveTor.Server.Controllers.Api
 {
+    using Shared = Oblatix.CyveTor.Shared;
     public class TimelinesHandlerHelper
     {
         private readonly ITimelineService _timelineService;

@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 
 namespace Oblatix.CyveTor.Server.Controllers.Api.V3;
 
+using Shared = Oblatix.CyveTor.Shared;
 [Route("api/timelines")]
 [Authorize]
 public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper, TimelineLockService timelineLockService,

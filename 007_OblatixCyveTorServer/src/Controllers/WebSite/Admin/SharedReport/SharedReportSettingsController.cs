@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.SharedReport;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.SharedReport;
 
+using Shared = Oblatix.CyveTor.Shared;
 using System.Linq;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.SharedReports;

@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.TimeSheet;
 
+using Shared = Oblatix.CyveTor.Shared;
 [Route("ui-api/analytics/timesheet")]
 public class TimesheetController(
     ITimesheetDatabase timesheetDatabase,

@@ -5,6 +5,7 @@ using Assignee = Oblatix.CyveTor.Shared.ProductivityAndCategories.Assignee;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity
 {
+    using Shared = Oblatix.CyveTor.Shared;
 	[UsedImplicitly]
 	public record AssigneeModel(AssigneeTypeModel Type, int Id)
 	{

@@ -4,6 +4,7 @@ using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
 
+using Shared = Oblatix.CyveTor.Shared;
 /// <summary>
 /// One row of the productivity administration report; GroupType holds the report group type as an
 /// int, and ProductivityType and CategoryId are null when no rating or category applies.

@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Shared.TimeProviders;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Overview;
 
+using Shared = Oblatix.CyveTor.Shared;
 public record OverviewUserModel(
     string UserId,
     string UserDisplayName,

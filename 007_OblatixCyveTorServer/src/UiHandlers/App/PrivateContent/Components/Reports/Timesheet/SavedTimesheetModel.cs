@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Shared.Timesheets;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Timesheet;
 
+using Shared = Oblatix.CyveTor.Shared;
 /// <summary>
 /// Positional record, so equality compares values; DataFromIds is an array, so two models with
 /// equal ids in different array instances are not equal.

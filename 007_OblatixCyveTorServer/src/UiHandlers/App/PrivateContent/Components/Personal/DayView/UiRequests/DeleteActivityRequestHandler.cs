@@ -6,6 +6,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
 
+using Shared = Oblatix.CyveTor.Shared;
 /// <summary>
 /// The request only needs timeline read access, but the handler fetches the timeline for content
 /// editing before deleting.

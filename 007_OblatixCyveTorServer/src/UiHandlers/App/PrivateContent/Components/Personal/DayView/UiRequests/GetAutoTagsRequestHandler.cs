@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Shared.Ui;
 
 // ReSharper disable CheckNamespace
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
+using Shared = Oblatix.CyveTor.Shared;
 // ReSharper restore CheckNamespace
 
 public record AutoTagModel(

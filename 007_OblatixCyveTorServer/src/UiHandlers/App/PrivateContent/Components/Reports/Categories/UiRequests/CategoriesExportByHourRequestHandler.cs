@@ -19,6 +19,7 @@ using Oblatix.CyveTor.Server.DataExport;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests
 {
+    using Shared = Oblatix.CyveTor.Shared;
     public class CategoriesExportByHourRequestHandler
         : IRequestHandler<CategoriesExportByHourRequest, FileStreamResult>
     {

@@ -5,6 +5,7 @@ using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests;
 
+using Shared = Oblatix.CyveTor.Shared;
 public record ProductivityByTeamsOrUsersModel(
 	int Id,
 	string Name,
