@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.ClientSettings.Dto;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
 
 namespace Oblatix.CyveTor.Server.ClientSettings;
 
@@ -8,13 +7,9 @@ namespace Oblatix.CyveTor.Server.ClientSettings;
 /// is the plain one: values are stored as given and read back unchanged, so each Transform* and
 /// its TransformBack* are a round trip that changes nothing. No secret is hidden or revealed here.
 /// </summary>
-public static class ClientSettingsTransformer
+public static partial class ClientSettingsTransformer
 {
     public static void TransformJson(ClientSettingsDto? settings)
-    {
-    }
-
-    public static void TransformJson(DeploymentFileDto? deploymentFile)
     {
     }
 
@@ -23,10 +18,6 @@ public static class ClientSettingsTransformer
     /// their value; secrets are not taken out of what is stored, so there is nothing to hide.
     /// </summary>
     public static void TransformBackJson(ClientSettingsDto? settings, bool hideSecrets)
-    {
-    }
-
-    public static void TransformBackJson(DeploymentFileDto? deploymentFile, bool hideSecrets)
     {
     }
 

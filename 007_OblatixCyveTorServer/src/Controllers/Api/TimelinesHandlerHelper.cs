@@ -21,7 +21,7 @@ namespace Oblatix.CyveTor.Server.Controllers.Api
         private readonly IUserDatabase _userDatabase;
         private readonly TimelineServiceHelper _timelineServiceHelper;
         private readonly IUserAccessor _userAccessor;
-        private readonly Shared.AppSettings.GlobalAppSettings _globalAppSettings;
+        private readonly Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings _globalAppSettings;
 
         public TimelinesHandlerHelper(
             ITimelineService timelineService,
@@ -29,7 +29,7 @@ namespace Oblatix.CyveTor.Server.Controllers.Api
             IUserDatabase userDatabase,
             TimelineServiceHelper timelineServiceHelper,
             IUserAccessor userAccessor,
-            Shared.AppSettings.GlobalAppSettings globalAppSettings)
+            Oblatix.CyveTor.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             _timelineService = timelineService;
             _timelineEnvironmentDatabase = timelineEnvironmentDatabase;

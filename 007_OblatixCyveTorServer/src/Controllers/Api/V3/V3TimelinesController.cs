@@ -28,7 +28,7 @@ namespace Oblatix.CyveTor.Server.Controllers.Api.V3;
 public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper, TimelineLockService timelineLockService,
     ITimelineService timelineService, ServerTagTimelineService serverTagTimelineService, ServerAutoTagTimelineService serverAutoTagTimelineService,
     TimelineEnvironmentDatabase timelineEnvironmentDatabase, IUris uris, IUserAccessor userAccessor,
-    Shared.Users.IUserDatabase userDatabase, TimelineServiceHelper timelineServiceHelper,
+    Oblatix.CyveTor.Shared.Users.IUserDatabase userDatabase, TimelineServiceHelper timelineServiceHelper,
     GlobalAppSettings appSettings) : Controller
 {
     [HttpGet]

@@ -1,0 +1,17 @@
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+namespace Oblatix.CyveTor.Server.ClientSettings;
+
+/// <summary>
+/// The deployment file is stored in the same plain form as the client settings.
+/// </summary>
+public static partial class ClientSettingsTransformer
+{
+    public static void TransformJson(DeploymentFileDto? deploymentFile)
+    {
+    }
+
+    public static void TransformBackJson(DeploymentFileDto? deploymentFile, bool hideSecrets)
+    {
+    }
+}
