@@ -17,7 +17,6 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Json;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Multitenancy;
-using Oblatix.CyveTor.Shared.Sites;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;
