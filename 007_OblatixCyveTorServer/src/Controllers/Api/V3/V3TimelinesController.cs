@@ -29,7 +29,7 @@ using Shared = Oblatix.CyveTor.Shared;
 public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper, TimelineLockService timelineLockService,
     ITimelineService timelineService, ServerTagTimelineService serverTagTimelineService, ServerAutoTagTimelineService serverAutoTagTimelineService,
     TimelineEnvironmentDatabase timelineEnvironmentDatabase, IUris uris, IUserAccessor userAccessor,
-    Shared.Users.IUserDatabase userDatabase, TimelineServiceHelper timelineServiceHelper,
+    Oblatix.CyveTor.Shared.Users.IUserDatabase userDatabase, TimelineServiceHelper timelineServiceHelper,
     GlobalAppSettings appSettings) : Controller
 {
     [HttpGet]
