@@ -47,7 +47,6 @@ namespace Shared.Storage.PostgreSql.Timelines
                     c.Resolve<ChangeLogCache>(),
                     c.Resolve<PostgreSqlSequence>()))
                 .As<ITimelineDatabase>()
-                .As<Oblatix.CyveTor.Shared.Timelines.Diagnostics.ITimelineEnvironmentStore>()
                 .As<IDocumentDatabase>()
                 .As<ICacheThingsAsync>()
                 .SingleInstance();
