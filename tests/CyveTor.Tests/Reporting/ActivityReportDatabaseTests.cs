@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
@@ -8,7 +9,6 @@ using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
-using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using CyveTor.Tests.Storage;
 using Xunit;
 
@@ -31,10 +31,7 @@ public class ActivityReportDatabaseTests : IAsyncLifetime
     [Fact]
     public async Task A_report_made_from_a_timeline_gives_its_activities_and_time_per_group()
     {
-        // The timeline database also stores the timelines' environments; the storage plugin does
-        // not register it as that store yet, so the test does.
-        var container = await _database.StartAsync(registerStorage: b =>
-            b.Register(c => (ITimelineEnvironmentStore)c.Resolve<ITimelineDatabase>()).As<ITimelineEnvironmentStore>());
+        var container = await _database.StartAsync();
         var reports = container.Resolve<IActivityReportDatabase>();
         var timeline = new Timeline
         {
@@ -62,8 +59,12 @@ public class ActivityReportDatabaseTests : IAsyncLifetime
         Assert.Equal(["Word", "Chrome", "Word"], activities.Select(a => a.Group!.Name));
         Assert.Equal(At(9, 30), activities[0].StartTime);
 
-        var day = new Date(2026, 3, 2);
-        var hours = container.Resolve<CommonReportingQueries>().GetHourQueryByTable(day, day, false, DayStartShift.Zero);
+        // The hours of 2026-03-02 in the day tables, as CommonReportingQueries.GetHourQueryByTable gives them.
+        var hours = new Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]>
+        {
+            [new TableHourQueryKey(ActivityReportTimeGrouping.Day)] =
+                [Tuple.Create(DbQueryParameter.Create("FromHour0", new DateTime(2026, 3, 2)), DbQueryParameter.Create("ToHour0", new DateTime(2026, 3, 3)))],
+        };
         var top = await reports.GetTopGroupsAsync(["p-apps"], ReportGroupType.Application, null, hours, null, null, DayStartShift.Zero, null,
             CancellationToken.None);
         var names = (await reports.GetCommonGroupsAsync(top.Select(t => t.CommonId), CancellationToken.None)).ToDictionary(g => g.CommonId, g => g.Key);

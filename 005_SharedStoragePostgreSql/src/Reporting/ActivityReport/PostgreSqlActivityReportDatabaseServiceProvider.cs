@@ -67,7 +67,7 @@ public class PostgreSqlActivityReportDatabaseServiceProvider : IDatabaseServiceP
                     new SqlDocumentDatabase(c.Resolve<PostgreSqlDocumentDatabaseProvider>(), c.Resolve<PostgreSqlSequence>()),
                     _entityReportCache.Value,
                     c.Resolve<SqlActivityReportCache>(),
-                    c.Resolve<CommonReportingQueries>(),
+                    c.Resolve<Lazy<CommonReportingQueries>>(),
                     c.Resolve<ITenantAccessor>(),
                     c.Resolve<IObserver<ReportDeleted>>(),
                     c.Resolve<ILogger<SqlActivityReportDatabase>>(),

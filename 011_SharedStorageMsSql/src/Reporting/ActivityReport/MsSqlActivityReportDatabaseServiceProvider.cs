@@ -64,7 +64,7 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
                     new SqlDocumentDatabase(c.Resolve<MsSqlDocumentDatabaseProvider>(), c.Resolve<MsSqlSequence>()),
                     _entityReportCache.Value,
                     c.Resolve<SqlActivityReportCache>(),
-                    c.Resolve<CommonReportingQueries>(),
+                    c.Resolve<Lazy<CommonReportingQueries>>(),
                     c.Resolve<ITenantAccessor>(),
                     c.Resolve<IObserver<ReportDeleted>>(),
                     c.Resolve<ILogger<SqlActivityReportDatabase>>(),

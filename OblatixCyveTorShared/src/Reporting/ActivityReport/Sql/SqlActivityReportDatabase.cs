@@ -54,7 +54,7 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
         SqlDocumentDatabase documentDatabase,
         SqlEntityReportCache entityReportCache,
         SqlActivityReportCache activityReportCache,
-        CommonReportingQueries commonReportingQueries,
+        Lazy<CommonReportingQueries> commonReportingQueries,
         ITenantAccessor tenantAccessor,
         IObserver<ReportDeleted> reportDeletedObserver,
         ILogger<SqlActivityReportDatabase> logger,
