@@ -14,7 +14,18 @@ public class DocumentDatabaseTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        var container = await _database.StartAsync();
+        // xunit does not dispose a test class whose initialisation failed: the database is
+        // dropped here then.
+        IContainer container;
+        try
+        {
+            container = await _database.StartAsync();
+        }
+        catch
+        {
+            await _database.DisposeAsync();
+            throw;
+        }
         _documents = container.Resolve<DocumentDatabase>();
         _documents.Configure(DocumentConfiguration.Create<Note>()
             .SetDocumentType("Note")

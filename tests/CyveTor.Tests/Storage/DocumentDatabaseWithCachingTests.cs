@@ -14,7 +14,17 @@ public class DocumentDatabaseWithCachingTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        _items = Create(await _database.StartAsync());
+        // xunit does not dispose a test class whose initialisation failed: the database is
+        // dropped here then.
+        try
+        {
+            _items = Create(await _database.StartAsync());
+        }
+        catch
+        {
+            await _database.DisposeAsync();
+            throw;
+        }
     }
 
     public Task DisposeAsync() => _database.DisposeAsync();
