@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
 using Oblatix.CyveTor.Shared.StoredRequests;
 using Oblatix.CyveTor.Shared.Time;
 using Microsoft.Extensions.Logging;
+using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 
 namespace Oblatix.CyveTor.Server.Screenshots
 {

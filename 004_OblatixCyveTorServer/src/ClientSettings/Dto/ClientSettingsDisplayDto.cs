@@ -1,5 +1,6 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettings;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.UserSettings.Dto.Common;
 
 namespace Oblatix.CyveTor.Server.ClientSettings.Dto;
 

@@ -1,5 +1,6 @@
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Mediator;
+using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 
 namespace Oblatix.CyveTor.Server.Screenshots.ScreenshotsDeleteRequestHandling;
 

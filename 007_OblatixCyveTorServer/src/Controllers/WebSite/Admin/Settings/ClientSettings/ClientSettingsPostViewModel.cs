@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DataExport;
 using Oblatix.CyveTor.Shared.UserSettings.Dto.Common;
 using System;
+using Oblatix.CyveTor.Shared.UserSettings.Extensions.Theme;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettings;
 

@@ -34,6 +34,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System.Reactive;
 using System.Security;
+using Oblatix.CyveTor.Server.Controllers.Shared;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 
