@@ -214,14 +214,15 @@ public static class GlobalAppSettingsExtensions
         string fromDisplayName = snapshot.GetEmailFromDisplayName();
         MailAddress fromMailAddress = new(fromAddress, string.IsNullOrEmpty(fromDisplayName) ? fromAddress : fromDisplayName);
         return new EmailSettings(
-            emailSmtpProviderId: snapshot.GetEmailSmtpProviderId(),
-            emailHostName: snapshot.GetEmailHostName(),
-            emailPort: snapshot.GetEmailPort() ?? 587,
-            emailMailAddress: fromMailAddress,
-            emailSslEnabled: snapshot.GetEmailSslEnabled(),
-            emailAuthEnabled: snapshot.GetEmailAuthEnabled(),
-            emailUserName: snapshot.GetEmailUsername(),
-            emailPassword: snapshot.GetEmailPassword());
+            SmtpProviderId: snapshot.GetEmailSmtpProviderId(),
+            EmailHostName: snapshot.GetEmailHostName(),
+            EmailPort: snapshot.GetEmailPort() ?? 587,
+            MailAddress: fromMailAddress,
+            EmailSslEnabled: snapshot.GetEmailSslEnabled(),
+            EmailAuthEnabled: snapshot.GetEmailAuthEnabled(),
+            EmailUsername: snapshot.GetEmailUsername(),
+            EmailPassword: snapshot.GetEmailPassword(),
+            Recipients: []);
     }
 
     /// <summary>

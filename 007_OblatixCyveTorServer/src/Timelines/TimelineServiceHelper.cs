@@ -168,9 +168,9 @@ public class TimelineServiceHelper
 	{
 		using (Profiler.Task($"{nameof(TimelineServiceHelper)}.HasAccessToTimeline"))
 		{
-			// View and EditContent go through operation and team checks; Write and WriteNoLock
+			// Read and EditContent go through operation and team checks; Write and WriteNoLock
 			// need ownership or EditTimelines; any other type is refused.
-			if(accessType == TimelineAccessType.View)
+			if(accessType == TimelineAccessType.Read)
 			{
 				var isAuthorized = await IsAuthorizedForTimelineAsync(Operation.ViewTimelines, ownerId, environmentId, cancellationToken).ConfigureAwait(false);
 				return isAuthorized;

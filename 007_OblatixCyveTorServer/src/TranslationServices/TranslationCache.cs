@@ -32,6 +32,8 @@ public class TranslationCache
     _translationCache.Clear();
   }
 
+  public Task<Translation> GetTranslationAsync(CancellationToken cancellationToken) => GetTranslationAsync(false, cancellationToken);
+
   public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, CancellationToken cancellationToken)
   {
     using var _ = Profiler.Task(nameof(TranslationCache) + "." + nameof(GetTranslationAsync));

@@ -49,7 +49,7 @@ public class GeneralSettingsControllerService
         // time end up in the array. An empty array means no feature is enabled.
         var enabledFeatures = await _featureManager
             .GetFeatureNamesAsync()
-            .WhereAwait(async n => await _featureManager.IsEnabledAsync(n))
+            .Where(async (n, _) => await _featureManager.IsEnabledAsync(n))
             .ToArrayAsync(cancellationToken).ConfigureAwait(false);
         
         return new GeneralSettings(_appSettings, hasOtherEnvironmentDataOrOtherUsersData, hasOwnDataOnCurrentEnvironment, hasOtherEnvironmentData, user,
