@@ -1,6 +1,5 @@
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 
-using Server.Reports.Timelines.Activities;
 
 /// <summary>
 /// Lets callers that only know the timeline type as a string read either activity stream.
