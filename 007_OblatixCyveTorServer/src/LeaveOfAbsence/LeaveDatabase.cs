@@ -139,7 +139,7 @@ public class LeaveDatabase(DocumentDatabaseWithCachingFactory documentDatabaseFa
                 e => e.Id,
                 d => RandomSequence.Parse(d.Timestamp),
                 t =>t.UpdatedUtcTime, 
-                timeToExpiry: TimeSpan.FromMinutes(5)));
+                expirationTimeFromLastRead: TimeSpan.FromMinutes(5)));
     }
 
     /// <summary>

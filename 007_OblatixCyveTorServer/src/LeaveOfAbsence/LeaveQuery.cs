@@ -5,4 +5,4 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence;
 /// Filter for leave lookups; From and To bound the date range, and OnlyApproved drops unapproved
 /// leave.
 /// </summary>
-public record LeaveQuery(int[] UserIds, DateOnly From, DateOnly To, bool OnlyApproved);
+public record LeaveQuery(int[] UserIds, DateOnly From, DateOnly To, bool OnlyApproved = false);

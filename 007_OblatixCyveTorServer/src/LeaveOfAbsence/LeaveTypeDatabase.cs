@@ -138,11 +138,11 @@ public class LeaveTypeDatabase : IDocumentDatabase
     {
         DocumentConfiguration<LeaveTypeDocument> documentConfiguration = DocumentConfiguration.Create<LeaveTypeDocument>()
             .SetDocumentType("LeaveType")
-            .SetId(lt => lt.Id, generateId: false)
+            .SetId(lt => lt.Id, false)
             .SetComputedOwner(lt => lt.OwnerId?.ToString())
             .DoNotSerialize(lt => lt.OwnerId)
             .SetComputedTimestamp(lt => lt.Timestamp, t => RandomSequence.Parse(t).Next().Format())
-            .SetUpdatedUtcTime(lt => lt.UpdatedUtcTime, generateTime: false)
+            .SetUpdatedUtcTime(lt => lt.UpdatedUtcTime, false)
             .DoNotSerialize(e => e.Timestamp);
             
         documentConfiguration = documentConfiguration.SetUpdateDocumentMetadata((lt, dm) =>

@@ -31,9 +31,9 @@ public static class MailingConfigurationExtensions
 
         builder.RegisterType<ReportMail>().InstancePerLifetimeScope();
 
-        builder.RegisterType<TestMail>().InstancePerLifetimeScope();
+        builder.RegisterType<TestMail.TestMail>().InstancePerLifetimeScope();
 
-        builder.RegisterType<UserAccountMail>().InstancePerLifetimeScope();
+        builder.RegisterType<UserAccountMail.UserAccountMail>().InstancePerLifetimeScope();
 
         builder.RegisterType<MailGenerator>().InstancePerLifetimeScope();
 

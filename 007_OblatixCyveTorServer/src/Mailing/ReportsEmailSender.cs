@@ -136,10 +136,9 @@ public class ReportsEmailSender
                 
                 // Replaces the matching entry rather than appending, keeping at most one state per
                 // key; sorting by Id keeps the saved list order stable.
-                states = 
-                    [
-                        ..states.Where(s => !s.IsMatch(updatedState.GetStateKey())), updatedState
-                    ]
+                states = states
+                    .Where(s => !s.IsMatch(updatedState.GetStateKey()))
+                    .Append(updatedState)
                     .OrderBy(s => s.Id)
                     .ToArray();
             }

@@ -21,9 +21,9 @@ public record CreateNotification(
 		NotificationType type,
 		string url,
 		string contentTranslationKey,
-		IReadOnlyDictionary<string, string> translationValues)
+		IReadOnlyDictionary<string, string>? translationValues = null)
 	{
-		return new CreateNotification(userId, false, key, type, url, null, contentTranslationKey, null, translationValues);
+		return new CreateNotification(userId, false, key, type, url, null, contentTranslationKey, null, translationValues ?? new Dictionary<string, string>());
 	}
 
 	/// <summary>

@@ -64,8 +64,7 @@ public class AnnualLeaveReader(
             var userIdsArray = annualLeaveDict.Keys.Select(u => u.UserId).Distinct().ToArray();
             var query = new LeaveQuery(userIdsArray,
                 new DateOnly(fromYear, 1, 1),
-                new DateOnly(toYear, 12, 31),
-                TotalDays: true);
+                new DateOnly(toYear, 12, 31));
 
             leaves = (await leaveService.GetAnnualLeavesAsync(query, cancellationToken
                 ).ConfigureAwait(false))

@@ -38,9 +38,9 @@ public record LeaveApprovalMailModel(
         Translation? translation,
         string username,
         LeaveType? leaveType,
-        string url,
-        string beforeUrlMessage,
-        string urlLabel) =>
+        string url = "",
+        string beforeUrlMessage = "",
+        string urlLabel = "") =>
         new(isApproved,
             subject,
             title,

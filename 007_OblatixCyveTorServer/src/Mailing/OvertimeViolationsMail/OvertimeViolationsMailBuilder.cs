@@ -53,13 +53,13 @@ public class OvertimeViolationsMailBuilder
         );
 
         var overtimeModel = await _overtimeService.GetOvertimeAsync(
-            start: mailPeriod.Current.Start,
-            end: mailPeriod.Current.End,
-            teamIds: teamId,
-            username: userId.HasValue ? [userId.Value.ToString()] : [],
+            mailPeriod.Current.Start,
+            mailPeriod.Current.End,
+            teamId,
+            userId.HasValue ? [userId.Value.ToString()] : [],
             GroupByUnit.User,
             daysOfWeek: DaysOfWeek.All,
-            currentDate: currentDate,
+            today: currentDate,
             cancellationToken: cancellationToken
         );
 

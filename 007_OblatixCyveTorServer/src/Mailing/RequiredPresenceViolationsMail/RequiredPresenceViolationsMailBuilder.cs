@@ -57,6 +57,7 @@ public class RequiredPresenceViolationsMailBuilder
                     userId.Value.ToString()
                 ],
             GroupByUnit.User,
+            null,
             cancellationToken: cancellationToken
         );
 
@@ -81,7 +82,7 @@ public class RequiredPresenceViolationsMailBuilder
                 )
                 .Select(i => new DailyRequiredPresenceViolationsUserModel(
                         i.GroupName.MustNotBeNull(),
-                        arriveLate: i.ExpectedStartTime != null
+                        ArriveLate: i.ExpectedStartTime != null
                             ? i.AverageStartTime == null
                                 ? translation.Mapper.GetValueOrDefault("noData") ?? "No data"
                                 : i.AverageStartTime > i.ExpectedStartTime
@@ -98,7 +99,7 @@ public class RequiredPresenceViolationsMailBuilder
                                     )
                                     : null
                             : null,
-                        leaveEarly: i.ExpectedEndTime != null
+                        LeaveEarly: i.ExpectedEndTime != null
                             ? i.AverageEndTime == null
                                 ? translation.Mapper.GetValueOrDefault("noData") ?? "No data"
                                 : i.AverageEndTime < i.ExpectedEndTime

@@ -8,7 +8,10 @@ public static class MailValuesComparisonHelper
     /// Null sorts below any value and two nulls are equal, so a missing value compares as Smaller
     /// against a present one.
     /// </summary>
-    public static ComparisonResult CompareValues<T>(this T? value1, T? value2) where T : struct, IComparable<T>
+    public static ComparisonResult CompareValues<T>(T value1, T value2) where T : struct, IComparable<T>
+        => CompareValues((T?)value1, (T?)value2);
+
+    public static ComparisonResult CompareValues<T>(T? value1, T? value2) where T : struct, IComparable<T>
     {
         if (value1 == null && value2 == null)
         {

@@ -33,7 +33,7 @@ public class ReportMail
 
         foreach (MailReportPeriod mailReportPeriod in mailReportPeriods)
         {
-            var mailTemplateViewModel = await _reportMailBuilder.BuildAsync(currentDate, emailReportSettings, period: mailReportPeriod, forceCurrentPeriod: forceCurrentPeriod, cancellationToken: cancellationToken);
+            var mailTemplateViewModel = await _reportMailBuilder.BuildAsync(currentDate, emailReportSettings, null, mailReportPeriod, forceCurrentPeriod, cancellationToken);
 
             // A null model means that period has nothing to report, so its mail is skipped rather
             // than sent empty.

@@ -630,9 +630,9 @@ public class LeaveControllerService
 				user: userById[leave.UserId],
 				leaveType: leaveTypeById[leave.LeaveTypeId],
 				approverId: leave.ApproverId is not null && approverIds.Contains(leave.ApproverId.Value) ? leave.ApproverId : null,
-				approverName: leave.ApproverId is not null && userById.TryGetValue(leave.ApproverId.Value, out var approver) ? approver.DisplayName : null,
+				approverDisplayName: leave.ApproverId is not null && userById.TryGetValue(leave.ApproverId.Value, out var approver) ? approver.DisplayName : null,
 				noOfWorkingDays: GetNoOfWorkingDays(rangeService, leave),
-				allowedOperationsForUser: [..allowedOperationsByLeaveId[leave.Id]],
+				allowedOperations: [..allowedOperationsByLeaveId[leave.Id]],
 				translation
 			))
 			.ToArray();

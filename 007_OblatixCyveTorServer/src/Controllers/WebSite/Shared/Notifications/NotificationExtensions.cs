@@ -2,9 +2,9 @@ using Oblatix.CyveTor.Server.TranslationServices;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared.Notifications;
 
-public class NotificationExtensions
+public static class NotificationExtensions
 {
-    public static string GetTranslatedMessageFromValues(Translation translation, string contentTranslationKey,
+    public static string GetTranslatedMessageFromValues(this Translation translation, string contentTranslationKey,
         IReadOnlyDictionary<string, string>? translationValues)
     {
         // An unknown key falls back to the key itself, so a missing translation shows the raw key

@@ -47,7 +47,7 @@ public class PersonalDailyMailReportReader
         // Query spans 30 days before the current period and 8 after, so a previous work day can
         // still be found across a long absence. For example, a period of 1 to 7 March reads 30
         // January to 15 March.
-        DayWorkSummaryQuery<int> dayWorkSummaryQuery = DayWorkSummaryQuery.GroupByUser(currentPeriod.Start.AddDays(-30), currentPeriod.End.AddDays(8), inactiveLeadingPeriodInMinutes: null, includeInactive: true) with { Filter = t => t.OwnerId == userId };
+        DayWorkSummaryQuery<int> dayWorkSummaryQuery = DayWorkSummaryQuery.GroupByUser(currentPeriod.Start.AddDays(-30), currentPeriod.End.AddDays(8)) with { Filter = t => t.OwnerId == userId };
         DayWorkSummary[]? dayWorkSummaries = await _dayWorkSummaryReader.GetSingleOrNullAsync(dayWorkSummaryQuery, cancellationToken).ConfigureAwait(false);
 
         if (dayWorkSummaries is null)
@@ -62,10 +62,10 @@ public class PersonalDailyMailReportReader
 
         // Falls back to the start of the previous period when no previous work day exists, so the
         // range is never empty.
-        ProductivitySourceData productivitySourceData = await _productivitySourceDataService.GetAsync(previousWorkDay ?? previousPeriod.Start, currentDate, new[] { userId }, cancellationToken: cancellationToken).ConfigureAwait(false);
+        ProductivitySourceData productivitySourceData = await _productivitySourceDataService.GetAsync(previousWorkDay ?? previousPeriod.Start, currentDate, new[] { userId }, null, null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         ProductivityTypeName[] productivityTypeNames = ProductivityTypeNames.Get(productivitySourceData.Translation).ToArray();
 
-        CategoriesSourceData categories = await _categoriesSourceDataService.GetAsync(previousWorkDay ?? previousPeriod.Start, currentDate, new[] { userId }, cancellationToken: cancellationToken).ConfigureAwait(false);
+        CategoriesSourceData categories = await _categoriesSourceDataService.GetAsync(previousWorkDay ?? previousPeriod.Start, currentDate, new[] { userId }, null, null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         // Categories are sorted by name first, so categories with equal total time keep
         // alphabetical order after the time ranking below.
         CategoryModel[] snapshotCategories = snapshot.GetReportCategories(productivitySourceData.Translation).OrderBy(c => c.Name).Select(CategoryModel.Create).ToArray();

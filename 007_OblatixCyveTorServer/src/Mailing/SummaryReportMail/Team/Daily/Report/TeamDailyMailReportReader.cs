@@ -60,11 +60,11 @@ public class TeamDailyMailReportReader(
                 cancellationToken: cancellationToken)
             : await timelineFilterFactory.CreateAsync(
                 (Operation?)Operation.ViewTimelines,
-                TimelineFilterUiFactory.CreateTimelineFilters(teamId),
+                TimelineFilterUiFactory.CreateTimelineFilters(teamId, userIds: null),
                 cancellationToken: cancellationToken);
 
         // Users without a working day are kept, so members who are off still get a row.
-        var query = DayWorkSummaryQuery.GroupByUser(from, today.AddDays(dayCount), keepUsersWithoutWorkingDay: true) with { Filter = timelineFilter };
+        var query = DayWorkSummaryQuery.GroupByUser(from, today.AddDays(dayCount)) with { Filter = timelineFilter };
         var allDayWorkSummaries = await dayWorkSummaryReader.GetAsync(query, cancellationToken).ConfigureAwait(false);
 
         // No summaries means there is nothing to report, so no data is fetched for productivity,
@@ -82,9 +82,9 @@ public class TeamDailyMailReportReader(
 
         // If no earlier work day exists, the comparison falls back to today alone.
         var previousWorkDay = previousWorkDaySummaryDate ?? today;
-        var productivityData = await productivitySourceDataService.GetAsync(previousWorkDay, today, timeline: timelineFilter, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var productivityData = await productivitySourceDataService.GetAsync(previousWorkDay, today, timelineFilter, null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         var workplaces = await dayWorkplaceSummaryReader.GetAsync(timelineFilter, previousWorkDay, today, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false);
-        var categoriesData = await categoriesSourceDataService.GetAsync(previousWorkDay, today, timeline: timelineFilter, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var categoriesData = await categoriesSourceDataService.GetAsync(previousWorkDay, today, timelineFilter, null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         var settingsSnapshot = globalAppSettings.GetSnapshot();
         var categories = settingsSnapshot
