@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.ProductivityAndCategories;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Protocol;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.WorkTime;
 

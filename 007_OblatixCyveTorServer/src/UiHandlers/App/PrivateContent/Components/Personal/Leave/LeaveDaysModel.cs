@@ -2,6 +2,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave.Models;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 using System;
+using LeaveTypeModel = Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave.LeaveTypeModel;
 
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave;
