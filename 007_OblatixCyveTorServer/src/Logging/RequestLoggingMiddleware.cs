@@ -12,6 +12,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Shared;
 using Shared.AppSettings;
+using Shared.Json;
 using static Shared.AppSettings.GlobalAppSettingsSnapshotExtensions;
 
 public class RequestLoggingMiddleware

@@ -37,25 +37,27 @@ namespace Oblatix.CyveTor.Server.RequestThrottling
                     contextCancellationTokenRegistration = context.RequestAborted.Register(cancellationToken.Cancel);
                     stoppingCancellationTokenRegistration = _appLifetime.ApplicationStopping.Register(cancellationToken.Cancel);
 
-                    waitResult = await _requestThrottlingService.WaitAsync(context, userAccessor, cancellationToken.Token);
+                    try
+                    {
+                        waitResult = await _requestThrottlingService.WaitAsync(context, userAccessor, cancellationToken.Token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // Nothing is written on cancel; the request ends without a response body.
+                        // No need to call continue, either context or application is stopping.
+                        contextCancellationTokenRegistration.Dispose();
+                        stoppingCancellationTokenRegistration.Dispose();
+                        break;
+                    }
                 }
 
-                // Nothing is written on cancel; the request ends without a response body.
-                if (waitResult.AcquireResult == RequestThrottlingAcquireResult.Canceled)
+                if (waitResult.RequestAllowed)
                 {
-                    // No need to call continue, either context or application is stopping.
-                    break;
-                }
-
-                if (waitResult.AcquireResult == RequestThrottlingAcquireResult.Accepted)
-                {
-                    waitResult.Token.ThrowOnNull();
-
                     // The acquired slot is released only after the response completes, so it
                     // covers the whole downstream pipeline.
                     context.Response.OnCompleted(() =>
                     {
-                        waitResult.Token.Value.Dispose();
+                        waitResult.Dispose();
                         return Task.CompletedTask;
                     });
 
@@ -68,12 +70,11 @@ namespace Oblatix.CyveTor.Server.RequestThrottling
                     return;
                 }
 
-                waitResult.RetryAfter.ThrowOnNull();
-
                 context.Response.Clear();
                 context.Response.StatusCode = StatusCodes.Status429TooManyRequests;
-                // Rounded up so a client never retries early; 1.2 seconds gives "2".
-                context.Response.Headers.RetryAfter = ((int)Math.Ceiling(waitResult.RetryAfter.Value.TotalSeconds)).ToString();
+                // Whole seconds, given only when the settings name a retry range.
+                if (waitResult.RetryAfter != null)
+                    context.Response.Headers.RetryAfter = waitResult.RetryAfter.Value.ToString();
 
                 contextCancellationTokenRegistration.Dispose();
                 stoppingCancellationTokenRegistration.Dispose();

@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Mailing.Smtp;
+using Oblatix.CyveTor.Server.Plugins;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling.MsSql;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling.PostgreSql;

@@ -32,7 +32,7 @@ public class TranslationCache
     _translationCache.Clear();
   }
 
-  public Task<Translation> GetTranslationAsync(CancellationToken cancellationToken) => GetTranslationAsync(false, cancellationToken);
+  public Task<Translation> GetTranslationAsync(CancellationToken cancellationToken = default) => GetTranslationAsync(false, cancellationToken);
 
   public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, CancellationToken cancellationToken)
   {

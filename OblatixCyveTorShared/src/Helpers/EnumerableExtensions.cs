@@ -30,6 +30,10 @@ public static class EnumerableExtensions
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> source) where T : struct =>
         source.Where(item => item.HasValue).Select(item => item!.Value);
 
+    /// <summary>The distinct keys of the items.</summary>
+    public static HashSet<TKey> ToHashSet<T, TKey>(this IEnumerable<T> source, Func<T, TKey> keySelector) =>
+        source.Select(keySelector).ToHashSet();
+
     /// <summary>The items in arrays of <paramref name="size"/> (the last one may be shorter).</summary>
     public static IEnumerable<T[]> Batch<T>(this IEnumerable<T> source, int size) => source.Chunk(size);
 

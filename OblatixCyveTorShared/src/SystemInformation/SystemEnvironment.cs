@@ -58,6 +58,9 @@ public class SystemEnvironment : Dictionary<string, object?>
         set => this[OperatingSystemKey] = value;
     }
 
+    /// <summary>The operating system's name, as the web views show it.</summary>
+    public string? OperatingSystemName => OperatingSystem;
+
     public string? GetString(string key) => TryGetValue(key, out var value) ? value?.ToString() : null;
 
     /// <summary>

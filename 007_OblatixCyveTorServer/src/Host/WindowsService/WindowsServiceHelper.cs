@@ -162,7 +162,7 @@ namespace Oblatix.CyveTor.Server.Host.WindowsService
                 // still finish starting later.
                 controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
-            catch (TimeoutException)
+            catch (System.ServiceProcess.TimeoutException)
             {
                 ConsoleWriter.Error(ServiceName + " service did not start.");
                 return false;
@@ -200,7 +200,7 @@ namespace Oblatix.CyveTor.Server.Host.WindowsService
             {
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
-            catch (TimeoutException)
+            catch (System.ServiceProcess.TimeoutException)
             {
                 ConsoleWriter.Error(ServiceName + " service did not stop.");
                 return false;

@@ -19,6 +19,12 @@ public class ProductivityAssignments
     public Assignment[] All { get; }
 
     public Assignment[] AllExcludingBrowsers { get; }
+
+    /// <summary>Some group has a productivity type assigned, so productivity can be reported.</summary>
+    public bool IsProductivityDefined => All.Any(a => a.Value.ProductivityType != null);
+
+    /// <summary>Some group has a category assigned, so categories can be reported.</summary>
+    public bool IsCategoriesDefined => All.Any(a => a.Value.CategoryId != null);
 }
 
 public class ProductivityAssignmentsReader

@@ -83,7 +83,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
             Dictionary<string, TimelineEnvironment> environmentByEnvironmentId,
             CancellationToken cancellationToken)
         {
-            var timelinesWithData = await _analyticsService.GetTimelinesAsync(cancellationToken: cancellationToken, teamId: teamId, userIds: userIds).ConfigureAwait(false);
+            var timelinesWithData = await _analyticsService.GetTimelinesAsync(groupTypes: [], teamId: teamId, teamMembersValues: userIds, cancellationToken: cancellationToken).ConfigureAwait(false);
             var timelineKeys = timelinesWithData.Select(t => t.TimelineKey).ToHashSet();
             // Only timelines that the analytics service reports for the team or users and whose
             // environment is known are kept; the environment check keeps later lookups by
@@ -252,7 +252,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
                                     env.OrderBy(tim => tim.TimelineProperties.DisplayOrder)
                                         .Select(tim =>
                                         {
-                                            return new TimelineDetailsViewModel(tim.TimelineKey, tim.PropertiesKey.TimelineType, GetTimelineDisplayName(tim.TimelineName, tim.PropertiesKey.TimelineType), tim.IsPrivate, tim.IsExternalSource);
+                                            return new TimelineDetailsViewModel(tim.TimelineKey, tim.PropertiesKey.TimelineType, GetTimelineDisplayName(tim.TimelineName, tim.PropertiesKey.TimelineType), tim.IsPrivate, tim.IsExternalSource, null, null, null);
                                         })
                                         .ToArray()
                             })
@@ -291,7 +291,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
             var existingTimelineKeys = userViewModels.SelectMany(u => u.Environments).SelectMany(e => e.Timelines).Select(t => t.TimelineKey).ToHashSet();
             // The archived-timeline query runs only over keys already in the view models, so the
             // filter can remove entries but never add them.
-            var archivedTimelineKeysWithNoData = await GetArchivedTimelinesWithNoDataAsync(existingTimelineKeys, date, cancellationToken).Select(t => t.TimelineKey).ToHashSetAsync(cancellationToken).ConfigureAwait(false);
+            var archivedTimelineKeysWithNoData = await GetArchivedTimelinesWithNoDataAsync(existingTimelineKeys, date, cancellationToken).Select(t => t.TimelineKey).ToHashSetAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
             var result = FilterOutArchivedUsersWithNoData(userViewModels, archivedTimelineKeysWithNoData);
             return result;
         }

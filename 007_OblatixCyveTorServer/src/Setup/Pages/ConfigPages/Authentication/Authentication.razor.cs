@@ -39,7 +39,7 @@ public partial class Authentication : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
-            Translation = await TranslationCache.GetTranslationAsync(useFallback: false, CancellationToken.None);
+            Translation = await TranslationCache.GetTranslationAsync(CancellationToken.None);
             var authenticationType = SettingsFileUpdater.GetSnapshot().Get<string>("web.authentication.type");
             // A missing setting counts as Windows, and any stored value other than "Windows" is
             // shown as the server's own accounts.
