@@ -37,8 +37,6 @@ public class SaveTeamContentEditorCanSkipApprovalRequestHandler : IRequestHandle
         // Commit ignores the request token, so cancellation after the change cannot leave the
         // write half-done.
         await updater.CommitAsync(CancellationToken.None);
-
-        // ReSharper disable once RedundantNameQualifier
-        return Shared.Unit.Value;
+        return Unit.Value;
     }
 }

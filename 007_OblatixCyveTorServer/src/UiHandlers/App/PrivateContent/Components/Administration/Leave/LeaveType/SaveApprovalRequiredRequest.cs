@@ -39,8 +39,6 @@ public class SaveApprovalRequiredRequestHandler : IRequestHandler<SaveApprovalRe
         // Commit ignores the request token, so once the setting is applied a late cancellation
         // cannot abandon the write.
         await updater.CommitAsync(CancellationToken.None);
-
-        // ReSharper disable once RedundantNameQualifier
-        return Shared.Unit.Value;
+        return Unit.Value;
     }
 }

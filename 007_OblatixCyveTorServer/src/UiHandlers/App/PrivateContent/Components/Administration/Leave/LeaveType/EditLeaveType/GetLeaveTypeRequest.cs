@@ -35,7 +35,7 @@ public class GetLeaveTypeRequestHandler : IRequestHandler<GetLeaveTypeRequest, G
         // Translations are loaded first because LeaveTypeModel.Create needs them to build the
         // display name.
         var translation = await _translationCache.GetTranslationAsync(
-                includeTranslationInfo: false,
+                false,
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
