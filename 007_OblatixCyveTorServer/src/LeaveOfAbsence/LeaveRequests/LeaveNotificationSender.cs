@@ -135,12 +135,12 @@ namespace Oblatix.CyveTor.Server.LeaveOfAbsence.LeaveRequests
         }
 
         /// <summary>
-        /// Only a leave still Pending is reported. The caller must pass the leave before its status
-        /// changes to approved, or nothing is sent.
+        /// Reports the leave as the approval saved it (Approved); a leave in any other state sends
+        /// nothing.
         /// </summary>
         public async Task SendLeaveApprovedNotificationsAsync(Leave leave, CancellationToken cancellationToken)
         {
-            if (leave.ApproverId == null || leave.ApprovalStatus != LeaveApprovalStatus.Pending ||
+            if (leave.ApproverId == null || leave.ApprovalStatus != LeaveApprovalStatus.Approved ||
                 !_appSettings.GetSnapshot().GetLeaveApprovalRequired())
             {
                 return;
