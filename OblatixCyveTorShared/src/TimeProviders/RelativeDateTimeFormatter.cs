@@ -6,6 +6,10 @@ namespace Oblatix.CyveTor.Shared.TimeProviders;
 /// <summary>"just now", "5 minutes ago", "3 hours ago", "2 days ago", or the date for older times.</summary>
 public static class RelativeDateTimeFormatter
 {
+    /// <summary>As for a time; empty for no time.</summary>
+    public static string ToRelativeFormat(this DateTime? utcTime, DateTime utcNow, ITranslation translation) =>
+        utcTime == null ? string.Empty : ToRelativeFormat(utcTime.Value, utcNow, translation);
+
     public static string ToRelativeFormat(DateTime utcTime, DateTime utcNow, ITranslation translation)
     {
         var elapsed = utcNow - utcTime;

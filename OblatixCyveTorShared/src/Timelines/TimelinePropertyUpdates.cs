@@ -7,10 +7,10 @@ public class TimelinePropertyUpdates
 {
     public static readonly TimelinePropertyUpdates Empty = new([], []);
 
-    public IReadOnlyList<TimelineProperty> Sets { get; }
+    public TimelineProperty[] Sets { get; }
     public IReadOnlyList<string> Deletes { get; }
 
-    private TimelinePropertyUpdates(IReadOnlyList<TimelineProperty> sets, IReadOnlyList<string> deletes)
+    private TimelinePropertyUpdates(TimelineProperty[] sets, IReadOnlyList<string> deletes)
     {
         Sets = sets;
         Deletes = deletes;

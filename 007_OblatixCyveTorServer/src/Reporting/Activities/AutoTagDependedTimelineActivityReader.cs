@@ -1,5 +1,6 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.AutoTags.AutoTagFactory;
 using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Time;

@@ -1,4 +1,6 @@
 using Oblatix.CyveTor.Shared.Timelines.ExternalSources;
+using Oblatix.CyveTor.Shared.Activities.Display.TrackedProperties;
+using Oblatix.CyveTor.Shared.AutoTags.AutoTagFactory;
 using Oblatix.CyveTor.Shared.CyveTorGrammar;
 
 namespace Oblatix.CyveTor.Server.Reporting.Activities;

@@ -350,7 +350,7 @@ public class V3ActivitiesController(
             timeline,
             fromTime,
             toTime,
-            excludedStates: null,
+            cacheId: null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         var entityResources = GetResources(activities).ToArray();

@@ -3,6 +3,7 @@ using System.Linq;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AutoTags;
+using Oblatix.CyveTor.Shared.Json;
 using Oblatix.CyveTor.Shared.Display;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.TimeProviders;

@@ -1,6 +1,7 @@
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AutoTags;
+using Oblatix.CyveTor.Shared.Json;
 using Oblatix.CyveTor.Shared.Display;
 using Oblatix.CyveTor.Shared.TimeProviders;
 using System.Text.Json;

@@ -2,6 +2,7 @@ using System.Linq;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AutoTags;
+using Oblatix.CyveTor.Shared.Json;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
 
