@@ -1,4 +1,5 @@
 #nullable enable
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
 
 namespace Oblatix.CyveTor.Server.Workplaces;

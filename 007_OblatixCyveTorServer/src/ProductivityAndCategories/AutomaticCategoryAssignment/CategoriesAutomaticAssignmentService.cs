@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat;
 using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Multitenancy;
@@ -150,11 +151,11 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
                 string error = translation.Mapper["administration.productivity.automaticCategoryAssignmentFailed"];
                 _webCatServiceStatus.Error = error;
                 await _notificationService.CreateAsync(CreateNotification.System(
-                    scope: "webCatError",
-                    type: NotificationType.Error,
-                    url: Urls.Message(ex.ToString(), UrlMessageType.Error),
-                    title: error,
-                    parameters: null), cancellationToken);
+                    "webCatError",
+                    NotificationType.Error,
+                    Urls.Message(ex.ToString(), UrlMessageType.Error),
+                    error,
+                    null), cancellationToken);
             }
             finally
             {
@@ -227,10 +228,10 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
             {
                 (string groupName, string? processName) = GetGroupNameAndProcess(unassignedGroup.GroupKey, unassignedGroup.GroupType);
                 var requestGroupModel = new GetGroupsRequestGroupModel(
-                    name: groupName,
-                    type: unassignedGroup.GroupType.ToString(),
-                    operatingSystem: GetOperatingSystem(unassignedGroup.CommonGroupId, osByCommonGroupId),
-                    processName: processName);
+                    groupName,
+                    unassignedGroup.GroupType.ToString(),
+                    GetOperatingSystem(unassignedGroup.CommonGroupId, osByCommonGroupId),
+                    processName);
                 if (!groupKeyByRequestGroupModel.TryGetValue(requestGroupModel, out HashSet<string>? groupKeys))
                 {
                     groupKeys = new HashSet<string>();

@@ -47,7 +47,7 @@ public class ProductivityAndCategoriesActivityReader
     /// The user, timelines, assignments and activities are all loaded before the first item is
     /// yielded. Streaming only starts once the merging is done.
     /// </summary>
-    public async IAsyncEnumerable<ProductivityAndCategoriesActivity<TGroup>> GetActivitiesAsync<TGroup>(int userId, DateTime fromTime, DateTime toTime, string? cacheId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<ProductivityAndCategoriesActivity<TGroup>> GetActivitiesAsync<TGroup>(int userId, DateTime fromTime, DateTime toTime, string? cacheId = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
 
         where TGroup : IProductivityAndCategoriesGroup
     {
@@ -141,7 +141,7 @@ public class ProductivityAndCategoriesActivityReader
         // Common groups are loaded once for the distinct ids found in the activities. This avoids
         // a lookup per activity.
         var commonGroupByCommonId = await _activityReportDatabase.GetProductivityCommonGroupsAsync(activities.Select(a => a.CommonGroupId).ToHashSet(), cancellationToken)
-            .ToDictionaryAsync(g => g.CommonGroupId, cancellationToken).ConfigureAwait(false);
+            .ToDictionaryAsync(g => g.CommonGroupId, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         return new ProductivityActivities(activities, commonGroupByCommonId);
     }

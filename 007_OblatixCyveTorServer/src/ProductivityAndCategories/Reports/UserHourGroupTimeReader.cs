@@ -160,10 +160,10 @@ public class UserHourGroupTimeReader(
 
 				yield return new UserHourGroupTime<TActivityType>(
 					UserId: userId,
-					DateOnly: hour,
-					TimeOnly: timeOnlyHours,
-					ActivityType: activityType.Value,
-					TotalSeconds: new TimeSpanSeconds((long)row.TotalSeconds));
+					Date: hour,
+					Hour: (TimeOnlyHours)timeOnlyHours,
+					GroupId: activityType.Value,
+					TotalTime: new TimeSpanSeconds((long)row.TotalSeconds));
 			}
 		}
 	}

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Display;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;

@@ -31,20 +31,20 @@ public class TimesheetReportFileGenerator
 		var snapshot = _globalAppSettings.GetSnapshot();
 
 		var timesheetParameters = new GenerateTimesheetParameters(
-			Source: timesheet.DataSources,
-			GroupBy: timesheet.GroupBy,
-			TotalBy: timesheet.TotalBy,
-			IncludeFirstLastOccurence: timesheet.IncludeFirstLastOccurence,
-			IncludeNotes: timesheet.IncludeNotes,
-			Rounding: timesheet.Rounding,
-			Filter: timesheet.Filter,
-			OnlyBillable: timesheet.OnlyBillable,
-			StartInclusive: interval.Start,
-			EndInclusive: interval.End,
-			DayStart: snapshot.GetDayStartShift(),
-			FirstDayOfWeek: snapshot.GetGeneralFirstDayOfWeek(),
-			DecimalSeparatorMode: snapshot.GetDisplayDecimalSeparator(),
-			DurationFormatStyle: snapshot.GetDisplayStatisticsTimeSpanFormat());
+			timesheet.DataSources,
+			timesheet.GroupBy,
+			timesheet.TotalBy,
+			timesheet.IncludeFirstLastOccurence,
+			timesheet.IncludeNotes,
+			timesheet.Rounding,
+			timesheet.Filter,
+			timesheet.OnlyBillable,
+			interval.Start,
+			interval.End,
+			snapshot.GetDayStartShift(),
+			snapshot.GetGeneralFirstDayOfWeek(),
+			snapshot.GetDisplayDecimalSeparator(),
+			snapshot.GetDisplayStatisticsTimeSpanFormat());
 
 		var fileName = await _exportTimesheetService.CreateTempExportFile(
 				timesheetParameters,

@@ -17,6 +17,11 @@ public static class ExportValueFormatHelper
     public static long ToUnixTimestamp(DateTimeOffset value) => value.ToUnixTimeSeconds();
 
     /// <summary>
+    /// A date as the Unix time of its midnight.
+    /// </summary>
+    public static long ToUnixTimestamp(DateOnly value) => ToUnixTimestamp(value.ToDateTime(TimeOnly.MinValue));
+
+    /// <summary>
     /// A cell as text: dates by the export date format, numbers with the export decimal separator.
     /// </summary>
     public static string FormatCell(object? value, ExportDataSettings settings)

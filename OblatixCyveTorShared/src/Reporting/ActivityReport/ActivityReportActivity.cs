@@ -1,3 +1,7 @@
+using Oblatix.CyveTor.Shared.Tags;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
+using Oblatix.CyveTor.Shared.TranslationServices;
+
 namespace Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 
 /// <summary>
@@ -33,6 +37,31 @@ public class ActivityReportActivity
     public string TimelinePublishKey => Timeline.PublishKey;
 
     public TimeSpan Duration => EndTime - StartTime;
+
+    /// <summary>
+    /// The hover text of the activity on a timeline: a tag activity shows the translated word
+    /// "tag" and its tag combination without labels; any other activity its name with its group
+    /// (application, document, ...) in brackets when they differ.
+    /// </summary>
+    public string GetTooltipDescription(string schema, ITranslation translation)
+    {
+        if (schema == ChangeLogSchemas.Tag.Type.Name || schema == ChangeLogSchemas.AutoTag.Type.Name)
+            return $"{translation.Translate("tag")}: {TagUtil.GetTagCombinationDisplayName(GroupList?.Name ?? Name)}";
+
+        var groupName = Group?.Name;
+        if (string.IsNullOrEmpty(Name))
+            return groupName ?? string.Empty;
+        return string.IsNullOrEmpty(groupName) || groupName == Name ? Name : $"{Name} ({groupName})";
+    }
+
+    /// <summary>
+    /// The text of the activity's details: its notes under the translated word "notes" when it has
+    /// any, otherwise its name (or its group's name).
+    /// </summary>
+    public string GetDetailsDescription(ITranslation translation) =>
+        string.IsNullOrEmpty(Notes)
+            ? Name ?? Group?.Name ?? GroupList?.Name ?? string.Empty
+            : $"{translation.Translate("notes")}: {Notes}";
 
     /// <summary>
     /// Builds an offset time from the local and UTC times stored in the report.

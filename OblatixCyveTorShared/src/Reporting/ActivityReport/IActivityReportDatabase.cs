@@ -54,6 +54,9 @@ public interface IActivityReportDatabase
 
     Task<Dictionary<string, int>> GetCommonGroupIdsAsync(ReportGroupType groupType, IEnumerable<string> keyHashes, CancellationToken cancellationToken);
 
+    /// <summary>The common group ids of the given (group type, key hash) keys; keys without a common group are left out.</summary>
+    Task<Dictionary<ActivityReportCommonKey, int>> GetCommonGroupIdsAsync(IEnumerable<ActivityReportCommonKey> commonKeys, CancellationToken cancellationToken);
+
     IAsyncEnumerable<ProductivityReportActivity> GetProductivityActivitiesAsync(GetProductivityActivitiesQuery query, CancellationToken cancellationToken);
 
     IAsyncEnumerable<ProductivityReportCommonGroup> GetProductivityCommonGroupsAsync(IReadOnlySet<int> commonGroupIds, CancellationToken cancellationToken);

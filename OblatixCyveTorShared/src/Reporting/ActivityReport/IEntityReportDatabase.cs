@@ -20,8 +20,10 @@ public interface IEntityReportDatabase
     Task<int?> GetGroupListIdAsync(string publishKey, int commonId, CancellationToken cancellationToken);
 
     /// <summary>
-    /// The operating systems of the environments the common groups were seen in, by common id
-    /// (one of them when there are several).
+    /// The operating system of the environments the common groups were seen in, one item per
+    /// common id (one of them when there are several; none when unknown).
     /// </summary>
-    Task<Dictionary<int, string>> GetCommonGroupsOperatingSystemsAsync(int[] commonGroupIds, CancellationToken cancellationToken);
+    IAsyncEnumerable<CommonGroupOperatingSystem> GetCommonGroupsOperatingSystemsAsync(int[] commonGroupIds, CancellationToken cancellationToken);
 }
+
+public record CommonGroupOperatingSystem(int CommonGroupId, string OperatingSystem);

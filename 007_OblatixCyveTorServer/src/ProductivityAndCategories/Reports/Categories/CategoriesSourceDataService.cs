@@ -20,8 +20,8 @@ public class CategoriesSourceDataService(
     private readonly TimelineFilterFactory _timelineFilterFactory = timelineFilterFactory;
 
     public async Task<CategoriesSourceData> GetAsync(DateOnly from, DateOnly to, int[] userIds,
-        int? teamId,
-        string? daysOfWeek, string? hoursOfDay,
+        int? teamId = null,
+        string? daysOfWeek = null, string? hoursOfDay = null,
         CancellationToken cancellationToken = default)
     {
         using var _ = Profiler.Task("CategoriesSourceDataService.GetAsync", null);
@@ -42,7 +42,7 @@ public class CategoriesSourceDataService(
     /// </summary>
     public async Task<CategoriesSourceData> GetAsync(DateOnly from, DateOnly to,
         Func<Shared.Timelines.Timeline, bool> timelineFilter,
-        string? daysOfWeek, string? hoursOfDay,
+        string? daysOfWeek = null, string? hoursOfDay = null,
         CancellationToken cancellationToken = default)
     {
         using var _ = Profiler.Task("CategoriesSourceDataService.GetAsync(timelineFilter)", null);

@@ -39,18 +39,18 @@ public class ProductivitySourceDataService
     /// </summary>
     public async Task<ProductivitySourceData> GetAsync(
         DateOnly from, DateOnly to,
-        int[] userIds, int? teamId, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken = default)
+        int[] userIds, int? teamId = null, string daysOfWeek = null, string hoursOfDay = null, CancellationToken cancellationToken = default)
     {
         using var _ = Profiler.Task("ProductivitySourceDataService.GetAsync");
 
-        // Visibility is resolved for the viewing user under the ViewTimelines operation; the
-        // factory is told to cancel if the filter would rely on exact projects.
+        // Visibility is resolved for the viewing user under the ViewTimelines operation, a team
+        // selection counting only the users whose primary team it is.
         var timelineFilter = await _timelineFilterFactory
         .CreateAsync(
             Operation.ViewTimelines,
             TimelineFilterUiFactory.CreateTimelineFilters(teamId, userIds),
-            cancelIfFilterUsesExactProjects: true,
-            cancellationToken)
+            checkPrimaryTeamOnly: true,
+            cancellationToken: cancellationToken)
         .ConfigureAwait(false);
 
         // Both overloads share one loading path, so callers that already hold a filter get
@@ -59,7 +59,7 @@ public class ProductivitySourceDataService
     }
 
     public async Task<ProductivitySourceData> GetAsync(
-        DateOnly from, DateOnly to, Func<Timeline, bool> timelineFilter, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken = default)
+        DateOnly from, DateOnly to, Func<Timeline, bool> timelineFilter, string daysOfWeek = null, string hoursOfDay = null, CancellationToken cancellationToken = default)
     {
         using var _ = Profiler.Task("ProductivitySourceDataService.GetAsync(timelineFilter)");
 

@@ -7,7 +7,7 @@ namespace Oblatix.CyveTor.Server.Reporting.ReportQueries.ActiveUsers;
 /// <summary>
 /// Date range is inclusive at both ends; a null UserIds or timelineFilter means no restriction.
 /// </summary>
-public record ActiveUserQuery(DateOnly From, DateOnly To, IReadOnlySet<int> UserIds, Func<Timeline, bool> timelineFilter)
+public record ActiveUserQuery(DateOnly From, DateOnly To, IReadOnlySet<int> UserIds, Func<Timeline, bool> timelineFilter = null)
 {
 
 }

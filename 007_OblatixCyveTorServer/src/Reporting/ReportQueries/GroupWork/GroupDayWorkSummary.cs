@@ -36,9 +36,9 @@ public record GroupDayWorkSummary(
         DayStartShift dayStartShift,
         ActiveTimeSource activeTimeSource)
     {
-        // With no active time source or the computer-usage one, tagged inactive intervals are
+        // With either computer-usage active time source, tagged inactive intervals are
         // rejected instead of being silently subtracted.
-        if (activeTimeSource is ActiveTimeSource.None or ActiveTimeSource.ActiveComputerUsage &&
+        if (activeTimeSource is ActiveTimeSource.ComputerUsage or ActiveTimeSource.ActiveComputerUsage &&
             inactiveTaggedTimes.Any())
         {
             throw new ArgumentException("Inactive tagged times should not be used with computer usage active time source");

@@ -16,4 +16,14 @@ public record GroupDayWorkSummaryQuery(
 	IReadOnlySet<DayOfWeek> DaysOfWeek,
 	TimeOnlyHoursInterval HoursOfDay,
 	int? TeamId
-);
+)
+{
+	/// <summary>
+	/// The form most callers use: named by parameter, with no hours-of-day restriction unless given.
+	/// </summary>
+	public GroupDayWorkSummaryQuery(DateOnly from, DateOnly to, Func<Timeline, bool> timelinePredicate, GroupByUnit groupBy,
+		IReadOnlySet<DayOfWeek> daysOfWeek, int? teamId = null, TimeOnlyHoursInterval hoursOfDay = null)
+		: this(from, to, timelinePredicate, groupBy, daysOfWeek, hoursOfDay, teamId)
+	{
+	}
+}

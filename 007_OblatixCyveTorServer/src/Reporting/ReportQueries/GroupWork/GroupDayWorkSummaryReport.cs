@@ -80,11 +80,11 @@ public class GroupDayWorkSummaryReport
 
         var activeTimeSource = appSettings.GetWorkTimeActiveTime().Source;
         var serverEnvironmentId = appSettings.GetEnvironmentEnvironmentId();
-        // Inactive tagged time is computed only when the active-time source is neither Tagged nor
+        // Inactive tagged time is computed only when the active-time source is neither Tag nor
         // ActiveComputerUsage; for those two sources an empty map is used and nothing extra is
         // merged. Only summaries from the server environment contribute, and only days that have
         // tagged times.
-        IReadOnlyDictionary<(int userId, DateOnly day), TimeOnlyInterval[]> inactiveTaggedTimesByUserIdAndDay = activeTimeSource is ActiveTimeSource.Tagged or ActiveTimeSource.ActiveComputerUsage
+        IReadOnlyDictionary<(int userId, DateOnly day), TimeOnlyInterval[]> inactiveTaggedTimesByUserIdAndDay = activeTimeSource is ActiveTimeSource.Tag or ActiveTimeSource.ActiveComputerUsage
             ? ReadOnlyDictionary<(int userId, DateOnly day), TimeOnlyInterval[]>.Empty
             : summaries.Where(kv => kv.Key.EnvironmentId == serverEnvironmentId).SelectMany(kv => kv.Value.Where(ds => ds.TaggedTimes.Any()), (kv, ds) => new { kv.Key.UserId, DaySummary = ds })
                 .GroupBy(x => new { x.UserId, x.DaySummary.Date }, x => x.DaySummary)
@@ -171,7 +171,7 @@ public class GroupDayWorkSummaryReport
     {
         var userIds = summaries.Keys.Select(u => u.UserId).ToHashSet();
         var activeUserQuery = new ActiveUserQuery(activeFrom, activeTo, userIds);
-        var activeUserIds = await _activeUserReader.GetActiveUsersAsync(activeUserQuery, cancellationToken).Select(u => u.UserId).ToHashSetAsync(cancellationToken).ConfigureAwait(false);
+        var activeUserIds = await _activeUserReader.GetActiveUsersAsync(activeUserQuery, cancellationToken).Select(u => u.UserId).ToHashSetAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
         // Keys are copied with ToArray first because removing entries while enumerating the
         // dictionary's Keys would throw.
         summaries.Keys.Where(k => !activeUserIds.Contains(k.UserId)).ToArray().Each(k => summaries.Remove(k));

@@ -38,12 +38,13 @@ public class ActivityTimeTimelineReader(
 
         var activitySummaryByTimelinePublishKey = await activityReportDatabase
             .GetTimelineActivitySummaries(timelinePublishKeys, cancellationToken)
-            .ToDictionaryAsync(t => t.TimelinePublishKey, cancellationToken)
+            .ToDictionaryAsync(t => t.TimelinePublishKey, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         var activitiesByTimelinePublishKey = await activityReportDatabase
             .GetActivityTimesAsync(timelinePublishKeys, from, to, cancellationToken)
-            .ToDictionaryAwaitAsync(g => ValueTask.FromResult(g.Key), g => g.ToArrayAsync(cancellationToken), cancellationToken)
+            .GroupBy(a => a.TimelinePublishKey)
+            .ToDictionaryAsync(g => g.Key, g => g.ToArray(), cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         // Only timelines with a stored summary are returned; a timeline with a summary but no

@@ -15,10 +15,10 @@ public record DayWorkSummaryQuery<TGroup>(
 
 public static class DayWorkSummaryQuery
 {
-    public static DayWorkSummaryQuery<int> GroupByUser(DateOnly from, DateOnly to, TimeOnlyHoursInterval hoursOfDay, bool includeTaggedTimes = false)
+    public static DayWorkSummaryQuery<int> GroupByUser(DateOnly from, DateOnly to, TimeOnlyHoursInterval hoursOfDay = null, bool includeTaggedTimes = false)
         => new(from, to, includeTaggedTimes, null, WorkTimelineGrouping.ByUser, hoursOfDay);
 
-    public static DayWorkSummaryQuery<UserEnvironment> GroupByUserEnvironment(DateOnly from, DateOnly to, TimeOnlyHoursInterval hoursOfDay, bool includeTaggedTimes = false)
+    public static DayWorkSummaryQuery<UserEnvironment> GroupByUserEnvironment(DateOnly from, DateOnly to, TimeOnlyHoursInterval hoursOfDay = null, bool includeTaggedTimes = false)
         => new(from, to, includeTaggedTimes, null, WorkTimelineGrouping.ByUserEnvironment, hoursOfDay);
 }
 

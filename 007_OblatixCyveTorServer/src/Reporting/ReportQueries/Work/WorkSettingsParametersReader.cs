@@ -54,13 +54,13 @@ public class WorkSettingsParametersReader
 
         LeaveType[] leaveTypes = await _leaveTypeDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 
-        // A null first argument and IncludeNotApproved mean leaves of every kind, approved or
+        // A null first argument and OnlyApproved false mean leaves of every kind, approved or
         // pending, within the range.
         LeaveQuery queryLeave = new(
             null,
             query.From,
             query.To,
-            IncludeNotApproved: true);
+            OnlyApproved: false);
 
         Leave[] leaves = await _leaveService.GetAsync(queryLeave, cancellationToken).ConfigureAwait(false);
 

@@ -31,9 +31,9 @@ public record WorkTimeline(int OwnerId, string EnvironmentId, WorkTimelineTimes 
 		var allTaggedTimes = timeline.SchemaName == ChangeLogSchemas.Tag.Type.Name ? GetJoinedOrderedIntervals(timeline.ActivityTimes).ToArray() : [];
 
 		// Inactive tagged time is tagged time that the tag filter did not mark active. It is empty
-		// when active time is disabled or comes only from computer usage.
+		// when active time comes only from computer usage.
 		var inactiveTaggedTimes = timeline.SchemaName != ChangeLogSchemas.Tag.Type.Name || activeTimeSettings.Source is
-			(ActiveTimeSource.Disable or ActiveTimeSource.ActiveComputerUsage)
+			(ActiveTimeSource.ComputerUsage or ActiveTimeSource.ActiveComputerUsage)
 				? []
 				: allTaggedTimes.SubtractIntervals(tagTimes).ToArray();
 
@@ -69,14 +69,14 @@ public record WorkTimeline(int OwnerId, string EnvironmentId, WorkTimelineTimes 
 	/// </summary>
 	private static Func<ActivityTime, bool> GetIsActive(string schemaName, ServerActiveTimeSettings activeTimeSettings)
 	{
-		if (schemaName == ChangeLogSchemas.ComputerUsage.Type.Name && activeTimeSettings.Source is ActiveTimeSource.Disable or
-			    ActiveTimeSource.ActiveComputerUsage or ActiveTimeSource.FromTagsAndComputerUsage)
+		if (schemaName == ChangeLogSchemas.ComputerUsage.Type.Name && activeTimeSettings.Source is ActiveTimeSource.ComputerUsage or
+			    ActiveTimeSource.ActiveComputerUsage or ActiveTimeSource.Both)
 		{
 			return a => a.IsActive != false;
 		}
 
-		if (schemaName == ChangeLogSchemas.Tag.Type.Name && activeTimeSettings.Source is ActiveTimeSource.FromTags or
-			    ActiveTimeSource.FromTagsAndComputerUsage)
+		if (schemaName == ChangeLogSchemas.Tag.Type.Name && activeTimeSettings.Source is ActiveTimeSource.Tag or
+			    ActiveTimeSource.Both)
 		{
 			if (activeTimeSettings.Type == ActiveTagsType.All)
 			{

@@ -678,6 +678,21 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
         return rows.GroupBy(r => r.KeyHash).ToDictionary(g => g.Key, g => g.First().CommonId);
     }
 
+    public async Task<Dictionary<ActivityReportCommonKey, int>> GetCommonGroupIdsAsync(IEnumerable<ActivityReportCommonKey> commonKeys, CancellationToken cancellationToken)
+    {
+        var result = new Dictionary<ActivityReportCommonKey, int>();
+        foreach (var byType in commonKeys.GroupBy(k => k.GroupType))
+        {
+            var idByKeyHash = await GetCommonGroupIdsAsync((ReportGroupType)byType.Key, byType.Select(k => k.GroupKeyHash), cancellationToken).ConfigureAwait(false);
+            foreach (var key in byType.Distinct())
+            {
+                if (idByKeyHash.TryGetValue(key.GroupKeyHash, out var id))
+                    result[key] = id;
+            }
+        }
+        return result;
+    }
+
     public async IAsyncEnumerable<ProductivityReportActivity> GetProductivityActivitiesAsync(GetProductivityActivitiesQuery query,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {

@@ -77,14 +77,16 @@ public class SqlEntityReportDatabase : IEntityReportDatabase
         return ids.Length == 0 ? null : ids[0];
     }
 
-    public async Task<Dictionary<int, string>> GetCommonGroupsOperatingSystemsAsync(int[] commonGroupIds, CancellationToken cancellationToken)
+    public async IAsyncEnumerable<CommonGroupOperatingSystem> GetCommonGroupsOperatingSystemsAsync(int[] commonGroupIds,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         if (commonGroupIds.Length == 0)
-            return new();
+            yield break;
         using var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         var rows = await connection.QueryAsync(_provider.GetCommonGroupsOperatingSystemSql(commonGroupIds), null,
             r => (CommonId: Convert.ToInt32(r.GetValue(0)), OperatingSystem: r.IsDBNull(1) ? null : r.GetString(1)), cancellationToken).ConfigureAwait(false);
-        return rows.Where(r => r.OperatingSystem != null).GroupBy(r => r.CommonId).ToDictionary(g => g.Key, g => g.First().OperatingSystem!);
+        foreach (var group in rows.Where(r => r.OperatingSystem != null).GroupBy(r => r.CommonId))
+            yield return new CommonGroupOperatingSystem(group.Key, group.First().OperatingSystem!);
     }
 
     /// <summary>The report id of a publish key, or null when the timeline has no report.</summary>

@@ -178,7 +178,7 @@ public record DayWorkSummary(
     public static TimeOnlyInterval? GetDayInterval(TimeOnlyInterval[]? activeTimes, DayStartShift dayStartShift) => GetDurationInterval(activeTimes);
 
     public static TimeSpanSeconds GetWorkTime(ActiveTimeSource activeTimeSource, TimeOnlyInterval? dayInterval, TimeSpanSeconds activeTime)
-        => activeTimeSource == ActiveTimeSource.ActivityTime ? GetDuration(dayInterval) : activeTime;
+        => activeTimeSource == ActiveTimeSource.ComputerUsage ? GetDuration(dayInterval) : activeTime;
 
     public static TimeSpanSeconds GetActiveTime(TimeOnlyInterval[]? activeTimes) => activeTimes.Sum(i => GetDuration(i.Start, i.End));
     /// <summary>

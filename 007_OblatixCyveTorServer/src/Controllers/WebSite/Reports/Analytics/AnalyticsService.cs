@@ -123,7 +123,7 @@ public class AnalyticsService
         var active = _globalAppSettings.GetSnapshot().GetWorkTimeActiveTime();
         // Unset settings, or sources including computer usage, use computer usage only. Tag-only
         // uses tags, and any other source combines both group types.
-        if (active == default || active.Source is ActiveTimeSource.All or ActiveTimeSource.ActiveComputerUsage)
+        if (active == default || active.Source is ActiveTimeSource.ComputerUsage or ActiveTimeSource.ActiveComputerUsage)
         {
             return new[] { ReportGroupType.ActiveComputerUsage };
         }
@@ -151,7 +151,7 @@ public class AnalyticsService
     {
         var active = snapshot.GetWorkTimeActiveTime();
         // Non-tag sources carry no tag filter, so the flag stays false.
-        if (active == default || active.Source is ActiveTimeSource.ActiveComputerUsage or ActiveTimeSource.All)
+        if (active == default || active.Source is ActiveTimeSource.ActiveComputerUsage or ActiveTimeSource.ComputerUsage)
         {
             return Tuple.Create(default(string[]), false);
         }

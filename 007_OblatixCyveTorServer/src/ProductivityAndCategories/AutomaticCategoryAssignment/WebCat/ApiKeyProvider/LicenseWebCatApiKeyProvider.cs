@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Licensing;
+using Oblatix.CyveTor.Shared;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
@@ -34,7 +35,7 @@ internal class LicenseWebCatApiKeyProvider : IWebCatApiKeyProvider
             return null;
         }
 
-        if (license.Input.Type == License.Type.Trial)
+        if (license.Input.Type == LicenseType.Trial)
         {
             var licenseKey = await _webCatTrialLicenseKeyProvider.Get();
             return licenseKey;

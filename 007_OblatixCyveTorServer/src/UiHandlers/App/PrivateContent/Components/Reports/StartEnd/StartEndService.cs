@@ -59,8 +59,8 @@ public class StartEndService
         var expectedWorkHours = settingsSnapshot.GetWorkTimeExpectedWorkHours();
         var dayStartShift = settingsSnapshot.GetDayStartShift();
         var requiredPresenceEnabled = workTimeRequiredPresence.Enabled;
-        var expectedPresenceByUser = settingsSnapshot.GetExpectedPresenceByUser();
-        var expectedWorkHoursByUser = settingsSnapshot.GetExpectedWorkHoursByUser();
+        var expectedPresenceByUser = GetExpectedPresenceByUser(settingsSnapshot);
+        var expectedWorkHoursByUser = GetExpectedWorkHoursByUser(settingsSnapshot);
 
         var timelineFilter = await _timelineFilterFactory.CreateAsync(
             Operation.ViewTimelines,
@@ -109,15 +109,12 @@ public class StartEndService
         var dayStartShift = settingsSnapshot.GetDayStartShift();
         var requiredPresenceEnabled = workTimeRequiredPresence.Enabled;
         var reportGroupTypes = _analyticsService.GetActiveTimeReportGroupTypes();
-        // considerRangeService is false here because the range service is created separately below
-        // and passed into each group's details.
         var baseReportQuery =
             await _analyticsService.CreateReportQueryAsync(
                 reportGroupTypes,
                 teamId,
                 userIds,
-                cancellationToken,
-                considerRangeService: false);
+                cancellationToken);
         // Owners are taken from the timelines the caller may see, with duplicates removed so a
         // user with several timelines counts once.
         var timelineUserIds =
@@ -126,8 +123,8 @@ public class StartEndService
                 .Distinct()
                 .ToArray();
         var rangeService = _rangeServiceProvider.Create();
-        var expectedPresenceByUser = settingsSnapshot.GetExpectedPresenceByUser();
-        var expectedWorkHoursByUser = settingsSnapshot.GetExpectedWorkHoursByUser();
+        var expectedPresenceByUser = GetExpectedPresenceByUser(settingsSnapshot);
+        var expectedWorkHoursByUser = GetExpectedWorkHoursByUser(settingsSnapshot);
         var workFreeDays = settingsSnapshot.GetWorkFreeDays();
         var additionalWorkDays = settingsSnapshot.GetAdditionalWorkDays();
         var details = new Dictionary<DayWorkSummaryGroup, StartEndDetails>();
