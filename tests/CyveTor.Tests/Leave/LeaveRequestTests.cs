@@ -32,13 +32,14 @@ public sealed class LeaveRequestTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _db.InitializeAsync();
-        // The leave and notification stores as LeaveOfAbsenceModule and NotificationModule register
-        // them, with the mails kept here.
+        // The leave and notification stores and the leave mails as LeaveOfAbsenceModule and
+        // NotificationModule register them, in a scope that renders mails and keeps them here.
         _scope = _db.Container.BeginLifetimeScope(update =>
         {
             update.RegisterType<LeaveDatabase>().AsSelf().SingleInstance();
             update.RegisterType<LeaveTypeDatabase>().AsSelf().SingleInstance();
             update.RegisterType<NotificationDatabase>().AsSelf().SingleInstance();
+            update.RegisterType<LeaveNotificationFactory>().SingleInstance();
             update.RegisterInstance(new Subject<LeaveSaved>()).As<IObserver<LeaveSaved>>();
             update.RegisterInstance(new Subject<NotificationsSaved>()).As<IObserver<NotificationsSaved>>();
                 update.RegisterInstance(_mails).As<IMailSender>();

@@ -22,7 +22,7 @@ public class TestMail
         _mailUrlBuilder = mailUrlBuilder;
     }
 
-    public async Task SendAsync(EmailSettings settings, CancellationToken cancellationToken)
+    public async Task SendAsync(EmailSettings settings, CancellationToken cancellationToken = default)
     {
         var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
 

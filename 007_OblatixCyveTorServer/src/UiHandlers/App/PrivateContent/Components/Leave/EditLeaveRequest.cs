@@ -49,11 +49,11 @@ public class EditLeaveRequestHandler : IRequestHandler<EditLeaveRequest, Unit>
         }
 
         await _leaveControllerService.SaveAsync(
-            id: request.Id,
-            userId: request.UserId ?? _userAccessor.User.UserId,
+            leaveId: request.Id,
+            userIdForLeave: request.UserId ?? _userAccessor.User.UserId,
             from: request.From, 
             to: request.To, 
-            typeId: request.TypeId, 
+            leaveTypeId: request.TypeId, 
             dayFractionType: request.DayFractionType.ToDayFractionType(),
             approverId: request.ApproverId, 
             timestamp: RandomSequence.Parse(request.Timestamp),

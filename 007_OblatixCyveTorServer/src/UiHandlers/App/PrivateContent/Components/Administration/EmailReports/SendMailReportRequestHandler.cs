@@ -41,7 +41,7 @@ public class SendMailReportRequestHandler : IRequestHandler<SendMailReportReques
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditEmailReportsSettings);
 
         // A read-only snapshot is enough, since nothing is written back here.
-        var snapshot = _appSettings.GetSnapshot(checkInvalidations: false);
+        var snapshot = _appSettings.GetSnapshot();
         var mailReport = snapshot.GetEmailReportingReports()
             .SingleOrDefault(mr => mr.Id == request.MailReportId);
 
