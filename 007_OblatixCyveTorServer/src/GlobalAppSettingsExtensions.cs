@@ -233,7 +233,7 @@ public static class GlobalAppSettingsExtensions
     public static bool GetMailingEnabled(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.GetEmailSettings().EmailHostName != null || snapshot.AuthenticationType() == ServerAuthenticationType.OpenIdConnect;
 
-    public static EmailReportSettings[] GetEmailReportingReports(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<EmailReportSettings[]>("emailReporting.reports");
+    public static EmailReportSettings[] GetEmailReportingReports(this IGlobalAppSettingsSnapshot snapshot) => snapshot.GetArray<EmailReportSettings>("emailReporting.reports");
 
     public static void SetEmailReportingReports(this IGlobalAppSettingsUpdater updater, EmailReportSettings[] value) =>
         updater.Update("emailReporting.reports", value);

@@ -26,6 +26,7 @@ public class LeaveOfAbsenceModule : Module
         builder.RegisterType<LeaveNotificationSender>().InstancePerLifetimeScope();
             
         builder.RegisterType<AnnualLeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<AnnualLeaveDaysSaved>()).As<IObservable<AnnualLeaveDaysSaved>>().As<IObserver<AnnualLeaveDaysSaved>>();
         builder.RegisterType<AnnualLeaveReader>().InstancePerLifetimeScope();
     }
 }

@@ -1,4 +1,3 @@
-using System.Reactive.Subjects;
 using System.Security;
 using Autofac;
 using CyveTor.Tests.Mailing;
@@ -26,25 +25,12 @@ namespace CyveTor.Tests.Leave;
 public sealed class LeaveRequestTests : IAsyncLifetime
 {
     private readonly UsersTestDatabase _db = new();
-    private readonly RecordingMailSender _mails = new();
-    private ILifetimeScope _scope = null!;
 
     public async Task InitializeAsync()
     {
         await _db.InitializeAsync();
-        // The leave and notification stores and the leave mails as LeaveOfAbsenceModule and
-        // NotificationModule register them, in a scope that renders mails and keeps them here.
-        _scope = _db.Container.BeginLifetimeScope(update =>
-        {
-            update.RegisterType<LeaveDatabase>().AsSelf().SingleInstance();
-            update.RegisterType<LeaveTypeDatabase>().AsSelf().SingleInstance();
-            update.RegisterType<NotificationDatabase>().AsSelf().SingleInstance();
-            update.RegisterType<LeaveNotificationFactory>().SingleInstance();
-            update.RegisterInstance(new Subject<LeaveSaved>()).As<IObserver<LeaveSaved>>();
-            update.RegisterInstance(new Subject<NotificationsSaved>()).As<IObserver<NotificationsSaved>>();
-                update.RegisterInstance(_mails).As<IMailSender>();
-            update.RegisterMailRendering();
-        });
+        // The stores that LeaveOfAbsenceModule and NotificationModule register, set up as the server
+        // start sets up every document store.
         foreach (var store in new IDocumentDatabase[] { Resolve<LeaveDatabase>(), Resolve<LeaveTypeDatabase>(), Resolve<NotificationDatabase>() })
             store.Configure();
 
@@ -54,13 +40,11 @@ public sealed class LeaveRequestTests : IAsyncLifetime
         await updater.CommitAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        await _scope.DisposeAsync();
-        await _db.DisposeAsync();
-    }
+    public Task DisposeAsync() => _db.DisposeAsync();
 
-    private T Resolve<T>() where T : notnull => _scope.Resolve<T>();
+    private T Resolve<T>() where T : notnull => _db.Container.Resolve<T>();
+
+    private RecordingMailSender Mails => _db.Mails;
 
     /// <summary>The approver: a content editor, who may edit leave.</summary>
     private async Task<ServerUser> AddApproverAsync()
@@ -84,7 +68,7 @@ public sealed class LeaveRequestTests : IAsyncLifetime
             requested = await Resolve<LeaveService>().CreateAsync(ann.UserId, new DateOnly(2026, 7, 6), new DateOnly(2026, 7, 10), vacation.Id, DayFractionType.FullDay, boss.UserId);
 
         Assert.Equal(LeaveApprovalStatus.Pending, requested.ApprovalStatus);
-        var request = Assert.Single(_mails.Sent);
+        var request = Assert.Single(Mails.Sent);
         Assert.Equal("boss@example.com", Assert.Single(request.To).Address);
         Assert.Equal("New leave request from User ann@example.com", request.Subject);
         Assert.Contains("Vacation", request.HtmlContent);
@@ -95,7 +79,7 @@ public sealed class LeaveRequestTests : IAsyncLifetime
             await Resolve<LeaveService>().ApproveAsync(requested.Id, requested.Timestamp!);
 
         Assert.Equal(LeaveApprovalStatus.Approved, (await Resolve<LeaveService>().GetAsync(requested.Id))!.ApprovalStatus);
-        var answer = _mails.Sent[1];
+        var answer = Mails.Sent[1];
         Assert.Equal("ann@example.com", Assert.Single(answer.To).Address);
         Assert.Equal("Leave request approved", answer.Subject);
         Assert.Contains("color:#03c988", answer.HtmlContent);
@@ -114,6 +98,6 @@ public sealed class LeaveRequestTests : IAsyncLifetime
             await Assert.ThrowsAsync<SecurityException>(() =>
                 Resolve<LeaveService>().CreateAsync(ann.UserId, new DateOnly(2026, 7, 6), new DateOnly(2026, 7, 10), vacation.Id, DayFractionType.FullDay, ann.UserId));
 
-        Assert.Empty(_mails.Sent);
+        Assert.Empty(Mails.Sent);
     }
 }

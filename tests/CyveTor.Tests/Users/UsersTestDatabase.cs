@@ -1,8 +1,10 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
+using CyveTor.Tests.Mailing;
 using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.PasswordPolicy;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
@@ -38,6 +40,8 @@ public sealed class UsersTestDatabase : IAsyncLifetime
 
     public IUserService UserService => Container.Resolve<IUserService>();
 
+    public RecordingMailSender Mails => Container.Resolve<RecordingMailSender>();
+
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
@@ -52,6 +56,10 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             builder.RegisterType<PasswordValidator>().SingleInstance();
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            // The mail views (the server's Startup adds MVC) and the mail sender that
+            // RegisterMailing gives the server, here keeping the mails.
+            builder.RegisterMailRendering();
+            builder.RegisterType<RecordingMailSender>().As<IMailSender>().AsSelf().SingleInstance();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
             // The timeline store that the storage plugin gives the timeline service.
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
