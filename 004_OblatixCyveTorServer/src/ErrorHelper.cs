@@ -19,7 +19,7 @@ namespace Oblatix.CyveTor.Server
             _userDatabase = userDatabase;
         }
 
-        public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
+        public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken = default)
         {
             var timelineInfo = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
             if (timelineInfo is null)

@@ -14,6 +14,7 @@ public class ActivityUpdatesResource
     /// <summary>
     /// The device's system environment as it sent it (a JSON object).
     /// </summary>
+    [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.ExpandoObjectConverter))]
     public dynamic? ClientEnvironment { get; set; }
 
     public FolderResource[]? Folders { get; set; }

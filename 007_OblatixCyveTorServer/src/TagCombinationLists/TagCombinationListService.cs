@@ -82,10 +82,10 @@ namespace Oblatix.CyveTor.Server.TagCombinationLists
             AllowedTagListContent content = new AllowedTagListContent(parsedTagCombinations, unparsedTagCombinations);
             string contentString = JsonSerializer.Serialize(content, JsonOptions.Default);
 
-            // A null previous timestamp saves without comparing against the stored version, so the
-            // last writer wins.
+            // Saved without an ETag and without comparing against the stored version, so the last
+            // writer wins.
             var result = await _tagCombinationListDatabase
-                .SaveContentAsync(contentString, previousTimestamp: null, _serveTagCombinationsId, cancellationToken)
+                .SaveContentAsync(contentString, eTag: null, _serveTagCombinationsId, cancellationToken)
                 .ConfigureAwait(false);
 
             // The returned document is built from what the database stored, not from the input.

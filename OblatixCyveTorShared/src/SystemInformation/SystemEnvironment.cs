@@ -7,7 +7,7 @@ namespace Oblatix.CyveTor.Shared.SystemInformation;
 /// What a device reported about itself (sent by the clients as "CyveTor-Env-*" headers): values
 /// by camel-case key, matched without regard to case, with the well-known keys as properties.
 /// </summary>
-public class SystemEnvironment : Dictionary<string, object?>
+public class SystemEnvironment : Dictionary<string, string?>
 {
     public const string EnvironmentIdKey = "environmentId";
     public const string DeviceNameKey = "deviceName";
@@ -58,7 +58,7 @@ public class SystemEnvironment : Dictionary<string, object?>
         set => this[OperatingSystemKey] = value;
     }
 
-    public string? GetString(string key) => TryGetValue(key, out var value) ? value?.ToString() : null;
+    public string? GetString(string key) => TryGetValue(key, out var value) ? value : null;
 
     /// <summary>
     /// The environment of this server: its environment id and device name from the settings, and

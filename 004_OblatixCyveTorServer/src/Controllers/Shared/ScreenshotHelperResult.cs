@@ -9,17 +9,17 @@ namespace Oblatix.CyveTor.Server.Controllers.Shared;
 /// </summary>
 public record ScreenshotHelperResult(
     ScreenshotHelperErrorResult? Error,
-    ScreenshotDocument? Document,
-    (string, ScreenshotListUpdateDiff[])? Updates);
+    ScreenshotDocument? Document = null,
+    (string, ScreenshotListUpdateDiff[])? Updates = null);
 
 public record ScreenshotHelperImageStreamResult(
     ScreenshotHelperErrorResult? Error,
-    Stream? ImageStream,
-    string? Extension);
+    Stream? ImageStream = null,
+    string? Extension = null);
 
 /// <summary>
 /// A null StatusCode leaves the HTTP status to the caller.
 /// </summary>
 public record ScreenshotHelperErrorResult(
-    int? StatusCode,
-    string ErrorMessage);
+    int? StatusCode = null,
+    string? ErrorMessage = null);

@@ -34,13 +34,13 @@ public class LegacyTimelineDatabase : IDocumentDatabase
     /// 
     /// This also cleans the database.
     /// </summary>
-    public async Task<string?> GetLegacyTimelineIdAsync(string timelinePublishKey, CancellationToken cancellationToken)
+    public async Task<string?> GetLegacyTimelineIdAsync(string timelinePublishKey, CancellationToken cancellationToken = default)
     {
         var cache = await EnsureCacheCreatedAsync(cancellationToken).ConfigureAwait(false);
         return cache.GetLegacyTimelineId(timelinePublishKey);
     }
 
-    public async Task<Timeline?> GetTimelineAsync(string timelineIdOrKey, CancellationToken cancellationToken)
+    public async Task<Timeline?> GetTimelineAsync(string timelineIdOrKey, CancellationToken cancellationToken = default)
     {
         var cache = await EnsureCacheCreatedAsync(cancellationToken).ConfigureAwait(false);
         var legacyTimeline = cache.GetTimeline(timelineIdOrKey);

@@ -197,7 +197,7 @@ namespace Oblatix.CyveTor.Server.Controllers.Api.V2
 			{
 				// Other protocols report deleted activities by their numeric id, rendered as a
 				// string so both protocols share one string array in the response.
-				deletedActivitySourceIds.AddRange(updates.DeletedActivityIds.Select(id => id.ToString()));
+				deletedActivitySourceIds.UnionWith(updates.DeletedActivityIds.Select(id => id.ToString()));
 			}
 
 			var updatesResult = new ActivityReaderResult();

@@ -57,7 +57,7 @@ public class TimelineController : Controller
         var timelineResult = await _legacyTimelineDatabase.GetTimelineAsync(timelineId);
         if (timelineResult != null)
         {
-            await _timelineHandlerHelper.DeleteTimelineAsync(timelineResult.TimelineKey);
+            await _timelineHandlerHelper.DeleteTimelineAsync(timelineResult.TimelineKey, CancellationToken.None);
         }
     }
 

@@ -74,7 +74,7 @@ public class TimelinesController : Controller
 
         // This is assigned after the null check below, because it would fail on a null
         // environment.
-        timelineResource.ClientEnvironment.deviceAddress = _request.ClientAddress; // Fill in IP address from server side
+        ((dynamic)timelineResource.ClientEnvironment).deviceAddress = _request.ClientAddress; // Fill in IP address from server side
         
         // Creating a timeline takes the same lock as activity uploads, waiting up to 3 seconds, so
         // a republish cannot overlap an upload to the same key.

@@ -20,7 +20,7 @@ public record TagCombinationList(
     }
 }
 
-public class TagCombinationListDocument
+public record TagCombinationListDocument
 {
     public int? OwnerId { get; set; }
 

@@ -35,6 +35,9 @@ public class ActivityUpdateResult
     public Dictionary<int, ReportGroupList> CreatedOrUpdatedGroupLists { get; init; } = new();
     public Dictionary<int, ReportFolder> CreatedOrUpdatedFolders { get; init; } = new();
     public HashSet<int> DeletedActivityIds { get; init; } = new();
+    public HashSet<int> DeletedGroupIds { get; init; } = new();
+    public HashSet<int> DeletedGroupListIds { get; init; } = new();
+    public HashSet<int> DeletedFolderIds { get; init; } = new();
     public RandomSequence? LastChangeId { get; set; }
 }
 
