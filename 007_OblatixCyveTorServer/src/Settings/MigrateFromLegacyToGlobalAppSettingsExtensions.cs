@@ -45,19 +45,18 @@ public static class MigrateFromLegacyToGlobalAppSettingsExtensions
 
             dynamicSettings = dynamicSettings.Update("clientSettings",
                 new ClientSettings.ClientSettings(
-                    ClientSettingsId: null,
-                    InheritsFromGlobalSettings: false,
-                    GlobalSettings: JsonConvert.SerializeObject(ClientSettingsDto.CreateDefaultGlobal(),
+                    Content: null,
+                    Enabled: true,
+                    Global: JsonConvert.SerializeObject(ClientSettingsDto.CreateDefaultGlobal(),
                         JsonSettings.Default),
                     new[]
                     {
                         new ClientSettingsProfile(
-                            ProfileId: "everyone",
-                            Filter: null,
+                            Id: "everyone",
+                            Name: null,
                             UserIds: null,
-                            Settings: JsonConvert.SerializeObject(settings, JsonSettings.Default),
-                            IsEnabled: true,
-                            Description: null)
+                            Content: JsonConvert.SerializeObject(settings, JsonSettings.Default),
+                            Enabled: true)
                     }
                 ));
         }

@@ -82,11 +82,7 @@ namespace Oblatix.CyveTor.Server.TagCombinationLists
             AllowedTagListContent content = new AllowedTagListContent(parsedTagCombinations, unparsedTagCombinations);
             string contentString = JsonSerializer.Serialize(content, JsonOptions.Default);
 
-<<<<<<< HEAD
-            // Saved without an ETag and without comparing against the stored version, so the last
-=======
             // Saved without an eTag and without comparing against the stored version, so the last
->>>>>>> main
             // writer wins.
             var result = await _tagCombinationListDatabase
                 .SaveContentAsync(contentString, eTag: null, _serveTagCombinationsId, cancellationToken)

@@ -10,5 +10,6 @@ public class TaggingModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterType<TagService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
     }
 }
