@@ -12,6 +12,7 @@ namespace Oblatix.CyveTor.Server.Web
 			builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
 			builder.RegisterType<RequestSate>().As<IRequestSate>().InstancePerLifetimeScope();
 			builder.RegisterType<UrlHelper>().InstancePerLifetimeScope();
+			builder.RegisterType<WebRequest>().As<IWebRequest>().InstancePerLifetimeScope();
 		}
 	}
 }
