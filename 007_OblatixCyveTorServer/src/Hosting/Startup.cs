@@ -137,6 +137,9 @@ public class Startup
         services.AddSingleton<IHttpContextAccessor, HttpContextAccessor>();
 
         _spaRootPath = Path.Combine(Paths.ApplicationDir, "ClientApp", "dist");
+        // The web app's built files are not part of the repository; without them the folder is
+        // still made, so the server starts and serves the APIs.
+        Directory.CreateDirectory(_spaRootPath);
 
         services.AddSpaStaticFiles(
             configuration =>

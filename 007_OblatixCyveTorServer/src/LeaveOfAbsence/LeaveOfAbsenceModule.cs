@@ -25,5 +25,11 @@ public class LeaveOfAbsenceModule : Module
             
         builder.RegisterType<AnnualLeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<AnnualLeaveReader>().InstancePerLifetimeScope();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<LeaveSaved>())
+            .As<IObservable<LeaveSaved>>()
+            .As<IObserver<LeaveSaved>>();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<AnnualLeaveDaysSaved>())
+            .As<IObservable<AnnualLeaveDaysSaved>>()
+            .As<IObserver<AnnualLeaveDaysSaved>>();
     }
 }

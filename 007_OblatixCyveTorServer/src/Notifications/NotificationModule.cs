@@ -29,5 +29,9 @@ public class NotificationModule : Module
 
     builder.RegisterType<LongRunningTaskCancellationManager>()
       .SingleInstance();
+
+    builder.RegisterInstance(new System.Reactive.Subjects.Subject<NotificationsSaved>())
+        .As<IObservable<NotificationsSaved>>()
+        .As<IObserver<NotificationsSaved>>();
   }
 }

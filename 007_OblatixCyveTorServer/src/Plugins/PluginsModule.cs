@@ -33,5 +33,8 @@ public class PluginsModule : Module
         // services are resolved.
         builder.RegisterType<TagCombinationListDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterType<TagCombinationPluginStoreObserver>().SingleInstance();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<Shared.Plugins.PluginServicesRegistering>())
+            .As<IObservable<Shared.Plugins.PluginServicesRegistering>>()
+            .As<IObserver<Shared.Plugins.PluginServicesRegistering>>();
     }
 }

@@ -42,6 +42,9 @@ public static class ProductivityAndCategoriesConfigurationExtensions
         builder.RegisterType<WebCatServiceStatus>().SingleInstance();
         builder.RegisterType<ProductivitySourceDataService>().SingleInstance();
         builder.RegisterType<CategoriesSourceDataService>().SingleInstance();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<AutomaticCategoriesUpdateRunningChanged>())
+            .As<IObservable<AutomaticCategoriesUpdateRunningChanged>>()
+            .As<IObserver<AutomaticCategoriesUpdateRunningChanged>>();
         
         return builder;
     }

@@ -15,6 +15,9 @@ namespace Oblatix.CyveTor.Server.SharedReports
                 .AsSelf()
                 .As<IDocumentDatabase>()
                 .SingleInstance();
+            builder.RegisterInstance(new System.Reactive.Subjects.Subject<SharedReportSaved>())
+                .As<IObservable<SharedReportSaved>>()
+                .As<IObserver<SharedReportSaved>>();
         }
     }
 }

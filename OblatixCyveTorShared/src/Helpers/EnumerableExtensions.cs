@@ -41,6 +41,9 @@ public static class EnumerableExtensions
     public static bool NullableSequenceEqual<T>(this IEnumerable<T>? first, IEnumerable<T>? second) =>
         first is null ? second is null : second is not null && first.SequenceEqual(second);
 
+    /// <summary>Equal when both are null, or both have equal items in the same order.</summary>
+    public static bool StructuralEquals<T>(this T[]? first, T[]? second) => first.NullableSequenceEqual(second);
+
     /// <summary>Every integer from <paramref name="from"/> to <paramref name="to"/>, both included.</summary>
     public static IEnumerable<int> Through(this int from, int to)
     {

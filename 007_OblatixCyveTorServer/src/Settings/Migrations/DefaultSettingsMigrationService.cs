@@ -35,11 +35,11 @@ public class DefaultSettingsMigrationService
         {
             using var updater = await _globalAppSettings.GetUpdaterAsync(cancellationToken)
                                                         .ConfigureAwait(false);
-            // Client settings are seeded only when the global scope has none; an existing value is
-            // left alone even on first initialization.
-            if (_globalAppSettings.GetSnapshotForGlobalScope().GetClientSettings() == null)
+            // Client settings are seeded only when the global scope has none and the read-only
+            // settings give some; an existing value is left alone even on first initialization.
+            if (_globalAppSettings.GetSnapshotForGlobalScope().GetClientSettings() == null &&
+                updater.GetClientSettings() is { } clientSettings)
             {
-                var clientSettings = updater.GetClientSettings();
 
                 // Every profile is switched on; a null profile list stays null rather than
                 // becoming empty.

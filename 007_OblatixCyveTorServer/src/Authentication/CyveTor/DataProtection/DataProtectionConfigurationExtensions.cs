@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using Autofac;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.DataProtection.Repositories;
 using Microsoft.AspNetCore.DataProtection.XmlEncryption;
@@ -24,6 +25,10 @@ internal static class DataProtectionConfigurationExtensions
         {
             return;
         }
+
+        // The key files are encrypted with the installation's own secret, kept beside them.
+        var dataDir = container.Resolve<GlobalAppSettings>().GetSnapshot().DataDir();
+        DataProtectionEncryptor.InitializeFromFile(Path.Combine(dataDir, "Dp", "keys.secret"));
 
         services.AddDataProtection().AddKeyManagementOptions(options =>
         {

@@ -27,6 +27,30 @@ internal static class DataProtectionEncryptor
         _getIv = () => iv;
     }
 
+    /// <summary>
+    /// Sets the key and IV from the installation's secret file (a 32-byte AES key followed by a
+    /// 16-byte IV), which is made with random bytes, readable by its owner only, when it does not
+    /// exist yet.
+    /// </summary>
+    internal static void InitializeFromFile(string path)
+    {
+        if (!File.Exists(path))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows())
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using var stream = new FileStream(path, options);
+            stream.Write(RandomNumberGenerator.GetBytes(48));
+        }
+
+        var secret = File.ReadAllBytes(path);
+        if (secret.Length != 48)
+            throw new InvalidOperationException($"The data protection secret '{path}' is not 48 bytes long.");
+        SetKey(secret[..32]);
+        SetIv(secret[32..]);
+    }
+
     public static byte[] Encrypt(XElement element)
     {
         // Both key and IV must be set before use, otherwise every call throws.
