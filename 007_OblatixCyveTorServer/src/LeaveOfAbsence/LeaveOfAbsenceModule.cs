@@ -28,5 +28,11 @@ public class LeaveOfAbsenceModule : Module
         builder.RegisterType<AnnualLeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
         builder.RegisterInstance(new System.Reactive.Subjects.Subject<AnnualLeaveDaysSaved>()).As<IObservable<AnnualLeaveDaysSaved>>().As<IObserver<AnnualLeaveDaysSaved>>();
         builder.RegisterType<AnnualLeaveReader>().InstancePerLifetimeScope();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<LeaveSaved>())
+            .As<IObservable<LeaveSaved>>()
+            .As<IObserver<LeaveSaved>>();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<AnnualLeaveDaysSaved>())
+            .As<IObservable<AnnualLeaveDaysSaved>>()
+            .As<IObserver<AnnualLeaveDaysSaved>>();
     }
 }

@@ -34,5 +34,9 @@ public class NotificationModule : Module
 
     builder.RegisterType<LongRunningTaskCancellationManager>()
       .SingleInstance();
+
+    builder.RegisterInstance(new System.Reactive.Subjects.Subject<NotificationsSaved>())
+        .As<IObservable<NotificationsSaved>>()
+        .As<IObserver<NotificationsSaved>>();
   }
 }
