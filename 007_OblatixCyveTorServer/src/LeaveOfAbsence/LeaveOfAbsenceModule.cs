@@ -15,8 +15,6 @@ public class LeaveOfAbsenceModule : Module
         // per call through the accessors. They are also exposed as IDocumentDatabase so that every
         // document store can be enumerated together.
         builder.RegisterType<LeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        // Carries LeaveSaved from the leave database to whoever watches leave changes.
-        builder.RegisterInstance(new System.Reactive.Subjects.Subject<LeaveSaved>()).As<IObservable<LeaveSaved>>().As<IObserver<LeaveSaved>>();
         // Request-level services get one instance per lifetime scope.
         builder.RegisterType<LeaveService>().InstancePerLifetimeScope();
         builder.RegisterType<LeaveTypeDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
@@ -26,7 +24,6 @@ public class LeaveOfAbsenceModule : Module
         builder.RegisterType<LeaveNotificationSender>().InstancePerLifetimeScope();
             
         builder.RegisterType<AnnualLeaveDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterInstance(new System.Reactive.Subjects.Subject<AnnualLeaveDaysSaved>()).As<IObservable<AnnualLeaveDaysSaved>>().As<IObserver<AnnualLeaveDaysSaved>>();
         builder.RegisterType<AnnualLeaveReader>().InstancePerLifetimeScope();
         builder.RegisterInstance(new System.Reactive.Subjects.Subject<LeaveSaved>())
             .As<IObservable<LeaveSaved>>()

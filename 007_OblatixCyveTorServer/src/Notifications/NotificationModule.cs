@@ -18,11 +18,6 @@ public class NotificationModule : Module
       .As<IDocumentDatabase>()
       .SingleInstance();
 
-    // Carries NotificationsSaved from the database to NotificationsSavedService.
-    builder.RegisterInstance(new System.Reactive.Subjects.Subject<NotificationsSaved>())
-      .As<IObservable<NotificationsSaved>>()
-      .As<IObserver<NotificationsSaved>>();
-
     builder.RegisterType<NotificationService>()
       .InstancePerLifetimeScope();
     
