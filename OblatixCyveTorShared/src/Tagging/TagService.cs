@@ -82,9 +82,9 @@ public class TagService
     /// tag combinations joined and the rest with the new one.
     /// </summary>
     public async Task<SaveTagActivityResult> SaveAsync(Timeline timeline, TagActivityToSave[] activities, TagMode tagMode,
-        string? createdBy, CancellationToken cancellationToken)
+        string? ownerEmail, CancellationToken cancellationToken)
     {
-        var edit = await TimelineEdit.StartAsync(_timelineService, timeline, createdBy, cancellationToken).ConfigureAwait(false);
+        var edit = await TimelineEdit.StartAsync(_timelineService, timeline, ownerEmail, cancellationToken).ConfigureAwait(false);
         var savedIds = new List<int>();
 
         foreach (var activity in activities.Where(a => a.TimeInterval != null))

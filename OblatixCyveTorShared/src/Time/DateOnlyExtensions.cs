@@ -62,4 +62,14 @@ public static class DateOnlyExtensions
 
     public static DateOnly ShiftedStartDate(this DateTimeOffset time, DayStartShift dayStartShift) => time.DateTime.ShiftedStartDate(dayStartShift);
     public static DateOnly ShiftedEndDate(this DateTimeOffset time, DayStartShift dayStartShift) => time.DateTime.ShiftedEndDate(dayStartShift);
+
+    /// <summary>The shifted day an activity starting at <paramref name="time"/> (its local clock time) belongs to.</summary>
+    public static DateOnly AsStartDateOnly(this DateTimeOffset time, DayStartShift dayStartShift) => time.ShiftedStartDate(dayStartShift);
+
+    /// <summary>The shifted day an activity ending at <paramref name="time"/> (its local clock time) ends in.</summary>
+    public static DateOnly AsEndDateOnly(this DateTimeOffset time, DayStartShift dayStartShift) => time.ShiftedEndDate(dayStartShift);
+
+    public static DateOnly AsStartDateOnly(this DateTimeOffset time, TimeSpan dayStartShift) => DateOnly.FromDateTime(time.DateTime - dayStartShift);
+
+    public static DateOnly AsEndDateOnly(this DateTimeOffset time, TimeSpan dayStartShift) => DateOnly.FromDateTime((time.DateTime - dayStartShift).AddTicks(-1));
 }

@@ -22,7 +22,7 @@ public class AutoTagActivityReportActivityReader : IAutoTagActivityReader<Activi
 
     public string? FolderName(ActivityReportActivity activity) => null;
 
-    public bool IsBillable(ActivityReportActivity activity) => activity.IsBillable;
+    public bool IsBillable(ActivityReportActivity activity) => activity.IsBillable ?? false;
 
     public DateTimeOffset StartTime(ActivityReportActivity activity) => activity.StartTime;
 

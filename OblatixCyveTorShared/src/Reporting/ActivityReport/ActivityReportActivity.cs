@@ -19,7 +19,7 @@ public class ActivityReportActivity
     public int? GroupListId { get; set; }
     public int? CommonGroupListId { get; set; }
     public bool? IsActive { get; set; }
-    public bool IsBillable { get; set; }
+    public bool? IsBillable { get; set; }
     public DateTimeOffset StartTime { get; set; }
     public DateTimeOffset EndTime { get; set; }
     public string? Notes { get; set; }

@@ -40,7 +40,7 @@ public class GetGroupsForAutoTagRuleGroupPickerRequestHandler(AnalyticsService a
         foreach (var reportGroupType in reportGroupTypes)
         {
             CommonReportQuery query =
-                await analyticsService.CreateReportQueryAsync(reportGroupType, cancellationToken: cancellationToken)
+                await analyticsService.CreateReportQueryAsync(reportGroupType, teamId: null, teamMembersValues: null!, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 
             // Computer usage groups come from a fixed key set rather than a report, so they carry

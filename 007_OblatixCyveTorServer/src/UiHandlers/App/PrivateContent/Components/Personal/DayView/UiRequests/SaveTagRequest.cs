@@ -32,5 +32,5 @@ public record TagTimeInterval(
 /// </summary>
 public record SaveTagResponse(
     TimelineDetailsModel TimelineDetails,
-    int? ErrorStatusCode
+    int? ErrorStatusCode = null
     );

@@ -184,14 +184,14 @@ public class SaveTagRequestHandler : IRequestHandler<SaveTagRequest, SaveTagResp
 		var calculatedActivityIdFactory = new CalculatedActivityIdFactory();
 
 		var card = new TimelineDetailsViewModel(
-			timelineKey: serverTagTimeline.TimelineKey,
-			schemaName: serverTagTimeline.Schema.Type.Name,
-			schemaDisplayName: serverTagTimeline.GetTimelineTypeName(),
-			locked: false,
-			canEdit: false,
-			error: null,
-			groups: CreateGroups(groupListsForDate, groupsForDate),
-			activities: activitiesAfterUpdate
+			serverTagTimeline.TimelineKey,
+			serverTagTimeline.Schema.Type.Name,
+			TimelinesViewHelper.GetTimelineTypeName(serverTagTimeline),
+			false,
+			false,
+			null,
+			CreateGroups(groupListsForDate, groupsForDate),
+			activitiesAfterUpdate
 				.Select(a => new TimelineDetailsActivityViewModel(a, result.ActivitiesAfterUpdate.GroupLists[a.GroupListId!.Value].GroupIds.Select(id => result.ActivitiesAfterUpdate.Groups[id]).ToList(), request.Date, dayStartShift, serverTagTimeline.Schema.Type.Name, translation: null, calculatedActivityIdFactory))
 				.OrderBy(a => a.StartTime)
 				.ToArray());
@@ -231,8 +231,8 @@ public class SaveTagRequestHandler : IRequestHandler<SaveTagRequest, SaveTagResp
 			.Select(x => new TimelineDetailsGroupViewModel
 			{
 				GroupId = x.GroupList.GroupListId.ToString(),
-				DisplayName = x.Groups.GetTagName(),
-				IsBillable = x.Groups.IsTagBillable(),
+				DisplayName = TimelinesViewHelper.GetTagName(x.Groups),
+				IsBillable = TimelinesViewHelper.IsTagBillable(x.Groups),
 				Color = "#" + TagUtil.GetColor(x.GroupList.Color, x.Groups, g => g.Color, g => g.SkipColor),
 			})
 			.ToArray();

@@ -19,4 +19,4 @@ public record SearchParams(string TimelineType, string Device, string Filter, Da
 /// and Filter comes after MaxEndTime. Check positional calls against this order.
 /// </summary>
 public record SearchQuery(int UserId, string? EnvironmentId, string TimelineType, DateOnly From, DateOnly To,
-  DateTime? MaxEndTime, string? Filter, int? MaxCount, bool OnlyUntagged = false);
+  DateTime? MaxEndTime, string? Filter, int? MaxCount = null, bool OnlyUntagged = false);
