@@ -8,6 +8,9 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 /// </summary>
 public interface IProductivityAndCategoriesGroup
 {
+    int Id { get; }
+    string Name { get; }
+    string Color { get; }
 }
 
 /// <summary>

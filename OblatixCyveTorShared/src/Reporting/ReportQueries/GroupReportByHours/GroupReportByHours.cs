@@ -18,7 +18,10 @@ public record GetGroupReportByHoursQuery(
 /// <summary>Hours per hour of day of one group, index 0 being the first hour shown.</summary>
 public record HoursViewModel(string Name, double[] TotalHours);
 
-public record ByHoursViewModel(string[] DisplayHours, HoursViewModel[] ByHours);
+/// <summary>
+/// The hours shown as columns (the day start hour first, counting on past 23) and the rows.
+/// </summary>
+public record ByHoursViewModel(int[] DisplayHours, HoursViewModel[] ByHours);
 
 public class GroupReportByHoursReports : ReportQueryBase
 {

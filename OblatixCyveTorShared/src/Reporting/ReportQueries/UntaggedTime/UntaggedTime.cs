@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Time;
@@ -28,15 +29,16 @@ public class UntaggedTimeReportResult
     public UntaggedTimeReportResult(Date fromDate, Date toDate, Interval<DateTime>[] activeIntervals, Interval<DateTime>[] allComputerUsageIntervals,
         Interval<DateTime>[] taggedIntervals)
     {
-        FromDate = fromDate;
-        ToDate = toDate;
+        FromDate = fromDate.StartDateTime();
+        ToDate = toDate.StartDateTime();
         ActiveIntervals = activeIntervals;
         AllComputerUsageIntervals = allComputerUsageIntervals;
         TaggedIntervals = taggedIntervals;
     }
 
-    public Date FromDate { get; }
-    public Date ToDate { get; }
+    /// <summary>The first and last dates of the range, at midnight.</summary>
+    public DateTime FromDate { get; }
+    public DateTime ToDate { get; }
     public Interval<DateTime>[] ActiveIntervals { get; }
     public Interval<DateTime>[] AllComputerUsageIntervals { get; }
     public Interval<DateTime>[] TaggedIntervals { get; }
@@ -52,7 +54,7 @@ public class UntaggedTimeReportResult
         var untagged = active.SubtractIntervals(TaggedIntervals).ToArray();
         var shift = TimeSpan.FromHours(dayStartShift.Hours);
 
-        for (var date = FromDate; date <= ToDate; date = date.AddDays(1))
+        for (var date = FromDate.ToDate(); date <= ToDate.ToDate(); date = date.AddDays(1))
         {
             var dayStart = date.StartDateTime();
             var day = new Interval<DateTime>(dayStart + shift, dayStart.AddDays(1) + shift);

@@ -75,7 +75,7 @@ public class AlertsController : Controller
 		{
 			Filter = await _timelineFilterFactory.CreateAsync(
 				Operation.ViewTimelines, TimelineFilterUiFactory.CreateTimelineFilters(teamId, userIds),
-				showPreviewItems: false, cancellationToken: cancellationToken)
+				cancellationToken: cancellationToken)
 		};
 
 		// k: userId

@@ -65,7 +65,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productiv
                 Name = a.Group.Name,
                 StartTime = (DateTime)a.StartTime,
                 EndTime = (DateTime)a.EndTime,
-            }, a.StartTime < fromTime ? fromTime : a.StartTime, a.EndTime > toTime ? toTime : a.EndTime, false, null, null, calculatedActivityIdFactory))
+            }, a.StartTime < fromTime ? fromTime : (DateTime)a.StartTime, a.EndTime > toTime ? toTime : (DateTime)a.EndTime, false, null, null, calculatedActivityIdFactory))
                 .OrderBy(a => a.StartTime)
                 .ToArray();
 

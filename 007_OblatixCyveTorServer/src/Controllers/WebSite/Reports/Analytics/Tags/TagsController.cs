@@ -131,7 +131,7 @@ public class TagsController : Controller
 		// Only a start-tag row has a LastKey; its color comes from the group list of the shared
 		// tag timeline and is resolved against that list's groups.
 		if (row.IsLast && groupLists.TryGetValue(row.LastKey, out var groupList))
-			return "#" + groupList.Color.GetColor(
+			return "#" + TagUtil.GetColor(groupList.Color,
 				groupList.GroupIds.Select(gid => groupsById[gid]).ToArray(),
 				g => g.Color,
 				g => g.SkipColor

@@ -69,26 +69,26 @@ public class TimesheetController(
         var dataSources = teamId.CreateDataSources(userIds, userAccessor);
         
         var generateParameters = new GenerateTimesheetParameters(
-            DataSources: dataSources,
-            Columns: columns,
-            TotalBy: totalByColumn,
-            IncludeFirstLastOccurrence: includeFirstLastOccurrence,
-            IncludeNotes: includeNotes,
-            Rounding: enableRounding
+            dataSources,
+            columns,
+            totalByColumn,
+            includeFirstLastOccurrence,
+            includeNotes,
+            enableRounding
                 ? new TimesheetRounding(
-                    Accuracy: new TimeSpanSeconds(roundAccuracyInSeconds),
-                    RoundingOption: roundingType,
-                    NeverRoundToZero: neverRoundToZero,
-                    IncludeNotRounded: includeNotRounded)
+                    new TimeSpanSeconds(roundAccuracyInSeconds),
+                    roundingType,
+                    neverRoundToZero,
+                    includeNotRounded)
                 : null,
-            Filter: filter,
-            OnlyBillable: onlyBillable,
-            FromDate: fromDate,
-            ToDate: toDate,
-            DayStartShift: currentAppConfiguration.GetDayStartShift(),
-            FirstDayOfWeek: currentAppConfiguration.GetGeneralFirstDayOfWeek(),
-            DecimalSeparator: currentAppConfiguration.GetDisplayDecimalSeparator(),
-            DurationFormat: currentAppConfiguration.GetDisplayStatisticsTimeSpanFormat());
+            filter,
+            onlyBillable,
+            fromDate,
+            toDate,
+            currentAppConfiguration.GetDayStartShift(),
+            currentAppConfiguration.GetGeneralFirstDayOfWeek(),
+            currentAppConfiguration.GetDisplayDecimalSeparator(),
+            currentAppConfiguration.GetDisplayStatisticsTimeSpanFormat());
 
         var data = await timesheetReportGenerator.GenerateAsync(generateParameters, cancellationToken);
         

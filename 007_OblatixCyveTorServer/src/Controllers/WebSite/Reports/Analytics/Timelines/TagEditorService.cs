@@ -87,15 +87,15 @@ public class TagEditorService
 				.Select(g => (Group: g, StartTime: a.StartTime, EndTime: a.EndTime)))
 			.GroupBy(a => a.Group.Name)
 			.Select(a => new TagEditorTag(
-				name: a.First().Group.Key,
-				key: a.Key,
-				lastUsedDate: JsonHelper.ToJsonDateTime(a.Max(g => g.StartTime)),
-				usedForActivities: a.Count(),
-				totalHours: a.Sum(g => (g.EndTime - g.StartTime).TotalHours),
-				firstUsedCommonIdForActivities: a.First().Group.CommonId,
-				color: a.First().Group.Color,
-				reportGroupType: a.First().Group.ReportGroupType,
-				icon: a.First().Group?.Icon16 is null
+				Name: a.First().Group.Key,
+				Key: a.Key,
+				LastUsedTime: JsonHelper.ToJsonDateTime(a.Max(g => g.StartTime)),
+				NumberOfUses: a.Count(),
+				TotalTime: a.Sum(g => (g.EndTime - g.StartTime).TotalHours),
+				CommonId: a.First().Group.CommonId,
+				Color: a.First().Group.Color,
+				ReportGroupType: a.First().Group.ReportGroupType,
+				IconHash: a.First().Group?.Icon16 is null
 					? TagUtil.GetColor(a.First().Group.Color, new[] { a.First().Group }, g => g.Color, g => g.SkipColor)
 					: HashHelper.GetIconHash(a.First().Group.Icon16!)))
 			.ToArray();
@@ -111,11 +111,11 @@ public class TagEditorService
 						TagUtil.GetAllSingleTagsInSingleCasingFromTagCombination(a.Key))),
 					TagLabels.IsBillable(a.Key),
 					"#" + TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups,
-						g => g.Color, g => g.SkipColor)),
-				a.First().GroupList.ReportGroupType,
-				a.First().Group?.Icon16 is null
-					? TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups, g => g.Color, g => g.SkipColor)
-					: HashHelper.GetIconHash(a.First().Group!.Icon16!),
+						g => g.Color, g => g.SkipColor),
+					a.First().GroupList.ReportGroupType,
+					a.First().Group?.Icon16 is null
+						? TagUtil.GetColor(a.First().GroupList.Color, a.First().GroupList.Groups, g => g.Color, g => g.SkipColor)
+						: HashHelper.GetIconHash(a.First().Group!.Icon16!)),
 				JsonHelper.ToJsonDateTime(a.Max(g => g.StartTime)),
 				a.Count(),
 				a.Sum(g => (g.EndTime - g.StartTime).TotalHours),

@@ -1,6 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

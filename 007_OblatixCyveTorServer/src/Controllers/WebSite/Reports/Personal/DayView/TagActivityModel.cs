@@ -40,11 +40,11 @@ public class TimeInterval
     /// </summary>
     public ActivityTimeInterval? Create(TimeZoneInfo timeZone)
     {
-        var offset = timeZone.GetUtcOffset(FromMilliSeconds.FromJsonDateTime());
+        var offset = timeZone.GetUtcOffset(JsonHelper.FromJsonDateTime(FromMilliSeconds));
         // Returns null when the two ends do not form a valid interval.
         return ActivityTimeInterval.CreateValidOrNull(
-            new DateTimeOffset(FromMilliSeconds.FromJsonDateTime(), offset),
-            new DateTimeOffset(ToMilliSeconds.FromJsonDateTime(), offset)
+            new DateTimeOffset(JsonHelper.FromJsonDateTime(FromMilliSeconds), offset),
+            new DateTimeOffset(JsonHelper.FromJsonDateTime(ToMilliSeconds), offset)
         );
     }
 }

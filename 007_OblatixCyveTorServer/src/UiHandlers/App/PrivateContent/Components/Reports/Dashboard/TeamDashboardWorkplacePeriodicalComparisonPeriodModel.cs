@@ -15,6 +15,6 @@ public record TeamDashboardWorkplacePeriodicalComparisonPeriodModel(
 	public static TeamDashboardWorkplacePeriodicalComparisonPeriodModel? Create(
 		TeamDashboardWorkplacePeriodicalComparisonPeriod? period) =>
 		new(period?.Workplace is not null
-			? new(period.Workplace.OfficePct, period.Workplace.RemotePct)
+			? new TeamDashboardPeriodWorkplaceModel(period.Workplace.OfficePct, period.Workplace.RemotePct)
 			: null);
 }

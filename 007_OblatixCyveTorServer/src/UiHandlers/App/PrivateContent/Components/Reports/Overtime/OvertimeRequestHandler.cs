@@ -36,7 +36,7 @@ public class OvertimeRequestHandler : IRequestHandler<OvertimeReportsRequest, Ov
                 request.To,
                 request.TeamId,
                 request.UserIds,
-                (Shared.Reporting.ReportQueries.GroupByUnit)(request.GroupBy ?? 0),
+                (Oblatix.CyveTor.Shared.Reporting.ReportQueries.GroupByUnit)(request.GroupBy ?? 0),
                 AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
                 _clientContextAccessor.Context.Time.ToDateOnly(),
                 cancellationToken);

@@ -97,9 +97,7 @@ public class GetOverviewReportRequestHandler
 
         var query = DayWorkSummaryQuery.GroupByUser(
             fetchStartDay,
-            dayDate,
-            currentTimeOffsetProvider: null,
-            includeActivity: true) with
+            dayDate) with
         {
             Filter = await _timelineFilterFactory.CreateAsync(
                 Operation.ViewTimelines,

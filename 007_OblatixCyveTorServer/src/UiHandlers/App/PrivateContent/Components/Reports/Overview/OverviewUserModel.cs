@@ -71,7 +71,7 @@ public record OverviewUserModel(
             var userStatus = dayWorkSummaryOriginalUserValue.GetUserDayStatus(today);
             var status = GetUserStatusString(userStatus, leaveType, translation, date, today);
             var iconColor = GetIconColor(userStatus, leaveType);
-            var expectedPresenceForUser = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(x.Key.UserId, new RequiredPresence(requiredPresenceFrom), expectedPresenceByUser);
+            var expectedPresenceForUser = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(x.Key.UserId, new RequiredPresence(requiredPresenceFrom, null), expectedPresenceByUser);
 
             var startTime = requiredPresenceEnabled
                 ? expectedPresenceForUser.FromTotalSeconds

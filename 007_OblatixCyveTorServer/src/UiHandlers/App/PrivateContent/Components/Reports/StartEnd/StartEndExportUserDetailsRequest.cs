@@ -50,7 +50,7 @@ public class StartEndExportUserDetailsRequestHandler : IRequestHandler<StartEndE
             request.To,
             request.TeamId,
             request.UserIds,
-            (Shared.Reporting.ReportQueries.GroupByUnit)request.GroupBy,
+            (Oblatix.CyveTor.Shared.Reporting.ReportQueries.GroupByUnit)request.GroupBy,
             AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
             cancellationToken);
 

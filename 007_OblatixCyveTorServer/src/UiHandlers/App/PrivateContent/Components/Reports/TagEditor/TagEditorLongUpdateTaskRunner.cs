@@ -43,10 +43,10 @@ public class TagEditorLongUpdateTaskRunner
         // The current user is read here, on the request path, so the notification goes to the
         // person who started the edit.
         _longRunningTaskRunner.StartAndForget(
-            CreateNotification.UserInProgress(longRunningTaskKey: longRunningTaskKey, userId: _userAccessor.User.UserId,
-                longRunningTaskCancelKey: longRunningTaskCancelKey,
-                longRunningTaskContentTranslationKey: longRunningTaskContentTranslationKey,
-                longRunningTaskErrorContentTranslationKey: longRunningTaskErrorContentTranslationKey, contentTranslationKeyParams: null),
+            CreateNotification.UserInProgress(key: longRunningTaskKey, userId: _userAccessor.User.UserId, url: null,
+                cancelKey: longRunningTaskCancelKey,
+                contentTranslationKey: longRunningTaskContentTranslationKey,
+                errorContentTranslationKey: longRunningTaskErrorContentTranslationKey, translationValues: null),
             async cancellationToken =>
             {
                 // Users are resolved inside the background task, so the list reflects team

@@ -92,7 +92,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
             // Period rows span From to To, grouped by day, week or month, with weeks starting on
             // the configured first day of week.
             var rows =
-                 CreateProductivityByTimeRows(
+                 ProductivityByTimeRowFactory.CreateProductivityByTimeRows(
                      userHourGroupTimes,
                      startDate,
                      endDate,

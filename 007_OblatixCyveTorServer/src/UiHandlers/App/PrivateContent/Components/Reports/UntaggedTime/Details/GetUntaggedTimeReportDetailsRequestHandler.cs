@@ -37,9 +37,9 @@ public class GetUntaggedTimeReportDetailsRequestHandler : IRequestHandler<GetUnt
       // with no matching user throws KeyNotFoundException.
       var users = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(u => u.UserId);
 
-      // User ids are left null here because team and user selection travels in the filter instead,
-      // which is built for the ViewTimelines operation.
-      var workSummaryReaderQuery = DayWorkSummaryQuery.GroupByUser(request.From, request.To, userIds: null, byTimelines: true) with
+      // Tag timelines are read too, since untagged time is computer usage less tagged time. Team
+      // and user selection travels in the filter, which is built for the ViewTimelines operation.
+      var workSummaryReaderQuery = DayWorkSummaryQuery.GroupByUser(request.From, request.To, includeTaggedTimes: true) with
       {
          Filter = await _timelineFilterFactory.CreateAsync(Operation.ViewTimelines,
                TimelineFilterUiFactory.CreateTimelineFilters(request.TeamId, request.UserIds),

@@ -22,7 +22,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
             // Type is narrowed to a byte before the enum cast, so only its low eight bits are
             // kept. For example, 257 becomes 1. Keys are split on commas, then URL-decoded.
             var result = await _categoriesService.GetByTimeAsync(
-                    (Shared.Reporting.ReportGroupType)(byte)request.Type,
+                    (Oblatix.CyveTor.Shared.Reporting.ReportGroupType)(byte)request.Type,
                     request.GroupKeys.Split(',').Select(QueryStringHelper.UrlDecode).ToArray(),
                     request.From,
                     request.To,

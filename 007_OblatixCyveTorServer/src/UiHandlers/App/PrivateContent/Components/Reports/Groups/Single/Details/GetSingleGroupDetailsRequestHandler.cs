@@ -8,6 +8,8 @@ using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.Usage;
+using Oblatix.CyveTor.Shared.Time;
+using static Oblatix.CyveTor.Shared.Reporting.ReportQueries.Usage.UsageSingleGetDetailsFilter;
 using Oblatix.CyveTor.Shared.Timelines;
 using Microsoft.Extensions.Logging;
 using System;
@@ -61,7 +63,7 @@ public partial class GetSingleGroupDetailsRequestHandler
         catch (ArgumentException e)
         {
             logger.LogError(null, e);
-            return new GetSingleGroupDetailsResponse();
+            return new GetSingleGroupDetailsResponse([]);
         }
     }
 
