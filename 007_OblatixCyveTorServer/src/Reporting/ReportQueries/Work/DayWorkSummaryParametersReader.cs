@@ -30,10 +30,10 @@ public class DayWorkSummaryParametersReader(
 
         var workSettings = await workSettingsParametersReader.GetByUserAsync(workSettingsQuery, cancellationToken).ConfigureAwait(false);
 
-        // Inactive users are dropped here but their timelines are still returned, so the summary
-        // step decides how to treat them.
-        var activeUsers = (await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
-                          .Where((ServerUser u) => u.ActiveStatus == ServerUserStatus.Active)
+        // Archived users keep their timelines; the summary step expects no work of them after their
+        // last activity.
+        var archivedUsers = (await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
+                          .Where((ServerUser u) => u.ActiveStatus == ServerUserStatus.Archived)
                           .Select((ServerUser u) => u.UserId)
                           .ToHashSet();
 
@@ -41,7 +41,7 @@ public class DayWorkSummaryParametersReader(
             workSettings,
             activityTimeTimelines,
             activeTimeSettings,
-            activeUsers,
+            archivedUsers,
             query.From,
             query.To,
             query.Grouping,
