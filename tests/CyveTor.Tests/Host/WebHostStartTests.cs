@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Hosting;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
+using Oblatix.CyveTor.Shared.StartupServices;
 using Server.Shell;
 using Xunit;
 
@@ -13,11 +15,11 @@ namespace CyveTor.Tests.Host;
 
 /// <summary>
 /// Starts the server as the program does (WebHostController, the whole container, the startup
-/// services) on a free loopback port, without a database: the storage services fail, are logged,
-/// and the server serves.
+/// services) on a free loopback port, over an empty PostgreSQL database of its own.
 /// </summary>
-public sealed class WebHostStartTests : IDisposable
+public sealed class WebHostStartTests : IAsyncLifetime
 {
+    private readonly PostgreSqlTestDatabase _database = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-host-").FullName;
     private readonly int _port = FreeLoopbackPort();
     private readonly FileLoggerWriter _logWriter;
@@ -32,10 +34,18 @@ public sealed class WebHostStartTests : IDisposable
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = Path.Combine(_dir, "Data"), ["logsDir"] = Path.Combine(_dir, "Logs") },
             ["automaticVersionCheck"] = new Dictionary<string, object> { ["enabled"] = false },
+            ["database"] = new Dictionary<string, object> { ["provider"] = "PostgreSql", ["connectionString"] = _database.ConnectionString },
         })));
         _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
         _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero) { StartupArguments = new ServerStartupArguments([]) };
         _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
+    }
+
+    public async Task InitializeAsync()
+    {
+        await _database.InitializeAsync();
+        // The storage part, as the plugin loading of the program gives it.
+        PostgreSqlTestDatabase.LoadStoragePlugin();
     }
 
     [Fact]
@@ -43,6 +53,13 @@ public sealed class WebHostStartTests : IDisposable
     {
         Assert.NotNull(_controller.Initialize<Startup>(_controller.StartupArguments, [], start: true));
         await WaitUntilStartedAsync();
+
+        // Every startup service started, in the order of the registry, and none failed.
+        using var logReader = new StreamReader(new FileStream(_logWriter.CurrentFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var log = await logReader.ReadToEndAsync();
+        var started = System.Text.RegularExpressions.Regex.Matches(log, @"Startup service \d+/\d+ (\w+) starting").Select(m => m.Groups[1].Value);
+        Assert.Equal(new StartupServiceRegistry().AddServerServices().ServiceTypes.Select(t => t.Name), started);
+        Assert.DoesNotContain(" failed after ", log);
 
         // The API home needs a signed-in client: its bearer challenge answers.
         var api = await _client.SendAsync(Get("api", "application/vnd.cyvetor.v3+json"));
@@ -92,11 +109,12 @@ public sealed class WebHostStartTests : IDisposable
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    public void Dispose()
+    public async Task DisposeAsync()
     {
         _client.Dispose();
         _controller.Stop("test done");
         _logWriter.Dispose();
+        await _database.DisposeAsync();
         try
         {
             Directory.Delete(_dir, recursive: true);
