@@ -31,6 +31,26 @@ public sealed class SystemInfo
         InstalledDotNetVersions = [Environment.Version.ToString()];
     }
 
+    public SystemInfo(DateTime applicationStartTime, string[] commandLineArguments, string[] configurationArguments,
+        string operatingSystem, string platform, string runtimeIdentifier, string targetRuntimeIdentifier,
+        string deviceSystemName, string currentUser, string[] installedDotNetVersions,
+        string applicationName, Version applicationVersion)
+    {
+        ApplicationStartTime = applicationStartTime;
+        CommandLineArguments = commandLineArguments;
+        ConfigurationArguments = configurationArguments;
+        OperatingSystem = operatingSystem;
+        Platform = platform;
+        RuntimeIdentifier = runtimeIdentifier;
+        TargetRuntimeIdentifier = targetRuntimeIdentifier;
+        DeviceSystemName = deviceSystemName;
+        CurrentUser = currentUser;
+        InstalledDotNetVersions = installedDotNetVersions;
+        ApplicationName = applicationName;
+        ApplicationVersion = applicationVersion;
+        ApplicationVersionString = applicationVersion.ToString(3);
+    }
+
     public static SystemInfo Current => CurrentInfo.Value;
 
     public string ApplicationName { get; }
