@@ -254,7 +254,7 @@ public class AccountController : Controller
     private async Task ResetUserPasswordAsync(string password, ServerUser user, string passwordResetSecret, CancellationToken cancellationToken)
     {
         await _userService.ResetPasswordAsync(
-            new CyveTorUser(user.Username, user.DisplayName, password, _tokenGenerator.Generate(), _tokenGenerator.Generate(), passwordResetSecret: passwordResetSecret),
+            new CyveTorUser(user.Username, user.DisplayName, password, _tokenGenerator.Generate(), _tokenGenerator.Generate(), PasswordResetSecret: passwordResetSecret),
             cancellationToken);
     }
 }

@@ -213,7 +213,7 @@ public class MailingSettingsController : Controller
                 new MailAddress(senderEmailAddress, senderFriendlyName), sslEnabled, authEnabled,
                 username, password, recipients.Split("\n"));
 
-            await _testMail.SendAsync(emailSettings);
+            await _testMail.SendAsync(emailSettings, HttpContext.RequestAborted);
 
             return Ok(new { Status = "Mail sent successfully." });
         }

@@ -34,7 +34,7 @@ public class VersionCheckController : Controller
 		else
 			latestVersion = currentVersion;
 		AuthorizationToken token = this._authorizationTokenAccessor.Token;
-		List<Operation> authorizedOperations = AuthorizationTokenExtensions.GetAuthorizedOperations(token);
+		IReadOnlySet<Operation> authorizedOperations = AuthorizationTokenExtensions.GetAuthorizedOperations(token);
 		// Only callers allowed to edit settings are reported as admins.
 		bool isAdmin = authorizedOperations.Any<Operation>((Func<Operation, bool>) (o => o == Operation.EditSettings));
 		return new VersionInfo()

@@ -34,7 +34,7 @@ internal class LicenseWebCatApiKeyProvider : IWebCatApiKeyProvider
             return null;
         }
 
-        if (license.Input.Type == License.Type.Trial)
+        if (license.Input.Type == Oblatix.CyveTor.Shared.LicenseType.Trial)
         {
             var licenseKey = await _webCatTrialLicenseKeyProvider.Get();
             return licenseKey;

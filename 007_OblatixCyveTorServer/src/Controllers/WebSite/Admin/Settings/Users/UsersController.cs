@@ -83,9 +83,9 @@ public class UsersController(
 		var resourceNames = await resourceService.GetResourceNamesAsync(
 			 [.. teamById.Keys.Select(ResourceKey.Team), ResourceKey.Server]);
 
-		var translation = await translationCache.GetTranslationAsync(allowHelpKeys: false).ConfigureAwait(continueOnCapturedContext: false);
+		var translation = await translationCache.GetTranslationAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 
-		var serverRoleMembers = await serverRoleDatabase.GetServerRoleMembersAsync();
+		var serverRoleMembers = await serverRoleDatabase.GetServerRoleMembersAsync(CancellationToken.None);
 
 		foreach (var serverRoleMember in serverRoleMembers)
 		{
@@ -220,10 +220,10 @@ public class UsersController(
 		switch (user.ActiveStatus)
 		{
 			case ServerUserStatus.Inactive:
-				await userAccountMail.SendActivationMailAsync(user.UserId, user.Username, decryptedSecret);
+				await userAccountMail.SendActivationMailAsync(user.UserId, user.Username, decryptedSecret, CancellationToken.None);
 				break;
 			case ServerUserStatus.PasswordRestNeeded:
-				await userAccountMail.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, decryptedSecret);
+				await userAccountMail.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, decryptedSecret, CancellationToken.None);
 				break;
 			default:
 				throw new SecurityException("Send activation mail was requested but user has invalid status.");
@@ -274,7 +274,7 @@ public class UsersController(
 		authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTeams);
 
 		var defaultRoleId = globalAppSettings.GetSnapshot().GetPermissionsDefaultServerRoleId();
-		var translation = await translationCache.GetTranslationAsync(allowHelpKeys: false).ConfigureAwait(continueOnCapturedContext: false);
+		var translation = await translationCache.GetTranslationAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 
 		// The " (default)" suffix and the IsDefault flag mark the configured default role.
 		// IsDefault is null, not false, for every other role.
