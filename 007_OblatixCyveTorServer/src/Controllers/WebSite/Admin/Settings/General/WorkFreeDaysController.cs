@@ -152,7 +152,7 @@ public class WorkFreeDaysController : Controller
 		{
 			// The days are saved before the updater commits the country and years, so a failure
 			// after this call leaves new days stored with the old country and years.
-			await _workFreeDaysService.SaveAsync(model?.Days.Select(x => new WorkDayWithName(x.Date.ToDateOnly(), x.Name)).ToArray());
+			await _workFreeDaysService.SaveAsync(model?.Days.Select(x => new WorkDayWithName(x.Date.ToDateOnly(), x.Name)).ToArray(), HttpContext.RequestAborted);
 
 			// With multitenancy enabled the updater comes from GetUpdaterAsync; otherwise it
 			// writes to the global scope.

@@ -58,19 +58,19 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General.Mode
         public WorkTimeCustomWorkTimeSettings(CustomWorkTimeSettings settings)
         {
             OwnerId = settings.OwnerId;
-            // A null setting means Inherit; otherwise Enabled picks On or Off. Required presence
+            // A null setting means Inherit; otherwise Enabled picks Custom or Ignore. Required presence
             // uses the same mapping.
             ExpectedUserWorkHoursType = settings.ExpectedWorkHours is null
                 ? CustomWorkTimeSetingsType.Inherit
                 : settings.ExpectedWorkHours.Enabled
-                    ? CustomWorkTimeSetingsType.On
-                    : CustomWorkTimeSetingsType.Off;
-            // Copied for both On and Off; Inherit leaves it null.
+                    ? CustomWorkTimeSetingsType.Custom
+                    : CustomWorkTimeSetingsType.Ignore;
+            // Copied for both Custom and Ignore; Inherit leaves it null.
             ExpectedUserWorkHours = settings.ExpectedWorkHours?.Hours;
             RequiredPresenceType = settings.RequiredPresence is null
                 ? CustomWorkTimeSetingsType.Inherit
-                : settings.RequiredPresence.Enabled ? CustomWorkTimeSetingsType.On : CustomWorkTimeSetingsType.Off;
-            // Times are copied even when presence is Off.
+                : settings.RequiredPresence.Enabled ? CustomWorkTimeSetingsType.Custom : CustomWorkTimeSetingsType.Ignore;
+            // Times are copied even when presence is Ignore.
             RequiredPresenceFrom = settings.RequiredPresence?.StartTimeOfDay;
             RequiredPresenceTo = settings.RequiredPresence?.EndTimeOfDay;
             // The int cast drops any fractional part.
