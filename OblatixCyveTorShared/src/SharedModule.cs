@@ -13,5 +13,13 @@ public class SharedModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterType<StartupServiceController>().SingleInstance();
+
+        // One subject per event type carries events from the class that reports them
+        // (IObserver<T>) to those that listen (IObservable<T>), e.g. LeaveSaved or
+        // NotificationsSaved. Modules that register a subject of their own keep it.
+        builder.RegisterGeneric(typeof(System.Reactive.Subjects.Subject<>))
+            .As(typeof(IObservable<>))
+            .As(typeof(IObserver<>))
+            .SingleInstance();
     }
 }

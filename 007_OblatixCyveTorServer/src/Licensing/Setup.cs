@@ -27,10 +27,10 @@ namespace Oblatix.CyveTor.Server.Licensing
         {
             var licensingDto = _appSettings.GetSnapshotForGlobalScope(null, false)
                 .GetClientSettings()
-                .DeserializeGlobal()
+                ?.DeserializeGlobal()
                 ?.Licensing;
             // Settings are stored in transformed form, so they are transformed back before
-            // parsing; a missing licensing section passes null through here.
+            // parsing; missing client settings or a missing licensing section pass null through here.
             ClientSettingsTransformer.TransformBackClfs(licensingDto);
             // No usable license text gives null, and the caller then treats the server as
             // unlicensed.

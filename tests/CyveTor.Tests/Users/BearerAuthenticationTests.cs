@@ -26,12 +26,14 @@ public sealed class BearerAuthenticationTests : IAsyncLifetime
 
     public Task DisposeAsync() => _db.DisposeAsync();
 
-    private async Task<AuthenticateResult> AuthenticateAsync(string? authorization, string path = "/api/timelines")
+    private async Task<AuthenticateResult> AuthenticateAsync(string? authorization, string? accept = null)
     {
         var options = new OptionsMonitorStub(new RopcgAuthenticationOptions());
         var handler = new RopcgAuthenticationHandler(_db.Container.Resolve<UserCache>(), options, NullLoggerFactory.Instance, UrlEncoder.Default);
         var context = new DefaultHttpContext();
-        context.Request.Path = path;
+        context.Request.Path = "/api/timelines";
+        if (accept != null)
+            context.Request.Headers.Accept = accept;
         if (authorization != null)
             context.Request.Headers.Authorization = authorization;
         await handler.InitializeAsync(new AuthenticationScheme(ServerAuthenticationSchemes.OAuth, null, typeof(RopcgAuthenticationHandler)), context);
@@ -57,7 +59,8 @@ public sealed class BearerAuthenticationTests : IAsyncLifetime
 
         Assert.False((await AuthenticateAsync("Bearer other-token")).Succeeded);
         Assert.False((await AuthenticateAsync(null)).Succeeded);
-        Assert.True((await AuthenticateAsync("Bearer plain-token", path: "/ui-api/users")).None);
+        // A browser request (it accepts HTML and has no bearer header) is not an API request.
+        Assert.True((await AuthenticateAsync(null, accept: "text/html,*/*")).None);
 
         await _db.Users.SaveAsync(ann.Lock(EncryptionHelper.Encrypt("lock")!));
         Assert.False((await AuthenticateAsync("Bearer plain-token")).Succeeded);

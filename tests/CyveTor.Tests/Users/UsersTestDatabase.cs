@@ -3,7 +3,12 @@ using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
 using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.Mailing.Smtp;
 using Oblatix.CyveTor.Server.PasswordPolicy;
+using Oblatix.CyveTor.Server.Setup;
+using Microsoft.AspNetCore.Mvc.Razor;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Users;
@@ -53,6 +58,11 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
+            // As the setup's database container (DatabaseServiceProviderFactory) registers what
+            // UserService needs outside a web host: the SMTP sender and no Razor views.
+            builder.RegisterType<SmtpMailSender>().As<IMailSender>().AsSelf().SingleInstance();
+            builder.RegisterType<NullRazorViewEngine>().As<IRazorViewEngine>().SingleInstance();
+            builder.RegisterType<NullTempDataProvider>().As<ITempDataProvider>().SingleInstance();
             // The timeline store that the storage plugin gives the timeline service.
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
             new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
