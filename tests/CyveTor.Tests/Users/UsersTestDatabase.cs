@@ -67,9 +67,8 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
             new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
         });
-        // As the database initialisation does at a server start for every document store (the
-        // other stores need the whole server).
-        foreach (var store in new IDocumentDatabase[] { (IDocumentDatabase)Users, Teams, Roles })
+        // As the database initialisation does at a server start for every document store.
+        foreach (var store in Container.Resolve<IEnumerable<IDocumentDatabase>>())
             store.Configure();
     }
 

@@ -1,0 +1,81 @@
+using System.Security;
+using Autofac;
+using Microsoft.AspNetCore.Mvc;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Teams;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Users;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.ServerRoles;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
+using Oblatix.CyveTor.Shared.Users;
+using Xunit;
+
+namespace CyveTor.Tests.Users;
+
+/// <summary>
+/// The administrator manages users through ui-api/users (W19) and teams through the team UI request
+/// and ui-api/teams (U23, W20); a user without the administrator role is refused (A7).
+/// </summary>
+[Collection(UsersTestDatabase.Collection)]
+public sealed class UserAndTeamAdministrationTests : IAsyncLifetime
+{
+    private readonly UsersTestDatabase _db = new();
+
+    public Task InitializeAsync() => _db.InitializeAsync();
+
+    public Task DisposeAsync() => _db.DisposeAsync();
+
+    private Task<ServerUser> ReadAsync(int userId) =>
+        _db.Users.GetAsync(UserDatabaseQuery.All.WithUserIds(userId))
+            .ContinueWith(t => Assert.Single(t.Result));
+
+    [Fact]
+    public async Task TheAdministratorAddsRenamesAndArchivesAUser()
+    {
+        var admin = await _db.AddAdministratorAsync();
+        var users = _db.Container.Resolve<UsersController>();
+        using var _ = _db.SignIn(admin);
+
+        var created = Assert.IsType<ObjectResult>(await users.Create("ann@example.com", "Ann", ServerRole.RegularUser.ServerRoleId));
+        var ann = (await _db.Users.GetAllUsersAsync()).Single(u => u.Username == "ann@example.com");
+        Assert.NotNull(created.Value);
+        // Unlicensed, the administrator takes the one seat: the new user is created archived.
+        Assert.Equal(ServerUserStatus.Archived, ann.ActiveStatus);
+        Assert.Null((await users.Create("not-an-address", "X", ServerRole.RegularUser.ServerRoleId) as ObjectResult)?.Value);
+
+        await users.RenameUser(ann.UserId, "Ann Smith");
+        Assert.Equal("Ann Smith", (await ReadAsync(ann.UserId)).DisplayName);
+
+        await _db.Users.SaveAsync((await ReadAsync(admin.UserId)).Archive());
+        await users.RestorUserFromArchive(ann.UserId);
+        Assert.Equal(ServerUserStatus.Inactive, (await ReadAsync(ann.UserId)).ActiveStatus);
+        await users.ArchiveUser(ann.UserId, keepUserAsAdministrator: false);
+        Assert.Equal(ServerUserStatus.Archived, (await ReadAsync(ann.UserId)).ActiveStatus);
+    }
+
+    [Fact]
+    public async Task TheAdministratorSavesAndDeletesATeamOfTwoAndOthersAreRefused()
+    {
+        var admin = await _db.AddAdministratorAsync();
+        var ann = await _db.AddCyveTorUserAsync("ann@example.com");
+        var save = _db.Container.Resolve<SaveTeamRequestHandler>();
+        var teams = _db.Container.Resolve<TeamsController>();
+
+        using (_db.SignIn(admin))
+        {
+            await save.Handle(new SaveTeamRequest(null, "Dev", ["boss@example.com", "ann@example.com"]), CancellationToken.None);
+            var dev = Assert.Single(await _db.Teams.GetAllAsync());
+            Assert.Equal([admin.UserId, ann.UserId], dev.Members.Select(m => m.UserId).Order());
+            await Assert.ThrowsAnyAsync<Exception>(() => save.Handle(new SaveTeamRequest(null, "dev", []), CancellationToken.None));
+
+            await teams.Delete(dev.TeamId);
+            Assert.Empty(await _db.Teams.GetAllAsync());
+        }
+
+        using (_db.SignIn(ann))
+        {
+            await Assert.ThrowsAsync<SecurityException>(() => save.Handle(new SaveTeamRequest(null, "Ops", []), CancellationToken.None));
+            await Assert.ThrowsAsync<SecurityException>(() => _db.Container.Resolve<UsersController>().Create("bob@example.com", "Bob", ServerRole.RegularUser.ServerRoleId));
+            await Assert.ThrowsAsync<SecurityException>(() => _db.Container.Resolve<UsersController>().Delete(admin.UserId));
+        }
+    }
+}
