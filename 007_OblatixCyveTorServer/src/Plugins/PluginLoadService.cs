@@ -13,12 +13,15 @@ namespace Oblatix.CyveTor.Server.Plugins
         /// </summary>
         private readonly ApplicationPartManager? _applicationPartManager;
         private readonly PluginActionDescriptorChangeProvider _changeProvider;
+        private readonly PluginServiceProvider? _pluginServiceProvider;
 
 
         public PluginLoadService(ServiceProviderService serviceProviderService,
             PluginActionDescriptorChangeProvider changeProvider,
-            ApplicationPartManager? applicationPartManager = null)
+            ApplicationPartManager? applicationPartManager = null,
+            PluginServiceProvider? pluginServiceProvider = null)
         {
+            _pluginServiceProvider = pluginServiceProvider;
             _serviceProviderService = serviceProviderService;
             _applicationPartManager = applicationPartManager;
             _changeProvider = changeProvider;
@@ -26,7 +29,9 @@ namespace Oblatix.CyveTor.Server.Plugins
 
         public void LoadPlugins(string[] serviceTypes)
         {
-            var loadedAssemblies = _serviceProviderService.LoadAndRegisterServiceProviders(null, serviceTypes);
+            var loadedAssemblies = _serviceProviderService.LoadAndRegisterServiceProviders(null, serviceTypes).ToArray();
+            // Server plugins get their services and their [Plugin] class here.
+            _pluginServiceProvider?.StartPlugins(loadedAssemblies);
 
             if (_applicationPartManager != null)
             {

@@ -6,7 +6,7 @@ public class PluginSchedulerRegistry
 {
     public readonly Dictionary<string, IPluginScheduler[]> Schedulers = new();
 
-    public void Register(string pluginId, IPluginScheduler[] schedulers)
+    public void Register(string pluginId, params IPluginScheduler[] schedulers)
     {
         // Add throws if the pluginId is already registered.
         Schedulers.Add(pluginId, schedulers);
