@@ -16,19 +16,21 @@ namespace Oblatix.CyveTor.Server.Plugins;
 /// the plugin's [Plugin] classes are created once from that scope. Gives each plugin's provider by
 /// the plugin id of its plugin.json.
 /// </summary>
-public class PluginServiceProvider : IPluginServiceProvider, IObservable<PluginServicesRegistering>, IDisposable
+public class PluginServiceProvider : IPluginServiceProvider, IDisposable
 {
     private readonly PluginManager _pluginManager;
     private readonly ILifetimeScope _hostScope;
     private readonly Dictionary<string, ILifetimeScope> _pluginScopes = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<object> _plugins = new();
-    private readonly List<IObserver<PluginServicesRegistering>> _observers = new();
+    private readonly IObserver<PluginServicesRegistering> _registering;
     private readonly ILogger<PluginServiceProvider> _logger;
 
-    public PluginServiceProvider(PluginManager pluginManager, ILifetimeScope hostScope, ILogger<PluginServiceProvider> logger)
+    public PluginServiceProvider(PluginManager pluginManager, ILifetimeScope hostScope,
+        IObserver<PluginServicesRegistering> registering, ILogger<PluginServiceProvider> logger)
     {
         _pluginManager = pluginManager;
         _hostScope = hostScope;
+        _registering = registering;
         _logger = logger;
     }
 
@@ -75,12 +77,7 @@ public class PluginServiceProvider : IPluginServiceProvider, IObservable<PluginS
             foreach (var configurator in configurators)
                 ((IServiceConfigurator)Activator.CreateInstance(configurator)!).ConfigureServices(services);
 
-            var registering = new PluginServicesRegistering(plugin.Spec.Id, services);
-            IObserver<PluginServicesRegistering>[] observers;
-            lock (_observers)
-                observers = _observers.ToArray();
-            foreach (var observer in observers)
-                observer.OnNext(registering);
+            _registering.OnNext(new PluginServicesRegistering(plugin.Spec.Id, services));
 
             var scope = _hostScope.BeginLifetimeScope(builder => builder.Populate(services));
             var provider = scope.Resolve<IServiceProvider>();
@@ -99,13 +96,6 @@ public class PluginServiceProvider : IPluginServiceProvider, IObservable<PluginS
         }
     }
 
-    public IDisposable Subscribe(IObserver<PluginServicesRegistering> observer)
-    {
-        lock (_observers)
-            _observers.Add(observer);
-        return new Unsubscriber(this, observer);
-    }
-
     public void Dispose()
     {
         lock (_pluginScopes)
@@ -113,15 +103,6 @@ public class PluginServiceProvider : IPluginServiceProvider, IObservable<PluginS
             foreach (var scope in _pluginScopes.Values)
                 scope.Dispose();
             _pluginScopes.Clear();
-        }
-    }
-
-    private sealed class Unsubscriber(PluginServiceProvider owner, IObserver<PluginServicesRegistering> observer) : IDisposable
-    {
-        public void Dispose()
-        {
-            lock (owner._observers)
-                owner._observers.Remove(observer);
         }
     }
 }

@@ -4,7 +4,6 @@ using Oblatix.CyveTor.Server.Plugins.Scheduler;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.Plugins.TagSources;
 using Oblatix.CyveTor.Shared.DocumentDb;
-using Oblatix.CyveTor.Shared.Plugins;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 
 namespace Oblatix.CyveTor.Server.Plugins;
@@ -17,8 +16,7 @@ public class PluginsModule : Module
         builder.RegisterType<PluginLoadService>();
         builder.RegisterType<PluginStaticFileRootProvider>().SingleInstance();
         builder.RegisterType<PluginFileProvider>().SingleInstance();
-        builder.RegisterType<PluginServiceProvider>().AsSelf().As<IPluginServiceProvider>()
-            .As<IObservable<PluginServicesRegistering>>().SingleInstance();
+        builder.RegisterType<PluginServiceProvider>().AsSelf().As<Shared.Plugins.IPluginServiceProvider>().SingleInstance();
         // The same instance serves as itself and as MVC's change provider, so NotifyChanged on the
         // injected class cancels the token MVC watches.
         builder.RegisterType<PluginActionDescriptorChangeProvider>().AsSelf().As<IActionDescriptorChangeProvider>()
