@@ -16,6 +16,7 @@ public class PluginsModule : Module
         builder.RegisterType<PluginLoadService>();
         builder.RegisterType<PluginStaticFileRootProvider>().SingleInstance();
         builder.RegisterType<PluginFileProvider>().SingleInstance();
+        builder.RegisterType<PluginServiceProvider>().AsSelf().As<Shared.Plugins.IPluginServiceProvider>().SingleInstance();
         // The same instance serves as itself and as MVC's change provider, so NotifyChanged on the
         // injected class cancels the token MVC watches.
         builder.RegisterType<PluginActionDescriptorChangeProvider>().AsSelf().As<IActionDescriptorChangeProvider>()
