@@ -7,10 +7,12 @@ using CyveTor.Tests.Storage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Search.UiRequests;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Web.ScopedTasks;
 using Oblatix.CyveTor.Shared;
@@ -19,6 +21,7 @@ using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Shared.Users;
@@ -26,13 +29,14 @@ using Shared.Storage.PostgreSql.Timelines;
 using Shared.Storage.PostgreSql.Timelines.ChangeLogs;
 using Xunit;
 
-namespace CyveTor.Tests.AutoTags;
+namespace CyveTor.Tests.Personal;
 
 /// <summary>
-/// The day view's auto tag requests (U4) posted to ui-api/requests as the web app posts them, over
-/// PostgreSQL, with the server's modules and handlers registered as the server registers them.
+/// A user's own requests (auto tags U4 and U5, search U6) posted to ui-api/requests as the web app
+/// posts them, over PostgreSQL, with the server's modules and handlers registered as the server
+/// registers them.
 /// </summary>
-public sealed class AutoTagRequestsTests : IAsyncLifetime
+public sealed class PersonalRequestsTests : IAsyncLifetime
 {
     private readonly PostgreSqlTestDatabase _database = new();
     private readonly string _translationsDir = Path.Combine(Path.GetTempPath(), "cyvetor-translations-" + Guid.NewGuid().ToString("N"));
@@ -48,6 +52,8 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
             builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            // As ServerModule registers it (that module does not compile yet).
+            builder.RegisterType<TimelineViewPropertiesRegistry>().As<ITimelineViewPropertiesReader, ITimelineViewPropertiesRegistry>().SingleInstance();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
             new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
@@ -57,7 +63,8 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
         Directory.CreateDirectory(_translationsDir);
         await File.WriteAllTextAsync(Path.Combine(_translationsDir, "en.json"), "{}");
         _container.Resolve<GlobalAppSettings>().AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty.Update("translations.path", _translationsDir)));
-        foreach (var store in new IDocumentDatabase[] { (IDocumentDatabase)_container.Resolve<IUserDatabase>(), _container.Resolve<TeamDatabase>(), _container.Resolve<ServerRoleDatabase>() })
+        // As the database initialisation does at a server start: every document store configured.
+        foreach (var store in _container.Resolve<IEnumerable<IDocumentDatabase>>())
             store.Configure();
     }
 
@@ -70,10 +77,8 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
     [Fact]
     public async Task AnAutoTagMadeFromAnActivityIsSavedMergedEditedExportedAndImported()
     {
-        var user = await _container.Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("CyveTor", "ann@example.com", "ann@example.com", "Ann", null, null, null, null, null, 1));
-        await _container.Resolve<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), default, user.UserId);
-        var userContext = await _container.Resolve<UserContextFactory>().CreateAsync(user);
-        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(userContext);
+        var (user, context) = await AddUserAsync("ann@example.com");
+        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(context);
         var device = _container.Resolve<GlobalAppSettings>().GetSnapshot().GetCurrentSystemEnvironment();
         await _container.Resolve<ITimelineService>().CreateTimelineAsync(
             CreateTimeline.ServerMaster("apps-1", null, device, user.UserId, "Apps", ChangeLogSchemas.Application, null, device));
@@ -116,6 +121,81 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
         Assert.Null(Assert.IsType<ImportAutoTagSettingsResponse>(await PostAsync(new ImportAutoTagSettingsRequest("{ not json"))).AutoTagSettingsModel);
     }
 
+    [Fact]
+    public async Task ADaysAutoTagsBecomeTheUsersTags()
+    {
+        var (user, context) = await AddUserAsync("bob@example.com");
+        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(context);
+        var timelines = _container.Resolve<ITimelineService>();
+        var nine = await CreateAppsTimelineAsync("apps-2", user);
+        await PostAsync(new SaveNewAutoTagRequest("apps-2", null, "Mail", null, true, "Outlook", null, false, null));
+        var autoTagTimeline = (await timelines.GetTimelinesAsync()).Single(t => t.OwnerId == user.UserId && t.Schema.Type.Name == "CyveTor/AutoTags");
+
+        var response = Assert.IsType<TransferAutoTagsToTagsResponse>(
+            await PostAsync(new TransferAutoTagsToTagsRequest(new DateOnly(2026, 3, 2), null, "overwrite", autoTagTimeline.TimelineKey)));
+
+        Assert.Equal(TransferAutoTagsToTagsResultCode.Success, response.ResultCode);
+        var tagTimeline = (await timelines.GetTimelinesAsync()).Single(t => t.OwnerId == user.UserId && t.Schema.Type.Name == "CyveTor/Tags");
+        var snapshot = (await timelines.GetSnapshotAsync(tagTimeline.TimelineKey)).Values.ToArray();
+        var activity = Assert.Single(snapshot, c => c.EntityType == EntityTypes.Activity);
+        var interval = ActivityTimeInterval.FromValues(activity.NewValues)!;
+        Assert.Equal((nine, nine.AddMinutes(30)), (interval.Start, interval.End));
+        Assert.Equal(["Mail", "$Billable"], snapshot.Where(c => c.EntityType == EntityTypes.Group).Select(c => (string)c.NewValues!.GetValue<string>("name")!));
+    }
+
+    [Fact]
+    public async Task SearchedActivitiesAreStreamedAndTaggedAllAtOnce()
+    {
+        var (user, context) = await AddUserAsync("cid@example.com");
+        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(context);
+        var nine = await CreateAppsTimelineAsync("apps-3", user);
+        var search = new SearchParams("CyveTor/Applications", null!, "@outlook", new DateOnly(2026, 3, 2), new DateOnly(2026, 3, 2), null, true, false);
+
+        var lines = Assert.IsType<string>(await PostAsync(new SearchRequest(search)))
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement).ToArray();
+        Assert.Equal(["date", "activity", "loadMore"], lines.Select(l => l.GetProperty("$type").GetString()));
+        Assert.Equal("Outlook", lines[1].GetProperty("title").GetString());
+
+        await PostAsync(new SearchTagAllAsRequest(search, null, "inbox", "Mail", false, "Overwrite"));
+        var timelines = _container.Resolve<ITimelineService>();
+        var tagTimeline = (await timelines.GetTimelinesAsync()).Single(t => t.OwnerId == user.UserId && t.Schema.Type.Name == "CyveTor/Tags");
+        var activity = Assert.Single((await timelines.GetSnapshotAsync(tagTimeline.TimelineKey)).Values, c => c.EntityType == EntityTypes.Activity);
+        var interval = ActivityTimeInterval.FromValues(activity.NewValues)!;
+        Assert.Equal((nine, nine.AddMinutes(30)), (interval.Start, interval.End));
+    }
+
+    /// <summary>An applications timeline as the client uploads it: Outlook 09:00-09:30, then Code 09:30-10:00 (+01:00).</summary>
+    private async Task<DateTimeOffset> CreateAppsTimelineAsync(string timelineKey, ServerUser user)
+    {
+        var timelines = _container.Resolve<ITimelineService>();
+        var device = _container.Resolve<GlobalAppSettings>().GetSnapshot().GetCurrentSystemEnvironment();
+        var apps = await timelines.CreateTimelineAsync(
+            CreateTimeline.ServerMaster(timelineKey, null, device, user.UserId, "Apps", ChangeLogSchemas.Application, null, device));
+        var nine = new DateTimeOffset(2026, 3, 2, 9, 0, 0, TimeSpan.FromHours(1));
+        var id = RandomSequence.Zero;
+        await timelines.AddChangesAsync(apps,
+        [
+            Change.CreateNew(id = id.Next(), EntityTypes.Group, 1, Values(("key", "outlook.exe"), ("name", "Outlook"), ("color", "#0072C6"))),
+            Change.CreateNew(id = id.Next(), EntityTypes.Group, 2, Values(("key", "code.exe"), ("name", "Code"), ("color", "#23A9F2"))),
+            Change.CreateNew(id = id.Next(), EntityTypes.Activity, 3, EntityValues.CreateNonNullValues(KeyValuePair.Create<string, dynamic>("groupId", 1),
+                ActivityTimeInterval.CreateValidOrNull(nine, nine.AddMinutes(30))!.CreateFieldValue())),
+            Change.CreateNew(id = id.Next(), EntityTypes.Activity, 4, EntityValues.CreateNonNullValues(KeyValuePair.Create<string, dynamic>("groupId", 2),
+                ActivityTimeInterval.CreateValidOrNull(nine.AddMinutes(30), nine.AddMinutes(60))!.CreateFieldValue())),
+        ], device, true);
+        return nine;
+    }
+
+    /// <summary>An administrator's context; made current in the test method itself, so it flows into what the method calls.</summary>
+    private async Task<(ServerUser User, UserContext Context)> AddUserAsync(string email)
+    {
+        var user = await _container.Resolve<IUserDatabase>().SaveAsync(ServerUser.CreateNew("CyveTor", email, email, email, null, null, null, null, null, 1));
+        await _container.Resolve<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.Administrator.ServerRoleId), default, user.UserId);
+        return (user, await _container.Resolve<UserContextFactory>().CreateAsync(user));
+    }
+
+    private static EntityValues Values(params (string Key, object Value)[] values) =>
+        new(values.Select(v => new KeyValuePair<string, object>(v.Key, v.Value)).ToArray());
+
     private static SaveAutoTagSettingsAutoTagModel ToSaveModel(GetAutoTagSettingsAutoTagModel a) =>
         new(a.Id, a.Name, a.Notes, a.IsBillable, "#" + a.Color,
             a.Rules.Select(r => new SaveAutoTagSettingsAutoTagRuleModel(r.Id,
@@ -125,7 +205,10 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
             Enum.Parse<SaveAutoTagSettingsAutoTagModelApplyTo>(a.AutoTagModelApplyTo.ToString()),
             a.ApplyToTheseAutoTags, a.Order, a.IsEnabled, a.OtherJson);
 
-    /// <summary>Posts the request by its type name as the web app does; the response object, or null for a plain OK.</summary>
+    /// <summary>
+    /// Posts the request by its type name as the web app does; the response object, null for a
+    /// plain OK, the body text of a streamed response.
+    /// </summary>
     private async Task<object?> PostAsync(object request)
     {
         await using var scope = _container.BeginLifetimeScope();
@@ -133,11 +216,14 @@ public sealed class AutoTagRequestsTests : IAsyncLifetime
         {
             ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext() },
         };
+        var body = new MemoryStream();
+        controller.Response.Body = body;
         controller.Request.Body = new MemoryStream(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, request.GetType(), UiRequestJsonOptions.Default)));
         var result = await controller.Post(request.GetType().Name, CancellationToken.None);
         return result switch
         {
             OkResult => null,
+            EmptyResult => Encoding.UTF8.GetString(body.ToArray()),
             ObjectResult objectResult => objectResult.Value,
             _ => throw new InvalidOperationException("Unexpected result " + result),
         };
