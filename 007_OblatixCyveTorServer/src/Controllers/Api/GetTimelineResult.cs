@@ -23,4 +23,10 @@ public class GetTimelineResult(
     /// Snapshot taken at read time; the lock may change afterwards.
     /// </summary>
     public bool IsUpdating { get; } = isUpdating;
+
+    public void Deconstruct(out Timeline timeline, out TimelineEnvironment? timelineEnvironment)
+    {
+        timeline = Timeline;
+        timelineEnvironment = TimelineEnvironment;
+    }
 }

@@ -150,7 +150,7 @@ namespace Oblatix.CyveTor.Server.Resources.V3
         /// <summary>
         /// Returns simplified timeline resource based upon the specified data and its owner.
         /// </summary>
-        public static V3TimelineResource? Create(IUris uris, IUserAccessor userAccessor, ServerUser? owner, Timeline? timeline, TimelineEnvironment timelineEnvironment, string updateState, Func<TimelineProperty, V3TimelinePropertyResource> createTimelinePropertyResource, V3EntityResource[]? entities, DateTime? fromTime, DateTime? toTime, RandomSequence? currentChangeId, bool isServerTagTimeline, bool hasEditContentAccess)
+        public static V3TimelineResource? Create(IUris uris, IUserAccessor userAccessor, ServerUser? owner, Timeline? timeline, TimelineEnvironment timelineEnvironment, string updateState, Func<TimelineProperty, V3TimelinePropertyResource> createTimelinePropertyResource, V3EntityResource[]? entityResources, DateTime? fromTime, DateTime? toTime, RandomSequence? reportSubscriptionPosition, bool isServerTagTimeline, bool hasEditContentAccess)
         {
             // Same null rule as the full overload: a missing timeline gives no resource.
             if (timeline == null)
@@ -165,14 +165,14 @@ namespace Oblatix.CyveTor.Server.Resources.V3
             var links = new List<V3Link>(CreateLinks(uris, userAccessor.User.UserId, owner.UserId, timeline.TimelineKey, isServerTagTimeline, hasEditContentAccess, timeline.PublicChangeLog != null, timeline.CanGetActivitiesFromTimelineWithViewAccess(userAccessor)));
             // The updated-activities link needs the whole window and a change id; if any of the
             // three is missing the link is left out entirely.
-            if (fromTime != null && toTime != null && currentChangeId != null)
+            if (fromTime != null && toTime != null && reportSubscriptionPosition != null)
             {
-                links.Add(V3Link.Create("cyvetor/updatedactivities", uris.TimelineUpdatedActivities(timeline.TimelineKey, fromTime.Value, toTime.Value, currentChangeId)));
+                links.Add(V3Link.Create("cyvetor/updatedactivities", uris.TimelineUpdatedActivities(timeline.TimelineKey, fromTime.Value, toTime.Value, reportSubscriptionPosition)));
             }
 
             result.Links = links.ToArray();
             // Entities are passed through unchanged and may be null.
-            result.Entities = entities;
+            result.Entities = entityResources;
 
             return result;
         }

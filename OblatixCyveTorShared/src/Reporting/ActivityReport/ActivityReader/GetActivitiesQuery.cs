@@ -16,12 +16,12 @@ public abstract record GetActivitiesQuery
     public sealed record General : GetActivitiesQuery
     {
         public General(IReadOnlyCollection<string> timeLines, DateTime? dateTimeFrom = null, DateTime? dateTimeTo = null,
-            EnumerateActivitiesOrder? order = null)
+            EnumerateActivitiesOrder? OrderBy = null)
         {
             TimelineKeys = timeLines;
             FromTime = dateTimeFrom;
             ToTime = dateTimeTo;
-            Order = order;
+            Order = OrderBy;
         }
 
         public IReadOnlyCollection<string> TimelineKeys { get; init; }
