@@ -10,9 +10,9 @@ namespace Oblatix.CyveTor.Server.LegacyTimelines
         public static EntityValues CreateFolder(FolderResource folder)
         {
             return EntityValues.CreateNonNullValues(
-                KeyValuePair.Create("name", (dynamic)folder.DisplayName),
-                KeyValuePair.Create("color", (dynamic)folder.Color),
-                KeyValuePair.Create("key", (dynamic)folder.DisplayKey)
+                KeyValuePair.Create<string, dynamic>("name", folder.DisplayName),
+                KeyValuePair.Create<string, dynamic>("color", folder.Color),
+                KeyValuePair.Create<string, dynamic>("key", folder.DisplayKey)
             );
         }
 
@@ -40,8 +40,8 @@ namespace Oblatix.CyveTor.Server.LegacyTimelines
         public static EntityValues CreateGroupList(GroupListResource groupList, Dictionary<string, Change> groups)
         {
             return EntityValues.CreateNonNullValues(
-                KeyValuePair.Create("color", (dynamic)groupList.Color),
-                KeyValuePair.Create("groupIds", (dynamic)groupList.GroupIds.Select(id => groups[id].EntityId).ToArray())
+                KeyValuePair.Create<string, dynamic>("color", groupList.Color),
+                KeyValuePair.Create<string, dynamic>("groupIds", groupList.GroupIds.Select(id => groups[id].EntityId).ToArray())
             );
         }
 

@@ -264,7 +264,8 @@ public class LegacyTimelineChanges
 	{
 		Changes = new();
 		SourceIdMap = new();
-		LastChangeId = timeline.GetLastChangeId();
+		// A timeline without changes yet starts from sequence 0, so its first change is 1.
+		LastChangeId = timeline.GetLastChangeId() ?? RandomSequence.Zero;
 		LastEntityId = timeline.PublicChangeLog.EntityId;
 	}
 

@@ -1,19 +1,20 @@
 namespace Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
 
 /// <summary>
-/// The known change log schemas. Group and GroupList are base schemas; the others inherit from
-/// Group (AutoTag from GroupList).
+/// The known change log schemas. Group and GroupList are base schemas (named as the legacy clients
+/// name their generic timeline types); the others inherit from Group (Tag and AutoTag from
+/// GroupList).
 /// </summary>
 public static class ChangeLogSchemas
 {
     private static readonly Version V1 = new(1, 0, 0, 0);
 
     public static readonly ChangeLogSchema Group = new(
-        new ChangeLogSchemaType("CyveTor/Group", V1),
+        new ChangeLogSchemaType("CyveTor/Generic/Group", V1),
         [EntityTypes.Folder, EntityTypes.Group, EntityTypes.Activity]);
 
     public static readonly ChangeLogSchema GroupList = new(
-        new ChangeLogSchemaType("CyveTor/GroupList", V1),
+        new ChangeLogSchemaType("CyveTor/Generic/GroupList", V1),
         [EntityTypes.Folder, EntityTypes.Group, EntityTypes.GroupList, EntityTypes.Activity]);
 
     public static readonly ChangeLogSchema Application = Group.CreateInherited("CyveTor/Applications", V1);
