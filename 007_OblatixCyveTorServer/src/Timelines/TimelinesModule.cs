@@ -26,6 +26,12 @@ namespace Oblatix.CyveTor.Server.Timelines
                 .As<Shared.DocumentDb.IDocumentDatabase>()
                 .SingleInstance();
 
+            // Made with the container, so the reports follow the change logs from the start.
+            builder
+                .RegisterType<TimelineReportUpdater>()
+                .SingleInstance()
+                .AutoActivate();
+
             // Singleton, so every resolve of the index provider gets the same instance.
             builder
                 .RegisterType<ServerRealTimeChangeLogIndexProvider>()

@@ -30,12 +30,17 @@ public class TimelineService : ITimelineService
     private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
     private readonly ChangeLogCache _changeLogCache;
     private readonly IChangeLogIndexDatabase[] _indexDatabases;
+    private readonly IObserver<TimelineChangesAdded>? _changesAddedObserver;
 
     /// <param name="indexDatabases">The change log index store, when the storage provides one; its
     /// real-time indexes are brought up to date after every stored batch.</param>
+    /// <param name="changesAddedObserver">Told of every stored batch (the reports follow the change
+    /// logs through it).</param>
     public TimelineService(ITimelineDatabase timelineDatabase, TimelineEnvironmentDatabase timelineEnvironmentDatabase,
-        ChangeLogCache changeLogCache, IEnumerable<IChangeLogIndexDatabase> indexDatabases)
+        ChangeLogCache changeLogCache, IEnumerable<IChangeLogIndexDatabase> indexDatabases,
+        IObserver<TimelineChangesAdded>? changesAddedObserver = null)
     {
+        _changesAddedObserver = changesAddedObserver;
         _timelineDatabase = timelineDatabase;
         _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
         _changeLogCache = changeLogCache;
@@ -179,6 +184,8 @@ public class TimelineService : ITimelineService
         _changeLogCache.Set(timeline.TimelineKey, newSnapshot);
         foreach (var indexDatabase in _indexDatabases)
             await indexDatabase.UpdateIndexesAsync(timeline.TimelineKey, changes, cancellationToken).ConfigureAwait(false);
+        if (changes.Length > 0)
+            _changesAddedObserver?.OnNext(new TimelineChangesAdded(updated, changes));
         return updated;
     }
 

@@ -15,6 +15,8 @@ public class TimelinesModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterType<TimelineService>().As<ITimelineService>().AsSelf().SingleInstance();
+        builder.RegisterInstance(new System.Reactive.Subjects.Subject<TimelineChangesAdded>())
+            .As<IObserver<TimelineChangesAdded>>().As<IObservable<TimelineChangesAdded>>().ExternallyOwned();
         builder.RegisterType<TimelineLockService>().SingleInstance();
         builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
         builder.RegisterType<ChangeLogIndexUpdaters>().SingleInstance();

@@ -1,7 +1,10 @@
+using Newtonsoft.Json;
 using Oblatix.CyveTor.Server.ClientSettings;
+using Oblatix.CyveTor.Server.ClientSettings.Dto;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DatabaseInitialization;
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Json;
 using Oblatix.CyveTor.Shared.Multitenancy;
 
 namespace Oblatix.CyveTor.Server.Settings.Migrations;
@@ -35,11 +38,12 @@ public class DefaultSettingsMigrationService
         {
             using var updater = await _globalAppSettings.GetUpdaterAsync(cancellationToken)
                                                         .ConfigureAwait(false);
-            // Client settings are seeded only when the global scope has none and the read-only
-            // settings give some; an existing value is left alone even on first initialization.
-            if (_globalAppSettings.GetSnapshotForGlobalScope().GetClientSettings() == null &&
-                updater.GetClientSettings() is { } clientSettings)
+            // Client settings are seeded only when the global scope has none; an existing value is
+            // left alone even on first initialization. Without any, the built-in defaults are
+            // seeded: the global defaults and one profile for everyone.
+            if (_globalAppSettings.GetSnapshotForGlobalScope().GetClientSettings() == null)
             {
+                var clientSettings = updater.GetClientSettings() ?? CreateDefaultClientSettings();
 
                 // Every profile is switched on; a null profile list stays null rather than
                 // becoming empty.
@@ -72,4 +76,19 @@ public class DefaultSettingsMigrationService
                          .ConfigureAwait(false);
         }
     }
+
+    private static ClientSettings.ClientSettings CreateDefaultClientSettings() =>
+        new(
+            Content: null,
+            Enabled: true,
+            Global: JsonConvert.SerializeObject(ClientSettingsDto.CreateDefaultGlobal(), JsonSettings.Default),
+            Profiles:
+            [
+                new ClientSettingsProfile(
+                    Id: "everyone",
+                    Name: null,
+                    UserIds: null,
+                    Content: JsonConvert.SerializeObject(ClientSettingsDto.CreateDefaultEveryone(), JsonSettings.Default),
+                    Enabled: true),
+            ]);
 }

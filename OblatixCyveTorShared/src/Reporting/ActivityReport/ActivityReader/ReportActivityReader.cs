@@ -44,8 +44,8 @@ public class ReportActivityReader : IActivityReader
     }
 
     /// <summary>
-    /// The activities created or changed after UpdatedAfterChangeId, and the ids of those deleted
-    /// since then (from the timeline's changes).
+    /// The activities created or changed after UpdatedAfterChangeId, and the ids of the activities,
+    /// groups, group lists and folders deleted since then (from the timeline's changes).
     /// </summary>
     public async Task<ActivityUpdateResult> GetUpdatesAsync(GetUpdatesQuery query, GetUpdatesOptions options, CancellationToken cancellationToken = default)
     {
@@ -54,12 +54,28 @@ public class ReportActivityReader : IActivityReader
 
         var changes = await _timelineService.GetNewPublicChangesAsync(query.TimelineKey, query.UpdatedAfterChangeId, int.MaxValue, cancellationToken)
             .ConfigureAwait(false);
-        foreach (var change in changes.Changes.Where(c => c.EntityType == EntityTypes.Activity && c.ChangeType == ChangeType.Delete))
+        foreach (var change in changes.Changes.Where(c => c.ChangeType == ChangeType.Delete))
         {
-            if (query.UpdatedUntilChangeId == null || change.ChangeId.Sequence <= query.UpdatedUntilChangeId.Sequence)
+            if (query.UpdatedUntilChangeId != null && change.ChangeId.Sequence > query.UpdatedUntilChangeId.Sequence)
+                continue;
+            switch (change.EntityType)
             {
-                result.DeletedActivityIds.Add(change.EntityId);
-                result.CreatedOrUpdatedActivities.Remove(change.EntityId);
+                case EntityTypes.Activity:
+                    result.DeletedActivityIds.Add(change.EntityId);
+                    result.CreatedOrUpdatedActivities.Remove(change.EntityId);
+                    break;
+                case EntityTypes.Group:
+                    result.DeletedGroupIds.Add(change.EntityId);
+                    result.CreatedOrUpdatedGroups.Remove(change.EntityId);
+                    break;
+                case EntityTypes.GroupList:
+                    result.DeletedGroupListIds.Add(change.EntityId);
+                    result.CreatedOrUpdatedGroupLists.Remove(change.EntityId);
+                    break;
+                case EntityTypes.Folder:
+                    result.DeletedFolderIds.Add(change.EntityId);
+                    result.CreatedOrUpdatedFolders.Remove(change.EntityId);
+                    break;
             }
         }
 
