@@ -6,10 +6,10 @@ using Oblatix.CyveTor.Shared.Timelines;
 namespace Oblatix.CyveTor.Shared.Reporting.Diagnostics;
 
 /// <summary>How far one timeline's report has taken in the timeline's changes.</summary>
-public record TimelineReportProgress(CommonReportTimeline Timeline, int ProgressPercentage, string? Exception);
+public record TimelineReportProgress(CommonReportTimeline Timeline, int ProgressPercentage, Exception? Exception);
 
 /// <summary>How far a report kind is over all timelines.</summary>
-public record ReportProgress(string ReportName, int ProgressPercentage, bool UpToDate, string? Exception, TimelineReportProgress[]? Timelines);
+public record ReportProgress(string ReportName, int ProgressPercentage, bool UpToDate, Exception? Exception, TimelineReportProgress[]? Timelines);
 
 public class ReportingDiagnostics
 {
@@ -45,7 +45,7 @@ public class ReportingDiagnostics
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            return [new ReportProgress(ReportService.ActivityReportName, 0, false, exception.Message, null)];
+            return [new ReportProgress(ReportService.ActivityReportName, 0, false, exception, null)];
         }
     }
 
@@ -113,7 +113,7 @@ public class DiagnosticsReportGenerator
         var lines = new List<string> { "Reports:" };
         foreach (var progress in await _reportingDiagnostics.GetReportProgressAsync(cancellationToken).ConfigureAwait(false))
         {
-            lines.Add($"  {progress.ReportName}: {progress.ProgressPercentage}%{(progress.UpToDate ? " (up to date)" : "")}{(progress.Exception != null ? " error: " + progress.Exception : "")}");
+            lines.Add($"  {progress.ReportName}: {progress.ProgressPercentage}%{(progress.UpToDate ? " (up to date)" : "")}{(progress.Exception != null ? " error: " + progress.Exception.Message : "")}");
             foreach (var timeline in progress.Timelines ?? [])
                 lines.Add($"    {timeline.Timeline.SchemaName} {timeline.Timeline.TimelineKey} of user {timeline.Timeline.Owner.UserId}: {timeline.ProgressPercentage}%");
         }
