@@ -10,8 +10,17 @@ public record GetUpdatesQuery(
     RandomSequence? UpdatedAfterChangeId,
     RandomSequence? UpdatedUntilChangeId,
     DateTime? FromTime,
-    DateTime? ToTime,
-    bool LoadComputerUsageActivities = false);
+    DateTime? ToTime)
+{
+    public GetUpdatesQuery(string timelineKey, RandomSequence? updatedAfterChangeId, RandomSequence? updatedUntilChangeId,
+        DateTime? fromTime, DateTime? toTime, bool loadComputerUsageActivities)
+        : this(timelineKey, updatedAfterChangeId, updatedUntilChangeId, fromTime, toTime)
+    {
+        LoadComputerUsageActivities = loadComputerUsageActivities;
+    }
+
+    public bool LoadComputerUsageActivities { get; init; }
+}
 
 /// <summary>
 /// The activity times of the given timelines in a range, as the productivity reports read them.
