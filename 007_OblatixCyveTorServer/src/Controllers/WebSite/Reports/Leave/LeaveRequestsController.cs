@@ -147,7 +147,7 @@ public class LeaveRequestsControllerService
         // pending deletion; everything else is dropped.
         IEnumerable<Server.LeaveOfAbsence.Leave> leaves = leavesArray.Where(x => x.ApproverId == _userAccessor.User.UserId && targetUserIds.Contains(x.UserId) && x.ApprovalStatus is LeaveApprovalStatus.Pending or LeaveApprovalStatus.PendingDelete);
 
-        Shared.TranslationServices.ITranslation translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
+        Oblatix.CyveTor.Shared.TranslationServices.ITranslation translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
 
         RangeService rangeService = _rangeServiceProvider.Create();
 
