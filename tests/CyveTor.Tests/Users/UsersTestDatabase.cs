@@ -1,14 +1,11 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
+using CyveTor.Tests.Mailing;
 using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Mailing;
-using Oblatix.CyveTor.Server.Mailing.Smtp;
 using Oblatix.CyveTor.Server.PasswordPolicy;
-using Oblatix.CyveTor.Server.Setup;
-using Microsoft.AspNetCore.Mvc.Razor;
-using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Users;
@@ -43,6 +40,8 @@ public sealed class UsersTestDatabase : IAsyncLifetime
 
     public IUserService UserService => Container.Resolve<IUserService>();
 
+    public RecordingMailSender Mails => Container.Resolve<RecordingMailSender>();
+
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
@@ -57,12 +56,11 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             builder.RegisterType<PasswordValidator>().SingleInstance();
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            // The mail views (the server's Startup adds MVC) and the mail sender that
+            // RegisterMailing gives the server, here keeping the mails.
+            builder.RegisterMailRendering();
+            builder.RegisterType<RecordingMailSender>().As<IMailSender>().AsSelf().SingleInstance();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
-            // As the setup's database container (DatabaseServiceProviderFactory) registers what
-            // UserService needs outside a web host: the SMTP sender and no Razor views.
-            builder.RegisterType<SmtpMailSender>().As<IMailSender>().AsSelf().SingleInstance();
-            builder.RegisterType<NullRazorViewEngine>().As<IRazorViewEngine>().SingleInstance();
-            builder.RegisterType<NullTempDataProvider>().As<ITempDataProvider>().SingleInstance();
             // The timeline store that the storage plugin gives the timeline service.
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
             new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
