@@ -3,12 +3,16 @@ using System.Text.Json;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Autofac.Features.ResolveAnything;
+using CyveTor.Tests.Mailing;
 using CyveTor.Tests.Storage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
+using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Calendar;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
@@ -52,6 +56,9 @@ public sealed class PersonalRequestsTests : IAsyncLifetime
             builder.RegisterType<AutofacLifetimeScopeTaskRunner>().As<IScopedTaskRunner>().SingleInstance();
             builder.RegisterInstance(TimeProvider.System);
             builder.Register(c => new AutofacServiceProvider(c.Resolve<ILifetimeScope>())).As<IServiceProvider>();
+            // RegisterMailing gives the server, here keeping the mails.
+            builder.RegisterMailRendering();
+            builder.RegisterType<RecordingMailSender>().As<IMailSender>().AsSelf().SingleInstance();
             // As ServerModule registers it (that module does not compile yet).
             builder.RegisterType<TimelineViewPropertiesRegistry>().As<ITimelineViewPropertiesReader, ITimelineViewPropertiesRegistry>().SingleInstance();
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
@@ -162,6 +169,20 @@ public sealed class PersonalRequestsTests : IAsyncLifetime
         var activity = Assert.Single((await timelines.GetSnapshotAsync(tagTimeline.TimelineKey)).Values, c => c.EntityType == EntityTypes.Activity);
         var interval = ActivityTimeInterval.FromValues(activity.NewValues)!;
         Assert.Equal((nine, nine.AddMinutes(30)), (interval.Start, interval.End));
+    }
+
+    [Fact]
+    public async Task TheCalendarShowsTheUsersAndTheirDaysOverAWiderWindow()
+    {
+        var (user, context) = await AddUserAsync("dee@example.com");
+        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(context);
+
+        var calendar = Assert.IsType<GetCalendarChartResponse>(await PostAsync(new GetCalendarChartRequest(new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31))));
+
+        Assert.Equal((user.UserId, true), (calendar.Users[0].UserId, calendar.Users[0].CanBeEdited));
+        Assert.Empty(calendar.Leaves);
+        Assert.Equal((new DateOnly(2025, 9, 1), new DateOnly(2026, 9, 30)), (calendar.DateInfoItems[0].Date, calendar.DateInfoItems[^1].Date));
+        Assert.Equal(DayWorkTypeEnumModel.Weekend, calendar.DateInfoItems.Single(d => d.Date == new DateOnly(2026, 3, 7)).DayType.Type);
     }
 
     /// <summary>An applications timeline as the client uploads it: Outlook 09:00-09:30, then Code 09:30-10:00 (+01:00).</summary>
