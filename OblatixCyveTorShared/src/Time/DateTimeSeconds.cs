@@ -85,15 +85,23 @@ public sealed class DateTimeSecondsJsonConverter : JsonConverter<DateTimeSeconds
     public override void Write(Utf8JsonWriter writer, DateTimeSeconds value, JsonSerializerOptions options) => writer.WriteStringValue(value.Value);
 }
 
-public sealed class DateTimeSecondsNewtonsoftConverter : Newtonsoft.Json.JsonConverter<DateTimeSeconds>
+/// <summary>
+/// Also serves DateTimeSeconds? (Newtonsoft gives a nullable the converter of its type): a JSON null
+/// reads as null.
+/// </summary>
+public sealed class DateTimeSecondsNewtonsoftConverter : Newtonsoft.Json.JsonConverter
 {
-    public override DateTimeSeconds ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, DateTimeSeconds existingValue, bool hasExistingValue, Newtonsoft.Json.JsonSerializer serializer) =>
+    public override bool CanConvert(Type objectType) => objectType == typeof(DateTimeSeconds) || objectType == typeof(DateTimeSeconds?);
+
+    public override object? ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, object? existingValue, Newtonsoft.Json.JsonSerializer serializer) =>
         reader.Value switch
         {
-            DateTime dateTime => dateTime,
-            DateTimeOffset offset => offset.DateTime,
-            var other => DateTime.Parse(Convert.ToString(other, CultureInfo.InvariantCulture)!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+            null => objectType == typeof(DateTimeSeconds) ? default(DateTimeSeconds) : null,
+            DateTime dateTime => (DateTimeSeconds)dateTime,
+            DateTimeOffset offset => (DateTimeSeconds)offset.DateTime,
+            var other => (DateTimeSeconds)DateTime.Parse(Convert.ToString(other, CultureInfo.InvariantCulture)!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
         };
 
-    public override void WriteJson(Newtonsoft.Json.JsonWriter writer, DateTimeSeconds value, Newtonsoft.Json.JsonSerializer serializer) => writer.WriteValue(value.Value);
+    public override void WriteJson(Newtonsoft.Json.JsonWriter writer, object? value, Newtonsoft.Json.JsonSerializer serializer) =>
+        writer.WriteValue(((DateTimeSeconds)value!).Value);
 }

@@ -29,6 +29,10 @@ public sealed class UsersTestDatabase : IAsyncLifetime
     public const string Collection = "Users database";
 
     private readonly PostgreSqlTestDatabase _database = new();
+    private readonly Action<ContainerBuilder>? _register;
+
+    /// <param name="register">What else the test registers, as the server's modules would.</param>
+    public UsersTestDatabase(Action<ContainerBuilder>? register = null) => _register = register;
 
     public IContainer Container { get; private set; } = null!;
 
@@ -60,6 +64,7 @@ public sealed class UsersTestDatabase : IAsyncLifetime
             // RegisterMailing gives the server, here keeping the mails.
             builder.RegisterMailRendering();
             builder.RegisterType<RecordingMailSender>().As<IMailSender>().AsSelf().SingleInstance();
+            _register?.Invoke(builder);
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
             // The timeline store that the storage plugin gives the timeline service.
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);

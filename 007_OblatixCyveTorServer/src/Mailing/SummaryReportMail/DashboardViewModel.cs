@@ -152,7 +152,7 @@ public class DashboardViewModel
 		var viewModel = new DashboardViewModel()
 		{
 			WorkTotalDays = workTotalDays,
-            WorkFreeDays = rangeService.GetWorkFreeDays(from, to, addExtraIfNoData: true),
+            WorkFreeDays = rangeService.GetWorkFreeDays(from, to),
             WeekendDays = rangeService.GetWeekendDays(from, to),
 
 			NoOfAllUsers = noOfUsers,
