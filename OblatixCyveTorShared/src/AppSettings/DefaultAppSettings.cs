@@ -14,5 +14,7 @@ public static class DefaultAppSettings
             // Users with no role of their own get the regular user's rights (ServerRole 4).
             .Update("permissions.defaultServerRoleId", 4)
             .Update("passwordPolicy.minLength", 8)
-            .Update("passwordPolicy.minCharacterGroups", 3);
+            .Update("passwordPolicy.minCharacterGroups", 3)
+            // No user has work times of their own until an administrator sets some.
+            .Update("workTime.custom", Array.Empty<object>());
 }
