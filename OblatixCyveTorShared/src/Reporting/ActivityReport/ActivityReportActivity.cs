@@ -39,14 +39,17 @@ public class ActivityReportActivity
     public TimeSpan Duration => EndTime - StartTime;
 
     /// <summary>
-    /// The hover text of the activity on a timeline: a tag activity shows the translated word
-    /// "tag" and its tag combination without labels; any other activity its name with its group
-    /// (application, document, ...) in brackets when they differ.
+    /// The hover text of the activity on a timeline: a tag activity shows its tag combination
+    /// without labels, after the translated word "tag" when there is a translation; any other
+    /// activity its name with its group (application, document, ...) in brackets when they differ.
     /// </summary>
-    public string GetTooltipDescription(string schema, ITranslation translation)
+    public string GetTooltipDescription(string schema, ITranslation? translation)
     {
         if (schema == ChangeLogSchemas.Tag.Type.Name || schema == ChangeLogSchemas.AutoTag.Type.Name)
-            return $"{translation.Translate("tag")}: {TagUtil.GetTagCombinationDisplayName(GroupList?.Name ?? Name)}";
+        {
+            var tags = TagUtil.GetTagCombinationDisplayName(GroupList?.Name ?? Name);
+            return translation == null ? tags : $"{translation.Translate("tag")}: {tags}";
+        }
 
         var groupName = Group?.Name;
         if (string.IsNullOrEmpty(Name))
@@ -55,13 +58,13 @@ public class ActivityReportActivity
     }
 
     /// <summary>
-    /// The text of the activity's details: its notes under the translated word "notes" when it has
-    /// any, otherwise its name (or its group's name).
+    /// The text of the activity's details: its notes (after the translated word "notes" when there
+    /// is a translation) when it has any, otherwise its name (or its group's name).
     /// </summary>
-    public string GetDetailsDescription(ITranslation translation) =>
+    public string GetDetailsDescription(ITranslation? translation) =>
         string.IsNullOrEmpty(Notes)
             ? Name ?? Group?.Name ?? GroupList?.Name ?? string.Empty
-            : $"{translation.Translate("notes")}: {Notes}";
+            : translation == null ? Notes : $"{translation.Translate("notes")}: {Notes}";
 
     /// <summary>
     /// Builds an offset time from the local and UTC times stored in the report.

@@ -11,7 +11,10 @@ public record GetUpdatesQuery(
     RandomSequence? UpdatedUntilChangeId,
     DateTime? FromTime,
     DateTime? ToTime,
-    bool LoadComputerUsageActivities = false);
+    bool loadComputerUsageActivities = false)
+{
+    public bool LoadComputerUsageActivities { get; init; } = loadComputerUsageActivities;
+}
 
 /// <summary>
 /// The activity times of the given timelines in a range, as the productivity reports read them.

@@ -103,8 +103,8 @@ public class TimelineDetailsActivityViewModel
         DateOnly date,
         DayStartShift dayStartShift,
         string schema,
-        ITranslation translation,
-        CalculatedActivityIdFactory calculatedActivityIdFactory)
+        ITranslation translation = null,
+        CalculatedActivityIdFactory calculatedActivityIdFactory = null)
     {
         // The day bounds use the shifted day start and end, each expressed in the offset of the
         // activity's own start or end.
@@ -140,6 +140,6 @@ public class TimelineDetailsActivityViewModel
             return activity.ActivityId.ToString();
         }
 
-        return activityIdFactory.GenerateActivityId(activity);
+        return (activityIdFactory ?? new CalculatedActivityIdFactory()).GenerateActivityId(activity);
     }
 }

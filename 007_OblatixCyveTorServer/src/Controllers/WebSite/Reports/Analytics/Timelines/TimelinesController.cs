@@ -173,8 +173,7 @@ public class TimelinesController : Controller
         // The attachment disposition makes the browser save the image under the requested file
         // name instead of showing it.
         Response.Headers.Append("Content-Disposition", $"attachment; filename={fileName};");
-        // The stream is copied into an array, and the content type is built from the stored
-        // extension.
-        return File(result.ImageStream.ToArray(), "image/" + result.Extension);
+        // The stream is sent as it is, and the content type is built from the stored extension.
+        return File(result.ImageStream, "image/" + result.Extension);
     }
 }

@@ -15,10 +15,12 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.Reporting;
+using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.CyveTor.Shared.Screenshots.Settings;
 using Oblatix.CyveTor.Shared.Screenshots.Storage;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Entities;
+using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Shared.Screenshots.Storage.Helpers;
 using Oblatix.CyveTor.Shared.Tags;
 using Oblatix.CyveTor.Shared.Tags.Labels;
@@ -186,8 +188,8 @@ public class TimelinesControllerService
         try
         {
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-            var fromTime = date.RealDayStartTime(dayStartShift);
-            var toTime = date.RealDayEndTime(dayStartShift);
+            DateTime fromTime = date.RealDayStartTime(dayStartShift);
+            DateTime toTime = date.RealDayEndTime(dayStartShift);
 
             var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken) ?? throw new NotFoundException("Timeline does not exist: " + timelineKey);
 
@@ -454,7 +456,7 @@ public class TimelinesControllerService
         {
             var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken)
                            ?? throw new NotFoundException("Timeline " + timelineKey + " not found");
-            var accessType = timeline.OwnerId != _userAccessor.User.UserId ? TimelineAccessType.Update : TimelineAccessType.Edit;
+            var accessType = timeline.OwnerId != _userAccessor.User.UserId ? TimelineAccessType.EditContent : TimelineAccessType.Write;
 
             var timelineResult = await _timelineHandlerHelper.GetTimelineAsync(timeline, accessType, IncludeTimelineSourceType.WithPublicChangeLog, cancellationToken);
             var userId = timelineResult.Owner.UserId;
@@ -485,7 +487,7 @@ public class TimelinesControllerService
 
         var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken)
                        ?? throw new NotFoundException("Timeline " + timelineKey + " not found");
-        var accessType = timeline.OwnerId != _userAccessor.User.UserId ? TimelineAccessType.Update : TimelineAccessType.Edit;
+        var accessType = timeline.OwnerId != _userAccessor.User.UserId ? TimelineAccessType.EditContent : TimelineAccessType.Write;
 
         var timelineResult = await _timelineHandlerHelper.GetTimelineAsync(
                    timeline,
@@ -529,12 +531,12 @@ public class TimelinesControllerService
             : null;
 
         return new ScreenshotModel(
-            time: update.Key?.Time.DateTime,
-            size: screenshotSize,
+            update.Key?.Time.DateTime,
+            screenshotSize,
             update.Key?.ApplicationChanged ?? false,
-            screenshotFileUrl: update.ScreenshotFileUrl,
-            thumbnailFileUrl: update.ThumbnailUrl,
-            timezone: update.Key?.Time.Offset.Hours ?? 0);
+            update.ScreenshotFileUrl,
+            update.ThumbnailUrl,
+            update.Key?.Time.Offset.Hours ?? 0);
     }
 
     private TimelineDetailsGroupViewModel[] CreateGroups(ICollection<ReportGroupList> groupLists, ICollection<ReportGroup> groups)
@@ -561,7 +563,7 @@ public class TimelinesControllerService
             DisplayName = g.Name,
             Color = "#" + g.Color,
             IconHash = g.Icon16 == null ? g.Color : HashHelper.GetIconHash(g.Icon16),
-            IsBillable = g.IsBillable ?? false,
+            IsBillable = g.IsBillable,
         }).ToArray();
     }
 

@@ -5,6 +5,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared.EnvironmentDisplay;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Screenshots;
+using Oblatix.CyveTor.Shared.Screenshots.Storage.Events;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.ServerTagging.Validation;
@@ -332,7 +333,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView
                         deleteDataByDayModel.UserId == null,
                         [environment],
                         null,
-                        IncludeTimelineSourceType.WithPublicChangeLog);
+                        IncludeTimelineSourceType.WithPublicChangeLog,
+                        CancellationToken.None);
 
                 // With a UserId, only timelines owned by that user that pass the EditContent check
                 // are kept. With no UserId, the lookup above is limited to the caller's own
@@ -379,7 +381,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView
                     deleteDataByDayModel.UserId ?? _userAccessor.User.UserId,
                     deleteDataByDayModel.EnvironmentIds,
                     selections,
-                    ScreenshotDeleteReason.Delete)
+                    ScreenshotDeleteReason.Delete,
+                    CancellationToken.None)
                 .Forget();
 
             return changedTimelines.ToArray();
