@@ -1,15 +1,8 @@
-using System.Diagnostics;
-using System.Reactive.Subjects;
 using Autofac;
-using Autofac.Extensions.DependencyInjection;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
 using Autofac.Features.ResolveAnything;
+using CyveTor.Tests.Mailing;
 using CyveTor.Tests.Storage;
 using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Web;
@@ -51,22 +44,11 @@ public class WorkTimeReportTests : IAsyncLifetime
             builder.RegisterSource(new AnyConcreteTypeNotAlreadyRegisteredSource());
             new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
             new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
-            // What the web host gives the container: MVC, whose Razor views the leave mails use.
-            var services = new ServiceCollection();
-            services.AddSingleton<IWebHostEnvironment>(new Environment());
-            var listener = new DiagnosticListener("tests");
-            services.AddSingleton(listener);
-            services.AddSingleton<DiagnosticSource>(listener);
-            services.AddControllersWithViews();
-            builder.Populate(services);
-            // The leave stores and what they publish to, as LeaveOfAbsenceModule and NotificationModule register them.
-            builder.RegisterType<LeaveDatabase>().AsSelf().SingleInstance();
-            builder.RegisterType<LeaveTypeDatabase>().AsSelf().SingleInstance();
-            builder.RegisterInstance(new Subject<LeaveSaved>()).As<IObserver<LeaveSaved>>().As<IObservable<LeaveSaved>>();
-            builder.RegisterInstance(new Subject<NotificationsSaved>()).As<IObserver<NotificationsSaved>>().As<IObservable<NotificationsSaved>>();
+            // The mail views that the server's Startup adds, which the leave services' mails use.
+            builder.RegisterMailRendering();
         });
-        // As the database initialisation does at a server start for the document stores read here.
-        foreach (var store in new IDocumentDatabase[] { (IDocumentDatabase)Users, _container.Resolve<LeaveDatabase>(), _container.Resolve<LeaveTypeDatabase>() })
+        // As the database initialisation does at a server start for every document store.
+        foreach (var store in _container.Resolve<IEnumerable<IDocumentDatabase>>())
             store.Configure();
     }
 
@@ -120,16 +102,6 @@ public class WorkTimeReportTests : IAsyncLifetime
             new EntityValues(new Dictionary<string, object> { ["key"] = "usage", ["name"] = "Usage" }), true, DateTime.UtcNow, null);
         await _container.Resolve<IActivityReportDatabase>().ReplaceReportAsync(timeline,
             activities.Append(group).ToDictionary(c => c.EntityId), new RandomSequence(20, 1), CancellationToken.None);
-    }
-
-    private sealed class Environment : IWebHostEnvironment
-    {
-        public string ApplicationName { get; set; } = "CyveTorServer";
-        public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
-        public string ContentRootPath { get; set; } = AppContext.BaseDirectory;
-        public string EnvironmentName { get; set; } = "Production";
-        public IFileProvider WebRootFileProvider { get; set; } = new NullFileProvider();
-        public string WebRootPath { get; set; } = AppContext.BaseDirectory;
     }
 
     private static ServerUser User(string email) =>
