@@ -188,8 +188,8 @@ public class TimelinesControllerService
         try
         {
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-            var fromTime = date.RealDayStartTime(dayStartShift);
-            var toTime = date.RealDayEndTime(dayStartShift);
+            DateTime fromTime = date.RealDayStartTime(dayStartShift);
+            DateTime toTime = date.RealDayEndTime(dayStartShift);
 
             var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken) ?? throw new NotFoundException("Timeline does not exist: " + timelineKey);
 
