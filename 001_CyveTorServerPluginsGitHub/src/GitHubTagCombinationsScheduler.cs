@@ -3,6 +3,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Plugins.Scheduler;
+using CyveTor.Server.Plugins.GitHub.DataAccess;
 using CyveTor.Server.Plugins.GitHub.Settings;
 using Microsoft.Extensions.Logging;
 

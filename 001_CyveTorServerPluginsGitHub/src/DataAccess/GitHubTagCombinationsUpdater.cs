@@ -10,7 +10,6 @@ using Oblatix.CyveTor.Shared.Users;
 using Microsoft.Extensions.Logging;
 using CyveTor.Server.Plugins.GitHub.DataAccess.Models;
 using CyveTor.Server.Plugins.GitHub.Settings;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
