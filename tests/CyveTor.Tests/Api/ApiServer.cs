@@ -1,0 +1,175 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
+using Oblatix.CyveTor.Shared.StartupServices;
+using Server.Shell;
+using Xunit;
+
+namespace CyveTor.Tests.Api;
+
+/// <summary>
+/// The whole server as the program starts it (addadmin, a PostgreSQL database of its own, the
+/// storage plugin in its Plugins folder) on a free loopback port, and a desktop client signed in
+/// through /api/token as the administrator.
+/// </summary>
+public sealed class ApiServer : IAsyncLifetime
+{
+    public const string AdminName = "admin@example.com";
+    public const string AdminPassword = "Admin-Pass-1";
+    public const string V3 = "application/vnd.cyvetor.v3+json";
+    public const string V2 = "application/vnd.cyvetor.v2+json";
+
+    private static readonly string ServerConnectionString =
+        Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES") is { Length: > 0 } value
+            ? value
+            : "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
+
+    private readonly string _databaseName = "cyvetor_api_" + Guid.NewGuid().ToString("N")[..12];
+    private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-api-").FullName;
+    private readonly int _port = FreeLoopbackPort();
+    private FileLoggerWriter _logWriter = null!;
+    private WebHostController _controller = null!;
+
+    public HttpClient Client { get; private set; } = null!;
+
+    public string DataDir => Path.Combine(_dir, "Data");
+
+    public async Task InitializeAsync()
+    {
+        await using (var connection = await OpenAdminConnectionAsync())
+            await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
+        InstallStoragePlugin();
+
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        {
+            ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
+            ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
+            ["automaticVersionCheck"] = new Dictionary<string, object> { ["enabled"] = false },
+            ["database"] = new Dictionary<string, object>
+            {
+                ["provider"] = "PostgreSql",
+                ["connectionString"] = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = _databaseName }.ConnectionString,
+            },
+        })));
+        _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
+        _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero)
+        {
+            StartupArguments = new ServerStartupArguments(["addadmin", "-u", AdminName, "-p", AdminPassword]),
+        };
+        Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
+
+        Assert.NotNull(_controller.Initialize<Startup>(_controller.StartupArguments, [], start: true));
+        await WaitUntilStartedAsync();
+
+        // The token endpoint answers API requests, which name the API's media type.
+        var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "api/token")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["username"] = AdminName, ["password"] = AdminPassword,
+            }),
+        };
+        tokenRequest.Headers.Accept.ParseAdd(V3);
+        var token = await Client.SendAsync(tokenRequest);
+        Assert.Equal(HttpStatusCode.OK, token.StatusCode);
+        var body = JObject.Parse(await token.Content.ReadAsStringAsync());
+        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)body["token"] ?? (string?)body["access_token"]);
+    }
+
+    /// <summary>A request as a desktop client of the version sends it, with its environment headers.</summary>
+    public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null, string accept = V3,
+        string environmentId = "env-1", string? ifNoneMatch = null)
+    {
+        var request = new HttpRequestMessage(method, path);
+        request.Headers.Accept.ParseAdd(accept);
+        request.Headers.Add("CyveTor-Env-EnvironmentId", environmentId);
+        request.Headers.Add("CyveTor-Env-DeviceName", "Laptop");
+        if (ifNoneMatch != null)
+            request.Headers.TryAddWithoutValidation("If-None-Match", ifNoneMatch);
+        if (body != null)
+            request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, accept);
+        return Client.SendAsync(request);
+    }
+
+    /// <summary>The answer's JSON; fails with the answer's text unless the status is the expected one.</summary>
+    public static async Task<JToken> ReadAsync(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{(int)response.StatusCode} {response.RequestMessage?.Method} {response.RequestMessage?.RequestUri}: {text}");
+        return text.Length == 0 ? JValue.CreateNull() : JToken.Parse(text);
+    }
+
+    private async Task WaitUntilStartedAsync()
+    {
+        var until = DateTime.UtcNow.AddMinutes(2);
+        while (DateTime.UtcNow < until)
+        {
+            try
+            {
+                var state = await Client.GetStringAsync("serverStarting/getState");
+                if (state.Contains(nameof(StartupServicesState.Started)) || state.Contains(((int)StartupServicesState.Started).ToString()))
+                    return;
+            }
+            catch (HttpRequestException)
+            {
+            }
+            await Task.Delay(100);
+        }
+
+        throw new TimeoutException("The startup services did not finish: " + File.ReadAllText(Path.Combine(_dir, "Logs", "test.log")));
+    }
+
+    /// <summary>The storage plugin laid out in the Plugins folder beside the program, as the build lays it out beside the server.</summary>
+    private static void InstallStoragePlugin()
+    {
+        var bin = AppContext.BaseDirectory;
+        var pluginDir = Path.Combine(bin, "Plugins", "Storage.PostgreSql");
+        Directory.CreateDirectory(pluginDir);
+        var project = bin;
+        while (!File.Exists(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
+        File.Copy(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
+        File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
+    }
+
+    private static int FreeLoopbackPort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static async Task<NpgsqlConnection> OpenAdminConnectionAsync()
+    {
+        var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
+        await connection.OpenAsync();
+        return connection;
+    }
+
+    public async Task DisposeAsync()
+    {
+        Client.Dispose();
+        _controller.Stop("test done");
+        _logWriter.Dispose();
+        NpgsqlConnection.ClearAllPools();
+        await using (var connection = await OpenAdminConnectionAsync())
+            await new NpgsqlCommand($"drop database if exists {_databaseName} with (force)", connection).ExecuteNonQueryAsync();
+        try
+        {
+            Directory.Delete(_dir, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
