@@ -23,6 +23,9 @@ namespace CyveTor.Tests.Api;
 /// </summary>
 public sealed class ApiServer : IAsyncLifetime
 {
+    /// <summary>The tests that start a whole server with a database run alone, after the others (the server has process-wide state).</summary>
+    public const string Collection = "Whole server";
+
     public const string AdminName = "admin@example.com";
     public const string AdminPassword = "Admin-Pass-1";
     public const string V3 = "application/vnd.cyvetor.v3+json";
@@ -173,3 +176,6 @@ public sealed class ApiServer : IAsyncLifetime
         }
     }
 }
+
+[CollectionDefinition(ApiServer.Collection, DisableParallelization = true)]
+public sealed class WholeServerCollection;

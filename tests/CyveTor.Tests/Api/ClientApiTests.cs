@@ -8,6 +8,7 @@ namespace CyveTor.Tests.Api;
 /// The desktop clients' API (C1-C12) as a signed-in client uses it, over HTTP against the whole
 /// server and its PostgreSQL database.
 /// </summary>
+[Collection(ApiServer.Collection)]
 public sealed class ClientApiTests : IClassFixture<ApiServer>
 {
     private const string TagSchema = """{"name":"CyveTor/Tags","version":"1.0.0.0","baseSchema":{"name":"CyveTor/Generic/GroupList","version":"1.0.0.0"}}""";
