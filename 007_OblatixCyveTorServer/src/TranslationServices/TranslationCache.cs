@@ -34,7 +34,7 @@ public class TranslationCache
 
   public Task<Translation> GetTranslationAsync(CancellationToken cancellationToken = default) => GetTranslationAsync(false, cancellationToken);
 
-  public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, CancellationToken cancellationToken)
+  public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, CancellationToken cancellationToken = default)
   {
     using var _ = Profiler.Task(nameof(TranslationCache) + "." + nameof(GetTranslationAsync));
     string language = _appSettings.GetSnapshot().GetDisplayLanguage();

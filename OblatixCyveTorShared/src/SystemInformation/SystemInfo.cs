@@ -79,7 +79,7 @@ public sealed class SystemInfo
 
     public string Platform { get; }
 
-    public bool IsWindows => System.OperatingSystem.IsWindows();
+    public bool IsWindows() => System.OperatingSystem.IsWindows();
 
     public string RuntimeIdentifier { get; }
 

@@ -12,6 +12,6 @@ public record ConfigSummaryViewModel(
     string Description,
     string IconName,
     Action<NavigationManager> Action,
-    string? ButtonText,
-    bool IsRequired
+    string? ButtonText = null,
+    bool IsRequired = false
 );

@@ -5,5 +5,5 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 /// </summary>
 public interface IConfigSummary
 {
-	Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken);
+	Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken = default);
 }

@@ -19,7 +19,7 @@ public class AuthenticationTypeConfigSummary : IConfigSummary
 
     public async Task<ConfigSummaryViewModel> GetViewModelAsync(CancellationToken cancellationToken)
     {
-        var translation = await _translationCache.GetTranslationAsync(useFallback: false, cancellationToken);
+        var translation = await _translationCache.GetTranslationAsync(false, cancellationToken);
 
         // Reads the stored choice through IsWindowsAuthentication rather than the page's own
         // null-or-"Windows" test, so the two must agree.
@@ -42,11 +42,11 @@ public class AuthenticationTypeConfigSummary : IConfigSummary
         var container = "users";
 
         return new ConfigSummaryViewModel(
-            resource: resource,
-            title: title,
-            titleDescription: description,
-            container: container,
-            navigateAction: nm => nm.NavigateTo(Urls.Authentication())
+            Title: resource,
+            Value: title,
+            Description: description,
+            IconName: container,
+            Action: nm => nm.NavigateTo(Urls.Authentication())
         );
     }
 }

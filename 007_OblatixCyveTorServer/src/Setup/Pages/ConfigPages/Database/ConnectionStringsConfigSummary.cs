@@ -37,10 +37,10 @@ public class ConnectionStringsConfigSummary : IConfigSummary
             : "";
         return new ConfigSummaryViewModel(
             Title: translation.Mapper.GetValueOrDefault("setup.databaseTitle") ?? "Database",
-            Status: provider,
+            Value: provider,
             Description: description,
-            Area: "database",
-            NavigateTo: nm => nm.NavigateTo(Urls.ConnectionStrings())
+            IconName: "database",
+            Action: nm => nm.NavigateTo(Urls.ConnectionStrings())
         );
     }
 }

@@ -1,0 +1,53 @@
+using System.Net;
+using System.Net.Sockets;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Setup;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace CyveTor.Tests.Setup;
+
+/// <summary>
+/// The setup command: the wizard's web host on the -port number, as Program starts it.
+/// </summary>
+public class SetupHostTests
+{
+    [Fact]
+    public async Task SetupServesTheWizardOnItsPortUntilItIsStopped()
+    {
+        var dir = Directory.CreateTempSubdirectory("cyvetor-setup-").FullName;
+        var port = FreeLoopbackPort();
+        var logWriter = new FileLoggerWriter(Path.Combine(dir, "setup.log"), 1, writeToConsole: false);
+        var startupArguments = new ServerStartupArguments(["setup", "-port", port.ToString()]);
+        Assert.True(startupArguments.Setup);
+
+        await using var app = SetupHost.Build(new GlobalAppSettings(), startupArguments, logWriter);
+        await app.StartAsync();
+        using var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
+
+        // The first page: the wizard's Blazor Server app, which the browser's circuit renders
+        // (the page requires the Admin role, which a local request has).
+        var response = await client.GetAsync("/");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.Contains("<title>CyveTor Server setup</title>", html);
+        Assert.Contains("\"type\":\"server\"", html);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("_framework/blazor.web.js")).StatusCode);
+
+        // What the /exit page does once shown: stop the application, which ends the host.
+        app.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
+        await app.WaitForShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.GetAsync("/"));
+    }
+
+    private static int FreeLoopbackPort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}
