@@ -10,7 +10,7 @@ namespace Oblatix.CyveTor.Server.Controllers.Shared;
 public record ScreenshotHelperResult(
     ScreenshotHelperErrorResult? Error,
     ScreenshotDocument? Document = null,
-    (string, ScreenshotListUpdateDiff[])? Updates = null);
+    (string UpdateTimestamp, ScreenshotListUpdateDiff[] ScreenshotListUpdateDiff)? Updates = null);
 
 public record ScreenshotHelperImageStreamResult(
     ScreenshotHelperErrorResult? Error,
