@@ -86,6 +86,33 @@ public sealed class LeaveRequestTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_denied_request_is_deleted_and_the_employee_gets_the_reason_and_overlapping_requests_are_refused()
+    {
+        var boss = await AddApproverAsync();
+        var ann = await _db.AddCyveTorUserAsync("ann@example.com");
+        LeaveType vacation;
+        using (_db.SignIn(boss))
+            vacation = await Resolve<LeaveTypeDatabase>().SaveAsync(LeaveType.CreateNew("Vacation", "#03C988"), default);
+
+        Oblatix.CyveTor.Server.LeaveOfAbsence.Leave requested;
+        using (_db.SignIn(ann))
+        {
+            requested = await Resolve<LeaveService>().CreateAsync(ann.UserId, new DateOnly(2026, 7, 6), new DateOnly(2026, 7, 10), vacation.Id, DayFractionType.FullDay, boss.UserId);
+            // A second request over the same days is not made.
+            Assert.Null(await Resolve<LeaveService>().CreateAsync(ann.UserId, new DateOnly(2026, 7, 9), new DateOnly(2026, 7, 13), vacation.Id, DayFractionType.FullDay, boss.UserId));
+        }
+
+        using (_db.SignIn(boss))
+            await Resolve<LeaveService>().DenyAsync(requested.Id, "Release week", requested.Timestamp!);
+
+        Assert.Null(await Resolve<LeaveService>().GetAsync(requested.Id));
+        var answer = Mails.Sent.Last();
+        Assert.Equal("ann@example.com", Assert.Single(answer.To).Address);
+        Assert.Equal("Leave request denied", answer.Subject);
+        Assert.Contains("Release week", answer.HtmlContent);
+    }
+
+    [Fact]
     public async Task An_employee_may_not_approve_his_own_leave_request()
     {
         var ann = await _db.AddCyveTorUserAsync("ann@example.com");

@@ -28,8 +28,11 @@ public sealed class ReportMailTests : IAsyncLifetime
 
     public Task DisposeAsync() => _db.DisposeAsync();
 
-    [Fact]
-    public async Task A_daily_team_report_is_mailed_once_a_day_when_its_time_has_come()
+    /// <summary>
+    /// The server's first-start defaults, the mail and work time settings of the administration
+    /// and one team report for everyone, due at 08:00 UTC.
+    /// </summary>
+    private async Task<GlobalAppSettings> SetUpReportAsync(bool daily)
     {
         // The defaults that the server writes into a new database at its first start.
         await _db.Container.Resolve<Oblatix.CyveTor.Server.Settings.Migrations.DefaultSettingsMigrationService>().MigrateAsync();
@@ -44,12 +47,19 @@ public sealed class ReportMailTests : IAsyncLifetime
             updater.SetWorkTimeExpectedWorkHours(new ExpectedWorkHoursSettings(false, 8));
             updater.SetWorkTimeCustomWorkTime([]);
             updater.SetEmailReportingReports([
-                new EmailReportSettings("report-1", "Team", 0, null, IsDailySelected: true, false, false, false,
+                new EmailReportSettings("report-1", "Team", 0, null, IsDailySelected: daily, IsWeeklySelected: !daily, false, false,
                     ["boss@example.com"], [], TimeSpan.FromHours(8), "Summary", 0,
                     (DateTimeSeconds)new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc))
             ]);
             await updater.CommitAsync();
         }
+        return settings;
+    }
+
+    [Fact]
+    public async Task A_daily_team_report_is_mailed_once_a_day_when_its_time_has_come()
+    {
+        var settings = await SetUpReportAsync(daily: true);
         var sender = _db.Container.Resolve<ReportsEmailSender>();
 
         await sender.SendMailsAsync((DateTimeSeconds)new DateTime(2026, 3, 2, 7, 0, 0, DateTimeKind.Utc), default);
@@ -69,6 +79,18 @@ public sealed class ReportMailTests : IAsyncLifetime
 
         await sender.SendMailsAsync((DateTimeSeconds)new DateTime(2026, 3, 3, 8, 15, 0, DateTimeKind.Utc), default);
         Assert.Equal(2, _db.Mails.Sent.Count);
+    }
+
+    [Fact]
+    public async Task A_weekly_team_report_goes_out_after_the_week_also_without_activity()
+    {
+        await SetUpReportAsync(daily: false);
+
+        await _db.Container.Resolve<ReportsEmailSender>().SendMailsAsync((DateTimeSeconds)new DateTime(2026, 3, 9, 8, 15, 0, DateTimeKind.Utc), default);
+
+        var mail = Assert.Single(_db.Mails.Sent);
+        Assert.StartsWith("Weekly report", mail.Subject);
+        Assert.Contains("Weekly report for", mail.HtmlContent);
     }
 }
 
