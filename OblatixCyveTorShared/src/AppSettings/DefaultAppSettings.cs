@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.Time;
+
 namespace Oblatix.CyveTor.Shared.AppSettings;
 
 /// <summary>
@@ -16,5 +18,9 @@ public static class DefaultAppSettings
             .Update("passwordPolicy.minLength", 8)
             .Update("passwordPolicy.minCharacterGroups", 3)
             // No user has work times of their own until an administrator sets some.
-            .Update("workTime.custom", Array.Empty<object>());
+            .Update("workTime.custom", Array.Empty<object>())
+            // The server's own work time defaults (as the legacy server settings had them): eight
+            // expected hours a day, presence required from 09:30 to 15:30.
+            .Update("workTime.expectedWorkHours", new { enabled = true, hours = 8.0 })
+            .Update("workTime.requiredPresence", new { enabled = true, startTimeOfDay = new TimeOnlySeconds(9, 30, 0), endTimeOfDay = new TimeOnlySeconds(15, 30, 0) });
 }

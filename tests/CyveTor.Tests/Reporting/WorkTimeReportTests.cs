@@ -88,9 +88,6 @@ public class WorkTimeReportTests : IAsyncLifetime
     {
         using var updater = await _container.Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(CancellationToken.None);
         updater.SetWorkTimeActiveTime(new ServerActiveTimeSettings { Source = source });
-        updater.SetWorkTimeExpectedWorkHours(new ExpectedWorkHoursSettings(true, 8));
-        updater.SetWorkTimeRequiredPresence(new RequiredPresenceSettings(false, default, default));
-        updater.SetWorkTimeCustomWorkTime([]);
         await updater.CommitAsync(CancellationToken.None);
     }
 
