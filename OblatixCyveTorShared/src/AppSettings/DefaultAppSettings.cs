@@ -14,5 +14,7 @@ public static class DefaultAppSettings
             // Users with no role of their own get the regular user's rights (ServerRole 4).
             .Update("permissions.defaultServerRoleId", 4)
             .Update("passwordPolicy.minLength", 8)
-            .Update("passwordPolicy.minCharacterGroups", 3);
+            .Update("passwordPolicy.minCharacterGroups", 3)
+            // No user or team has work-time settings of its own until an administrator saves some.
+            .Update("workTime.custom", Array.Empty<object>());
 }

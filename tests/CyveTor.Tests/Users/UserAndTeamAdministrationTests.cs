@@ -29,7 +29,7 @@ public sealed class UserAndTeamAdministrationTests : IAsyncLifetime
             .ContinueWith(t => Assert.Single(t.Result));
 
     [Fact]
-    public async Task TheAdministratorAddsRenamesAndArchivesAUser()
+    public async Task TheAdministratorAddsRenamesArchivesAndDeletesAUser()
     {
         var admin = await _db.AddAdministratorAsync();
         var users = _db.Container.Resolve<UsersController>();
@@ -50,6 +50,10 @@ public sealed class UserAndTeamAdministrationTests : IAsyncLifetime
         Assert.Equal(ServerUserStatus.Inactive, (await ReadAsync(ann.UserId)).ActiveStatus);
         await users.ArchiveUser(ann.UserId, keepUserAsAdministrator: false);
         Assert.Equal(ServerUserStatus.Archived, (await ReadAsync(ann.UserId)).ActiveStatus);
+
+        // Deleting removes the user's references, then the user itself.
+        await users.Delete(ann.UserId);
+        Assert.DoesNotContain(ann.UserId, (await _db.Users.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true })).Select(u => u.UserId));
     }
 
     [Fact]

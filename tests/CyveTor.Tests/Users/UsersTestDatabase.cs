@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Web.ScopedTasks;
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Screenshots;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
 using Shared.Storage.PostgreSql.Timelines;
@@ -68,6 +69,8 @@ public sealed class UsersTestDatabase : IAsyncLifetime
         // As the database initialisation does at a server start for every document store.
         foreach (var store in Container.Resolve<IEnumerable<IDocumentDatabase>>())
             store.Configure();
+        // And as the start chooses the screenshot storage (deleting a user deletes his screenshots).
+        await Container.Resolve<ScreenshotStorageConfigurationService>().StartAsync(CancellationToken.None);
     }
 
     /// <summary>
