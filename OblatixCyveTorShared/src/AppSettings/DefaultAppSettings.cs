@@ -15,6 +15,6 @@ public static class DefaultAppSettings
             .Update("permissions.defaultServerRoleId", 4)
             .Update("passwordPolicy.minLength", 8)
             .Update("passwordPolicy.minCharacterGroups", 3)
-            // No user or team has work-time settings of its own until an administrator saves some.
+            // No user has work times of their own until an administrator sets some.
             .Update("workTime.custom", Array.Empty<object>());
 }
