@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Setup;
+using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
 using Microsoft.AspNetCore.Builder;
@@ -37,6 +38,13 @@ public class SetupHostTests
         Assert.Contains("<title>CyveTor Server setup</title>", html);
         Assert.Contains("\"type\":\"server\"", html);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("_framework/blazor.web.js")).StatusCode);
+
+        // With no database configured, the wizard's layout leads to the choice of database first.
+        using (var scope = app.Services.CreateScope())
+        {
+            var connectionHandler = scope.ServiceProvider.GetRequiredService<DatabaseConnectionHandler>();
+            Assert.Equal(Oblatix.CyveTor.Server.Setup.Urls.DatabaseProviders(""), await connectionHandler.ConnectOrGetNavigationUrlAsync());
+        }
 
         // What the /exit page does once shown: stop the application, which ends the host.
         app.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
