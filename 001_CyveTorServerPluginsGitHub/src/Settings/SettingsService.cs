@@ -406,7 +406,7 @@ public class SettingsService(
                                     form.ClosedWithinDays
                         : null,
                 form.Assigned,
-                startingTags: PluginStartingTagsHelper.SplitStringOrNull(form.StartingTags)
+                StartingTags: PluginStartingTagsHelper.SplitStringOrNull(form.StartingTags)
             ));
             // The background refresh starts only after a successful commit, so it reads the
             // settings just saved.

@@ -15,8 +15,8 @@ public record Connection(
 [SuppressMessage("ReSharper", "UnusedMember.Global")]
 public record ConnectionAction(
   string Name,
-  string Url,
-  ConnectionActionType? Type,
+  string Url = null,
+  ConnectionActionType? Type = null,
   string Warning = null,
   string ToastMessage = null,
   ConnectionFormError[] ErrorModels = null);
