@@ -76,7 +76,9 @@ public sealed class WebHostStartTests : IAsyncLifetime
         var until = DateTime.UtcNow.AddMinutes(1);
         while (DateTime.UtcNow < until)
         {
-            var state = await _client.GetStringAsync("serverStarting/getState");
+            // Until the storage part is configured, the request pipeline can't build its user services (500).
+            using var response = await _client.GetAsync("serverStarting/getState");
+            var state = response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : "";
             if (state.Contains(nameof(StartupServicesState.Started)) || state.Contains(((int)StartupServicesState.Started).ToString()))
                 return;
             await Task.Delay(100);
