@@ -165,6 +165,8 @@ public sealed class ApiServer : IAsyncLifetime
         _controller.Stop("test done");
         _logWriter.Dispose();
         NpgsqlConnection.ClearAllPools();
+        // The other tests start their servers without a storage plugin.
+        Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Plugins"), recursive: true);
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"drop database if exists {_databaseName} with (force)", connection).ExecuteNonQueryAsync();
         try
