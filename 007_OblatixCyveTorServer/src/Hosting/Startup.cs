@@ -7,6 +7,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.FeatureManagement;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.Authentication;
 using Oblatix.CyveTor.Server.Authentication.CyveTor;
 using Oblatix.CyveTor.Server.Authentication.Windows;
 using Oblatix.CyveTor.Server.Client;
@@ -28,6 +29,8 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Ioc.Autofac;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.TimeProviders;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -161,6 +164,15 @@ public class Startup
             default:
                 services.AddWindowsAuthentication();
                 break;
+        }
+
+        // In test mode the Test-User header signs a request in, so the default policy also tries
+        // that scheme first.
+        if (Container.Resolve<ServerStartupArguments>().TestMode)
+        {
+            services.AddAuthentication().AddScheme<AuthenticationSchemeOptions, TestUserAuthenticationHandler>(TestUserAuthenticationHandler.SchemeName, null);
+            services.PostConfigure<AuthorizationOptions>(options =>
+                options.DefaultPolicy = new AuthorizationPolicyBuilder(TestUserAuthenticationHandler.SchemeName).Combine(options.DefaultPolicy).Build());
         }
 
         // Framework registrations are merged into the existing container so one container serves

@@ -22,14 +22,14 @@ public sealed class WebHostStartTests : IAsyncLifetime
     private readonly PostgreSqlTestDatabase _database = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-host-").FullName;
     private readonly int _port = FreeLoopbackPort();
+    private readonly GlobalAppSettings _appSettings = new();
     private readonly FileLoggerWriter _logWriter;
     private readonly WebHostController _controller;
     private readonly HttpClient _client;
 
     public WebHostStartTests()
     {
-        var appSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        _appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = Path.Combine(_dir, "Data"), ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -37,7 +37,7 @@ public sealed class WebHostStartTests : IAsyncLifetime
             ["database"] = new Dictionary<string, object> { ["provider"] = "PostgreSql", ["connectionString"] = _database.ConnectionString },
         })));
         _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
-        _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero) { StartupArguments = new ServerStartupArguments([]) };
+        _controller = new WebHostController(_appSettings, _logWriter, () => TimeSpan.Zero) { StartupArguments = new ServerStartupArguments([]) };
         _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/") };
     }
 
@@ -71,6 +71,26 @@ public sealed class WebHostStartTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.NotFound, (await PostUiRequestAsync("NoSuchRequest")).StatusCode);
     }
 
+    [Fact]
+    public async Task InTestModeTheTestUserHeaderSignsTheRequestIn()
+    {
+        // The administrator, as the settings add it at the start.
+        _appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        {
+            ["admin"] = new Dictionary<string, object> { ["username"] = "admin@example.com", ["password"] = "Secret-Pass1" },
+        })));
+        Assert.NotNull(_controller.Initialize<Startup>(new ServerStartupArguments(["testmode"]), [], start: true));
+        await WaitUntilStartedAsync();
+
+        // The header passes the UI requests' own check and [Authorize] controllers alike.
+        Assert.Equal(HttpStatusCode.OK, (await PostUiRequestAsync("GetFavoriteLinksRequest", "admin@example.com")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _client.SendAsync(Get("ui-api/users", "application/json", "admin@example.com"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _client.SendAsync(Get("ui-api/users", "application/json"))).StatusCode);
+        // An unknown CyveTor user is not found; a new user of another type is made, archived (one active user unlicensed).
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _client.SendAsync(Get("ui-api/users", "application/json", "bob@example.com"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await _client.SendAsync(Get("ui-api/users", "application/json", "Test:bob:bob@example.com"))).StatusCode);
+    }
+
     private async Task WaitUntilStartedAsync()
     {
         var until = DateTime.UtcNow.AddMinutes(1);
@@ -87,20 +107,22 @@ public sealed class WebHostStartTests : IAsyncLifetime
         throw new TimeoutException("The startup services did not finish.");
     }
 
-    private Task<HttpResponseMessage> PostUiRequestAsync(string name)
+    private Task<HttpResponseMessage> PostUiRequestAsync(string name, string? testUser = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "ui-api/requests/" + name)
         {
             Content = new StringContent("{\"type\":0}", new MediaTypeHeaderValue("application/json")),
         };
         request.Headers.Accept.ParseAdd("application/json");
+        if (testUser != null) request.Headers.Add("Test-User", testUser);
         return _client.SendAsync(request);
     }
 
-    private static HttpRequestMessage Get(string path, string accept)
+    private static HttpRequestMessage Get(string path, string accept, string? testUser = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, path);
         request.Headers.Accept.ParseAdd(accept);
+        if (testUser != null) request.Headers.Add("Test-User", testUser);
         return request;
     }
 
