@@ -13,6 +13,20 @@ public record AssignmentValue(
 {
     public static readonly AssignmentValue Empty = new(null, null);
 
+    /// <summary>
+    /// The category when an administrator set it, else null. Setting it sets the category as a
+    /// manual one; setting null clears the category.
+    /// </summary>
+    public int? ManualCategoryId
+    {
+        get => IsCategoryManual ? CategoryId : null;
+        init
+        {
+            CategoryId = value;
+            IsCategoryManual = value != null;
+        }
+    }
+
     public static AssignmentValue CreateManual(ProductivityType? productivityType, int? categoryId) =>
         new(productivityType, categoryId, productivityType != null, categoryId != null);
 

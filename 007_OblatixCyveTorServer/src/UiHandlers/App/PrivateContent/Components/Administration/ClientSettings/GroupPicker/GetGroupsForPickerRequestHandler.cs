@@ -48,7 +48,7 @@ public class GetGroupsForPickerRequestHandler : IRequestHandler<GetGroupsForPick
 
             _logger.LogInformation("Get top groups started");
 
-            // This value is passed to the query as TotalHours.
+            // This value is passed to the query as MaxResultCount.
             const int maxGroupsToSearch = 1000;
 
             // Any group type other than these three throws instead of returning an empty list.
@@ -64,6 +64,8 @@ public class GetGroupsForPickerRequestHandler : IRequestHandler<GetGroupsForPick
 
             CommonReportQuery commonReportQuery = await _analyticsService.CreateReportQueryAsync(
                 reportGroupType,
+                teamId: null,
+                teamMembersValues: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             _logger.LogInformation("Create query ended");
@@ -73,11 +75,11 @@ public class GetGroupsForPickerRequestHandler : IRequestHandler<GetGroupsForPick
                 new GetTopGroupsQuery(
                     From: default(Date?),
                     To: default(Date?),
-                    WeekDays: DaysOfWeek.All,
-                    DeviceIds: null,
-                    TotalHours: maxGroupsToSearch,
-                    IconSize: null,
-                    commonReportQuery: commonReportQuery),
+                    DaysOfWeek: DaysOfWeek.All,
+                    HoursOfDay: null,
+                    MaxResultCount: maxGroupsToSearch,
+                    Filter: null,
+                    CommonReportQuery: commonReportQuery),
                 cancellationToken: cancellationToken);
 
             // Hours become whole seconds with the fraction cut off. For example, 1.5 hours gives
