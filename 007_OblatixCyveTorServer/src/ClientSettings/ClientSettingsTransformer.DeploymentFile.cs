@@ -7,11 +7,11 @@ namespace Oblatix.CyveTor.Server.ClientSettings;
 /// </summary>
 public static partial class ClientSettingsTransformer
 {
-    public static void TransformJson(DeploymentFileDto? deploymentFile)
+    public static void TransformJson(this DeploymentFileDto? deploymentFile)
     {
     }
 
-    public static void TransformBackJson(DeploymentFileDto? deploymentFile, bool hideSecrets)
+    public static void TransformBackJson(this DeploymentFileDto? deploymentFile, bool hideSecrets)
     {
     }
 }

@@ -61,6 +61,12 @@ public class SystemEnvironment : Dictionary<string, string?>
     /// <summary>The operating system's name, as the web views show it.</summary>
     public string? OperatingSystemName => OperatingSystem;
 
+    public string? ApplicationVersion
+    {
+        get => GetString(ApplicationVersionKey);
+        set => this[ApplicationVersionKey] = value;
+    }
+
     public string? GetString(string key) => TryGetValue(key, out var value) ? value : null;
 
     /// <summary>

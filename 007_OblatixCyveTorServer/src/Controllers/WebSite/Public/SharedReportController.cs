@@ -236,11 +236,11 @@ public class SharedReportController : Controller
 				if (resultCount + items.Length >= maxResultCount)
 				{
 					items = ((IEnumerable<SharedReportTableGroupItemViewModel>)items).Take<SharedReportTableGroupItemViewModel>(maxResultCount - resultCount).ToArray<SharedReportTableGroupItemViewModel>();
-					groupList.Add(new SharedReportTableGroupViewModel(totalsColumn.Date.ToDateTime(), (IEnumerable<SharedReportTableGroupItemViewModel>)items, totalHours, false));
+					groupList.Add(new SharedReportTableGroupViewModel(totalsColumn.Date.ToDateTime(), items, totalHours, false));
 					break;
 				}
 				resultCount += items.Length;
-				groupList.Add(new SharedReportTableGroupViewModel(totalsColumn.Date.ToDateTime(), (IEnumerable<SharedReportTableGroupItemViewModel>)items, totalHours, true));
+				groupList.Add(new SharedReportTableGroupViewModel(totalsColumn.Date.ToDateTime(), items, totalHours, true));
 				++columnIndex;
 			}
 		}

@@ -147,7 +147,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines 
         [Route("mergeTimeline")]
         [Authorize]
         public async Task MergeTimeline(string timelineKey) {
-            await _myTimelinesControllerService.MergeTimelineIntoServerTagTimelineAsync(timelineKey);
+            await _myTimelinesControllerService.MergeTimelineIntoServerTagTimelineAsync(timelineKey, CancellationToken.None);
         }
 
         [HttpPost]
