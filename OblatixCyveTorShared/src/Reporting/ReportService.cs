@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Timelines;
+using EntityTypes = Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema.EntityTypes;
 
 namespace Oblatix.CyveTor.Shared.Reporting;
 
@@ -81,7 +82,14 @@ public class ReportService
                 return report;
 
             var snapshot = await _timelineService.GetSnapshotAsync(timeline.TimelineKey, cancellationToken).ConfigureAwait(false);
-            return await _database.ReplaceReportAsync(timeline, snapshot, lastChangeId, cancellationToken).ConfigureAwait(false);
+            // The report keeps the device's own ids (the entity source map) beside the server's.
+            var sourceIds = new Dictionary<(string EntityType, int EntityId), string>();
+            foreach (var batch in snapshot.Values.Where(c => EntityTypes.All.Contains(c.EntityType)).GroupBy(c => c.EntityType)
+                         .SelectMany(byType => byType.Select(c => c.EntityId).Chunk(1000).Select(ids => (byType.Key, ids))))
+                foreach (var (entityId, sourceId) in await _timelineService.GetEntitySourceIdsAsync(timeline.TimelineKey, batch.Key, batch.ids,
+                             cancellationToken).ConfigureAwait(false))
+                    sourceIds[(batch.Key, entityId)] = sourceId;
+            return await _database.ReplaceReportAsync(timeline, snapshot, lastChangeId, cancellationToken, sourceIds).ConfigureAwait(false);
         }
         finally
         {

@@ -112,6 +112,8 @@ public sealed class ClientApiTests : IClassFixture<ApiServer>
             activities = (await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get,
                 "api/timelines/c5-1/activities?fromTime=2026-12-10T00:00:00%2B01:00&toTime=2026-12-11T00:00:00%2B01:00", accept: ApiServer.V2)))["activities"]!;
         Assert.Equal(DateTimeOffset.Parse("2026-12-10T10:00:00+01:00").UtcDateTime, ((DateTimeOffset)activities.Single()["endTime"]!).UtcDateTime);
+        // The device reads its own source ids back, not the server's entity ids.
+        Assert.Equal(("a1", "gl1"), ((string?)activities.Single()["activityId"], (string?)activities.Single()["groupListId"]));
     }
 
     [Fact]

@@ -27,10 +27,12 @@ public interface IActivityReportDatabase
 
     /// <summary>
     /// Makes a timeline's report anew from the timeline's current entities (its change log
-    /// snapshot), up to the given change.
+    /// snapshot), up to the given change, with the device's
+    /// source ids of its entities where given.
     /// </summary>
     Task<Report> ReplaceReportAsync(Timelines.Timeline timeline, IReadOnlyDictionary<int, Timelines.ChangeLogs.Change> snapshot,
-        RandomSequence? position, CancellationToken cancellationToken);
+        RandomSequence? position, CancellationToken cancellationToken,
+        IReadOnlyDictionary<(string EntityType, int EntityId), string>? sourceIds = null);
 
     IAsyncEnumerable<ActivityReportActivity> GetActivitiesAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
 

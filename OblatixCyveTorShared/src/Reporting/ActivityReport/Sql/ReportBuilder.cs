@@ -25,10 +25,13 @@ public class ReportBuilder
     private readonly Change[] _activities;
     private readonly Dictionary<int, ReportGroup> _groups;
     private readonly Dictionary<int, ReportGroupList> _groupLists;
+    private readonly IReadOnlyDictionary<(string EntityType, int EntityId), string> _sourceIds;
 
-    public ReportBuilder(Timeline timeline, IReadOnlyDictionary<int, Change> snapshot, string tablePrefix)
+    public ReportBuilder(Timeline timeline, IReadOnlyDictionary<int, Change> snapshot, string tablePrefix,
+        IReadOnlyDictionary<(string EntityType, int EntityId), string>? sourceIds = null)
     {
         _timeline = timeline;
+        _sourceIds = sourceIds ?? new Dictionary<(string, int), string>();
         var live = snapshot.Values.Where(c => c.ChangeType != ChangeType.Delete && c.NewValues != null).ToArray();
 
         SchemaName = timeline.Schema.Type.Name;
@@ -36,6 +39,7 @@ public class ReportBuilder
         Kind = GetKind(SchemaName, BaseSchemaName);
 
         Folders = live.Where(c => c.EntityType == EntityTypes.Folder).Select(CreateFolder).ToList();
+        Folders.ForEach(f => f.SourceId = SourceIdOf(EntityTypes.Folder, f.FolderId));
         _groups = live.Where(c => c.EntityType == EntityTypes.Group).Select(CreateGroup).ToDictionary(g => g.GroupId);
         _groupLists = live.Where(c => c.EntityType == EntityTypes.GroupList).Select(CreateGroupList).ToDictionary(g => g.GroupListId);
         _activities = live.Where(c => c.EntityType == EntityTypes.Activity).ToArray();
@@ -188,6 +192,7 @@ public class ReportBuilder
                 EndTime = interval.End,
                 Notes = values.GetValue<string>("notes"),
                 RelatedActivityId = values.GetValue<int?>("relatedActivityId") ?? values.GetValue<int?>("RelatedActivityId"),
+                SourceId = SourceIdOf(EntityTypes.Activity, change.EntityId),
                 CurrentChangeSequence = change.ChangeId.Sequence,
                 CurrentChangeRandomValue = change.ChangeId.RandomValue,
                 Other = GetOther(values, ActivityFields),
@@ -323,6 +328,7 @@ public class ReportBuilder
         return new ReportGroup
         {
             GroupId = change.EntityId,
+            SourceId = SourceIdOf(EntityTypes.Group, change.EntityId),
             ReportGroupType = (byte)GetGroupType(Kind, key),
             KeyHash = ReportHelper.CreateKeyHash(key),
             Key = key,
@@ -350,6 +356,7 @@ public class ReportBuilder
         return new ReportGroupList
         {
             GroupListId = change.EntityId,
+            SourceId = SourceIdOf(EntityTypes.GroupList, change.EntityId),
             ReportGroupType = (byte)ReportGroupType.Tags,
             KeyHash = ReportHelper.CreateKeyHash(key),
             Key = key,
@@ -370,6 +377,8 @@ public class ReportBuilder
             .ToDictionary(k => k, k => values.GetToken(k) is JValue v ? v.Value : values.GetToken(k)?.ToString());
         return other.Count == 0 ? null : other;
     }
+
+    private string? SourceIdOf(string entityType, int entityId) => _sourceIds.GetValueOrDefault((entityType, entityId));
 
     private static DateTime Local(DateTime value) => DateTime.SpecifyKind(value, DateTimeKind.Unspecified);
 }

@@ -143,13 +143,13 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
     /// log), and records the change it is up to.
     /// </summary>
     public async Task<Report> ReplaceReportAsync(Timeline timeline, IReadOnlyDictionary<int, Change> snapshot, RandomSequence? position,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken, IReadOnlyDictionary<(string EntityType, int EntityId), string>? sourceIds = null)
     {
         await WriteLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             using var transaction = await _reportingDatabase.StartTransactionAsync(cancellationToken).ConfigureAwait(false);
-            var builder = new ReportBuilder(timeline, snapshot, _tablePrefix);
+            var builder = new ReportBuilder(timeline, snapshot, _tablePrefix, sourceIds);
 
             var existing = (await transaction.QueryAsync($"select {ReportColumns} from {_tablePrefix}Timeline where PublishKey = @PublishKey",
                 [DbQueryParameter.Create("PublishKey", timeline.PublishKey)], ReadReport, cancellationToken).ConfigureAwait(false)).FirstOrDefault();
