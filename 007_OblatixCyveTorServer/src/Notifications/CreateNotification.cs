@@ -47,7 +47,7 @@ public record CreateNotification(
 		NotificationType type,
 		string url,
 		string contentTranslationKey,
-		IReadOnlyDictionary<string, string> translationValues)
+		IReadOnlyDictionary<string, string> translationValues = null)
 	{
 		return new CreateNotification(null, true, key, type, url, null, contentTranslationKey, null, translationValues);
 	}

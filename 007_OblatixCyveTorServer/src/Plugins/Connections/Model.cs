@@ -13,13 +13,33 @@ public record Connection(
   string IconName = null);
 
 [SuppressMessage("ReSharper", "UnusedMember.Global")]
-public record ConnectionAction(
-  string Name,
-  string Url = null,
-  ConnectionActionType? Type = null,
-  string Warning = null,
-  string ToastMessage = null,
-  ConnectionFormError[] ErrorModels = null);
+public record ConnectionAction
+{
+  // The plugins name the arguments in camel case and call the warning a message question; the
+  // properties keep their names.
+  public ConnectionAction(
+    string name,
+    string url = null,
+    ConnectionActionType? type = null,
+    string messageQuestion = null,
+    string toastMessage = null,
+    ConnectionFormError[] formErrors = null)
+  {
+    Name = name;
+    Url = url;
+    Type = type;
+    Warning = messageQuestion;
+    ToastMessage = toastMessage;
+    ErrorModels = formErrors;
+  }
+
+  public string Name { get; init; }
+  public string Url { get; init; }
+  public ConnectionActionType? Type { get; init; }
+  public string Warning { get; init; }
+  public string ToastMessage { get; init; }
+  public ConnectionFormError[] ErrorModels { get; init; }
+}
 
 public record ConnectionType(
   string Name,
