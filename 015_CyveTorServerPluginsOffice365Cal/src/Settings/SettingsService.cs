@@ -181,7 +181,7 @@ public class SettingsService
         {
 	        // The full exception text, stack trace included, is appended to the translated prefix.
 	        var message = CreateErrorMessage(translation, ex.ToString());
-			return new ConnectionAction("settings error", _connectionUrls.Message(message, href: ConnectionUrls.MyConnections), ConnectionActionType.Call);
+			return new ConnectionAction("settings error", _connectionUrls.Message(message, returnUrl: ConnectionUrls.MyConnections), ConnectionActionType.Call);
         }
     }
     
@@ -193,7 +193,7 @@ public class SettingsService
 	    {
 		    var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
 		    var field = new ConnectionFormError(CalendarListSettingId, translation.Mapper["office365Calendar.selectAtLeastOneCalendar"]);
-		    return new ConnectionAction("settings error", type: null, fieldErrors: [field]);
+		    return new ConnectionAction("settings error", type: null, formErrors: [field]);
 	    }
 	    
 	    // A timeline is created only on the first save, while no key is stored. Later saves only

@@ -12,6 +12,9 @@ public static class ColorHelper
     /// <summary>The color as six hexadecimal digits "RRGGBB" (no "#").</summary>
     public static string ToRgbString(this int color) => (color & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture);
 
+    /// <summary>The color of a "#rrggbb" text, as ToArgb reads it.</summary>
+    public static int ToRgb(this string color) => ToArgb(color);
+
     /// <summary>
     /// The ARGB value of "#RRGGBB", "RRGGBB", "#AARRGGBB" or a decimal number; a color without
     /// alpha is opaque. Null or empty gives 0.

@@ -64,6 +64,13 @@ public record CreateTimeline
     }
 
     /// <summary>
+    /// An external timeline without a name or properties, as the calendar plugins create it.
+    /// </summary>
+    public static CreateTimeline External(string timelineKey, string? singleInstanceKey, SystemEnvironment sourceEnvironment,
+        int ownerId, ChangeLogSchema externalSource, SystemEnvironment? environment, TimelineSource? source = null) =>
+        External(timelineKey, singleInstanceKey, sourceEnvironment, ownerId, null, externalSource, null, environment, source);
+
+    /// <summary>
     /// A timeline of a legacy (V2) device, which sends activity updates by source id.
     /// </summary>
     public static CreateTimeline MasterWithActivitiesUpdateProtocol(

@@ -14,7 +14,7 @@ public interface ITimelineService
 
     Task<Timeline> CreateTimelineAsync(CreateTimeline createTimeline, CancellationToken cancellationToken = default);
 
-    Task DeleteTimelineAsync(string timelineKey, string deleteAction, SystemEnvironment? environment,
+    Task DeleteTimelineAsync(string timelineKey, string deletedByInformation, SystemEnvironment? environment = null,
         CancellationToken cancellationToken = default);
 
     Task<Timeline> AddChangesAsync(Timeline timeline, Change[] changes, SystemEnvironment clientEnvironment,

@@ -103,14 +103,14 @@ public class TimelineService : ITimelineService
         return timeline;
     }
 
-    public async Task DeleteTimelineAsync(string timelineKey, string deleteAction, SystemEnvironment? environment,
+    public async Task DeleteTimelineAsync(string timelineKey, string deletedByInformation, SystemEnvironment? environment = null,
         CancellationToken cancellationToken = default)
     {
         await _timelineDatabase.DeleteTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         _changeLogCache.Remove(timelineKey);
         foreach (var indexDatabase in _indexDatabases)
             await indexDatabase.DeleteIndexesAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-        ApplicationLog.WriteInfo($"Timeline '{timelineKey}' deleted ({deleteAction}" +
+        ApplicationLog.WriteInfo($"Timeline '{timelineKey}' deleted ({deletedByInformation}" +
                                  (environment?.EnvironmentId == null ? ")." : $", from environment '{environment.EnvironmentId}')."));
     }
 

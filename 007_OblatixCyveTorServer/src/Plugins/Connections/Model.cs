@@ -134,7 +134,7 @@ public class ConnectionUrls(string plugin)
   /// <summary>
   /// Does not use the plugin id; it only forwards to Urls.Message.
   /// </summary>
-  public string Message(string message, UrlMessageType messageType, string returnUrl = null)
+  public string Message(string message, UrlMessageType messageType = UrlMessageType.Error, string returnUrl = null)
   {
     return Urls.Message(message, messageType, returnUrl);
   }
