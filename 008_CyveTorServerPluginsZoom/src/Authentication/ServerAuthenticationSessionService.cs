@@ -75,7 +75,7 @@ public class ServerAuthenticationSessionService(AuthenticationSessionService aut
                 return connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage), 
                     UrlMessageType.Error, null);
             return connectionUrls.Message(EncodeMessage(translation.Mapper.GetValueOrDefault("zoom.testConfigurationSuccessful")),
-                UrlMessageType.Info, null);
+                UrlMessageType.Normal, null);
         }
         catch (Exception e)
         {

@@ -90,7 +90,7 @@ public class ServerAuthenticationSessionService
                     return _connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage));
                 }
 
-                return _connectionUrls.Message(EncodeMessage(translation.Mapper["freshBooks.testConfigurationSuccessful"]), UrlMessageType.Information);
+                return _connectionUrls.Message(EncodeMessage(translation.Mapper["freshBooks.testConfigurationSuccessful"]), UrlMessageType.Normal);
             }
         }
         catch (Exception e)
