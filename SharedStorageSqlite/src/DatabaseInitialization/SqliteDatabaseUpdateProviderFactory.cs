@@ -1,0 +1,23 @@
+using Oblatix.CyveTor.Shared.DatabaseInitialization;
+using Oblatix.CyveTor.Shared.DatabaseInitialization.Sql;
+using Oblatix.CyveTor.Shared.DocumentDb.Sql;
+
+namespace Shared.Storage.Sqlite.DatabaseInitialization;
+
+public class SqliteDatabaseUpdateProviderFactory : ISqlDatabaseUpdaterProviderFactory
+{
+	private readonly SqliteDatabaseProvider _databaseProvider;
+
+	public SqliteDatabaseUpdateProviderFactory(SqliteDatabaseProvider databaseProvider)
+	{
+		_databaseProvider = databaseProvider;
+	}
+
+	/// <summary>
+	/// The database type comes from the connection info itself.
+	/// </summary>
+	public virtual IDatabaseUpdaterProvider Create(SqlConnectionInfo connectionInfo)
+	{
+		return new SqliteDatabaseUpdateProvider(connectionInfo.DatabaseType, _databaseProvider, connectionInfo);
+	}
+}

@@ -1,0 +1,83 @@
+using Autofac;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.Databases;
+using Oblatix.CyveTor.Shared.Databases.Sql;
+using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.DocumentDb.Sql;
+using Oblatix.CyveTor.Shared.Sequences;
+using Shared.Storage.Sqlite.DocumentDb;
+using Shared.Storage.Sqlite.Sequences;
+
+namespace Shared.Storage.Sqlite;
+
+/// <summary>
+/// Selected by the "Sqlite" and "Document" pair. Registers every service needed to run the
+/// document database on SQLite.
+/// </summary>
+[DatabaseServiceProvider("Sqlite", "Document")]
+public class SqliteDocumentDatabaseServiceProvider : IDatabaseServiceProvider
+{
+    public void RegisterServices(ContainerBuilder builder)
+    {
+        // Called first so the shared provider, update factory and registry table provider exist.
+        // Repeat calls with the same builder do nothing.
+        builder.RegisterSqliteStorage();
+        builder.RegisterSqliteDocumentDatabase(c => c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo);
+        builder.RegisterType<SqliteDocumentDatabaseConnectionInfoProvider>()
+            .SingleInstance();
+        builder
+            .Register(c => new DocumentDatabase(
+                c.Resolve<SqliteDatabaseProvider>(),
+                CreateSqlDocumentDatabase(c),
+                c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo))
+            .SingleInstance();
+        // Registered both as itself and as ICacheThingsAsync, so resolving all cache holders
+        // returns this factory alongside the SQL factory below.
+        builder
+            .Register(
+                c => new DocumentDatabaseWithCachingFactory(
+                    CreateSqlDocumentDatabase(c),
+                    c.Resolve<SqliteDatabaseProvider>(),
+                    c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo))
+            .AsSelf()
+            .As<ICacheThingsAsync>()
+            .SingleInstance();
+        builder
+            .Register(c => new SqlDocumentDatabaseWithCachingFactory(CreateSqlDocumentDatabase(c)))
+            .AsSelf()
+            .As<ICacheThingsAsync>()
+            .SingleInstance();
+        builder.Register(CreateSqlCoreDatabase).SingleInstance();
+        builder.Register(CreateSqlCoreDocumentDatabase).SingleInstance();
+    }
+
+    /// <summary>
+    /// Each call builds a new SqlDocumentDatabase, so the three registrations above that use it
+    /// each hold their own instance.
+    /// </summary>
+    private SqlDocumentDatabase CreateSqlDocumentDatabase(IComponentContext c)
+    {
+        return new(
+            c.Resolve<SqliteDocumentDatabaseProvider>(),
+            c.Resolve<SqliteSequence>());
+    }
+
+    /// <summary>
+    /// Goes through the provider so the result shares the pooled database kept for this connection
+    /// info.
+    /// </summary>
+    private ISqlCoreDatabase CreateSqlCoreDatabase(IComponentContext c)
+    {
+        var provider = c.Resolve<SqliteDatabaseProvider>();
+        var connectionInfo = c.Resolve<SqliteDocumentDatabaseConnectionInfoProvider>().ConnectionInfo;
+        return provider.GetDatabase(connectionInfo);
+    }
+
+    private SqlCoreDocumentDatabase CreateSqlCoreDocumentDatabase(IComponentContext c)
+    {
+        return new(
+            c.Resolve<SqliteDocumentDatabaseProvider>(),
+            c.Resolve<SqliteSequence>(),
+            c.Resolve<ISqlCoreDatabase>());
+    }
+}
