@@ -97,7 +97,7 @@ public class JiraController : ControllerBase
 	{
 		// Browser redirect to the provider's OAuth page. forBackendConnection is false here,
 		// unlike adminConnect.
-		return Redirect(_settingsService.GetOAuthUri());
+		return Redirect(_settingsService.GetOAuthUri(false));
 	}
 
 	[HttpGet("adminConnect")]
@@ -110,7 +110,7 @@ public class JiraController : ControllerBase
 	[HttpGet("getoauthuri")]
 	public ConnectionAction GetOAuthUri()
 	{
-		return _settingsService.GetOAuthUriAction();
+		return _settingsService.GetOAuthUriAction(false);
 	}
 
 	/// <summary>

@@ -85,8 +85,8 @@ public class AsanaController : ControllerBase
                 form.ClientSecret,
                 Request.GetAbsoluteUrl(
                     _connectionUrls.RedirectUriEndpoint())),
-            isTest: true,
-            adminFlow: true);
+            IsAdminSession: true,
+            IsTest: true);
 
         var authorizationUri = _authenticationSessionService.StartSession(authenticationSession);
 

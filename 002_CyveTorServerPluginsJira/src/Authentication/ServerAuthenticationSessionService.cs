@@ -43,7 +43,7 @@ public class ServerAuthenticationSessionService
 	/// </summary>
 	public async Task<string> HandleCallbackAsync(string state, string authorizationCode, CancellationToken cancellationToken)
 	{
-		Translation translation = await _translationCache.GetTranslationAsync(user: false, cancellationToken).ConfigureAwait(false);
+		Translation translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
 		bool isAdminSession = false;
 		try
 		{

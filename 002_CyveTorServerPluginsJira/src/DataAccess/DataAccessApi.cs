@@ -379,10 +379,10 @@ public class DataAccessApi
             // Session expired
             await _notificationService.CreateAsync(
                 CreateNotification.System(
-                    notificationKey: notificationKey,
+                    key: notificationKey,
                     NotificationType.Error,
-                    navigateToUrl: "private/administration/connectionsConfiguration",
-                    messageResourceKey: "jira.unauthorizedErrorNotification"
+                    url: "private/administration/connectionsConfiguration",
+                    contentTranslationKey: "jira.unauthorizedErrorNotification"
                 ), cancellationToken).ConfigureAwait(false);
         }
         else
@@ -390,11 +390,11 @@ public class DataAccessApi
             // General HTTP error
             await _notificationService.CreateAsync(
                 CreateNotification.System(
-                    notificationKey: notificationKey,
+                    key: notificationKey,
                     NotificationType.Error,
-                    navigateToUrl: "private/administration/connectionsConfiguration",
-                    messageResourceKey: "jira.httpErrorNotification",
-                    variables: new Dictionary<string, string>
+                    url: "private/administration/connectionsConfiguration",
+                    contentTranslationKey: "jira.httpErrorNotification",
+                    translationValues: new Dictionary<string, string>
                     {
                         { "[errorCode]", statusCode.ToString() }
                     }

@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TimeProviders;
 using Oblatix.CyveTor.Shared.Users;
+using CyveTorUser = CyveTor.Server.Plugins.Jira.Reporting.EmailReports.CyveTorUser;
 using Microsoft.Extensions.Logging;
 
 namespace CyveTor.Server.Plugins.Jira.Reporting;
@@ -56,15 +57,15 @@ public class SyncReportService(
             return new SyncReportsModel(null, []);
         }
 
-        var translation = await translationCache.GetTranslationAsync(token: cancellationToken)
+        var translation = await translationCache.GetTranslationAsync(cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         var translations = new SynReportsTranslationsModel(
-            SyncStartTimeUtc: translation.Mapper["jira.syncStartTimeUtc"],
-            SyncEndTimeUtc: translation.Mapper["jira.syncEndTimeUtc"],
-            SyncDurationInSeconds: translation.Mapper["jira.syncDurationInSeconds"],
-            NumberOfTags: translation.Mapper["jira.syncNumberOfTags"],
-            NumOfErrors: translation.Mapper["jira.noOfErrors"]);
+            SyncStartTimeTranslation: translation.Mapper["jira.syncStartTimeUtc"],
+            SyncEndTimeTranslation: translation.Mapper["jira.syncEndTimeUtc"],
+            SyncDurationInSecondsTranslation: translation.Mapper["jira.syncDurationInSeconds"],
+            NoOfTimeEntriesTranslation: translation.Mapper["jira.syncNumberOfTags"],
+            NoOfErrorsTranslations: translation.Mapper["jira.noOfErrors"]);
 
         var syncReports = reports
             .Select(x => new SyncReportModel(
@@ -91,20 +92,20 @@ public class SyncReportService(
             return new SyncReportItemsModel(null, []);
         }
 
-        var translation = await translationCache.GetTranslationAsync(token: cancellationToken)
+        var translation = await translationCache.GetTranslationAsync(cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         var translations = new SyncReportItemsTranslationsModel(
-            JiraUser: translation.Mapper["jira.jiraUser"],
-            CyveTorUser: translation.Mapper["jira.cyveTorUser"],
-            IssueKey: translation.Mapper["jira.issueKey"],
-            Date: translation.Mapper["jira.tagDate"],
-            OldDuration: translation.Mapper["jira.oldDuration"],
-            NewDuration: translation.Mapper["jira.newDuration"],
-            SyncUtcUtcTime: translation.Mapper["jira.syncUtcTime"],
-            SyncStatus: translation.Mapper["jira.syncStatus"],
-            SyncOk: translation.Mapper["jira.syncOk"],
-            SyncError: translation.Mapper["jira.syncError"]);
+            ConnectionUsernameColumnName: translation.Mapper["jira.jiraUser"],
+            CyveTorUsernameColumnName: translation.Mapper["jira.cyveTorUser"],
+            TimeEntryEntityColumnName: translation.Mapper["jira.issueKey"],
+            TimeEntryDateColumnName: translation.Mapper["jira.tagDate"],
+            OldDurationColumnName: translation.Mapper["jira.oldDuration"],
+            NewDurationColumnName: translation.Mapper["jira.newDuration"],
+            SyncUtcTimeColumnName: translation.Mapper["jira.syncUtcTime"],
+            SyncStatusColumnName: translation.Mapper["jira.syncStatus"],
+            SyncStatusOk: translation.Mapper["jira.syncOk"],
+            SyncStatusError: translation.Mapper["jira.syncError"]);
 
         var syncReports = report.SyncReportItems
             .Select(x =>
@@ -117,13 +118,13 @@ public class SyncReportService(
                 var newDuration = x.NewDuration is null ? default(TimeSpanSeconds?) : (TimeSpanSeconds)x.NewDuration.Value;
 
                 return new SyncReportItemModel(
-                    JiraUser: jiraUser,
-                    CyveTorUser: cyveTorUser,
-                    IssueKey: issueKey,
+                    ConnectionUsername: jiraUser,
+                    CyveTorUsername: cyveTorUser,
+                    TimeEntryEntityName: issueKey,
                     Date: x.Date,
-                    OldDuration: oldDuration,
-                    NewDuration: newDuration,
-                    Error: x.Exception,
+                    OldDurationInSeconds: oldDuration,
+                    NewDurationInSeconds: newDuration,
+                    Exception: x.Exception,
                     SyncUtcTime: x.SyncUtcTime);
             })
             .ToArray();

@@ -150,7 +150,7 @@ namespace CyveTor.Server.Plugins.Jira.Settings
                 false,
                 new ConnectionAction(
                     context.Translation["jira.connect"],
-                    errorMessage: context.Translation["administration.plugins.contactAdministratorMessage"]
+                    messageQuestion: context.Translation["administration.plugins.contactAdministratorMessage"]
                 )
             );
 

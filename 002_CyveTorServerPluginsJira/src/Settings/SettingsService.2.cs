@@ -115,20 +115,20 @@ public class SettingsService
                 new ConnectionField[]
                 {
                     new ConnectionInputField(
-                        key: "clientId",
-                        typeString: ConnectionInputField.TypeString,
-                        label: translation.Mapper["jira.clientId"],
+                        Id: "clientId",
+                        InputType: ConnectionInputField.TypeString,
+                        Name: translation.Mapper["jira.clientId"],
                         value: globalSettings?.ClientId
                     ),
                     new ConnectionInputField(
-                        key: "clientSecret",
-                        typeString: ConnectionInputField.TypeString,
-                        label: translation.Mapper["jira.clientSecret"],
+                        Id: "clientSecret",
+                        InputType: ConnectionInputField.TypeString,
+                        Name: translation.Mapper["jira.clientSecret"],
                         value: globalSettings?.ClientSecret
                     ),
                     new ConnectionLabelsField(
-                        key: "redirectUris",
-                        label: translation.Mapper["jira.redirectUris"],
+                        Id: "redirectUris",
+                        Name: translation.Mapper["jira.redirectUris"],
                         labels: _httpContextAccessor.HttpContext.Request.GetPossibleUrls(_configuration, _connectionUrls.RedirectUriEndpoint()),
                         helpText: translation.Mapper["jira.redirectUrisHelp"]
                     ),
@@ -175,7 +175,7 @@ public class SettingsService
 
     public async Task SaveAdminDataAsync(JiraCredentials credentials)
     {
-        var user = await _dataProvider.GeUserDataAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
+        var user = await _dataProvider.GeUserDataAsync(credentials.AccessToken, credentials.CloudId, CancellationToken.None).ConfigureAwait(false);
         // With multitenancy the admin is stored through the default updater scope; otherwise it is
         // stored in the global scope shared by all users.
         var updater = _multitenancySettings.Enabled 
@@ -211,57 +211,63 @@ public class SettingsService
                 var translation = await _translationCache.GetTranslationAsync(false, cancellationToken).ConfigureAwait(false);
                 
                 ConnectionField authenticatedUser = new ConnectionLabelsField(
-                    key: "adminUser",
-                    label: translation.Mapper["jira.authenticatedUser"],
+                    Id: "adminUser",
+                    Name: translation.Mapper["jira.authenticatedUser"],
                     labels: new[] { adminUser.Username },
-                    action:
+                    Action:
                         new ConnectionAction(translation.Mapper["jira.changeUser"], _connectionUrls.ApiAction("adminConnect"),
                                              ConnectionActionType.Navigate),
                     helpText: translation.Mapper["jira.authenticatedUserHelp"]
                 );
 
                 ConnectionField resolved = new ConnectionRadio(
-                    key: SettingsCheckboxFormId,
-                    label: translation.Mapper["jira.issuesResolvedWithinDays"],
-                    options: new[]
+                    Id: SettingsCheckboxFormId,
+                    Name: translation.Mapper["jira.issuesResolvedWithinDays"],
+                    IfField: null,
+                    IfValue: null,
+                    Options: new[]
                     {
-                        new ConnectionOption(translation.Mapper["yes"], value: true),
-                        new ConnectionOption(translation.Mapper["no"], value: false),
+                        new ConnectionOption(translation.Mapper["yes"], Value: true),
+                        new ConnectionOption(translation.Mapper["no"], Value: false),
                     },
-                    value: settings?.ShowResolved ?? false
+                    @checked: settings?.ShowResolved ?? false
                 );
                     
                 ConnectionField resolvedWithinDays = new ConnectionInputField(
-                    key: SettingsCheckboxOptionFormId,
-                    typeString: ConnectionInputField.TypeNumber,
-                    label: translation.Mapper["jira.resolvedWithinDays"],
-                    inputEnabledFormId: SettingsCheckboxFormId,
-                    inputEnabledFormValue: true,
+                    Id: SettingsCheckboxOptionFormId,
+                    InputType: ConnectionInputField.TypeNumber,
+                    Name: translation.Mapper["jira.resolvedWithinDays"],
+                    IfField: SettingsCheckboxFormId,
+                    IfValue: true,
                     value: settings is not null && settings.ResolvedWithinDays.HasValue
                         ? settings.ResolvedWithinDays.ToString()
                         : DefaultResoledDays.ToString()
                 );
 
                 ConnectionField assignedOnly = new ConnectionRadio(
-                    key: SettingsAssignedFormId,
-                    label: translation.Mapper["jira.showIssues"],
-                    options: new[]
+                    Id: SettingsAssignedFormId,
+                    Name: translation.Mapper["jira.showIssues"],
+                    IfField: null,
+                    IfValue: null,
+                    Options: new[]
                     {
-                        new ConnectionOption(translation.Mapper["jira.all"], value: false),
-                        new ConnectionOption(translation.Mapper.GetValueOrDefault(_multitenancySettings.Enabled ? "jira.assignedToMe" : "jira.assignedToUser"), value: true), 
+                        new ConnectionOption(translation.Mapper["jira.all"], Value: false),
+                        new ConnectionOption(translation.Mapper.GetValueOrDefault(_multitenancySettings.Enabled ? "jira.assignedToMe" : "jira.assignedToUser"), Value: true), 
                     },
-                    value: settings?.AssignedOnly ?? true
+                    @checked: settings?.AssignedOnly ?? true
                 );
 
                 ConnectionField syncToJira = new ConnectionRadio(
-                    key: SettingsSynToJiraId,
-                    label: translation.Mapper.GetValueOrDefault("jira.syncTagsBackToJira"),
-                    options: new[]
+                    Id: SettingsSynToJiraId,
+                    Name: translation.Mapper.GetValueOrDefault("jira.syncTagsBackToJira"),
+                    IfField: null,
+                    IfValue: null,
+                    Options: new[]
                     {
-                        new ConnectionOption(translation.Mapper.GetValueOrDefault("yes"), value: true),
-                        new ConnectionOption(translation.Mapper.GetValueOrDefault("no"), value: false),
+                        new ConnectionOption(translation.Mapper.GetValueOrDefault("yes"), Value: true),
+                        new ConnectionOption(translation.Mapper.GetValueOrDefault("no"), Value: false),
                     },
-                    value: settings?.SyncToJira ?? false
+                    @checked: settings?.SyncToJira ?? false
                 );
 
                 return new ConnectionForm(translation.Mapper.GetValueOrDefault(SourceName) + " - " + translation.Mapper.GetValueOrDefault("settings") + " ", 
@@ -274,15 +280,15 @@ public class SettingsService
                             assignedOnly,
                             syncToJira,
                             new ConnectionInputField(
-                                key: SettingsStartingTagsFormId,
-                                typeString: ConnectionInputField.TypeString,
-                                label: translation.Mapper["jira.startingTags"],
+                                Id: SettingsStartingTagsFormId,
+                                InputType: ConnectionInputField.TypeString,
+                                Name: translation.Mapper["jira.startingTags"],
                                 value: settings == null
                                     ? "Jira"
                                     : settings.StartingTags == null
                                         ? null
                                         : string.Join(", ", settings.StartingTags),
-                                helpText: null
+                                Description: null
                             ),
                         },
                         new ConnectionAction[]
@@ -413,7 +419,7 @@ public class SettingsService
     {
         // No cloud ID is passed for ordinary users, unlike the admin path, which passes
         // credentials.CloudId.
-        var user = await _dataProvider.GeUserDataAsync(credentials.AccessToken, null).ConfigureAwait(false);
+        var user = await _dataProvider.GeUserDataAsync(credentials.AccessToken, null, CancellationToken.None).ConfigureAwait(false);
         // A Jira account already linked to another user is refused and false is returned, so one
         // account maps to at most one user.
         if (await CheckIfJiraUserAlreadyExistsAsync(user.AccountId, CancellationToken.None).ConfigureAwait(false))
@@ -453,7 +459,8 @@ public class SettingsService
         return _authenticationSessionService.StartSession(
             new AuthenticationSession(
                 globalSettings with { RedirectUri = globalSettings.RedirectUri ?? _httpContextAccessor.HttpContext.Request.GetAbsoluteUrl(_connectionUrls.RedirectUriEndpoint()) },
-                isAdminSession
+                isAdminSession,
+                IsTest: false
             )
         );
     }

@@ -61,13 +61,13 @@ public class ServerAuthenticationSessionService
                 if (result.ErrorMessage is not null)
                 {
                     return _connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage),
-                                                   redirectUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
+                                                   returnUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
                 }
 
                 if (result.Tokens?.AccessToken is null)
                 {
                     return _connectionUrls.Message(CreateErrorMessage(translation, "Access token not set"),
-                                                   redirectUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
+                                                   returnUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
                 }
 
                 // The cache is keyed by refresh token. Expiry is now plus expires_in, so 3600
@@ -113,7 +113,7 @@ public class ServerAuthenticationSessionService
         catch (Exception e)
         {
             _logger.LogError(e, "Error while handling callback for Asana plugin");
-            return _connectionUrls.Message(CreateErrorMessage(translation, e.Message), redirectUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
+            return _connectionUrls.Message(CreateErrorMessage(translation, e.Message), returnUrl: isAdminSession ? ConnectionUrls.ConnectionsConfiguration : ConnectionUrls.MyConnections);
         }
     }
 

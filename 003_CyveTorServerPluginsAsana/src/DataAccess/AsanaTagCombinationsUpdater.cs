@@ -14,6 +14,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace CyveTor.Server.Plugins.Asana.DataAccess;
 
@@ -165,7 +166,7 @@ public class AsanaTagCombinationsUpdater
 			{
 				// Overwrites or adds by task id. Stored tasks absent from the recent results are
 				// kept unchanged.
-				tagCombinationsByIds[task.Id] = new StoredTagCombination(CreateTagList(project.Name, task).ToList(), CustomData: new AsanaTagCombinationCustomData(task.Id, task.AssigneeId == null ? null : [task.AssigneeId]).ToDotNetJson());
+				tagCombinationsByIds[task.Id] = new StoredTagCombination(CreateTagList(project.Name, task).ToList(), Notes: null, CustomData: new AsanaTagCombinationCustomData(task.Id, task.AssigneeId == null ? null : [task.AssigneeId]).ToDotNetJson());
 				anyNewData = true;
 			}
 		}
@@ -214,7 +215,7 @@ public class AsanaTagCombinationsUpdater
 			await foreach (var task in _dataProvider.GetTasksForProjectAsync(project.Id, closedSince, cancellationToken)
 				.ConfigureAwait(false))
 			{
-				tagList.Add(new(CreateTagList(project.Name, task).ToList(), CustomData: new AsanaTagCombinationCustomData(task.Id, task.AssigneeId == null ? null : [task.AssigneeId]).ToDotNetJson()));
+				tagList.Add(new(CreateTagList(project.Name, task).ToList(), Notes: null, CustomData: new AsanaTagCombinationCustomData(task.Id, task.AssigneeId == null ? null : [task.AssigneeId]).ToDotNetJson()));
 			}
 		}
 

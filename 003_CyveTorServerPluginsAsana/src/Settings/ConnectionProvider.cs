@@ -67,11 +67,11 @@ public class ConnectionProvider(
                 Name: context.Translation["asana.name"],
                 Description: context.Translation["asana.description"],
                 Action: new ConnectionAction(
-                    Title: context.Translation["asana.connect"],
-                    Url: _multitenancySettings.Enabled 
+                    name: context.Translation["asana.connect"],
+                    url: _multitenancySettings.Enabled 
                         ? _connectionUrls.ApiAction("adminConnect")
                         : _connectionUrls.OAuthUri(), 
-                    connection: ConnectionActionType.Api),
+                    type: ConnectionActionType.Api),
                 IconName: AsanaPlugin.IconName)
         ];
     }
@@ -94,7 +94,7 @@ public class ConnectionProvider(
             return CreateOnboardingConnection(
                 disableButton: true,
                 action: new ConnectionAction(
-                    Title: context.Translation["administration.plugins.connected"]),
+                    name: context.Translation["administration.plugins.connected"]),
                 context);
         }
 
@@ -106,11 +106,11 @@ public class ConnectionProvider(
             return CreateOnboardingConnection(
                 disableButton: false,
                 action: new ConnectionAction(
-                    Title: context.Translation["asana.connect"],
-                    Url: _multitenancySettings.Enabled
-                        ? _connectionUrls.ApiAction("adminConnect", resourceOwnerId: null)
-                        : _connectionUrls.OAuthUri(resourceOwnerId: null),
-                    connection: ConnectionActionType.Api),
+                    name: context.Translation["asana.connect"],
+                    url: _multitenancySettings.Enabled
+                        ? _connectionUrls.ApiAction("adminConnect", id: null)
+                        : _connectionUrls.OAuthUri(id: null),
+                    type: ConnectionActionType.Api),
                 context);
         }
 
@@ -120,13 +120,13 @@ public class ConnectionProvider(
                 disableButton: false,
                 action: isCloud
                     ? new ConnectionAction(
-                        Title: context.Translation["asana.configure"],
-                        Url: _connectionUrls.ApiAction("adminConnect"),
-                        connection: ConnectionActionType.Api)
+                        name: context.Translation["asana.configure"],
+                        url: _connectionUrls.ApiAction("adminConnect"),
+                        type: ConnectionActionType.Api)
                     : new ConnectionAction(
-                        Title: context.Translation["asana.configure"],
-                        Url: _connectionUrls.ConnectionsConfigurationForm("configure"),
-                        connection: ConnectionActionType.ForegroundWindow),
+                        name: context.Translation["asana.configure"],
+                        url: _connectionUrls.ConnectionsConfigurationForm("configure"),
+                        type: ConnectionActionType.ForegroundWindow),
                 context);
         }
 
@@ -134,8 +134,8 @@ public class ConnectionProvider(
         return CreateOnboardingConnection(
             disableButton: false,
             action: new ConnectionAction(
-                Title: context.Translation["asana.connect"],
-                ResponseMessage: context.Translation["administration.plugins.contactAdministratorMessage"]),
+                name: context.Translation["asana.connect"],
+                messageQuestion: context.Translation["administration.plugins.contactAdministratorMessage"]),
             context);
     }
 
@@ -168,15 +168,15 @@ public class ConnectionProvider(
         if (_multitenancySettings.Enabled)
         {
             yield return new ConnectionAction(
-                Title: translation.GetValueOrDefault("asana.editSettings"),
-                Url: _connectionUrls.MyConnectionsForm("settings"),
-                connection: ConnectionActionType.ForegroundWindow);
+                name: translation.GetValueOrDefault("asana.editSettings"),
+                url: _connectionUrls.MyConnectionsForm("settings"),
+                type: ConnectionActionType.ForegroundWindow);
         }
 
         yield return new ConnectionAction(
-            Title: translation.GetValueOrDefault("asana.disconnect"),
-            Url: _connectionUrls.ApiAction("disconnect"),
-            connection: ConnectionActionType.Api);
+            name: translation.GetValueOrDefault("asana.disconnect"),
+            url: _connectionUrls.ApiAction("disconnect"),
+            type: ConnectionActionType.Api);
     }
     
     private IEnumerable<ConnectionAction> CreateConfigurationActions(ConnectionContext context, bool isCloud)
@@ -187,37 +187,37 @@ public class ConnectionProvider(
         if (IsConfigurationConfigured(context.AppSettingsSnapshot))
         {
             yield return new ConnectionAction(
-                Title: context.Translation["asana.editSettings"],
-                Url: _connectionUrls.ConnectionsConfigurationForm("settings"),
-                connection: ConnectionActionType.ForegroundWindow);
+                name: context.Translation["asana.editSettings"],
+                url: _connectionUrls.ConnectionsConfigurationForm("settings"),
+                type: ConnectionActionType.ForegroundWindow);
 
             if (isCloud is false)
             {
                 yield return new ConnectionAction(
-                    Title: context.Translation["asana.editConfiguration"],
-                    Url: _connectionUrls.ConnectionsConfigurationForm("configure"),
-                    connection: ConnectionActionType.ForegroundWindow);
+                    name: context.Translation["asana.editConfiguration"],
+                    url: _connectionUrls.ConnectionsConfigurationForm("configure"),
+                    type: ConnectionActionType.ForegroundWindow);
             }
 
             yield return new ConnectionAction(
-                Title: context.Translation["asana.deleteConfiguration"],
-                ResponseMessage: context.Translation["asana.removeWarning"],
-                Url: _connectionUrls.ApiAction("remove"),
-                connection: ConnectionActionType.Api);
+                name: context.Translation["asana.deleteConfiguration"],
+                messageQuestion: context.Translation["asana.removeWarning"],
+                url: _connectionUrls.ApiAction("remove"),
+                type: ConnectionActionType.Api);
         }
         else if (isCloud)
         {
             yield return new ConnectionAction(
-                Title: context.Translation["asana.configure"],
-                Url: _connectionUrls.ApiAction("adminConnect"),
-                connection: ConnectionActionType.Api);
+                name: context.Translation["asana.configure"],
+                url: _connectionUrls.ApiAction("adminConnect"),
+                type: ConnectionActionType.Api);
         }
         else
         {
             yield return new ConnectionAction(
-               Title: context.Translation["asana.configure"],
-               Url: _connectionUrls.ConnectionsConfigurationForm("configure"),
-               connection: ConnectionActionType.ForegroundWindow);
+               name: context.Translation["asana.configure"],
+               url: _connectionUrls.ConnectionsConfigurationForm("configure"),
+               type: ConnectionActionType.ForegroundWindow);
         }
     }
 
@@ -249,7 +249,7 @@ public class ConnectionProvider(
         new(
             Name: context.Translation["asana.name"],
             Description: context.Translation[descriptionTranslationKey],
-            Title: context.Translation["asana.name"],
+            ConnectionType: context.Translation["asana.name"],
             Actions: actions,
             IconName: AsanaPlugin.IconName);
     
@@ -259,9 +259,9 @@ public class ConnectionProvider(
         ConnectionContext context) =>
             new(
                 Id: AsanaPlugin.Id,
-                Name: context.Translation["asana.name"], 
+                Title: context.Translation["asana.name"], 
                 Description: context.Translation["asana.onboardingDescription"],
-                DisableButton: disableButton,
+                IsActionDisabled: disableButton,
                 Action: action,
                 IconName: AsanaPlugin.IconName);
 }

@@ -33,16 +33,16 @@ public static class EmailReportMailTemplateViewModelExtensions
         if (!reportItems.IsNullOrEmpty())
         {
             return new PluginEmailSyncReportMailModel(
-                subject: translation?.Mapper.GetValueOrDefault("jira.mailReportSubject")
+                Subject: translation?.Mapper.GetValueOrDefault("jira.mailReportSubject")
                     ?? "CyveTor Jira sync report",
-                message: null,
-                tagTitle: translation?.Mapper.GetValueOrDefault("jira.syncNumberOfTags")
+                NoIssuesLabel: null,
+                NoOfTagsLabel: translation?.Mapper.GetValueOrDefault("jira.syncNumberOfTags")
                     ?? "Number of tags",
-                tagNumber: reportItems.Length,
-                errorTitle: translation?.Mapper.GetValueOrDefault("jira.noOfErrors")
+                NoOfTags: reportItems.Length,
+                NoOfErrorsLabel: translation?.Mapper.GetValueOrDefault("jira.noOfErrors")
                     ?? "Number of errors",
-                errorNumber: reportItems.Count(x => x.Exception != null),
-                attachment: translation?.Mapper.GetValueOrDefault("jira.seeAttachment")
+                NoOfErrors: reportItems.Count(x => x.Exception != null),
+                SeeAttachmentForDetailsLabel: translation?.Mapper.GetValueOrDefault("jira.seeAttachment")
                     ?? "See attachment for details."
             );
         }
@@ -50,15 +50,15 @@ public static class EmailReportMailTemplateViewModelExtensions
         // Empty or null input gives only the "nothing synced" message, with every count and title
         // left null so the view can omit them.
         return new PluginEmailSyncReportMailModel(
-            subject: translation?.Mapper.GetValueOrDefault("jira.mailReportSubject")
+            Subject: translation?.Mapper.GetValueOrDefault("jira.mailReportSubject")
                 ?? "CyveTor Jira sync report",
-            message: translation?.Mapper.GetValueOrDefault("jira.noIssuesSynced")
+            NoIssuesLabel: translation?.Mapper.GetValueOrDefault("jira.noIssuesSynced")
                 ?? "No issues were synced.",
-            tagTitle: null,
-            tagNumber: null,
-            errorTitle: null,
-            errorNumber: null,
-            attachment: null
+            NoOfTagsLabel: null,
+            NoOfTags: null,
+            NoOfErrorsLabel: null,
+            NoOfErrors: null,
+            SeeAttachmentForDetailsLabel: null
         );
     }
 }

@@ -63,7 +63,7 @@ public class JiraReportMailSender
 
         var newSyncReports = await _syncReportService.GetNewSyncReports(cancellationToken);
         var translation = await _translationCache.GetTranslationAsync(
-            forceRefresh: false,
+            withInvoiceTranslation: false,
             cancellationToken
         );
         // An address that MailAddress cannot parse throws here, before any file is created.
