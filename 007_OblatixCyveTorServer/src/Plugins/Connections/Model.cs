@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Connections;
 
 namespace Oblatix.CyveTor.Server.Plugins.Connections;
 
@@ -35,7 +36,11 @@ public record ConnectionAction
 
   public string Name { get; init; }
   public string Url { get; init; }
+  [Newtonsoft.Json.JsonIgnore]
   public ConnectionActionType? Type { get; init; }
+  // Answered to the web app as the one of its five types that the plugin's type means.
+  [Newtonsoft.Json.JsonProperty("type")]
+  private ConnectionActionTypeModel? UiType => Type.ToConnectionActionTypeModel(Url);
   public string Warning { get; init; }
   public string ToastMessage { get; init; }
   public ConnectionFormError[] ErrorModels { get; init; }

@@ -19,7 +19,7 @@ public record ConnectionActionModel(
     {
         var name = action.Name;
         var url = action.Url;
-        var type = action.Type.ToConnectionActionTypeModel();
+        var type = action.Type.ToConnectionActionTypeModel(url);
         var warning = action.Warning;
         var toastMessage = action.ToastMessage;
         // ErrorModels stays null when the action has none, rather than becoming an empty array.
