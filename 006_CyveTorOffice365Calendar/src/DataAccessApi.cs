@@ -1,23 +1,34 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using CyveTor.Office365Calendar.Models;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Office365Calendar;
 
 public class DataAccessApi
 {
     private readonly IHttpClientFactory _httpClientFactory;
+    private readonly GlobalAppSettings _appSettings;
 
-    public DataAccessApi(IHttpClientFactory httpClientFactory)
+    public DataAccessApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
     {
         _httpClientFactory = httpClientFactory;
+        _appSettings = appSettings;
     }
+
+    /// <summary>
+    /// Microsoft Graph's host ("office365Calendar.graphUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GraphUrl(IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("office365Calendar.graphUrl") is { Length: > 0 } url ? url : "https://graph.microsoft.com";
+
+    private string BaseUrl => GraphUrl(_appSettings.GetSnapshot());
 
     public async Task<CalendarItem[]> GetCalendarItems(string accessToken, DateTime from, DateTime to)
     {
         // The "O" format adds no suffix to Unspecified-kind values, so the appended Z marks them
         // as UTC. from and to should be passed with that kind.
-        var url = $"https://graph.microsoft.com/v1.0/me/calendarview?startdatetime={from:O}Z&enddatetime={to:O}Z";
+        var url = $"{BaseUrl}/v1.0/me/calendarview?startdatetime={from:O}Z&enddatetime={to:O}Z";
         var items = new List<CalendarItem>();
         // The first page is always requested. The loop ends when a page has no NextPage or when
         // its body deserializes to null.
@@ -81,7 +92,7 @@ public class DataAccessApi
         DateTime from,
         DateTime to)
     {
-        var url = $"https://graph.microsoft.com/v1.0/me/calendars/{calendarId}/calendarView" +
+        var url = $"{BaseUrl}/v1.0/me/calendars/{calendarId}/calendarView" +
                   $"?startdatetime={from:O}Z&enddatetime={to:O}Z";
 
         do
@@ -127,7 +138,7 @@ public class DataAccessApi
 
     public async Task<Office365CalendarData[]> GetCalendars(string accessToken)
     {
-        var url = $"https://graph.microsoft.com/v1.0/me/calendars";
+        var url = $"{BaseUrl}/v1.0/me/calendars";
 
         var calendars = new List<Office365CalendarData>();
 
@@ -180,7 +191,7 @@ public class DataAccessApi
     /// </summary>
     public async Task<Office365TimeZone> GetCalendarTimeZoneSetting(string accessToken)
     {
-        var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/mailboxSettings/timezone");
+        var request = new HttpRequestMessage(HttpMethod.Get, $"{BaseUrl}/v1.0/me/mailboxSettings/timezone");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
         using var httpClient = _httpClientFactory.CreateClient();

@@ -1,11 +1,13 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using CyveTor.Server.Plugins.GitHub.Settings;
 using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.GitHub.Authentication;
 
-public class AuthenticationApi(IHttpClientFactory httpClientFactory)
+public class AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
 {
     private readonly IHttpClientFactory _httpClientFactory = httpClientFactory;
 
@@ -21,17 +23,18 @@ public class AuthenticationApi(IHttpClientFactory httpClientFactory)
     private async Task<AuthenticationTokens?> GetAuthenticationTokensAsync(string clientId, string? clientSecret, string redirectUrl, string? authorizationCode, string? refreshToken, CancellationToken cancellationToken = default)
     {
         string url;
+        var authUrl = appSettings.GetSnapshot().GetGitHubAuthUrl();
         // The code form is used only when no refresh token is given. Every other combination
         // builds the refresh-token form.
         if (refreshToken == null && authorizationCode != null)
         {
             url =
-                $"https://gitHub.com/login/oauth/access_token?code={authorizationCode}&redirect_uri={redirectUrl}&client_secret={clientSecret}&client_id={clientId}";
+                $"{authUrl}/login/oauth/access_token?code={authorizationCode}&redirect_uri={redirectUrl}&client_secret={clientSecret}&client_id={clientId}";
         }
         else
         {
             url =
-                $"https://gitHub.com/login/oauth/access_token?refresh_token={refreshToken}&grant_type=refresh_token&client_secret={clientSecret}&client_id={clientId}";
+                $"{authUrl}/login/oauth/access_token?refresh_token={refreshToken}&grant_type=refresh_token&client_secret={clientSecret}&client_id={clientId}";
         }
         var message = new HttpRequestMessage(HttpMethod.Post, url);
         // Asks for JSON so that ReadFromJsonAsync below can parse the reply; GitHub answers

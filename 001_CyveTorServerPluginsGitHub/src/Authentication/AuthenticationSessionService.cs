@@ -1,10 +1,12 @@
 using Oblatix.CyveTor.Server.Plugins.Connections;
+using CyveTor.Server.Plugins.GitHub.Settings;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 namespace CyveTor.Server.Plugins.GitHub.Authentication;
-public class AuthenticationSessionService(AuthenticationApi authenticationApi, ILogger<AuthenticationSessionService> logger, IHttpContextAccessor httpContextAccessor, ConnectionUrls connectionUrls)
+public class AuthenticationSessionService(AuthenticationApi authenticationApi, ILogger<AuthenticationSessionService> logger, IHttpContextAccessor httpContextAccessor, ConnectionUrls connectionUrls, GlobalAppSettings appSettings)
 {
     private readonly AuthenticationApi _authenticationApi = authenticationApi;
     private readonly ILogger<AuthenticationSessionService> _logger = logger;
@@ -22,7 +24,7 @@ public class AuthenticationSessionService(AuthenticationApi authenticationApi, I
         var sessionKey = GetSessionKey();
         _sessions.Add(sessionKey, session);
         // The session key travels as state and must come back unchanged for the callback lookup.
-        return "https://gitHub.com/login/oauth/authorize" +
+        return appSettings.GetSnapshot().GetGitHubAuthUrl() + "/login/oauth/authorize" +
                "?client_id=" + session.Configuration.ClientId +
                "&redirect_uri=" + session.Configuration.RedirectUri +
                "&scope=user repo:status repo_deployment public_repo repo" +

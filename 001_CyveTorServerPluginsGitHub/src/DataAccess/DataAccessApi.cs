@@ -5,6 +5,8 @@ using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Notifications;
 using CyveTor.Server.Plugins.GitHub.Authentication;
 using CyveTor.Server.Plugins.GitHub.DataAccess.Models;
+using CyveTor.Server.Plugins.GitHub.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.GitHub.DataAccess;
 
@@ -13,9 +15,11 @@ public class DataAccessApi
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ServerAuthenticationService _serverAuthenticationService;
     private readonly NotificationService _notificationService;
+    private readonly GlobalAppSettings _appSettings;
 
-    public DataAccessApi(IHttpClientFactory httpClientFactory, ServerAuthenticationService serverAuthenticationService, NotificationService notificationService)
+    public DataAccessApi(IHttpClientFactory httpClientFactory, ServerAuthenticationService serverAuthenticationService, NotificationService notificationService, GlobalAppSettings appSettings)
     {
+        _appSettings = appSettings;
         _httpClientFactory = httpClientFactory;
         _serverAuthenticationService = serverAuthenticationService;
         _notificationService = notificationService;
@@ -23,7 +27,7 @@ public class DataAccessApi
 
     public async IAsyncEnumerable<Repository> GetRepositoriesAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        string url = "https://api.gitHub.com/user/repos";
+        string url = $"{ApiUrl}/user/repos";
         while (url != null)
         {
             (string content, string next) = await SendAsync(HttpMethod.Get, url, cancellationToken).ConfigureAwait(false);
@@ -53,7 +57,7 @@ public class DataAccessApi
     /// </summary>
     public async Task<Assignee> GetUserDataAsync(string accessToken, CancellationToken cancellationToken)
     {
-        string url = $" https://api.gitHub.com/user";
+        string url = $"{ApiUrl}/user";
 
         (string content, _) = await SendAsync(HttpMethod.Get, url, cancellationToken, accessToken).ConfigureAwait(false);
 
@@ -77,8 +81,8 @@ public class DataAccessApi
         // The round-trip "o" format writes the timestamp in ISO 8601, which the since query
         // parameter expects.
         string url = since == null
-            ? $"https://api.gitHub.com/issues?filter=all"
-            : $"https://api.gitHub.com/issues?filter=all&since={since.Value:o}";
+            ? $"{ApiUrl}/issues?filter=all"
+            : $"{ApiUrl}/issues?filter=all&since={since.Value:o}";
 
         return GetIssuesForUrlAsync(url, cancellationToken);
     }
@@ -87,10 +91,12 @@ public class DataAccessApi
     {
         // Closed issues always require a lower bound so the listing stays limited to recently
         // closed ones.
-        string url = $"https://api.gitHub.com/issues?filter=all&state=closed&since={since:o}";
+        string url = $"{ApiUrl}/issues?filter=all&state=closed&since={since:o}";
 
        return  GetIssuesForUrlAsync(url, cancellationToken);
     }
+
+    private string ApiUrl => _appSettings.GetSnapshot().GetGitHubApiUrl();
 
     /// <summary>
     /// Shared pager for the issue queries; each page is requested lazily as the caller enumerates,

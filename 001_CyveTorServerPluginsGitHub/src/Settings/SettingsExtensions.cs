@@ -44,6 +44,18 @@ public static class SettingsExtensions
             value with { ClientSecret = value.ClientSecret == null ? null : ie.E(value.ClientSecret) },
             UpdateOptions.Dynamic);
 
+    /// <summary>
+    /// GitHub's sign-in host ("gitHub.authUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetGitHubAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("gitHub.authUrl") is { Length: > 0 } url ? url : "https://gitHub.com";
+
+    /// <summary>
+    /// GitHub's API host ("gitHub.apiUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetGitHubApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("gitHub.apiUrl") is { Length: > 0 } url ? url : "https://api.gitHub.com";
+
     public static GitHubSettings? GetGitHubSettings(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
         appSettingsSnapshot.Get<GitHubSettings>("gitHub.settings");
 

@@ -1,4 +1,5 @@
 using CyveTor.Server.Plugins.Office365Calendar.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -11,10 +12,12 @@ namespace CyveTor.Server.Plugins.Office365Calendar.Authentication;
 public class AuthenticationApi
 {
     private readonly IHttpClientFactory _httpClientFactory;
+    private readonly GlobalAppSettings _appSettings;
 
-    public AuthenticationApi(IHttpClientFactory httpClientFactory)
+    public AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
     {
         _httpClientFactory = httpClientFactory;
+        _appSettings = appSettings;
     }
 
     public async Task<AuthenticationTokens>
@@ -37,11 +40,12 @@ public class AuthenticationApi
     {
         // Client credentials and scope are sent with both grant types; the branch below adds the
         // grant-specific fields.
+        var settings = _appSettings.GetSnapshot();
         var parameters = new Dictionary<string, string>
         {
             { "client_id", clientId },
             { "client_secret", clientSecret },
-            { "scope", SettingsService.Scopes },
+            { "scope", SettingsService.Scopes(settings) },
         };
         // Exactly one of refresh token or authorization code must be given; both or neither throw.
         if (refreshToken is null && authorizationCode is not null)
@@ -69,7 +73,7 @@ public class AuthenticationApi
         // the pooled handler.
         using var httpClient = _httpClientFactory.CreateClient();
         var response =
-            await httpClient.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", content,
+            await httpClient.PostAsync($"{settings.GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/token", content,
                 cancellationToken).ConfigureAwait(false);
         // The token endpoint's error body is kept as the exception message together with the
         // status code.

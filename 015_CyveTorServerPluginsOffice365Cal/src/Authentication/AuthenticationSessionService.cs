@@ -3,6 +3,7 @@ using CyveTor.Server.Plugins.Office365Calendar.Settings;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Users;
 
 using Microsoft.AspNetCore.Http;
@@ -33,6 +34,7 @@ public class AuthenticationSessionService
 	private readonly ILogger<AuthenticationSessionService> _logger;
 	private readonly IHttpContextAccessor _httpContextAccessor;
 	private readonly ConnectionUrls _connectionUrls;
+	private readonly GlobalAppSettings _appSettings;
 
 	/// <summary>
 	/// Sessions live one hour, so a sign-in finished later finds no session and the callback
@@ -44,8 +46,10 @@ public class AuthenticationSessionService
 		AuthenticationApi authenticationApi,
 		ILogger<AuthenticationSessionService> logger,
 		IHttpContextAccessor httpContextAccessor,
-		ConnectionUrls connectionUrls)
+		ConnectionUrls connectionUrls,
+		GlobalAppSettings appSettings)
 	{
+		_appSettings = appSettings;
 		_authenticationApi = authenticationApi;
 		_logger = logger;
 		_httpContextAccessor = httpContextAccessor;
@@ -69,10 +73,11 @@ public class AuthenticationSessionService
 		var codeChallenge = CreteCodeChallenge(codeVerifier);
 
 		// Construct the authorization request URL with scopes and redirect URI
-		return $"https://login.microsoftonline.com/common/oauth2/v2.0/authorize" +
+		var settings = _appSettings.GetSnapshot();
+		return $"{settings.GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/authorize" +
 		       $"?client_id={session.Configuration.ClientId}&response_type=code" +
-		       $"&redirect_uri={session.Configuration.RedirectUri}" +
-		       $"&response_mode=query&scope={SettingsService.Scopes}" +
+		       $"&redirect_uri={Uri.EscapeDataString(session.Configuration.RedirectUri ?? "")}" +
+		       $"&response_mode=query&scope={Uri.EscapeDataString(SettingsService.Scopes(settings))}" +
 		       $"&state={sessionKey}" +
 		       $"&code_challenge={codeChallenge}&code_challenge_method=S256";
 	}

@@ -15,6 +15,12 @@ public static class SettingsExtensions
         updater.Update("office365Calendar.timelineKey", value, UpdateOptions.Generic);
     }
 
+    /// <summary>
+    /// Microsoft's sign-in host ("office365Calendar.loginUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetOffice365CalendarLoginUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("office365Calendar.loginUrl") is { Length: > 0 } url ? url : "https://login.microsoftonline.com";
+
     public static Configuration? GetOffice365CalendarConfiguration(this IGlobalAppSettingsSnapshot appSettingsSnapshot, IE ie)
     {
         var configuration = appSettingsSnapshot.Get<Configuration>("office365Calendar.configuration");
