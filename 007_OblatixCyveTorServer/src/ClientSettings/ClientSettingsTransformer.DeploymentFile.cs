@@ -13,5 +13,9 @@ public static partial class ClientSettingsTransformer
 
     public static void TransformBackJson(this DeploymentFileDto? deploymentFile, bool hideSecrets)
     {
+        if (hideSecrets && deploymentFile?.Server != null)
+        {
+            deploymentFile.Server.Password = Hide(deploymentFile.Server.Password);
+        }
     }
 }

@@ -101,17 +101,17 @@ public class GlobalAppSettings
 
     /// <summary>
     /// A snapshot for the given scopes. Without scopes, the current request's scopes are used
-    /// (when <paramref name="useCurrentScopes"/> is set and there are any), otherwise the global
-    /// settings.
+    /// (when there are any), otherwise the global settings. <paramref name="notifyMigrationRequired"/>
+    /// has nothing to notify here: no stored setting waits for a migration.
     /// </summary>
-    public IGlobalAppSettingsSnapshot GetSnapshot(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = true) =>
-        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes, useCurrentScopes));
+    public IGlobalAppSettingsSnapshot GetSnapshot(IEnumerable<SettingsScope>? scopes = null, bool notifyMigrationRequired = true) =>
+        new GlobalAppSettingsSnapshot(this, ResolveScopes(scopes));
 
     /// <summary>
     /// A snapshot of the global settings alone, whatever the current request's scopes.
     /// </summary>
-    public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope(IEnumerable<SettingsScope>? scopes = null, bool useCurrentScopes = false) =>
-        GetSnapshot(scopes ?? [], useCurrentScopes);
+    public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope(IEnumerable<SettingsScope>? scopes = null, bool notifyMigrationRequired = false) =>
+        GetSnapshot(scopes ?? [], notifyMigrationRequired);
 
     /// <summary>
     /// An updater of the current request's scope (the global scope when there is none).
@@ -131,7 +131,7 @@ public class GlobalAppSettings
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var resolved = ResolveScopes(scopes, useCurrentScopes: true);
+        var resolved = ResolveScopes(scopes);
         IGlobalAppSettingsUpdater updater = new GlobalAppSettingsUpdater(this, resolved, allManualSettings, CommitTimeout);
         return Task.FromResult(updater);
     }
@@ -285,11 +285,11 @@ public class GlobalAppSettings
         }
     }
 
-    private SettingsScope[] ResolveScopes(IEnumerable<SettingsScope>? scopes, bool useCurrentScopes)
+    private SettingsScope[] ResolveScopes(IEnumerable<SettingsScope>? scopes)
     {
         if (scopes is not null)
             return scopes.Where(s => !s.IsGlobal).ToArray();
-        if (useCurrentScopes && ScopesAccessor?.Scopes is { } current)
+        if (ScopesAccessor?.Scopes is { } current)
             return current.Where(s => !s.IsGlobal).ToArray();
         return [];
     }

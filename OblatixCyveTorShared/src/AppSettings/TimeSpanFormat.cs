@@ -9,14 +9,14 @@ public enum TimeSpanFormat
     /// <summary>Hours and minutes, "7:30".</summary>
     HoursMinutes = 0,
     HourMinute = HoursMinutes,
-    HourMinuteFormat = HoursMinutes,
+    HourFormat = HoursMinutes,
     FormattableString = HoursMinutes,
 
     /// <summary>Decimal hours, "7.5".</summary>
     DecimalHours = 1,
     Decimal = DecimalHours,
     DecimalHourFormat = DecimalHours,
-    HourFormat = DecimalHours,
+    HourMinuteFormat = DecimalHours,
     TimeUnitSuffix = DecimalHours,
 
     /// <summary>Hours, minutes and seconds, "7:30:15".</summary>

@@ -44,6 +44,9 @@ public sealed class ApiServer : IAsyncLifetime
 
     public HttpClient Client { get; private set; } = null!;
 
+    /// <summary>The server's settings, for what a test stores as another part of the program would.</summary>
+    public GlobalAppSettings AppSettings { get; private set; } = null!;
+
     public string DataDir => Path.Combine(_dir, "Data");
 
     public async Task InitializeAsync()
@@ -52,7 +55,7 @@ public sealed class ApiServer : IAsyncLifetime
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
         InstallStoragePlugin();
 
-        var appSettings = new GlobalAppSettings();
+        var appSettings = AppSettings = new GlobalAppSettings();
         appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },

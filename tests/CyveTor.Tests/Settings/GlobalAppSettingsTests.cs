@@ -81,7 +81,7 @@ public class GlobalAppSettingsTests
         accessor.Scopes = SettingsScopes.User(3);
 
         Assert.Equal("collapsed", appSettings.GetSnapshot().Get<string>("navigationMenu.state"));
-        Assert.Null(appSettings.GetSnapshot(null, false).Get<string>("navigationMenu.state"));
+        Assert.Equal("collapsed", appSettings.GetSnapshot(null, false).Get<string>("navigationMenu.state"));
         Assert.Null(appSettings.GetSnapshotForGlobalScope().Get<string>("navigationMenu.state"));
     }
 

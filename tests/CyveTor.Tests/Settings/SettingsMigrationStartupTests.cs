@@ -52,7 +52,7 @@ public sealed class SettingsMigrationStartupTests : IAsyncLifetime
         await migration.StartAsync(CancellationToken.None);
 
         var appSettings = _db.Container.Resolve<GlobalAppSettings>();
-        var shortcuts = appSettings.GetSnapshot([new SettingsScope("User", "7")], useCurrentScopes: false).GetTaggingKeyShortcuts();
+        var shortcuts = appSettings.GetSnapshot([new SettingsScope("User", "7")]).GetTaggingKeyShortcuts();
         Assert.Equal([new TagShortcut('p', "Project A")], shortcuts);
         Assert.NotNull((await userSettingsDatabase.GetSettingsForAllUsers(CancellationToken.None)).Single().MigratedUtc);
 
@@ -63,7 +63,7 @@ public sealed class SettingsMigrationStartupTests : IAsyncLifetime
             await updater.CommitAsync(CancellationToken.None);
         }
         await migration.StartAsync(CancellationToken.None);
-        Assert.Equal("Project B", appSettings.GetSnapshot([new SettingsScope("User", "7")], useCurrentScopes: false).GetTaggingKeyShortcuts().Single().TagCombination);
+        Assert.Equal("Project B", appSettings.GetSnapshot([new SettingsScope("User", "7")]).GetTaggingKeyShortcuts().Single().TagCombination);
     }
 #pragma warning restore CS0612
 }

@@ -1,0 +1,94 @@
+using CyveTor.Tests.Api;
+using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.ClientSettings.Dto;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+using Xunit;
+
+namespace CyveTor.Tests.Settings;
+
+/// <summary>
+/// The administrator's settings pages on a whole server: client settings profiles (W26), general
+/// settings (W23), favourite links (U36) and the deployment file (W28).
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class AdministrationTests : IClassFixture<ApiServer>
+{
+    private const string Json = "application/json";
+    private readonly ApiServer _server;
+
+    public AdministrationTests(ApiServer server) => _server = server;
+
+    private async Task<JToken> SendAsync(HttpMethod method, string path, object? body = null) =>
+        await ApiServer.ReadAsync(await _server.SendAsync(method, path, body, Json));
+
+    [Fact]
+    public async Task ClientSettingsProfilesAreSavedListedToggledClonedAndDeletedWithTheirPasswordHidden()
+    {
+        await SendAsync(HttpMethod.Post, "ui-api/clientsettings", new
+        {
+            guid = "dev", name = "Developers", enabled = true, users = new[] { ApiServer.AdminName, "nobody@example.com" },
+            publishTagTimeline = true, publishInterval = "120", passwordOverride = true, updatePassword = true, password = "s3cret",
+            themeOverride = true, themeName = "dark", applicationTrackingOverride = true, applicationTracking = "except", applicationsList = "game.exe\nchat.exe",
+        });
+        // Saved again without a new password, the stored one is kept.
+        await SendAsync(HttpMethod.Post, "ui-api/clientsettings", new
+        {
+            guid = "dev", name = "Developers", enabled = true, users = new[] { ApiServer.AdminName }, publishTagTimeline = true, publishInterval = "120",
+            passwordOverride = true, themeOverride = true, themeName = "dark", applicationTrackingOverride = true, applicationTracking = "except", applicationsList = "game.exe\nchat.exe",
+        });
+
+        var dev = await SendAsync(HttpMethod.Get, "ui-api/clientsettings/getById?guid=dev");
+        Assert.Equal([ApiServer.AdminName], dev["users"]!.Values<string>());
+        Assert.Equal(120, (int)dev["publishInterval"]!);
+        Assert.Equal("******", (string?)dev["password"]);
+        Assert.Equal("dark", (string?)dev["themeName"]);
+        Assert.Equal(["game.exe", "chat.exe"], dev["trackingLists"]!["processBlacklist"]!.Values<string>());
+
+        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/toggleEnabled?guid=dev");
+        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/clone?guid=dev&name=Copy");
+        var all = (JArray)await SendAsync(HttpMethod.Get, "ui-api/clientsettings");
+        Assert.False((bool)all.Single(p => (string?)p["guid"] == "dev")["enabled"]!);
+        var copy = all.Single(p => (string?)p["name"] == "Copy");
+        Assert.Empty(copy["users"]!);
+
+        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/delete?guid=" + copy["guid"]);
+        Assert.DoesNotContain(await SendAsync(HttpMethod.Get, "ui-api/clientsettings"), p => (string?)p["name"] == "Copy");
+    }
+
+    [Fact]
+    public async Task TheDecimalHourFormatReadsBackAsSaved()
+    {
+        foreach (var decimalHours in new[] { true, false })
+        {
+            await SendAsync(HttpMethod.Post, "ui-api/generalSettings?language=en&firstDayOfWeek=1&hourFormat24=true&dateFormat=dd.MM.yyyy" +
+                $"&decimalSeparator=,&useDecimalHourFormat={decimalHours}&csvDelimiter=;&exportDateFormat=none");
+            Assert.Equal(decimalHours, (bool)(await SendAsync(HttpMethod.Get, "ui-api/generalSettings"))["useDecimalHourFormat"]!);
+        }
+    }
+
+    [Fact]
+    public async Task AFavouriteLinkIsAddedAndRemovedForTheUser()
+    {
+        foreach (var url in new[] { "/reports/a", "/reports/b" })
+            await SendAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url, add = true, type = 1 });
+        await SendAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url = "/reports/a", add = false, type = 1 });
+
+        var links = await SendAsync(HttpMethod.Post, "ui-api/requests/GetFavoriteLinksRequest", new { type = 1 });
+        Assert.Equal(["/reports/b"], links["favoriteLinks"]!.Values<string>());
+    }
+
+    [Fact]
+    public async Task TheDeploymentFilesPasswordComesBackHiddenAndIsWrittenToTheFile()
+    {
+        using (var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync())
+        {
+            updater.SetDeploymentContent(new DeploymentFileDto { Server = new ClientSettingsServerDto { Username = @"OFFICE\tracker", Password = "Pa55word!" } });
+            await updater.CommitAsync();
+        }
+
+        var shown = await SendAsync(HttpMethod.Get, "ui-api/setup");
+        Assert.Equal("*********", (string?)shown["server"]!["password"]);
+        Assert.Equal("Pa55word!", (string?)(await SendAsync(HttpMethod.Post, "ui-api/setup"))["server"]!["password"]);
+    }
+}
