@@ -23,12 +23,14 @@ public sealed class OAuth
             return Results.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" + query.Value![1..] : query.Value));
         });
 
-    /// <summary>POST {path}: code or refresh_token (in the form or the query) for new tokens, given to answer.</summary>
+    /// <summary>POST {path}: code or refresh_token (in the form, a JSON body or the query) for new tokens, given to answer.</summary>
     public void MapToken(RouteGroupBuilder routes, string path, Func<Tokens, object>? answer = null) =>
         routes.MapPost(path, async (HttpRequest request) =>
         {
             var values = request.HasFormContentType ? await request.ReadFormAsync() : null;
-            string Value(string name) => values?[name].ToString() is { Length: > 0 } v ? v : request.Query[name].ToString();
+            var json = request.HasJsonContentType() ? await request.ReadFromJsonAsync<System.Text.Json.Nodes.JsonObject>() : null;
+            string Value(string name) => values?[name].ToString() is { Length: > 0 } v ? v
+                : json?[name]?.ToString() is { Length: > 0 } j ? j : request.Query[name].ToString();
             var code = Value("code");
             var refreshToken = Value("refresh_token");
             var known = code.Length > 0 ? _codes.TryRemove(code, out _) : refreshToken.Length > 0 && _refreshTokens.TryRemove(refreshToken, out _);

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using CyveTor.Server.Plugins.Jira.Authentication.Models;
+using CyveTor.Server.Plugins.Jira.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.Jira.Authentication;
 
@@ -12,10 +14,12 @@ namespace CyveTor.Server.Plugins.Jira.Authentication;
 public class AuthenticationApi
 {
 	private readonly IHttpClientFactory _httpClientFactory;
+	private readonly GlobalAppSettings _appSettings;
 
-	public AuthenticationApi(IHttpClientFactory httpClientFactory)
+	public AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
 	{
 		_httpClientFactory = httpClientFactory;
+		_appSettings = appSettings;
 	}
 
 	public async Task<JiraCredentials?> GetAuthenticationTokensFromAuthorizationCodeAsync(
@@ -70,7 +74,7 @@ public class AuthenticationApi
 			? JsonContent.Create(new GetAccessTokenFromCodeRequest(clientId, clientSecret, redirectUrl, authorizationCode))
 			: JsonContent.Create(new GetAccessTokenFromRefreshTokenRequest(clientId, clientSecret, refreshToken));
 
-		HttpRequestMessage request = new(HttpMethod.Post, "https://auth.atlassian.com/oauth/token")
+		HttpRequestMessage request = new(HttpMethod.Post, _appSettings.GetSnapshot().GetJiraAuthUrl() + "/oauth/token")
 		{
 			Content = content,
 		};
@@ -100,7 +104,7 @@ public class AuthenticationApi
 
 	private async Task<string?> GetCloudIdAsync(string accessToken, CancellationToken cancellationToken)
 	{
-		HttpRequestMessage request = new(HttpMethod.Get, "https://api.atlassian.com/oauth/token/accessible-resources");
+		HttpRequestMessage request = new(HttpMethod.Get, _appSettings.GetSnapshot().GetJiraApiUrl() + "/oauth/token/accessible-resources");
 		request.Headers.Authorization = new("Bearer", accessToken);
 
 		string json = await SendRequestAsync(request, cancellationToken).ConfigureAwait(false);

@@ -4,6 +4,7 @@ using Oblatix.CyveTor.Shared;
 using CyveTor.Server.Plugins.Jira.Authentication.Models;
 using CyveTor.Server.Plugins.Jira.Settings;
 using Microsoft.AspNetCore.Http;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.Extensions.Logging;
 using System.Web;
 
@@ -21,6 +22,7 @@ public class AuthenticationSessionService
 	private readonly ILogger<AuthenticationSessionService> _logger;
 	private readonly IHttpContextAccessor _httpContextAccessor;
 	private readonly ConnectionUrls _connectionUrls;
+	private readonly GlobalAppSettings _appSettings;
 	/// <summary>
 	/// Sessions expire after one hour, so a callback that arrives later reports that no session was
 	/// found.
@@ -31,12 +33,14 @@ public class AuthenticationSessionService
 		AuthenticationApi authenticationApi,
 		ILogger<AuthenticationSessionService> logger,
 		IHttpContextAccessor httpContextAccessor,
-		ConnectionUrls connectionUrls)
+		ConnectionUrls connectionUrls,
+		GlobalAppSettings appSettings)
 	{
 		_authenticationApi = authenticationApi;
 		_logger = logger;
 		_httpContextAccessor = httpContextAccessor;
 		_connectionUrls = connectionUrls;
+		_appSettings = appSettings;
 	}
 
 	public string StartSession(AuthenticationSession session)
@@ -46,7 +50,7 @@ public class AuthenticationSessionService
 		// The state value is the session key, and the callback finds the session again by the
 		// state it carries. Client id and redirect URI are appended without URL encoding.
 		return
-			"https://auth.atlassian.com/authorize?audience=api.atlassian.com&client_id=" +session.Configuration.ClientId + "&scope=read%3Ajira-user%20read%3Ajira-work%20offline_access%20write%3Ajira-work&redirect_uri=" + session.Configuration.RedirectUri + "&state=" + state + "&response_type=code&prompt=consent";
+			_appSettings.GetSnapshot().GetJiraAuthUrl() + "/authorize?audience=api.atlassian.com&client_id=" +session.Configuration.ClientId + "&scope=read%3Ajira-user%20read%3Ajira-work%20offline_access%20write%3Ajira-work&redirect_uri=" + session.Configuration.RedirectUri + "&state=" + state + "&response_type=code&prompt=consent";
 	}
 
 	private string GetSessionKey()

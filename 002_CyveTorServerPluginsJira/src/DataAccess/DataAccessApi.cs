@@ -12,6 +12,8 @@ using Oblatix.CyveTor.Shared.Json;
 using CyveTor.Server.Plugins.Jira.Authentication;
 using CyveTor.Server.Plugins.Jira.Authentication.Models;
 using CyveTor.Server.Plugins.Jira.DataAccess.Models;
+using CyveTor.Server.Plugins.Jira.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Server.Notifications;
 
 namespace CyveTor.Server.Plugins.Jira.DataAccess;
@@ -24,12 +26,16 @@ public class DataAccessApi
 
     private readonly NotificationService _notificationService;
 
+    private readonly GlobalAppSettings _appSettings;
+
     public DataAccessApi(
         ServerAuthenticationService serverAuthenticationService,
         IHttpClientFactory httpClientFactory,
-        NotificationService notificationService
+        NotificationService notificationService,
+        GlobalAppSettings appSettings
     )
     {
+        _appSettings = appSettings;
         _serverAuthenticationService = serverAuthenticationService;
         _httpClientFactory = httpClientFactory;
         _notificationService = notificationService;
@@ -322,7 +328,7 @@ public class DataAccessApi
         // ".../ex/jira/{cloudId}/rest/api/3/myself".
         string fullUrl = Uri.IsWellFormedUriString(url, UriKind.Absolute)
             ? url
-            : $"https://api.atlassian.com/ex/jira/{credentials.CloudId}{url}";
+            : $"{_appSettings.GetSnapshot().GetJiraApiUrl()}/ex/jira/{credentials.CloudId}{url}";
 
         HttpRequestMessage request = new(method, fullUrl);
 

@@ -12,6 +12,18 @@ namespace CyveTor.Server.Plugins.Jira.Settings
     /// </summary>
     public static class SettingsExtensions
     {
+        /// <summary>
+        /// Atlassian's sign-in host ("jira.authUrl"); a run points it at a stand-in.
+        /// </summary>
+        public static string GetJiraAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+            appSettingsSnapshot.Get<string?>("jira.authUrl") is { Length: > 0 } url ? url : "https://auth.atlassian.com";
+
+        /// <summary>
+        /// Atlassian's API host ("jira.apiUrl"); a run points it at a stand-in.
+        /// </summary>
+        public static string GetJiraApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+            appSettingsSnapshot.Get<string?>("jira.apiUrl") is { Length: > 0 } url ? url : "https://api.atlassian.com";
+
         public static AdminUser? GetJiraAdminUser(
             this IGlobalAppSettingsSnapshot appSettingsSnapshot,
             IE ie

@@ -1,8 +1,10 @@
 using System.Net.Http.Json;
+using CyveTor.Server.Plugins.Asana.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.Asana.Authentication;
 
-public class AuthenticationApi(IHttpClientFactory httpClientFactory)
+public class AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
 {
 	public async Task<AuthenticationTokens?> GetAuthenticationTokensFromAuthorizationCodeAsync(
 		string clientId,
@@ -53,7 +55,7 @@ public class AuthenticationApi(IHttpClientFactory httpClientFactory)
 		var header = new FormUrlEncodedContent(formUrlEncodedContent);
 		var request = new HttpRequestMessage(
 			HttpMethod.Post,
-			"https://app.asana.com/-/oauth_token")
+			appSettings.GetSnapshot().GetAsanaAuthUrl() + "/-/oauth_token")
 		{
 			Content = header
 		};

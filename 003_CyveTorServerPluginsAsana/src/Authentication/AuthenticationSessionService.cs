@@ -1,6 +1,8 @@
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared;
 using Microsoft.AspNetCore.Http;
+using CyveTor.Server.Plugins.Asana.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.Extensions.Logging;
 
 namespace CyveTor.Server.Plugins.Asana.Authentication;
@@ -11,7 +13,8 @@ public class AuthenticationSessionService(
 	AuthenticationApi authenticationApi,
 	ILogger<AuthenticationSessionService> logger,
 	IHttpContextAccessor httpContextAccessor,
-	ConnectionUrls connectionUrls)
+	ConnectionUrls connectionUrls,
+	GlobalAppSettings appSettings)
 {
 	/// <summary>
 	/// Pending sign-ins keyed by OAuth state, with a one-hour expiration set on the cache.
@@ -24,7 +27,7 @@ public class AuthenticationSessionService(
 		_sessions.Add(sessionKey, session);
 
 		// The session key doubles as the OAuth state, so the callback can find this session again.
-		return $"https://app.asana.com/-/oauth_authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&response_type=code&state={sessionKey}&scope=projects:read tasks:read workspaces:read openid email profile users:read";
+		return $"{appSettings.GetSnapshot().GetAsanaAuthUrl()}/-/oauth_authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&response_type=code&state={sessionKey}&scope=projects:read tasks:read workspaces:read openid email profile users:read";
 	}
 
 	private string GetSessionKey()

@@ -2,6 +2,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using CyveTor.Server.Plugins.Asana.Authentication;
 using CyveTor.Server.Plugins.Asana.DataAccess.Models;
+using CyveTor.Server.Plugins.Asana.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.Asana.DataAccess;
 
@@ -9,10 +11,8 @@ namespace CyveTor.Server.Plugins.Asana.DataAccess;
 /// Reads Asana's workspaces, projects and tasks with the admin's access token, following each
 /// listing's next_page offset until the last page.
 /// </summary>
-public class DataAccessApi(IHttpClientFactory httpClientFactory, ServerAuthenticationService serverAuthenticationService)
+public class DataAccessApi(IHttpClientFactory httpClientFactory, ServerAuthenticationService serverAuthenticationService, GlobalAppSettings appSettings)
 {
-    private const string ApiUrl = "https://app.asana.com/api/1.0";
-
     public IAsyncEnumerable<Workspace> GetWorkspacesAsync(CancellationToken cancellationToken) =>
         GetAllPagesAsync<WorkspaceDto>("/workspaces", cancellationToken).Select(Workspace.FromDto);
 
@@ -43,7 +43,7 @@ public class DataAccessApi(IHttpClientFactory httpClientFactory, ServerAuthentic
         string? offset = null;
         do
         {
-            var url = $"{ApiUrl}{path}{(path.Contains('?') ? '&' : '?')}limit=100{(offset is null ? "" : "&offset=" + Uri.EscapeDataString(offset))}";
+            var url = $"{appSettings.GetSnapshot().GetAsanaApiUrl()}{path}{(path.Contains('?') ? '&' : '?')}limit=100{(offset is null ? "" : "&offset=" + Uri.EscapeDataString(offset))}";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", credentials.AccessToken);
             using var response = await httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);

@@ -9,6 +9,18 @@ namespace CyveTor.Server.Plugins.Asana.Settings;
 /// </summary>
 public static class SettingsExtensions
 {
+    /// <summary>
+    /// Asana's sign-in host ("asana.authUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetAsanaAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("asana.authUrl") is { Length: > 0 } url ? url : "https://app.asana.com";
+
+    /// <summary>
+    /// Asana's API ("asana.apiUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetAsanaApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("asana.apiUrl") is { Length: > 0 } url ? url : "https://app.asana.com/api/1.0";
+
     public static AdminUser? GetAsanaAdminUser(this IGlobalAppSettingsSnapshot appSettingsSnapshot, IE ie)
     {
         var user = appSettingsSnapshot.Get<AdminUser>("asana.adminUser");

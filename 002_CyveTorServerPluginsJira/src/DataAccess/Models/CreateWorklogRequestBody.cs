@@ -18,7 +18,7 @@ public record CreateWorklogRequestBody(
             Started: JiraDateTimeJsonConverter.Format(worklog.Started),
             Comment: worklog.Comment,
             Properties: [
-                new Properties("CyveTor", new { Activity = true })
+                new Properties("CyveTor", new { value = true })
             ]
         );
     }
