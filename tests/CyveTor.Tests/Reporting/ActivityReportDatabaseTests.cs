@@ -22,7 +22,12 @@ namespace CyveTor.Tests.Reporting;
 public class ActivityReportDatabaseTests : IAsyncLifetime
 {
     private static readonly TimeSpan Offset = TimeSpan.FromHours(1);
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
 
     public Task InitializeAsync() => _database.InitializeAsync();
 

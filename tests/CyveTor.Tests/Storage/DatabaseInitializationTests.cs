@@ -3,15 +3,18 @@ using Oblatix.CyveTor.Shared.DatabaseInitialization;
 using Oblatix.CyveTor.Shared.DatabaseInitialization.Sql;
 using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.DocumentDb;
-using Shared.Storage.PostgreSql;
-using Shared.Storage.PostgreSql.DocumentDb;
 using Xunit;
 
 namespace CyveTor.Tests.Storage;
 
 public class DatabaseInitializationTests : IAsyncLifetime
 {
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
 
     public Task InitializeAsync() => _database.InitializeAsync();
 
@@ -25,8 +28,7 @@ public class DatabaseInitializationTests : IAsyncLifetime
         var created = first.Resolve<DatabaseUpgrades>().Get(documents.ConnectionInfoKey, "Document");
         Assert.Null(created.FromVersion);
         Assert.Equal(new Version(1, 0, 31, 0), created.ToVersion);
-        Assert.Equal(3, await _database.ScalarAsync<int>(
-            "select count(*) from information_schema.tables where table_schema = 'public' and table_name in ('document', 'sequence', 'registry')"));
+        Assert.Subset((await _database.TablesAsync()).ToHashSet(), new HashSet<string> { "document", "sequence", "registry" });
         Assert.Equal("1.0.31.0", await _database.ScalarAsync<string>("select Value from Registry where RegistryKey = 'DatabaseVersion.Document'"));
 
         var second = await _database.StartAsync();
@@ -40,9 +42,7 @@ public class DatabaseInitializationTests : IAsyncLifetime
     {
         var log = new List<Version>();
         void Register(ContainerBuilder builder, params int[] minors) =>
-            builder.RegisterPostgreSqlDatabaseUpdater(
-                c => c.Resolve<PostgreSqlDocumentDatabaseConnectionInfoProvider>().ConnectionInfo,
-                "Test",
+            _database.RegisterDatabaseUpdater(builder, "Test",
                 minors.Select(m => (ISqlDatabaseVersionUpdater)new RecordingUpdater(new Version(1, m), log)).ToArray());
 
         await _database.StartAsync(registerStorage: b => Register(b, 2, 0, 1));

@@ -6,7 +6,12 @@ namespace CyveTor.Tests.Storage;
 
 public class DatabaseSettingsSourceTests : IAsyncLifetime
 {
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
 
     public Task InitializeAsync() => _database.InitializeAsync();
 
@@ -31,6 +36,6 @@ public class DatabaseSettingsSourceTests : IAsyncLifetime
         var restarted = (await _database.StartAsync()).Resolve<GlobalAppSettings>().GetSnapshotForGlobalScope();
         Assert.Equal("mail.example.test", restarted.Get<string>("email.hostName"));
         Assert.Equal(2525, restarted.Get<int>("email.port"));
-        Assert.Equal("PostgreSql", restarted.Get<string>("database.provider"));
+        Assert.Equal(Provider, restarted.Get<string>("database.provider"));
     }
 }

@@ -8,7 +8,12 @@ namespace CyveTor.Tests.Storage;
 
 public class DocumentDatabaseWithCachingTests : IAsyncLifetime
 {
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
     private DocumentDatabaseWithCaching<Item, int, Item> _items = null!;
 
     public async Task InitializeAsync()

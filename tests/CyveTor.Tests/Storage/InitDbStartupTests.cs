@@ -11,7 +11,12 @@ namespace CyveTor.Tests.Storage;
 
 public class InitDbStartupTests : IAsyncLifetime
 {
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
 
     public Task InitializeAsync() => _database.InitializeAsync();
 

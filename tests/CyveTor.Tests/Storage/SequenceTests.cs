@@ -1,16 +1,18 @@
 using Autofac;
 using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.DocumentDb.Sql;
-using Shared.Storage.PostgreSql;
-using Shared.Storage.PostgreSql.DocumentDb;
-using Shared.Storage.PostgreSql.Sequences;
 using Xunit;
 
 namespace CyveTor.Tests.Storage;
 
 public class SequenceTests : IAsyncLifetime
 {
-    private readonly PostgreSqlTestDatabase _database = new();
+    private PostgreSqlTestDatabase? _testDatabase;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
+    private PostgreSqlTestDatabase _database => _testDatabase ??= new(Provider);
 
     public Task InitializeAsync() => _database.InitializeAsync();
 
@@ -20,9 +22,8 @@ public class SequenceTests : IAsyncLifetime
     public async Task NextValuesIncreaseAndReserveTheirRange()
     {
         var container = await _database.StartAsync();
-        var sequence = container.Resolve<PostgreSqlSequence>();
-        var connectionInfo = container.Resolve<PostgreSqlDocumentDatabaseConnectionInfoProvider>().ConnectionInfo;
-        using var connection = await container.Resolve<PostgreSqlDatabaseProvider>().GetDatabase(connectionInfo).OpenConnectionAsync(CancellationToken.None);
+        var sequence = _database.Sequence(container);
+        using var connection = await container.Resolve<ISqlCoreDatabase>().OpenConnectionAsync(CancellationToken.None);
 
         Assert.Null(await sequence.GetCurrentValueAsync(connection, "test", CancellationToken.None));
         Assert.Equal(1, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));

@@ -11,14 +11,14 @@ public class StoragePluginTests
     public void TheStoragePluginIsLoadedFromItsFolderAndTheConfiguredProviderIsChosen()
     {
         var loaded = PostgreSqlTestDatabase.LoadStoragePlugin();
-        Assert.Contains(loaded, a => a.GetName().Name == "Shared.Storage.PostgreSql");
+        Assert.Subset(loaded.Select(a => a.GetName().Name).ToHashSet(), new HashSet<string?> { "Shared.Storage.PostgreSql", "Shared.Storage.Sqlite" });
 
         // The provider name matches ignoring case; the default applies when the setting is unset.
         StorageConfigurationService.Configure(new ContainerBuilder(), DynamicSettings.Empty.Update("database.provider", "postgresql"), "SQLite");
-        StorageConfigurationService.Configure(new ContainerBuilder(), DynamicSettings.Empty, "PostgreSql");
+        StorageConfigurationService.Configure(new ContainerBuilder(), DynamicSettings.Empty, "SQLite");
 
         var error = Assert.Throws<InvalidOperationException>(() =>
-            StorageConfigurationService.Configure(new ContainerBuilder(), DynamicSettings.Empty, "SQLite"));
-        Assert.Contains("'SQLite'", error.Message);
+            StorageConfigurationService.Configure(new ContainerBuilder(), DynamicSettings.Empty, "Oracle"));
+        Assert.Contains("'Oracle'", error.Message);
     }
 }

@@ -1,6 +1,5 @@
 using System.Data;
 using Autofac;
-using Npgsql;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DatabaseInitialization;
@@ -14,19 +13,25 @@ using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Shared.Storage.PostgreSql.Timelines;
 using Shared.Storage.PostgreSql.Timelines.ChangeLogs;
+using Shared.Storage.Sqlite.Timelines;
+using Shared.Storage.Sqlite.Timelines.ChangeLogs;
+using CyveTor.Tests.Storage;
+using Oblatix.CyveTor.Shared.Databases;
 using Xunit;
 
 namespace CyveTor.Tests.Timelines;
 
 /// <summary>
-/// A PostgreSQL database of its own per test, with the timeline services wired as the storage
-/// plugin registers them and its databases initialised.
+/// A database of its own per test, with the timeline services wired as the storage plugin
+/// registers them and its databases initialised.
 /// </summary>
 public abstract class TimelineDatabaseTestBase : IAsyncLifetime
 {
-    private readonly string _databaseName = "cyvetor_tl_" + Guid.NewGuid().ToString("N")[..12];
-    private string _adminConnectionString = null!;
+    private PostgreSqlTestDatabase _database = null!;
     protected IContainer _container = null!;
+
+    /// <summary>The storage part under test; a subclass runs the same tests over another.</summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
 
     protected ITimelineService Service => _container.Resolve<ITimelineService>();
 
@@ -39,20 +44,11 @@ public abstract class TimelineDatabaseTestBase : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _adminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
-                                 ?? "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
-        var admin = new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = "postgres" };
-        await using (var connection = new NpgsqlConnection(admin.ConnectionString))
-        {
-            await connection.OpenAsync();
-            await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
-        }
+        _database = new PostgreSqlTestDatabase(Provider);
+        await _database.InitializeAsync();
 
         var settings = new GlobalAppSettings();
-        settings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty
-            .Update("database.provider", "PostgreSql")
-            .Update("database.connectionString",
-                new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = _databaseName }.ConnectionString)));
+        settings.AddReadOnlySource(new MemorySettingsSource(_database.Settings));
 
         var builder = new ContainerBuilder();
         builder.RegisterInstance(settings);
@@ -62,8 +58,11 @@ public abstract class TimelineDatabaseTestBase : IAsyncLifetime
         builder.RegisterModule<TimelineEntitiesModule>();
         Register(builder);
         builder.RegisterGeneric(typeof(Microsoft.Extensions.Logging.Abstractions.NullLogger<>)).As(typeof(Microsoft.Extensions.Logging.ILogger<>));
-        new PostgreSqlTimelineDatabaseServiceProvider().RegisterServices(builder);
-        new PostgreSqlChangeLogIndexDatabaseServiceProvider().RegisterServices(builder);
+        IDatabaseServiceProvider[] storage = Provider == PostgreSqlTestDatabase.Sqlite
+            ? [new SqliteTimelineDatabaseServiceProvider(), new SqliteChangeLogIndexDatabaseServiceProvider()]
+            : [new PostgreSqlTimelineDatabaseServiceProvider(), new PostgreSqlChangeLogIndexDatabaseServiceProvider()];
+        foreach (var part in storage)
+            part.RegisterServices(builder);
         _container = builder.Build();
 
         await _container.Resolve<DatabaseInitializationService>().InitializeAsync();
@@ -72,11 +71,7 @@ public abstract class TimelineDatabaseTestBase : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await _container.DisposeAsync();
-        NpgsqlConnection.ClearAllPools();
-        var admin = new NpgsqlConnectionStringBuilder(_adminConnectionString) { Database = "postgres" };
-        await using var connection = new NpgsqlConnection(admin.ConnectionString);
-        await connection.OpenAsync();
-        await new NpgsqlCommand($"drop database if exists {_databaseName} with (force)", connection).ExecuteNonQueryAsync();
+        await _database.DisposeAsync();
     }
 
     protected static EntityValues Values(params (string Key, object Value)[] values) =>
