@@ -1,6 +1,8 @@
 using CyveTor.Server.Plugins.FreshBooks.Authentication.Models;
 using System.Net.Http.Json;
 using System.Text.Json;
+using CyveTor.Server.Plugins.FreshBooks.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace CyveTor.Server.Plugins.FreshBooks.Authentication
 {
@@ -10,8 +12,13 @@ namespace CyveTor.Server.Plugins.FreshBooks.Authentication
     public class AuthenticationApi
     {
         private readonly IHttpClientFactory _httpClientFactory;
+        private readonly GlobalAppSettings _appSettings;
 
-        public AuthenticationApi(IHttpClientFactory httpClientFactory) => _httpClientFactory = httpClientFactory;
+        public AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
+        {
+            _httpClientFactory = httpClientFactory;
+            _appSettings = appSettings;
+        }
 
         public Task<FreshBooksCredentials?> GetAuthenticationTokensFromAuthorizationCodeAsync(
             string clientId, string clientSecret, string redirectUrl, string authorizationCode,
@@ -39,7 +46,7 @@ namespace CyveTor.Server.Plugins.FreshBooks.Authentication
                 content = JsonContent.Create(new GetAccessTokenFromRefreshTokenRequest(clientId, clientSecret, refreshToken));
             }
 
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://api.freshbooks.com/auth/oauth/token")
+            var request = new HttpRequestMessage(HttpMethod.Post, _appSettings.GetSnapshot().GetFreshBooksApiUrl() + "/auth/oauth/token")
             {
                 Content = content
             };

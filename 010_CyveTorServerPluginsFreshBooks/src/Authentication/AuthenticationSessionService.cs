@@ -3,6 +3,8 @@ using CyveTor.Server.Plugins.FreshBooks.Authentication.Models;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
+using CyveTor.Server.Plugins.FreshBooks.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -14,6 +16,7 @@ public class AuthenticationSessionService
     private readonly ILogger<AuthenticationSessionService> _logger;
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly ConnectionUrls _connectionUrls;
+    private readonly GlobalAppSettings _appSettings;
     /// <summary>
     /// Sessions that never get a callback expire after an hour, so a login link left open longer
     /// fails with "Could not find session".
@@ -24,8 +27,10 @@ public class AuthenticationSessionService
         AuthenticationApi authenticationApi,
         ILogger<AuthenticationSessionService> logger,
         IHttpContextAccessor httpContextAccessor,
-        ConnectionUrls connectionUrls)
+        ConnectionUrls connectionUrls,
+        GlobalAppSettings appSettings)
     {
+        _appSettings = appSettings;
         _authenticationApi = authenticationApi;
         _logger = logger;
         _httpContextAccessor = httpContextAccessor;
@@ -43,7 +48,7 @@ public class AuthenticationSessionService
         _sessions.Add(key, session);
         // The URL is built by plain interpolation, so the client id, redirect URI and key go into
         // the query string unencoded.
-        return $"https://auth.freshbooks.com/oauth/authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&state={key}&response_type=code";
+        return $"{_appSettings.GetSnapshot().GetFreshBooksAuthUrl()}/oauth/authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&state={key}&response_type=code";
     }
 
     /// <summary>

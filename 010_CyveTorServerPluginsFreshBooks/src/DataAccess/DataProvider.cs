@@ -13,7 +13,7 @@ public class DataProvider
         _dataAccessApi = dataAccessApi;
     }
 
-    public async Task<FreshBooksUser> GetUserDataAsync(string accessToken, CancellationToken cancellationToken)
+    public async Task<FreshBooksUser> GetUserDataAsync(string accessToken, CancellationToken cancellationToken = default)
     {
        return FreshBooksUser.FromDto(await _dataAccessApi.GetUserDataAsync(accessToken, cancellationToken).ConfigureAwait(false));
     }

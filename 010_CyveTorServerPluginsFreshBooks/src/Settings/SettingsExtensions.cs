@@ -28,6 +28,18 @@ public static class SettingsExtensions
         });
     }
 
+    /// <summary>
+    /// FreshBooks' sign-in host ("freshBooks.authUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetFreshBooksAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("freshBooks.authUrl") is { Length: > 0 } url ? url : "https://auth.freshbooks.com";
+
+    /// <summary>
+    /// FreshBooks' API host ("freshBooks.apiUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetFreshBooksApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("freshBooks.apiUrl") is { Length: > 0 } url ? url : "https://api.freshbooks.com";
+
     public static Configuration? GetFreshBooksConfiguration(this IGlobalAppSettingsSnapshot appSettingsSnapshot,
         IE ie)
     {

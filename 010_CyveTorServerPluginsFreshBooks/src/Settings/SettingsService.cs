@@ -81,7 +81,7 @@ public class SettingsService(
                 new ConnectionInputField("clientSecret", ConnectionInputField.TypeString, translation.Mapper["freshBooks.clientSecret"], value: freshBooksConfiguration?.ClientSecret),
                 new ConnectionLabelsField("redirectUris", translation.Mapper["freshBooks.redirectUris"],
                     labels: httpContextAccessor.HttpContext.Request.GetPossibleUrls(configuration, connectionUrls.RedirectUriEndpoint()),
-                    help: translation.Mapper["freshBooks.redirectUrisHelp"])
+                    helpText: translation.Mapper["freshBooks.redirectUrisHelp"])
             ],
             actions:
             [
@@ -181,43 +181,43 @@ public class SettingsService(
                         [
                             new ConnectionLabelsField("adminUser", translation.Mapper["freshBooks.authenticatedUser"],
                                 labels: [adminUser.Username],
-                                actionOnLink: new ConnectionAction(translation.Mapper["freshBooks.changeUser"], connectionUrls.ApiAction("adminConnect"), ConnectionActionType.Get),
-                                help: translation.Mapper["freshBooks.authenticatedUserHelp"]),
+                                Action: new ConnectionAction(translation.Mapper["freshBooks.changeUser"], connectionUrls.ApiAction("adminConnect"), ConnectionActionType.Get),
+                                helpText: translation.Mapper["freshBooks.authenticatedUserHelp"]),
                             new ConnectionRadio(SettingsBusinessListFormId, translation.Mapper["freshBooks.availableBusinesses"],
                                 businesses.Length == 1 ? SettingsCheckboxFormId : null, businesses.Length == 1 ? "xxxx" : null,
-                                options: businessesOptions,
-                                value: selectedBusiness),
-                            new ConnectionRadio(SettingsCheckboxFormId, translation.Mapper["freshBooks.completedProjectsWithinDays"],
-                                options:
+                                businessesOptions,
+                                @checked: selectedBusiness),
+                            new ConnectionRadio(SettingsCheckboxFormId, translation.Mapper["freshBooks.completedProjectsWithinDays"], null, null,
+                                Options:
                                 [
                                     new ConnectionOption(translation.Mapper["yes"], true),
                                     new ConnectionOption(translation.Mapper["no"], false),
                                 ],
-                                value: freshBooksSettings?.ShowCompletedProjects ?? false),
+                                @checked: freshBooksSettings?.ShowCompletedProjects ?? false),
                             new ConnectionInputField(SettingsCheckboxOptionFormId, ConnectionInputField.TypeNumber, translation.Mapper["freshBooks.completedWithinDays"],
-                                dependableFieldId: SettingsCheckboxFormId, dependableValue: true,
+                                IfField: SettingsCheckboxFormId, IfValue: true,
                                 value: freshBooksSettings?.ResolvedWithinDays?.ToString() ?? DefaultResolvedDays.ToString()),
-                            new ConnectionRadio(SettingsAssignedFormId, translation.Mapper["freshBooks.showProjects"],
-                                options:
+                            new ConnectionRadio(SettingsAssignedFormId, translation.Mapper["freshBooks.showProjects"], null, null,
+                                Options:
                                 [
                                     new ConnectionOption(translation.Mapper["freshBooks.all"], false),
                                     new ConnectionOption(translation.Mapper.GetValueOrDefault(multitenancySettings.Enabled ? "freshBooks.assignedToMe" : "freshBooks.assignedToUser"), true),
                                 ],
-                                value: freshBooksSettings?.AssignedOnly ?? true),
-                            new ConnectionRadio(SettingsShowClientId, translation.Mapper["freshBooks.showClientInTag"],
-                                options:
+                                @checked: freshBooksSettings?.AssignedOnly ?? true),
+                            new ConnectionRadio(SettingsShowClientId, translation.Mapper["freshBooks.showClientInTag"], null, null,
+                                Options:
                                 [
                                     new ConnectionOption(translation.Mapper["yes"], true),
                                     new ConnectionOption(translation.Mapper["no"], false),
                                 ],
-                                value: freshBooksSettings?.ShowClientName ?? false),
-                            new ConnectionRadio(SettingsSynToFreshBooksId, translation.Mapper.GetValueOrDefault("freshBooks.syncTagsBackToFreshBooks"),
-                                options:
+                                @checked: freshBooksSettings?.ShowClientName ?? false),
+                            new ConnectionRadio(SettingsSynToFreshBooksId, translation.Mapper.GetValueOrDefault("freshBooks.syncTagsBackToFreshBooks"), null, null,
+                                Options:
                                 [
                                     new ConnectionOption(translation.Mapper.GetValueOrDefault("yes"), true),
                                     new ConnectionOption(translation.Mapper.GetValueOrDefault("no"), false),
                                 ],
-                                value: freshBooksSettings?.SyncToFreshBooks ?? false),
+                                @checked: freshBooksSettings?.SyncToFreshBooks ?? false),
                             new ConnectionInputField(SettingsStartingTagsFormId, ConnectionInputField.TypeString, translation.Mapper["freshBooks.startingTags"],
                                 value: freshBooksSettings?.StartingTags == null ? "FreshBooks" : string.Join(", ", freshBooksSettings.StartingTags))
                         ],
@@ -355,7 +355,8 @@ public class SettingsService(
             "FreshBooks/getProjects",
             "freshBooks.gettingProjects",
             "freshBooks.errorGettingProjects",
-            toCache: tagCombinationsUpdater.InitStoredTagCombinationForTenantAsync);
+            null,
+            tagCombinationsUpdater.InitStoredTagCombinationForTenantAsync);
     }
 
     /// <summary>
@@ -438,7 +439,8 @@ public class SettingsService(
                     RedirectUri = freshBooksConfiguration.RedirectUri ??
                                   httpContextAccessor.HttpContext.Request.GetAbsoluteUrl(connectionUrls.RedirectUriEndpoint())
                 },
-                isAdminSession));
+                isAdminSession,
+                false));
 
         return uriResult;
     }
@@ -453,7 +455,7 @@ public class SettingsService(
         await RemoveConfigurationAsync().ConfigureAwait(false);
 
         await syncReportDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
-        await tagCombinationsCache.DeleteFromCacheAndDatabaseAsync().ConfigureAwait(false);
+        await tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(multitenancySettings.Enabled ? userAccessor.User.UserId : null).ConfigureAwait(false);
 
         return new ConnectionAction(
             "remove all",

@@ -199,7 +199,7 @@ public class SyncService
                     .Where(x => !cyveTorTimeEntriesIds.Contains(x.Id.Value))
                     .Select(x => new FreshBooksTimeEntrySave(x.StartedAt.ToDateOnly(), x.Id.Value))
                     .ToArray();
-                await _syncedTimeEntriesProvider.UpdateFreshBooksSyncedTimeEntriesAsync(updated: cyveTorTagTimeEntryIds, null, cancellationToken).ConfigureAwait(false);
+                await _syncedTimeEntriesProvider.UpdateFreshBooksSyncedTimeEntriesAsync(adds: cyveTorTagTimeEntryIds, null, cancellationToken).ConfigureAwait(false);
                 foreach (var timeEntry in cyveTorTagEntries)
                 {
                     await _freshBooksUpdater.UpdateTimeEntryWithCyveTorTagAsync(timeEntry, cancellationToken).ConfigureAwait(false);

@@ -120,10 +120,10 @@ public class FreshBooksSyncReportDatabase(
     {
         var database = DocumentConfiguration.Create<FreshBooksSyncReportDocument>()
             .SetDocumentType("FreshBooksSyncReports")
-            .SetId(e => e.Id, generate: false)
+            .SetId(e => e.Id, false)
             .SetComputedOwner(lt => lt.OwnerId?.ToString())
             .SetComputedTimestamp(e => e.Timestamp, t => RandomSequence.Parse(t).Next().Format())
-            .SetUpdatedUtcTime(e => e.UpdatedUtcTime, generate: false)
+            .SetUpdatedUtcTime(e => e.UpdatedUtcTime, false)
             .DoNotSerialize(e => e.Timestamp)
             .DoNotSerialize(o => o.OwnerId)
             .SetUpdateDocumentMetadata((d, dm) =>
@@ -138,15 +138,15 @@ public class FreshBooksSyncReportDatabase(
             });
 
         _documentDatabase = documentDatabaseFactory.Create(DocumentDatabaseWithCachingConfiguration.Create(
-            database: database,
-            toDatabase: d => d,
-            convertIdToString: Convert.ToInt32,
-            fromDatabase: d => d,
-            convertIdFromString: Convert.ToString,
-            getId: e => e.Id,
-            getTimestamp: d => RandomSequence.Parse(d.Timestamp),
-            getUpdatedUtcTime: t => t.UpdatedUtcTime,
-            maxAge: TimeSpan.FromMinutes(5)));
+            database,
+            d => d,
+            Convert.ToInt32,
+            d => d,
+            Convert.ToString,
+            e => e.Id,
+            d => RandomSequence.Parse(d.Timestamp),
+            t => t.UpdatedUtcTime,
+            TimeSpan.FromMinutes(5)));
     }
 }
 
