@@ -68,7 +68,7 @@ public class ZoomController : ControllerBase
 	{
 		using StreamReader reader = new StreamReader(base.HttpContext.Request.Body);
 		IActionResult status;
-		if (!(await _settingsService.Deauthorize(json: await reader.ReadToEndAsync(cancellationToken), signature: (string)base.Request.Headers["x-zm-signature"], timestamp: (string)base.Request.Headers["x-zm-request-timestamp"], cancellationToken: cancellationToken).ConfigureAwait(continueOnCapturedContext: false)))
+		if (!(await _settingsService.Deauthorize(stringContent: await reader.ReadToEndAsync(cancellationToken), signature: (string)base.Request.Headers["x-zm-signature"], timestamp: (string)base.Request.Headers["x-zm-request-timestamp"], cancellationToken: cancellationToken).ConfigureAwait(continueOnCapturedContext: false)))
 		{
 			status = NotFound();
 		}
@@ -88,7 +88,7 @@ public class ZoomController : ControllerBase
 	[HttpPost("testconnection")]
 	public ConnectionAction TestConnection(ConfigurationForm form)
 	{
-		Uri baseUri = base.Request.GetAbsoluteUrl(_connectionUrls.RedirectUriEndpoint());
+		string baseUri = base.Request.GetAbsoluteUrl(_connectionUrls.RedirectUriEndpoint());
 		string redirectUri = _authenticationSessionService.StartSession(new AuthenticationSession(new Configuration(form.ClientId, form.ClientSecret, baseUri), TestConnection: true));
 		return new ConnectionAction("testconnection", redirectUri, ConnectionActionType.OpenUrl);
 	}

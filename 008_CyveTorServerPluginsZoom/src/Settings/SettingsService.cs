@@ -171,18 +171,18 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
             var source = new TimelineSource(TimelineSourceName);
             var createTimeline = CreateTimeline.External(
                 timelineKey: timelineKey,
-                localDeviceid: null,
-                environment: homeEnvironment,
+                singleInstanceKey: null,
+                sourceEnvironment: homeEnvironment,
                 ownerId: user.UserId,
-                timelineAttributesChangeVersion: null,
+                name: null,
                 schema: ChangeLogSchemas.Group.CreateInherited(TimelineSourceName, new Version(1, 0, 0, 0)),
-                properties: zoomUserId == null
+                timelineProperties: zoomUserId == null
                     ? null
                     : new[]
                     {
                         TimelineProperty.Create("userId", zoomUserId),
                     },
-                environmentHistory: SystemEnvironment.CreateCurrent(SystemInfo.Current, _globalAppSettings.GetSnapshot().GetEnvironment()),
+                createdFromEnvironment: SystemEnvironment.CreateCurrent(SystemInfo.Current, _globalAppSettings.GetSnapshot().GetEnvironment()),
                 source);
 
             using var updater = await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false);

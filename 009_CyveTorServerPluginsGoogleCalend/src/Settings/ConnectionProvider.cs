@@ -108,9 +108,9 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
                 GoogleCalendarPlugin.Id,
                 context.Translation["googleCalendar.name"],
                 context.Translation["googleCalendar.onboardingDescription"],
-                disableButton: true,
+                IsActionDisabled: true,
                 new ConnectionAction(context.Translation["administration.plugins.connected"], null),
-                iconName: GoogleCalendarPlugin.IconName);
+                IconName: GoogleCalendarPlugin.IconName);
         }
 
         if (isConfigured)
@@ -119,33 +119,33 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
                 GoogleCalendarPlugin.Id,
                 context.Translation["googleCalendar.name"],
                 context.Translation["googleCalendar.onboardingDescription"],
-                disableButton: false,
+                IsActionDisabled: false,
                 new ConnectionAction(context.Translation["googleCalendar.connect"], _connectionUrls.OAuthUri(), ConnectionActionType.RunInBackground),
-                iconName: GoogleCalendarPlugin.IconName);
+                IconName: GoogleCalendarPlugin.IconName);
         }
 
-        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.Settings_Write))
+        if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
         {
             return new OnboardingConnection(
                 GoogleCalendarPlugin.Id,
                 context.Translation["googleCalendar.name"],
                 context.Translation["googleCalendar.onboardingDescription"],
-                disableButton: false,
+                IsActionDisabled: false,
                 new ConnectionAction(
                     context.Translation["googleCalendar.configure"],
                     _connectionUrls.ConnectionsConfigurationForm("configure"), ConnectionActionType.ShowForm),
-                iconName: GoogleCalendarPlugin.IconName);
+                IconName: GoogleCalendarPlugin.IconName);
         }
 
         return new OnboardingConnection(
             GoogleCalendarPlugin.Id,
             context.Translation["googleCalendar.name"],
             context.Translation["googleCalendar.onboardingDescription"],
-            disableButton: false,
+            IsActionDisabled: false,
             new ConnectionAction(
                 context.Translation["googleCalendar.connect"],
-                message: context.Translation["administration.plugins.contactAdministratorMessage"]),
-            iconName: GoogleCalendarPlugin.IconName);
+                messageQuestion: context.Translation["administration.plugins.contactAdministratorMessage"]),
+            IconName: GoogleCalendarPlugin.IconName);
     }
 
     public Connection? GetConnectionConfiguration(ConnectionContext context)

@@ -61,3 +61,18 @@ public static class SettingsExtensions
 	public static void DeleteGoogleCalendar(this IGlobalAppSettingsUpdater updater)
 		=> updater.Delete(@"googleCalendar");
 }
+
+public static class GoogleAddressSettingsExtensions
+{
+	/// <summary>Google's sign-in host (authorize).</summary>
+	public static string GetGoogleCalendarAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+		appSettingsSnapshot.Get<string?>("googleCalendar.authUrl") ?? "https://accounts.google.com";
+
+	/// <summary>Google's token host.</summary>
+	public static string GetGoogleCalendarTokenUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+		appSettingsSnapshot.Get<string?>("googleCalendar.tokenUrl") ?? "https://oauth2.googleapis.com";
+
+	/// <summary>Google's calendar API host.</summary>
+	public static string GetGoogleCalendarApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+		appSettingsSnapshot.Get<string?>("googleCalendar.apiUrl") ?? "https://www.googleapis.com";
+}

@@ -18,7 +18,7 @@ public record ConnectionAction
   // The plugins name the arguments in camel case and call the warning a message question; the
   // properties keep their names.
   public ConnectionAction(
-    string name,
+    string name = null,
     string url = null,
     ConnectionActionType? type = null,
     string messageQuestion = null,
