@@ -42,11 +42,11 @@ public static class SettingsExtensions
 
     /// <summary>Zoom's sign-in host (authorize and token).</summary>
     public static string GetZoomAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-        appSettingsSnapshot.Get<string?>("zoom.authUrl") ?? "https://zoom.us";
+        appSettingsSnapshot.Get<string?>("zoom.authUrl") is { Length: > 0 } url ? url : "https://zoom.us";
 
     /// <summary>Zoom's API host.</summary>
     public static string GetZoomApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-        appSettingsSnapshot.Get<string?>("zoom.apiUrl") ?? "https://api.zoom.us";
+        appSettingsSnapshot.Get<string?>("zoom.apiUrl") is { Length: > 0 } url ? url : "https://api.zoom.us";
 
     /// <summary>
     /// Removes the scope's whole "zoom" branch (configuration, tokens and timeline key).

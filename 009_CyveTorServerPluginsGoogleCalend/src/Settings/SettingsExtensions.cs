@@ -66,13 +66,13 @@ public static class GoogleAddressSettingsExtensions
 {
 	/// <summary>Google's sign-in host (authorize).</summary>
 	public static string GetGoogleCalendarAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-		appSettingsSnapshot.Get<string?>("googleCalendar.authUrl") ?? "https://accounts.google.com";
+		appSettingsSnapshot.Get<string?>("googleCalendar.authUrl") is { Length: > 0 } url ? url : "https://accounts.google.com";
 
 	/// <summary>Google's token host.</summary>
 	public static string GetGoogleCalendarTokenUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-		appSettingsSnapshot.Get<string?>("googleCalendar.tokenUrl") ?? "https://oauth2.googleapis.com";
+		appSettingsSnapshot.Get<string?>("googleCalendar.tokenUrl") is { Length: > 0 } url ? url : "https://oauth2.googleapis.com";
 
 	/// <summary>Google's calendar API host.</summary>
 	public static string GetGoogleCalendarApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-		appSettingsSnapshot.Get<string?>("googleCalendar.apiUrl") ?? "https://www.googleapis.com";
+		appSettingsSnapshot.Get<string?>("googleCalendar.apiUrl") is { Length: > 0 } url ? url : "https://www.googleapis.com";
 }
