@@ -21,7 +21,7 @@ namespace CyveTor.Tests.Api;
 /// storage plugin in its Plugins folder) on a free loopback port, and a desktop client signed in
 /// through /api/token as the administrator.
 /// </summary>
-public sealed class ApiServer : IAsyncLifetime
+public class ApiServer : IAsyncLifetime
 {
     /// <summary>The tests that start a whole server with a database run alone, after the others (the server has process-wide state).</summary>
     public const string Collection = "Whole server";
@@ -46,14 +46,22 @@ public sealed class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
-    public async Task InitializeAsync()
+    /// <summary>Server plugins that this server loads: their folders under Plugins, as the build lays them out beside the server.</summary>
+    protected virtual string[] ServerPlugins => [];
+
+    /// <summary>Settings added to the test's own (e.g. the outside services' addresses of a plugin).</summary>
+    protected virtual Dictionary<string, object> MoreSettings => [];
+
+    public virtual async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
         InstallStoragePlugin();
+        foreach (var folder in ServerPlugins)
+            InstallServerPlugin(folder);
 
         var appSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(MoreSettings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -145,6 +153,28 @@ public sealed class ApiServer : IAsyncLifetime
         File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
     }
 
+    /// <summary>A server plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
+    private static void InstallServerPlugin(string folder)
+    {
+        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        var source = Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!,
+            Path.GetFileName(bin), "Plugins", folder);
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(bin, "Plugins", folder, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+    }
+
+    private static string ProjectRoot(string bin)
+    {
+        var project = bin;
+        while (!File.Exists(Path.Combine(project, "CyveTor.sln")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("CyveTor.sln not found above " + bin);
+        return project;
+    }
+
     private static int FreeLoopbackPort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -159,7 +189,7 @@ public sealed class ApiServer : IAsyncLifetime
         return connection;
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         Client.Dispose();
         _controller.Stop("test done");

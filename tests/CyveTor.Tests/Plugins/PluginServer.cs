@@ -1,0 +1,59 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
+using ServiceStandIns;
+using Xunit;
+using CyveTor.Tests.Api;
+
+namespace CyveTor.Tests.Plugins;
+
+/// <summary>
+/// The whole server with server plugins, their outside services' addresses pointed at the stand-in
+/// program, which runs in-process on the data the test gives it.
+/// </summary>
+public abstract class PluginServer : ApiServer
+{
+    private readonly string _dataFile = Path.GetTempFileName();
+    private WebApplication _standIn = null!;
+
+    /// <summary>The stand-in program's address; a service's routes are under its prefix.</summary>
+    protected string StandInUrl { get; private set; } = "";
+
+    /// <summary>The stand-in's data file: one section a service prefix.</summary>
+    protected abstract string StandInData { get; }
+
+    public override async Task InitializeAsync()
+    {
+        await File.WriteAllTextAsync(_dataFile, StandInData);
+        _standIn = StandInProgram.Build(["--urls", "http://127.0.0.1:0", "--data", _dataFile, "--Logging:LogLevel:Default", "Warning"]);
+        await _standIn.StartAsync();
+        StandInUrl = _standIn.Urls.First();
+        await base.InitializeAsync();
+    }
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await _standIn.DisposeAsync();
+        File.Delete(_dataFile);
+    }
+
+    /// <summary>A ui-api request as the web app sends it, and its answer's JSON.</summary>
+    public async Task<JToken> UiAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK) =>
+        await ReadAsync(await SendAsync(method, path, body, accept: "application/json"), expected);
+
+    /// <summary>
+    /// A sign-in as the browser goes through it: to the plugin action's authorize address, which the
+    /// stand-in redirects to the server's callback; the callback's answer is the page to go on to.
+    /// </summary>
+    public async Task<string> SignInAsync(JToken action)
+    {
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        browser.DefaultRequestHeaders.Authorization = Client.DefaultRequestHeaders.Authorization;
+        var toCallback = await browser.GetAsync((string)action["url"]!);
+        Assert.Equal(HttpStatusCode.Redirect, toCallback.StatusCode);
+        var callback = await browser.GetAsync(toCallback.Headers.Location);
+        Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
+        return callback.Headers.Location!.OriginalString;
+    }
+}
