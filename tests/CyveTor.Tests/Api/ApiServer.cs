@@ -44,6 +44,9 @@ public class ApiServer : IAsyncLifetime
 
     public HttpClient Client { get; private set; } = null!;
 
+    /// <summary>The server's settings, for what a test stores as another part of the program would.</summary>
+    public GlobalAppSettings AppSettings { get; private set; } = null!;
+
     public string DataDir => Path.Combine(_dir, "Data");
 
     /// <summary>Server plugins that this server loads: their folders under Plugins, as the build lays them out beside the server.</summary>
@@ -60,7 +63,7 @@ public class ApiServer : IAsyncLifetime
         foreach (var folder in ServerPlugins)
             InstallServerPlugin(folder);
 
-        var appSettings = new GlobalAppSettings();
+        var appSettings = AppSettings = new GlobalAppSettings();
         appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(MoreSettings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
