@@ -37,6 +37,12 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 		DatabaseName = CreateDatabaseName(connectionInfo.ConnectionString);
 		var dataSource = new SqliteConnectionStringBuilder(connectionInfo.ConnectionString).DataSource;
 		FileName = dataSource is "" or ":memory:" ? null : Path.GetFullPath(dataSource);
+		// Opening a connection creates the file, but not its folder: the version check opens one
+		// before the database is created.
+		if (FileName != null)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(FileName));
+		}
 	}
 
 	/// <summary>
@@ -76,15 +82,11 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 	}
 
 	/// <summary>
-	/// Opening a connection creates the file; its folder is made first. The journal is switched to
-	/// write-ahead logging (kept in the file), so readers don't wait for a writer.
+	/// Opening a connection creates the file. The journal is switched to write-ahead logging (kept
+	/// in the file), so readers don't wait for a writer.
 	/// </summary>
 	public void CreateDatabase()
 	{
-		if (FileName != null)
-		{
-			Directory.CreateDirectory(Path.GetDirectoryName(FileName));
-		}
 		using IDatabaseConnection connection = OpenConnection();
 		connection.ExecuteScalarAsync("pragma journal_mode = wal", null, CancellationToken.None).Wait();
 	}

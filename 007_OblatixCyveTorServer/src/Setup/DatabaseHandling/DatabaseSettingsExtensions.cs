@@ -20,6 +20,18 @@ public static class DatabaseSettingsExtensions
         settings.SetDatabase("MsSql", connectionInfo,
             d => MsSqlSetupDatabaseProvider.CreateConnectionString(connectionInfo.ServerName, connectionInfo.Username, connectionInfo.Password, d));
 
+    /// <summary>
+    /// SQLite takes no connection strings: the ones of another provider are cleared.
+    /// </summary>
+    public static DynamicSettings SetSqliteDatabase(this DynamicSettings settings) =>
+        settings
+            .Update("database.provider", "SQLite")
+            .Update("database.connectionString", null)
+            .Update("reporting.database.connectionString", null);
+
+    public static Task SetSqliteDatabaseAsync(this SettingsFileUpdater updater, CancellationToken cancellationToken = default) =>
+        updater.SaveAsync(DynamicSettings.Empty.SetSqliteDatabase(), cancellationToken);
+
     public static Task SetPostgreSqlDatabaseAsync(this SettingsFileUpdater updater, DatabaseSetupConnectionInfo connectionInfo, CancellationToken cancellationToken = default) =>
         updater.SaveAsync(DynamicSettings.Empty.SetPostgreSqlDatabase(connectionInfo), cancellationToken);
 

@@ -17,8 +17,11 @@ public class DatabaseStateReader(DatabaseServiceProviderFactory databaseServiceP
         var settings = appSettings.GetSnapshot().GetDynamicSettings();
         if (databaseSettings != null)
             settings = settings.Delete("database").Delete("reporting.database").Merge(databaseSettings);
-        if (string.IsNullOrWhiteSpace(settings.Get<string?>("database.provider"))
-            || string.IsNullOrWhiteSpace(settings.Get<string?>("database.connectionString")))
+        // SQLite needs no connection string: its files lie in the data folder.
+        var provider = settings.Get<string?>("database.provider");
+        if (string.IsNullOrWhiteSpace(provider)
+            || (!string.Equals(provider, "SQLite", StringComparison.OrdinalIgnoreCase)
+                && string.IsNullOrWhiteSpace(settings.Get<string?>("database.connectionString"))))
         {
             return DatabaseState.NotConfigured;
         }
