@@ -21,7 +21,7 @@ namespace CyveTor.Tests.Api;
 /// storage plugin in its Plugins folder) on a free loopback port, and a desktop client signed in
 /// through /api/token as the administrator.
 /// </summary>
-public sealed class ApiServer : IAsyncLifetime
+public class ApiServer : IAsyncLifetime
 {
     /// <summary>The tests that start a whole server with a database run alone, after the others (the server has process-wide state).</summary>
     public const string Collection = "Whole server";
@@ -49,14 +49,14 @@ public sealed class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
         InstallStoragePlugin();
 
         var appSettings = AppSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        var settings = new Dictionary<string, object>
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -66,7 +66,9 @@ public sealed class ApiServer : IAsyncLifetime
                 ["provider"] = "PostgreSql",
                 ["connectionString"] = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = _databaseName }.ConnectionString,
             },
-        })));
+        };
+        AddSettings(settings);
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(settings)));
         _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
         _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero)
         {
@@ -90,6 +92,11 @@ public sealed class ApiServer : IAsyncLifetime
         Assert.Equal(HttpStatusCode.OK, token.StatusCode);
         var body = JObject.Parse(await token.Content.ReadAsStringAsync());
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)body["token"] ?? (string?)body["access_token"]);
+    }
+
+    /// <summary>What a test class's server adds to the settings file (sections of the nested settings).</summary>
+    protected virtual void AddSettings(Dictionary<string, object> settings)
+    {
     }
 
     /// <summary>A request as a desktop client of the version sends it, with its environment headers.</summary>
@@ -162,7 +169,7 @@ public sealed class ApiServer : IAsyncLifetime
         return connection;
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         Client.Dispose();
         _controller.Stop("test done");

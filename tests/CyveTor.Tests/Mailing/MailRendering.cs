@@ -10,9 +10,9 @@ using Oblatix.CyveTor.Shared.AppSettings;
 namespace CyveTor.Tests.Mailing;
 
 /// <summary>
-/// What the server's mails are made with: its MVC views (the server's Startup adds them with
-/// AddControllersWithViews), the English translations beside the server, and the mail images
-/// (written here as tiny PNGs where the mails look for them, the web app's content folder).
+/// What the server's mails are made with, for the tests that keep the mails in memory: its MVC
+/// views (the server's Startup adds them with AddControllersWithViews) and the English translations
+/// beside the server. The mail job tests send through the whole server (MailServer).
 /// </summary>
 public static class MailRendering
 {
@@ -29,21 +29,7 @@ public static class MailRendering
         builder.RegisterType<MailGenerator>().InstancePerLifetimeScope();
         builder.Register(c => new TranslationService(new TranslationDirProvider(c.Resolve<GlobalAppSettings>(), new PluginManager(EmptyPluginsDir)), c.Resolve<GlobalAppSettings>())).SingleInstance();
         builder.RegisterType<TranslationCache>().SingleInstance();
-        WriteMailImages();
     }
 
     private static string EmptyPluginsDir => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyvetor-test-no-plugins")).FullName;
-
-    private static void WriteMailImages()
-    {
-        // A 1x1 PNG.
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAQAAAC1HAwCAAAAC0lEQVR42mNkYAAAAAYAAjCB0C8AAAAASUVORK5CYII=");
-        var assets = Directory.CreateDirectory(Path.Combine(Oblatix.CyveTor.Server.Web.FileServer.ContentFolder, "assets")).FullName;
-        foreach (var name in new[] { "logo-with-name", "facebook", "x", "youtube", "chevron-left", "chevron-right", "tag-colored", "li-check" })
-        {
-            var file = Path.Combine(assets, name + ".png");
-            if (!File.Exists(file))
-                File.WriteAllBytes(file, png);
-        }
-    }
 }

@@ -391,7 +391,8 @@ public class SqlActivityReportDatabase : IActivityReportDatabase, IDocumentDatab
         SourceId = SqlEntityReportDatabase.GetString(r, 15),
         CurrentChangeSequence = r.IsDBNull(16) ? null : Convert.ToInt64(r.GetValue(16)),
         CurrentChangeRandomValue = r.IsDBNull(17) ? null : Convert.ToInt32(r.GetValue(17)),
-        Other = SqlEntityReportDatabase.ReadOther(SqlEntityReportDatabase.GetString(r, 18)),
+        // Read as empty when the activity has no other values: the workplace reader looks into it.
+        Other = SqlEntityReportDatabase.ReadOther(SqlEntityReportDatabase.GetString(r, 18)) ?? new(),
     };
 
     public async IAsyncEnumerable<ActivityReportActivity> GetActivitiesAsync(GetActivitiesQuery query,

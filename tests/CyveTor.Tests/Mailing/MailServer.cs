@@ -1,0 +1,88 @@
+using System.Net;
+using System.Text;
+using CyveTor.Tests.Api;
+using MimeKit;
+using netDumbster.smtp;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Microsoft.AspNetCore.Http;
+using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.Web;
+
+namespace CyveTor.Tests.Mailing;
+
+/// <summary>
+/// The whole server with its mail settings pointed at an SMTP sink on the loopback address: the
+/// mails are rendered with the server's own views and carry the images that the build ships.
+/// </summary>
+public class MailServer : ApiServer
+{
+    public const string ServerUrl = "http://cyvetor.test:8080";
+
+    public SimpleSmtpServer Smtp { get; } = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
+
+    protected override void AddSettings(Dictionary<string, object> settings)
+    {
+        ((Dictionary<string, object>)settings["web"])["serverUrl"] = ServerUrl;
+        settings["general"] = new Dictionary<string, object> { ["timeZone"] = "UTC" };
+        settings["email"] = new Dictionary<string, object>
+        {
+            ["hostName"] = "127.0.0.1", ["port"] = Smtp.Configuration.Port, ["fromAddress"] = "server@example.com", ["fromDisplayName"] = "CyveTor Server",
+        };
+    }
+
+    public override async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        InstallMailImages();
+    }
+
+    /// <summary>
+    /// The images as the build lays them out beside the server (ClientApp/dist/{server version}/assets),
+    /// put where the mails look for them in this test host, whose own version names FileServer's folder.
+    /// </summary>
+    private static void InstallMailImages()
+    {
+        var shipped = Path.Combine(AppContext.BaseDirectory, "ClientApp", "dist", typeof(Startup).Assembly.GetName().Version!.ToString(3), "assets");
+        var folders = new[] { Path.Combine(FileServer.ContentFolder, "assets"), Path.GetDirectoryName(Path.GetFullPath(MailAttachmentHelper.GetTemplateImages()[0].FileName))! };
+        foreach (var folder in folders.Select(Path.GetFullPath).Distinct().Where(f => f != Path.GetFullPath(shipped)))
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, recursive: true);
+            Directory.CreateDirectory(folder);
+            foreach (var image in Directory.GetFiles(shipped, "*.png"))
+                File.Copy(image, Path.Combine(folder, Path.GetFileName(image)));
+        }
+    }
+
+    /// <summary>A UI request of the web app (POST ui-api/requests/{name}); fails with the answer's text unless it is 200.</summary>
+    public async Task<string> RequestAsync(string name, object body)
+    {
+        var response = await Client.PostAsync("ui-api/requests/" + name, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
+        return (await ReadAsync(response)).ToString();
+    }
+
+    /// <summary>A form post of the web app's settings pages (the values in the query, as the controllers bind them).</summary>
+    public async Task<JToken> PostAsync(string path, Dictionary<string, string?> values)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path + QueryString.Create(values));
+        request.Headers.Accept.ParseAdd("application/json");
+        return await ReadAsync(await Client.SendAsync(request));
+    }
+
+    /// <summary>The mails that reached the sink for one recipient, read as MIME messages.</summary>
+    public MimeMessage[] MailsTo(string address) =>
+        Smtp.ReceivedEmail.Where(m => m.ToAddresses.Any(a => a.Address == address))
+            .Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToArray();
+
+    /// <summary>The content ids of the images a mail carries inline.</summary>
+    public static string[] ImageIds(MimeMessage mail) =>
+        mail.BodyParts.OfType<MimePart>().Where(p => p.ContentType.MimeType == "image/png" && p.ContentId != null).Select(p => p.ContentId).ToArray();
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        Smtp.Dispose();
+    }
+}
