@@ -49,14 +49,22 @@ public class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
+    /// <summary>Server plugins that this server loads: their folders under Plugins, as the build lays them out beside the server.</summary>
+    protected virtual string[] ServerPlugins => [];
+
+    /// <summary>Settings added to the test's own (e.g. the outside services' addresses of a plugin).</summary>
+    protected virtual Dictionary<string, object> MoreSettings => [];
+
     public virtual async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
         InstallStoragePlugin();
+        foreach (var folder in ServerPlugins)
+            InstallServerPlugin(folder);
 
         var appSettings = AppSettings = new GlobalAppSettings();
-        var settings = new Dictionary<string, object>
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(MoreSettings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -66,9 +74,7 @@ public class ApiServer : IAsyncLifetime
                 ["provider"] = "PostgreSql",
                 ["connectionString"] = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = _databaseName }.ConnectionString,
             },
-        };
-        AddSettings(settings);
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(settings)));
+        })));
         _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
         _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero)
         {
@@ -92,11 +98,6 @@ public class ApiServer : IAsyncLifetime
         Assert.Equal(HttpStatusCode.OK, token.StatusCode);
         var body = JObject.Parse(await token.Content.ReadAsStringAsync());
         Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)body["token"] ?? (string?)body["access_token"]);
-    }
-
-    /// <summary>What a test class's server adds to the settings file (sections of the nested settings).</summary>
-    protected virtual void AddSettings(Dictionary<string, object> settings)
-    {
     }
 
     /// <summary>A request as a desktop client of the version sends it, with its environment headers.</summary>
@@ -153,6 +154,28 @@ public class ApiServer : IAsyncLifetime
             project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
         File.Copy(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
         File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
+    }
+
+    /// <summary>A server plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
+    private static void InstallServerPlugin(string folder)
+    {
+        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        var source = Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!,
+            Path.GetFileName(bin), "Plugins", folder);
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(bin, "Plugins", folder, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+    }
+
+    private static string ProjectRoot(string bin)
+    {
+        var project = bin;
+        while (!File.Exists(Path.Combine(project, "CyveTor.sln")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("CyveTor.sln not found above " + bin);
+        return project;
     }
 
     private static int FreeLoopbackPort()

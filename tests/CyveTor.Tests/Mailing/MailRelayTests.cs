@@ -38,12 +38,13 @@ public sealed class MailRelayServer : MailServer
         await base.InitializeAsync();
     }
 
-    protected override void AddSettings(Dictionary<string, object> settings)
+    protected override Dictionary<string, object> MoreSettings => new(base.MoreSettings)
     {
-        base.AddSettings(settings);
-        var address = _relay.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
-        settings["mailing"] = new Dictionary<string, object> { ["url"] = address + "/send" };
-    }
+        ["mailing"] = new Dictionary<string, object>
+        {
+            ["url"] = _relay.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single() + "/send",
+        },
+    };
 
     public override async Task DisposeAsync()
     {

@@ -22,20 +22,23 @@ public class MailServer : ApiServer
 
     public SimpleSmtpServer Smtp { get; } = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
 
-    protected override void AddSettings(Dictionary<string, object> settings)
+    protected override Dictionary<string, object> MoreSettings => new()
     {
-        ((Dictionary<string, object>)settings["web"])["serverUrl"] = ServerUrl;
-        settings["general"] = new Dictionary<string, object> { ["timeZone"] = "UTC" };
-        settings["email"] = new Dictionary<string, object>
+        ["general"] = new Dictionary<string, object> { ["timeZone"] = "UTC" },
+        ["email"] = new Dictionary<string, object>
         {
             ["hostName"] = "127.0.0.1", ["port"] = Smtp.Configuration.Port, ["fromAddress"] = "server@example.com", ["fromDisplayName"] = "CyveTor Server",
-        };
-    }
+        },
+    };
 
     public override async Task InitializeAsync()
     {
         await base.InitializeAsync();
         InstallMailImages();
+        // The server's address for the links in the mails, as the general settings page stores it.
+        using var updater = await AppSettings.GetUpdaterForGlobalScopeAsync();
+        updater.Update("web.serverUrl", ServerUrl);
+        await updater.CommitAsync();
     }
 
     /// <summary>
