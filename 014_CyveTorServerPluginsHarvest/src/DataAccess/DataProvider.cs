@@ -12,7 +12,7 @@ namespace CyveTor.Server.Plugins.Harvest.DataAccess
         private readonly DataAccessApi _dataAccessApi = dataAccessApi;
         private readonly GlobalAppSettings _appSettings = appSettings;
 
-        public async Task<HarvestUser> GetUserDataAsync(string accessToken, CancellationToken cancellationToken)
+        public async Task<HarvestUser> GetUserDataAsync(string accessToken, CancellationToken cancellationToken = default)
         {
             return HarvestUser.FromDto(await _dataAccessApi.GetUserDataAsync(accessToken, cancellationToken).ConfigureAwait(false));
         }

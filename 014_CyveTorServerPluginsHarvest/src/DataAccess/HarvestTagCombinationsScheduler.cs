@@ -61,7 +61,7 @@ public class HarvestTagCombinationsScheduler : IPluginScheduler
   {
     try
     {
-      using var _ = Profiler.NewTask("HarvestTagCombinationsScheduler", null);
+      using var _ = Profiler.NewTask("HarvestTagCombinationsScheduler");
       var hasProjects = await _tagCombinationsUpdater.UpdateHarvestTasksAsync(cancellationToken).ConfigureAwait(false);
       // A run that found no projects is retried after a minute, so a newly connected account fills
       // in quickly, while a populated one is polled hourly.

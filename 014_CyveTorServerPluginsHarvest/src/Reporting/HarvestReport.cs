@@ -50,7 +50,7 @@ public record HarvestSyncReport(
 	/// Items are converted one by one into document form, and Timestamp is stored as its formatted
 	/// text or null when unset.
 	/// </summary>
-	public Harvests.Reporting.Database.HarvestSyncReportDocument CreateDto(int? ownerId)
+	public Database.HarvestSyncReportDocument CreateDto(int? ownerId)
 		=> new(
 			Id,
 			ownerId,

@@ -167,7 +167,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
             if (syncToHarvest)
             {
                 yield return new ConnectionAction(translation.GetValueOrDefault("harvest.syncNow")!,
-                    _connectionUrls.ApiAction("sync"), Method: ConnectionActionType.Form);
+                    _connectionUrls.ApiAction("sync"), type: ConnectionActionType.Form);
             }
 
             yield return new ConnectionAction(translation.GetValueOrDefault("harvest.editSettings")!,
@@ -199,7 +199,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
             if (syncToHarvest)
             {
                 yield return new ConnectionAction(context.Translation.GetValueOrDefault("harvest.syncNow")!,
-                _connectionUrls.ApiAction("sync"), Method: ConnectionActionType.Form);
+                _connectionUrls.ApiAction("sync"), type: ConnectionActionType.Form);
             }
 
             yield return new ConnectionAction(context.Translation.GetValueOrDefault("harvest.editSettings")!,
@@ -222,13 +222,13 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 
             // Removal carries a warning text shown with the action.
             yield return new ConnectionAction(context.Translation.GetValueOrDefault("harvest.deleteConfiguration")!,
-                _connectionUrls.ApiAction("remove"), Method: ConnectionActionType.Form,
-                AdditionalText: context.Translation.GetValueOrDefault("harvest.removeWarning")!);
+                _connectionUrls.ApiAction("remove"), type: ConnectionActionType.Form,
+                messageQuestion: context.Translation.GetValueOrDefault("harvest.removeWarning")!);
         }
         else if (isCloud)
         {
             yield return new ConnectionAction(context.Translation.GetValueOrDefault("harvest.configure")!,
-                _connectionUrls.ApiAction("adminConnect"), Method: ConnectionActionType.Form);
+                _connectionUrls.ApiAction("adminConnect"), type: ConnectionActionType.Form);
         }
         else
         {

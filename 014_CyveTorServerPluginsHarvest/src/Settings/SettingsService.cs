@@ -147,7 +147,7 @@ public class SettingsService
                 new ConnectionLabelsField("redirectUris",
                     translation.Mapper["harvest.redirectUris"],
                     labels: _httpContextAccessor.HttpContext.Request.GetPossibleUrls(_configuration, _connectionUrls.RedirectUriEndpoint()),
-                    help: translation.Mapper["harvest.redirectUrisHelp"])
+                    helpText: translation.Mapper["harvest.redirectUrisHelp"])
             },
             new ConnectionAction[]
             {
@@ -239,12 +239,14 @@ public class SettingsService
                         new ConnectionRadio(
                             SettingsCheckboxFormId,
                             translation.Mapper["harvest.completedProjectsWithinDays"],
-                            options: new ConnectionOption[]
+                            null,
+                            null,
+                            Options: new ConnectionOption[]
                             {
                                 new ConnectionOption(translation.Mapper["yes"], true),
                                 new ConnectionOption(translation.Mapper["no"], false)
                             },
-                            value: settings?.ShowCompletedProjects ?? false),
+                            @checked: settings?.ShowCompletedProjects ?? false),
                         new ConnectionInputField(
                             SettingsCheckboxOptionFormId,
                             ConnectionInputField.TypeNumber,
@@ -259,22 +261,26 @@ public class SettingsService
                         new ConnectionRadio(
                             SettingsAssignedFormId,
                             translation.Mapper["harvest.showProjects"],
-                            options: new ConnectionOption[]
+                            null,
+                            null,
+                            Options: new ConnectionOption[]
                             {
                                 new ConnectionOption(translation.Mapper["harvest.all"], false),
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault(
                                     _multitenancySettings.Enabled ? "harvest.assignedToMe" : "harvest.assignedToUser"), true)
                             },
-                            value: settings?.AssignedOnly ?? true),
+                            @checked: settings?.AssignedOnly ?? true),
                         new ConnectionRadio(
                             SettingsSynToHarvestId,
                             translation.Mapper.GetValueOrDefault("harvest.syncTagsBackToHarvest"),
-                            options: new ConnectionOption[]
+                            null,
+                            null,
+                            Options: new ConnectionOption[]
                             {
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault("yes"), true),
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault("no"), false)
                             },
-                            value: settings?.SyncToHarvest ?? false),
+                            @checked: settings?.SyncToHarvest ?? false),
                         new ConnectionRadio(
                             SettingsGroupTimeEntriesId,
                             translation.Mapper["harvest.groupTimeEntriesByDay"],
@@ -555,12 +561,11 @@ public class SettingsService
         await RemovePluginUsersDataAsync(cancellationToken).ConfigureAwait(false);
         await RemoveConfigurationAsync().ConfigureAwait(false);
         await _syncReportDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
-        await _tagCombinationsCache.DeleteFromCacheAndDatabaseAsync().ConfigureAwait(false);
+        await _tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null).ConfigureAwait(false);
         await _syncedTimeEntriesDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
         return new ConnectionAction("remove all",
-            formErrors: null,
-            actionType: ConnectionActionType.Disconnect,
-            successMessage: null);
+            type: ConnectionActionType.Disconnect,
+            formErrors: null);
     }
 
     /// <summary>
@@ -587,9 +592,8 @@ public class SettingsService
 
             return new ConnectionAction(
                 "disconnected",
-                formErrors: null,
-                actionType: ConnectionActionType.Disconnect,
-                successMessage: null);
+                type: ConnectionActionType.Disconnect,
+                formErrors: null);
         }
     }
 

@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
-using CyveTor.Server.Plugins.Harvests.Reporting.Database;
 using Oblatix.CyveTor.Shared.Profiling;
 
 namespace CyveTor.Server.Plugins.Harvest.Reporting.Database;
@@ -138,12 +137,12 @@ public class HarvestSyncReportDatabase : IDocumentDatabase
             .Create<HarvestSyncReportDocument, int, HarvestSyncReportDocument>(
                 DocumentDatabaseWithCachingConfiguration.Create<HarvestSyncReportDocument, int, HarvestSyncReportDocument>(
                     documentConfiguration,
-                    createDocument: d => d,
-                    parseId: Convert.ToInt32,
-                    createEntity: d => d,
-                    idToString: Convert.ToString,
-                    idSelector: e => e.Id,
-                    getVersion: d => RandomSequence.Parse(d.Timestamp),
+                    d => d,
+                    Convert.ToInt32,
+                    d => d,
+                    Convert.ToString,
+                    e => e.Id,
+                    d => RandomSequence.Parse(d.Timestamp),
                     t => t.UpdatedUtcTime,
                     TimeSpan.FromMinutes(5)));
             

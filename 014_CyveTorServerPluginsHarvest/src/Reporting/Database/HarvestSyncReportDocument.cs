@@ -1,7 +1,47 @@
 using Oblatix.CyveTor.Shared.Time;
-using CyveTor.Server.Plugins.Harvests.Reporting.Database;
+using Oblatix.CyveTor.Shared;
 
 namespace CyveTor.Server.Plugins.Harvest.Reporting.Database;
+
+/// <summary>
+/// Storage form of a sync report. Id, OwnerId and Timestamp are not serialized; they are filled from
+/// the document's metadata on load.
+/// </summary>
+public class HarvestSyncReportDocument(
+    int id,
+    int? ownerId,
+    HarvestSyncReportItemDocument[] updates,
+    DateTime? sentUtcTime,
+    DateTime syncStartUtcTime,
+    DateTime syncEndUtcTime,
+    string? timestamp,
+    DateTime updatedUtcTime)
+{
+    public int Id { get; set; } = id;
+
+    public int? OwnerId { get; set; } = ownerId;
+
+    public HarvestSyncReportItemDocument[] Updates { get; set; } = updates;
+
+    public DateTime? SentUtcTime { get; set; } = sentUtcTime;
+
+    public DateTime SyncStartUtcTime { get; set; } = syncStartUtcTime;
+
+    public DateTime SyncEndUtcTime { get; set; } = syncEndUtcTime;
+
+    public string? Timestamp { get; set; } = timestamp;
+
+    public DateTime UpdatedUtcTime { get; set; } = updatedUtcTime;
+
+    public HarvestSyncReport CreateFromDocument() => new(
+        Id,
+        Updates.Select(x => x.FromDocument()).ToArray(),
+        SentUtcTime,
+        SyncStartUtcTime,
+        SyncEndUtcTime,
+        RandomSequence.Parse(Timestamp!),
+        UpdatedUtcTime);
+}
 
 /// <summary>
 /// Stored form of one sync result: a user, tag, project, task and day, with the durations before

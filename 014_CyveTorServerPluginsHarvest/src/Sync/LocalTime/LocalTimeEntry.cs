@@ -22,11 +22,11 @@ public record LocalTimeEntry(
         return local == null
             ? null
             : new TimeEntry(
-                UpdatedAt: null,
+                Id: null,
                 UserId: local.HarvestUserId,
-                ClientId: null,
+                Username: null,
                 ProjectId: local.ProjectId,
-                ProjectCode: null,
+                ProjectName: null,
                 TaskId: local.TaskId,
                 TaskName: null,
                 Hours: local.Duration.TotalHours,

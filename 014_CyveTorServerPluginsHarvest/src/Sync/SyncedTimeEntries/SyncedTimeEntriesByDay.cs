@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.TimeProviders;
 
 namespace CyveTor.Server.Plugins.Harvest.Sync.SyncedTimeEntries;

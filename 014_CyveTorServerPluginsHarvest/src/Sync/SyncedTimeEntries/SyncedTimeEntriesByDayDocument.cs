@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared;
+
 namespace CyveTor.Server.Plugins.Harvest.Sync.SyncedTimeEntries;
 
 /// <summary>
