@@ -12,6 +12,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.StartupServices;
 using Server.Shell;
+using CyveTor.Tests.Storage;
 using Xunit;
 
 namespace CyveTor.Tests.Api;
@@ -49,6 +50,12 @@ public class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
+    /// <summary>
+    /// The storage part of the server. With SQLite the settings name no database at all: the
+    /// program's default, whose files lie in the data folder.
+    /// </summary>
+    protected virtual string Provider => PostgreSqlTestDatabase.PostgreSql;
+
     /// <summary>Server plugins that this server loads: their folders under Plugins, as the build lays them out beside the server.</summary>
     protected virtual string[] ServerPlugins => [];
 
@@ -57,24 +64,30 @@ public class ApiServer : IAsyncLifetime
 
     public virtual async Task InitializeAsync()
     {
-        await using (var connection = await OpenAdminConnectionAsync())
-            await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
-        InstallStoragePlugin();
-        foreach (var folder in ServerPlugins)
-            InstallServerPlugin(folder);
-
-        var appSettings = AppSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(MoreSettings)
+        var settings = new Dictionary<string, object>(MoreSettings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
             ["automaticVersionCheck"] = new Dictionary<string, object> { ["enabled"] = false },
-            ["database"] = new Dictionary<string, object>
+        };
+        if (Provider == PostgreSqlTestDatabase.Sqlite)
+            InstallServerPlugin("Storage.Sqlite");
+        else
+        {
+            await using (var connection = await OpenAdminConnectionAsync())
+                await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
+            InstallStoragePlugin();
+            settings["database"] = new Dictionary<string, object>
             {
                 ["provider"] = "PostgreSql",
                 ["connectionString"] = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = _databaseName }.ConnectionString,
-            },
-        })));
+            };
+        }
+        foreach (var folder in ServerPlugins)
+            InstallServerPlugin(folder);
+
+        var appSettings = AppSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(settings)));
         _logWriter = new FileLoggerWriter(Path.Combine(_dir, "Logs", "test.log"), 1, writeToConsole: false);
         _controller = new WebHostController(appSettings, _logWriter, () => TimeSpan.Zero)
         {
@@ -156,7 +169,7 @@ public class ApiServer : IAsyncLifetime
         File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
     }
 
-    /// <summary>A server plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
+    /// <summary>A plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
     private static void InstallServerPlugin(string folder)
     {
         var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
@@ -200,8 +213,11 @@ public class ApiServer : IAsyncLifetime
         NpgsqlConnection.ClearAllPools();
         // The other tests start their servers without a storage plugin.
         Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Plugins"), recursive: true);
-        await using (var connection = await OpenAdminConnectionAsync())
+        if (Provider == PostgreSqlTestDatabase.PostgreSql)
+        {
+            await using var connection = await OpenAdminConnectionAsync();
             await new NpgsqlCommand($"drop database if exists {_databaseName} with (force)", connection).ExecuteNonQueryAsync();
+        }
         try
         {
             Directory.Delete(_dir, recursive: true);

@@ -1,5 +1,6 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
+using CyveTor.Tests.Storage;
 using Xunit;
 
 namespace CyveTor.Tests.Api;
@@ -9,12 +10,26 @@ namespace CyveTor.Tests.Api;
 /// server and its PostgreSQL database.
 /// </summary>
 [Collection(ApiServer.Collection)]
-public sealed class ClientApiTests : IClassFixture<ApiServer>
+public sealed class ClientApiTests(ApiServer server) : ClientApiTests<ApiServer>(server);
+
+/// <summary>
+/// The same against a server started with no database settings: the default database, SQLite.
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class ClientApiTestsOverSqlite(ClientApiTestsOverSqlite.SqliteApiServer server) : ClientApiTests<ClientApiTestsOverSqlite.SqliteApiServer>(server)
+{
+    public sealed class SqliteApiServer : ApiServer
+    {
+        protected override string Provider => PostgreSqlTestDatabase.Sqlite;
+    }
+}
+
+public abstract class ClientApiTests<TServer> : IClassFixture<TServer> where TServer : ApiServer
 {
     private const string TagSchema = """{"name":"CyveTor/Tags","version":"1.0.0.0","baseSchema":{"name":"CyveTor/Generic/GroupList","version":"1.0.0.0"}}""";
     private readonly ApiServer _server;
 
-    public ClientApiTests(ApiServer server) => _server = server;
+    protected ClientApiTests(TServer server) => _server = server;
 
     private async Task<JToken> CreateTagTimelineAsync(string key, string environmentId = "env-1") =>
         await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Post, "api/timelines",
