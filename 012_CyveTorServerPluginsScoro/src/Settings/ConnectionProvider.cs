@@ -117,7 +117,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
                 localization["scoro.connect"],
                 null,
                 null,
-                Message: localization["administration.plugins.contactAdministratorMessage"]));
+                toastMessage: localization["administration.plugins.contactAdministratorMessage"]));
         }
 
         public Connection GetConnectionConfiguration(ConnectionContext context)
@@ -173,7 +173,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
                     yield return new ConnectionAction(context.Translation.GetValueOrDefault("scoro.syncReport"), _connectionUrls.SyncReports(), default(ConnectionActionType));
                 }
                 // Removal carries a warning message shown with the action.
-                yield return new ConnectionAction(context.Translation["scoro.deleteConfiguration"], _connectionUrls.ApiAction("remove"), ConnectionActionType.Link, Message: context.Translation["scoro.removeWarning"]);
+                yield return new ConnectionAction(context.Translation["scoro.deleteConfiguration"], _connectionUrls.ApiAction("remove"), ConnectionActionType.Link, messageQuestion: context.Translation["scoro.removeWarning"]);
             }
             else
             {

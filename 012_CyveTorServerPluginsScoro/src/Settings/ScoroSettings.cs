@@ -48,6 +48,13 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
             };
         }
 
+        /// <summary>
+        /// Scoro's API address ("scoro.apiUrl"), where {0} stands for the configured subdomain; a
+        /// run points it at a stand-in.
+        /// </summary>
+        public static string GetScoroApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+            appSettingsSnapshot.Get<string?>("scoro.apiUrl") is { Length: > 0 } url ? url : "https://{0}.scoro.com/api/v2";
+
         public static void SetScoroConfiguration(this IGlobalAppSettingsUpdater updater, Configuration value, IE ie)
         {
             // Encodes the key before storing; pass the plain value, or it would be encoded twice.

@@ -158,30 +158,30 @@ public class SettingsService
                     null, new ConnectionField[]
                     {
                         new ConnectionRadio(SettingsCheckboxFormId,
-                            translation.Mapper["scoro.completedTasksWithinDays"],
-                            options: new[]
+                            translation.Mapper["scoro.completedTasksWithinDays"], null, null,
+                            Options: new[]
                             {
                                 new ConnectionOption(translation.Mapper["yes"], true),
                                 new ConnectionOption(translation.Mapper["no"], false)
-                            }, value: setting?.ShowResolved ?? false),
+                            }, @checked: setting?.ShowResolved ?? false),
                         new ConnectionInputField(SettingsCheckboxOptionFormId, ConnectionInputField.TypeNumber,
                             translation.Mapper["scoro.completedWithinDays"],
                             SettingsCheckboxFormId, true, (setting?.ResolvedWithinDays.HasValue ?? false) ?
                                 setting.ResolvedWithinDays.ToString() : DefaultResoledDays.ToString()),
                         new ConnectionRadio(SettingsAssignedFormId,
-                            translation.Mapper["scoro.showTasks"],
-                            options: new[]
+                            translation.Mapper["scoro.showTasks"], null, null,
+                            Options: new[]
                             {
                                 new ConnectionOption(translation.Mapper["scoro.all"], false),
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault(_multitenancySettings.Enabled
                                     ? "scoro.assignedToMe" : "scoro.assignedToUser"), true)
-                            }, value: setting?.AssignedOnly ?? true),
-                        new ConnectionRadio(SettingsSyncToScoroId,translation.Mapper.GetValueOrDefault("scoro.syncToScoro"),
-                            options: new[]
+                            }, @checked: setting?.AssignedOnly ?? true),
+                        new ConnectionRadio(SettingsSyncToScoroId,translation.Mapper.GetValueOrDefault("scoro.syncToScoro"), null, null,
+                            Options: new[]
                             {
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault("yes"), true),
                                 new ConnectionOption(translation.Mapper.GetValueOrDefault("no"), false)
-                            }, value: setting?.SyncToScoro ?? false),
+                            }, @checked: setting?.SyncToScoro ?? false),
                         new ConnectionInputField(SettingsStartingTagsFormId, ConnectionInputField.TypeString,
                             translation.Mapper["scoro.startingTags"], value: setting?.StartingTags == null ? null
                                 : string.Join(", ", setting.StartingTags)),
@@ -473,7 +473,7 @@ public class SettingsService
     {
         // The text is URL-encoded because it is carried inside the message URL built by the
         // caller.
-        return EncodeMessage(translation.Mapper.GetValueOrDefault("jira.connectionError") + message);
+        return EncodeMessage(translation.Mapper.GetValueOrDefault("scoro.connectionError") + message);
     }
 
     private string EncodeMessage(string message)

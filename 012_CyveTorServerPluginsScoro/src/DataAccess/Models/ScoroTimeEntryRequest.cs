@@ -34,16 +34,16 @@ public record ScoroTimeEntryRequest(
             ReturnData: true,
             ApiKey: null,
             Request: new ScoroTimeEntryDto(
-                ExtId: timeEntry.TimeEntryId,
+                TimeEntryId: timeEntry.TimeEntryId,
                 Description: timeEntry.Description,
-                Code: null,
+                Title: null,
                 UserId: timeEntry.UserId,
-                EventEnd: timeEntry.StartDateTime,
-                Time: duration,
-                Rounding: TimeSpan.Zero,
-                Billable: timeEntry.IsBillable != false ? 1 : 0,
-                ProjectId: timeEntry.EventId,
-                LineManagerStatus: 1),
+                StartDateTime: timeEntry.StartDateTime,
+                Duration: duration,
+                BillableDuration: timeEntry.IsBillable != false ? duration : TimeSpan.Zero,
+                IsBillable: timeEntry.IsBillable != false ? 1 : 0,
+                EventId: timeEntry.EventId,
+                IsCompleted: 1),
             Lang: "eng");
     }
 

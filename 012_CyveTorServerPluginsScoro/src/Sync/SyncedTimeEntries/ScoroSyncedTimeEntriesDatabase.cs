@@ -111,13 +111,13 @@ public class ScoroSyncedTimeEntriesDatabase : IDocumentDatabase
         // copied back from metadata on load.
         var documentConfiguration = DocumentConfiguration.Create<SyncedTimeEntriesByDayDocument>()
             .SetDocumentType("ScoroSyncedTimeEntries")
-            .SetId(e => e.Id, useExisting: false)
+            .SetId(e => e.Id, false)
             .SetComputedOwner(lt => lt.OwnerId?.ToString())
             .SetComputedTimestamp(
                 e => e.Timestamp,
                 t => RandomSequence.Parse(t).Next().Format()
             )
-            .SetUpdatedUtcTime(e => e.UpdatedUtcTime, useExisting: false)
+            .SetUpdatedUtcTime(e => e.UpdatedUtcTime, false)
             // Properties that will be stored separately and are not needed in document.
             .DoNotSerialize(e => e.Timestamp)
             .DoNotSerialize(o => o.OwnerId)

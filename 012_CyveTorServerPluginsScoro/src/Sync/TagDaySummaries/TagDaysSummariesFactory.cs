@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Tags;
+using Labels = Oblatix.CyveTor.Shared.Tags.Labels;
 using Oblatix.CyveTor.Shared.Time;
 using Microsoft.Extensions.Logging;
 
