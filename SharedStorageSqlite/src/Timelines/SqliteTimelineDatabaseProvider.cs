@@ -13,7 +13,7 @@ using System.Linq;
 namespace Shared.Storage.Sqlite.Timelines
 {
     /// <summary>
-    /// Builds the SQL text a timeline store runs against PostgreSQL; per-change-log table names
+    /// Builds the SQL text a timeline store runs against SQLite; per-change-log table names
     /// come from SqlChangeLogTableNameGenerator, so every statement for one key targets the same
     /// set of tables.
     /// </summary>
