@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Oblatix.CyveTor.Server.Host.WindowsService;
 using Oblatix.CyveTor.Server.Setup;
 using Oblatix.CyveTor.Shared.AppSettings;
@@ -18,8 +19,12 @@ public static class Program
         var appTime = Stopwatch.StartNew();
         var startupArguments = new ServerStartupArguments(args);
 
+        var appSettings = GlobalAppSettings.Create();
+
         if (OperatingSystem.IsWindows() && !startupArguments.ConsoleHost)
         {
+            // The service commands act on the configured service name (service.name).
+            WindowsServiceHelper.Initialize(appSettings);
             if (startupArguments.Install)
                 return WindowsServiceHelper.Install() ? 0 : 1;
             if (startupArguments.Uninstall)
@@ -35,7 +40,6 @@ public static class Program
             return 1;
         }
 
-        var appSettings = GlobalAppSettings.Create();
         var fileLoggerWriter = new FileLoggerWriter(appSettings);
 
         if (startupArguments.Setup)
@@ -54,12 +58,18 @@ public static class Program
             e.Cancel = true;
             stop.Cancel();
         };
+        // SIGTERM (a service manager's or container's stop) stops the server the same way.
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            stop.Cancel();
+        });
         // initdb initialises the database while the server starts, then exits.
         if (startupArguments.InitDb)
             stop.Cancel();
 
         controller.Start(stop.Token);
-        controller.Stop(startupArguments.InitDb ? "Database initialized" : "Ctrl+C received");
+        controller.Stop(startupArguments.InitDb ? "Database initialized" : "Ctrl+C or SIGTERM received");
         controller.Shutdown();
         return 0;
     }

@@ -92,9 +92,6 @@ namespace Oblatix.CyveTor.Server.Setup
 
             services.AddSingleton<DatabaseSetupService>();
 
-            // Populate Autofac context with Microsoft's DI dependencies
-            containerBuilder.Populate(services);
-
             // Register specific types for MS DI
             containerBuilder.RegisterType<UserService>()
                 .AsSelf()
@@ -126,6 +123,13 @@ namespace Oblatix.CyveTor.Server.Setup
                 .SingleInstance();
 
             container = containerBuilder.Build()!;
+
+            // Populate Autofac context with Microsoft's DI dependencies: merged into the built
+            // container, as the server's Startup does (populated before the build, Autofac can't
+            // add the registrations that its sources make later).
+            var servicesBuilder = new ContainerBuilder();
+            servicesBuilder.Populate(services);
+            servicesBuilder.UpdateContainer(container);
             container.Resolve<PluginLoadService>().LoadPlugins(new[] { "Storage" });
 
             // Select database storage ONLY after plugins are loaded - otherwise it won't be selected correctly

@@ -31,7 +31,6 @@ public class MsSqlTimelineDatabaseServiceProvider : IDatabaseServiceProvider
 				c.Resolve<ChangeLogCache>(),
 				c.Resolve<Shared.Storage.MsSql.Sequences.MsSqlSequence>()))
 			.As<ITimelineDatabase>()
-			.As<Oblatix.CyveTor.Shared.Timelines.Diagnostics.ITimelineEnvironmentStore>()
 			.As<IDocumentDatabase>()
 			.As<Oblatix.CyveTor.Shared.ICacheThingsAsync>()
 			.SingleInstance();

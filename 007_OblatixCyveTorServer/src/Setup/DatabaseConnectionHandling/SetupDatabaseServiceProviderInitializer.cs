@@ -1,3 +1,4 @@
+using Oblatix.CyveTor.Server.Settings.Migrations;
 using Oblatix.CyveTor.Server.Setup.Pages;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.AsyncHelpers;
@@ -70,6 +71,9 @@ public class SetupDatabaseServiceProviderInitializer(
                 var settingsSource = databaseServiceProvider.GetRequiredService<DatabaseSettingsSource>();
                 await settingsSource.RefreshAsync(cancellationToken).ConfigureAwait(false);
                 databaseServiceProvider.GetRequiredService<GlobalAppSettings>().SetSourceUpdater(settingsSource);
+                // A database made here gets the default settings (client settings, work time) that
+                // the server's start writes only into the database it initialises itself.
+                await databaseServiceProvider.GetRequiredService<DefaultSettingsMigrationService>().MigrateAsync(cancellationToken).ConfigureAwait(false);
 
                 _serviceProvider = databaseServiceProvider;
             }
