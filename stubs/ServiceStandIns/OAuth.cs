@@ -1,5 +1,5 @@
 // The stand-ins' sign-in (OAuth 2): authorize redirects straight back to redirect_uri with a code and the state
-// it was given; token exchanges a code or refresh token that it issued for new tokens and refuses any other
+// it was given; token exchanges a code (once) or a refresh token (as often as asked) that it issued for new tokens and refuses any other
 // (400); data routes accept only the access tokens it issued (401 otherwise). One instance a service.
 using System.Collections.Concurrent;
 
@@ -13,13 +13,16 @@ public sealed class OAuth
 
     public TimeSpan AccessTokenLifetime { get; set; } = TimeSpan.FromHours(1);
 
-    /// <summary>GET {path}?redirect_uri&amp;state: redirects back with a new code.</summary>
-    public void MapAuthorize(RouteGroupBuilder routes, string path) =>
+    /// <summary>GET {path}?redirect_uri&amp;state: redirects back with a new code (and the scope granted, when given).</summary>
+    public void MapAuthorize(RouteGroupBuilder routes, string path, string? scope = null) =>
         routes.MapGet(path, (HttpRequest request) =>
         {
             var code = NewValue(_codes);
             var redirectUri = request.Query["redirect_uri"].ToString();
-            var query = QueryString.Create(new Dictionary<string, string?> { ["code"] = code, ["state"] = request.Query["state"].ToString() });
+            var values = new Dictionary<string, string?> { ["code"] = code, ["state"] = request.Query["state"].ToString() };
+            if (scope != null)
+                values["scope"] = scope;
+            var query = QueryString.Create(values);
             return Results.Redirect(redirectUri + (redirectUri.Contains('?') ? "&" + query.Value![1..] : query.Value));
         });
 
@@ -33,7 +36,7 @@ public sealed class OAuth
                 : json?[name]?.ToString() is { Length: > 0 } j ? j : request.Query[name].ToString();
             var code = Value("code");
             var refreshToken = Value("refresh_token");
-            var known = code.Length > 0 ? _codes.TryRemove(code, out _) : refreshToken.Length > 0 && _refreshTokens.TryRemove(refreshToken, out _);
+            var known = code.Length > 0 ? _codes.TryRemove(code, out _) : refreshToken.Length > 0 && _refreshTokens.ContainsKey(refreshToken);
             if (!known)
                 return Results.BadRequest(new { error = "invalid_grant" });
             var tokens = IssueTokens();

@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.AppSettings;
+using CyveTor.Server.Plugins.Harvest.Settings;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -13,10 +15,12 @@ namespace CyveTor.Server.Plugins.Harvest.Authentication;
 public class AuthenticationApi
 {
     private readonly IHttpClientFactory _httpClientFactory;
+    private readonly GlobalAppSettings _appSettings;
 
-    public AuthenticationApi(IHttpClientFactory httpClientFactory)
+    public AuthenticationApi(IHttpClientFactory httpClientFactory, GlobalAppSettings appSettings)
     {
         _httpClientFactory = httpClientFactory;
+        _appSettings = appSettings;
     }
 
     public Task<HarvestCredentials?> GetAuthenticationTokensFromAuthorizationCodeAsync(
@@ -77,7 +81,7 @@ public class AuthenticationApi
             requestContent = JsonContent.Create(new GetAccessTokenFromRefreshTokenRequest(clientId, clientSecret, refreshToken!));
         }
         // Both grants post to the same token endpoint; only the JSON body differs.
-        var request = new HttpRequestMessage(HttpMethod.Post, "https://id.getharvest.com/api/v2/oauth2/token")
+        var request = new HttpRequestMessage(HttpMethod.Post, _appSettings.GetSnapshot().GetHarvestAuthUrl() + "/api/v2/oauth2/token")
         {
             Content = requestContent
         };

@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.AppSettings;
+using CyveTor.Server.Plugins.Harvest.Settings;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +20,7 @@ public class AuthenticationSessionService
     private readonly ILogger<AuthenticationSessionService> _logger;
     private readonly IHttpContextAccessor _httpContextAccessor;
     private readonly ConnectionUrls _connectionUrls;
+    private readonly GlobalAppSettings _appSettings;
 
     private readonly LruCache<string, AuthenticationSession> _sessions = new(
         expiration: TimeSpan.FromHours(1)
@@ -26,8 +29,10 @@ public class AuthenticationSessionService
     public AuthenticationSessionService(AuthenticationApi authenticationApi,
         ILogger<AuthenticationSessionService> logger,
         IHttpContextAccessor httpContextAccessor,
-        ConnectionUrls connectionUrls)
+        ConnectionUrls connectionUrls,
+        GlobalAppSettings appSettings)
     {
+        _appSettings = appSettings;
         _authenticationApi = authenticationApi;
         _logger = logger;
         _httpContextAccessor = httpContextAccessor;
@@ -43,7 +48,7 @@ public class AuthenticationSessionService
 
         // The state parameter carries the session key back, and the callback looks the session up
         // by it; the redirect URI must match the one sent later with the code.
-        var accessUrl = $"https://id.getharvest.com/oauth2/authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&state={sessionKey}&response_type=code";
+        var accessUrl = $"{_appSettings.GetSnapshot().GetHarvestAuthUrl()}/oauth2/authorize?client_id={session.Configuration.ClientId}&redirect_uri={session.Configuration.RedirectUri}&state={sessionKey}&response_type=code";
 
         return accessUrl;
     }

@@ -41,13 +41,15 @@ public class DataAccessApi
         _ie = ie;
     }
 
+    private string ApiUrl => _appSettings.GetSnapshot().GetHarvestApiUrl();
+
     /// <summary>
     /// Uses the given token instead of the stored credential. This allows the user behind a token
     /// to be fetched before that token is saved.
     /// </summary>
     public async Task<HarvestUserDto?> GetUserDataAsync(string accessToken, CancellationToken cancellationToken)
     {
-        var response = await SendAsync(HttpMethod.Get, "https://api.harvestapp.com/v2/users/me", cancellationToken, accessToken).ConfigureAwait(false);
+        var response = await SendAsync(HttpMethod.Get, $"{ApiUrl}/v2/users/me", cancellationToken, accessToken).ConfigureAwait(false);
         if (response == null)
         {
             throw new HttpRequestException("No response from Harvest");
@@ -71,8 +73,8 @@ public class DataAccessApi
         // The timestamp uses the "s" sortable format, for example 2024-03-05T14:30:00. It has no
         // offset, so the caller's DateTime kind is not sent.
         string? url = since != null
-            ? $"https://api.harvestapp.com/v2/task_assignments?is_active={active}&updated_since={since:s}"
-            : $"https://api.harvestapp.com/v2/task_assignments?is_active={active}";
+            ? $"{ApiUrl}/v2/task_assignments?is_active={active}&updated_since={since:s}"
+            : $"{ApiUrl}/v2/task_assignments?is_active={active}";
         do
         {
             TaskAssignmentDto? timeEntry = null;
@@ -106,8 +108,8 @@ public class DataAccessApi
     public async IAsyncEnumerable<UserAssignmentDto> ProjectUserAssignmentsAsync(DateTime? since, bool active, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         string? url = since != null
-            ? $"https://api.harvestapp.com/v2/user_assignments?is_active={active}&updated_since={since:s}"
-            : $"https://api.harvestapp.com/v2/user_assignments?is_active={active}";
+            ? $"{ApiUrl}/v2/user_assignments?is_active={active}&updated_since={since:s}"
+            : $"{ApiUrl}/v2/user_assignments?is_active={active}";
         do
         {
             UserAssignmentDto? timeEntry = null;
@@ -139,7 +141,7 @@ public class DataAccessApi
     /// </summary>
     public async IAsyncEnumerable<TimeEntryDto> GetTimeEntriesAsync(DateOnly from, DateOnly to, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        string? url = $"https://api.harvestapp.com/v2/time_entries?from={from:O}&to={to:O}";
+        string? url = $"{ApiUrl}/v2/time_entries?from={from:O}&to={to:O}";
         do
         {
             TimeEntryDto? timeEntry = null;
@@ -171,7 +173,7 @@ public class DataAccessApi
     /// </summary>
     public async Task DeleteTimeEntryAsync(long timeEntryId, CancellationToken cancellationToken)
     {
-        string url = $"https://api.harvestapp.com/v2/time_entries/{timeEntryId}";
+        string url = $"{ApiUrl}/v2/time_entries/{timeEntryId}";
         await SendAsync(HttpMethod.Delete, url, cancellationToken).ConfigureAwait(false);
     }
 
@@ -181,7 +183,7 @@ public class DataAccessApi
     /// </summary>
     public async Task<TimeEntryDto> CreateTimeEntryAsync(TimeEntry timeEntry, bool useStartEndForTimeEntry, CancellationToken cancellationToken)
     {
-        const string url = "https://api.harvestapp.com/v2/time_entries";
+        string url = $"{ApiUrl}/v2/time_entries";
         JsonContent content = JsonContent.Create(CreateTimeEntryTimestampDto.CreateDto(timeEntry, useStartEndForTimeEntry));
         var response = await SendAsync(HttpMethod.Post, url, cancellationToken, content: content).ConfigureAwait(false);
         if (response == null)
@@ -204,7 +206,7 @@ public class DataAccessApi
     /// </summary>
     public async Task<TimeEntryDto> UpdateTimeEntryAsync(TimeEntry timeEntry, bool useStartEndForTimeEntry, CancellationToken cancellationToken)
     {
-        string url = $"https://api.harvestapp.com/v2/time_entries/{timeEntry.Id}";
+        string url = $"{ApiUrl}/v2/time_entries/{timeEntry.Id}";
         JsonContent content = JsonContent.Create(CreateTimeEntryTimestampDto.CreateDto(timeEntry, useStartEndForTimeEntry));
         var response = await SendAsync(HttpMethod.Put, url, cancellationToken, content: content).ConfigureAwait(false);
         if (response == null)
@@ -223,7 +225,7 @@ public class DataAccessApi
 
     public async Task<CompanyDto> GetCompanySettings(CancellationToken cancellationToken)
     {
-        const string url = "https://api.harvestapp.com/v2/company";
+        string url = $"{ApiUrl}/v2/company";
         var response = await SendAsync(HttpMethod.Get, url, cancellationToken).ConfigureAwait(false);
         if (response == null)
         {

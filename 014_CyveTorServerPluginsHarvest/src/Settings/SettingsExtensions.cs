@@ -133,6 +133,18 @@ public static class SettingsExtensions
 
     // DELETE
 
+    /// <summary>
+    /// Harvest's sign-in host ("harvest.authUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetHarvestAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("harvest.authUrl") is { Length: > 0 } url ? url : "https://id.getharvest.com";
+
+    /// <summary>
+    /// Harvest's API host ("harvest.apiUrl"); a run points it at a stand-in.
+    /// </summary>
+    public static string GetHarvestApiUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("harvest.apiUrl") is { Length: > 0 } url ? url : "https://api.harvestapp.com";
+
     public static void DeleteHarvest(
         this IGlobalAppSettingsUpdater updater)
     {
