@@ -3,4 +3,4 @@ namespace CyveTor.Server.Plugins.ConnectWisePSA.DataAccess;
 /// <summary>
 /// Ticket link stored with a tag combination; OwnerId may be absent.
 /// </summary>
-public record ConnectWiseTagCombinationCustomData(int TicketId, TicketType TicketType, int? OwnerId);
+public record ConnectWiseTagCombinationCustomData(int TicketId, TicketType TicketType, int? OwnerId = null);

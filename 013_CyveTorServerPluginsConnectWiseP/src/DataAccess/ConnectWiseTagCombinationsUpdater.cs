@@ -113,7 +113,7 @@ public class ConnectWiseTagCombinationsUpdater
                using (_userContextScopeFactory.Create(userContext))
                {
                   IGlobalAppSettingsSnapshot tenantSettings = _appSettings.GetSnapshot(
-                     settingSource: SettingsScopes.User(user.Key));
+                     scopes: SettingsScopes.User(user.Key));
                   
                   // Tenants without a configured private key are skipped and no request is made
                   // for them.
@@ -151,7 +151,7 @@ public class ConnectWiseTagCombinationsUpdater
    private async Task DoUpdateConnectWiseDataForLastHourAsync(CancellationToken cancellationToken = default)
    {
       IGlobalAppSettingsSnapshot settings = _appSettings.GetSnapshot();
-      Configuration connectWiseConfiguration 
+      Connectwise.Client.Configuration connectWiseConfiguration 
          = ConnectWiseSdkConfigurationProvider.CreateConnectWiseApiConfigurationFromSettings(settings, _ie);
 
       StoredTagCombinations? storedTagCombinations = await _tagCombinationStore.GetAsync(CancellationToken.None)
@@ -265,7 +265,7 @@ public class ConnectWiseTagCombinationsUpdater
    private async Task<StoredTagCombinations?> GetNewTagCombinationsAsync(string? oldETag, CancellationToken cancellationToken = default)
    {
       IGlobalAppSettingsSnapshot settings = _appSettings.GetSnapshot();
-      Configuration connectWiseConfiguration 
+      Connectwise.Client.Configuration connectWiseConfiguration 
          = ConnectWiseSdkConfigurationProvider.CreateConnectWiseApiConfigurationFromSettings(settings, _ie);
       
       ConnectWiseSettings? cwSettings = settings.GetConnectWiseSettings();

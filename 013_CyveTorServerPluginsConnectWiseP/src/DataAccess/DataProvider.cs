@@ -48,7 +48,7 @@ public class DataProvider : IDataProvider
                 .DoGetChargeCodesAsync(
                     chargeCodesApi,
                     page: page,
-                    limit: limitPerPage,
+                    ticketsLimit: limitPerPage,
                     createdAfter: null,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -88,7 +88,7 @@ public class DataProvider : IDataProvider
             res = await _dataAccessApi
                 .GetMembers(
                     membersApi,
-                    limit: limitPerPage,
+                    limitPerPage: limitPerPage,
                     page: page,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -125,8 +125,8 @@ public class DataProvider : IDataProvider
                 .DoGetServiceTicketsAsync(
                     ticketsApi,
                     page: page,
-                    limit: limitPerPage,
-                    closedInLastDays: closedDate,
+                    ticketsLimit: limitPerPage,
+                    closedDate: closedDate,
                     createdAfter: null,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -165,8 +165,8 @@ public class DataProvider : IDataProvider
                 .DoGetProjectTicketsAsync(
                     projectTicketsApi,
                     page: page,
-                    limit: limitPerPage,
-                    closedInLastDays: closedDate,
+                    ticketsLimit: limitPerPage,
+                    closedDate: closedDate,
                     createdAfter: null,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -201,7 +201,7 @@ public class DataProvider : IDataProvider
                 .DoGetChargeCodesAsync(
                     chargeCodesApi,
                     page: page,
-                    limit: limitPerPage,
+                    ticketsLimit: limitPerPage,
                     createdAfter: createdDate,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -236,8 +236,8 @@ public class DataProvider : IDataProvider
                 .DoGetServiceTicketsAsync(
                     ticketsApi,
                     page: page,
-                    limit: limitPerPage,
-                    closedInLastDays: null,
+                    ticketsLimit: limitPerPage,
+                    closedDate: null,
                     createdAfter: createdDate,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -271,8 +271,8 @@ public class DataProvider : IDataProvider
                 .DoGetProjectTicketsAsync(
                     projectTicketsApi,
                     page: page,
-                    limit: limitPerPage,
-                    closedInLastDays: null,
+                    ticketsLimit: limitPerPage,
+                    closedDate: null,
                     createdAfter: createdDate,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
@@ -306,7 +306,7 @@ public class DataProvider : IDataProvider
                     from: from,
                     to: to,
                     page: page,
-                    limit: limitPerPage,
+                    limitPerPage: limitPerPage,
                     cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 

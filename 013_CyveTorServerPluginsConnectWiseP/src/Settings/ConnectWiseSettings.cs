@@ -11,7 +11,7 @@ public record ConnectWiseSettings(
     [property: Required]
     [property: Display(Name = "Show projects with Status \"Complete\", \"Closed\" or \"Recently Resolved\"")]
     bool ShowCompletedProjects,
-    [property: RequiredIf(nameof(ShowCompletedProjects), true, ErrorMessage = "Only shown when status is complete.")]
+    [property: RequiredIf(nameof(ConnectWiseSettings.ShowCompletedProjects), true, ErrorMessage = "Only shown when status is complete.")]
     [property: Display(Name = """Results resolved within the last X days.""")]
     int? ResolvedWithinDays,
     [property: Required]

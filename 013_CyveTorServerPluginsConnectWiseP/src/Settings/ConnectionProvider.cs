@@ -61,12 +61,12 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 
         return new[]
         {
-            new ConnectionType(name: context.Translation["connectWise.name"],
-                description: context.Translation["connectWise.description"],
+            new ConnectionType(Name: context.Translation["connectWise.name"],
+                Description: context.Translation["connectWise.description"],
                 new ConnectionAction(name: context.Translation["connectWise.connect"],
                     url: _connectionUrls.MyConnectionsForm("configure"),
                     type: ConnectionActionType.StandardPost),
-                iconName: ConnectWisePlugin.IconName)
+                IconName: ConnectWisePlugin.IconName)
         };
     }
 
@@ -89,7 +89,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
         {
             return CreateOnboardingConnection(context, disableButton: false,
                 new ConnectionAction(name: context.Translation["connectWise.connect"],
-                    errorMessage: context.Translation["administration.plugins.contactAdministratorMessage"]));
+                    toastMessage: context.Translation["administration.plugins.contactAdministratorMessage"]));
         }
 
         // Tenants in multitenant mode configure their own connection; on a single-tenant server
@@ -111,7 +111,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
         // administrator.
         return CreateOnboardingConnection(context, disableButton: false,
             new ConnectionAction(name: context.Translation["connectWise.connect"],
-                errorMessage: context.Translation["administration.plugins.contactAdministratorMessage"]));
+                toastMessage: context.Translation["administration.plugins.contactAdministratorMessage"]));
     }
 
     public Oblatix.CyveTor.Server.Plugins.Connections.Connection? GetConnectionConfiguration(ConnectionContext context)
@@ -222,9 +222,9 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 
     private static OnboardingConnection CreateOnboardingConnection(ConnectionContext context, bool disableButton,
         ConnectionAction action)
-        => new(pluginId: ConnectWisePlugin.Id,
-            name: context.Translation["connectWise.name"],
-            onboardingDescription: context.Translation["connectWise.onboardingDescription"],
+        => new(Id: ConnectWisePlugin.Id,
+            Title: context.Translation["connectWise.name"],
+            Description: context.Translation["connectWise.onboardingDescription"],
             disableButton,
             action,
             ConnectWisePlugin.IconName);

@@ -85,7 +85,8 @@ public class SettingsService
     {
         var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
 
-        var configuration = _appSettings.GetSnapshot().GetConnectWiseConfiguration(_ie);
+        var snapshot = _appSettings.GetSnapshot();
+        var configuration = snapshot.GetConnectWiseConfiguration(_ie);
 
         var formTitle = $"{translation.Mapper.GetValueOrDefault(SourceName)} - {translation.Mapper.GetValueOrDefault("configuration")} ";
         var configHelpLink = $"{ConfigurationHelpLink}";
@@ -127,10 +128,10 @@ public class SettingsService
                     null,
                     null,
                     [
-                        new("Europe", "https://eu.myconnectwise.net"),
-                        new("America", "na.myconnectwise.net"),
-                        new("Australia", "https://au.myconnectwise.net"),
-                        new("Staging", "https://staging.connectwisedev.com")
+                        new("Europe", snapshot.Get<string>("connectWisePsa.euUrl") ?? "https://eu.myconnectwise.net"),
+                        new("America", snapshot.Get<string>("connectWisePsa.naUrl") ?? "na.myconnectwise.net"),
+                        new("Australia", snapshot.Get<string>("connectWisePsa.auUrl") ?? "https://au.myconnectwise.net"),
+                        new("Staging", snapshot.Get<string>("connectWisePsa.stagingUrl") ?? "https://staging.connectwisedev.com")
                     ],
                     configuration?.ServerLocation ?? null,
                     null)
@@ -539,10 +540,11 @@ public class SettingsService
     /// </summary>
     private void StartAndForget() => _longRunningTaskRunner.StartAndForget(
         userId: _userAccessor.User.UserId,
-        key: "ConnectWise/getData",
-        titleToTranslate: "connectWise.gettingTickets",
-        errorMessageToTranslate: "connectWise.errorGettingTickets",
-        task: ct => _tagCombinationsUpdater.InitStoredTagCombinationForTenantAsync(ct)
+        notificationKey: "ConnectWise/getData",
+        inProgressNotificationTranslationKey: "connectWise.gettingTickets",
+        errorContentTranslationKey: "connectWise.errorGettingTickets",
+        translationValues: null,
+        executeAsync: ct => _tagCombinationsUpdater.InitStoredTagCombinationForTenantAsync(ct)
     );
 
     private async Task RemovePluginUsersDataAsync(CancellationToken cancellationToken)

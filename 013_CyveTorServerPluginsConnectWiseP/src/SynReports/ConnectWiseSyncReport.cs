@@ -32,13 +32,13 @@ public record ConnectWiseSyncReport(
     /// </summary>
     public ConnectWiseSyncReportDocument CreateDto(int? ownerId)
         => new(
-            Id: Id,
-            OwnerId: ownerId,
-            SyncReportItems: SyncReportItems.Select(ConnectWiseSyncReportItemDocument.ToDocument).ToArray(),
-            SentUtcTime: SentUtcTime,
-            SyncStartUtcTime: SyncStartUtcTime,
-            SyncEndUtcTime: SyncEndUtcTime,
-            Timestamp: Timestamp?.Format(),
-            UpdatedUtcTime: UpdatedUtcTime
+            id: Id,
+            ownerId: ownerId,
+            updates: SyncReportItems.Select(ConnectWiseSyncReportItemDocument.ToDocument).ToArray(),
+            sentUtcTime: SentUtcTime,
+            syncStartUtcTime: SyncStartUtcTime,
+            syncEndUtcTime: SyncEndUtcTime,
+            timestamp: Timestamp?.Format(),
+            updatedUtcTime: UpdatedUtcTime
         );
 }

@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Server.Plugins.Connections.SyncReports;
 using Microsoft.Extensions.Logging;
 using Connectwise.Model;
 using CyveTor.Server.Plugins.ConnectWisePSA.SyncReports.Database;
+using CyveTorUser = CyveTor.Server.Plugins.ConnectWisePSA.SynReports.CyveTorUser;
 namespace CyveTor.Server.Plugins.ConnectWisePSA.SyncReports;
 
 public class SyncReportService

@@ -62,7 +62,7 @@ public sealed class FreshBooksPluginTests : IClassFixture<FreshBooksPluginTests.
         Assert.EndsWith("my-connections", await _server.SignInAsync(await _server.UiAsync(HttpMethod.Get, "ui-api/freshbooks/getoauthuri")));
 
         // The completed project is left out; the client's name comes first.
-        await TagCombinationsAsync("FreshBooks, Shop Ltd, Web shop #12", "FreshBooks, Shop Ltd, Web shop, Design #12;7");
+        await _server.TagCombinationsAsync("FreshBooks, Shop Ltd, Web shop #12", "FreshBooks, Shop Ltd, Web shop, Design #12;7");
 
         var start = new DateTimeOffset(DateTime.Today.AddHours(9));
         await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
@@ -90,18 +90,5 @@ public sealed class FreshBooksPluginTests : IClassFixture<FreshBooksPluginTests.
         var tokens = JsonNode.Parse(await (await browser.PostAsync($"{url}/auth/oauth/token", System.Net.Http.Json.JsonContent.Create(new { code }))).Content.ReadAsStringAsync())!;
         browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
         return JsonNode.Parse(await browser.GetStringAsync($"{url}/timetracking/business/5/time_entries"))!["time_entries"]!.AsArray().Select(e => e!).ToArray();
-    }
-
-    private async Task TagCombinationsAsync(params string[] expected)
-    {
-        string?[] actual = [];
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
-        {
-            var list = await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/availabletagcombinationlist"));
-            actual = list["tagCombinations"]!.Select(c => (string?)c["tags"]).ToArray();
-            if (actual.Order().SequenceEqual(expected.Order()))
-                return;
-        }
-        Assert.Equal(expected.Order(), actual.Order());
     }
 }

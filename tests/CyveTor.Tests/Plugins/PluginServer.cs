@@ -56,4 +56,18 @@ public abstract class PluginServer : ApiServer
         Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
         return callback.Headers.Location!.OriginalString;
     }
+
+    /// <summary>Waits (up to 20 s) until the tag combinations that /api offers are the expected ones.</summary>
+    public async Task TagCombinationsAsync(params string[] expected)
+    {
+        string?[] actual = [];
+        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
+        {
+            var list = await ReadAsync(await SendAsync(HttpMethod.Get, "api/availabletagcombinationlist"));
+            actual = list["tagCombinations"]!.Select(c => (string?)c["tags"]).ToArray();
+            if (actual.Order().SequenceEqual(expected.Order()))
+                return;
+        }
+        Assert.Equal(expected.Order(), actual.Order());
+    }
 }

@@ -1,4 +1,4 @@
-using Connectwise.Model.TimeEntry;
+using static Connectwise.Model.TimeEntry;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace CyveTor.Server.Plugins.ConnectWisePSA.Sync.TagDaySummaries;

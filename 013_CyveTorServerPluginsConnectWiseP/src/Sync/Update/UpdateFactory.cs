@@ -1,5 +1,6 @@
 using Connectwise.Model;
 using Newtonsoft.Json;
+using Oblatix.CyveTor.Shared;
 
 namespace CyveTor.Server.Plugins.ConnectWisePSA.Sync.Update;
 
@@ -49,7 +50,7 @@ public static class UpdateFactory
                     var copy = JsonConvert.DeserializeObject<TimeEntry>(remote.ToJson())!;
                     copy.ActualHours = localEntry.Duration.TotalHours;
 
-                    updates.Add(new ConnectWiseUpdate(Remote: remote, Local: copy));
+                    updates.Add(new ConnectWiseUpdate(Before: remote, After: copy));
                 }
 
                 // Removing matched keys leaves only local entries with no remote counterpart for
@@ -58,8 +59,8 @@ public static class UpdateFactory
                 continue;
             }
 
-            // A remote entry with no local match becomes a delete, with Local null.
-            updates.Add(new ConnectWiseUpdate(Remote: remote, Local: null));
+            // A remote entry with no local match becomes a delete, with After null.
+            updates.Add(new ConnectWiseUpdate(Before: remote, After: null));
         }
 
 
@@ -67,8 +68,8 @@ public static class UpdateFactory
         // untagged local notes used for matching.
         updates.AddRange(remoteLookup.Select((x) =>
         new ConnectWiseUpdate(
-            Remote: null,
-            Local: LocalTimeEntry.ToTimeEntry(x.Value with
+            Before: null,
+            After: LocalTimeEntry.ToTimeEntry(x.Value with
             {
                 Notes = string.IsNullOrEmpty(x.Value.Notes) ? " [CyveTor]" : x.Value.Notes + " [CyveTor]",
             }))));

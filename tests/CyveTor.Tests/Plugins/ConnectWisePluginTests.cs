@@ -1,0 +1,109 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using CyveTor.Tests.Api;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace CyveTor.Tests.Plugins;
+
+/// <summary>
+/// The ConnectWise PSA plugin (G18-G20) from the server's start against the ConnectWise stand-in: the
+/// administrator configures the company, site and keys (a wrong key is refused), pairs a user with a member,
+/// open tickets and charge codes become tag combinations (at most connectWisePsa.maxTicketCount a kind), and
+/// tagged time goes to ConnectWise's time entries once, with a report.
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTests.Server>
+{
+    private readonly Server _server;
+
+    public ConnectWisePluginTests(Server server) => _server = server;
+
+    public sealed class Server : PluginServer
+    {
+        public string ConnectWiseUrl => StandInUrl + "/connectwise";
+
+        protected override string[] ServerPlugins => ["Server.ConnectWisePSA"];
+
+        protected override Dictionary<string, object> MoreSettings => new()
+        {
+            ["connectWisePsa"] = new Dictionary<string, object> { ["euUrl"] = ConnectWiseUrl, ["maxTicketCount"] = 2 },
+        };
+
+        protected override string StandInData => JsonConvert.SerializeObject(new
+        {
+            connectwise = new
+            {
+                company = "acme", publicKey = "pub", privateKey = "priv", me = "ann",
+                members = new object[] { new { id = 31, identifier = "ann" }, new { id = 32, identifier = "api", licenseClass = "A" } },
+                serviceTickets = new object[]
+                {
+                    new { id = 11, summary = "Old request", closedFlag = false, lastUpdated = "2026-01-01T00:00:00Z", owner = new { id = 31 } },
+                    new { id = 12, summary = "Printer jam", closedFlag = false, lastUpdated = "2026-03-01T00:00:00Z", owner = new { id = 31 } },
+                    new { id = 13, summary = "Mail down", closedFlag = false, lastUpdated = "2026-02-01T00:00:00Z", owner = new { id = 31 } },
+                    new { id = 14, summary = "Done", closedFlag = true, closedDate = "2026-01-02T00:00:00Z", lastUpdated = "2026-04-01T00:00:00Z" },
+                },
+                projectTickets = new object[] { new { id = 21, summary = "Launch site", closedFlag = false, lastUpdated = "2026-01-01T00:00:00Z" } },
+                chargeCodes = new object[] { new { id = 41, name = "Travel", lastUpdated = "2026-01-01T00:00:00Z" } },
+                timeEntries = Array.Empty<object>(),
+            },
+        });
+    }
+
+    [Fact]
+    public async Task TicketsBecomeTagsAndTaggedTimeIsCopiedToTimeEntriesOnceWithAReport()
+    {
+        var form = await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/configure");
+        var site = (string?)form["fields"]!.Single(f => (string?)f["id"] == "serverLocation")["options"]!.Single(o => (string?)o["name"] == "Europe")["value"];
+        Assert.Equal(_server.ConnectWiseUrl, site);
+        var refused = await _server.UiAsync(HttpMethod.Post, "ui-api/connectwise/configure",
+            new { companyName = "acme", publicKey = "pub", privateKey = "wrong", serverLocation = site });
+        Assert.Contains("401", (string?)refused["errorModels"]!.Single(e => (string?)e["fieldId"] == "serverLocation")["error"]);
+        var saved = await _server.UiAsync(HttpMethod.Post, "ui-api/connectwise/configure",
+            new { companyName = "acme", publicKey = "pub", privateKey = "priv", serverLocation = site });
+        Assert.EndsWith("/connectwise/settings", (string?)saved["url"]);
+
+        // The member of licence class "A" is not offered.
+        var mapper = (await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/settings"))["fields"]!.Single(f => (string?)f["id"] == "userMapper");
+        var member = mapper["secondValues"]!.Single();
+        await _server.UiAsync(HttpMethod.Post, "ui-api/connectwise/settings", new
+        {
+            startingTags = "ConnectWise", showCompleted = false, assigned = false, syncToConnectWise = true,
+            userMapper = new[] { new { first = mapper["firstValues"]!.First(), second = member } },
+        });
+
+        // The closed ticket is left out, and of the open ones the two last updated.
+        await _server.TagCombinationsAsync("ConnectWise, Printer jam #ServiceTicket;12", "ConnectWise, Mail down #ServiceTicket;13",
+            "ConnectWise, Launch site #ProjectTicket;21", "ConnectWise, Travel #ChargeCode;41");
+
+        var start = new DateTimeOffset(DateTime.Today.AddHours(9));
+        foreach (var (tag, hours) in new[] { ("ConnectWise, Printer jam #ServiceTicket;12", 1.5), ("ConnectWise, Launch site #ProjectTicket;21", 0.5) })
+        {
+            await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
+            {
+                tagCombination = tag, isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
+                timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
+            });
+            start = start.AddHours(2);
+        }
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
+
+        var entries = await TimeEntriesAsync();
+        Assert.Equal([("ServiceTicket", 12, 1.5, "ann"), ("ProjectTicket", 21, 0.5, "ann")],
+            entries.Select(e => ((string)e["chargeToType"]!, (int)e["chargeToId"]!, (double)e["actualHours"]!, (string)e["member"]!["identifier"]!)).OrderBy(e => e.Item2));
+        Assert.All(entries, e => Assert.DoesNotContain("[CyveTor]", (string?)e["notes"] ?? ""));
+        var report = Assert.Single((await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/reports"))["reports"]!.ToArray());
+        Assert.Equal((2, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
+        var items = (await _server.UiAsync(HttpMethod.Get, $"ui-api/connectwise/reportItems?id={report["reportId"]}"))["reportItems"]!;
+        Assert.Equal([1800, 5400], items.Select(i => (int)i["newDurationInSeconds"]!).Order());
+    }
+
+    private async Task<JsonNode[]> TimeEntriesAsync()
+    {
+        using var client = new HttpClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("acme+pub:priv")));
+        return JsonNode.Parse(await client.GetStringAsync($"{_server.ConnectWiseUrl}/v4_6_release/apis/3.0/time/entries?pageSize=100"))!.AsArray().Select(e => e!).ToArray();
+    }
+}
