@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.Helpers;
+
 namespace Oblatix.CyveTor.Shared.Reporting;
 
 /// <summary>
@@ -11,7 +13,10 @@ public class ReportGroup
     public string KeyHash { get; set; } = string.Empty;
     public string Key { get; set; } = string.Empty;
     public string? Name { get; set; }
-    public string? Color { get; set; }
+    private string? _color;
+
+    /// <summary>The group's colour as rrggbb: the one it was given, or else one picked from its key.</summary>
+    public string? Color { get => _color ?? Key.GetRandomColor().ToRgbString(); set => _color = value?.TrimStart('#'); }
     public bool SkipColor { get; set; }
     public byte[]? Icon16 { get; set; }
     public byte[]? Icon32 { get; set; }

@@ -65,10 +65,5 @@ public record Timeline
     /// The name the timeline's device is shown under: its environment's display name, or else the
     /// device name the environment reported.
     /// </summary>
-    public string? GetDeviceDisplayName(TimelineEnvironment? timelineEnvironment = null)
-    {
-        return timelineEnvironment?.DeviceDisplayName
-               ?? timelineEnvironment?.Environment?.DeviceName
-               ?? timelineEnvironment?.Environment?.DeviceSystemName;
-    }
+    public string? GetDeviceDisplayName(TimelineEnvironment? timelineEnvironment = null) => timelineEnvironment?.DeviceDisplayName;
 }

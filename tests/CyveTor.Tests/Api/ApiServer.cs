@@ -46,13 +46,16 @@ public sealed class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
+    /// <summary>The settings the server runs with; its database's settings come in at its start.</summary>
+    public GlobalAppSettings AppSettings { get; private set; } = null!;
+
     public async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
         InstallStoragePlugin();
 
-        var appSettings = new GlobalAppSettings();
+        var appSettings = AppSettings = new GlobalAppSettings();
         appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
@@ -74,26 +77,34 @@ public sealed class ApiServer : IAsyncLifetime
         Assert.NotNull(_controller.Initialize<Startup>(_controller.StartupArguments, [], start: true));
         await WaitUntilStartedAsync();
 
+        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await SignInAsync(AdminName, AdminPassword));
+    }
+
+    /// <summary>A bearer token from /api/token for the user.</summary>
+    public async Task<string?> SignInAsync(string username, string password)
+    {
         // The token endpoint answers API requests, which name the API's media type.
         var tokenRequest = new HttpRequestMessage(HttpMethod.Post, "api/token")
         {
             Content = new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                ["grant_type"] = "password", ["username"] = AdminName, ["password"] = AdminPassword,
+                ["grant_type"] = "password", ["username"] = username, ["password"] = password,
             }),
         };
         tokenRequest.Headers.Accept.ParseAdd(V3);
         var token = await Client.SendAsync(tokenRequest);
         Assert.Equal(HttpStatusCode.OK, token.StatusCode);
         var body = JObject.Parse(await token.Content.ReadAsStringAsync());
-        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string?)body["token"] ?? (string?)body["access_token"]);
+        return (string?)body["token"] ?? (string?)body["access_token"];
     }
 
     /// <summary>A request as a desktop client of the version sends it, with its environment headers.</summary>
     public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null, string accept = V3,
-        string environmentId = "env-1", string? ifNoneMatch = null)
+        string environmentId = "env-1", string? ifNoneMatch = null, string? token = null)
     {
         var request = new HttpRequestMessage(method, path);
+        if (token != null)
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Headers.Accept.ParseAdd(accept);
         request.Headers.Add("CyveTor-Env-EnvironmentId", environmentId);
         request.Headers.Add("CyveTor-Env-DeviceName", "Laptop");

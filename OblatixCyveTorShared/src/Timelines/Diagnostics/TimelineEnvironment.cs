@@ -9,7 +9,11 @@ namespace Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 public record TimelineEnvironment(
     SystemEnvironment Environment,
     int? OwnerId,
-    string? DeviceDisplayName,
+    string? GivenDisplayName,
     bool IsExternal,
     DateTime UpdatedUtcTime,
-    RandomSequence Timestamp);
+    RandomSequence Timestamp)
+{
+    /// <summary>The name given to the device, or else the name the device reported.</summary>
+    public string? DeviceDisplayName => GivenDisplayName ?? Environment?.DeviceName ?? Environment?.DeviceSystemName;
+}

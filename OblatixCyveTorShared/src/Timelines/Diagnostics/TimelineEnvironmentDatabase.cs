@@ -38,7 +38,7 @@ public class TimelineEnvironmentDatabase
         if (existing != null && EnvironmentsEqual(existing.Environment, environment) && existing.OwnerId == (ownerId ?? existing.OwnerId))
             return existing;
 
-        var updated = new TimelineEnvironment(environment, ownerId ?? existing?.OwnerId, existing?.DeviceDisplayName,
+        var updated = new TimelineEnvironment(environment, ownerId ?? existing?.OwnerId, existing?.GivenDisplayName,
             isExternal, TimeProviders.Clock.DateTimeUtcNow(), existing?.Timestamp.Next() ?? RandomSequence.Zero.Next());
         await _store.SaveEnvironmentAsync(updated, cancellationToken).ConfigureAwait(false);
         return updated;

@@ -173,7 +173,7 @@ internal static class TimelineState
         {
             Environment = ToData(environment.Environment)!,
             OwnerId = environment.OwnerId,
-            DeviceDisplayName = environment.DeviceDisplayName,
+            DeviceDisplayName = environment.GivenDisplayName,
             IsExternal = environment.IsExternal,
             UpdatedUtcTime = environment.UpdatedUtcTime,
             Timestamp = environment.Timestamp.Format(),

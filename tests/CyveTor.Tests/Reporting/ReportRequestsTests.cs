@@ -1,0 +1,158 @@
+using System.Net;
+using System.Text;
+using CyveTor.Tests.Api;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Xunit;
+
+namespace CyveTor.Tests.Reporting;
+
+/// <summary>
+/// The whole server with two users (the administrator and Bob, active under the trial) who each
+/// uploaded computer usage, application, document and tag timelines for one Monday through the
+/// client API: 9:00-12:00 at the computer, away from 10:00 to 10:30, Word then Outlook, tagged
+/// "Project A" (with a colour) then "Project B" (without).
+/// </summary>
+public sealed class TwoUsersReportServer : IAsyncLifetime
+{
+    public const string Monday = "2026-12-07";
+    public ApiServer Server { get; } = new();
+    public string BobToken { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        await Server.InitializeAsync();
+        // As the setup wizard stores the trial (the licensing key of the global client settings) and
+        // the server's address, which the set-password links of new users need.
+        using (var updater = await Server.AppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
+        {
+            updater.SetServerUrl(Server.Client.BaseAddress!.ToString());
+            var clientSettings = updater.GetClientSettings();
+            updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
+            await updater.CommitAsync(CancellationToken.None);
+        }
+
+        var bob = await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/users/create?username=bob@example.com&name=Bob&roleId=4", null));
+        var secret = ((string)bob["activationLink"]!).Split('/').Last();
+        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/account/setPassword/" + secret,
+            new StringContent("""{"password":"Bob-Pass-123","confirmPassword":"Bob-Pass-123"}""", Encoding.UTF8, "application/json")));
+        BobToken = (await Server.SignInAsync("bob@example.com", "Bob-Pass-123"))!;
+
+        await UploadDayAsync("ann", null);
+        await UploadDayAsync("bob", BobToken);
+        // The reports follow the change logs: wait until both users' work time is reported.
+        for (var i = 0; i < 100 && (await UiAsync("TotalHoursRequest", Range(new { groupBy = 1 })))["items"]!.Count(r => (int?)r["totalWorkTime"] > 0) < 2; i++)
+            await Task.Delay(100);
+    }
+
+    public Task DisposeAsync() => Server.DisposeAsync();
+
+    /// <summary>A UI request as the web app posts it, with the client's time.</summary>
+    public async Task<JToken> UiAsync(string request, object body, HttpStatusCode expected = HttpStatusCode.OK)
+    {
+        var message = new HttpRequestMessage(HttpMethod.Post, "ui-api/requests/" + request)
+        {
+            Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"),
+        };
+        message.Headers.Add("Client-Time", DateTimeOffset.Now.ToString("o"));
+        var response = await Server.Client.SendAsync(message);
+        return request == "SearchRequest"
+            ? new JArray((await response.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JToken.Parse))
+            : await ApiServer.ReadAsync(response, expected);
+    }
+
+    /// <summary>Monday and Tuesday for every user, with the given fields added.</summary>
+    public static JObject Range(object fields)
+    {
+        var body = JObject.FromObject(new { from = Monday, to = "2026-12-08", teamId = (int?)null, userIds = Array.Empty<string>(), daysOfWeek = "1,2,3,4,5" });
+        body.Merge(JObject.FromObject(fields));
+        return body;
+    }
+
+    private async Task UploadDayAsync(string user, string? token)
+    {
+        static string Interval(int from, int to) => $$"""{"start":"{{Monday}}T{{from / 60:00}}:{{from % 60:00}}:00+01:00","duration":{{(to - from) * 60}}}""";
+        await UploadAsync(user, token, "cu", "ComputerUsage", "Group", """{"key":"usage","name":"Usage"}""",
+            $$"""{"groupId":1,"isActive":true,"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupId":1,"isActive":false,"timeInterval":{{Interval(600, 630)}}}""",
+            $$"""{"groupId":1,"isActive":true,"timeInterval":{{Interval(630, 720)}}}""");
+        await UploadAsync(user, token, "apps", "Applications", "Group", """{"key":"winword.exe","name":"Word"}""", """{"key":"outlook.exe","name":"Outlook"}""",
+            $$"""{"groupId":1,"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupId":2,"timeInterval":{{Interval(630, 720)}}}""");
+        await UploadAsync(user, token, "docs", "Documents", "Group", """{"key":"C:\\Report.docx","name":"Report.docx"}""",
+            $$"""{"groupId":1,"timeInterval":{{Interval(540, 600)}}}""");
+        await UploadAsync(user, token, "tags", "Tags", "GroupList", """{"key":"Project A","name":"Project A","color":"#0072C6"}""", """{"key":"Project B","name":"Project B"}""",
+            """{"groupIds":[1]}""", """{"groupIds":[2]}""", $$"""{"groupListId":3,"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupListId":4,"timeInterval":{{Interval(630, 720)}}}""");
+    }
+
+    /// <summary>A timeline of the type with its groups (then group lists, for tags) and activities, in entity id order.</summary>
+    private async Task UploadAsync(string user, string? token, string key, string type, string baseType, params string[] entities)
+    {
+        var schema = $$$"""{"name":"CyveTor/{{{type}}}","version":"1.0.0.0","baseSchema":{"name":"CyveTor/Generic/{{{baseType}}}","version":"1.0.0.0"}}""";
+        var environment = "env-" + user;
+        await ApiServer.ReadAsync(await Server.SendAsync(HttpMethod.Post, "api/timelines",
+            $$"""{"timelineKey":"{{user}}-{{key}}","name":"{{type}}","schema":{{schema}}}""", environmentId: environment, token: token));
+        var changes = entities.Select((values, i) =>
+        {
+            var entityType = values.Contains("timeInterval") ? "Activity" : values.Contains("groupIds") ? "GroupList" : "Group";
+            return $$"""{"changeId":"{{i + 1}}-1","changeType":"New","entityId":{{i + 1}},"entityType":"{{entityType}}","newValues":{{values}}}""";
+        });
+        await ApiServer.ReadAsync(await Server.SendAsync(HttpMethod.Post, $"api/timelines/{user}-{key}/changes",
+            $$"""{"schema":{{schema}},"expectedLastChangeId":null,"changes":[{{string.Join(",", changes)}}]}""", environmentId: environment, token: token));
+    }
+}
+
+/// <summary>
+/// The reports and exports of the web app over the two users' uploaded Monday (and their absent
+/// Tuesday), as the web app asks for them.
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
+{
+    private readonly TwoUsersReportServer _data;
+
+    public ReportRequestsTests(TwoUsersReportServer data) => _data = data;
+
+    [Fact]
+    public async Task TheDetailsReportsTotalTheChosenUsersDayByDay()
+    {
+        // Both users were active 2.5 h on Monday and expected at work 8 h on both days.
+        var totals = (await _data.UiAsync("TotalHoursDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null })))["items"]!;
+        Assert.Equal([(int?)18000, null], totals.Select(d => (int?)d["totalWorkTime"]));
+        var overtime = (await _data.UiAsync("OvertimeDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null })))["items"]!;
+        Assert.Equal([-11 * 3600, -16 * 3600], overtime.Select(d => (int)d["overtime"]!));
+        var startEnd = await _data.UiAsync("StartEndReportDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null }));
+        Assert.Equal((9 * 3600, 12 * 3600), ((int)startEnd["header"]!["averageStartTime"]!, (int)startEnd["header"]!["averageEndTime"]!));
+        var usage = await _data.UiAsync("UsageDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null, hoursOfDay = (string?)null }));
+        Assert.Equal((9000, 1800), ((int)usage["usageGridData"]!["items"]![0]!["averageActiveTime"]!, (int)usage["usageGridData"]!["items"]![0]!["averageAwayTime"]!));
+    }
+
+    [Fact]
+    public async Task TheDeviceAClientReportedIsNamedInTheDayViewSearchAndReports()
+    {
+        var devices = await _data.UiAsync("GetTypesAndDevicesRequest", new { });
+        Assert.Equal(("env-ann", "Laptop"), ((string?)devices["devices"]![0]!["environmentId"], (string?)devices["devices"]![0]!["name"]));
+        var dayView = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync("ui-api/personal/dayView/getTimelines"));
+        Assert.Contains(dayView["users"]![0]!["environments"]!, e => (string?)e["environmentId"] == "env-ann" && (string?)e["deviceName"] == "Laptop");
+        var byDevice = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 3 }));
+        Assert.Equal(["Laptop (Admin)", "Laptop (Bob)"], byDevice["items"]!.Select(r => (string)r["groupName"]!).Order());
+    }
+
+    [Fact]
+    public async Task TagsAndApplicationsWithoutAColourGetOneFromTheirName()
+    {
+        var tags = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync($"ui-api/analytics/timelines/getActivities?timelineKey=ann-tags&date={TwoUsersReportServer.Monday}"));
+        var colours = tags["groups"]!.Select(g => (string)g["color"]!).ToArray();
+        Assert.Equal("#0072C6", colours[0]);
+        Assert.Matches("^#[0-9A-F]{6}$", colours[1]);
+
+        // Every application of the day streams with its colour, as the day's date and a last line do.
+        var search = await _data.UiAsync("SearchRequest", new
+        {
+            @params = new { timelineType = "CyveTor/Applications", device = (string?)null, filter = "", from = TwoUsersReportServer.Monday, to = TwoUsersReportServer.Monday, maxEndTime = (string?)null, waitForReport = false, onlyUntagged = false, maxCount = 100 },
+        });
+        Assert.Equal(["date", "activity", "activity", "loadMore"], search.Select(l => (string)l["$type"]!));
+        Assert.All(search.Where(l => (string?)l["$type"] == "activity"), l => Assert.Matches("^[0-9A-F]{6}$", (string)l["color"]!));
+    }
+}
