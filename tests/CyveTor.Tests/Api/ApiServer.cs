@@ -44,6 +44,9 @@ public sealed class ApiServer : IAsyncLifetime
 
     public HttpClient Client { get; private set; } = null!;
 
+    /// <summary>The server's settings, for what a test stores as another part of the program would.</summary>
+    public GlobalAppSettings AppSettings { get; private set; } = null!;
+
     public string DataDir => Path.Combine(_dir, "Data");
 
     /// <summary>The settings the server runs with; its database's settings come in at its start.</summary>
