@@ -49,9 +49,6 @@ public sealed class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
-    /// <summary>The settings the server runs with; its database's settings come in at its start.</summary>
-    public GlobalAppSettings AppSettings { get; private set; } = null!;
-
     public async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
