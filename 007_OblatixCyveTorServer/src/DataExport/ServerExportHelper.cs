@@ -48,8 +48,9 @@ namespace Oblatix.CyveTor.Server.DataExport
 
             if (format != TimeSpanFormat.DecimalHours)
             {
-                // "hh" is the hours component, so days are dropped: 25 hours prints as 01:00.
-                return ((TimeSpan)time.Value).ToString("hh\\:mm");
+                // "hh" is the hours component, so days are dropped: 25 hours prints as 01:00. The
+                // format has no sign, so a negative time gets its minus in front.
+                return (time.Value < TimeSpanSeconds.Zero ? "-" : "") + ((TimeSpan)time.Value).ToString("hh\\:mm");
             }
 
             // Two decimals in invariant form, then the separator is swapped, e.g. 5400 seconds

@@ -13,8 +13,8 @@ namespace CyveTor.Tests.Reporting;
 /// <summary>
 /// The whole server with two users (the administrator and Bob, active under the trial) who each
 /// uploaded computer usage, application, document and tag timelines for one Monday through the
-/// client API: 9:00-12:00 at the computer, away from 10:00 to 10:30, Word then Outlook, tagged
-/// "Project A" (with a colour) then "Project B" (without).
+/// client API: 9:00-12:00 at the computer, away from 10:00 to 10:30, Word (9:00-10:00) then Outlook
+/// (10:30-12:00), tagged "Project A" (with a colour) then "Project B" (without).
 /// </summary>
 public sealed class TwoUsersReportServer : IAsyncLifetime
 {
@@ -59,9 +59,11 @@ public sealed class TwoUsersReportServer : IAsyncLifetime
         };
         message.Headers.Add("Client-Time", DateTimeOffset.Now.ToString("o"));
         var response = await Server.Client.SendAsync(message);
-        return request == "SearchRequest"
-            ? new JArray((await response.Content.ReadAsStringAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JToken.Parse))
-            : await ApiServer.ReadAsync(response, expected);
+        if (response.Content.Headers.ContentType?.MediaType is "application/json")
+            return await ApiServer.ReadAsync(response, expected);
+        // A stream of JSON lines (the search) or a file (the exports).
+        var text = await response.Content.ReadAsStringAsync();
+        return request == "SearchRequest" ? new JArray(text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JToken.Parse)) : text;
     }
 
     /// <summary>Monday and Tuesday for every user, with the given fields added.</summary>
@@ -75,8 +77,10 @@ public sealed class TwoUsersReportServer : IAsyncLifetime
     private async Task UploadDayAsync(string user, string? token)
     {
         static string Interval(int from, int to) => $$"""{"start":"{{Monday}}T{{from / 60:00}}:{{from % 60:00}}:00+01:00","duration":{{(to - from) * 60}}}""";
+        // The administrator's first hour was at the office.
+        var workplace = token == null ? ",\"workplace\":\"Office\"" : "";
         await UploadAsync(user, token, "cu", "ComputerUsage", "Group", """{"key":"usage","name":"Usage"}""",
-            $$"""{"groupId":1,"isActive":true,"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupId":1,"isActive":false,"timeInterval":{{Interval(600, 630)}}}""",
+            $$"""{"groupId":1,"isActive":true{{workplace}},"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupId":1,"isActive":false,"timeInterval":{{Interval(600, 630)}}}""",
             $$"""{"groupId":1,"isActive":true,"timeInterval":{{Interval(630, 720)}}}""");
         await UploadAsync(user, token, "apps", "Applications", "Group", """{"key":"winword.exe","name":"Word"}""", """{"key":"outlook.exe","name":"Outlook"}""",
             $$"""{"groupId":1,"timeInterval":{{Interval(540, 600)}}}""", $$"""{"groupId":2,"timeInterval":{{Interval(630, 720)}}}""");
@@ -154,5 +158,69 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         });
         Assert.Equal(["date", "activity", "activity", "loadMore"], search.Select(l => (string)l["$type"]!));
         Assert.All(search.Where(l => (string?)l["$type"] == "activity"), l => Assert.Matches("^[0-9A-F]{6}$", (string)l["color"]!));
+    }
+
+    [Fact]
+    public async Task TheWorkplaceReportsCountTheTimeOfActivitiesThatNameTheirWorkplace()
+    {
+        // Only the administrator's first hour names a workplace; the other activities have no other values.
+        var report = await _data.UiAsync("GetWorkplaceReportRequest", new { userId = 1, from = TwoUsersReportServer.Monday, to = TwoUsersReportServer.Monday });
+        Assert.Equal((60, 1), ((int)report["office"]!["activeTime"]!, (int)report["office"]!["allWorkingDays"]!));
+        Assert.Equal(JTokenType.Null, report["remote"]!.Type);
+        var dashboard = await _data.UiAsync("GetTeamDashboardWorkplaceRequest", new
+        {
+            currentPeriodFrom = TwoUsersReportServer.Monday, currentPeriodTo = TwoUsersReportServer.Monday,
+            previousPeriodFrom = "2026-11-30", previousPeriodTo = "2026-11-30", teamId = (int?)null, userIds = Array.Empty<string>(),
+        });
+        Assert.Equal(100, (int)dashboard["periodicalComparisonData"]!["currentPeriod"]!["workplace"]!["officePct"]!);
+    }
+
+    [Fact]
+    public async Task ATableIsExportedAsAnExcelWorkbookAndAsCsv()
+    {
+        var table = new StringContent("""{"table":[["Name","Hours"],["Bob",2.5]]}""", Encoding.UTF8, "application/json");
+        var excel = await _data.Server.Client.PostAsync("ui-api/export/toExcel", table);
+        Assert.Equal(HttpStatusCode.OK, excel.StatusCode);
+        using (var workbook = new ClosedXML.Excel.XLWorkbook(await excel.Content.ReadAsStreamAsync()))
+            Assert.Equal((2.5, "Bob"), (workbook.Worksheet(1).Cell(2, 2).GetDouble(), workbook.Worksheet(1).Cell(2, 1).GetString()));
+        var csv = await _data.Server.Client.PostAsync("ui-api/export/toCsv", table);
+        Assert.Equal("Name,Hours\r\nBob,2.5\r\n", (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF'));
+    }
+
+    [Fact]
+    public async Task TheOvertimeAndStartEndExportsNameTheirColumnsAndSignANegativeOvertime()
+    {
+        string[] Lines(JToken file) => ((string)file!).TrimStart('\uFEFF').Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        var overtime = Lines(await _data.UiAsync("OvertimeExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 1, exportType = "Csv" })));
+        Assert.Equal("Name,Date,Start time,End time,Work time,Overtime", overtime[0]);
+        Assert.Contains("Bob,2026-12-07,09:00:00,12:00:00,02:30,-05:30", overtime);
+        var startEnd = Lines(await _data.UiAsync("StartEndExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 1, exportType = "Csv" })));
+        Assert.Equal("Name,Date,Start time,End time,Active,Away,Work time", startEnd[0]);
+        Assert.Contains("Bob,2026-12-07,09:00:00,12:00:00,02:30,00:30,03:00", startEnd);
+    }
+
+    [Fact]
+    public async Task ProductivityAssignedInTwoStepsCountsBothAndTheAssignmentsListTheApplications()
+    {
+        await _data.UiAsync("AssignProductivityToGroupsRequest", new { groups = new[] { new { groupType = 1, groupKey = "winword.exe" } }, productivityType = 1, categoryId = (int?)null });
+        await _data.UiAsync("AssignProductivityToGroupsRequest", new { groups = new[] { new { groupType = 1, groupKey = "outlook.exe" } }, productivityType = 2, categoryId = (int?)null });
+        var productivity = await _data.UiAsync("GetProductivityRequest", new
+        {
+            from = TwoUsersReportServer.Monday, to = TwoUsersReportServer.Monday, userIds = Array.Empty<string>(), teamId = (int?)null, groupByUnit = 0,
+            daysOfWeek = (string?)null, hoursOfDay = (string?)null,
+        });
+        Assert.All(productivity["productivityByUsers"]!, u => Assert.Equal((1.0, 1.5), ((double)u["productiveHours"]!, (double)u["unproductiveHours"]!)));
+        var assignments = await _data.UiAsync("GetProductivityAssignmentsRequest", new { filter = (string?)null });
+        Assert.Equal([("outlook.exe", 2), ("winword.exe", 1)], assignments["groups"]!.Select(g => ((string)g["key"]!, (int)g["productivityType"]!)).Order());
+    }
+
+    [Fact]
+    public async Task ResettingTheStatisticsMakesTheReportsAgain()
+    {
+        await ApiServer.ReadAsync(await _data.Server.Client.PostAsync("ui-api/diagnostics/resetStatistics?reportName=Activity", null));
+        var progress = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync("ui-api/diagnostics/getReportProgress"));
+        Assert.Equal(100, (int)progress["progressPercentage"]!);
+        var totals = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 1 }));
+        Assert.All(totals["items"]!, r => Assert.Equal(9000, (int)r["totalWorkTime"]!));
     }
 }

@@ -14,9 +14,9 @@ public sealed class CsvDataExporter : IDataExporter
     private readonly string _delimiter;
     private bool _closed;
 
-    public CsvDataExporter(Stream stream, ExportDataSettings settings, bool leaveOpen)
+    public CsvDataExporter(Stream stream, ExportDataSettings settings, bool leaveOpen, bool autoFlush = false)
     {
-        _writer = new StreamWriter(stream, new UTF8Encoding(true), 4096, leaveOpen) { NewLine = "\r\n" };
+        _writer = new StreamWriter(stream, new UTF8Encoding(true), 4096, leaveOpen) { NewLine = "\r\n", AutoFlush = autoFlush };
         _settings = settings;
         _delimiter = settings.GetCsvDelimiter();
     }

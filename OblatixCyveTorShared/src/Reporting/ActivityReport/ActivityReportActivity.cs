@@ -27,7 +27,10 @@ public class ActivityReportActivity
     public string? SourceId { get; set; }
     public long? CurrentChangeSequence { get; set; }
     public int? CurrentChangeRandomValue { get; set; }
-    public Dictionary<string, object?>? Other { get; set; }
+    private Dictionary<string, object?> _other = [];
+
+    /// <summary>The activity's other values (workplace, auto tag, ...); empty when it has none.</summary>
+    public Dictionary<string, object?> Other { get => _other; set => _other = value ?? []; }
 
     public ReportGroup? Group { get; set; }
     public ReportGroupList? GroupList { get; set; }

@@ -68,23 +68,28 @@ public class ReportingDiagnostics
 public class ReportUpdateController
 {
     private readonly IActivityReportDatabase _database;
+    private readonly ReportService _reportService;
 
-    public ReportUpdateController(IActivityReportDatabase database)
+    public ReportUpdateController(IActivityReportDatabase database, ReportService reportService)
     {
         _database = database;
+        _reportService = reportService;
     }
 
     public async Task DeleteAllReportsAsync(string reportName, CancellationToken cancellationToken)
     {
         EnsureKnownReport(reportName);
-        foreach (var report in await _database.GetReportsAsync(cancellationToken).ConfigureAwait(false))
-            await _database.DeleteReportAsync(report.PublishKey, cancellationToken).ConfigureAwait(false);
+        var publishKeys = (await _database.GetReportsAsync(cancellationToken).ConfigureAwait(false)).Select(r => r.PublishKey).ToArray();
+        foreach (var publishKey in publishKeys)
+            await _database.DeleteReportAsync(publishKey, cancellationToken).ConfigureAwait(false);
+        await _reportService.UpdateReportsByPublishKeyAsync(publishKeys, cancellationToken).ConfigureAwait(false);
     }
 
-    public Task DeleteReportAsync(string reportName, string timelinePublishKey, CancellationToken cancellationToken)
+    public async Task DeleteReportAsync(string reportName, string timelinePublishKey, CancellationToken cancellationToken)
     {
         EnsureKnownReport(reportName);
-        return _database.DeleteReportAsync(timelinePublishKey, cancellationToken);
+        await _database.DeleteReportAsync(timelinePublishKey, cancellationToken).ConfigureAwait(false);
+        await _reportService.UpdateReportsByPublishKeyAsync([timelinePublishKey], cancellationToken).ConfigureAwait(false);
     }
 
     private static void EnsureKnownReport(string reportName)

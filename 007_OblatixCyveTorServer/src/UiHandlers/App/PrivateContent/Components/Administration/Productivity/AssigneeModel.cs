@@ -144,7 +144,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 		}
 		
 		/// <summary>
-		/// Returns the enum's own byte value, but only for User and Team; anything else throws.
+		/// Returns the enum's own byte value, for the types ToAssignmentGroupType takes back; anything
+		/// else throws.
 		/// </summary>
 		public static byte ToIntValue(this Shared.Reporting.ReportGroupType groupType)
 		{
@@ -152,6 +153,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 			{
 				Shared.Reporting.ReportGroupType.User => (byte) Shared.Reporting.ReportGroupType.User,
 				Shared.Reporting.ReportGroupType.Team => (byte) Shared.Reporting.ReportGroupType.Team,
+				Shared.Reporting.ReportGroupType.Application or Shared.Reporting.ReportGroupType.Application0000Shift
+					or Shared.Reporting.ReportGroupType.Web or Shared.Reporting.ReportGroupType.Document0000Shift => (byte) groupType,
 				_ => throw new ArgumentOutOfRangeException(nameof(groupType), groupType, null),
 			};
 		}
