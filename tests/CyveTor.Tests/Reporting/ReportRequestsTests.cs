@@ -44,7 +44,7 @@ public sealed class TwoUsersReportServer : IAsyncLifetime
         await UploadDayAsync("ann", null);
         await UploadDayAsync("bob", BobToken);
         // The reports follow the change logs: wait until both users' work time is reported.
-        for (var i = 0; i < 100 && (await UiAsync("TotalHoursRequest", Range(new { groupBy = 1 })))["items"]!.Count(r => (int?)r["totalWorkTime"] > 0) < 2; i++)
+        for (var i = 0; i < 100 && (await UiAsync("TotalHoursRequest", Range(new { groupBy = 2 })))["items"]!.Count(r => (int?)r["totalWorkTime"] > 0) < 2; i++)
             await Task.Delay(100);
     }
 
@@ -191,10 +191,10 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
     public async Task TheOvertimeAndStartEndExportsNameTheirColumnsAndSignANegativeOvertime()
     {
         string[] Lines(JToken file) => ((string)file!).TrimStart('\uFEFF').Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
-        var overtime = Lines(await _data.UiAsync("OvertimeExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 1, exportType = "Csv" })));
+        var overtime = Lines(await _data.UiAsync("OvertimeExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 2, exportType = "Csv" })));
         Assert.Equal("Name,Date,Start time,End time,Work time,Overtime", overtime[0]);
         Assert.Contains("Bob,2026-12-07,09:00:00,12:00:00,02:30,-05:30", overtime);
-        var startEnd = Lines(await _data.UiAsync("StartEndExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 1, exportType = "Csv" })));
+        var startEnd = Lines(await _data.UiAsync("StartEndExportUserDetailsRequest", TwoUsersReportServer.Range(new { groupBy = 2, exportType = "Csv" })));
         Assert.Equal("Name,Date,Start time,End time,Active,Away,Work time", startEnd[0]);
         Assert.Contains("Bob,2026-12-07,09:00:00,12:00:00,02:30,00:30,03:00", startEnd);
     }
@@ -220,7 +220,7 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         await ApiServer.ReadAsync(await _data.Server.Client.PostAsync("ui-api/diagnostics/resetStatistics?reportName=Activity", null));
         var progress = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync("ui-api/diagnostics/getReportProgress"));
         Assert.Equal(100, (int)progress["progressPercentage"]!);
-        var totals = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 1 }));
-        Assert.All(totals["items"]!, r => Assert.Equal(9000, (int)r["totalWorkTime"]!));
+        var totals = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 2 }));
+        Assert.Equal([9000, 9000], totals["items"]!.Select(r => (int)r["totalWorkTime"]!));
     }
 }
