@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.AppSettings;
+
 namespace Oblatix.CyveTor.Server.WorkFreeDays;
 
 /// <summary>
@@ -7,12 +9,19 @@ namespace Oblatix.CyveTor.Server.WorkFreeDays;
 public class WorkFreeDaysHttpClient
 {
     private readonly IHttpClientFactory _httpClientFactory;
+    private readonly GlobalAppSettings _globalAppSettings;
 
-    private const string Url = "https://workfreedays.example";
+    /// <summary>
+    /// The service's address, "workFreeDays.url" (a run points it at a stand-in).
+    /// </summary>
+    private string Url => _globalAppSettings.GetSnapshotForGlobalScope().Get<string?>("workFreeDays.url") is { Length: > 0 } url
+        ? url.TrimEnd('/')
+        : "https://workfreedays.example";
 
-    public WorkFreeDaysHttpClient(IHttpClientFactory httpClientFactory)
+    public WorkFreeDaysHttpClient(IHttpClientFactory httpClientFactory, GlobalAppSettings globalAppSettings)
     {
         _httpClientFactory = httpClientFactory;
+        _globalAppSettings = globalAppSettings;
     }
 
     public async Task<WorkFreeDaysCountry[]> GetCountries(CancellationToken cancellationToken)

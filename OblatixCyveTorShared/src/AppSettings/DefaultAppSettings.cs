@@ -1,3 +1,4 @@
+using System.Globalization;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Shared.AppSettings;
@@ -22,5 +23,7 @@ public static class DefaultAppSettings
             // The server's own work time defaults (as the legacy server settings had them): eight
             // expected hours a day, presence required from 09:30 to 15:30.
             .Update("workTime.expectedWorkHours", new { enabled = true, hours = 8.0 })
-            .Update("workTime.requiredPresence", new { enabled = true, startTimeOfDay = new TimeOnlySeconds(9, 30, 0), endTimeOfDay = new TimeOnlySeconds(15, 30, 0) });
+            .Update("workTime.requiredPresence", new { enabled = true, startTimeOfDay = new TimeOnlySeconds(9, 30, 0), endTimeOfDay = new TimeOnlySeconds(15, 30, 0) })
+            // The decimal separator of the server's culture, as the legacy server settings had it.
+            .Update("display.decimalSeparator", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 }

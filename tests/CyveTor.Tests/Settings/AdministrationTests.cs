@@ -3,13 +3,17 @@ using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.ClientSettings.Dto;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
+using ServiceStandIns;
 using Xunit;
 
 namespace CyveTor.Tests.Settings;
 
 /// <summary>
 /// The administrator's settings pages on a whole server: client settings profiles (W26), general
-/// settings (W23), favourite links (U36) and the deployment file (W28).
+/// settings (W23), favourite links (U36), the deployment file (W28), invoices (W15) and work-free
+/// days from the public-holiday stand-in (W24).
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class AdministrationTests : IClassFixture<ApiServer>
@@ -90,5 +94,46 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
         var shown = await SendAsync(HttpMethod.Get, "ui-api/setup");
         Assert.Equal("*********", (string?)shown["server"]!["password"]);
         Assert.Equal("Pa55word!", (string?)(await SendAsync(HttpMethod.Post, "ui-api/setup"))["server"]!["password"]);
+    }
+
+    [Fact]
+    public async Task AnInvoiceKeepsItsCurrencyAndPrints()
+    {
+        var invoice = new
+        {
+            from = "Me Ltd", client = new { id = 1, name = "Acme", address = "Main St 1" }, currency = new { code = "USD", symbol = "$", decimalDigits = 2 },
+            invoiceNumber = "2026-1", invoiceDate = "2026-12-01T00:00:00", dueDate = "2026-12-31T00:00:00",
+            items = new[] { new { name = "Consulting", quantity = 10, rate = 95.5, taxes = new[] { new { id = "t1", name = "VAT", rate = 20 } } } },
+        };
+        var id = (int)await SendAsync(HttpMethod.Post, "ui-api/invoices/save", invoice);
+
+        Assert.Equal("USD", (string?)(await SendAsync(HttpMethod.Get, "ui-api/invoices/all")).Single(i => (int)i["id"]! == id)["currency"]!["code"]);
+        Assert.Equal("USD", (string?)(await SendAsync(HttpMethod.Get, $"ui-api/invoices?id={id}"))["currency"]!["code"]);
+        Assert.Equal("EUR", (string?)(await SendAsync(HttpMethod.Get, "ui-api/invoices/getCurrencies"))[0]!["code"]);
+        foreach (var pdf in new[] { await SendAsync(HttpMethod.Post, $"ui-api/invoices/toPdf?id={id}"), await SendAsync(HttpMethod.Post, "ui-api/invoices/toPdfFromValues", invoice) })
+            Assert.Equal("%PDF", new string(pdf.Take(4).Select(b => (char)(int)b).ToArray()));
+    }
+
+    [Fact]
+    public async Task AFreeDaysCountryIsChosenFromThePublicHolidayServiceAndItsHolidaysSaved()
+    {
+        await using var standIn = StandInProgram.Build(["--urls", "http://127.0.0.1:0"]);
+        await standIn.StartAsync();
+        _server.AppSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty.Update("workFreeDays.url", standIn.Urls.Single() + "/workfreedays")));
+
+        var countries = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays/WorkFreeDaysCountries");
+        Assert.Contains(countries["allCountries"]!, c => (string?)c["countryCode"] == "DE");
+        var holidays = (await SendAsync(HttpMethod.Get, "ui-api/workFreeDays/fromapi?country=DE&year=2026"))["workFreeDays"]!;
+        Assert.Contains(holidays, h => (string?)h["date"] == "2026-10-03");
+
+        await SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", new
+        {
+            selectedCountry = new { name = "Germany", countryCode = "DE" },
+            days = holidays.Select(h => new { date = (string?)h["date"], name = (string?)h["name"] }),
+            manualEntryYears = Array.Empty<int>(),
+        });
+        var saved = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays");
+        Assert.Equal("DE", (string?)saved["selectedCountry"]!["countryCode"]);
+        Assert.Equal(holidays.Count(), saved["workFreeDays"]!.Count());
     }
 }

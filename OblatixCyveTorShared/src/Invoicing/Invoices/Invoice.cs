@@ -9,7 +9,10 @@ public record Invoice
     public string? Timestamp { get; init; }
     public DateTime UpdatedUtcTime { get; init; }
     public InvoiceClient? Client { get; init; }
-    public Currency Currency { get; init; } = Currency.All[0];
+    /// <summary>
+    /// A copy of the first currency: the document reader fills the default in place.
+    /// </summary>
+    public Currency Currency { get; init; } = Currency.All[0] with { };
     public bool CurrencySignPositionRight { get; init; }
     public string? From { get; init; }
     public string InvoiceNumber { get; init; } = string.Empty;
