@@ -12,8 +12,8 @@ namespace CyveTor.Tests.Settings;
 
 /// <summary>
 /// The administrator's settings pages on a whole server: client settings profiles (W26), general
-/// settings (W23), favourite links (U36), the deployment file (W28), invoices (W15) and work-free
-/// days from the public-holiday stand-in (W24).
+/// settings (W23), favourite links (U36), the deployment file (W28), invoices (W15), work-free
+/// days from the public-holiday stand-in (W24) and the annual leave of a fresh database (U7, U29).
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class AdministrationTests : IClassFixture<ApiServer>
@@ -135,5 +135,23 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
         var saved = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays");
         Assert.Equal("DE", (string?)saved["selectedCountry"]!["countryCode"]);
         Assert.Equal(holidays.Count(), saved["workFreeDays"]!.Count());
+    }
+
+    [Fact]
+    public async Task TheAnnualLeaveTypeOfAFreshDatabaseCarriesTheAllowances()
+    {
+        // Leave is edited by content editors; the administrator takes that role too.
+        await SendAsync(HttpMethod.Post, $"ui-api/roles/edit?roleId={Uri.EscapeDataString("0;;7")}&selectedUsers={Uri.EscapeDataString(ApiServer.AdminName)}");
+        await SendAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeaveEnabledSettingRequest", new { enabled = true });
+        foreach (var (year, days) in new[] { (2025, 18), (2026, 25) })
+            await SendAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeavesRequest",
+                new { year, users = new[] { new { numberOfDays = days, userId = 1, username = ApiServer.AdminName } } });
+
+        var summary = await SendAsync(HttpMethod.Post, "ui-api/requests/GetAnnualLeaveSummaryRequest", new { year = 2026 });
+        Assert.Equal(25m, (decimal)summary["items"]!.Single()["annualLeaveRemaining"]!["totalDaysRemaining"]!);
+        var previous = await SendAsync(HttpMethod.Post, "ui-api/requests/GetRemainingAnnualLeaveForPreviousYearRequest", new { currentYear = 2026, userIds = new[] { 1 } });
+        Assert.Equal(18m, (decimal)previous["remainingAnnualLeaves"]!.Single()["remainingDays"]!);
+        var legend = await SendAsync(HttpMethod.Post, "ui-api/requests/GetPersonalLeaveLegendRequest", new { year = 2026 });
+        Assert.Equal(25m, (decimal)legend["annualLeaveRemaining"]!["totalDaysRemaining"]!);
     }
 }

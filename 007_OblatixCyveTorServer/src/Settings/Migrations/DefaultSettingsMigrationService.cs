@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.ClientSettings.Dto;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DatabaseInitialization;
 using Oblatix.CyveTor.Shared.DocumentDb;
@@ -15,16 +16,19 @@ public class DefaultSettingsMigrationService
     private readonly DatabaseUpgrades _databaseUpgrades;
     private readonly DocumentDatabase _documentDatabase;
     private readonly IMultitenancySettings _multitenancySettings;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase;
 
     public DefaultSettingsMigrationService(GlobalAppSettings globalAppSettings,
         DatabaseUpgrades databaseUpgrades,
         DocumentDatabase documentDatabase,
-        IMultitenancySettings multitenancySettings)
+        IMultitenancySettings multitenancySettings,
+        LeaveTypeDatabase leaveTypeDatabase)
     {
         _globalAppSettings = globalAppSettings;
         _databaseUpgrades = databaseUpgrades;
         _documentDatabase = documentDatabase;
         _multitenancySettings = multitenancySettings;
+        _leaveTypeDatabase = leaveTypeDatabase;
     }
     
     /// <summary>
@@ -74,6 +78,11 @@ public class DefaultSettingsMigrationService
             // all saved or the call fails, rather than stopping partway on a cancelled request.
             await updater.CommitAsync(CancellationToken.None)
                          .ConfigureAwait(false);
+
+            // The built-in annual leave type (the one leave type with a special type, which no
+            // request can make, edit or delete) is written with the database.
+            await _leaveTypeDatabase.SaveAsync(new LeaveType(0, "Annual leave", null, "#03C988", SpecialLeaveType.AnnualLeave, null, DateTime.UtcNow),
+                CancellationToken.None).ConfigureAwait(false);
         }
     }
 
