@@ -1,8 +1,11 @@
+using Autofac;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.ClientSettings.Dto;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup;
+using Oblatix.CyveTor.Server.Hosting;
+using Oblatix.CyveTor.Server.WorkFreeDays;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using ServiceStandIns;
@@ -13,7 +16,7 @@ namespace CyveTor.Tests.Settings;
 /// <summary>
 /// The administrator's settings pages on a whole server: client settings profiles (W26), general
 /// settings (W23), favourite links (U36), the deployment file (W28), invoices (W15), work-free
-/// days from the public-holiday stand-in (W24) and the annual leave of a fresh database (U7, U29).
+/// days from the public-holiday stand-in (W24, B5) and the annual leave of a fresh database (U7, U29).
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class AdministrationTests : IClassFixture<ApiServer>
@@ -135,6 +138,13 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
         var saved = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays");
         Assert.Equal("DE", (string?)saved["selectedCountry"]!["countryCode"]);
         Assert.Equal(holidays.Count(), saved["workFreeDays"]!.Count());
+
+        // The automatic load (B5) adds the country's holidays of this year and the ten after it.
+        Startup.Container.Resolve<WorkFreeDaysAutomaticLoadScheduler>().Schedule(TimeSpan.Zero);
+        var lastYear = (DateTime.UtcNow.Year + 10).ToString();
+        for (var i = 0; i < 100 && !(await SendAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!.Any(d => ((string)d["date"]!).StartsWith(lastYear)); i++)
+            await Task.Delay(100);
+        Assert.Contains((await SendAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!, d => (string?)d["date"] == lastYear + "-12-25");
     }
 
     [Fact]
