@@ -39,8 +39,18 @@ public sealed class ApiServer : IAsyncLifetime
     private readonly string _databaseName = "cyvetor_api_" + Guid.NewGuid().ToString("N")[..12];
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-api-").FullName;
     private readonly int _port = FreeLoopbackPort();
+    private readonly string[] _pluginProjects;
+    private readonly Dictionary<string, object> _settings;
     private FileLoggerWriter _logWriter = null!;
     private WebHostController _controller = null!;
+
+    public ApiServer() : this([], [])
+    {
+    }
+
+    /// <summary>With server plugins (their project folders) in its Plugins folder, and more settings.</summary>
+    internal ApiServer(string[] pluginProjects, Dictionary<string, object> settings) =>
+        (_pluginProjects, _settings) = (pluginProjects, settings);
 
     public HttpClient Client { get; private set; } = null!;
 
@@ -53,10 +63,11 @@ public sealed class ApiServer : IAsyncLifetime
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
-        InstallStoragePlugin();
+        foreach (var project in _pluginProjects.Prepend("005_SharedStoragePostgreSql"))
+            InstallPlugin(project);
 
         var appSettings = AppSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(_settings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -135,17 +146,21 @@ public sealed class ApiServer : IAsyncLifetime
         throw new TimeoutException("The startup services did not finish: " + File.ReadAllText(Path.Combine(_dir, "Logs", "test.log")));
     }
 
-    /// <summary>The storage plugin laid out in the Plugins folder beside the program, as the build lays it out beside the server.</summary>
-    private static void InstallStoragePlugin()
+    /// <summary>A plugin (the storage plugin, a server plugin) laid out in the Plugins folder beside the program, as the build lays it out beside the server.</summary>
+    private static void InstallPlugin(string projectFolder)
     {
         var bin = AppContext.BaseDirectory;
-        var pluginDir = Path.Combine(bin, "Plugins", "Storage.PostgreSql");
-        Directory.CreateDirectory(pluginDir);
-        var project = bin;
-        while (!File.Exists(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json")))
-            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
-        File.Copy(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
-        File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
+        var root = bin;
+        while (!File.Exists(Path.Combine(root, projectFolder, "plugin.json")))
+            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException(projectFolder + " not found above " + bin);
+        var project = Path.Combine(root, projectFolder);
+        var pluginDir = Path.Combine(bin, "Plugins", projectFolder);
+        Directory.CreateDirectory(Path.Combine(pluginDir, "Translations"));
+        var assembly = (string)JObject.Parse(File.ReadAllText(Path.Combine(project, "plugin.json")))["assembly"]!;
+        File.Copy(Path.Combine(project, "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
+        File.Copy(Path.Combine(bin, assembly), Path.Combine(pluginDir, assembly), true);
+        foreach (var texts in Directory.Exists(Path.Combine(project, "Translations")) ? Directory.GetFiles(Path.Combine(project, "Translations")) : [])
+            File.Copy(texts, Path.Combine(pluginDir, "Translations", Path.GetFileName(texts)), true);
     }
 
     private static int FreeLoopbackPort()

@@ -1,0 +1,188 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using CyveTor.Tests.Api;
+using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
+using ServiceStandIns;
+using Xunit;
+
+namespace CyveTor.Tests.Plugins;
+
+/// <summary>
+/// The server with the Jira and Asana plugins, and the stand-in with two projects and their issues or tasks
+/// in each; the server's addresses of both point at the stand-in.
+/// </summary>
+public sealed class PluginRun : IAsyncLifetime
+{
+    private readonly string _dataFile = Path.GetTempFileName();
+    private WebApplication _standIn = null!;
+    private Task? _jiraConnected;
+    private Task? _asanaConnected;
+
+    public ApiServer Server { get; private set; } = null!;
+
+    public string StandInUrl { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        await File.WriteAllTextAsync(_dataFile, $$"""
+            {"jira": {"cloudId": "cloud-7",
+              "users": [{"accountId": "acc-1", "displayName": "Ann", "emailAddress": "ann@example.com"}],
+              "projects": [{"id": "1", "key": "ABC", "name": "Alpha"}, {"id": "2", "key": "XYZ", "name": "Xylo"}],
+              "issues": [
+                {"id": "11", "key": "ABC-1", "summary": "Login page", "project": "ABC", "assignee": "acc-1", "created": "{{today}}T01:00:00Z", "updated": "{{today}}T01:00:00Z"},
+                {"id": "12", "key": "ABC-2", "summary": "Old bug", "project": "ABC", "created": "2026-01-01T00:00:00Z", "updated": "2026-01-01T00:00:00Z", "resolved": "2026-01-01T00:00:00Z"},
+                {"id": "21", "key": "XYZ-1", "summary": "Report export", "project": "XYZ", "created": "{{today}}T02:00:00Z", "updated": "{{today}}T02:00:00Z"}] },
+             "asana": {"users": [{"gid": "501", "name": "Ann", "email": "ann@example.com"}],
+              "workspaces": [{"gid": "9", "name": "Acme"}, {"gid": "8", "name": "Other"}],
+              "projects": [{"gid": "31", "name": "Website", "workspace": "9"}, {"gid": "32", "name": "Mobile", "workspace": "9"}, {"gid": "33", "name": "Elsewhere", "workspace": "8"}],
+              "tasks": [
+                {"gid": "41", "name": "Design header", "project": "31", "assignee": "501", "modified_at": "{{today}}T01:00:00Z"},
+                {"gid": "42", "name": "Fix menu, links", "project": "31", "modified_at": "{{today}}T01:00:00Z"},
+                {"gid": "43", "name": "Done long ago", "project": "32", "assignee": "501", "completed_at": "2026-01-01T00:00:00Z", "modified_at": "2026-01-01T00:00:00Z"},
+                {"gid": "44", "name": "Push notifications", "project": "32", "assignee": "501", "modified_at": "{{today}}T01:00:00Z"},
+                {"gid": "45", "name": "Not ours", "project": "33", "assignee": "501", "modified_at": "{{today}}T01:00:00Z"}] } }
+            """);
+        _standIn = StandInProgram.Build(["--urls", "http://127.0.0.1:0", "--data", _dataFile]);
+        await _standIn.StartAsync();
+        StandInUrl = _standIn.Urls.Single();
+        Server = new ApiServer(["002_CyveTorServerPluginsJira", "003_CyveTorServerPluginsAsana"], new()
+        {
+            ["jira"] = new Dictionary<string, object> { ["authUrl"] = StandInUrl + "/jira", ["apiUrl"] = StandInUrl + "/jira" },
+            ["asana"] = new Dictionary<string, object> { ["authUrl"] = StandInUrl + "/asana", ["apiUrl"] = StandInUrl + "/asana/api/1.0" },
+        });
+        await Server.InitializeAsync();
+    }
+
+    /// <summary>The administrator's Jira connection with its settings (time copied to Jira), then the user's.</summary>
+    public Task ConnectJiraAsync() => _jiraConnected ??= DoConnectJiraAsync();
+
+    /// <summary>The administrator's Asana connection with its settings (the first workspace, assigned tasks only), then the user's.</summary>
+    public Task ConnectAsanaAsync() => _asanaConnected ??= DoConnectAsanaAsync();
+
+    private async Task DoConnectJiraAsync()
+    {
+        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/jira/configure", Json(new { clientId = "app-1", clientSecret = "secret-1" })));
+        Assert.EndsWith("/jira/settings", await SignInAsync("ui-api/jira/adminConnect"));
+        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/jira/settings",
+            Json(new { startingTags = "Jira", showResolved = false, resolvedWithinDays = 30, assigned = false, syncToJira = true })));
+        Assert.EndsWith("/my-connections", await SignInAsync("ui-api/jira/getoauthuri"));
+    }
+
+    private async Task DoConnectAsanaAsync()
+    {
+        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/asana/configure", Json(new { clientId = "app-2", clientSecret = "secret-2" })));
+        Assert.EndsWith("/asana/settings", await SignInAsync("ui-api/asana/adminConnect"));
+        var form = await ApiServer.ReadAsync(await Server.Client.GetAsync("ui-api/asana/settings"));
+        var workspace = form["fields"]!.Single(f => (string?)f["id"] == "selectedWorkspace")["options"]!.First();
+        Assert.Equal("Acme", (string?)workspace["name"]);
+        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/asana/settings",
+            Json(new { selectedWorkspace = (string?)workspace["value"], showClosed = false, assigned = true, startingTags = "Asana" })));
+        Assert.EndsWith("/my-connections", await SignInAsync("ui-api/asana/getoauthuri"));
+    }
+
+    /// <summary>The browser's way through the sign-in that the action starts; the page it lands on.</summary>
+    private async Task<string> SignInAsync(string actionPath)
+    {
+        var action = await ApiServer.ReadAsync(await Server.Client.GetAsync(actionPath));
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var callback = (await browser.GetAsync((string)action["url"]!)).Headers.Location!;
+        using var landing = await Server.Client.GetAsync(callback);
+        return landing.RequestMessage!.RequestUri!.AbsolutePath;
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        await _standIn.StopAsync();
+        File.Delete(_dataFile);
+    }
+
+    /// <summary>The client's available tag combinations, once there are at least as many as given (the import runs in the background).</summary>
+    public async Task<string[]> TagCombinationsAsync(int atLeast)
+    {
+        string[] tags = [];
+        for (var i = 0; i < 100 && tags.Length < atLeast; i++, await Task.Delay(100))
+            tags = (await ApiServer.ReadAsync(await Server.SendAsync(HttpMethod.Get, "api/availabletagcombinationlist")))["tagCombinations"]!
+                .Select(t => (string)t["tags"]!).ToArray();
+        return tags;
+    }
+
+    public static StringContent Json(object body) =>
+        new(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+}
+
+/// <summary>
+/// The Jira plugin (G3-G6) in the whole server, against the Jira stand-in: the administrator connects
+/// (configuration, Atlassian sign-in, settings) and connects as a user; issues become tag combinations;
+/// tagged time is copied to worklogs; the sync is reported.
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class JiraPluginTests(PluginRun run) : IClassFixture<PluginRun>
+{
+    private static StringContent Json(object body) => PluginRun.Json(body);
+
+    [Fact]
+    public async Task The_administrator_connects_Jira_and_its_settings_are_kept()
+    {
+        await run.ConnectJiraAsync();
+
+        var form = await ApiServer.ReadAsync(await run.Server.Client.GetAsync("ui-api/jira/settings"));
+        Assert.Equal(["ann@example.com"], form["fields"]!.Single(f => (string?)f["id"] == "adminUser")["values"]!.Values<string>());
+        Assert.True((bool)form["fields"]!.Single(f => (string?)f["id"] == "syncToJira")["value"]!);
+        Assert.Equal("Jira", (string?)form["fields"]!.Single(f => (string?)f["id"] == "startingTags")["value"]);
+    }
+
+    [Fact]
+    public async Task Open_issues_of_the_projects_become_tag_combinations()
+    {
+        await run.ConnectJiraAsync();
+
+        var tags = await run.TagCombinationsAsync(2);
+
+        Assert.Equal(["Jira, Alpha, Login page #ABC-1", "Jira, Xylo, Report export #XYZ-1"], tags.Order());
+    }
+
+    [Fact]
+    public async Task Tagged_time_is_copied_to_worklogs_once_and_the_sync_is_reported()
+    {
+        await run.ConnectJiraAsync();
+        foreach (var (tag, from, hours) in new[] { ("Jira, Alpha, Login page #ABC-1", 8, 1.5), ("Jira, Xylo, Report export #XYZ-1", 11, 0.5) })
+        {
+            var start = new DateTimeOffset(DateTime.Today.AddHours(from));
+            await ApiServer.ReadAsync(await run.Server.Client.PostAsync("ui-api/personal/dayView/saveTag", Json(new
+            {
+                tagCombination = tag, isBillable = false, date = DateTime.Today.ToString("yyyy-MM-dd"),
+                timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
+            })));
+        }
+
+        // The second sync finds the worklogs that the first wrote as its own, and writes none.
+        await ApiServer.ReadAsync(await run.Server.Client.GetAsync("ui-api/jira/sync"));
+        await ApiServer.ReadAsync(await run.Server.Client.GetAsync("ui-api/jira/sync"));
+
+        Assert.Equal([(5400, true)], await WorklogsAsync("ABC-1"));
+        Assert.Equal([(1800, true)], await WorklogsAsync("XYZ-1"));
+        var report = Assert.Single((await ApiServer.ReadAsync(await run.Server.Client.GetAsync("ui-api/jira/reports")))["reports"]!.ToArray());
+        Assert.Equal((2, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
+        var items = (await ApiServer.ReadAsync(await run.Server.Client.GetAsync($"ui-api/jira/reportItems?id={report["reportId"]}")))["reportItems"]!;
+        Assert.Equal([("ABC-1", 5400), ("XYZ-1", 1800)],
+            items.Select(i => ((string)i["timeEntryEntityName"]!, (int)i["newDurationInSeconds"]!)).Order());
+        Assert.All(items, i => Assert.Equal("Ann (acc-1)", (string?)i["connectionUsername"]));
+    }
+
+    /// <summary>An issue's worklogs at the stand-in: their duration, and whether they carry the server's mark.</summary>
+    private async Task<(int Seconds, bool Marked)[]> WorklogsAsync(string issueKey)
+    {
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var code = System.Web.HttpUtility.ParseQueryString(
+            (await browser.GetAsync($"{run.StandInUrl}/jira/authorize?redirect_uri=http://localhost/&state=s")).Headers.Location!.Query)["code"];
+        var tokens = JsonNode.Parse(await (await browser.PostAsync($"{run.StandInUrl}/jira/oauth/token", Json(new { code }))).Content.ReadAsStringAsync())!;
+        browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
+        var worklogs = JsonNode.Parse(await browser.GetStringAsync($"{run.StandInUrl}/jira/ex/jira/cloud-7/rest/api/3/issue/{issueKey}/worklog?expand=properties"))!;
+        return worklogs["worklogs"]!.AsArray()
+            .Select(w => ((int)w!["timeSpentSeconds"]!, w["properties"]!.AsArray().Any(p => (string?)p!["key"] == "CyveTor" && (bool?)p["value"]?["value"] == true)))
+            .ToArray();
+    }
+}
