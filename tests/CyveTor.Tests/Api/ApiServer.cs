@@ -21,7 +21,7 @@ namespace CyveTor.Tests.Api;
 /// storage plugin in its Plugins folder) on a free loopback port, and a desktop client signed in
 /// through /api/token as the administrator.
 /// </summary>
-public sealed class ApiServer : IAsyncLifetime
+public class ApiServer : IAsyncLifetime
 {
     /// <summary>The tests that start a whole server with a database run alone, after the others (the server has process-wide state).</summary>
     public const string Collection = "Whole server";
@@ -39,18 +39,8 @@ public sealed class ApiServer : IAsyncLifetime
     private readonly string _databaseName = "cyvetor_api_" + Guid.NewGuid().ToString("N")[..12];
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-api-").FullName;
     private readonly int _port = FreeLoopbackPort();
-    private readonly string[] _pluginProjects;
-    private readonly Dictionary<string, object> _settings;
     private FileLoggerWriter _logWriter = null!;
     private WebHostController _controller = null!;
-
-    public ApiServer() : this([], [])
-    {
-    }
-
-    /// <summary>With server plugins (their project folders) in its Plugins folder, and more settings.</summary>
-    internal ApiServer(string[] pluginProjects, Dictionary<string, object> settings) =>
-        (_pluginProjects, _settings) = (pluginProjects, settings);
 
     public HttpClient Client { get; private set; } = null!;
 
@@ -59,15 +49,22 @@ public sealed class ApiServer : IAsyncLifetime
 
     public string DataDir => Path.Combine(_dir, "Data");
 
-    public async Task InitializeAsync()
+    /// <summary>Server plugins that this server loads: their folders under Plugins, as the build lays them out beside the server.</summary>
+    protected virtual string[] ServerPlugins => [];
+
+    /// <summary>Settings added to the test's own (e.g. the outside services' addresses of a plugin).</summary>
+    protected virtual Dictionary<string, object> MoreSettings => [];
+
+    public virtual async Task InitializeAsync()
     {
         await using (var connection = await OpenAdminConnectionAsync())
             await new NpgsqlCommand($"create database {_databaseName}", connection).ExecuteNonQueryAsync();
-        foreach (var project in _pluginProjects.Prepend("005_SharedStoragePostgreSql"))
-            InstallPlugin(project);
+        InstallStoragePlugin();
+        foreach (var folder in ServerPlugins)
+            InstallServerPlugin(folder);
 
         var appSettings = AppSettings = new GlobalAppSettings();
-        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(_settings)
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.FromObject(new Dictionary<string, object>(MoreSettings)
         {
             ["web"] = new Dictionary<string, object> { ["host"] = new Dictionary<string, object> { ["hostName"] = "127.0.0.1", ["portNumber"] = _port } },
             ["paths"] = new Dictionary<string, object> { ["dataDir"] = DataDir, ["logsDir"] = Path.Combine(_dir, "Logs") },
@@ -146,21 +143,39 @@ public sealed class ApiServer : IAsyncLifetime
         throw new TimeoutException("The startup services did not finish: " + File.ReadAllText(Path.Combine(_dir, "Logs", "test.log")));
     }
 
-    /// <summary>A plugin (the storage plugin, a server plugin) laid out in the Plugins folder beside the program, as the build lays it out beside the server.</summary>
-    private static void InstallPlugin(string projectFolder)
+    /// <summary>The storage plugin laid out in the Plugins folder beside the program, as the build lays it out beside the server.</summary>
+    private static void InstallStoragePlugin()
     {
         var bin = AppContext.BaseDirectory;
-        var root = bin;
-        while (!File.Exists(Path.Combine(root, projectFolder, "plugin.json")))
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException(projectFolder + " not found above " + bin);
-        var project = Path.Combine(root, projectFolder);
-        var pluginDir = Path.Combine(bin, "Plugins", projectFolder);
-        Directory.CreateDirectory(Path.Combine(pluginDir, "Translations"));
-        var assembly = (string)JObject.Parse(File.ReadAllText(Path.Combine(project, "plugin.json")))["assembly"]!;
-        File.Copy(Path.Combine(project, "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
-        File.Copy(Path.Combine(bin, assembly), Path.Combine(pluginDir, assembly), true);
-        foreach (var texts in Directory.Exists(Path.Combine(project, "Translations")) ? Directory.GetFiles(Path.Combine(project, "Translations")) : [])
-            File.Copy(texts, Path.Combine(pluginDir, "Translations", Path.GetFileName(texts)), true);
+        var pluginDir = Path.Combine(bin, "Plugins", "Storage.PostgreSql");
+        Directory.CreateDirectory(pluginDir);
+        var project = bin;
+        while (!File.Exists(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
+        File.Copy(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
+        File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
+    }
+
+    /// <summary>A server plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
+    private static void InstallServerPlugin(string folder)
+    {
+        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        var source = Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!,
+            Path.GetFileName(bin), "Plugins", folder);
+        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(bin, "Plugins", folder, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+    }
+
+    private static string ProjectRoot(string bin)
+    {
+        var project = bin;
+        while (!File.Exists(Path.Combine(project, "CyveTor.sln")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("CyveTor.sln not found above " + bin);
+        return project;
     }
 
     private static int FreeLoopbackPort()
@@ -177,7 +192,7 @@ public sealed class ApiServer : IAsyncLifetime
         return connection;
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         Client.Dispose();
         _controller.Stop("test done");

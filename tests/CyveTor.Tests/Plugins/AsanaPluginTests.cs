@@ -17,7 +17,7 @@ public sealed class AsanaPluginTests(PluginRun run) : IClassFixture<PluginRun>
     {
         await run.ConnectAsanaAsync();
 
-        var form = await ApiServer.ReadAsync(await run.Server.Client.GetAsync("ui-api/asana/settings"));
+        var form = await run.UiAsync(HttpMethod.Get, "ui-api/asana/settings");
         JToken Field(string id) => form["fields"]!.Single(f => (string?)f["id"] == id);
         Assert.Equal(["ann@example.com"], Field("adminUser")["values"]!.Values<string>());
         Assert.Equal(["Acme", "Other"], Field("selectedWorkspace")["options"]!.Select(o => (string?)o["name"]));
