@@ -100,8 +100,8 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
                 },
                 new[]
                 {
-                    new ConnectionAction(mapper["zoom.testConfiguration"], _connectionUrls.ApiAction("testconnection"), ConnectionActionType.Api),
-                    new ConnectionAction(mapper["save"], _connectionUrls.ApiAction("configure"), ConnectionActionType.Api),
+                    new ConnectionAction(mapper["zoom.testConfiguration"], _connectionUrls.ApiAction("testconnection"), ConnectionActionType.Post),
+                    new ConnectionAction(mapper["save"], _connectionUrls.ApiAction("configure"), ConnectionActionType.Post),
                     new ConnectionAction(mapper["cancel"], ConnectionUrls.ConnectionsConfiguration, ConnectionActionType.Redirect),
                 },
                 "zoom.svg");
@@ -124,7 +124,7 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
             {
                 var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
                 var warning = translation.Mapper.GetValueOrDefault("zoom.saveConfigurationWarning") ?? "Client ID and/or Client secret changed. All user data will be deleted. Are you sure?";
-                return new ConnectionAction("from save to edit", _connectionUrls.EditConfiguration(), ConnectionActionType.Api, warning);
+                return new ConnectionAction("from save to edit", _connectionUrls.EditConfiguration(), ConnectionActionType.Post, warning);
             }
 
             await SaveConfiguration(configuration).ConfigureAwait(false);

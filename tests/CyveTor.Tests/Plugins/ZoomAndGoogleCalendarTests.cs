@@ -134,6 +134,8 @@ public sealed class ZoomAndGoogleCalendarTests : IClassFixture<ZoomAndGoogleCale
     /// <summary>The administrator configures Zoom (a missing client id refused), then connects as a user: his Zoom timeline.</summary>
     private async Task<JToken> ConnectZoomAsync()
     {
+        // The form's test and save buttons post it (the web app's Post), cancel goes back (Redirect).
+        Assert.Equal([3, 3, 0], (await _server.UiAsync(HttpMethod.Get, "ui-api/zoom/configure"))["buttons"]!.Select(b => (int?)b["type"]));
         await _server.UiAsync(HttpMethod.Post, "ui-api/zoom/configure", new { clientSecret = "secret" }, HttpStatusCode.BadRequest);
         await _server.UiAsync(HttpMethod.Post, "ui-api/zoom/configure", new { clientId = "client", clientSecret = "secret" });
         var connect = await ConnectActionAsync("Zoom");
