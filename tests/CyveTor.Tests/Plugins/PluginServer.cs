@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
@@ -19,6 +20,9 @@ public abstract class PluginServer : ApiServer
     /// <summary>The stand-in program's address; a service's routes are under its prefix.</summary>
     protected string StandInUrl { get; private set; } = "";
 
+    /// <summary>The stand-in's answers so far ("GET /webcat/categories 304"), in order.</summary>
+    public ConcurrentQueue<string> StandInAnswers { get; } = new();
+
     /// <summary>The stand-in's data file: one section a service prefix.</summary>
     protected abstract string StandInData { get; }
 
@@ -26,6 +30,11 @@ public abstract class PluginServer : ApiServer
     {
         await File.WriteAllTextAsync(_dataFile, StandInData);
         _standIn = StandInProgram.Build(["--urls", "http://127.0.0.1:0", "--data", _dataFile, "--Logging:LogLevel:Default", "Warning"]);
+        _standIn.Use(async (context, next) =>
+        {
+            await next(context);
+            StandInAnswers.Enqueue($"{context.Request.Method} {context.Request.Path} {context.Response.StatusCode}");
+        });
         await _standIn.StartAsync();
         StandInUrl = _standIn.Urls.First();
         await base.InitializeAsync();

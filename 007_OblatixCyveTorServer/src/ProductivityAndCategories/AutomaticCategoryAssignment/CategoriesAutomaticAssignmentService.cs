@@ -227,9 +227,10 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
             foreach (UnassignedGroup unassignedGroup in unassignedGroups)
             {
                 (string groupName, string? processName) = GetGroupNameAndProcess(unassignedGroup.GroupKey, unassignedGroup.GroupType);
+                // The type goes by the names the answer is read with (Application, WebSite).
                 var requestGroupModel = new GetGroupsRequestGroupModel(
                     groupName,
-                    unassignedGroup.GroupType.ToString(),
+                    unassignedGroup.GroupType.ToAssignmentGroupType().ToString(),
                     GetOperatingSystem(unassignedGroup.CommonGroupId, osByCommonGroupId),
                     processName);
                 if (!groupKeyByRequestGroupModel.TryGetValue(requestGroupModel, out HashSet<string>? groupKeys))

@@ -66,16 +66,30 @@ public static class ProductivityAppSettingsExtensions
         {
             categories.AddRange((snapshot.GetAutomaticCategories() ?? [])
                 .Where(c => c.Id != CategoryIds.Ignore)
-                .Select(c => new Category(c.Id,
-                    string.IsNullOrEmpty(c.TranslationKey) || translation.Translate(c.TranslationKey) is not { Length: > 0 } translated || translated == c.TranslationKey
-                        ? c.Name
-                        : translated,
-                    c.Color, true)));
+                .Select(c => new Category(c.Id, NameOf(c, translation), c.Color, true)));
         }
 
         categories.AddRange(snapshot.GetCustomCategories()
             .Where(c => categories.All(existing => existing.Id != c.Id))
             .Select(c => new Category(c.Id, c.Name, c.Color)));
         return categories.ToArray();
+    }
+
+    /// <summary>
+    /// An automatic category's name in the texts by its key; the name the service gave when the
+    /// texts hold no such key (Translate throws for a missing key).
+    /// </summary>
+    private static string NameOf(AutomaticCategorySetting category, ITranslation translation)
+    {
+        try
+        {
+            return string.IsNullOrEmpty(category.TranslationKey) || translation.Translate(category.TranslationKey) is not { Length: > 0 } translated
+                ? category.Name
+                : translated;
+        }
+        catch (KeyNotFoundException)
+        {
+            return category.Name;
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 
@@ -13,15 +13,15 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
 [Obfuscation(Exclude = false)]
 internal class WebCatTrialLicenseKeyProvider
 {
-    private readonly DocumentDatabase _documentDatabase;
+    private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
 
     private string? _licenseKeyHash;
     private bool _licenseKeyHashSet;
     private string? _secretKey;
 
-    public WebCatTrialLicenseKeyProvider(DocumentDatabase documentDatabase)
+    public WebCatTrialLicenseKeyProvider(TimelineEnvironmentDatabase timelineEnvironmentDatabase)
     {
-        _documentDatabase = documentDatabase;
+        _timelineEnvironmentDatabase = timelineEnvironmentDatabase;
         Init();
     }
 
@@ -39,11 +39,10 @@ internal class WebCatTrialLicenseKeyProvider
             return _licenseKeyHash;
         }
 
-        // MinBy takes the earliest update; with no metadata it yields null, and the key stays
-        // null.
-        var lastActivityDate = (await _documentDatabase
-                .GetMetadataAsync("TimelineEnvironment", DocumentQuery.All, CancellationToken.None)
-                .ToArrayAsync()
+        // MinBy takes the earliest update of the devices' environments (kept in the timeline
+        // database); with none it yields null, and the key stays null.
+        var lastActivityDate = (await _timelineEnvironmentDatabase
+                .GetAllAsync(CancellationToken.None)
                 .ConfigureAwait(false))
             .MinBy(m => m.UpdatedUtcTime)?.UpdatedUtcTime;
         var day = lastActivityDate.HasValue ? DateOnly.FromDateTime(lastActivityDate.Value) : (DateOnly?)null;
