@@ -52,12 +52,12 @@ public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategories
     [Fact]
     public async Task UnderTheTrialTheUploadedApplicationsAndWebsitesGetTheServicesCategories()
     {
-        await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveEnableAutomaticCategoriesRequest", new { enable = true });
-        var page = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetAdministrationProductivityRequest", new { });
-        Assert.Equal("Invalid license error", (string?)page["webCatServiceError"]);
-
         await UploadAsync("apps", Apps, ("Visual Studio Code;code", 3600), ("Notepad;notepad", 600));
         await UploadAsync("docs", Docs, ("www.github.com", 1200), ("youtube.com", 900));
+
+        // Without a licence the client has no key: the page says so, and nothing is sent.
+        var check = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/CheckWebCatApiKeyRequest", new { });
+        Assert.Equal("Invalid license error", (string?)check["error"]);
         Assert.DoesNotContain(_server.StandInAnswers, a => a.Contains("/webcat/"));
 
         using (var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync())
@@ -70,7 +70,7 @@ public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategories
             await updater.CommitAsync();
         }
 
-        await _server.UiAsync(HttpMethod.Post, "ui-api/requests/AssignUnassignedGroupsRequest", new { });
+        await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveEnableAutomaticCategoriesRequest", new { enable = true });
         var report = await ReportAsync(r => r["categories"]!.Count() == 2);
         Assert.Equal(["Development 1:20", "Entertainment 0:15"],
             report["donutChart"]!["values"]!.Select(v => $"{v["name"]} {v["tooltipValue"]}"));
