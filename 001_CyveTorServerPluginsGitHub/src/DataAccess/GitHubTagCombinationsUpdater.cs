@@ -186,12 +186,12 @@ namespace CyveTor.Server.Plugins.GitHub.DataAccess
 
         private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
         {
-            // Under multitenancy only the current user's cache entry is invalidated; otherwise the
-            // null key targets the single shared cache. The cache is cleared before the store is
-            // written.
-            _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : default(int?));
-
             await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
+
+            // Under multitenancy only the current user's cache entry is invalidated; otherwise the
+            // null key targets the single shared cache. The cache is cleared after the store is
+            // written, so a read in between cannot cache the old combinations again.
+            _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : default(int?));
         }
         
         private async Task<StoredTagCombinations?> GetNewTagCombinationsAsync(string? oldETag, CancellationToken cancellationToken = default)

@@ -71,9 +71,9 @@ public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategories
         }
 
         await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveEnableAutomaticCategoriesRequest", new { enable = true });
-        var report = await ReportAsync(r => r["categories"]!.Count() == 2);
-        Assert.Equal(["Development 1:20", "Entertainment 0:15"],
-            report["donutChart"]!["values"]!.Select(v => $"{v["name"]} {v["tooltipValue"]}"));
+        string[] categorised = ["Development 1:20", "Entertainment 0:15"];
+        var report = await ReportAsync(r => TimeByCategory(r).SequenceEqual(categorised));
+        Assert.Equal(categorised, TimeByCategory(report));
 
         // Unchanged categories: 304, and the group no rule knows stays uncategorised.
         await _server.UiAsync(HttpMethod.Post, "ui-api/requests/AssignUnassignedGroupsRequest", new { });
@@ -83,6 +83,9 @@ public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategories
             _server.StandInAnswers.Where(a => a.Contains("/webcat/")));
         Assert.Equal(report.ToString(), (await ReportAsync(_ => true)).ToString());
     }
+
+    private static IEnumerable<string> TimeByCategory(JToken report) =>
+        report["donutChart"] is JObject donut ? donut["values"]!.Select(v => $"{v["name"]} {v["tooltipValue"]}") : [];
 
     /// <summary>A timeline of the schema with an hour's activity a group, uploaded as the desktop client does.</summary>
     private async Task UploadAsync(string key, string schema, params (string Key, int Seconds)[] groups)
