@@ -201,11 +201,11 @@ namespace CyveTor.Server.Plugins.Jira.DataAccess
 
 		private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
 		{
-			// Under multitenancy the cache is cleared for the current user only; otherwise a null
-			// key is passed.
-			_tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
 			await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken)
 				.ConfigureAwait(false);
+			// Under multitenancy the cache is cleared for the current user only; otherwise a null
+			// key is passed. Cleared after the write, so a read in between cannot cache the old list.
+			_tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
 		}
 
 		private async Task<StoredTagCombinations> GetNewTagCombinationsAsync(string oldETag, CancellationToken cancellationToken = default)

@@ -235,12 +235,12 @@ public class AsanaTagCombinationsUpdater
 	/// </summary>
 	static string CreateETag(IEnumerable<StoredTagCombination> tagCombinations) => $"\"{HashHelper.GetHashAsBase64String(tagCombinations.ToJson(Formatting.None))}\"";
 
-	private Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
+	private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
 	{
+		await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
 		// In multi-tenant mode the current user from the active context scope selects the cache
-		// entry. Otherwise null is passed.
+		// entry. Otherwise null is passed. Cleared after the write, so a read in between cannot cache the old list.
 		_tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
-		return _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken);
 	}
 
 	private IEnumerable<string> CreateTagList(string projectName, AsanaTask task)

@@ -206,9 +206,12 @@ public class FreshBooksTagCombinationsUpdater
     private static string CreateETag(IEnumerable<StoredTagCombination> tagCombinations) =>
         '"' + HashHelper.GetHashAsBase64String(tagCombinations.ToJson()) + '"';
 
-    private Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
+    /// <summary>
+    /// The cache is cleared after the write, so a read in between cannot cache the old list.
+    /// </summary>
+    private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
     {
+        await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
         _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
-        return _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken);
     }
 }

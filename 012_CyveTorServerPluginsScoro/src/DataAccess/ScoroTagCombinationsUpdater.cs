@@ -179,10 +179,10 @@ public class ScoroTagCombinationsUpdater
 
     private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
     {
-        // The cache is invalidated for the current user in multitenant mode, or globally
-        // otherwise, before the new data is saved.
-        _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
         await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
+        // The cache is invalidated for the current user in multitenant mode, or globally
+        // otherwise, after the new data is saved, so a read in between cannot cache the old list.
+        _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
     }
 
     /// <summary>

@@ -215,12 +215,12 @@ public class HarvestTagCombinationsUpdater
   /// </summary>
   private static string CreateETag(IEnumerable<StoredTagCombination> tagCombinations) => '"' + HashHelper.GetHashAsBase64String(tagCombinations.ToJson()) + '"';
 
-  private Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
+  private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
   {
-    // The cache is cleared before the save, for the current user when multitenancy is on and
-    // globally otherwise.
+    await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
+    // The cache is cleared after the save, for the current user when multitenancy is on and
+    // globally otherwise, so a read in between cannot cache the old list.
     _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
-    return _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken);
   }
 
   /// <summary>
