@@ -54,6 +54,7 @@ public class SettingsService
     private readonly TagCombinationsCache _tagCombinationsCache;
     private readonly JiraTagCombinationsUpdater _tagCombinationsUpdater;
     private readonly SyncScheduler _syncScheduler;
+    private readonly JiraTagCombinationsScheduler _tagCombinationsScheduler;
     private readonly LongRunningTaskRunner _longRunningTaskRunner;
     private readonly StartingTagsValidator _startingTagsValidator;
     private readonly JiraSyncReportDatabase _syncReportDatabase;
@@ -75,6 +76,7 @@ public class SettingsService
         JiraTagCombinationsUpdater tagCombinationsUpdater,
         JiraSyncReportDatabase syncReportDatabase,
         SyncScheduler syncScheduler,
+        JiraTagCombinationsScheduler tagCombinationsScheduler,
         LongRunningTaskRunner longRunningTaskRunner,
         StartingTagsValidator startingTagsValidator
     )
@@ -95,6 +97,7 @@ public class SettingsService
         _tagCombinationsUpdater = tagCombinationsUpdater;
         _syncReportDatabase = syncReportDatabase;
         _syncScheduler = syncScheduler;
+        _tagCombinationsScheduler = tagCombinationsScheduler;
         _longRunningTaskRunner = longRunningTaskRunner;
         _startingTagsValidator = startingTagsValidator;
     }
@@ -376,6 +379,7 @@ public class SettingsService
         // Rescheduling and the background tag refresh run after every successful save, even if
         // nothing changed.
         _syncScheduler.Schedule();
+        _tagCombinationsScheduler.Schedule();
         StartAndForget();
         
         return new ConnectionAction("save settings", _multitenancySettings.Enabled ? ConnectionUrls.MyConnections : ConnectionUrls.ConnectionsConfiguration, ConnectionActionType.Redirect);

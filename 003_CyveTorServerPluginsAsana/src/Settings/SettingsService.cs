@@ -36,6 +36,7 @@ public class SettingsService(
     IUserAccessor userAccessor,
     ILogger<SettingsService> logger,
     AsanaTagCombinationsUpdater tagCombinationsUpdater,
+    AsanaTagCombinationsScheduler tagCombinationsScheduler,
     LongRunningTaskRunner longRunningTaskRunner,
     StartingTagsValidator startingTagsValidator)
 {
@@ -251,6 +252,8 @@ public class SettingsService(
             await updater.CommitAsync().ConfigureAwait(false);
         }
 
+        // The hourly import starts with the first settings, not only at the server's next start.
+        tagCombinationsScheduler.Schedule();
         longRunningTaskRunner.StartAndForget(userAccessor.User.UserId, "Asana/getTasks", "asana.gettingTasks", "asana.errorGettingTasks", null,
             tagCombinationsUpdater.InitStoredTagCombinationForTenantAsync);
 
