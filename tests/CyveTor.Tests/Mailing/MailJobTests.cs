@@ -11,7 +11,7 @@ using Xunit;
 namespace CyveTor.Tests.Mailing;
 
 /// <summary>
-/// The server's mails (M1-M8) as the web app asks for them, over HTTP against the whole server:
+/// The server's mails (M1-M9) as the web app asks for them, over HTTP against the whole server:
 /// each arrives at an SMTP sink on the loopback address with its images and its data. The
 /// administrator worked this week's Monday from 11:00 to 14:00 (late and short) on Project A, and
 /// today from 07:00 to 17:00.
@@ -187,5 +187,19 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         var activation = Assert.Single(_server.MailsTo("ann@example.com"));
         Assert.Contains(MailServer.ServerUrl + "/authentication/set-password/", Html(activation));
         Assert.Equal(LayoutImages, MailServer.ImageIds(activation));
+    }
+
+    [Fact]
+    public async Task The_jira_sync_report_mail_arrives_as_html_with_its_images()
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, "ui-api/jira/sendMail");
+        request.Headers.Accept.ParseAdd("application/json");
+        await ApiServer.ReadAsync(await _server.Client.SendAsync(request));
+
+        var mail = Assert.Single(_server.MailsTo("jira@example.com"));
+        Assert.Equal("CyveTor Jira sync report", mail.Subject);
+        Assert.Contains("No issues were synced.", Text(mail));
+        Assert.DoesNotContain("<mj-", mail.HtmlBody);
+        Assert.Equal(LayoutImages, MailServer.ImageIds(mail));
     }
 }

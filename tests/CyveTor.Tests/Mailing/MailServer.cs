@@ -22,8 +22,12 @@ public class MailServer : ApiServer
 
     public SimpleSmtpServer Smtp { get; } = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
 
+    /// <summary>The Jira plugin, for its sync report mail.</summary>
+    protected override string[] ServerPlugins => ["Server.Jira"];
+
     protected override Dictionary<string, object> MoreSettings => new()
     {
+        ["jira"] = new Dictionary<string, object> { ["emailSettings"] = new Dictionary<string, object> { ["emails"] = new[] { "jira@example.com" } } },
         ["general"] = new Dictionary<string, object> { ["timeZone"] = "UTC" },
         ["email"] = new Dictionary<string, object>
         {

@@ -101,9 +101,10 @@ public class JiraReportMailSender
             message.Attachments.Add(attachment);
         }
 
-        var contentHtml = _razorViewToStringRenderer.RenderViewToString(
-            "PluginSyncReportMailMjml",
-            emailViewModel
+        // The view is MJML, as the server's other mail views: it is made HTML as they are.
+        var contentHtml = new MjmlToHtmlRenderer(_razorViewToStringRenderer).RenderMjmlToHtml(
+            emailViewModel,
+            "PluginSyncReportMailMjml"
         );
 
         message.To.AddRange(mailAddresses);
