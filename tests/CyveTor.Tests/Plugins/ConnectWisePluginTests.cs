@@ -78,15 +78,8 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
             "ConnectWise, Launch site #ProjectTicket;21", "ConnectWise, Travel #ChargeCode;41");
 
         var start = new DateTimeOffset(DateTime.Today.AddHours(9));
-        foreach (var (tag, hours) in new[] { ("ConnectWise, Printer jam #ServiceTicket;12", 1.5), ("ConnectWise, Launch site #ProjectTicket;21", 0.5) })
-        {
-            await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
-            {
-                tagCombination = tag, isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
-                timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
-            });
-            start = start.AddHours(2);
-        }
+        var launch = await SaveTagAsync("ConnectWise, Launch site #ProjectTicket;21", start, 0.5);
+        await SaveTagAsync("ConnectWise, Printer jam #ServiceTicket;12", start.AddHours(1), 1.5);
         await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
         await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
 
@@ -98,6 +91,24 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
         Assert.Equal((2, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
         var items = (await _server.UiAsync(HttpMethod.Get, $"ui-api/connectwise/reportItems?id={report["reportId"]}"))["reportItems"]!;
         Assert.Equal([1800, 5400], items.Select(i => (int)i["newDurationInSeconds"]!).Order());
+
+        // More time on a ticket changes its entry, time removed deletes it.
+        await SaveTagAsync("ConnectWise, Printer jam #ServiceTicket;12", start.AddHours(4), 0.5);
+        await _server.UiAsync(HttpMethod.Post, $"ui-api/personal/dayView/deleteTag?activityId={launch}");
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
+        var entry = Assert.Single(await TimeEntriesAsync());
+        Assert.Equal((12, 2.0), ((int)entry["chargeToId"]!, (double)entry["actualHours"]!));
+    }
+
+    /// <summary>Tags the time from start on, today; the id of the activity saved.</summary>
+    private async Task<string> SaveTagAsync(string tag, DateTimeOffset start, double hours)
+    {
+        var timeline = await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
+        {
+            tagCombination = tag, isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
+            timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
+        });
+        return (string)timeline["activities"]!.Last(a => (string?)a["displayName"] == tag)["activityId"]!;
     }
 
     private async Task<JsonNode[]> TimeEntriesAsync()
