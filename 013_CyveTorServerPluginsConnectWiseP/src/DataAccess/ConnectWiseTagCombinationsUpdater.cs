@@ -343,10 +343,10 @@ public class ConnectWiseTagCombinationsUpdater
       return '"' + HashHelper.GetHashAsBase64String(tagCombinations.ToJson()) + '"';
    }
 
-   private Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
+   private async Task SaveTagCombinationsAsync(StoredTagCombinations tagCombinations, CancellationToken cancellationToken)
    {
+      await _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken).ConfigureAwait(false);
+      // Cleared after the save, so a read in between cannot cache the old list.
       _tagCombinationsCache.InvalidateCache(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null);
-
-      return _tagCombinationStore.SaveAsync(tagCombinations, cancellationToken);
    }
 }
