@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Setup;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
 using Microsoft.AspNetCore.Builder;
@@ -50,6 +52,37 @@ public class SetupHostTests
         app.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
         await app.WaitForShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.GetAsync("/"));
+    }
+
+    [Fact]
+    public async Task TheSqliteChoiceWritesTheProviderInitialisesTheDatabaseAndLeadsOn()
+    {
+        var dir = Directory.CreateTempSubdirectory("cyvetor-setup-").FullName;
+        var appSettings = new GlobalAppSettings();
+        appSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty.Update("paths.dataDir", Path.Combine(dir, "Data"))));
+        CyveTor.Tests.Storage.PostgreSqlTestDatabase.LoadStoragePlugin();
+        // The wizard writes the settings file beside the program, which is given back afterwards.
+        var settingsFile = new SettingsFileUpdater().FilePath;
+        var settingsText = File.Exists(settingsFile) ? await File.ReadAllTextAsync(settingsFile) : null;
+        try
+        {
+            using var logWriter = new FileLoggerWriter(Path.Combine(dir, "setup.log"), 1, writeToConsole: false);
+            await using var app = SetupHost.Build(appSettings, new ServerStartupArguments(["setup"]), logWriter);
+            var connectionHandler = app.Services.GetRequiredService<DatabaseConnectionHandler>();
+
+            Assert.Equal(Oblatix.CyveTor.Server.Setup.Urls.Index(),
+                await connectionHandler.HandleDatabaseProviderSelectedAndGetNavigationUrlAsync("SQLite", createNewDatabase: true));
+            Assert.Equal("SQLite", new SettingsFileUpdater().GetSnapshot().Get<string>("database.provider"));
+            Assert.True(File.Exists(Path.Combine(dir, "Data", "Core.db")));
+            Assert.True(app.Services.GetRequiredService<ISetupDatabaseServiceProvider>().IsInitialized);
+        }
+        finally
+        {
+            if (settingsText == null)
+                File.Delete(settingsFile);
+            else
+                await File.WriteAllTextAsync(settingsFile, settingsText);
+        }
     }
 
     private static int FreeLoopbackPort()
