@@ -171,16 +171,6 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         Assert.Equal("Reset your CyveTor password", resetMail.Subject);
         Assert.Contains(MailServer.ServerUrl + "/authentication/set-password/", Html(resetMail));
 
-        // A second active user needs the trial, which the setup wizard stores in the global client settings.
-        using (var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync())
-        {
-            var clientSettings = updater.GetClientSettings();
-            updater.SetClientSettings(clientSettings with
-            {
-                Global = new DynamicSettings(clientSettings.Global).Update("licensing", new Dictionary<string, object> { ["license"] = "trial" }).Serialize(),
-            });
-            await updater.CommitAsync();
-        }
         var ann = await _server.PostAsync("ui-api/users/create", new() { ["username"] = "ann@example.com", ["name"] = "Ann", ["roleId"] = "4" });
         await _server.PostAsync("ui-api/users/sendActivationMail", new() { ["userId"] = (string)ann["userId"]! });
 
@@ -202,4 +192,60 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         Assert.DoesNotContain("<mj-", mail.HtmlBody);
         Assert.Equal(LayoutImages, MailServer.ImageIds(mail));
     }
+
+    /// <summary>A user that the administrator adds and who sets his password with the link of his activation mail, signed in.</summary>
+    private async Task<(HttpClient Client, int UserId)> AddActivatedUserAsync(string email, int roleId)
+    {
+        var user = await _server.PostAsync("ui-api/users/create", new() { ["username"] = email, ["name"] = email.Split('@')[0], ["roleId"] = roleId.ToString() });
+        await _server.PostAsync("ui-api/users/sendActivationMail", new() { ["userId"] = (string)user["userId"]! });
+        var link = Regex.Match(Html(Assert.Single(_server.MailsTo(email))), MailServer.ServerUrl + "/authentication/set-password/(\\w+)").Groups[1].Value;
+        var client = new HttpClient { BaseAddress = _server.Client.BaseAddress };
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("ui-api/account/setPassword/" + link,
+            new StringContent("""{"password":"User-Pass-1","confirmPassword":"User-Pass-1"}""", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
+        var token = new HttpRequestMessage(HttpMethod.Post, "api/token")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = email, ["password"] = "User-Pass-1" }),
+        };
+        token.Headers.Accept.ParseAdd(ApiServer.V3);
+        client.DefaultRequestHeaders.Authorization = new("Bearer", (string)(await ApiServer.ReadAsync(await client.SendAsync(token)))["token"]!);
+        return (client, (int)user["userId"]!);
+    }
+
+    [Fact]
+    public async Task The_leave_mails_go_between_the_employee_and_the_approver()
+    {
+        // The approver is a content editor, whose role edits leave and its settings (the administrator's does not).
+        var (carol, carolId) = await AddActivatedUserAsync("carol@example.com", roleId: 7);
+        var (bob, _) = await AddActivatedUserAsync("bob@example.com", roleId: 4);
+        async Task<JToken> RequestAsync(HttpClient client, string name, string body) =>
+            await ApiServer.ReadAsync(await client.PostAsync("ui-api/requests/" + name, new StringContent(body, System.Text.Encoding.UTF8, "application/json")));
+        await RequestAsync(carol, "SaveApprovalRequiredRequest", """{"approvalRequired":true}""");
+        await RequestAsync(carol, "EditLeaveTypeRequest", """{"id":null,"typeName":"Vacation","color":"#03C988"}""");
+        var vacation = (int)(await RequestAsync(carol, "GetAllLeaveTypesRequest", "{}"))["types"]!.Single(t => (string?)t["name"] == "Vacation")["id"]!;
+        Task AskAsync(string from, string to) => RequestAsync(bob, "EditLeaveRequest",
+            $$"""{"id":null,"userId":null,"from":"{{from}}","to":"{{to}}","typeId":{{vacation}},"dayFractionType":0,"approverId":{{carolId}},"timestamp":null}""");
+        async Task<JToken> PendingAsync(string from) =>
+            (await ApiServer.ReadAsync(await carol.GetAsync("ui-api/leaveRequests/getAllUnapproved")))["approvalLeaves"]!.Single(l => ((DateTime)l["from"]!).ToString("yyyy-MM-dd") == from);
+        async Task AnswerAsync(JToken leave, bool approved, string? notes = null) => await ApiServer.ReadAsync(await carol.PostAsync("ui-api/leaveRequests/setApproved" +
+            QueryString(("id", (string)leave["id"]!), ("isApproved", approved.ToString()), ("approverNotes", notes ?? ""), ("timestamp", (string)leave["timestamp"]!)), null));
+
+        await AskAsync("2027-07-05", "2027-07-09");
+        await _server.WaitForMailAsync("carol@example.com", "New leave request from bob");
+        await AnswerAsync(await PendingAsync("2027-07-05"), approved: true);
+        var approved = await _server.WaitForMailAsync("bob@example.com", "Leave request approved");
+        Assert.Contains("Vacation", Text(approved));
+        Assert.Equal(LayoutImages, MailServer.ImageIds(approved));
+
+        var mine = (await ApiServer.ReadAsync(await bob.GetAsync("ui-api/leave/currentUserAll?year=2027"))).Single();
+        await ApiServer.ReadAsync(await bob.PostAsync("ui-api/leave/requestDelete" + QueryString(("id", (string)mine["id"]!), ("approverId", carolId.ToString()), ("timestamp", (string)mine["timestamp"]!)), null));
+        await _server.WaitForMailAsync("carol@example.com", "bob asks to delete a leave");
+
+        await AskAsync("2027-08-02", "2027-08-06");
+        await AnswerAsync(await PendingAsync("2027-08-02"), approved: false, "Release week");
+        var denied = await _server.WaitForMailAsync("bob@example.com", "Leave request denied");
+        Assert.Contains("Release week", Text(denied));
+    }
+
+    private static string QueryString(params (string Key, string Value)[] values) =>
+        Microsoft.AspNetCore.Http.QueryString.Create(values.Select(v => KeyValuePair.Create(v.Key, (string?)v.Value))).ToString();
 }

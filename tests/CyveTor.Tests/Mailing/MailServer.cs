@@ -6,9 +6,12 @@ using netDumbster.smtp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Http;
+using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Hosting;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Web;
+using Oblatix.CyveTor.Shared;
+using Xunit;
 
 namespace CyveTor.Tests.Mailing;
 
@@ -39,9 +42,16 @@ public class MailServer : ApiServer
     {
         await base.InitializeAsync();
         InstallMailImages();
-        // The server's address for the links in the mails, as the general settings page stores it.
+        // The server's address for the links in the mails, as the general settings page stores it,
+        // and the trial for more than one active user, as the setup wizard stores it in the global
+        // client settings.
         using var updater = await AppSettings.GetUpdaterForGlobalScopeAsync();
         updater.Update("web.serverUrl", ServerUrl);
+        var clientSettings = updater.GetClientSettings();
+        updater.SetClientSettings(clientSettings with
+        {
+            Global = new DynamicSettings(clientSettings.Global).Update("licensing", new Dictionary<string, object> { ["license"] = "trial" }).Serialize(),
+        });
         await updater.CommitAsync();
     }
 
@@ -82,6 +92,14 @@ public class MailServer : ApiServer
     public MimeMessage[] MailsTo(string address) =>
         Smtp.ReceivedEmail.Where(m => m.ToAddresses.Any(a => a.Address == address))
             .Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToArray();
+
+    /// <summary>The one mail for a recipient with the subject, once it arrived (some senders mail in the background).</summary>
+    public async Task<MimeMessage> WaitForMailAsync(string address, string subject)
+    {
+        for (var i = 0; i < 100 && !MailsTo(address).Any(m => m.Subject == subject); i++)
+            await Task.Delay(100);
+        return Assert.Single(MailsTo(address), m => m.Subject == subject);
+    }
 
     /// <summary>The content ids of the images a mail carries inline.</summary>
     public static string[] ImageIds(MimeMessage mail) =>
