@@ -141,6 +141,9 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         Assert.Contains(dayView["users"]![0]!["environments"]!, e => (string?)e["environmentId"] == "env-ann" && (string?)e["deviceName"] == "Laptop");
         var byDevice = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 3 }));
         Assert.Equal(["Laptop (Admin)", "Laptop (Bob)"], byDevice["items"]!.Select(r => (string)r["groupName"]!).Order());
+        // A device's rows lead back to their user ("user;environment"), whose expected 8 h the start-end report shows.
+        var startEnd = await _data.UiAsync("StartEndReportsRequest", TwoUsersReportServer.Range(new { groupBy = 3 }));
+        Assert.Equal([8 * 3600, 8 * 3600], startEnd["items"]!.Select(r => (int)r["expectedDuration"]!));
     }
 
     [Fact]
@@ -212,6 +215,18 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         Assert.All(productivity["productivityByUsers"]!, u => Assert.Equal((1.0, 1.5), ((double)u["productiveHours"]!, (double)u["unproductiveHours"]!)));
         var assignments = await _data.UiAsync("GetProductivityAssignmentsRequest", new { filter = (string?)null });
         Assert.Equal([("outlook.exe", 2), ("winword.exe", 1)], assignments["groups"]!.Select(g => ((string)g["key"]!, (int)g["productivityType"]!)).Order());
+    }
+
+    [Fact]
+    public async Task AttendanceDetailsForTheAbsentListTuesdaysAbsencesAndCountOnlyThem()
+    {
+        // Filter 1 lists the absent; both users worked on Monday and not on Tuesday.
+        var details = await _data.UiAsync("GetAttendanceDetailsReportRequest", TwoUsersReportServer.Range(new
+        {
+            groupBy = 2, hoursOfDay = (string?)null, attendanceFilter = "1", singleUserDetails = false,
+        }));
+        Assert.Equal((4, 2), ((int)details["header"]!["totalWorkdays"]!, (int)details["header"]!["totalAbsentWorkdays"]!));
+        Assert.Equal([2, 2], details["items"]![1]!["users"]!.Select(u => (int)u["attendanceStatus"]!));
     }
 
     [Fact]

@@ -4,7 +4,8 @@ namespace Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 /// How a report's rows are grouped. The web app sends the number: 2 groups by user (the mails'
 /// report links say groupBy=2, and the start-end report reads user ids from groups 2 and 3). A
 /// single total of everything (All) is what the callers also ask for as None, SingleTotal, Day or
-/// the default.
+/// the default. The attendance reports ask for the same groupings as ByUser, ByGroup (a team, as the
+/// leave reports read it) and ByCategory (a user's device: group ids "user;environment").
 /// </summary>
 public enum GroupByUnit
 {
@@ -16,9 +17,9 @@ public enum GroupByUnit
     User = 2,
     Device = 3,
     Week = 5,
-    Group = 6,
+    Group = Team,
     Time = 7,
-    ByUser = 10,
-    ByGroup = 11,
-    ByCategory = 12,
+    ByUser = User,
+    ByGroup = Team,
+    ByCategory = Device,
 }

@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 /// </summary>
 public static class TimelineDevice
 {
-    public static string CreateId(int userId, string environmentId) => $"{userId}/{environmentId}";
+    public static string CreateId(int userId, string environmentId) => $"{userId};{environmentId}";
 
     public static string CreateName(string? deviceDisplayName, string? userDisplayName)
     {

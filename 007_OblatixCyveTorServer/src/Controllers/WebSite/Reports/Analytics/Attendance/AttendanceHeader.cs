@@ -44,9 +44,7 @@ public class AttendanceHeader
             items.Sum(x => x.Users?.Count(u => u?.AttendanceStatus == AttendanceStatus.Active) ?? 0);
         
         TotalAbsentWorkdays =
-            items.Sum(x => x.Users?.Count(u => x.LeaveTypesWithUsers == null || x.LeaveTypesWithUsers!
-                                                                                 .Any(l => l.Usernames
-                                                                                     .Contains(u?.DisplayName))) ??
+            items.Sum(x => x.Users?.Count(u => u?.AttendanceStatus == AttendanceStatus.Absent && x.DayType.Type == DayWorkType.WorkDay) ??
                            0);
 
         TotalActiveWorkFreeDays =
