@@ -1,0 +1,4 @@
+create table {TableName} (
+    ContentId int not null primary key,
+    Content varbinary(max) not null
+);

@@ -1,0 +1,4 @@
+create table {TableName} (
+    EntityId int not null primary key,
+    ReferenceCount int not null
+);
