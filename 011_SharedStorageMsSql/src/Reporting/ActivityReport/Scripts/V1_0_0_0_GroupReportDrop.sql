@@ -1,0 +1,2 @@
+drop table if exists {tablePrefix}GroupTime;
+drop table if exists {tablePrefix}CommonGroup;
