@@ -5,7 +5,8 @@
 //   "businesses": [{ "id", "name", "account_id" }],
 //   "projects": [{ "id", "title", "business_id", "client_id", "completed", "services": [{ "id", "name", "billable" }],
 //                  "members": [identity id] }],
-//   "clients": [{ "id", "organization", "fname", "lname" }], "time_entries": [] (filled by the plugin's sync) }
+//   "clients": [{ "id", "organization", "fname", "lname" }],
+//   "time_entries": [] (filled by the plugin's sync, each kept with its "business_id") }
 // Point the server's freshBooks.authUrl and freshBooks.apiUrl at http://127.0.0.1:PORT/freshbooks.
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -64,47 +65,49 @@ public sealed class FreshBooksStandIn : IStandIn
         });
 
         var timeEntries = api.MapGroup("/timetracking/business/{businessId:int}/time_entries");
-        timeEntries.MapGet("", (string? started_from, string? started_to, int? page) =>
+        timeEntries.MapGet("", (int businessId, string? started_from, string? started_to, int? page) =>
         {
             var from = started_from is null ? DateTime.MinValue : DateTime.Parse(started_from, CultureInfo.InvariantCulture);
             var to = started_to is null ? DateTime.MaxValue : DateTime.Parse(started_to, CultureInfo.InvariantCulture);
             lock (data)
             {
                 var (items, meta) = Page(Items(data, "time_entries")
-                    .Where(t => DateTime.Parse((string)t["started_at"]!, CultureInfo.InvariantCulture) is var started && started >= from && started < to)
+                    .Where(t => (int?)t["business_id"] == businessId && DateTime.Parse((string)t["started_at"]!, CultureInfo.InvariantCulture) is var started && started >= from && started < to)
                     .Select(t => t.DeepClone()).ToArray(), page);
                 return Results.Json(new JsonObject { ["meta"] = meta, ["time_entries"] = items });
             }
         });
-        timeEntries.MapPost("", (JsonObject body) =>
+        timeEntries.MapPost("", (int businessId, JsonObject body) =>
         {
             var entry = body["time_entry"]!.DeepClone().AsObject();
             lock (data)
             {
                 entry["id"] = ++_lastId;
+                entry["business_id"] = businessId;
                 List(data, "time_entries").Add(entry);
             }
             return Results.Json(new JsonObject { ["time_entry"] = entry.DeepClone() });
         });
-        timeEntries.MapPut("/{id:int}", (int id, JsonObject body) =>
+        timeEntries.MapPut("/{id:int}", (int businessId, int id, JsonObject body) =>
         {
             lock (data)
             {
                 var list = List(data, "time_entries");
-                if (list.FirstOrDefault(t => (int)t!["id"]! == id) is not { } existing)
+                if (list.FirstOrDefault(t => (int)t!["id"]! == id && (int?)t["business_id"] == businessId) is not { } existing)
                     return Results.NotFound();
                 var entry = body["time_entry"]!.DeepClone().AsObject();
                 entry["id"] = id;
+                entry["business_id"] = businessId;
                 list[list.IndexOf(existing)] = entry;
                 return Results.Json(new JsonObject { ["time_entry"] = entry.DeepClone() });
             }
         });
-        timeEntries.MapDelete("/{id:int}", (int id) =>
+        timeEntries.MapDelete("/{id:int}", (int businessId, int id) =>
         {
             lock (data)
             {
                 var list = List(data, "time_entries");
-                return list.FirstOrDefault(t => (int)t!["id"]! == id) is { } existing && list.Remove(existing) ? Results.NoContent() : Results.NotFound();
+                return list.FirstOrDefault(t => (int)t!["id"]! == id && (int?)t["business_id"] == businessId) is { } existing && list.Remove(existing) ? Results.NoContent() : Results.NotFound();
             }
         });
     }

@@ -207,10 +207,10 @@ public class SyncService
             var cyveTorTimeEntriesIds = await _syncedTimeEntriesProvider
                 .GetSyncedTimeEntryIdsAsync(fromDate, today, cancellationToken).ConfigureAwait(false);
 
-            // Only entries recorded as synced are compared with local time. Other ConnectWise
-            // entries are never touched.
+            // Only entries recorded as synced, of the members being synced, are compared with
+            // local time. Other ConnectWise entries are never touched.
             var timeEntriesFromCyveTor = connectWiseTimeEntries
-                .Where(t => cyveTorTimeEntriesIds.Contains(t.Id))
+                .Where(t => cyveTorTimeEntriesIds.Contains(t.Id) && connectWiseUsersByServerUserId.ContainsValue(t.Member.Identifier))
                 .ToArray();
 
             // Entries carrying this note suffix but missing from the synced-id store were written

@@ -181,13 +181,7 @@ public class SettingsService
                 message);
         }
 
-        using var updater = await _appSettings
-            .GetUpdaterForGlobalScopeAsync()
-            .ConfigureAwait(false);
-
-        updater.SetHarvestConfiguration(configuration, _ie);
-
-        await updater.CommitAsync().ConfigureAwait(false);
+        await SaveConfigurationAsync(configuration).ConfigureAwait(false);
 
         // The old settings were read before the commit. A first save with no settings yet goes
         // straight to admin sign-in, while later saves return to the connections list.
@@ -395,18 +389,29 @@ public class SettingsService
     }
 
     /// <summary>
-    /// Deletes every linked user's data first and then saves the configuration. Whatever the save
-    /// returns, the admin is always redirected to connect again.
+    /// Deletes every linked user's data first and then saves the configuration as it stands; the
+    /// admin is always redirected to connect again.
     /// </summary>
     public async Task<ConnectionAction> EditConfigurationFormAsync(Configuration configuration, CancellationToken cancellationToken)
     {
         await RemovePluginUsersDataAsync(cancellationToken).ConfigureAwait(false);
-        await SaveConfigurationFormAsync(configuration).ConfigureAwait(false);
+        await SaveConfigurationAsync(configuration).ConfigureAwait(false);
 
         return new ConnectionAction(
             "from save",
             _connectionUrls.ApiAction("adminConnect"),
             ConnectionActionType.Redirect);
+    }
+
+    private async Task SaveConfigurationAsync(Configuration configuration)
+    {
+        using var updater = await _appSettings
+            .GetUpdaterForGlobalScopeAsync()
+            .ConfigureAwait(false);
+
+        updater.SetHarvestConfiguration(configuration, _ie);
+
+        await updater.CommitAsync().ConfigureAwait(false);
     }
 
     /// <summary>

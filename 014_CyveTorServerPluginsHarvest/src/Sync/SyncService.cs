@@ -208,7 +208,7 @@ public class SyncService
 
 			// Get the time entries synced by us from Harvest
 			var timeEntriesFromCyveTor = harvestTimeEntries
-				.Where(t => cyveTorTimeEntriesIds.Contains(t.Id!.Value))
+				.Where(t => cyveTorTimeEntriesIds.Contains(t.Id!.Value) && harvestUsersByServerUserId.Values.Any(u => u.UserId == t.UserId))
 				.ToArray();
 
 			// Get the Harvest time entries whose notes end with [CyveTor]

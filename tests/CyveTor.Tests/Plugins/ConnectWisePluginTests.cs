@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.Json.Nodes;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared;
 using Xunit;
 
 namespace CyveTor.Tests.Plugins;
@@ -11,7 +13,8 @@ namespace CyveTor.Tests.Plugins;
 /// The ConnectWise PSA plugin (G18-G20) from the server's start against the ConnectWise stand-in: the
 /// administrator configures the company, site and keys (a wrong key is refused), pairs a user with a member,
 /// open tickets and charge codes become tag combinations (at most connectWisePsa.maxTicketCount a kind), and
-/// tagged time goes to ConnectWise's time entries once, with a report.
+/// tagged time goes to ConnectWise's time entries once, with a report; a second user (carol, paired with member
+/// bob) syncs her own time, which leaves the other member's entries alone.
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTests.Server>
@@ -23,6 +26,7 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
     public sealed class Server : PluginServer
     {
         public string ConnectWiseUrl => StandInUrl + "/connectwise";
+        public string CarolToken { get; private set; } = "";
 
         protected override string[] ServerPlugins => ["Server.ConnectWisePSA"];
 
@@ -36,7 +40,7 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
             connectwise = new
             {
                 company = "acme", publicKey = "pub", privateKey = "priv", me = "ann",
-                members = new object[] { new { id = 31, identifier = "ann" }, new { id = 32, identifier = "api", licenseClass = "A" } },
+                members = new object[] { new { id = 31, identifier = "ann" }, new { id = 32, identifier = "api", licenseClass = "A" }, new { id = 33, identifier = "bob" } },
                 serviceTickets = new object[]
                 {
                     new { id = 11, summary = "Old request", closedFlag = false, lastUpdated = "2026-01-01T00:00:00Z", owner = new { id = 31 } },
@@ -49,6 +53,23 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
                 timeEntries = Array.Empty<object>(),
             },
         });
+
+        public override async Task InitializeAsync()
+        {
+            await base.InitializeAsync();
+            // The trial for a second active user and the server's address for her set-password link, as the setup wizard stores them.
+            using (var updater = await AppSettings.GetUpdaterForGlobalScopeAsync())
+            {
+                updater.SetServerUrl(Client.BaseAddress!.ToString());
+                var clientSettings = updater.GetClientSettings();
+                updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
+                await updater.CommitAsync();
+            }
+            var carol = await ReadAsync(await Client.PostAsync("ui-api/users/create?username=carol@example.com&name=carol&roleId=4", null));
+            await ReadAsync(await Client.PostAsync("ui-api/account/setPassword/" + ((string)carol["activationLink"]!).Split('/').Last(),
+                new StringContent("""{"password":"Carol-Pass-1","confirmPassword":"Carol-Pass-1"}""", Encoding.UTF8, "application/json")));
+            CarolToken = (await SignInAsync("carol@example.com", "Carol-Pass-1"))!;
+        }
     }
 
     [Fact]
@@ -66,11 +87,13 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
 
         // The member of licence class "A" is not offered.
         var mapper = (await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/settings"))["fields"]!.Single(f => (string?)f["id"] == "userMapper");
-        var member = mapper["secondValues"]!.Single();
+        var members = mapper["secondValues"]!;
+        Assert.Equal(["ann", "bob"], members.Select(m => (string?)m["name"]));
+        var users = mapper["firstValues"]!.ToLookup(u => (string?)u["name"] == "carol");
         await _server.UiAsync(HttpMethod.Post, "ui-api/connectwise/settings", new
         {
             startingTags = "ConnectWise", showCompleted = false, assigned = false, syncToConnectWise = true,
-            userMapper = new[] { new { first = mapper["firstValues"]!.First(), second = member } },
+            userMapper = new[] { new { first = users[false].Single(), second = members[0] }, new { first = users[true].Single(), second = members[1] } },
         });
 
         // The closed ticket is left out, and of the open ones the two last updated.
@@ -98,16 +121,24 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
         await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
         var entry = Assert.Single(await TimeEntriesAsync());
         Assert.Equal((12, 2.0), ((int)entry["chargeToId"]!, (double)entry["actualHours"]!));
+
+        // Carol's sync and then the administrator's each keep the other member's entries, with a report.
+        await SaveTagAsync("ConnectWise, Launch site #ProjectTicket;21", start, 0.5, _server.CarolToken);
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync", token: _server.CarolToken);
+        await SaveTagAsync("ConnectWise, Mail down #ServiceTicket;13", start.AddHours(6), 1);
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
+        Assert.Equal([(12, "ann"), (13, "ann"), (21, "bob")], (await TimeEntriesAsync()).Select(e => ((int)e["chargeToId"]!, (string)e["member"]!["identifier"]!)).Order());
+        Assert.Equal(4, (await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/reports"))["reports"]!.Count());
     }
 
     /// <summary>Tags the time from start on, today; the id of the activity saved.</summary>
-    private async Task<string> SaveTagAsync(string tag, DateTimeOffset start, double hours)
+    private async Task<string> SaveTagAsync(string tag, DateTimeOffset start, double hours, string? token = null)
     {
         var timeline = await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
         {
             tagCombination = tag, isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
             timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
-        });
+        }, token: token);
         return (string)timeline["activities"]!.Last(a => (string?)a["displayName"] == tag)["activityId"]!;
     }
 

@@ -8,7 +8,8 @@ namespace CyveTor.Tests.Plugins;
 /// <summary>
 /// The Harvest plugin (G21-G23) from the server's start against the Harvest stand-in: the administrator
 /// configures and connects, saves the settings, a user connects; project tasks become tag combinations,
-/// tagged time goes to Harvest's time entries once, an edited activity updates its entry, with a report.
+/// tagged time goes to Harvest's time entries once, an edited activity updates its entry, with a report; a
+/// changed client id is stored by the edit configuration.
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class HarvestPluginTests : IClassFixture<HarvestPluginTests.Server>
@@ -74,6 +75,11 @@ public sealed class HarvestPluginTests : IClassFixture<HarvestPluginTests.Server
         var reports = (await _server.UiAsync(HttpMethod.Get, "ui-api/harvest/reports"))["reports"]!.ToArray();
         Assert.Equal(2, reports.Length);
         Assert.All(reports, r => Assert.Equal((1, 0), ((int)r["numberOfItems"]!, (int)r["numberOfErrors"]!)));
+
+        // A changed client id is saved by the edit it leads to: the next admin sign-in sends it.
+        var edit = await _server.UiAsync(HttpMethod.Post, "ui-api/harvest/configure", new { clientId = "client2", clientSecret = "secret" });
+        await _server.UiAsync(HttpMethod.Post, (string)edit["url"]!, new { clientId = "client2", clientSecret = "secret" });
+        Assert.Contains("client_id=client2&", (string?)(await _server.UiAsync(HttpMethod.Get, "ui-api/harvest/adminConnect"))["url"]);
     }
 
     private Task SaveTagAsync(DateTimeOffset start, double hours) =>

@@ -48,8 +48,8 @@ public abstract class PluginServer : ApiServer
     }
 
     /// <summary>A ui-api request as the web app sends it, and its answer's JSON.</summary>
-    public async Task<JToken> UiAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK) =>
-        await ReadAsync(await SendAsync(method, path, body, accept: "application/json"), expected);
+    public async Task<JToken> UiAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK, string? token = null) =>
+        await ReadAsync(await SendAsync(method, path, body, accept: "application/json", token: token), expected);
 
     /// <summary>
     /// A sign-in as the browser goes through it: to the plugin action's authorize address, which the
