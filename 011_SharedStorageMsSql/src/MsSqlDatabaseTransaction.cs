@@ -14,4 +14,10 @@ public class MsSqlDatabaseTransaction : DatabaseTransaction
         : base(database, transaction, DbTypeMap.GetDbType, releaseConnection)
     {
     }
+
+    /// <summary>
+    /// Column names are bracketed: SQL Server reserves KEY, a column of the report tables.
+    /// </summary>
+    public override Task InsertRowsAsync(DbTable table, DbRow[] rows, CancellationToken cancellationToken)
+        => base.InsertRowsAsync(table with { Columns = table.Columns.Select(c => c with { Name = $"[{c.Name}]" }).ToArray() }, rows, cancellationToken);
 }
