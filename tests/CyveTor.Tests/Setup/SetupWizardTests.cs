@@ -11,11 +11,14 @@ using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database;
+using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Language;
+using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.PortNumber;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.SetLicense;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
 using Xunit;
+using SetupIndex = Oblatix.CyveTor.Server.Setup.Pages.Index.Index;
 
 namespace CyveTor.Tests.Setup;
 
@@ -145,6 +148,22 @@ public sealed class SetupWizardTests : IAsyncLifetime
         await page.InvokeAsync(() => page.FindAll("input[type=password]")[1].Change("Secret-Pass1"));
         await page.InvokeAsync(() => page.Find("button.btn-full-width").Click());
         page.WaitForAssertion(() => Assert.Contains("admin@example.com", page.Find("textarea").TextContent), TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
+    public async Task TheWizardsPagesShowNoTextThatOnlyNamesItsKey()
+    {
+        await UseTheExistingDatabaseAsync();
+        string Shown<TPage>() where TPage : IComponent
+        {
+            var page = _browser.Render<TPage>();
+            page.WaitForState(() => ((dynamic)page.Instance).Translation != null && !((dynamic)page.Instance).IsLoading, TimeSpan.FromSeconds(30));
+            return page.Markup;
+        }
+
+        // A placeholder repeats its key: "License title", "Database provider description", ...
+        foreach (var shown in new[] { Shown<SetupIndex>(), Shown<Language>(), Shown<DatabaseProviders>(), Shown<PortNumber>(), Shown<SetLicense>() })
+            Assert.DoesNotMatch(@"\w (title|description|label|button text|option|warning)\b", shown);
     }
 
     /// <summary>
