@@ -45,7 +45,11 @@ public sealed class AsyncTaskScheduler
                 _wakeUp.Cancel();
             }
 
-            _loop ??= Task.Run(RunLoopAsync);
+            // The loop runs without the caller's context (e.g. the user of the request that scheduled first).
+            using (ExecutionContext.SuppressFlow())
+            {
+                _loop ??= Task.Run(RunLoopAsync);
+            }
         }
     }
 

@@ -1,5 +1,8 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared;
+using Oblatix.CyveTor.Shared.AppSettings;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -152,5 +155,45 @@ public sealed class JiraPluginTests(PluginRun run) : IClassFixture<PluginRun>
         return worklogs["worklogs"]!.AsArray()
             .Select(w => ((int)w!["timeSpentSeconds"]!, w["properties"]!.AsArray().Any(p => (string?)p!["key"] == "CyveTor" && (bool?)p["value"]?["value"] == true)))
             .ToArray();
+    }
+}
+
+/// <summary>
+/// The scheduled Jira sync, with no restart after the administrator saved the settings, copies the time of
+/// another connected user (Bob, active under the trial).
+/// </summary>
+[Collection(ApiServer.Collection)]
+public sealed class JiraScheduledSyncTests(PluginRun run) : IClassFixture<PluginRun>
+{
+    [Fact]
+    public async Task The_sync_scheduled_by_the_settings_copies_another_users_time()
+    {
+        using (var updater = await run.AppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
+        {
+            updater.SetServerUrl(run.Client.BaseAddress!.ToString());
+            var clientSettings = updater.GetClientSettings();
+            updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
+            await updater.CommitAsync(CancellationToken.None);
+        }
+        // The administrator configures Jira and saves its settings, without a connection of his own.
+        await run.UiAsync(HttpMethod.Post, "ui-api/jira/configure", new { clientId = "app-1", clientSecret = "secret-1" });
+        Assert.EndsWith("/jira/settings", await run.SignInAsync(await run.UiAsync(HttpMethod.Get, "ui-api/jira/adminConnect")));
+        await run.UiAsync(HttpMethod.Post, "ui-api/jira/settings", new { startingTags = "Jira", showResolved = false, resolvedWithinDays = 30, assigned = false, syncToJira = true });
+        var bob = await run.UiAsync(HttpMethod.Post, "ui-api/users/create?username=bob@example.com&name=Bob&roleId=4");
+        await run.UiAsync(HttpMethod.Post, "ui-api/account/setPassword/" + ((string)bob["activationLink"]!).Split('/').Last(), new { password = "Bob-Pass-123", confirmPassword = "Bob-Pass-123" });
+        run.Client.DefaultRequestHeaders.Authorization = new("Bearer", await run.SignInAsync("bob@example.com", "Bob-Pass-123"));
+        Assert.EndsWith("/my-connections", await run.SignInAsync(await run.UiAsync(HttpMethod.Get, "ui-api/jira/getoauthuri")));
+        var start = new DateTimeOffset(DateTime.Today.AddHours(8));
+        await run.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
+        {
+            tagCombination = "Jira, Alpha, Login page #ABC-1", isBillable = false, date = DateTime.Today.ToString("yyyy-MM-dd"),
+            timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(1.5).ToUnixTimeMilliseconds() } },
+        });
+
+        // The sync runs a minute after the settings were saved.
+        const string written = "POST /jira/ex/jira/cloud-7/rest/api/2/issue/ABC-1/worklog 201";
+        for (var until = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < until && !run.StandInAnswers.Contains(written);)
+            await Task.Delay(500);
+        Assert.Contains(written, run.StandInAnswers);
     }
 }
