@@ -1,4 +1,6 @@
+using Oblatix.CyveTor.Server.Licensing;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License.Infralution;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -10,8 +12,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.License;
 public class LicenseController : Controller
 {
     private readonly ILicenseDataProvider _licenseDataProvider;
-    private readonly ILicenseReader _licenseReader;
-    private readonly ILicenseWriter _licenseWriter;
+    private readonly LicenseReader _licenseReader;
+    private readonly LicenseWriter _licenseWriter;
     private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
     
     /// <summary>
@@ -21,8 +23,8 @@ public class LicenseController : Controller
     public LicenseController(IServiceProvider serviceProvider, IAuthorizationTokenAccessor authorizationTokenAccessor)
     {
         _licenseDataProvider = serviceProvider.GetRequiredService<ILicenseDataProvider>();
-        _licenseReader = serviceProvider.GetRequiredService<ILicenseReader>();
-        _licenseWriter = serviceProvider.GetRequiredService<ILicenseWriter>();
+        _licenseReader = serviceProvider.GetRequiredService<LicenseReader>();
+        _licenseWriter = serviceProvider.GetRequiredService<LicenseWriter>();
         _authorizationTokenAccessor = authorizationTokenAccessor;
     }
     
@@ -36,30 +38,30 @@ public class LicenseController : Controller
             return null;
         }
         
-        var license = _licenseReader.Load();
+        var license = _licenseReader.GetCurrent();
         if (license is null)
         {
             return null;
         }
         
         // A trial exposes only its quantity. Name, key, hash and upgrade date are left null.
-        if(license.Key.Type == LicenseKeyType.Trial)
+        if(license.Input.Type == LicenseType.Trial)
         {
             return new LicenseViewModel
             {
                 LicenseType = "trial",
-                Quantity = license.State.Quantity
+                Quantity = license.Data.Quantity
             };
         }
 
         return new LicenseViewModel
         {
             LicenseType = "license",
-            LicenseName = license.Key.Name,
-            LicenseKey = license.Key.LicenseKey,
-            FreeUpgradeExpirationDate = license.State.FreeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue),
-            Quantity = license.State.Quantity,
-            LicenseKeyHash = license.State.LicenseKeyHash
+            LicenseName = license.Input.Name,
+            LicenseKey = license.Input.Key,
+            FreeUpgradeExpirationDate = license.Data.FreeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue),
+            Quantity = license.Data.Quantity,
+            LicenseKeyHash = license.Data.LicenseKeyHash
         };
     }
 
@@ -76,7 +78,7 @@ public class LicenseController : Controller
         {
             // Name and key are trimmed so pasted whitespace does not fail the check. Null inputs
             // pass through as null.
-            var licenseState = _licenseDataProvider.Decrypt(licenseName?.Trim(), licenseKey?.Trim());
+            var licenseState = _licenseDataProvider.Get(licenseName?.Trim(), licenseKey?.Trim());
             // A null state means the key is invalid. An expired state reports Expired even if the
             // key decrypted.
             return licenseState is not null 
@@ -99,14 +101,14 @@ public class LicenseController : Controller
         // an empty result.
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
 
-        ServerLicense license;
+        LicenseInput license;
         switch (viewModel.LicenseType)
         {
             case "license":
-                license = ServerLicense.Create(viewModel.LicenseName, viewModel.LicenseKey);
+                license = LicenseInput.Professional(viewModel.LicenseName, viewModel.LicenseKey);
                 break;
             case "trial":
-                license = ServerLicense.Trial;
+                license = LicenseInput.Trial;
                 break;
             // Any other license type, including null, saves nothing and returns without an error.
             default:
@@ -114,7 +116,7 @@ public class LicenseController : Controller
         }
         
         await _licenseWriter
-            .SaveAsync(license, cancellationToken)
+            .WriteAsync(license, cancellationToken)
             .ConfigureAwait(false);
     }
 }
