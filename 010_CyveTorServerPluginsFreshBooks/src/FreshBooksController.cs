@@ -149,7 +149,7 @@ public class FreshBooksController : ControllerBase
     {
         await _syncService.SyncActivitiesToFreshBooks(cancellationToken);
         var translation = await _translationCache.GetTranslationAsync(false, cancellationToken);
-        return new ConnectionAction(translation.Mapper["freshBooks.syncingCompleted"]);
+        return new ConnectionAction(toastMessage: translation.Mapper["freshBooks.syncingCompleted"]);
     }
 
     [HttpGet]

@@ -1,6 +1,6 @@
 // Stand-in for the client part of ConnectWise's SDK (not the vendor's code): written from the ConnectWise PSA
 // plugin's calls. Configuration holds the base address and the headers (Authorization) sent with every call;
-// ApiClient sends JSON over HTTP and throws ApiException for an answer that is not a success.
+// ApiClient sends JSON over HTTP and throws HttpRequestException for an answer that is not a success.
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -17,11 +17,6 @@ public class Configuration
 public class ApiResponse<T>(T data)
 {
     public T Data { get; } = data;
-}
-
-public class ApiException(int errorCode, string message) : Exception(message)
-{
-    public int ErrorCode { get; } = errorCode;
 }
 
 internal sealed class ApiClient(Configuration configuration)
@@ -49,8 +44,9 @@ internal sealed class ApiClient(Configuration configuration)
         using var response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
-            throw new ApiException((int)response.StatusCode,
-                $"Error calling {path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)}");
+            throw new HttpRequestException(
+                $"Error calling {path}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)}",
+                null, response.StatusCode);
         }
         return new ApiResponse<T>(response.Content.Headers.ContentLength == 0 || typeof(T) == typeof(object)
             ? default!

@@ -50,7 +50,6 @@ public class PatchOperation
 
 public class TicketReference
 {
-    public int Id { get; set; }
     public string? Summary { get; set; }
 }
 

@@ -53,21 +53,14 @@ public class DataProvider
             new GetTasksByCreatedDateFilter(StartDateTimeFilter.FromDateTime(from, to)), cancellationToken).Select(ScoroTask.FromDto);
 
     /// <summary>
-    /// The tasks with the given ids, and with completedFrom also those completed since then.
+    /// The tasks with the given ids.
     /// </summary>
     public async Task<ScoroTask[]> GetAllNeededTasksAsync(int[] taskIds, DateTime? completedFrom, CancellationToken cancellationToken)
     {
-        var configuration = GetConfiguration();
         var tasks = taskIds.Length == 0
             ? []
-            : await ListAsync<GetTasksByIdsFilter, ScoroTaskDto>(configuration, "tasks/list", new GetTasksByIdsFilter(taskIds), cancellationToken)
+            : await ListAsync<GetTasksByIdsFilter, ScoroTaskDto>(GetConfiguration(), "tasks/list", new GetTasksByIdsFilter(taskIds), cancellationToken)
                 .ToListAsync(cancellationToken).ConfigureAwait(false);
-        if (completedFrom is not null)
-        {
-            tasks.AddRange(await ListAsync<GetTasksByCompletedFilter, ScoroTaskDto>(configuration, "tasks/list",
-                new GetTasksByCompletedFilter(StartDateTimeFilter.FromDateTime(completedFrom.Value, DateTime.Now)), cancellationToken)
-                .ToListAsync(cancellationToken).ConfigureAwait(false));
-        }
 
         return tasks.DistinctBy(t => t.EventId).Select(ScoroTask.FromDto).ToArray();
     }

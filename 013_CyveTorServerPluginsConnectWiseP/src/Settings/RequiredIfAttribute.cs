@@ -3,13 +3,10 @@ using System.ComponentModel.DataAnnotations;
 namespace CyveTor.Server.Plugins.ConnectWisePSA.Settings;
 
 /// <summary>
-/// Requires a value only while the named property holds the given value.
+/// Marks a value as required only while the named property holds the given value. It only marks:
+/// nothing validates the settings it is put on.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter)]
 public class RequiredIfAttribute(string propertyName, object value) : ValidationAttribute
 {
-    protected override ValidationResult? IsValid(object? fieldValue, ValidationContext context) =>
-        fieldValue is null && Equals(context.ObjectType.GetProperty(propertyName)?.GetValue(context.ObjectInstance), value)
-            ? new ValidationResult(ErrorMessage)
-            : ValidationResult.Success;
 }

@@ -70,7 +70,8 @@ public sealed class FreshBooksPluginTests : IClassFixture<FreshBooksPluginTests.
             tagCombination = "FreshBooks, Shop Ltd, Web shop, Design #12;7", isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
             timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(1.5).ToUnixTimeMilliseconds() } },
         });
-        await _server.UiAsync(HttpMethod.Get, "ui-api/freshbooks/sync");
+        var synced = await _server.UiAsync(HttpMethod.Get, "ui-api/freshbooks/sync");
+        Assert.Equal("Syncing with FreshBooks completed.", (string?)synced["toastMessage"]);
         await _server.UiAsync(HttpMethod.Get, "ui-api/freshbooks/sync");
 
         var entry = Assert.Single(await TimeEntriesAsync());

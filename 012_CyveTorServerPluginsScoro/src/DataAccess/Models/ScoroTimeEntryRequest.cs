@@ -40,7 +40,7 @@ public record ScoroTimeEntryRequest(
                 UserId: timeEntry.UserId,
                 StartDateTime: timeEntry.StartDateTime,
                 Duration: duration,
-                BillableDuration: timeEntry.IsBillable != false ? duration : TimeSpan.Zero,
+                BillableDuration: (TimeSpan)timeEntry.BillableDuration,
                 IsBillable: timeEntry.IsBillable != false ? 1 : 0,
                 EventId: timeEntry.EventId,
                 IsCompleted: 1),
