@@ -19,10 +19,8 @@ public class DataAccessApi
     /// <summary>
     /// Microsoft Graph's host ("office365Calendar.graphUrl"); a run points it at a stand-in.
     /// </summary>
-    public static string GraphUrl(IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-        appSettingsSnapshot.Get<string?>("office365Calendar.graphUrl") is { Length: > 0 } url ? url : "https://graph.microsoft.com";
-
-    private string BaseUrl => GraphUrl(_appSettings.GetSnapshot());
+    private string BaseUrl =>
+        _appSettings.GetSnapshot().Get<string?>("office365Calendar.graphUrl") is { Length: > 0 } url ? url : "https://graph.microsoft.com";
 
     public async Task<CalendarItem[]> GetCalendarItems(string accessToken, DateTime from, DateTime to)
     {

@@ -1,6 +1,6 @@
 // Stands in for Microsoft's sign-in (login.microsoftonline.com) and Microsoft Graph (graph.microsoft.com) for the
-// Office 365 Calendar plugin (015 with 006): the sign-in, the user's calendars, the events of a calendar or of all
-// calendars in a time range (calendar view), and the mailbox time zone; collections paged by @odata.nextLink.
+// Office 365 Calendar plugin (015 with 006): the sign-in, the user's calendars, the events of a calendar in a time
+// range (calendar view), and the mailbox time zone; collections paged by @odata.nextLink.
 // Data section "microsoft": { "timeZone": "UTC", "calendars": [{ "id", "name", "hexColor", "isDefaultCalendar",
 //   "events": [{ "id", "subject", "start", "end" (UTC date-times), "location", "categories": [..], "isAllDay" }] }] }
 // Point the server's office365Calendar.loginUrl and office365Calendar.graphUrl at http://127.0.0.1:PORT/microsoft.
@@ -33,8 +33,6 @@ public sealed class MicrosoftStandIn : IStandIn
             Calendars(data).FirstOrDefault(c => (string?)c["id"] == id) is { } calendar
                 ? CalendarView(context, [calendar], startdatetime, enddatetime)
                 : Results.NotFound());
-        graph.MapGet("/calendarview", (HttpContext context, string startdatetime, string enddatetime) =>
-            CalendarView(context, Calendars(data), startdatetime, enddatetime));
         graph.MapGet("/mailboxSettings/timezone", () => Results.Json(new { value = (string?)data["timeZone"] ?? "UTC" }));
     }
 

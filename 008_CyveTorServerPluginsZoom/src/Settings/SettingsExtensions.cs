@@ -37,8 +37,8 @@ public static class SettingsExtensions
     /// <summary>
     /// The secret token of the Zoom app, which signs the de-authorization notices (set in the settings file).
     /// </summary>
-    public static string GetZoomSecretToken(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-        appSettingsSnapshot.Get<string?>("zoom.secretToken") ?? "";
+    public static string? GetZoomSecretToken(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
+        appSettingsSnapshot.Get<string?>("zoom.secretToken");
 
     /// <summary>Zoom's sign-in host (authorize and token).</summary>
     public static string GetZoomAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>

@@ -60,10 +60,7 @@ public static class SettingsExtensions
 	/// </summary>
 	public static void DeleteGoogleCalendar(this IGlobalAppSettingsUpdater updater)
 		=> updater.Delete(@"googleCalendar");
-}
 
-public static class GoogleAddressSettingsExtensions
-{
 	/// <summary>Google's sign-in host (authorize).</summary>
 	public static string GetGoogleCalendarAuthUrl(this IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
 		appSettingsSnapshot.Get<string?>("googleCalendar.authUrl") is { Length: > 0 } url ? url : "https://accounts.google.com";

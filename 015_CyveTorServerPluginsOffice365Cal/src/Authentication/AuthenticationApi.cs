@@ -40,12 +40,11 @@ public class AuthenticationApi
     {
         // Client credentials and scope are sent with both grant types; the branch below adds the
         // grant-specific fields.
-        var settings = _appSettings.GetSnapshot();
         var parameters = new Dictionary<string, string>
         {
             { "client_id", clientId },
             { "client_secret", clientSecret },
-            { "scope", SettingsService.Scopes(settings) },
+            { "scope", SettingsService.Scopes },
         };
         // Exactly one of refresh token or authorization code must be given; both or neither throw.
         if (refreshToken is null && authorizationCode is not null)
@@ -73,7 +72,7 @@ public class AuthenticationApi
         // the pooled handler.
         using var httpClient = _httpClientFactory.CreateClient();
         var response =
-            await httpClient.PostAsync($"{settings.GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/token", content,
+            await httpClient.PostAsync($"{_appSettings.GetSnapshot().GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/token", content,
                 cancellationToken).ConfigureAwait(false);
         // The token endpoint's error body is kept as the exception message together with the
         // status code.

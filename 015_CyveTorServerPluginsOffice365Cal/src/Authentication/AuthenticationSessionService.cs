@@ -73,11 +73,10 @@ public class AuthenticationSessionService
 		var codeChallenge = CreteCodeChallenge(codeVerifier);
 
 		// Construct the authorization request URL with scopes and redirect URI
-		var settings = _appSettings.GetSnapshot();
-		return $"{settings.GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/authorize" +
+		return $"{_appSettings.GetSnapshot().GetOffice365CalendarLoginUrl()}/common/oauth2/v2.0/authorize" +
 		       $"?client_id={session.Configuration.ClientId}&response_type=code" +
-		       $"&redirect_uri={Uri.EscapeDataString(session.Configuration.RedirectUri ?? "")}" +
-		       $"&response_mode=query&scope={Uri.EscapeDataString(SettingsService.Scopes(settings))}" +
+		       $"&redirect_uri={session.Configuration.RedirectUri}" +
+		       $"&response_mode=query&scope={SettingsService.Scopes}" +
 		       $"&state={sessionKey}" +
 		       $"&code_challenge={codeChallenge}&code_challenge_method=S256";
 	}

@@ -51,8 +51,7 @@ public class SettingsService
     /// These are space-separated OAuth scopes. offline_access is what lets a refresh token be
     /// issued and later stored through SaveRefreshTokenAsync.
     /// </summary>
-    public static string Scopes(IGlobalAppSettingsSnapshot appSettingsSnapshot) =>
-        $"{CyveTor.Office365Calendar.DataAccessApi.GraphUrl(appSettingsSnapshot)}/Calendars.Read offline_access openid MailboxSettings.Read";
+    public static readonly string Scopes = "https://graph.microsoft.com/Calendars.Read offline_access openid MailboxSettings.Read";
 	public static readonly string ConfigurationHelpLink = "https://docs.product.example/docs/server/administration/configuration/office-365-calendar";
     public static readonly string CalendarListSettingId = "CalendarList";
 	

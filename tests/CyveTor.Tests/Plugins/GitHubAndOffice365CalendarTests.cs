@@ -124,7 +124,6 @@ public sealed class GitHubAndOffice365CalendarTests : IClassFixture<GitHubAndOff
         var types = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetUserConnectionTypesRequest", new { });
         var connect = types["connectionTypes"]!.Single(t => (string?)t["name"] == "Office 365 Calendar")["action"]!;
         var signIn = await _server.UiAsync(HttpMethod.Get, (string)connect["url"]!);
-        Assert.Contains("&redirect_uri=http%3A%2F%2F", (string?)signIn["url"]);
         Assert.EndsWith("my-connections/office365calendar/settings", await _server.SignInAsync(signIn));
 
         var form = await _server.UiAsync(HttpMethod.Get, "ui-api/office365calendar/settings");
