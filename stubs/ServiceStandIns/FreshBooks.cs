@@ -26,6 +26,9 @@ public sealed class FreshBooksStandIn : IStandIn
         _oauth.MapAuthorize(routes, "/oauth/authorize");
         _oauth.MapToken(routes, "/auth/oauth/token");
 
+        // The projects are read from the data as it was loaded, so that is when each was last updated.
+        var loaded = DateTime.UtcNow;
+
         var api = _oauth.RequireToken(routes.MapGroup(""));
         api.MapGet("/auth/api/v1/users/me", () =>
         {
@@ -40,9 +43,12 @@ public sealed class FreshBooksStandIn : IStandIn
                 },
             });
         });
-        api.MapGet("/projects/business/{businessId:int}/projects", (int businessId, int? page) =>
+        api.MapGet("/projects/business/{businessId:int}/projects", (int businessId, int? page, string? updated_since) =>
         {
-            var projects = Items(data, "projects").Where(p => (int)p["business_id"]! == businessId).Select(p => (JsonNode)new JsonObject
+            // With updated_since (UTC, without an offset), only the projects updated since then.
+            var updatedSince = updated_since is null ? DateTime.MinValue
+                : DateTime.Parse(updated_since, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+            var projects = Items(data, "projects").Where(p => (int)p["business_id"]! == businessId && loaded >= updatedSince).Select(p => (JsonNode)new JsonObject
             {
                 ["id"] = p["id"]!.DeepClone(),
                 ["title"] = p["title"]!.DeepClone(),

@@ -25,16 +25,14 @@ public sealed class GitHubStandIn : IStandIn
         api.MapGet("/user", () => Results.Json(User(data, Items(data, "users").FirstOrDefault())));
         api.MapGet("/user/repos", (HttpContext context) =>
             Page(context, Items(data, "repositories").Select(r => Repository(data, r)).ToArray()));
-        api.MapGet("/issues", (HttpContext context, string? filter, string? state, string? since) =>
+        api.MapGet("/issues", (HttpContext context, string? state, string? since) =>
         {
             // The plugin sends since unencoded, so a "+" of its offset arrives as a space.
             var updatedSince = since is null ? (DateTimeOffset?)null
                 : DateTimeOffset.Parse(since.Replace(' ', '+'), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
-            var login = Items(data, "users").FirstOrDefault()?["login"]?.GetValue<string>();
             var issues = Items(data, "issues")
-                // Without filter=all only the issues assigned to the signed-in user; open ones unless state says otherwise.
-                .Where(i => filter == "all" || Assignees(i).Contains(login))
-                .Where(i => (state ?? "open") == "all" || ((string?)i["state"] ?? "open") == (state ?? "open"))
+                // Open ones unless state says otherwise.
+                .Where(i => ((string?)i["state"] ?? "open") == (state ?? "open"))
                 .Where(i => updatedSince is null || (i["updated_at"] is { } updated && DateTimeOffset.Parse((string)updated!, CultureInfo.InvariantCulture) >= updatedSince))
                 .Select(i => (JsonNode)new JsonObject
                 {

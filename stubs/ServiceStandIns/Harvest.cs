@@ -2,10 +2,12 @@
 // plugin (014): the OAuth sign-in (granting the scope "harvest:{account_id}"), the signed-in user, the projects'
 // user and task assignments, the account's settings, and time entries read by day range, created, updated and
 // deleted. Data calls need the Harvest-Account-Id header of the account.
-// Data section "harvest": { "account_id": "4711", "users": [{ "id", "email", "name" }] (the first one signs in),
+// Data section "harvest": { "account_id": "4711", "wants_timestamp_timers": false,
+//   "users": [{ "id", "email", "name" }] (the first one signs in),
 //   "projects": [{ "id", "name", "code", "users": [user id], "tasks": [{ "id", "name", "billable" }] }],
 //   "time_entries": [] (filled by the plugin's sync) }
 // Point the server's harvest.authUrl and harvest.apiUrl at http://127.0.0.1:PORT/harvest.
+using System.Globalization;
 using System.Text.Json.Nodes;
 
 namespace ServiceStandIns;
@@ -20,6 +22,8 @@ public sealed class HarvestStandIn : IStandIn
     public void Map(RouteGroupBuilder routes, JsonObject data)
     {
         var accountId = (string?)data["account_id"] ?? "1";
+        // The assignments are read from the data as it was loaded, so that is when each was last updated.
+        var loaded = DateTime.UtcNow;
         _oauth.MapAuthorize(routes, "/oauth2/authorize", "harvest:" + accountId);
         _oauth.MapToken(routes, "/api/v2/oauth2/token");
 
@@ -29,27 +33,27 @@ public sealed class HarvestStandIn : IStandIn
         api.AddEndpointFilter(async (context, next) =>
             context.HttpContext.Request.Headers["Harvest-Account-Id"] == accountId ? await next(context) : Results.StatusCode(403));
 
-        // The assignments are all active; none was updated before the day the data was loaded.
-        api.MapGet("/task_assignments", (bool? is_active) => Results.Json(new JsonObject
+        // The assignments are all active; with updated_since, only those updated since then.
+        api.MapGet("/task_assignments", (bool? is_active, string? updated_since) => Results.Json(new JsonObject
         {
             ["links"] = new JsonObject(),
-            ["task_assignments"] = new JsonArray(is_active == false ? [] : Items(data, "projects").SelectMany(p => Tasks(p).Select(t => (JsonNode)new JsonObject
+            ["task_assignments"] = new JsonArray(is_active == false || !UpdatedSince(loaded, updated_since) ? [] : Items(data, "projects").SelectMany(p => Tasks(p).Select(t => (JsonNode)new JsonObject
             {
-                ["id"] = (long)p["id"]! * 1000 + (long)t["id"]!, ["is_active"] = true, ["created_at"] = Loaded, ["updated_at"] = Loaded,
+                ["id"] = (long)p["id"]! * 1000 + (long)t["id"]!, ["is_active"] = true, ["created_at"] = loaded.ToString("O"), ["updated_at"] = loaded.ToString("O"),
                 ["project"] = Project(p), ["task"] = new JsonObject { ["id"] = t["id"]!.DeepClone(), ["name"] = t["name"]!.DeepClone() },
                 ["billable"] = (bool?)t["billable"] ?? false,
             })).ToArray()),
         }));
-        api.MapGet("/user_assignments", (bool? is_active) => Results.Json(new JsonObject
+        api.MapGet("/user_assignments", (bool? is_active, string? updated_since) => Results.Json(new JsonObject
         {
             ["links"] = new JsonObject(),
-            ["user_assignments"] = new JsonArray(is_active == false ? [] : Items(data, "projects").SelectMany(p => (p["users"] as JsonArray ?? []).Select(u => (JsonNode)new JsonObject
+            ["user_assignments"] = new JsonArray(is_active == false || !UpdatedSince(loaded, updated_since) ? [] : Items(data, "projects").SelectMany(p => (p["users"] as JsonArray ?? []).Select(u => (JsonNode)new JsonObject
             {
-                ["id"] = (long)p["id"]! * 1000 + (long)u!, ["is_active"] = true, ["created_at"] = Loaded, ["updated_at"] = Loaded,
+                ["id"] = (long)p["id"]! * 1000 + (long)u!, ["is_active"] = true, ["created_at"] = loaded.ToString("O"), ["updated_at"] = loaded.ToString("O"),
                 ["project"] = Project(p), ["user"] = User(data, (long)u!),
             })).ToArray()),
         }));
-        api.MapGet("/company", () => Results.Json(new JsonObject { ["wants_timestamp_timers"] = false }));
+        api.MapGet("/company", () => Results.Json(new JsonObject { ["wants_timestamp_timers"] = (bool?)data["wants_timestamp_timers"] ?? false }));
 
         api.MapGet("/time_entries", (DateOnly from, DateOnly to) =>
         {
@@ -70,7 +74,7 @@ public sealed class HarvestStandIn : IStandIn
                 return Results.Json(entry.DeepClone());
             }
         });
-        api.MapMethods("/time_entries/{id:long}", ["PUT", "PATCH"], (long id, JsonObject body) =>
+        api.MapPut("/time_entries/{id:long}", (long id, JsonObject body) =>
         {
             lock (data)
             {
@@ -92,7 +96,9 @@ public sealed class HarvestStandIn : IStandIn
         });
     }
 
-    private static readonly string Loaded = DateTime.UtcNow.AddDays(-1).ToString("O");
+    /// <summary>Whether an item updated at the time given is one that updated_since (UTC, without an offset) asks for.</summary>
+    private static bool UpdatedSince(DateTime updated, string? updatedSince) =>
+        updatedSince is null || updated >= DateTime.Parse(updatedSince, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 
     /// <summary>A time entry as Harvest answers it, from a create or update body.</summary>
     private static JsonObject Entry(JsonObject data, long id, JsonObject body)
