@@ -32,11 +32,6 @@ public class ApiServer : IAsyncLifetime
     public const string V3 = "application/vnd.cyvetor.v3+json";
     public const string V2 = "application/vnd.cyvetor.v2+json";
 
-    private static readonly string ServerConnectionString =
-        Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES") is { Length: > 0 } value
-            ? value
-            : "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
-
     private readonly string _databaseName = "cyvetor_api_" + Guid.NewGuid().ToString("N")[..12];
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-api-").FullName;
     private readonly int _port = FreeLoopbackPort();
@@ -80,7 +75,7 @@ public class ApiServer : IAsyncLifetime
             settings["database"] = new Dictionary<string, object>
             {
                 ["provider"] = "PostgreSql",
-                ["connectionString"] = new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = _databaseName }.ConnectionString,
+                ["connectionString"] = new NpgsqlConnectionStringBuilder(PostgreSqlTestDatabase.ServerConnectionString) { Database = _databaseName }.ConnectionString,
             };
         }
         foreach (var folder in ServerPlugins)
@@ -118,6 +113,33 @@ public class ApiServer : IAsyncLifetime
         var body = JObject.Parse(await token.Content.ReadAsStringAsync());
         return (string?)body["token"] ?? (string?)body["access_token"];
     }
+
+    /// <summary>
+    /// The trial for more than one active user (the licensing key of the global client settings) and,
+    /// when given, the server's address for the links in mails, as the setup wizard stores them.
+    /// </summary>
+    public async Task StoreTrialAsync(string? serverUrl)
+    {
+        using var updater = await AppSettings.GetUpdaterForGlobalScopeAsync();
+        if (serverUrl != null)
+            updater.SetServerUrl(serverUrl);
+        var clientSettings = updater.GetClientSettings();
+        updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
+        await updater.CommitAsync();
+    }
+
+    /// <summary>A user that the administrator creates and who sets his password with his activation link: the created user and his bearer token.</summary>
+    public async Task<(JToken User, string Token)> AddUserAsync(string username, string name, string password)
+    {
+        var user = await ReadAsync(await Client.PostAsync($"ui-api/users/create?username={username}&name={name}&roleId=4", null));
+        await ReadAsync(await Client.PostAsync("ui-api/account/setPassword/" + ((string)user["activationLink"]!).Split('/').Last(),
+            new StringContent(JsonConvert.SerializeObject(new { password, confirmPassword = password }), Encoding.UTF8, "application/json")));
+        return (user, (await SignInAsync(username, password))!);
+    }
+
+    /// <summary>A ui-api request as the web app sends it, and its answer's JSON.</summary>
+    public async Task<JToken> UiAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK, string? token = null) =>
+        await ReadAsync(await SendAsync(method, path, body, accept: "application/json", token: token), expected);
 
     /// <summary>A request as a desktop client of the version sends it, with its environment headers.</summary>
     public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body = null, string accept = V3,
@@ -177,18 +199,24 @@ public class ApiServer : IAsyncLifetime
         File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
     }
 
-    /// <summary>A plugin's folder as the build left it beside the server (same configuration as the tests).</summary>
+    /// <summary>A plugin's folder as the build left it beside the server.</summary>
     private static void InstallServerPlugin(string folder)
     {
         var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var source = Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!,
-            Path.GetFileName(bin), "Plugins", folder);
+        var source = Path.Combine(ServerProgramFolder(), "Plugins", folder);
         foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(bin, "Plugins", folder, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target, true);
         }
+    }
+
+    /// <summary>The server program's folder as the build left it (same configuration as the tests).</summary>
+    internal static string ServerProgramFolder()
+    {
+        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+        return Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!, Path.GetFileName(bin));
     }
 
     private static string ProjectRoot(string bin)
@@ -199,7 +227,7 @@ public class ApiServer : IAsyncLifetime
         return project;
     }
 
-    private static int FreeLoopbackPort()
+    internal static int FreeLoopbackPort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -208,7 +236,7 @@ public class ApiServer : IAsyncLifetime
 
     private static async Task<NpgsqlConnection> OpenAdminConnectionAsync()
     {
-        var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
+        var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgreSqlTestDatabase.ServerConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
         await connection.OpenAsync();
         return connection;
     }

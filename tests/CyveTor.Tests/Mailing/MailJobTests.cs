@@ -62,7 +62,7 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
             isDailySelected = daily, isWeeklySelected = weekly, isMonthlySelected = monthly, isAnnualSelected = false,
             startTime = "08:00", emailReportType = type, overtimeThreshold = 0,
         });
-        var reports = JObject.Parse(await _server.RequestAsync("GetMailingSettingsRequest", new { }))["mailReports"]!;
+        var reports = (await _server.RequestAsync("GetMailingSettingsRequest", new { }))["mailReports"]!;
         var id = (string)reports.Single(r => (string?)r["recipients"]![0] == recipient)["id"]!;
         await _server.RequestAsync("SendMailReportRequest", new { mailReportId = id });
     }
@@ -86,6 +86,20 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         Assert.Equal("CyveTor Server test email", mail.Subject);
         Assert.Contains(MailServer.ServerUrl, Html(mail));
         Assert.Equal(LayoutImages, MailServer.ImageIds(mail));
+    }
+
+    [Fact]
+    public async Task A_test_mail_to_a_server_that_does_not_answer_fails_with_the_connection_error()
+    {
+        var answer = await _server.PostAsync("ui-api/mailingSettings/sendTestMail", new()
+        {
+            ["predefinedSmtpProviderId"] = "0", ["port"] = ApiServer.FreeLoopbackPort().ToString(), ["hostName"] = "127.0.0.1",
+            ["sslEnabled"] = "false", ["authEnabled"] = "false", ["senderEmailAddress"] = "admin@example.com",
+            ["senderFriendlyName"] = "Admin", ["recipients"] = "nobody@example.com",
+        }, HttpStatusCode.InternalServerError);
+
+        Assert.Contains("127.0.0.1", (string?)answer["error"]);
+        Assert.Empty(_server.MailsTo("nobody@example.com"));
     }
 
     [Fact]
@@ -202,12 +216,7 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         var client = new HttpClient { BaseAddress = _server.Client.BaseAddress };
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("ui-api/account/setPassword/" + link,
             new StringContent("""{"password":"User-Pass-1","confirmPassword":"User-Pass-1"}""", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
-        var token = new HttpRequestMessage(HttpMethod.Post, "api/token")
-        {
-            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = email, ["password"] = "User-Pass-1" }),
-        };
-        token.Headers.Accept.ParseAdd(ApiServer.V3);
-        client.DefaultRequestHeaders.Authorization = new("Bearer", (string)(await ApiServer.ReadAsync(await client.SendAsync(token)))["token"]!);
+        client.DefaultRequestHeaders.Authorization = new("Bearer", await _server.SignInAsync(email, "User-Pass-1"));
         return (client, (int)user["userId"]!);
     }
 

@@ -10,7 +10,6 @@ using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Hosting;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Web;
-using Oblatix.CyveTor.Shared;
 using Xunit;
 
 namespace CyveTor.Tests.Mailing;
@@ -45,14 +44,7 @@ public class MailServer : ApiServer
         // The server's address for the links in the mails, as the general settings page stores it,
         // and the trial for more than one active user, as the setup wizard stores it in the global
         // client settings.
-        using var updater = await AppSettings.GetUpdaterForGlobalScopeAsync();
-        updater.Update("web.serverUrl", ServerUrl);
-        var clientSettings = updater.GetClientSettings();
-        updater.SetClientSettings(clientSettings with
-        {
-            Global = new DynamicSettings(clientSettings.Global).Update("licensing", new Dictionary<string, object> { ["license"] = "trial" }).Serialize(),
-        });
-        await updater.CommitAsync();
+        await StoreTrialAsync(ServerUrl);
     }
 
     /// <summary>
@@ -74,18 +66,15 @@ public class MailServer : ApiServer
     }
 
     /// <summary>A UI request of the web app (POST ui-api/requests/{name}); fails with the answer's text unless it is 200.</summary>
-    public async Task<string> RequestAsync(string name, object body)
-    {
-        var response = await Client.PostAsync("ui-api/requests/" + name, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
-        return (await ReadAsync(response)).ToString();
-    }
+    public async Task<JToken> RequestAsync(string name, object body) =>
+        await ReadAsync(await Client.PostAsync("ui-api/requests/" + name, new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")));
 
     /// <summary>A form post of the web app's settings pages (the values in the query, as the controllers bind them).</summary>
-    public async Task<JToken> PostAsync(string path, Dictionary<string, string?> values)
+    public async Task<JToken> PostAsync(string path, Dictionary<string, string?> values, HttpStatusCode expected = HttpStatusCode.OK)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, path + QueryString.Create(values));
         request.Headers.Accept.ParseAdd("application/json");
-        return await ReadAsync(await Client.SendAsync(request));
+        return await ReadAsync(await Client.SendAsync(request), expected);
     }
 
     /// <summary>The mails that reached the sink for one recipient, read as MIME messages.</summary>

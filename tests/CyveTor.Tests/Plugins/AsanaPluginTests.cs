@@ -30,9 +30,7 @@ public sealed class AsanaPluginTests(PluginRun run) : IClassFixture<PluginRun>
     {
         await run.ConnectAsanaAsync();
 
-        var tags = await run.TagCombinationsAsync(2);
-
         // Not the unassigned task, the one completed long ago, nor the other workspace's.
-        Assert.Equal(["Asana, Mobile, Push notifications #44", "Asana, Website, Design header #41"], tags.Order());
+        await run.TagCombinationsAsync("Asana, Mobile, Push notifications #44", "Asana, Website, Design header #41");
     }
 }

@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Server.ClientSettings.Dto;
-using Oblatix.CyveTor.Shared;
 using Xunit;
 using CyveTor.Tests.Api;
 
@@ -60,15 +57,7 @@ public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategories
         Assert.Equal("Invalid license error", (string?)check["error"]);
         Assert.DoesNotContain(_server.StandInAnswers, a => a.Contains("/webcat/"));
 
-        using (var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync())
-        {
-            var clientSettings = updater.GetClientSettings();
-            updater.SetClientSettings(clientSettings with
-            {
-                Global = new DynamicSettings(clientSettings.Global).Update("licensing", new ClientSettingsLicensingDto { License = "trial" }).Serialize(),
-            });
-            await updater.CommitAsync();
-        }
+        await _server.StoreTrialAsync(serverUrl: null);
 
         await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveEnableAutomaticCategoriesRequest", new { enable = true });
         string[] categorised = ["Development 1:20", "Entertainment 0:15"];

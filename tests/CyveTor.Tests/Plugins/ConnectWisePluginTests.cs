@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json;
-using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Shared;
 using Xunit;
 
 namespace CyveTor.Tests.Plugins;
@@ -58,17 +56,8 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
         {
             await base.InitializeAsync();
             // The trial for a second active user and the server's address for her set-password link, as the setup wizard stores them.
-            using (var updater = await AppSettings.GetUpdaterForGlobalScopeAsync())
-            {
-                updater.SetServerUrl(Client.BaseAddress!.ToString());
-                var clientSettings = updater.GetClientSettings();
-                updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
-                await updater.CommitAsync();
-            }
-            var carol = await ReadAsync(await Client.PostAsync("ui-api/users/create?username=carol@example.com&name=carol&roleId=4", null));
-            await ReadAsync(await Client.PostAsync("ui-api/account/setPassword/" + ((string)carol["activationLink"]!).Split('/').Last(),
-                new StringContent("""{"password":"Carol-Pass-1","confirmPassword":"Carol-Pass-1"}""", Encoding.UTF8, "application/json")));
-            CarolToken = (await SignInAsync("carol@example.com", "Carol-Pass-1"))!;
+            await StoreTrialAsync(Client.BaseAddress!.ToString());
+            CarolToken = (await AddUserAsync("carol@example.com", "carol", "Carol-Pass-1")).Token;
         }
     }
 

@@ -84,11 +84,8 @@ public sealed class FreshBooksPluginTests : IClassFixture<FreshBooksPluginTests.
 
     private async Task<JsonNode[]> TimeEntriesAsync()
     {
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var url = _server.FreshBooksUrl;
-        var code = System.Web.HttpUtility.ParseQueryString((await browser.GetAsync($"{url}/oauth/authorize?redirect_uri=http://localhost/&state=s")).Headers.Location!.Query)["code"];
-        var tokens = JsonNode.Parse(await (await browser.PostAsync($"{url}/auth/oauth/token", System.Net.Http.Json.JsonContent.Create(new { code }))).Content.ReadAsStringAsync())!;
-        browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
+        using var browser = await PluginServer.StandInClientAsync($"{url}/oauth/authorize", $"{url}/auth/oauth/token");
         return JsonNode.Parse(await browser.GetStringAsync($"{url}/timetracking/business/5/time_entries"))!["time_entries"]!.AsArray().Select(e => e!).ToArray();
     }
 }

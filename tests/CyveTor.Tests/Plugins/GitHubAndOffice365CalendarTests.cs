@@ -103,16 +103,16 @@ public sealed class GitHubAndOffice365CalendarTests : IClassFixture<GitHubAndOff
         Assert.Equal(2, (int?)connect["type"]);
         Assert.EndsWith("my-connections", await _server.SignInAsync(await _server.UiAsync(HttpMethod.Get, (string)connect["url"]!)));
 
-        await TagCombinationsAsync("GitHub, webshop, Checkout fails sometimes #1", "GitHub, webshop, Slow search #2", "GitHub, billing, Invoice rounding #1");
+        await _server.TagCombinationsAsync("GitHub, webshop, Checkout fails sometimes #1", "GitHub, webshop, Slow search #2", "GitHub, billing, Invoice rounding #1");
 
         // With closed issues, those closed within the days asked for come too.
         await _server.UiAsync(HttpMethod.Post, "ui-api/github/settings",
             new { repositoryList = new[] { 11, 12 }, showClosed = true, closedWithinDays = 30, assigned = false, startingTags = "GitHub" });
-        await TagCombinationsAsync("GitHub, webshop, Checkout fails sometimes #1", "GitHub, webshop, Slow search #2",
+        await _server.TagCombinationsAsync("GitHub, webshop, Checkout fails sometimes #1", "GitHub, webshop, Slow search #2",
             "GitHub, webshop, Old cart bug #3", "GitHub, billing, Invoice rounding #1");
 
         await _server.UiAsync(HttpMethod.Get, "ui-api/github/disconnect");
-        await TagCombinationsAsync();
+        await _server.TagCombinationsAsync();
     }
 
     [Fact]
@@ -145,18 +145,4 @@ public sealed class GitHubAndOffice365CalendarTests : IClassFixture<GitHubAndOff
     private async Task<JToken[]> TimelinesAsync() =>
         (await _server.UiAsync(HttpMethod.Get, $"ui-api/analytics/timelines/getTimelines?date={Day}"))["users"]!
         .SelectMany(u => u["environments"]!.SelectMany(e => e["timelines"]!)).ToArray();
-
-    /// <summary>Waits for the tag combinations the server offers to become these (the import runs in the background).</summary>
-    private async Task TagCombinationsAsync(params string[] expected)
-    {
-        string?[] actual = [];
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
-        {
-            var list = await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/availabletagcombinationlist"));
-            actual = list["tagCombinations"]!.Select(c => (string?)c["tags"]).ToArray();
-            if (actual.Order().SequenceEqual(expected.Order()))
-                return;
-        }
-        Assert.Equal(expected.Order(), actual.Order());
-    }
 }

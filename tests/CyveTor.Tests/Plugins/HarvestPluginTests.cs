@@ -57,7 +57,7 @@ public sealed class HarvestPluginTests : IClassFixture<HarvestPluginTests.Server
         Assert.EndsWith("my-connections", await _server.SignInAsync(await _server.UiAsync(HttpMethod.Get, "ui-api/harvest/getoauthuri")));
 
         // Only the tasks of the projects the user is assigned to.
-        await TagCombinationsAsync("Harvest, Web shop, Design #100;5", "Harvest, Web shop, Testing #100;6");
+        await _server.TagCombinationsAsync("Harvest, Web shop, Design #100;5", "Harvest, Web shop, Testing #100;6");
 
         var start = new DateTimeOffset(DateTime.Today.AddHours(9));
         await SaveTagAsync(start, 1.5);
@@ -91,26 +91,10 @@ public sealed class HarvestPluginTests : IClassFixture<HarvestPluginTests.Server
 
     private async Task<JsonNode[]> TimeEntriesAsync()
     {
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var url = _server.HarvestUrl;
-        var code = System.Web.HttpUtility.ParseQueryString((await browser.GetAsync($"{url}/oauth2/authorize?redirect_uri=http://localhost/&state=s")).Headers.Location!.Query)["code"];
-        var tokens = JsonNode.Parse(await (await browser.PostAsync($"{url}/api/v2/oauth2/token", System.Net.Http.Json.JsonContent.Create(new { code }))).Content.ReadAsStringAsync())!;
-        browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
+        using var browser = await PluginServer.StandInClientAsync($"{url}/oauth2/authorize", $"{url}/api/v2/oauth2/token");
         browser.DefaultRequestHeaders.Add("Harvest-Account-Id", "4711");
         var day = DateTime.Today.ToString("yyyy-MM-dd");
         return JsonNode.Parse(await browser.GetStringAsync($"{url}/v2/time_entries?from={day}&to={day}"))!["time_entries"]!.AsArray().Select(e => e!).ToArray();
-    }
-
-    private async Task TagCombinationsAsync(params string[] expected)
-    {
-        string?[] actual = [];
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
-        {
-            var list = await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/availabletagcombinationlist"));
-            actual = list["tagCombinations"]!.Select(c => (string?)c["tags"]).ToArray();
-            if (actual.Order().SequenceEqual(expected.Order()))
-                return;
-        }
-        Assert.Equal(expected.Order(), actual.Order());
     }
 }

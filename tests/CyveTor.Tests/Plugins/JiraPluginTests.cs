@@ -1,8 +1,5 @@
 using System.Net;
 using System.Text.Json.Nodes;
-using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.AppSettings;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -73,16 +70,6 @@ public sealed class PluginRun : PluginServer
         await UiAsync(HttpMethod.Post, "ui-api/asana/settings", new { selectedWorkspace = (string?)workspace["value"], showClosed = false, assigned = true, startingTags = "Asana" });
         Assert.EndsWith("/my-connections", await SignInAsync(await UiAsync(HttpMethod.Get, "ui-api/asana/getoauthuri")));
     }
-
-    /// <summary>The client's available tag combinations, once there are at least as many as given (the import runs in the background).</summary>
-    public async Task<string[]> TagCombinationsAsync(int atLeast)
-    {
-        string[] tags = [];
-        for (var i = 0; i < 100 && tags.Length < atLeast; i++, await Task.Delay(100))
-            tags = (await ReadAsync(await SendAsync(HttpMethod.Get, "api/availabletagcombinationlist")))["tagCombinations"]!
-                .Select(t => (string)t["tags"]!).ToArray();
-        return tags;
-    }
 }
 
 /// <summary>
@@ -110,9 +97,7 @@ public sealed class JiraPluginTests(PluginRun run) : IClassFixture<PluginRun>
     {
         await run.ConnectJiraAsync();
 
-        var tags = await run.TagCombinationsAsync(2);
-
-        Assert.Equal(["Jira, Alpha, Login page #ABC-1", "Jira, Xylo, Report export #XYZ-1"], tags.Order());
+        await run.TagCombinationsAsync("Jira, Alpha, Login page #ABC-1", "Jira, Xylo, Report export #XYZ-1");
     }
 
     [Fact]
@@ -146,11 +131,7 @@ public sealed class JiraPluginTests(PluginRun run) : IClassFixture<PluginRun>
     /// <summary>An issue's worklogs at the stand-in: their duration, and whether they carry the server's mark.</summary>
     private async Task<(int Seconds, bool Marked)[]> WorklogsAsync(string issueKey)
     {
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var code = System.Web.HttpUtility.ParseQueryString(
-            (await browser.GetAsync($"{run.JiraUrl}/authorize?redirect_uri=http://localhost/&state=s")).Headers.Location!.Query)["code"];
-        var tokens = JsonNode.Parse(await (await browser.PostAsync($"{run.JiraUrl}/oauth/token", System.Net.Http.Json.JsonContent.Create(new { code }))).Content.ReadAsStringAsync())!;
-        browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
+        using var browser = await PluginServer.StandInClientAsync($"{run.JiraUrl}/authorize", $"{run.JiraUrl}/oauth/token");
         var worklogs = JsonNode.Parse(await browser.GetStringAsync($"{run.JiraUrl}/ex/jira/cloud-7/rest/api/3/issue/{issueKey}/worklog?expand=properties"))!;
         return worklogs["worklogs"]!.AsArray()
             .Select(w => ((int)w!["timeSpentSeconds"]!, w["properties"]!.AsArray().Any(p => (string?)p!["key"] == "CyveTor" && (bool?)p["value"]?["value"] == true)))
@@ -168,20 +149,12 @@ public sealed class JiraScheduledSyncTests(PluginRun run) : IClassFixture<Plugin
     [Fact]
     public async Task The_sync_scheduled_by_the_settings_copies_another_users_time()
     {
-        using (var updater = await run.AppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
-        {
-            updater.SetServerUrl(run.Client.BaseAddress!.ToString());
-            var clientSettings = updater.GetClientSettings();
-            updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
-            await updater.CommitAsync(CancellationToken.None);
-        }
+        await run.StoreTrialAsync(run.Client.BaseAddress!.ToString());
         // The administrator configures Jira and saves its settings, without a connection of his own.
         await run.UiAsync(HttpMethod.Post, "ui-api/jira/configure", new { clientId = "app-1", clientSecret = "secret-1" });
         Assert.EndsWith("/jira/settings", await run.SignInAsync(await run.UiAsync(HttpMethod.Get, "ui-api/jira/adminConnect")));
         await run.UiAsync(HttpMethod.Post, "ui-api/jira/settings", new { startingTags = "Jira", showResolved = false, resolvedWithinDays = 30, assigned = false, syncToJira = true });
-        var bob = await run.UiAsync(HttpMethod.Post, "ui-api/users/create?username=bob@example.com&name=Bob&roleId=4");
-        await run.UiAsync(HttpMethod.Post, "ui-api/account/setPassword/" + ((string)bob["activationLink"]!).Split('/').Last(), new { password = "Bob-Pass-123", confirmPassword = "Bob-Pass-123" });
-        run.Client.DefaultRequestHeaders.Authorization = new("Bearer", await run.SignInAsync("bob@example.com", "Bob-Pass-123"));
+        run.Client.DefaultRequestHeaders.Authorization = new("Bearer", (await run.AddUserAsync("bob@example.com", "Bob", "Bob-Pass-123")).Token);
         Assert.EndsWith("/my-connections", await run.SignInAsync(await run.UiAsync(HttpMethod.Get, "ui-api/jira/getoauthuri")));
         var start = new DateTimeOffset(DateTime.Today.AddHours(8));
         await run.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new

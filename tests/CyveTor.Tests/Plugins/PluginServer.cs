@@ -1,5 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
 using ServiceStandIns;
@@ -47,10 +50,6 @@ public abstract class PluginServer : ApiServer
         File.Delete(_dataFile);
     }
 
-    /// <summary>A ui-api request as the web app sends it, and its answer's JSON.</summary>
-    public async Task<JToken> UiAsync(HttpMethod method, string path, object? body = null, HttpStatusCode expected = HttpStatusCode.OK, string? token = null) =>
-        await ReadAsync(await SendAsync(method, path, body, accept: "application/json", token: token), expected);
-
     /// <summary>
     /// A sign-in as the browser goes through it: to the plugin action's authorize address, which the
     /// stand-in redirects to the server's callback; the callback's answer is the page to go on to.
@@ -64,6 +63,19 @@ public abstract class PluginServer : ApiServer
         var callback = await browser.GetAsync(toCallback.Headers.Location);
         Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
         return callback.Headers.Location!.OriginalString;
+    }
+
+    /// <summary>
+    /// A client of the stand-in signed in as its user, to read back what the server wrote there: a code
+    /// from the service's authorize address, the code's access token from its token address, sent as bearer.
+    /// </summary>
+    public static async Task<HttpClient> StandInClientAsync(string authorizeUrl, string tokenUrl)
+    {
+        var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var code = HttpUtility.ParseQueryString((await browser.GetAsync($"{authorizeUrl}?redirect_uri=http://localhost/&state=s")).Headers.Location!.Query)["code"];
+        var tokens = JsonNode.Parse(await (await browser.PostAsync(tokenUrl, JsonContent.Create(new { code }))).Content.ReadAsStringAsync())!;
+        browser.DefaultRequestHeaders.Authorization = new("Bearer", (string)tokens["access_token"]!);
+        return browser;
     }
 
     /// <summary>Waits (up to 20 s) until the tag combinations that /api offers are the expected ones.</summary>

@@ -56,7 +56,7 @@ public sealed class ScoroPluginTests : IClassFixture<ScoroPluginTests.Server>
         await _server.UiAsync(HttpMethod.Post, "ui-api/scoro/settings", new { startingTags = "Scoro", showResolved = false, assigned = true, syncToScoro = true });
         await _server.UiAsync(HttpMethod.Post, "ui-api/scoro/userSettings", new { username = "ann", password = "pw" });
 
-        await TagCombinationsAsync("Scoro, Website, Design header #41", "Scoro, Support, Hotline #42");
+        await _server.TagCombinationsAsync("Scoro, Website, Design header #41", "Scoro, Support, Hotline #42");
 
         var start = new DateTimeOffset(DateTime.Today.AddHours(10));
         await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
@@ -74,18 +74,5 @@ public sealed class ScoroPluginTests : IClassFixture<ScoroPluginTests.Server>
         Assert.DoesNotContain("[CyveTor]", (string?)entry["description"] ?? "");
         var report = Assert.Single((await _server.UiAsync(HttpMethod.Get, "ui-api/scoro/reports"))["reports"]!.ToArray());
         Assert.Equal((1, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
-    }
-
-    private async Task TagCombinationsAsync(params string[] expected)
-    {
-        string?[] actual = [];
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(200))
-        {
-            var list = await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/availabletagcombinationlist"));
-            actual = list["tagCombinations"]!.Select(c => (string?)c["tags"]).ToArray();
-            if (actual.Order().SequenceEqual(expected.Order()))
-                return;
-        }
-        Assert.Equal(expected.Order(), actual.Order());
     }
 }

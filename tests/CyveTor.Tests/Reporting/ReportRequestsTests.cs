@@ -3,9 +3,6 @@ using System.Text;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.AppSettings;
 using Xunit;
 
 namespace CyveTor.Tests.Reporting;
@@ -27,19 +24,8 @@ public sealed class TwoUsersReportServer : IAsyncLifetime
         await Server.InitializeAsync();
         // As the setup wizard stores the trial (the licensing key of the global client settings) and
         // the server's address, which the set-password links of new users need.
-        using (var updater = await Server.AppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
-        {
-            updater.SetServerUrl(Server.Client.BaseAddress!.ToString());
-            var clientSettings = updater.GetClientSettings();
-            updater.SetClientSettings(clientSettings with { Global = new DynamicSettings(clientSettings.Global).Update("licensing", new { license = "trial" }).Serialize() });
-            await updater.CommitAsync(CancellationToken.None);
-        }
-
-        var bob = await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/users/create?username=bob@example.com&name=Bob&roleId=4", null));
-        var secret = ((string)bob["activationLink"]!).Split('/').Last();
-        await ApiServer.ReadAsync(await Server.Client.PostAsync("ui-api/account/setPassword/" + secret,
-            new StringContent("""{"password":"Bob-Pass-123","confirmPassword":"Bob-Pass-123"}""", Encoding.UTF8, "application/json")));
-        BobToken = (await Server.SignInAsync("bob@example.com", "Bob-Pass-123"))!;
+        await Server.StoreTrialAsync(Server.Client.BaseAddress!.ToString());
+        BobToken = (await Server.AddUserAsync("bob@example.com", "Bob", "Bob-Pass-123")).Token;
 
         await UploadDayAsync("ann", null);
         await UploadDayAsync("bob", BobToken);

@@ -21,46 +21,42 @@ namespace CyveTor.Tests.Settings;
 [Collection(ApiServer.Collection)]
 public sealed class AdministrationTests : IClassFixture<ApiServer>
 {
-    private const string Json = "application/json";
     private readonly ApiServer _server;
 
     public AdministrationTests(ApiServer server) => _server = server;
 
-    private async Task<JToken> SendAsync(HttpMethod method, string path, object? body = null) =>
-        await ApiServer.ReadAsync(await _server.SendAsync(method, path, body, Json));
-
     [Fact]
     public async Task ClientSettingsProfilesAreSavedListedToggledClonedAndDeletedWithTheirPasswordHidden()
     {
-        await SendAsync(HttpMethod.Post, "ui-api/clientsettings", new
+        await _server.UiAsync(HttpMethod.Post, "ui-api/clientsettings", new
         {
             guid = "dev", name = "Developers", enabled = true, users = new[] { ApiServer.AdminName, "nobody@example.com" },
             publishTagTimeline = true, publishInterval = "120", passwordOverride = true, updatePassword = true, password = "s3cret",
             themeOverride = true, themeName = "dark", applicationTrackingOverride = true, applicationTracking = "except", applicationsList = "game.exe\nchat.exe",
         });
         // Saved again without a new password, the stored one is kept.
-        await SendAsync(HttpMethod.Post, "ui-api/clientsettings", new
+        await _server.UiAsync(HttpMethod.Post, "ui-api/clientsettings", new
         {
             guid = "dev", name = "Developers", enabled = true, users = new[] { ApiServer.AdminName }, publishTagTimeline = true, publishInterval = "120",
             passwordOverride = true, themeOverride = true, themeName = "dark", applicationTrackingOverride = true, applicationTracking = "except", applicationsList = "game.exe\nchat.exe",
         });
 
-        var dev = await SendAsync(HttpMethod.Get, "ui-api/clientsettings/getById?guid=dev");
+        var dev = await _server.UiAsync(HttpMethod.Get, "ui-api/clientsettings/getById?guid=dev");
         Assert.Equal([ApiServer.AdminName], dev["users"]!.Values<string>());
         Assert.Equal(120, (int)dev["publishInterval"]!);
         Assert.Equal("******", (string?)dev["password"]);
         Assert.Equal("dark", (string?)dev["themeName"]);
         Assert.Equal(["game.exe", "chat.exe"], dev["trackingLists"]!["processBlacklist"]!.Values<string>());
 
-        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/toggleEnabled?guid=dev");
-        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/clone?guid=dev&name=Copy");
-        var all = (JArray)await SendAsync(HttpMethod.Get, "ui-api/clientsettings");
+        await _server.UiAsync(HttpMethod.Post, "ui-api/clientsettings/toggleEnabled?guid=dev");
+        await _server.UiAsync(HttpMethod.Post, "ui-api/clientsettings/clone?guid=dev&name=Copy");
+        var all = (JArray)await _server.UiAsync(HttpMethod.Get, "ui-api/clientsettings");
         Assert.False((bool)all.Single(p => (string?)p["guid"] == "dev")["enabled"]!);
         var copy = all.Single(p => (string?)p["name"] == "Copy");
         Assert.Empty(copy["users"]!);
 
-        await SendAsync(HttpMethod.Post, "ui-api/clientsettings/delete?guid=" + copy["guid"]);
-        Assert.DoesNotContain(await SendAsync(HttpMethod.Get, "ui-api/clientsettings"), p => (string?)p["name"] == "Copy");
+        await _server.UiAsync(HttpMethod.Post, "ui-api/clientsettings/delete?guid=" + copy["guid"]);
+        Assert.DoesNotContain(await _server.UiAsync(HttpMethod.Get, "ui-api/clientsettings"), p => (string?)p["name"] == "Copy");
     }
 
     [Fact]
@@ -68,9 +64,9 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
     {
         foreach (var decimalHours in new[] { true, false })
         {
-            await SendAsync(HttpMethod.Post, "ui-api/generalSettings?language=en&firstDayOfWeek=1&hourFormat24=true&dateFormat=dd.MM.yyyy" +
+            await _server.UiAsync(HttpMethod.Post, "ui-api/generalSettings?language=en&firstDayOfWeek=1&hourFormat24=true&dateFormat=dd.MM.yyyy" +
                 $"&decimalSeparator=,&useDecimalHourFormat={decimalHours}&csvDelimiter=;&exportDateFormat=none");
-            Assert.Equal(decimalHours, (bool)(await SendAsync(HttpMethod.Get, "ui-api/generalSettings"))["useDecimalHourFormat"]!);
+            Assert.Equal(decimalHours, (bool)(await _server.UiAsync(HttpMethod.Get, "ui-api/generalSettings"))["useDecimalHourFormat"]!);
         }
     }
 
@@ -78,10 +74,10 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
     public async Task AFavouriteLinkIsAddedAndRemovedForTheUser()
     {
         foreach (var url in new[] { "/reports/a", "/reports/b" })
-            await SendAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url, add = true, type = 1 });
-        await SendAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url = "/reports/a", add = false, type = 1 });
+            await _server.UiAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url, add = true, type = 1 });
+        await _server.UiAsync(HttpMethod.Post, "ui-api/requests/AddOrRemoveFavoriteLinkRequest", new { url = "/reports/a", add = false, type = 1 });
 
-        var links = await SendAsync(HttpMethod.Post, "ui-api/requests/GetFavoriteLinksRequest", new { type = 1 });
+        var links = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetFavoriteLinksRequest", new { type = 1 });
         Assert.Equal(["/reports/b"], links["favoriteLinks"]!.Values<string>());
     }
 
@@ -94,9 +90,9 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
             await updater.CommitAsync();
         }
 
-        var shown = await SendAsync(HttpMethod.Get, "ui-api/setup");
+        var shown = await _server.UiAsync(HttpMethod.Get, "ui-api/setup");
         Assert.Equal("*********", (string?)shown["server"]!["password"]);
-        Assert.Equal("Pa55word!", (string?)(await SendAsync(HttpMethod.Post, "ui-api/setup"))["server"]!["password"]);
+        Assert.Equal("Pa55word!", (string?)(await _server.UiAsync(HttpMethod.Post, "ui-api/setup"))["server"]!["password"]);
     }
 
     [Fact]
@@ -108,12 +104,12 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
             invoiceNumber = "2026-1", invoiceDate = "2026-12-01T00:00:00", dueDate = "2026-12-31T00:00:00",
             items = new[] { new { name = "Consulting", quantity = 10, rate = 95.5, taxes = new[] { new { id = "t1", name = "VAT", rate = 20 } } } },
         };
-        var id = (int)await SendAsync(HttpMethod.Post, "ui-api/invoices/save", invoice);
+        var id = (int)await _server.UiAsync(HttpMethod.Post, "ui-api/invoices/save", invoice);
 
-        Assert.Equal("USD", (string?)(await SendAsync(HttpMethod.Get, "ui-api/invoices/all")).Single(i => (int)i["id"]! == id)["currency"]!["code"]);
-        Assert.Equal("USD", (string?)(await SendAsync(HttpMethod.Get, $"ui-api/invoices?id={id}"))["currency"]!["code"]);
-        Assert.Equal("EUR", (string?)(await SendAsync(HttpMethod.Get, "ui-api/invoices/getCurrencies"))[0]!["code"]);
-        foreach (var pdf in new[] { await SendAsync(HttpMethod.Post, $"ui-api/invoices/toPdf?id={id}"), await SendAsync(HttpMethod.Post, "ui-api/invoices/toPdfFromValues", invoice) })
+        Assert.Equal("USD", (string?)(await _server.UiAsync(HttpMethod.Get, "ui-api/invoices/all")).Single(i => (int)i["id"]! == id)["currency"]!["code"]);
+        Assert.Equal("USD", (string?)(await _server.UiAsync(HttpMethod.Get, $"ui-api/invoices?id={id}"))["currency"]!["code"]);
+        Assert.Equal("EUR", (string?)(await _server.UiAsync(HttpMethod.Get, "ui-api/invoices/getCurrencies"))[0]!["code"]);
+        foreach (var pdf in new[] { await _server.UiAsync(HttpMethod.Post, $"ui-api/invoices/toPdf?id={id}"), await _server.UiAsync(HttpMethod.Post, "ui-api/invoices/toPdfFromValues", invoice) })
             Assert.Equal("%PDF", new string(pdf.Take(4).Select(b => (char)(int)b).ToArray()));
     }
 
@@ -124,44 +120,44 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
         await standIn.StartAsync();
         _server.AppSettings.AddReadOnlySource(new MemorySettingsSource(DynamicSettings.Empty.Update("workFreeDays.url", standIn.Urls.Single() + "/workfreedays")));
 
-        var countries = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays/WorkFreeDaysCountries");
+        var countries = await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays/WorkFreeDaysCountries");
         Assert.Contains(countries["allCountries"]!, c => (string?)c["countryCode"] == "DE");
-        var holidays = (await SendAsync(HttpMethod.Get, "ui-api/workFreeDays/fromapi?country=DE&year=2026"))["workFreeDays"]!;
+        var holidays = (await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays/fromapi?country=DE&year=2026"))["workFreeDays"]!;
         Assert.Contains(holidays, h => (string?)h["date"] == "2026-10-03");
 
-        await SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", new
+        await _server.UiAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", new
         {
             selectedCountry = new { name = "Germany", countryCode = "DE" },
             days = holidays.Select(h => new { date = (string?)h["date"], name = (string?)h["name"] }),
             manualEntryYears = Array.Empty<int>(),
         });
-        var saved = await SendAsync(HttpMethod.Get, "ui-api/workFreeDays");
+        var saved = await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays");
         Assert.Equal("DE", (string?)saved["selectedCountry"]!["countryCode"]);
         Assert.Equal(holidays.Count(), saved["workFreeDays"]!.Count());
 
         // The automatic load (B5) adds the country's holidays of this year and the ten after it.
         Startup.Container.Resolve<WorkFreeDaysAutomaticLoadScheduler>().Schedule(TimeSpan.Zero);
         var lastYear = (DateTime.UtcNow.Year + 10).ToString();
-        for (var i = 0; i < 100 && !(await SendAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!.Any(d => ((string)d["date"]!).StartsWith(lastYear)); i++)
+        for (var i = 0; i < 100 && !(await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!.Any(d => ((string)d["date"]!).StartsWith(lastYear)); i++)
             await Task.Delay(100);
-        Assert.Contains((await SendAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!, d => (string?)d["date"] == lastYear + "-12-25");
+        Assert.Contains((await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!, d => (string?)d["date"] == lastYear + "-12-25");
     }
 
     [Fact]
     public async Task TheAnnualLeaveTypeOfAFreshDatabaseCarriesTheAllowances()
     {
         // Leave is edited by content editors; the administrator takes that role too.
-        await SendAsync(HttpMethod.Post, $"ui-api/roles/edit?roleId={Uri.EscapeDataString("0;;7")}&selectedUsers={Uri.EscapeDataString(ApiServer.AdminName)}");
-        await SendAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeaveEnabledSettingRequest", new { enabled = true });
+        await _server.UiAsync(HttpMethod.Post, $"ui-api/roles/edit?roleId={Uri.EscapeDataString("0;;7")}&selectedUsers={Uri.EscapeDataString(ApiServer.AdminName)}");
+        await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeaveEnabledSettingRequest", new { enabled = true });
         foreach (var (year, days) in new[] { (2025, 18), (2026, 25) })
-            await SendAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeavesRequest",
+            await _server.UiAsync(HttpMethod.Post, "ui-api/requests/SaveAnnualLeavesRequest",
                 new { year, users = new[] { new { numberOfDays = days, userId = 1, username = ApiServer.AdminName } } });
 
-        var summary = await SendAsync(HttpMethod.Post, "ui-api/requests/GetAnnualLeaveSummaryRequest", new { year = 2026 });
+        var summary = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetAnnualLeaveSummaryRequest", new { year = 2026 });
         Assert.Equal(25m, (decimal)summary["items"]!.Single()["annualLeaveRemaining"]!["totalDaysRemaining"]!);
-        var previous = await SendAsync(HttpMethod.Post, "ui-api/requests/GetRemainingAnnualLeaveForPreviousYearRequest", new { currentYear = 2026, userIds = new[] { 1 } });
+        var previous = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetRemainingAnnualLeaveForPreviousYearRequest", new { currentYear = 2026, userIds = new[] { 1 } });
         Assert.Equal(18m, (decimal)previous["remainingAnnualLeaves"]!.Single()["remainingDays"]!);
-        var legend = await SendAsync(HttpMethod.Post, "ui-api/requests/GetPersonalLeaveLegendRequest", new { year = 2026 });
+        var legend = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetPersonalLeaveLegendRequest", new { year = 2026 });
         Assert.Equal(25m, (decimal)legend["annualLeaveRemaining"]!["totalDaysRemaining"]!);
     }
 }

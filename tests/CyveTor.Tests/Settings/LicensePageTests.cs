@@ -41,11 +41,8 @@ public sealed class LicensePageTests : IClassFixture<ApiServer>
         // would be), so she can set her password and sign in.
         await ApiServer.ReadAsync(await client.PostAsync("ui-api/generalSettings?serverUrl=" + client.BaseAddress +
             "&language=en&firstDayOfWeek=1&hourFormat24=true&dateFormat=dd.MM.yyyy&decimalSeparator=.&useDecimalHourFormat=false&csvDelimiter=,&exportDateFormat=none", null));
-        var carol = await ApiServer.ReadAsync(await client.PostAsync("ui-api/users/create?username=carol@example.com&name=Carol&roleId=4", null));
+        var (carol, token) = await _server.AddUserAsync("carol@example.com", "Carol", "Carol-Pass-123");
         Assert.Equal((int)ServerUserStatus.Inactive, (int)carol["activeStatus"]!);
-        await ApiServer.ReadAsync(await client.PostAsync("ui-api/account/setPassword/" + ((string)carol["activationLink"]!).Split('/').Last(),
-            Body("""{"password":"Carol-Pass-123","confirmPassword":"Carol-Pass-123"}""")));
-        var token = await _server.SignInAsync("carol@example.com", "Carol-Pass-123");
 
         // Without the settings right she gets an empty page and check, and her change is refused.
         await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "ui-api/license", accept: Json, token: token), HttpStatusCode.NoContent);

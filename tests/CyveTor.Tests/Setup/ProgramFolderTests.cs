@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
+using CyveTor.Tests.Api;
 using CyveTor.Tests.Storage;
 using Newtonsoft.Json;
 using Npgsql;
@@ -18,7 +17,7 @@ namespace CyveTor.Tests.Setup;
 public sealed class ProgramFolderTests : IAsyncLifetime
 {
     private readonly string _dir = Path.Combine(AppContext.BaseDirectory, "program-" + Guid.NewGuid().ToString("N")[..8]);
-    private readonly int _port = FreeLoopbackPort();
+    private readonly int _port = ApiServer.FreeLoopbackPort();
     private readonly PostgreSqlTestDatabase _database = new();
     private Process? _process;
     private readonly StringBuilder _output = new();
@@ -26,12 +25,7 @@ public sealed class ProgramFolderTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _database.InitializeAsync();
-        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var project = bin;
-        while (!File.Exists(Path.Combine(project, "CyveTor.sln")))
-            project = Path.GetDirectoryName(project)!;
-        var program = Path.Combine(project, "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!, Path.GetFileName(bin));
-        using (var copy = Process.Start("cp", ["-al", program, _dir]))
+        using (var copy = Process.Start("cp", ["-al", ApiServer.ServerProgramFolder(), _dir]))
             await copy.WaitForExitAsync();
         foreach (var own in new[] { "Logs", "Data" })
             if (Directory.Exists(Path.Combine(_dir, own)))
@@ -58,7 +52,7 @@ public sealed class ProgramFolderTests : IAsyncLifetime
     [Fact]
     public async Task SetupServesTheWizardsFrameworkScriptFromTheProgramFolder()
     {
-        var setupPort = FreeLoopbackPort();
+        var setupPort = ApiServer.FreeLoopbackPort();
         Start("setup", "-port", setupPort.ToString());
         using var client = new HttpClient { BaseAddress = new Uri($"http://localhost:{setupPort}/") };
 
@@ -119,12 +113,5 @@ public sealed class ProgramFolderTests : IAsyncLifetime
                 await Task.Delay(200);
             }
         }
-    }
-
-    private static int FreeLoopbackPort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

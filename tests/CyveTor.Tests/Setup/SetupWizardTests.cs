@@ -30,14 +30,9 @@ public sealed class SetupWizardTests : IAsyncLifetime
 {
     private readonly PostgreSqlTestDatabase _database = new();
     private readonly string _dir = Directory.CreateTempSubdirectory("cyvetor-setup-").FullName;
-    private readonly NpgsqlConnectionStringBuilder _server = new(ServerConnectionString);
+    private readonly NpgsqlConnectionStringBuilder _server = new(PostgreSqlTestDatabase.ServerConnectionString);
     private WebApplication _app = null!;
     private BunitContext _browser = null!;
-
-    private static string ServerConnectionString =>
-        Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES") is { Length: > 0 } value
-            ? value
-            : "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
 
     public async Task InitializeAsync()
     {
@@ -74,7 +69,7 @@ public sealed class SetupWizardTests : IAsyncLifetime
 
             await setupService.CreateDatabaseAsync(connectionInfo, _server.Username!, _server.Password!);
 
-            await using var owner = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(ServerConnectionString)
+            await using var owner = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgreSqlTestDatabase.ServerConnectionString)
                 { Database = connectionInfo.ReportsDatabaseName, Username = connectionInfo.Username, Password = connectionInfo.Password, Pooling = false }.ConnectionString);
             await owner.OpenAsync();
             var databases = await new NpgsqlCommand(
@@ -84,7 +79,7 @@ public sealed class SetupWizardTests : IAsyncLifetime
         }
         finally
         {
-            await using var admin = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
+            await using var admin = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(PostgreSqlTestDatabase.ServerConnectionString) { Database = "postgres", Pooling = false }.ConnectionString);
             await admin.OpenAsync();
             NpgsqlConnection.ClearAllPools();
             foreach (var name in new[] { connectionInfo.CoreDatabaseName, connectionInfo.ReportsDatabaseName })

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
+using CyveTor.Tests.Api;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Shared.Plugins.ServiceProviders;
@@ -17,11 +18,7 @@ public class MsSqlStoragePluginTests
 {
     private static readonly Lazy<Assembly> Plugin = new(() =>
     {
-        var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var project = bin;
-        while (!File.Exists(Path.Combine(project, "CyveTor.sln")))
-            project = Path.GetDirectoryName(project)!;
-        var source = Path.Combine(project, "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!, Path.GetFileName(bin), "Plugins", "Storage.MsSql");
+        var source = Path.Combine(ApiServer.ServerProgramFolder(), "Plugins", "Storage.MsSql");
         var pluginsDir = Directory.CreateTempSubdirectory("cyvetor-mssql-plugins-").FullName;
         var pluginDir = Directory.CreateDirectory(Path.Combine(pluginsDir, "Storage.MsSql")).FullName;
         foreach (var file in Directory.GetFiles(source))

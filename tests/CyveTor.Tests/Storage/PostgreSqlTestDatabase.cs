@@ -35,14 +35,12 @@ public sealed class PostgreSqlTestDatabase(string provider = PostgreSqlTestDatab
     public const string PostgreSql = "PostgreSql";
     public const string Sqlite = "SQLite";
 
-    private static readonly string ServerConnectionString =
+    internal static readonly string ServerConnectionString =
         Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES") is { Length: > 0 } value
             ? value
             : "Host=127.0.0.1;Username=postgres;Password=postgres;Database=cyvetor_tests";
 
     private readonly List<IContainer> _containers = new();
-
-    public string Provider => provider;
 
     public string DatabaseName { get; } = "cyvetor_test_" + Guid.NewGuid().ToString("N")[..12];
 
