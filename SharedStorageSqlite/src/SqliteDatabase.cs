@@ -36,15 +36,6 @@ public class SqliteDatabase : ISqlCoreDatabase
     }
 
     /// <summary>
-    /// Returns an empty disposable at once, so long-running queries are never throttled by this
-    /// type and the timeout is ignored.
-    /// </summary>
-    public Task<IDisposable> LockForLongRunningQueryAsync(TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        return Task.FromResult<IDisposable>(Disposable.Empty);
-    }
-
-    /// <summary>
     /// The explicit interface members forward to the typed public methods, so interface callers get
     /// the same objects.
     /// </summary>
@@ -71,7 +62,7 @@ public class SqliteDatabase : ISqlCoreDatabase
             _releaseConnection);
     }
 
-    public async Task<SqliteDatabaseTransaction> StartTransactionAsync(
+    public async Task<DatabaseTransaction> StartTransactionAsync(
         CancellationToken cancellationToken)
     {
         // Microsoft.Data.Sqlite takes RepeatableRead as Serializable and begins it IMMEDIATE: the
@@ -83,6 +74,8 @@ public class SqliteDatabase : ISqlCoreDatabase
             c => c.BeginTransaction(System.Data.IsolationLevel.RepeatableRead),
             cancellationToken).ConfigureAwait(false);
 
-        return new(this, transaction, _releaseConnection);
+        // Multi-row inserts use DatabaseTransaction's batched INSERT statements: SQLite has no bulk
+        // copy.
+        return new(this, transaction, DbTypeMap.GetDbType, _releaseConnection);
     }
 }

@@ -63,11 +63,6 @@ public class SqliteDatabaseProvider : ISqlDatabaseProvider, IDisposable
         return null;
     }
 
-    public string GetServerInfoSql()
-    {
-        return "select sqlite_version()";
-    }
-
     /// <summary>
     /// Each open creates a new physical connection and each release disposes it. The active
     /// connection limit is int.MaxValue, so it is effectively unbounded.

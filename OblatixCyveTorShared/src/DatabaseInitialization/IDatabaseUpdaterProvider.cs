@@ -9,8 +9,6 @@ namespace Oblatix.CyveTor.Shared.DatabaseInitialization;
 /// </summary>
 public interface IDatabaseUpdaterProvider
 {
-    string DatabaseType { get; }
-
     string ConnectionInfoKey { get; }
 
     /// <summary>
@@ -29,18 +27,12 @@ public interface IDatabaseUpdaterProvider
 
     void CommitUpdate(IDatabaseQueryable queryable);
 
-    bool DatabaseExists();
-
     /// <summary>
     /// Null when the database is sound, otherwise what is wrong.
     /// </summary>
     string? CheckDatabaseForErrors();
 
     void CreateDatabase();
-
-    IDatabaseUpdaterProvider CreateTemporaryDatabaseBackup();
-
-    void SwitchDatabaseWithTemporaryBackup(IDatabaseUpdaterProvider backup);
 
     DatabaseVersionCheckResult CheckDatabaseVersion(DatabaseVersionRow? latestVersionRow, DatabaseLastUseRow? lastUseRow, ISqlDatabaseVersionUpdater[] updaters);
 

@@ -8,17 +8,8 @@ namespace Oblatix.CyveTor.Shared.Sequences;
 public interface ISqlSequence
 {
     /// <summary>
-    /// Null when the counter does not exist yet.
-    /// </summary>
-    Task<int?> GetCurrentValueAsync(IDatabaseQueryable queryable, string name, CancellationToken cancellationToken);
-
-    Task SetCurrentValueAsync(IDatabaseQueryable queryable, string name, int value, bool immediateCommit, CancellationToken cancellationToken);
-
-    /// <summary>
     /// Reserves incrementBy values and returns the first; a new counter starts at 1. With
     /// immediateCommit the change is committed in a transaction of its own.
     /// </summary>
     Task<int> GetNextValueAsync(IDatabaseQueryable queryable, string name, int incrementBy, bool immediateCommit, CancellationToken cancellationToken);
-
-    Task<bool> DeleteAsync(IDatabaseQueryable queryable, string name, CancellationToken cancellationToken);
 }

@@ -14,7 +14,7 @@ namespace Shared.Storage.Sqlite.DatabaseInitialization;
 
 /// <summary>
 /// Update provider for a SQLite database file, which it creates (with its folder) when it is
-/// missing; it cannot back up a database.
+/// missing.
 /// </summary>
 public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 {
@@ -22,33 +22,24 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 
 	private readonly SqliteDatabase _database;
 
-	public string DatabaseType { get; }
-
 	public string ConnectionInfoKey => _database.ConnectionInfoKey;
 
 	public string DatabaseName { get; }
 
-	public SqliteDatabaseUpdateProvider(string databaseType, SqliteDatabaseProvider databaseProvider, SqlConnectionInfo connectionInfo)
+	public SqliteDatabaseUpdateProvider(SqliteDatabaseProvider databaseProvider, SqlConnectionInfo connectionInfo)
 	{
-		DatabaseType = databaseType;
 		_databaseProvider = databaseProvider;
 		// Uses a connection outside the pool, so schema upgrades don't share pooled connections.
 		_database = databaseProvider.GetNonConnectionPooledDatabase(connectionInfo);
-		DatabaseName = CreateDatabaseName(connectionInfo.ConnectionString);
-		var dataSource = new SqliteConnectionStringBuilder(connectionInfo.ConnectionString).DataSource;
-		FileName = dataSource is "" or ":memory:" ? null : Path.GetFullPath(dataSource);
+		// The database file, or "" or ":memory:" for an in-memory database.
+		DatabaseName = new SqliteConnectionStringBuilder(connectionInfo.ConnectionString).DataSource;
 		// Opening a connection creates the file, but not its folder: the version check opens one
 		// before the database is created.
-		if (FileName != null)
+		if (DatabaseName is not ("" or ":memory:"))
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(FileName));
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(DatabaseName)));
 		}
 	}
-
-	/// <summary>
-	/// The database file; null for an in-memory database.
-	/// </summary>
-	private string FileName { get; }
 
 	public IDatabaseConnection OpenConnection()
 	{
@@ -68,12 +59,7 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 
 	public void CommitUpdate(IDatabaseQueryable queryable)
 	{
-		((SqliteDatabaseTransaction)queryable).Commit();
-	}
-
-	public bool DatabaseExists()
-	{
-		return FileName == null || File.Exists(FileName);
+		((DatabaseTransaction)queryable).Commit();
 	}
 
 	public string CheckDatabaseForErrors()
@@ -91,18 +77,6 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 		connection.ExecuteScalarAsync("pragma journal_mode = wal", null, CancellationToken.None).Wait();
 	}
 
-	/// <summary>
-	/// No backup is made; the provider returns itself, so switching to the "backup" does nothing.
-	/// </summary>
-	public virtual IDatabaseUpdaterProvider CreateTemporaryDatabaseBackup()
-	{
-		return this;
-	}
-
-	public virtual void SwitchDatabaseWithTemporaryBackup(IDatabaseUpdaterProvider backup)
-	{
-	}
-
 	public DatabaseVersionCheckResult CheckDatabaseVersion(DatabaseVersionRow latestVersionRow, DatabaseLastUseRow lastUseRow, ISqlDatabaseVersionUpdater[] updaters)
 	{
 		return SqlUpgradeHelper.CheckDatabaseVersion(latestVersionRow, lastUseRow, updaters);
@@ -111,21 +85,5 @@ public class SqliteDatabaseUpdateProvider : IDatabaseUpdaterProvider
 	public ISqlDatabaseVersionUpdater[] GetUpgraders(DatabaseVersionRow latestVersionRow, DatabaseLastUseRow lastUseRow, ISqlDatabaseVersionUpdater[] updaters)
 	{
 		return SqlUpgradeHelper.GetUpgraders(latestVersionRow, lastUseRow, updaters);
-	}
-
-	/// <summary>
-	/// Used only for display, as the database file; an unparsable string gives a placeholder instead
-	/// of an exception.
-	/// </summary>
-	private string CreateDatabaseName(string connectionString)
-	{
-		try
-		{
-			return new SqliteConnectionStringBuilder(connectionString).DataSource;
-		}
-		catch
-		{
-			return "(invalid connection string)";
-		}
 	}
 }

@@ -13,11 +13,8 @@ public class SqliteDatabaseUpdateProviderFactory : ISqlDatabaseUpdaterProviderFa
 		_databaseProvider = databaseProvider;
 	}
 
-	/// <summary>
-	/// The database type comes from the connection info itself.
-	/// </summary>
 	public virtual IDatabaseUpdaterProvider Create(SqlConnectionInfo connectionInfo)
 	{
-		return new SqliteDatabaseUpdateProvider(connectionInfo.DatabaseType, _databaseProvider, connectionInfo);
+		return new SqliteDatabaseUpdateProvider(_databaseProvider, connectionInfo);
 	}
 }

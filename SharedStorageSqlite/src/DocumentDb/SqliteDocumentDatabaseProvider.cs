@@ -21,11 +21,6 @@ public class SqliteDocumentDatabaseProvider : ISqlDocumentDatabaseProvider
 		return "select Id, Key, IndexValue, Owner, UpdatedUtcTime, Timestamp from Document where " + CreateSqlWhere(query);
 	}
 
-	public string QueryTimestampsSql(DocumentQuery query)
-	{
-		return "select Id, Timestamp from Document where " + CreateSqlWhere(query);
-	}
-
 	public string CountSql(DocumentQuery query)
 	{
 		return "select count(1) from Document where " + CreateSqlWhere(query);
@@ -39,11 +34,6 @@ public class SqliteDocumentDatabaseProvider : ISqlDocumentDatabaseProvider
 	public string UpdateDocumentSql(bool key, bool timestamp)
 	{
 		return "update Document set " + (key ? "Key = @Key, " : "") + "IndexValue = @IndexValue, Owner = @Owner, Timestamp = @NewTimestamp, Content = @Content, UpdatedUtcTime = @UpdatedUtcTime where Id = @Id and DocumentType = @DocumentType " + (timestamp ? "and Timestamp = @Timestamp" : "") + " ";
-	}
-
-	public string UpdateTimestampSql(bool timestamp)
-	{
-		return "update Document set Timestamp = @NewTimestamp, UpdatedUtcTime = @UpdatedUtcTime where Id = @Id and DocumentType = @DocumentType " + (timestamp ? "and Timestamp = @Timestamp" : "") + " ";
 	}
 
 	public string DeleteDocumentSql(DocumentQuery query)

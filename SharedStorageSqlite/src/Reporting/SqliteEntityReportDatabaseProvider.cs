@@ -29,12 +29,6 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
             $"select ReportId, TimelineKey, PublishKey, Name, SchemaName, SchemaVersion, BaseSchemaName, BaseSchemaVersion, OwnerId, EnvironmentId, Other from {_tablePrefix}Timeline";
     }
 
-    public string GetTimelineSql()
-    {
-        return
-            $"select TimelineKey, PublishKey, Name, SchemaName, SchemaVersion, BaseSchemaName, BaseSchemaVersion, OwnerId, EnvironmentId, Other from {_tablePrefix}Timeline where ReportId = @ReportId";
-    }
-
     public string CreateTimelineSql()
     {
         return
@@ -45,11 +39,6 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
     {
         return
             $"update {_tablePrefix}Timeline set Name = @Name, SchemaName = @SchemaName, SchemaVersion = @SchemaVersion, BaseSchemaName = @BaseSchemaName, BaseSchemaVersion = @BaseSchemaVersion,   OwnerId = @OwnerId, EnvironmentId = @EnvironmentId, Other = @Other where ReportId = @ReportId";
-    }
-
-    public string CollectTimelineGarbageSql()
-    {
-        return $"delete from {_tablePrefix}Timeline where ReportId = @ReportId";
     }
 
     /// <summary>
@@ -68,23 +57,6 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
     public string CreateFolderSql()
     {
         return $"insert into {_tablePrefix}Folder(ReportId, FolderId, Key, Name, Color, SourceId, CurrentChangeSequence,CurrentChangeRandomValue, Other) values (@ReportId, @FolderId, @Key, @Name, @Color, @SourceId, @CurrentChangeSequence, @CurrentChangeRandomValue, @Other)";
-    }
-
-    public string UpdateFolderSql()
-    {
-        return
-            $"update {_tablePrefix}Folder set Key = @Key, Name = @Name, Color = @Color, SourceId = @SourceId, CurrentChangeSequence = @CurrentChangeSequence, CurrentChangeRandomValue = @CurrentChangeRandomValue, Other = @Other " +
-            $"where ReportId = @ReportId and FolderId = @FolderId";
-    }
-
-    public string DeleteFolderSql()
-    {
-        return $"delete from {_tablePrefix}Folder where ReportId = @ReportId and FolderId = @FolderId";
-    }
-
-    public string CollectFolderGarbageSql()
-    {
-        return SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{_tablePrefix}Folder", "FolderId");
     }
 
     /// <summary>
@@ -118,31 +90,6 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
             $"select GroupId, ReportGroupType, KeyHash, Key, Name, Color, SkipColor, Icon16, Icon32, FolderId, GroupType, Isbillable, CommonId, SourceId, CurrentChangeSequence,CurrentChangeRandomValue, Other from {_tablePrefix}Group where ReportId = @ReportId{groupIdCondition}{groupKeyHashCondition}{folderIdCondition}";
     }
 
-    /// <summary>
-    /// Returns ids of the report's groups that no activity row refers to. Unlike the other queries,
-    /// it names the ar_group and ar_activity tables directly.
-    /// </summary>
-    public string GetUnreferencedGroupsSql()
-    {
-        return "select g.GroupId from ar_group g where g.reportid = @ReportId and not exists ( select 1 from ar_activity a where a.GroupId = g.GroupId and a.reportid = g.reportid);";
-    }
-
-    public string UpdateGroupSql()
-    {
-        return
-            $"update {_tablePrefix}Group set ReportGroupType = @ReportGroupType, KeyHash = @KeyHash, Key = @Key, Name = @Name, Color = @Color, SkipColor = @SkipColor, Icon16 = @Icon16, Icon32 = @Icon32, FolderId = @FolderId, GroupType = @GroupType,IsBillable = @IsBillable, CommonId = @CommonId, SourceId = @SourceId, CurrentChangeSequence= @CurrentChangeSequence, CurrentChangeRandomValue= @CurrentChangeRandomValue, Other = @Other where ReportId = @ReportId and GroupId = @GroupId";
-    }
-
-    public string DeleteGroupSql()
-    {
-        return $"delete from {_tablePrefix}Group where ReportId = @ReportId and GroupId = @GroupId";
-    }
-
-    public string CollectGroupGarbageSql()
-    {
-        return SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{_tablePrefix}Group", "GroupId");
-    }
-
     public string GetGroupListIdSql(int commonId)
     {
         return $"select GroupListId from {_tablePrefix}GroupList where ReportId = @ReportId and CommonId = {commonId}";
@@ -172,48 +119,14 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
                $"where ReportId = @ReportId{groupListIdCondition}";
     }
 
-    /// <summary>
-    /// Returns every item of each group list that contains at least one of the given groups, not
-    /// only the items for those groups.
-    /// </summary>
-    public string GetGroupListItemsForGroupListsContainingGroupIdsSql(IEnumerable<string> groupIdParameters)
-    {
-        return $"select GroupListId, GroupId, DisplayOrder from {_tablePrefix}GroupListItem where ReportId = @ReportId and GroupListId in (select GroupListId from {_tablePrefix}GroupListItem where ReportId = @ReportId and GroupId in ({string.Join(",", groupIdParameters.Select(p => "@" + p))}))";
-    }
-
     public string CreateGroupListSql()
     {
         return $"insert into {_tablePrefix}GroupList(ReportId, GroupListId, ReportGroupType, KeyHash, Key, Name, Color, IsBillable, CommonId, SourceId, CurrentChangeSequence,CurrentChangeRandomValue, Other) values (@ReportId, @GroupListId, @ReportGroupType, @KeyHash, @Key, @Name, @Color, @IsBillable, @CommonId, @SourceId, @CurrentChangeSequence, @CurrentChangeRandomValue, @Other)";
     }
 
-    public string UpdateGroupListSql()
-    {
-        return $"update {_tablePrefix}GroupList set ReportGroupType = @ReportGroupType, KeyHash = @KeyHash, Key = @Key, Name = @Name, Color = @Color,IsBillable = @IsBillable, CommonId = @CommonId, SourceId = @SourceId, CurrentChangeSequence = @CurrentChangeSequence, CurrentChangeRandomValue = @CurrentChangeRandomValue, Other = @Other where ReportId = @ReportId and GroupListId = @GroupListId";
-    }
-
-    public string DeleteGroupListSql()
-    {
-        return $"delete from {_tablePrefix}GroupList where ReportId = @ReportId and GroupListId = @GroupListId";
-    }
-
     public string CreateGroupListItemSql()
     {
         return $"insert into {_tablePrefix}GroupListItem(ReportId, GroupListId, GroupId, DisplayOrder) values (@ReportId, @GroupListId, @GroupId, @DisplayOrder)";
-    }
-
-    public string DeleteGroupListItemsSql()
-    {
-        return $"delete from {_tablePrefix}GroupListItem where ReportId = @ReportId and GroupListId = @GroupListId";
-    }
-
-    public string CollectGroupListGarbageSql()
-    {
-        return SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{_tablePrefix}GroupList", "GroupListId");
-    }
-
-    public string CollectGroupListItemGarbageSql()
-    {
-        return SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{_tablePrefix}GroupListItem", "GroupListId");
     }
 
     /// <summary>

@@ -18,83 +18,6 @@ public class SqliteSequence : ISqlSequence
     /// </summary>
     static readonly LockService _lockService = new();
 
-    public async Task<int?> GetCurrentValueAsync(
-        IDatabaseQueryable queryable,
-        string name,
-        CancellationToken cancellationToken
-    )
-    {
-        // Returns null when no row exists for the name.
-        return (await queryable.ExecuteScalarAsync(
-                "select Value From Sequence where Name = @Name",
-                new[] { DbQueryParameter.Create("Name", name) },
-                cancellationToken
-            ).ConfigureAwait(false))
-            .AsNullableInt32();
-    }
-
-    /// <summary>
-    /// Overwrites the value, inserting the row when the update touches nothing. Any failure,
-    /// including a lock timeout, is rethrown wrapped with the name and value.
-    /// </summary>
-    public async Task SetCurrentValueAsync(
-        IDatabaseQueryable queryable,
-        string name,
-        int value,
-        bool immediateCommit,
-        CancellationToken cancellationToken
-    )
-    {
-        using (Profiler.Task($"SqliteSequence.SetCurrentValue (immediateCommit: {immediateCommit})"))
-        {
-            try
-            {
-                // Waits at most 3 seconds for the per-name lock before failing.
-                using (await _lockService.LockSingleAsync(name, TimeSpan.FromSeconds(3), cancellationToken)
-                           .ConfigureAwait(false))
-                {
-                    // When immediateCommit is true the work runs in its own transaction, committed
-                    // here. Otherwise, or when the caller's queryable is a transaction already, it
-                    // runs on the caller's queryable and commits with the caller's work: a
-                    // transaction holds the database's only write lock, which a second one would
-                    // wait for until the caller's ends.
-                    using var transaction =
-                        immediateCommit && queryable is not IDatabaseTransaction
-                            ? await queryable.Database.StartTransactionAsync(cancellationToken).ConfigureAwait(false)
-                            : null;
-
-                    var queryParameters = new[]
-                    {
-                        DbQueryParameter.Create("Name", name),
-                        DbQueryParameter.Create("Value", value)
-                    };
-
-                    var queryableToUse = (IDatabaseQueryable?)transaction ?? queryable;
-
-                    if (await queryableToUse.ExecuteNonQueryAsync(
-                            "update Sequence set Value = @Value where Name = @Name",
-                            queryParameters,
-                            cancellationToken
-                        ).ConfigureAwait(false) == 0)
-                    {
-                        await queryableToUse.ExecuteNonQueryAsync(
-                            "insert into Sequence(Name, Value) values(@Name, @Value)",
-                            queryParameters,
-                            cancellationToken
-                        ).ConfigureAwait(false);
-                    }
-
-                    // Disposing the transaction without reaching this line leaves it uncommitted.
-                    transaction?.Commit();
-                }
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException($"Error updating sequence: {name}, {value}", ex);
-            }
-        }
-    }
-
     /// <summary>
     /// Reserves incrementBy consecutive values and returns the first one. For example, Value 10
     /// with incrementBy 5 becomes 15, and 11 is returned, reserving 11 through 15.
@@ -111,9 +34,15 @@ public class SqliteSequence : ISqlSequence
         {
             try
             {
+                // Waits at most 3 seconds for the per-name lock before failing.
                 using (await _lockService.LockSingleAsync(name, TimeSpan.FromSeconds(3), cancellationToken)
                            .ConfigureAwait(false))
                 {
+                    // When immediateCommit is true the work runs in its own transaction, committed
+                    // here. Otherwise, or when the caller's queryable is a transaction already, it
+                    // runs on the caller's queryable and commits with the caller's work: a
+                    // transaction holds the database's only write lock, which a second one would
+                    // wait for until the caller's ends.
                     using var transaction =
                         immediateCommit && queryable is not IDatabaseTransaction
                             ? await queryable.Database.StartTransactionAsync(cancellationToken).ConfigureAwait(false)
@@ -162,17 +91,5 @@ public class SqliteSequence : ISqlSequence
                 throw new InvalidOperationException($"Error updating sequence: {name}, {incrementBy}", ex);
             }
         }
-    }
-
-    /// <summary>
-    /// True only when exactly one row was deleted; a missing name gives false.
-    /// </summary>
-    public async Task<bool> DeleteAsync(IDatabaseQueryable queryable, string name, CancellationToken cancellationToken)
-    {
-        return await queryable.ExecuteNonQueryAsync(
-            "delete from Sequence where Name = @Name",
-            new[] { DbQueryParameter.Create("Name", name) },
-            cancellationToken
-        ).ConfigureAwait(false) == 1;
     }
 }

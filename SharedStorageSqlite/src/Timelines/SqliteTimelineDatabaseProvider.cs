@@ -51,20 +51,6 @@ namespace Shared.Storage.Sqlite.Timelines
         }
 
         /// <summary>
-        /// Lists change log tables by name prefix. Underscore is escaped because in LIKE it matches
-        /// any single character, and both sides are lowercased so the match ignores case. Views are
-        /// left out.
-        /// </summary>
-        public string GetChangeLogTablesSql()
-        {
-            //language = sql
-            var sql = $@"select name from sqlite_master " +
-                      $@"where lower(name) like '{SqlChangeLogTableNameGenerator.TableNamePrefix.Replace("_", "\\_").ToLowerInvariant()}%' escape '\' " +
-                      $@"and type = 'table'";
-            return sql;
-        }
-
-        /// <summary>
         /// Both bounds of BETWEEN are inclusive, so a row whose LastSequence equals either
         /// parameter is returned.
         /// </summary>
@@ -88,25 +74,6 @@ namespace Shared.Storage.Sqlite.Timelines
                 "select Content " +
                 $"from {GetChangeLogContentTableName(changeLogKey)} where ContentId = @ContentId";
             return sql;
-        }
-
-        /// <summary>
-        /// Returns at most one row, so callers only learn whether the table is empty, not how many
-        /// rows it holds.
-        /// </summary>
-        public string ChangeRowsExistSql(string changeLogKey)
-        {
-            //language = sql
-            var sql = $"select 1 from {GetChangeLogChangeTableName(changeLogKey)} limit 1";
-            return sql;
-        }
-
-        public string ContentRowsExistSql(string changeLogKey)
-        {
-            //language = sql
-            var sql = $"select 1 from {GetChangeLogContentTableName(changeLogKey)} limit 1";
-            return sql;
-
         }
 
         public string CreateChangeLogSql()
@@ -168,40 +135,6 @@ namespace Shared.Storage.Sqlite.Timelines
             return sql;
         }
 
-        public string DeleteChangesSql(string changeLogKey, IEnumerable<string> lastSequenceParameters)
-        {
-            //language = sql
-            var sql = $"delete from {GetChangeLogChangeTableName(changeLogKey)} " +
-                      $"where LastSequence in ({string.Join(",", lastSequenceParameters.Select(p => $"@{p}"))})";
-            return sql;
-        }
-
-        public string DeleteAllChangesSql(string changeLogKey)
-        {
-            //language = sql
-            var sql = $"delete from {GetChangeLogChangeTableName(changeLogKey)}";
-            return sql;
-        }
-
-        public string DeleteAllContentSql(string changeLogKey)
-        {
-            //language = sql
-            var sql = $"delete from {GetChangeLogContentTableName(changeLogKey)}";
-            return sql;
-        }
-
-        /// <summary>
-        /// Same expansion as DeleteChangesSql: parameter names get an @ prefix and must not be
-        /// empty.
-        /// </summary>
-        public string DeleteContentSql(string changeLogKey, IEnumerable<string> contentIdParameters)
-        {
-            //language = sql
-            var sql = $"delete from {GetChangeLogContentTableName(changeLogKey)} " +
-                      $"where ContentId in ({string.Join(",", contentIdParameters.Select(p => $"@{p}"))})";
-            return sql;
-        }
-
         /// <summary>
         /// Table name is inserted as-is, not as a parameter, so it must come from the name
         /// generator rather than outside input.
@@ -209,16 +142,6 @@ namespace Shared.Storage.Sqlite.Timelines
         public string DeleteTableSql(string tableName)
         {
             var sql = $"drop table if exists {tableName}";
-            return sql;
-        }
-
-        /// <summary>
-        /// select * copies columns by position, so both tables need the same column order and
-        /// compatible types.
-        /// </summary>
-        public string CopyTableDataSql(string srcTableName, string dstTableName)
-        {
-            var sql = $"insert into {dstTableName} select * from {srcTableName}";
             return sql;
         }
 

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.CyveTor.Shared.Databases;
 using Oblatix.CyveTor.Shared.Databases.Sql;
 using Oblatix.CyveTor.Shared.DocumentDb.Sql;
 using Xunit;
@@ -25,13 +26,20 @@ public class SequenceTests : IAsyncLifetime
         var sequence = _database.Sequence(container);
         using var connection = await container.Resolve<ISqlCoreDatabase>().OpenConnectionAsync(CancellationToken.None);
 
-        Assert.Null(await sequence.GetCurrentValueAsync(connection, "test", CancellationToken.None));
+        Assert.Null(await CurrentValueAsync(connection, "test"));
         Assert.Equal(1, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
         Assert.Equal(2, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
         // 3 to 7 are reserved for the caller; the next one after them is 8.
         Assert.Equal(3, await sequence.GetNextValueAsync(connection, "test", 5, true, CancellationToken.None));
         Assert.Equal(8, await sequence.GetNextValueAsync(connection, "test", 1, true, CancellationToken.None));
         Assert.Equal(1, await sequence.GetNextValueAsync(connection, "other", 1, true, CancellationToken.None));
-        Assert.Equal(8, await sequence.GetCurrentValueAsync(connection, "test", CancellationToken.None));
+        Assert.Equal(8, await CurrentValueAsync(connection, "test"));
     }
+
+    /// <summary>The counter's stored value, read straight from the Sequence table; null when it has no row.</summary>
+    private static async Task<int?> CurrentValueAsync(IDatabaseQueryable queryable, string name) =>
+        (await queryable.ExecuteScalarAsync(
+            "select Value from Sequence where Name = @Name",
+            new[] { DbQueryParameter.Create("Name", name) },
+            CancellationToken.None)).AsNullableInt32();
 }

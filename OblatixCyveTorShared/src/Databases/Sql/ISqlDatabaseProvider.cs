@@ -13,6 +13,4 @@ public interface ISqlDatabaseProvider
     /// The kind of a provider exception, or null when it is none of the known kinds.
     /// </summary>
     SqlDatabaseExceptionType? GetExceptionType(Exception ex);
-
-    string GetServerInfoSql();
 }

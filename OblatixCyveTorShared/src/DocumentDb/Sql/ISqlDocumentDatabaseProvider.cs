@@ -12,8 +12,6 @@ public interface ISqlDocumentDatabaseProvider
 
     string QueryMetadataSql(DocumentQuery query);
 
-    string QueryTimestampsSql(DocumentQuery query);
-
     string CountSql(DocumentQuery query);
 
     string CreateDocumentSql();
@@ -22,8 +20,6 @@ public interface ISqlDocumentDatabaseProvider
     /// key: the key is written too; timestamp: only where the stored timestamp is @Timestamp.
     /// </summary>
     string UpdateDocumentSql(bool key, bool timestamp);
-
-    string UpdateTimestampSql(bool timestamp);
 
     string DeleteDocumentSql(DocumentQuery query);
 }

@@ -11,7 +11,6 @@ using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
 using ActivityReader = Oblatix.CyveTor.Shared.Reporting.ActivityReport.ActivityReader;
 using ReportQueries = Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
-using System.Globalization;
 using System.Text;
 
 namespace Shared.Storage.Sqlite.Reporting.ActivityReport;
@@ -59,87 +58,6 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
                 d => (DayOfWeek)d,
                 d => @$"datetime('1900-01-01', ({string.Format("(({{0}} - {{1}}) - {0}) / 168 * 168 + {0})", ((7 - d) / 7 * 7 + d - 1) * 24)}) || ' hours')");
     }
-
-    public string UpdateActivitySql() => $"update {TablePrefix}Activity set Name = @Name, GroupId = @GroupId, " +
-                                         $"CommonGroupId = @CommonGroupId, GroupListId = @GroupListId, CommonGroupListId = @CommonGroupListId, IsActive = @IsActive, " +
-                                         $"IsBillable= @IsBillable, StartLocalTime = @StartLocalTime, StartUtcTime = @StartUtcTime, EndLocalTime = @EndLocalTime, " +
-                                         $"EndUtcTime = @EndUtcTime, Notes = @Notes, RelatedActivityId = @RelatedActivityId, CurrentChangeSequence = @CurrentChangeSequence," +
-                                         $"CurrentChangeRandomValue = @CurrentChangeRandomValue, Other = @Other " +
-                                         "where ReportId = @ReportId and ActivityId = @ActivityId";
-
-    public string UpdateActivityNamesSql() => $"update {TablePrefix}Activity set Name = @Name, IsBillable = @IsBillable where ReportId = @ReportId and GroupListId = @GroupListId";
-
-    public string UpdateActivityCommonGroupIdsSql() => $"update {TablePrefix}Activity set CommonGroupId = @CommonGroupId where ReportId = @ReportId and GroupId = @GroupId";
-
-    public string UpdateActivityCommonGroupListIdsSql() =>
-        $"update {TablePrefix}Activity set CommonGroupListId = @CommonGroupListId where ReportId = @ReportId and GroupListId = @GroupListId";
-
-    public string DeleteActivitySql() => $"delete from {TablePrefix}Activity where ReportId = @ReportId and ActivityId = @ActivityId";
-
-    public string DeleteActivityWhereEndTimeBeforeMinTimeSql() => $"delete from {TablePrefix}Activity where ReportId = @ReportId and EndLocalTime <= @minTime";
-
-    public string DeleteActivityByHourWhereEndTimeBeforeMinTimeSql() => $"delete from {TablePrefix}ActivityByHour where ReportId = @ReportId and Hour < @minTime";
-
-    public string UpdateActivityWhereStartTimeBeforeMinTimeSql() =>
-        $"update {TablePrefix}Activity set StartLocalTime = @minTime, StartUtcTime = datetime(@minTime, cast(round((julianday(StartUtcTime) - julianday(StartLocalTime)) * 86400) as integer) || ' seconds') " +
-        "where ReportId = @ReportId and StartLocalTime < @minTime and EndLocalTime > @minTime";
-
-    public string UpdateTimelineSummarySql() =>
-        $"update {TablePrefix}TimelineSummary set StartActivityId = @StartActivityId, StartLocalTime = @StartLocalTime, StartUtcTime = @StartUtcTime," +
-        " EndActivityId = @EndActivityId, EndLocalTime = @EndLocalTime, EndUtcTime = @EndUtcTime, ActiveStartActivityId = @ActiveStartActivityId, ActiveStartLocalTime = @ActiveStartLocalTime," +
-        " ActiveStartUtcTime = @ActiveStartUtcTime, ActiveEndActivityId = @ActiveEndActivityId, ActiveEndLocalTime = @ActiveEndLocalTime, ActiveEndUtcTime = @ActiveEndUtcTime" +
-        " where ReportId = @ReportId";
-
-    public string DeleteGroupTimesByDayBeforeMinTimeSql(byte reportGroupType) =>
-        $"delete from {GetGroupTimeTableName(ActivityReportTimeGrouping.Day, reportGroupType)} " +
-        "where ReportId = @ReportId and Hour < @minTime";
-
-    public string DeleteGroupTimesByYearBeforeMinTimeSql(byte reportGroupType) => 
-        $"delete from {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)} " +
-        "where ReportId = @ReportId and \"hour\" < @minTimeYear";
-
-    public string UpdateReportGroupTypeByYearBeforeMinTimeSql(byte reportGroupType) => 
-        $"update {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)} " +
-        $"set TotalSeconds = {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.TotalSeconds - t1.TotalSeconds " +
-        $"from (select ReportId, \"hour\", DayOfWeek, CommonId, sum(TotalSeconds) TotalSeconds " +
-        "from (select ReportId, date(@minTimeYear) || ' ' || time(\"hour\") \"hour\", cast(round(((julianday(\"hour\") - julianday('1900-01-01')) * 24 + 16646280) / 24.0 + 1) as integer) % 7 DayOfWeek, " +
-        "CommonId, TotalSeconds " +
-        $"from {GetGroupTimeTableName(ActivityReportTimeGrouping.Day, reportGroupType)} " +
-        "where ReportId = @ReportId and \"hour\" < @minTime and \"hour\" >= @minTimeYear) t2 " +
-        "group by ReportId, \"hour\", DayOfWeek, CommonId) t1 where " +
-        $"{GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.\"hour\" = t1.\"hour\" and " +
-        $"{GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.CommonId = t1.CommonId and " +
-        $"{GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.DayOfWeek = t1.DayOfWeek and " +
-        $"{GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)}.ReportId = t1.ReportId";
-
-    /// <summary>
-    /// Removes yearly rows whose total the subtraction above brought to exactly zero.
-    /// </summary>
-    public string DeleteGroupTimesByYearWhereTotalSecondsZeroSql(byte reportGroupType) => 
-        $"delete from {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, reportGroupType)} " +
-        $"where ReportId = @ReportId and TotalSeconds = 0";
-
-    public string CollectActivityGarbageSql() => SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{TablePrefix}Activity", "ActivityId");
-
-    public string CollectActivityByHourGarbageSql() => SqliteReportDatabaseProviderHelper.CollectTableGarbageSql(Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql.ActivityReportTables.GetActivityTimeTableName(TablePrefix), "Hour");
-
-    public string CollectTimelineSummaryGarbageSql() =>
-        SqliteReportDatabaseProviderHelper.CollectTableGarbageSql($"{TablePrefix}TimelineSummary", "ReportId");
-
-    public string GetActivitySql() =>
-        $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, IsBillable, " +
-        $"StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, CurrentChangeSequence, CurrentChangeRandomValue, Other " +
-        $"from {TablePrefix}Activity where ReportId = @ReportId and ActivityId = @ActivityId";
-
-    /// <summary>
-    /// onlyActive also accepts a null IsActive, so rows with no value count as active. Ties on time
-    /// are broken by ActivityId in the same direction, so the single row returned is stable.
-    /// </summary>
-    public string GetFirstOrLastActivitySql(bool onlyActive, FirstActivityOrder order) =>
-        $"select ActivityId, StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, IsActive from {TablePrefix}Activity where ReportId = @ReportId " +
-        $"{(onlyActive ? "and (IsActive = true or IsActive is null) " : "")}" +
-        $"{(order.Field == ActivityField.StartTime ? "order by StartLocalTime, ActivityId " : "order by EndLocalTime desc, ActivityId desc ")}" +
-        "limit 1";
 
     public string GetActivitiesSql(IEnumerable<string> reportIdParameters, DateTime? fromTime, DateTime? toTime, ActivityReader.EnumerateActivitiesOrder? order = null)
     {
@@ -200,55 +118,11 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         $"StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, CurrentChangeSequence, CurrentChangeRandomValue, Other " +
         $"from Ar_Activity where ReportId = @ReportId order by ActivityId desc limit @ActivityCount";
 
-    /// <summary>
-    /// The group id and the optional max id take parameter names from the caller. When
-    /// maxActivityIdParameter is null, there is no upper bound on ActivityId.
-    /// </summary>
-    public string GetActivityIdStartEndByGroupIdSql(string groupIdParameter, string? maxActivityIdParameter) =>
-        $"select ActivityId, StartLocalTime, EndLocalTime from {TablePrefix}Activity " +
-        $"where ReportId = @ReportId and GroupId=@{groupIdParameter}" +
-        (maxActivityIdParameter != null ? $" and ActivityId <= @{maxActivityIdParameter}" : string.Empty);
-
     public string GetActivitiesByIdsSql(IEnumerable<string> activityIdParameters) =>
         $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, IsBillable, " +
         $"StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, CurrentChangeSequence, CurrentChangeRandomValue, Other " +
         $"from {TablePrefix}Activity  " +
         $"where ReportId = @ReportId and ActivityId in ({string.Join(", ", activityIdParameters.Select(p => "@" + p))})";
-
-    public string GetActivitiesByGroupIdsSql(IEnumerable<string> groupIdParameters) =>
-        $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, IsBillable, " +
-        $"StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, CurrentChangeSequence, CurrentChangeRandomValue, Other " +
-        $"from {TablePrefix}Activity  " +
-        $"where ReportId = @ReportId and GroupId in ({string.Join(", ", groupIdParameters.Select(p => "@" + p))})";
-
-    public string GetActivitiesByGroupListIdsSql(IEnumerable<string> groupListIdParameters) =>
-        $"select ReportId, ActivityId, Name, GroupId, CommonGroupId, GroupListId, CommonGroupListId, IsActive, IsBillable, " +
-        $"StartLocalTime, StartUtcTime, EndLocalTime, EndUtcTime, Notes, RelatedActivityId, SourceId, CurrentChangeSequence, CurrentChangeRandomValue, Other " +
-        $"from {TablePrefix}Activity  " +
-        $"where ReportId = @ReportId and GroupListId in ({string.Join(", ", groupListIdParameters.Select(p => "@" + p))})";
-
-    /// <summary>
-    /// Same 10-day split as GetActivitiesSql, but both bounds are always present here.
-    /// </summary>
-    public string GetActiveTimeActivitiesSql(IEnumerable<string> reportIdParameters, DateTime fromTime, DateTime toTime)
-    {
-        var range = toTime.Subtract(fromTime).Duration();
-        if (range <= TimeSpan.FromDays(10))
-        {
-            return $"select a.ReportId, a.Name, a.GroupListId, a.IsActive, a.StartLocalTime, a.EndLocalTime from (" +
-                   $"    select distinct ReportId, ActivityId " +
-                   $"    from {Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql.ActivityReportTables.GetActivityTimeTableName(TablePrefix)} ah " +
-                   $"    where ah.ReportId in ({string.Join(", ", reportIdParameters.Select(p => "@" + p))}) " +
-                   $"        and ah.Hour between @FromHour and @ToHour " +
-                   $") ah " +
-                   $"left join {TablePrefix}Activity a on ah.ReportId = a.ReportId and ah.ActivityId = a.ActivityId ";
-        }
-
-        return $"select ReportId, Name, GroupListId, IsActive, StartLocalTime, EndLocalTime " +
-               $"from {TablePrefix}Activity " +
-               $"where ReportId in ({string.Join(", ", reportIdParameters.Select(p => "@" + p))}) " +
-               $"and StartLocalTime < @ToTime and EndLocalTime > @FromTime";
-    }
 
     /// <summary>
     /// Same 10-day split as GetActivitiesSql. If either bound is null, the plain overlap query is
@@ -297,49 +171,7 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         }
     }
 
-    /// <summary>
-    /// When commonIdParameters is null, no tag filter is applied. With inverse set, the filter
-    /// keeps activities whose CommonGroupListId is not in the list. A null CommonGroupListId
-    /// matches neither form of the filter.
-    /// </summary>
-    public string GetFirstLastActivitiesFromTagsSql(IEnumerable<string> reportIdParameters, IEnumerable<string>? commonIdParameters, bool inverse)
-    {
-        var commonCondition = commonIdParameters == null
-            ? string.Empty
-            : $"and CommonGroupListId {(inverse ? "not " : "")}in ({string.Join(",", commonIdParameters.Select(p => "@" + p))}) ";
-
-        return $"select ReportId, Min(StartLocalTime) as MinLocalTime, Max(EndLocalTime) as MaxLocalTime from {TablePrefix}Activity " +
-               $"where ReportId in ({string.Join(", ", reportIdParameters.Select(p => "@" + p))}) " +
-               commonCondition +
-               $"group by ReportId";
-    }
-
-    public string GetTimelineSummarySql() =>
-        $"select ReportId, StartActivityId, StartLocalTime, StartUtcTime, EndActivityId, EndLocalTime, EndUtcTime, ActiveStartActivityId, ActiveStartLocalTime, " +
-        $"ActiveStartUtcTime, ActiveEndActivityId, ActiveEndLocalTime, ActiveEndUtcTime from {TablePrefix}TimelineSummary where ReportId = @ReportId";
-
-    /// <summary>
-    /// Returns one row per distinct name and notes combination of a group list. A list whose name
-    /// changed therefore appears more than once, each with its own latest change sequence.
-    /// </summary>
-    public string GetLatestGroupListSql(IEnumerable<string> reportIdParameters) =>
-        $"select ReportId,GroupListId, Name, Notes, Max(CurrentChangeSequence) as LatestChange from {TablePrefix}Activity " +
-        $"where ReportId in ({string.Join(", ", reportIdParameters.Select(p => "@" + p))}) " +
-        $"group by ReportId, GroupListId, Name, Notes";
-
-    public string GetUsedGroupListIdsSql() => $"select distinct GroupListId from {TablePrefix}Activity  where ReportId = @ReportId ";
-
     public DbTable ActivityTimeTableByHour() => ActivityReportTables.ActivityTimeTable(TablePrefix);
-
-    /// <summary>
-    /// queryIndex is appended to every parameter name, so several of these statements can share one
-    /// command. Null gives the unsuffixed names.
-    /// </summary>
-    public string DeleteActivityTimeByHourSql(int? queryIndex) =>
-        $"delete from {Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql.ActivityReportTables.GetActivityTimeTableName(TablePrefix)} " +
-        $"where ReportId = @ReportId{queryIndex} and " +
-        $"Hour = @Hour{queryIndex} and " +
-        $"ActivityId = @ActivityId{queryIndex}";
 
     public string GetCommonGroupIdsSql(IEnumerable<string> keyHashParameters) =>
         $"select CommonId, KeyHash from {TablePrefix}CommonGroup " +
@@ -347,7 +179,7 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
 
     /// <summary>
     /// Icon columns are written only when requested, so existing icons are left untouched
-    /// otherwise. queryIndex suffixes the parameter names as in DeleteActivityTimeByHourSql.
+    /// otherwise. queryIndex, when given, is appended to every parameter name.
     /// </summary>
     public string UpdateCommonGroupSql(int? queryIndex, bool updateIcon16, bool updateIcon32) =>
         $"update {TablePrefix}CommonGroup set ReportGroupType = @ReportGroupType{queryIndex}, KeyHash = @KeyHash{queryIndex}, " +
@@ -357,102 +189,16 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         $"IsBillable = @IsBillable{queryIndex}, UpperKey = @UpperKey{queryIndex} " +
         $"where CommonId = @CommonId{queryIndex}";
 
-    /// <summary>
-    /// Deletes common groups that no report group references any longer. A match is by the pair of
-    /// ReportGroupType and KeyHash, and the left join with an "is null" check finds the unmatched
-    /// ones.
-    /// </summary>
-    public string ColllectCommonGroupGarbageSql() =>
-        $"delete from {TablePrefix}CommonGroup where CommonId in " +
-        $"(select dg.CommonId from {TablePrefix}CommonGroup dg " +
-        $"left join {TablePrefix}Group gtg on dg.ReportGroupType = gtg.ReportGroupType and dg.KeyHash = gtg.KeyHash " +
-        "where gtg.ReportGroupType is null)";
-
     public string GetCommonGroupListIdsSql(IEnumerable<string> keyHashParameters) =>
         $"select CommonId, KeyHash from {TablePrefix}CommonGroupList " +
         $"where ReportGroupType = @ReportGroupType and KeyHash in ({string.Join(",", keyHashParameters.Select(p => "@" + p))})";
-
-    public string GetCommonGroupListIdMapSql() => $"select CommonId, GroupListId from {TablePrefix}GroupList where ReportId = @ReportId ";
-
-    public string GetGroupListUsageCountSql() => $"select GroupListId, count(*) from {TablePrefix}Activity where ReportId = @ReportId group by GroupListId";
-
-    public string GetCommonGroupListUsageTimeSummarySql() => $"select CommonId, max(Hour), sum(TotalSeconds) from {TablePrefix}TagListByDay where ReportId = @ReportId group by CommonId";
 
     public string UpdateCommonGroupListSql() =>
         $"update {TablePrefix}CommonGroupList set ReportGroupType = @ReportGroupType, KeyHash = @KeyHash, Key = @Key, Name = @Name, Color = @Color, IsBillable = @IsBillable, UpperKey = @UpperKey " +
         " where CommonId = @CommonId";
 
-    /// <summary>
-    /// Same orphan rule as ColllectCommonGroupGarbageSql, applied to common group lists against
-    /// GroupList.
-    /// </summary>
-    public string CollectCommonGroupListGarbageSql() =>
-        $"delete from {TablePrefix}CommonGroupList where CommonId in " +
-        $"(select dgl.CommonId from {TablePrefix}CommonGroupList dgl " +
-        $"left join {TablePrefix}GroupList gtgl on dgl.ReportGroupType = gtgl.ReportGroupType and dgl.KeyHash = gtgl.KeyHash " +
-        "where gtgl.ReportGroupType is null)";
-
     public DbTable GroupTimeTable(ActivityReportTimeTableRule timeTableRule, byte reportGroupType) =>
         ActivityReportTables.GroupTimeTable(TablePrefix, timeTableRule, reportGroupType);
-
-    public string GetGroupTimesSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType, IEnumerable<string> hourParameters) =>
-        $"select Hour, CommonId, TotalSeconds{GetDayOfWeekColumn(timeTableRule)} " +
-        $"from {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} " +
-        $"where ReportId = @ReportId {GetDayOfWeekCondition(timeTableRule, "@")} " +
-        $"and Hour in ({string.Join(",", hourParameters.Select(p => "@" + p))})";
-
-    /// <summary>
-    /// Finds the hours where both the old and the new CommonId have a row, so a merge can add the
-    /// totals before moving the rows. DayOfWeek joins in only for tables that carry it.
-    /// </summary>
-    public string GetGroupTimeDuplicatesSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType) =>
-        $"select gto.Hour, gto.TotalSeconds, gtn.TotalSeconds{GetDayOfWeekColumn(timeTableRule, "gto.")} " +
-        $"from {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} gto " +
-        $"join {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} gtn " +
-        $"on gto.ReportId = gtn.ReportId and gto.Hour = gtn.Hour {GetDayOfWeekCondition(timeTableRule, "gto.", "gtn.")} " +
-        "where gto.ReportId = @ReportId and gto.CommonId = @OldCommonId and gtn.CommonId = @NewCommonId";
-
-    /// <summary>
-    /// Values are written into the text instead of bound. The hour is formatted with the invariant
-    /// culture and no fractional seconds, so the literal matches the stored hour exactly.
-    /// </summary>
-    public DbQuery UpdateGroupTimeQuery(ActivityReportTimeTableRule timeTableRule, byte reportGroupType, int totalSeconds, int reportId, DateTime hour, int? dayOfWeek, int commonId) =>
-        DbQuery.Create($"update {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} set TotalSeconds = {totalSeconds} " +
-                       $"where ReportId = {reportId} and  " +
-                       $"Hour = '{hour.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}' {GetDayOfWeekCondition(dayOfWeek)} and " +
-                       $"CommonId = {commonId}");
-
-    /// <summary>
-    /// The DayOfWeek parameter also carries queryIndex, through columnPostfix1, so it stays in step
-    /// with the other suffixed names.
-    /// </summary>
-    public string DeleteGroupTimeSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType, int? queryIndex) =>
-        $"delete from {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} " +
-        $"where ReportId = @ReportId{queryIndex} and " +
-        $"Hour = @Hour{queryIndex} {GetDayOfWeekCondition(timeTableRule, "@", columnPostfix1: queryIndex?.ToString())} and " +
-        $"CommonId = @CommonId{queryIndex}";
-
-    public string DeleteGroupTimesSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType) =>
-        $"delete from {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} " +
-        "where ReportId = @ReportId and CommonId = @CommonId";
-
-    public string DeleteGroupTimesSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType, IEnumerable<string> hourParameters) =>
-        $"delete from {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} " +
-        $"where ReportId = @ReportId and Hour in ({string.Join(",", hourParameters.Select(p => "@" + p))}) {GetDayOfWeekCondition(timeTableRule, "@")} " +
-        $"and CommonId = @CommonId";
-
-    public string CopyGroupTimesSql(ActivityReportTimeTableRule timeTableRule, byte oldReportGroupType, byte newReportGroupType) =>
-        $"insert into {GetGroupTimeTableName(timeTableRule.TimeGrouping, newReportGroupType)}(ReportId, Hour{GetDayOfWeekColumn(timeTableRule)}, CommonId, TotalSeconds)" +
-        $"select ReportId, Hour{GetDayOfWeekColumn(timeTableRule)}, @NewCommonId, TotalSeconds " +
-        $"from {GetGroupTimeTableName(timeTableRule.TimeGrouping, oldReportGroupType)} " +
-        $"where ReportId = @ReportId and CommonId = @OldCommonId";
-
-    public string MoveGroupTimesSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType) =>
-        $"update {GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType)} set CommonId = @NewCommonId " +
-        "where ReportId = @ReportId and CommonId = @OldCommonId";
-
-    public string CollectTimeGarbageSql(ActivityReportTimeTableRule timeTableRule, byte reportGroupType) =>
-        SqliteReportDatabaseProviderHelper.CollectTableGarbageSql(GetGroupTimeTableName(timeTableRule.TimeGrouping, reportGroupType), "Hour");
 
     /// <summary>
     /// Each key-start parameter becomes a LIKE against UpperKey, joined with "or". The caller
@@ -463,92 +209,15 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         $"select CommonId, ReportGroupType, KeyHash, Key, Name, Color, IsBillable from {TablePrefix}CommonGroupList " +
         $"where ReportGroupType = @ReportGroupType and ({string.Join(" or ", keyStartParameters.Select(p => $"UpperKey like @{p}"))})";
 
-    /// <summary>
-    /// For each common id, takes the GroupList row of the user's highest ReportId. The inner query
-    /// picks max(ReportId) per CommonId among the user's timelines, and the outer join returns that
-    /// row.
-    /// </summary>
-    public string GetUserCommonGroupListSql(IEnumerable<string> keyStartParameters) =>
-        $"select gl.CommonId, gl.ReportGroupType, gl.KeyHash, gl.Key, gl.Name, gl.Color, gl.IsBillable from {TablePrefix}GroupList gl " +
-        $"join ( " +
-        $"  select gl.CommonId, max(gl.ReportId) ReportId " +
-        $"  from {TablePrefix}GroupList gl " +
-        $"   join {TablePrefix}Timeline t on t.ReportId = gl.ReportId " +
-        $"   join {TablePrefix}CommonGroupList cgl on gl.CommonId = cgl.CommonId " +
-        $"  where t.OwnerId = @UserId and cgl.ReportGroupType = @ReportGroupType " +
-        $"   and ({string.Join(" or ", keyStartParameters.Select(p => $"cgl.UpperKey like @{p}"))}) " +
-        $"   group by gl.CommonId) t on t.ReportId = gl.ReportId and t.CommonId = gl.CommonId";
-
     public string GetCommonGroupListSql(IEnumerable<int> commonIds) =>
         $"select CommonId, ReportGroupType, KeyHash, Key, Name, Color, IsBillable from {TablePrefix}CommonGroupList " +
         $"where CommonId in ({string.Join(", ", commonIds)})";
-
-    public string GetUserCommonGroupListSql(IEnumerable<int> commonIds) =>
-        $"select gl.CommonId, gl.ReportGroupType, gl.KeyHash, gl.Key, gl.Name, gl.Color, gl.IsBillable from {TablePrefix}GroupList gl " +
-        $"join ( " +
-        $"  select gl.CommonId, max(gl.ReportId) ReportId " +
-        $"  from {TablePrefix}GroupList gl " +
-        $"   join {TablePrefix}Timeline t on t.ReportId = gl.ReportId " +
-        $"   where t.OwnerId = @UserId and gl.CommonId in ({string.Join(", ", commonIds)}) " +
-        $"   group by gl.CommonId) t on t.ReportId = gl.ReportId and t.CommonId = gl.CommonId";
-
-    /// <summary>
-    /// Unions the TagListBy tables selected per time grouping. HourSign can negate a table's
-    /// totals, so overlapping coarse and fine ranges can cancel out in the sum. ReportId and
-    /// CommonId are filtered once, outside the union. Hour-of-day and weekday filters go inside
-    /// each branch.
-    /// </summary>
-    public string GetQueryTimesSql(int[] reportIds, string selectColumn, string groupByColumn,
-        Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable,
-        int[]? commonIds, int[]? hoursOfDay, DayOfWeek[]? daysOfWeek, DayStartShift dayStartShift)
-    {
-        var sb = new StringBuilder();
-
-        var groupByColumns = string.IsNullOrEmpty(groupByColumn) ? "CommonId" : $"CommonId, {groupByColumn}";
-        sb.AppendLine($"select sum(TotalSeconds) TotalSeconds, {groupByColumns}");
-        sb.AppendLine("from (");
-        bool isFirstTimeTable = true;
-        foreach (var hourQueryData in hourQueryByTable)
-        {
-            if (isFirstTimeTable)
-                isFirstTimeTable = false;
-            else
-                sb.AppendLine("union all");
-
-            sb.AppendLine($"select ReportId, CommonId, {hourQueryData.Key.HourSign}TotalSeconds");
-            if (!string.IsNullOrEmpty(selectColumn))
-                sb.Append($", {selectColumn}");
-            // The table name goes through a format overload of AppendLine that takes {0}.
-            sb.AppendLine(" from {0} where ", $"{TablePrefix}TagListBy{hourQueryData.Key.TimeGrouping}");
-
-            var conditions = new[]
-            {
-                HourConditionBuilder.GetHourConditions(hourQueryData.Value, false),
-                GetHourOfDaySql(hoursOfDay),
-                GetDayOfWeekSql(daysOfWeek, dayStartShift)
-            };
-            // Null conditions are dropped and the rest are parenthesised and joined with "and". If
-            // all of them were null, the branch would end in a bare "where".
-            sb.AppendLine(string.Join(" and ", conditions.Where(f => f != null).Select(f => $"({f})")));
-        }
-
-        sb.AppendLine($") t where ReportId in ({string.Join(",", reportIds)})");
-
-        if (commonIds != null)
-            sb.AppendLine(" and CommonId in ({0})", string.Join(",", commonIds));
-
-        sb.AppendLine($"group by {groupByColumns}");
-
-        return sb.ToString();
-    }
 
     /// <summary>
     /// The day start shift is subtracted from the hour, so an hour before the shifted day start
     /// counts toward the previous day. For example, a shift of 4 places 03:00 on the day before.
     /// </summary>
     private string GetShiftedDateSql(string hourColumn, DayStartShift dayStartShift) => $"datetime({hourColumn}, '{-dayStartShift.Hours} hours')";
-
-    public string GetHourOfDayColumnSql(DayStartShift dayStartShift) => $"cast(strftime('%H', {GetShiftedDateSql("Hour", dayStartShift)}) as integer) Date";
 
     /// <summary>
     /// Hour of day is taken from the unshifted Hour, unlike the weekday and date filters.
@@ -594,16 +263,6 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         $"select CommonId, ReportGroupType, KeyHash, GroupType, Key, Name, Color, Icon16, Icon32, IsBillable from {TablePrefix}CommonGroup " +
         $"where KeyHash in ({string.Join(", ", keyHashBatch.Select(h => $"'{h}'"))}) " +
         $"and ReportGroupType = {reportGroupType}";
-
-    public string GetGroupReportUserCommonGroupsSql(IEnumerable<string> keyHashBatch, byte reportGroupType) =>
-        $"select g.CommonId, g.ReportGroupType, g.KeyHash, g.GroupType, g.Key, g.Name, g.Color, g.Icon16, g.Icon32, g.IsBillable from {TablePrefix}Group g " +
-        $"join ( " +
-        $"  select g.CommonId, max(g.ReportId) ReportId " +
-        $"  from {TablePrefix}Group g " +
-        $"   join {TablePrefix}Timeline t on t.ReportId = g.ReportId " +
-        $"   where t.OwnerId = @UserId and g.KeyHash in ({string.Join(", ", keyHashBatch.Select(h => $"'{h}'"))}) " +
-        $"  and ReportGroupType = {reportGroupType}" +
-        $"  group by g.CommonId) t on t.ReportId = g.ReportId and t.CommonId = g.CommonId";
 
     /// <summary>
     /// The totals are summed across the unioned, sign-adjusted tables. GetQueryFilters is then
@@ -745,15 +404,6 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
     private string GetGroupTimeTableName(ActivityReportTimeGrouping timeGrouping, byte reportGroupType) =>
         Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql.ActivityReportTables.GetGroupTimeTableName(TablePrefix, timeGrouping, reportGroupType);
 
-    public string GetCommonIdsSql(string entityName, byte groupType, IEnumerable<string> keyHashes)
-    {
-        var sb = new StringBuilder();
-        sb.AppendLine($"select CommonId, KeyHash from {TablePrefix}Common{entityName}");
-        sb.AppendLine($"where ReportGroupType = {groupType}");
-        sb.AppendLine($"and KeyHash in ({string.Join(",", keyHashes.Select(kh => $"'{kh}'"))})");
-        return sb.ToString();
-    }
-
     /// <summary>
     /// Same union as GetTotalHoursSql, grouped per report and optionally restricted to commonIds.
     /// </summary>
@@ -788,41 +438,6 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         };
         sb.AppendLine(string.Join(" and ", whereConditions.Where(f => f != null).Select(f => "(" + f + ")")));
         sb.AppendLine("group by ReportId");
-
-        return sb.ToString();
-    }
-
-    /// <summary>
-    /// No weekday or hour filters are applied here. Results are grouped per report and hour.
-    /// </summary>
-    public string GetTotalSecondsByReportHourSql(IEnumerable<int> reportIds, IEnumerable<int>? commonIds,
-        byte reportGroupType, Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]> hourQueryByTable)
-    {
-        var sb = new StringBuilder();
-        sb.AppendLine("select ReportId, Hour, sum(TotalSeconds) TotalSeconds");
-        sb.AppendLine("from (");
-
-        var isFirstTimeTable = true;
-        foreach (var hourQueryData in hourQueryByTable)
-        {
-            if (isFirstTimeTable)
-                isFirstTimeTable = false;
-            else
-                sb.AppendLine("union all");
-
-            sb.AppendLine($"select ReportId, Hour, CommonId, {hourQueryData.Key.HourSign}TotalSeconds");
-            sb.AppendLine($"from {GetGroupTimeTableName(hourQueryData.Key.TimeGrouping, reportGroupType)}");
-            sb.AppendLine(HourConditionBuilder.GetHourConditions(hourQueryData.Value, true));
-        }
-
-        sb.AppendLine(") t where ");
-        var whereConditions = new[]
-        {
-            "ReportId in (" + string.Join(",", reportIds) + ")",
-            commonIds == null ? null : "CommonId in (" + string.Join(",", commonIds) + ")"
-        };
-        sb.AppendLine(string.Join(" and ", whereConditions.Where(f => f != null).Select(f => "(" + f + ")")));
-        sb.AppendLine("group by ReportId, Hour");
 
         return sb.ToString();
     }
@@ -902,28 +517,4 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
 
         return sb.ToString();
     }
-
-    public string GetUsedReportIdsAsync()
-    {
-        return $"select distinct ReportId from {Oblatix.CyveTor.Shared.Reporting.ActivityReport.Sql.ActivityReportTables.GetActivityTimeTableName(TablePrefix)}";
-    }
-
-    /// <summary>
-    /// Only some time tables have a DayOfWeek column. Without one, this adds nothing to the select
-    /// or insert lists.
-    /// </summary>
-    private string GetDayOfWeekColumn(ActivityReportTimeTableRule timeTableRule, string columnPrefix = "") =>
-        timeTableRule.ContainsDayOfWeekColumn ? ", " + columnPrefix + "DayOfWeek" : "";
-
-    /// <summary>
-    /// Compares DayOfWeek with either a parameter or another table's column, depending on the
-    /// prefixes. It returns an empty string for tables without the column.
-    /// </summary>
-    private string GetDayOfWeekCondition(ActivityReportTimeTableRule timeTableRule, string columnPrefix1, string columnPrefix2 = "", string? columnPostfix1 = "") =>
-        timeTableRule.ContainsDayOfWeekColumn ? $"and {columnPrefix1}DayOfWeek{columnPostfix1} = {columnPrefix2}DayOfWeek" : "";
-
-    /// <summary>
-    /// A null dayOfWeek leaves out the DayOfWeek match.
-    /// </summary>
-    private string GetDayOfWeekCondition(int? dayOfWeek) => dayOfWeek != null ? $"and DayOfWeek = {dayOfWeek}" : "";
 }

@@ -13,7 +13,6 @@ namespace Shared.Storage.Sqlite.Timelines.ChangeLogs
         public static readonly string CreateEntityChangeByEntityIdIndexTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateEntityChangeByEntityIdIndexTable.sql");
         public static readonly string CreateSnapshotEntitySequenceByEntityIdIndexTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateSnapshotEntitySequenceByEntityIdIndexTable.sql");
         public static readonly string CreateSnapshotFirstDependentEntityByEntityIdFirstDependentEntitiesTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateSnapshotFirstDependentEntityByEntityIdFirstDependentEntitiesTable.sql");
-        public static readonly string CreateSnapshotFirstDependentEntityByEntityIdDependentEntitiesChunkTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateSnapshotFirstDependentEntityByEntityIdDependentEntitiesChunkTable.sql");
         public static readonly string CreateEntityChangeByEntityTypeAndIdIndexTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateEntityChangeByEntityTypeAndIdIndexTable.sql");
         public static readonly string CreateEntityKeyIndexTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateEntityKeyIndexTable.sql");
         public static readonly string CreateEntityReferenceCountIndexTable = ResourceHelper.GetStringResource("Timelines.ChangeLogs.Scripts.CreateEntityReferenceCountIndexTable.sql");

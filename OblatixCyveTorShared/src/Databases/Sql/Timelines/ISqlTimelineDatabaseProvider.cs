@@ -10,11 +10,8 @@ public interface ISqlTimelineDatabaseProvider
 {
     SqlConnectionInfo ConnectionInfo { get; }
 
-    string GetChangeLogTablesSql();
     string GetChangeRows(string changeLogKey);
     string GetContentSql(string changeLogKey);
-    string ChangeRowsExistSql(string changeLogKey);
-    string ContentRowsExistSql(string changeLogKey);
     string CreateChangeLogSql();
     string UpdateChangeLogSql();
     string CreateChangeSql(string changeLogKey);
@@ -22,12 +19,7 @@ public interface ISqlTimelineDatabaseProvider
     string CreateChangeLogChangeTableSql(string changeLogKey);
     string CreateChangeLogContentTableSql(string changeLogKey);
     string CreateEntitySourceMapTableSql(string publicChangeLogKey);
-    string DeleteChangesSql(string changeLogKey, IEnumerable<string> lastSequenceParameters);
-    string DeleteAllChangesSql(string changeLogKey);
-    string DeleteAllContentSql(string changeLogKey);
-    string DeleteContentSql(string changeLogKey, IEnumerable<string> contentIdParameters);
     string DeleteTableSql(string tableName);
-    string CopyTableDataSql(string srcTableName, string dstTableName);
     string GetChangeLogChangeTableName(string changeLogKey);
     string GetChangeLogContentTableName(string changeLogKey);
     string GetEntitySourceMapTableName(string changeLogKey);

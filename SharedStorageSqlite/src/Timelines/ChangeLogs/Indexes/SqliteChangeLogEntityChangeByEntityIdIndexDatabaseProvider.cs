@@ -32,14 +32,6 @@ namespace Shared.Storage.Sqlite.Timelines.ChangeLogs.Indexes
             return sql;
         }
 
-        public string DeleteEntitiesSql(string tableName, IEnumerable<string> entityIdParameters)
-        {
-            //language=sql
-            var sql = $"delete from {tableName} " +
-                      $"where EntityId in ({string.Join(",", entityIdParameters)})";
-            return sql;
-        }
-
         public string CreateIndexTableSqlScript()
         {
             return ChangeLogDbScripts.CreateEntityChangeByEntityIdIndexTable;

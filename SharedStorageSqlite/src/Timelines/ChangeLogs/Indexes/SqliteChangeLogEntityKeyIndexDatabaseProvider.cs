@@ -1,4 +1,3 @@
-using System.Linq;
 using Oblatix.CyveTor.Shared.Databases.Sql.Timelines.Indexes;
 
 namespace Shared.Storage.Sqlite.Timelines.ChangeLogs.Indexes;
@@ -18,12 +17,6 @@ public class SqliteChangeLogEntityKeyIndexDatabaseProvider : ISqlChangeLogEntity
             $"where EntityType = @EntityType and EntityKeyHash = @EntityKeyHash";
     }
 
-    public string GetByEntityIdsSql(string tableName, IEnumerable<string> entityIdParameters)
-    {
-        return $"select EntityType, EntityKeyHash, CurrentChangeSequence, EntityId from {tableName} " +
-               $"where EntityId in ({string.Join(",", entityIdParameters.Select(p => "@" + p))})";
-    }
-
     public string CreateEntitySql(string tableName)
     {
         return $"insert into {tableName}({nameof(ChangeLogEntityKeyIndexEntry.EntityType)}, " +
@@ -35,11 +28,6 @@ public class SqliteChangeLogEntityKeyIndexDatabaseProvider : ISqlChangeLogEntity
     public string DeleteEntitySql(string tableName)
     {
         return $"delete from {tableName} where EntityType = @EntityType and EntityKeyHash = @EntityKeyHash";
-    }
-
-    public string DeleteEntitiesSql(string tableName)
-    {
-        return $"delete from {tableName} where CurrentChangeSequence <= @ToChangeSequence";
     }
 
     public string CreateIndexTableSqlScript()

@@ -37,11 +37,6 @@ internal class SqliteChangeLogEntityReferenceCountIndexDatabaseProvider :
                $"where {nameof(ChangeLogEntityReferenceCountIndexEntry.EntityId)} = @{nameof(ChangeLogEntityReferenceCountIndexEntry.EntityId)}";
     }
 
-    public string DeleteEntitiesSql(string tableName, IEnumerable<string> entityIdParameters)
-    {
-        return $"delete from {tableName} where EntityId in ({string.Join(",", entityIdParameters.Select(p => "@" + p))})";
-    }
-
     public string CreateIndexTableSqlScript()
     {
         return ChangeLogDbScripts.CreateEntityReferenceCountIndexTable;

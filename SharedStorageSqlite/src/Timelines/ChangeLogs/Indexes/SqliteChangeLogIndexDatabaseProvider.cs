@@ -8,7 +8,7 @@ using Oblatix.CyveTor.Shared.DocumentDb.Sql;
 namespace Shared.Storage.Sqlite.Timelines.ChangeLogs.Indexes;
 
 /// <summary>
-/// Supplies SQL for finding, probing and dropping change-log index tables, using the Core database
+/// Supplies SQL for finding and dropping change-log index tables, using the Core database
 /// connection.
 /// </summary>
 public class SqliteChangeLogIndexDatabaseProvider : ISqlChangeLogIndexDatabaseProvider
@@ -23,16 +23,6 @@ public class SqliteChangeLogIndexDatabaseProvider : ISqlChangeLogIndexDatabasePr
     public string GetChangeLogIndexTableName(string changeLogKey, string indexName, string? tableNameSuffix = null)
     {
         return SqlChangeLogIndexTableNameGenerator.GetChangeLogIndexTableName(changeLogKey, indexName, tableNameSuffix);
-    }
-
-    /// <summary>
-    /// Returns at most one row, so callers only learn whether the table holds any rows at all.
-    /// </summary>
-    public string ChangeLogIndexRowsExistSql(string changeLogKey, string indexName)
-    {
-        return $"select 1 " +
-               $"from {GetChangeLogIndexTableName(changeLogKey, indexName)} " +
-               $"limit 1";
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ public interface ISqlChangeLogIndexDatabaseProvider
 {
     SqlConnectionInfo ConnectionInfo { get; }
     string GetChangeLogIndexTableName(string changeLogKey, string indexName, string? tableNameSuffix = null);
-    string ChangeLogIndexRowsExistSql(string changeLogKey, string indexName);
     string GetChangeLogIndexTablesSql();
     string DeleteTableSql(string tableName);
 }
@@ -20,7 +19,6 @@ public interface ISqlChangeLogEntityChangeByEntityIdIndexDatabaseProvider
 {
     string GetEntitiesSql(string tableName, IEnumerable<string> entityIdParameters);
     string CreateOrUpdateEntitySql(string tableName);
-    string DeleteEntitiesSql(string tableName, IEnumerable<string> entityIdParameters);
     string CreateIndexTableSqlScript();
 }
 
@@ -38,10 +36,8 @@ public interface ISqlChangeLogEntityChangeByEntityTypeAndIdIndexDatabaseProvider
 public interface ISqlChangeLogEntityKeyIndexDatabaseProvider
 {
     string GetSql(string tableName);
-    string GetByEntityIdsSql(string tableName, IEnumerable<string> entityIdParameters);
     string CreateEntitySql(string tableName);
     string DeleteEntitySql(string tableName);
-    string DeleteEntitiesSql(string tableName);
     string CreateIndexTableSqlScript();
 }
 
@@ -51,7 +47,6 @@ public interface ISqlChangeLogEntityReferenceCountIndexDatabaseProvider
     string GetEntitiesSql(string tableName, IEnumerable<string> entityIdParameters);
     string CreateEntitySql(string tableName);
     string UpdateEntitySql(string tableName);
-    string DeleteEntitiesSql(string tableName, IEnumerable<string> entityIdParameters);
     string CreateIndexTableSqlScript();
 }
 
@@ -64,18 +59,12 @@ public interface ISqlChangeLogSnapshotEntitySequenceByEntityIdIndexDatabaseProvi
     string CreateIndexTableSqlScript();
 }
 
-/// <summary>Referenced entity id → its first dependent entity, plus chunks of dependents. Parameter names with "@".</summary>
+/// <summary>Referenced entity id → its first dependent entity. Parameter names with "@".</summary>
 public interface ISqlChangeLogSnapshotFirstDependentEntityByEntityIdIndexDatabaseProvider
 {
     string CreateFirstDependentEntitiesTableSqlScript();
-    string CreateDependentEntitiesChunkTableSqlScript();
-    string GetDependentEntitiesChunksSql(string tableName, IEnumerable<string> chunkIndexParameters);
-    string CreateOrUpdateDependentEntitiesChunkSql(string tableName);
-    string DeleteDependentEntitiesChunksSql(string tableName, IEnumerable<string> chunkIndexParameters);
     string CreateOrUpdateFirstDependentEntitySql(string tableName);
-    string DeleteFirstDependentEntitiesSql(string tableName, IEnumerable<string> entityIdParameters);
     string GetFirstDependentEntitiesSql(string tableName, IEnumerable<string> referencedEntityIdParameters);
-    string GetFirstDependentEntitiesWithChunkIndexesSql(string tableName, IEnumerable<string> referencedEntityIdParameters);
 }
 
 /// <summary>Column names of the entity key index table.</summary>
