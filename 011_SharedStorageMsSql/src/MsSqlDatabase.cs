@@ -33,11 +33,6 @@ public class MsSqlDatabase : ISqlCoreDatabase
         _releaseConnection = releaseConnection;
     }
 
-    public Task<IDisposable> LockForLongRunningQueryAsync(TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        return Task.FromResult<IDisposable>(Disposable.Empty);
-    }
-
     async Task<IDatabaseConnection> ISqlDatabase.OpenConnectionAsync(CancellationToken cancellationToken)
     {
         return await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);

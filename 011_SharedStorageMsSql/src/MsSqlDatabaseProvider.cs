@@ -32,11 +32,6 @@ public class MsSqlDatabaseProvider : ISqlDatabaseProvider, IDisposable
         return ex is SqlException { Number: 2601 or 2627 } ? SqlDatabaseExceptionType.UniqueConstraintViolation : null;
     }
 
-    public string GetServerInfoSql()
-    {
-        return "select @@version";
-    }
-
     /// <summary>
     /// Each open makes a new physical connection and each release closes it.
     /// </summary>
