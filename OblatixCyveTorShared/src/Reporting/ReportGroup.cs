@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.Helpers;
+
 namespace Oblatix.CyveTor.Shared.Reporting;
 
 /// <summary>
@@ -13,8 +15,8 @@ public class ReportGroup
     public string? Name { get; set; }
     private string? _color;
 
-    /// <summary>The group's colour as rrggbb, kept without '#'.</summary>
-    public string? Color { get => _color; set => _color = value?.TrimStart('#'); }
+    /// <summary>The group's colour as rrggbb: the one it was given, or else one picked from its key.</summary>
+    public string? Color { get => _color ?? Key.GetRandomColor().ToRgbString(); set => _color = value?.TrimStart('#'); }
     public bool SkipColor { get; set; }
     public byte[]? Icon16 { get; set; }
     public byte[]? Icon32 { get; set; }

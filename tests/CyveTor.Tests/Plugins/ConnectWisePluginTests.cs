@@ -128,6 +128,7 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
             tagCombination = tag, isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
             timeIntervals = new[] { new { fromMilliSeconds = start.ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(hours).ToUnixTimeMilliseconds() } },
         }, token: token);
+        Assert.Matches("^#[0-9A-Fa-f]{6}$", (string)timeline["groups"]!.Single(g => (string?)g!["displayName"] == tag)!["color"]!);
         return (string)timeline["activities"]!.Last(a => (string?)a["displayName"] == tag)["activityId"]!;
     }
 

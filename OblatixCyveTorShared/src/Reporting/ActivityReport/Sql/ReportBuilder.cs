@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
 using Oblatix.CyveTor.Shared.Reporting.UserReporting.Sql;
 using Oblatix.CyveTor.Shared.Tags.Labels;
@@ -334,8 +333,7 @@ public class ReportBuilder
             KeyHash = ReportHelper.CreateKeyHash(key),
             Key = key,
             Name = name,
-            // A group without a colour takes one picked from its key.
-            Color = values.GetValue<string>("color") ?? key.GetRandomColor().ToRgbString(),
+            Color = values.GetValue<string>("color"),
             SkipColor = values.GetValue<bool?>("skipColor") ?? false,
             Icon16 = values.GetValue<byte[]>("icon16"),
             Icon32 = values.GetValue<byte[]>("icon32"),
