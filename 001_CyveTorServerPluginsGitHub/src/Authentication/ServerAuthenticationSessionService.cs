@@ -76,7 +76,12 @@ public class ServerAuthenticationSessionService(
                 return _connectionUrls.Message(CreateErrorMessage(translation, result.ErrorMessage), UrlMessageType.Error);
             }
 
-            // A test session without error reports success and saves no token.
+            if (result.Tokens?.AccessToken == null)
+            {
+                return _connectionUrls.Message(CreateErrorMessage(translation, "Access token not set"), UrlMessageType.Error);
+            }
+
+            // A test session with a token and no error reports success and saves no token.
             return _connectionUrls.Message(EncodeMessage(translation.Mapper["gitHub.testConfigurationSuccessful"]), UrlMessageType.Success);
         }
         catch (Exception e)
