@@ -122,7 +122,14 @@ namespace CyveTor.Server.Plugins.Jira.DataAccess
 								continue;
 							}
 							// Updates tag combinations for the user
-							await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+							try
+							{
+								await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+							}
+							catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+							{
+								_logger.LogError(ex, "Updating Jira issues failed for user {UserId}.", user.Key);
+							}
 						}
 					}
 				}
