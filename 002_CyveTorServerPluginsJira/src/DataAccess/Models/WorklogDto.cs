@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -16,12 +17,11 @@ public record WorklogDto(string? Id, int TimeSpentSeconds,
 {
     public static Worklog ToWorklog(WorklogDto dto, string issueKey)
     {
-        // Only the first text node of the first paragraph is kept; an empty Content array throws
-        // instead of yielding null.
-        var comment = dto.Comment?.Content?[0].Content?[0].Text;
+        // Only the first text node of the first paragraph is kept; an empty Content array yields null.
+        var comment = dto.Comment?.Content?.FirstOrDefault()?.Content?.FirstOrDefault()?.Text;
         // A null or non-numeric Id throws here.
         return new Worklog(int.Parse(dto.Id!), dto.TimeSpentSeconds, dto.Started, dto.Updated, dto.Created,
-            comment, JiraUserDto.ToJiraUser(dto.Author), issueKey, dto.IsBillable, dto.BillableSeconds);
+            comment, dto.Author is null ? null : JiraUserDto.ToJiraUser(dto.Author), issueKey, dto.IsBillable, dto.BillableSeconds);
     }
 }
 
