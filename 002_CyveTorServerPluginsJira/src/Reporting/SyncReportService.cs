@@ -261,15 +261,14 @@ public class SyncReportService(
             // to tell them apart.
             if (val.Exception is null)
             {
-                // Only the text up to the date forms the message template; the duration and
-                // exception strings are passed as template arguments.
+                // The whole text, durations and exception included, forms a single log message.
                 logger.LogInformation(0,
                     $"OK " +
                     $"Sync time: {val.SyncUtcTime}, " +
                     $"User: CyveTorUsers: {userId};" +
                     $" Jira User: {val.JiraUser.DisplayName}({val.JiraUser.AccountId}), " +
                     $"IssueKey: {val.IssueKey}, " +
-                    $"Date: {val.Date}",
+                    $"Date: {val.Date}, " +
                     $"Old Duration: {val.OldDuration}," +
                     $"New Duration: {val.NewDuration},");
             }
@@ -281,7 +280,7 @@ public class SyncReportService(
                     $"User: CyveTorUsers: {userId};" +
                     $" Jira User: {val.JiraUser.DisplayName}({val.JiraUser.AccountId}), " +
                     $"IssueKey: {val.IssueKey}, " +
-                    $"Date: {val.Date}",
+                    $"Date: {val.Date}, " +
                     $"Old Duration: {val.OldDuration}," +
                     $"New Duration: {val.NewDuration}," +
                     $"Exception: {val.Exception}");
