@@ -58,10 +58,10 @@ namespace Oblatix.CyveTor.Server.Authentication.CyveTor.Ropcg
 
                     var mediaTypes = mediaTypesValue.Split(',').Select(a => a.Trim());
 
-                    // SingleOrDefault throws if the request names more than one supported media
-                    // type; with none, the formatter picks its default.
+                    // FirstOrDefault takes the first supported media type the request names;
+                    // with none, the formatter picks its default.
                     var mediaType = formatter.SupportedMediaTypes
-                        .SingleOrDefault(smt => mediaTypes.Any(a => a.Equals(smt, System.StringComparison.OrdinalIgnoreCase)));
+                        .FirstOrDefault(smt => mediaTypes.Any(a => a.Equals(smt, System.StringComparison.OrdinalIgnoreCase)));
 
                     if (mediaType != null)
                     {
