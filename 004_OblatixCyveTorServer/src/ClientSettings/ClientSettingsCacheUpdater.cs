@@ -26,9 +26,11 @@ public static class ClientSettingsCacheUpdater
         var snapshot = appSettings.GetSnapshot();
         var clientSettings = snapshot.GetClientSettings();
         var fixedServerSettings = GetServerSettingsForClient(snapshot)?.Serialize();
-        // Serialized full settings plus server settings serve only to detect change against the
+        var blurScreenshots = snapshot.Get<bool?>("screenshots.blur");
+        // Serialized full settings plus server settings and blurring serve only to detect change against the
         // previous entry.
-        var serializedClientSettings = CreateMergedCacheContent(clientSettings.ToJson(), fixedServerSettings).Content;
+        var serializedClientSettings = CreateMergedCacheContent(clientSettings.ToJson(), fixedServerSettings,
+            blurScreenshots == true ? DynamicSettings.Empty.Update("server.blurScreenshots", blurScreenshots).Serialize() : null).Content;
 
         if (existing != null && serializedClientSettings == existing.SerializedClientSettings)
         {
@@ -40,8 +42,6 @@ public static class ClientSettingsCacheUpdater
         // Stays null when no enabled profile lists users, which Get treats as no per-user entries.
         Dictionary<int, ClientSettingsCacheContent?>? userSpecificClientSettings = null;
         ClientSettingsCacheContent? everyoneElse = null;
-
-        var blurScreenshots = snapshot.Get<bool?>("screenshots.blur");
 
         if (clientSettings.Profiles != null)
         {
