@@ -593,7 +593,7 @@ public class V3ActivitiesController : Controller
             {
                 // A non-empty body must be JSON, otherwise the call returns 415. A literal JSON
                 // null also leaves saveResource null.
-                if (this.Request.ContentType.IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.cyvetor.v3+json"))
+                if ((this.Request.ContentType?.Split(';')[0].Trim()).IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.cyvetor.v3+json"))
                 {
                     saveResource = JsonConvert.DeserializeObject<V3DeleteActivityResource>(content);
                 }
