@@ -677,7 +677,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -765,7 +765,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
             if (!scheduleOverride || weekdays is null)
                 return;
 
-            // TimeSpan.Parse throws on bad input, which Post swallows. "8:30" is written as
+            // TimeSpan.Parse throws on bad input, which fails the Post request. "8:30" is written as
             // "08:30".
             var trackFrom = TimeSpan.Parse(from);
             var trackTo = TimeSpan.Parse(to);
