@@ -48,6 +48,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup
         [Authorize]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
             if (string.IsNullOrEmpty(clientUsername)) return ClientValidStatus.Invalid;
 
             try
@@ -85,6 +86,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Setup
         [Authorize]
         public object Post(CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
             Response.ContentType = MediaTypes.ApplicationJson;
             Response.Headers.Append("Content-Disposition", "attachment; filename=CyveTorTrackerSettings.json");
 
