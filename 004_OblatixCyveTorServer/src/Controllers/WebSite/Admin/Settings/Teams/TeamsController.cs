@@ -58,7 +58,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Teams
 						return new
 						{
 							User = userInTeam,
-							SourceName = string.IsNullOrEmpty(a.EnvironmentId) ? null : deviceDisplayNamesByEnvironmentIds[a.EnvironmentId]
+							SourceName = string.IsNullOrEmpty(a.EnvironmentId) ? null : deviceDisplayNamesByEnvironmentIds.GetValueOrDefault(a.EnvironmentId)
 						};
 					})
 					.Where(a => a.User != null)
