@@ -89,12 +89,12 @@ public static class TimesheetEmailReportParsingExtensions
     
     public static TimesheetEmail CreateEmail(this TimesheetEmailReportSettings settings, Shared.TranslationServices.ITranslation translation)
     {
-        // GroupBy is a comma-separated list of column names; this parse is case-sensitive, unlike
-        // the model overload, so the stored names must match ColumnType exactly.
+        // GroupBy is a comma-separated list of column names; this parse is case-insensitive, like
+        // the model overload.
         var columnTypes = settings.Timesheet
             .GroupBy
             .Split(',', StringSplitOptions.TrimEntries)
-            .Select(Enum.Parse<ColumnType>)
+            .Select(a => Enum.Parse<ColumnType>(a, true))
             .ToArray();
         var columns = ColumnOptions.GetColumns(translation, columnTypes);
         var attachmentType = Enum.Parse<ExportType>(settings.Email.AttachmentType, true);
