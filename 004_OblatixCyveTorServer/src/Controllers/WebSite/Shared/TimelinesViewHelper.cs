@@ -74,7 +74,7 @@ public class TimelinesViewHelper
 
         // Timelines whose environment is not among the website's environments are dropped here.
         // This also keeps the later dictionary lookups from missing.
-        var timelines = timelinesResult.Timelines.Where(a => appliedTimelines.Contains(a.TimelineKey) && environmentByEnvironmentId.ContainsKey(a.EnvironmentId)).ToArray();
+        var timelines = timelinesResult.Timelines.Where(a => appliedTimelines.Contains(a.TimelineKey) && a.EnvironmentId != null && environmentByEnvironmentId.ContainsKey(a.EnvironmentId)).ToArray();
         return timelines;
     }
 
