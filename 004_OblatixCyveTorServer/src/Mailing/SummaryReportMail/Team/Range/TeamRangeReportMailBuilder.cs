@@ -296,7 +296,7 @@ public class TeamRangeReportMailBuilder
                 return new MailPeriodRangeTranslations(
                     translation.Translate("emailMessage.weeklyReport"),
                     translation.Translate("emailMessage.weeklyReportFor"),
-                    $"{mailPeriod.Current.Start.ToString("O")} {translation.Translate("emailMessage.monthlyReport")} {mailPeriod.Current.End.ToString("O")} ",
+                    $"{mailPeriod.Current.Start.ToString("O")} - {mailPeriod.Current.End.ToString("O")} ",
                     translation.Translate("emailMessage.thisWeek"),
                     translation.Translate("emailMessage.previousWeek")
                 );
