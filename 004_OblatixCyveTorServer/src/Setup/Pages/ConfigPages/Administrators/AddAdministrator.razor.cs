@@ -150,6 +150,7 @@ public class AddAdministrator : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
+            Username = null;
             await AddDbAdmin();
         }
         catch (Exception exception)
