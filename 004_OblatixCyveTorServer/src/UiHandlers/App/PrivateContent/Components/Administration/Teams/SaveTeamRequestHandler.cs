@@ -29,7 +29,7 @@ public class SaveTeamRequestHandler(
 		authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTeams);
 
 		var allTeams = await teamDatabase.GetAllAsync(CancellationToken.None);
-		// Keyed by device display name; ToDictionary throws if two environments share one.
+		// Keyed by device display name; environments that share one resolve to a single id.
 		var environmentIdsByDeviceDisplayNames = await GetEnvironmentIdOrDeviceDisplayName(true, cancellationToken).ConfigureAwait(false);
 
 		// A team may keep its own name on rename; any other team with the same name in any letter
@@ -50,8 +50,8 @@ public class SaveTeamRequestHandler(
 			throw new InvalidOperationException("Can no edit external team.");
 		}
 
-		// SelectedUsers is declared nullable but is used without a null check.
-		if (request.SelectedUsers.Any())
+		// SelectedUsers is declared nullable; an empty selection clears the members.
+		if (request.SelectedUsers != null)
 		{
 			var parsedTeamMembers = request.SelectedUsers.Select(ParseTeamMember).ToArray();
 
@@ -76,7 +76,7 @@ public class SaveTeamRequestHandler(
 		{
 			var environments = await timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 
-			return environments.ToDictionary(a => a.DeviceDisplayName, a => a.Environment.EnvironmentId);
+			return environments.GroupBy(a => a.DeviceDisplayName).ToDictionary(g => g.Key, g => g.Last().Environment.EnvironmentId);
 		}
 		else
 		{
