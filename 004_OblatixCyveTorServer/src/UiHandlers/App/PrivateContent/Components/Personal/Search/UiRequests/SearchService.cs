@@ -66,10 +66,10 @@ public class SearchService
     public async IAsyncEnumerable<SearchResponseItem> SearchAsync(SearchQuery query, bool waitForReports, ITranslation translation,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        // Ascending by end time then start time; the paging and MaxEndTime continuation depend on
+        // Descending by end time then start time; the paging and MaxEndTime continuation depend on
         // this order.
         var order = new ActivityReader.EnumerateActivitiesOrder(ActivityReader.EnumerateActivitiesOrderField.EndDateTimeAndStartDateTime,
-            ActivityReader.EnumerateActivitiesOrderDirection.Ascending);
+            ActivityReader.EnumerateActivitiesOrderDirection.Descending);
 
         var timelines = await GetTimelinesAsync(query, cancellationToken).ConfigureAwait(false);
 
@@ -102,7 +102,7 @@ public class SearchService
                     // yielded, the first extra match that ends at a different time than the last
                     // yielded one stops the page. Matches sharing the last yielded end time are
                     // still returned, so a page can exceed MaxCount. Example: MaxCount 100,
-                    // matches 100 and 101 both end at 10:00, 102 ends at 10:05; 101 items are
+                    // matches 100 and 101 both end at 10:00, 102 ends at 9:55; 101 items are
                     // yielded and 102 becomes the load-more boundary.
                     if (++count > (query.MaxCount ?? 100) && lastDateActivity?.EndTime != activity.Activity.EndTime)
                     {
@@ -120,13 +120,13 @@ public class SearchService
                 break;
         }
 
-        // The load-more query keeps every filter and only moves MaxEndTime to the first activity
-        // not returned. The next call skips matches ending at or after it, and a null query means
-        // there is nothing more to load.
+        // The load-more query keeps every filter and only moves MaxEndTime just past the first
+        // activity not returned. The next call skips matches ending at or after that bound, and a
+        // null query means there is nothing more to load.
         yield return new SearchResponseLoadMoreItem(lastActivity is not null
             ? query with
             {
-                MaxEndTime = lastActivity.EndTime.DateTime
+                MaxEndTime = lastActivity.EndTime.DateTime.AddTicks(1)
             }
             : null);
     }
@@ -159,8 +159,8 @@ public class SearchService
                 if (count++ > query.MaxCount)
                     break;
 
-                // Activities ending exactly at MaxEndTime are skipped because the previous page
-                // stopped at that end time. This relies on ascending end-time order.
+                // Activities ending at or after MaxEndTime are skipped because the previous page
+                // already returned them. This relies on descending end-time order.
                 if (query.MaxEndTime.HasValue && matched.Activity.EndTime.DateTime >= query.MaxEndTime.Value)
                     continue;
             }
@@ -194,8 +194,8 @@ public class SearchService
         // With a device filter every activity takes that device's name; otherwise the name comes
         // from the timeline that published the activity. Single throws when no timeline or more
         // than one timeline matches the publish key.
-        return await exporter.ExportActivityAsync(activity, environments[query.EnvironmentId!
-            ?? timelines.Single(a => a.PublishKey == activity.TimelinePublishKey).EnvironmentId].Name,
+        return await exporter.ExportActivityAsync(activity, environments[!string.IsNullOrEmpty(query.EnvironmentId) ? query.EnvironmentId
+            : timelines.Single(a => a.PublishKey == activity.TimelinePublishKey).EnvironmentId].Name,
             query.From.StartDateTime(dayStartShift), query.To.EndDateTime(dayStartShift), cancellationToken).ConfigureAwait(false);
     }
 
