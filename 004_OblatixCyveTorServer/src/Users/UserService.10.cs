@@ -112,7 +112,7 @@ namespace Oblatix.CyveTor.Server.Users
             }
             // A mail error is recorded only for CyveTor users whose lock secret is set; any
             // other state throws.
-            if (string.IsNullOrEmpty(user.LockSecret))
+            if (user.LockSecret is null || user.LockSecret.Length == 0)
             {
                 throw new InvalidOperationException("Invalid user active status.");
             }
