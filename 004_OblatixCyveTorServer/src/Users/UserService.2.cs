@@ -124,7 +124,7 @@ public partial class UserService : IUserService
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
         var username = user.Username;
-        using var directoryEntry = new DirectoryEntry("WinNT://" + user.LdapPath);
+        using var directoryEntry = new DirectoryEntry("LDAP://" + user.LdapPath);
         using var directorySearcher = new DirectorySearcher(directoryEntry);
         directorySearcher.SearchScope = SearchScope.Subtree;
         directorySearcher.PropertiesToLoad.Add("displayName");
@@ -135,6 +135,8 @@ public partial class UserService : IUserService
 
         // FindOne returns null when no account matches.
         var result = directorySearcher.FindOne();
+        if (result is null)
+            return;
         var properties = result.Properties;
         var displayName = properties.GetPropertyValue("displayName");
         user.DisplayName = displayName;
