@@ -50,8 +50,8 @@ public class WindowsActiveDirectoryApi : IActiveDirectoryApi
 	{
 		using var _ = Profiler.Task($"{nameof(WindowsActiveDirectoryApi)}.{nameof(GetGroup)} ({includeUsers})");
 
-		// Uses the current machine's domain, not the given domain name; the group is found by SID.
-		using var pc = new PrincipalContext(ContextType.Domain);
+		// Uses the given domain name; the group is found by SID.
+		using var pc = new PrincipalContext(ContextType.Domain, domainName);
 
 		using var gp = GroupPrincipal.FindByIdentity(pc, IdentityType.Sid, groupSid);
 
