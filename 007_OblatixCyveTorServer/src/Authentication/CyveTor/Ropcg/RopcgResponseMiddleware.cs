@@ -60,7 +60,7 @@ public class RopcgResponseMiddleware
 
                 var mediaTypes = string2match.Split(',').Select(mt => mt.Trim());
                 var selectedMediaType = outputFormat.SupportedMediaTypes
-                    .SingleOrDefault(smt => mediaTypes.Any(mt => mt.Equals(smt, StringComparison.OrdinalIgnoreCase)));
+                    .FirstOrDefault(smt => mediaTypes.Any(mt => mt.Equals(smt, StringComparison.OrdinalIgnoreCase)));
 
                 if(selectedMediaType != null)
                 {
