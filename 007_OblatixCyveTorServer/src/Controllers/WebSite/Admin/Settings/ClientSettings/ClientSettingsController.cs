@@ -140,7 +140,9 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
 				return;
 			}
 
-			using var updater = await this._globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+			using var updater = this._multitenancySettings.Enabled
+				? await this._globalAppSettings.GetUpdaterAsync(CancellationToken.None)
+				: await this._globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 
 			var clientSettings = updater.GetClientSettings();
 
@@ -178,7 +180,9 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
 				return;
 			}
 
-			using var updater = await this._globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+			using var updater = this._multitenancySettings.Enabled
+				? await this._globalAppSettings.GetUpdaterAsync(CancellationToken.None)
+				: await this._globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 
 			var clientSettings = updater.GetClientSettings();
 
@@ -200,8 +204,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
 		public async Task Post([FromBody] ClientSettingsPostViewModel clientSettingsViewModel,
 			CancellationToken cancellationToken)
 		{
-			// Every failure, including a failed authorization check, is swallowed, so the caller
-			// always gets a success response and cannot tell whether anything was saved.
+			// Every failure, including a failed authorization check, is passed on to the caller,
+			// so a failed save is not reported as a success.
 			try
 			{
 				ClientSettingsDto jsonSettings;
@@ -936,14 +940,14 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
 
 					updater.SetClientSettings(clientSettings);
 
-					// Both Post and ToggleEnabled pick the tenant-scoped updater when multitenancy
-					// is enabled and the global one otherwise; Clone and Delete always use the
-					// global scope.
+					// Post, ToggleEnabled, Clone and Delete all pick the tenant-scoped updater when
+					// multitenancy is enabled and the global one otherwise.
 					await updater.CommitAsync(CancellationToken.None);
 				}
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
@@ -1044,8 +1048,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
 				return;
 			}
 
-			// TimeSpan.Parse and int.Parse throw on malformed input, and Post's catch then
-			// discards the whole save. The times are written back as "hh:mm", for example "08:30".
+			// TimeSpan.Parse and int.Parse throw on malformed input, and the Post request then
+			// fails without saving. The times are written back as "hh:mm", for example "08:30".
 			var trackFrom = TimeSpan.Parse(trackingScheduleFrom);
 			var trackTo = TimeSpan.Parse(trackingScheduleTo);
 
