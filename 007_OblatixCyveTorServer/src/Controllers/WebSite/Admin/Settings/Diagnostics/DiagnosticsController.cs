@@ -106,6 +106,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Diagnostics
 		[Route("getReportProgress")]
 		public async Task<ReportProgressViewModel> GetReportProgress(CancellationToken cancellationToken)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditSettings);
+
 			var deviceInfo = _globalAppSettings.GetSnapshot().GetEnvironment();
 
 			var rp = await _reportingDiagnostics.GetReportProgressAsync(cancellationToken).ConfigureAwait(false);
