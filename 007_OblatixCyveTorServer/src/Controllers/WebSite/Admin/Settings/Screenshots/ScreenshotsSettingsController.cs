@@ -63,8 +63,8 @@ public class ScreenshotsSettingsController(
                 updater.SetScreenshotsSettings(new ScreenshotsSettings(
                     enabled: true,
                     dir: isPathDefault ? null : path,
-                    keepDays: null,
-                    maximumDisplayedDaysInAge: daysLimitValue,
+                    keepDays: daysLimitValue,
+                    maximumDisplayedDaysInAge: null,
                     true
                 ));
 
