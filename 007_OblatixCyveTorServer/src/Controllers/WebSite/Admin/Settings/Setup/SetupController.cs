@@ -52,6 +52,8 @@ public class SetupController(
         bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -129,6 +131,8 @@ public class SetupController(
     [Authorize]
     public object Post(CancellationToken cancellationToken)
     {
+        authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition", "attachment; filename=CyveTorTrackerSettings.json");
 
