@@ -69,6 +69,12 @@ public class SharedReportSettingsController : Controller
             return new SharedReportSettingsViewModel();
         }
 
+        if (sharedReport == null)
+        {
+            Response.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
+            return null;
+        }
+
         return new SharedReportSettingsViewModel(sharedReport.Id, sharedReport.Name, sharedReport.Hash, sharedReport.TagCombinations,
             (Shared.Reporting.ReportQueries.TagLabelFilterType)sharedReport.BillableFilterType);
     }
