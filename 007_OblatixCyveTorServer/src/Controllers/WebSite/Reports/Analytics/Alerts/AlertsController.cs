@@ -157,7 +157,7 @@ public class AlertsController : Controller
 				.Where(ad => (int)ad.DayInterval.Start.StartTimeToElapsedSinceDayStart(dayStartShift) >
 					userRequiredPresenceFrom - (long)dayStartShift.DayStartTime().ToTimeSpanSeconds())
 				.Select(ad => AlertGroupItemViewModel.CreateEarlyLeaveAlertItem(ad.Date.ToDateTime(),
-					(int)ad.DayInterval.End.ToTimeSpanSeconds()))
+					(int)ad.DayInterval.Start.ToTimeSpanSeconds()))
 				.ToArray();
 
 			return AlertGroupViewModel.CreateEarlyLeaveAlertGroup(
