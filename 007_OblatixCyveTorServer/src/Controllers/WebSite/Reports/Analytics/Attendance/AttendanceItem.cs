@@ -103,7 +103,7 @@ public class AttendanceItem
                     .ToArray()
                     .Length,
                 AbsentWorkdayCount = groupByUnit == GroupByUnit.ByUser
-                    ? absentWorkDays.Length
+                    ? absentWorkDays.Except(groupLeaves?.LeaveWorkDays ?? []).ToArray().Length
                     : absentWorkDays.Except(groupLeaves?.LeaveWorkDays ?? []).ToArray().Length,
                 ActiveWorkFreeDayCount = x.Value.Where(d => !workDays.Contains(d.Key))
                     .SelectMany(wfd => wfd.Value.Where(v => v.ActiveTime > TimeSpanSeconds.Zero))
