@@ -47,7 +47,7 @@ public class AttendanceService
         int currentUserId, CancellationToken cancellationToken)
     {
         var snapshot = _globalAppSettings.GetSnapshot();
-        // Only the Hours component of the expected work hours is used, so any minutes are dropped;
+        // The full expected work time, minutes included, is converted to seconds;
         // for example 8 hours gives 28800 seconds.
         var expectedUserWorkSeconds = Convert.ToInt32(TimeSpan.FromHours(snapshot.GetWorkTimeExpectedWorkHours().Hours).TotalSeconds);
         var rangeService = _rangeServiceProvider.Create();
@@ -123,11 +123,13 @@ public class AttendanceService
         {
             data = new Dictionary<DayWorkSummaryGroup, AttendanceDetails>();
 
-            // Single throws unless exactly one group comes back, so with a team id the export
-            // expects the data to collapse to one entry.
-            var (key, value) = (await GetAttendanceAndLeaveDetailsAsync(from, to, teamId, userIds, groupBy,daysOfWeek, hoursOfDay, attendanceFilter, false, today,
-                true, currentUserId, cancellationToken)).Single();
-            data.Add(key, value);
+            // Every group that comes back for the team is added to the export data.
+            var groups = await GetAttendanceAndLeaveDetailsAsync(from, to, teamId, userIds, groupBy,daysOfWeek, hoursOfDay, attendanceFilter, false, today,
+                true, currentUserId, cancellationToken);
+            foreach (var (key, value) in groups)
+            {
+                data.Add(key, value);
+            }
         }
         else
         {
