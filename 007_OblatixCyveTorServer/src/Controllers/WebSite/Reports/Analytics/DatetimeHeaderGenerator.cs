@@ -21,6 +21,11 @@ public class DatetimeHeaderGenerator : IHeaderGenerator<DateTime>
 
     private int GetIndex(DateTime date)
     {
+        if (_sumBy == SumBy.Month)
+        {
+            return (date.Year - _start.Year) * 12 + date.Month - _start.Month;
+        }
+
         return Array.IndexOf(Titles, GetTitle(date));
     }
 
@@ -63,8 +68,8 @@ public class DatetimeHeaderGenerator : IHeaderGenerator<DateTime>
     {
         var sum = new double[Titles.Length];
 
-        // Every date key must map to an existing title, or GetIndex returns -1 and the array
-        // access throws.
+        // Every date key must map to an existing title, or GetIndex returns an index outside
+        // the array and the array access throws.
         foreach (KeyValuePair<DateTime, double> keyValuePair in daysWithHours)
         {
             sum[GetIndex(keyValuePair.Key)] += keyValuePair.Value;
