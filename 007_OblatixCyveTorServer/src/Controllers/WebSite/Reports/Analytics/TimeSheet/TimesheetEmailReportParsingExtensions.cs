@@ -62,9 +62,8 @@ public static class TimesheetEmailReportParsingExtensions
 
     public static TimesheetEmail CreateEmail(this TimesheetEmailReportSettings settings, ITranslation translation)
     {
-        // Column names are parsed case-sensitively here, unlike the model path, so stored GroupBy
-        // must match the enum member names exactly.
-        var listOfShownColumns = settings.Timesheet.GroupBy.Split(',', StringSplitOptions.TrimEntries).Select(Enum.Parse<ColumnType>).ToArray();
+        // Column names are parsed case-insensitively here, as on the model path.
+        var listOfShownColumns = settings.Timesheet.GroupBy.Split(',', StringSplitOptions.TrimEntries).Select(e => Enum.Parse<ColumnType>(e, true)).ToArray();
         var columns = ColumnOptions.GetColumns(translation, listOfShownColumns);
 
         var attachmentType = Enum.Parse<ExportType>(settings.Email.AttachmentType, true);
