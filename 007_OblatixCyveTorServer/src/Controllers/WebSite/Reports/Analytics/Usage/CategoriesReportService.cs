@@ -101,14 +101,14 @@ public class CategoriesReportService
         using var _ = Profiler.Task("CategoriesReportService.GetGroupsInCategoryAsync");
 
         var groups = await _categoryDatabase.GetCategoryGroupsAsync(folderName, cancellationToken).ConfigureAwait(false);
-        // Keyed by GroupKeyHash alone, without the schema name, so a project, time category or tag
-        // with the same hash all match. ToDictionary throws if two groups in the folder share a
-        // hash.
-        var groupFolderIds = groups.ToDictionary(g => g.CategoryGroupKey.GroupKeyHash, g => g);
+        // Keyed by the full CategoryGroupKey (schema name plus hash), so a project, time category or
+        // tag with the same hash stay apart. ToDictionary throws if two groups in the folder share a
+        // key.
+        var groupFolderIds = groups.ToDictionary(g => g.CategoryGroupKey, g => g);
         var groupKeys = await GetGroupKeysAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
         // No total is passed here, so each row keeps the HourPercentage from its GroupReportResult
         // unless the block below replaces it.
-        var reports = groupKeys.Where(x => groupFolderIds.ContainsKey(x.Item1.GroupKeyHash)).Select(x => new GroupReportViewModel(x.Item2, x.Item3)).ToArray();
+        var reports = groupKeys.Where(x => groupFolderIds.ContainsKey(x.Item1)).Select(x => new GroupReportViewModel(x.Item2, x.Item3)).ToArray();
         var totalHours = reports.Sum(r => r.TotalHours);
         // With a zero total, the per-result percentages set in the constructor are left as they
         // are.
@@ -134,8 +134,8 @@ public class CategoriesReportService
         var categories = await _categoryDatabase.GetAllCategoriesAsync(cancellationToken).ConfigureAwait(false);
         var groupKeys = await GetGroupKeysAsync(from, to, teamId, userIds, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
         var groups = await _categoryDatabase.GetCategoryGroupsAsync(groupKeys.Select(g => g.Item1).ToArray(), cancellationToken).ConfigureAwait(false);
-        // Keyed by the full CategoryGroupKey (schema name plus hash), unlike the hash-only lookup
-        // in GetGroupsInCategoryAsync. Duplicate keys make ToDictionary throw.
+        // Keyed by the full CategoryGroupKey (schema name plus hash), as in
+        // GetGroupsInCategoryAsync. Duplicate keys make ToDictionary throw.
         var groupFolderIds = groups.ToDictionary(g => g.CategoryGroupKey, g => g);
         var folders = groupKeys
             .Where(x => groupFolderIds.ContainsKey(x.Item1))
