@@ -122,9 +122,9 @@ public static class UsageChartDataCalc
         {
             // A date counts once toward the divisor if any of its summaries has active time.
             var noOfActiveDays = group.Value.Count(d => d.Value.Any(v => v.ActiveTime > TimeSpanSeconds.Zero));
-            // Each active summary is tested on its own against every slot.
-            var intervalsByActiveDay = group.Value.SelectMany(v => v.Value.Where(d => d.ActiveTime > TimeSpanSeconds.Zero))
-                .Select(i => i.ActiveTimes);
+            // The active summaries of one date are tested together against every slot.
+            var intervalsByActiveDay = group.Value.Select(v => v.Value.Where(d => d.ActiveTime > TimeSpanSeconds.Zero)
+                .SelectMany(i => i.ActiveTimes));
 
             var pp = intervals.Select(i =>
             {
