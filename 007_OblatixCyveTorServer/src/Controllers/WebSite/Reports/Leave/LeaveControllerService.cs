@@ -264,11 +264,10 @@ public class LeaveControllerService
 		
 		if (_globalAppSettings.GetSnapshot().GetAnnualLeaveAllowanceEnabled())
 		{
-			// Only annual-type leaves count toward the balance. Note that the raw year, which can
-			// be 0, is passed here rather than the resolved year.
+			// Only annual-type leaves count toward the balance. The resolved year is passed here.
 			var annualLeaveRemaining = await _annualLeaveReader.GetAnnualLeaveRemainingAsync(
-					year,
-					year,
+					from.Year,
+					from.Year,
 					[userId],
 					allLeaves.Where(x => x.LeaveTypeId == annualLeaveType.Id),
 					[])
@@ -470,8 +469,8 @@ public class LeaveControllerService
 		{
 			IReadOnlyDictionary<int, AnnualLeaveRemaining> annualLeaveRemainingByUserId = await _annualLeaveReader
 				.GetAnnualLeaveRemainingAsync(
-					year,
-					year,
+					from.Year,
+					from.Year,
 					users.Select(u => u.UserId),
 					leaves.Where(x => x.LeaveTypeId == annualLeaveType.Id),
 					[],
@@ -487,7 +486,7 @@ public class LeaveControllerService
 			createAnnualLeaveRemainingForUser = userId =>
 				annualLeaveRemainingByUserId.TryGetValue(userId, out var annualLeaveRemaining)
 					? YearAnnualLeaveRemainingModel.Create(annualLeaveRemaining)
-					: YearAnnualLeaveRemainingModel.CreateEmpty(userId, year);
+					: YearAnnualLeaveRemainingModel.CreateEmpty(userId, from.Year);
 		}
 
 		return users
