@@ -47,6 +47,7 @@ public static class GlobalAppSettingsExtensions
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot appSettingsSnapshot) => appSettingsSnapshot.Get<string>("web.authentication.type") switch {
         { } v when v.Equals(ServerAuthenticationType.Windows, StringComparison.OrdinalIgnoreCase) => ServerAuthenticationType.Windows,
         { } v when v.Equals(ServerAuthenticationType.CyveTor, StringComparison.OrdinalIgnoreCase) => ServerAuthenticationType.CyveTor,
+        { } v when v.Equals(ServerAuthenticationType.OpenIdConnect, StringComparison.OrdinalIgnoreCase) => ServerAuthenticationType.OpenIdConnect,
         _ => ServerAuthenticationType.Default
     };
 
