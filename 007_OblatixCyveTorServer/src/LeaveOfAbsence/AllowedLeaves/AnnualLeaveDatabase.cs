@@ -84,6 +84,9 @@ public class AnnualLeaveDatabase : IDocumentDatabase
             if (annualLeave.Timestamp == null)
             {
                 // adding new
+                if (tenant != null && annualLeave.UserId != tenant)
+                    throw new System.Security.SecurityException($"Annual leave for user {annualLeave.UserId} cannot be created");
+
                 annualLeaveBefore = null;
 
                 annualLeaveAfter = (await _documentDatabase.CreateAsync(
@@ -99,7 +102,7 @@ public class AnnualLeaveDatabase : IDocumentDatabase
                 // A record owned by another user is reported as not found, so its existence is not
                 // revealed to a tenant user.
                 if (annualLeaveDocumentBefore is null ||
-                    tenant != null && annualLeaveDocumentBefore.UserId != tenant)
+                    tenant != null && (annualLeaveDocumentBefore.UserId != tenant || annualLeave.UserId != tenant))
                     throw new DBConcurrencyException($"Annual leave {annualLeave.Id} not found");
 
                 annualLeaveBefore = annualLeaveDocumentBefore.CreateFromDocument();
