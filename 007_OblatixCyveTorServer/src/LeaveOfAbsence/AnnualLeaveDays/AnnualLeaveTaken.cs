@@ -51,22 +51,24 @@ public record AnnualLeaveTaken(decimal Days, decimal CarryOverDays)
             
             // PART 1 - Calculate carry over days
             
+            var dayFraction = leave.DayFractionType.ToDayFractionValue();
+            var carryOverLeaveInterval = carryOverInterval is null ? null : validLeaveInterval.Intersect(carryOverInterval);
             // count number of workdays to take from carry over leave
-            var carryOverLeaveDaysTaken = carryOverInterval is null || totalCarryOverDaysTaken == carryOverLeaveDays
+            var carryOverLeaveDaysTaken = carryOverLeaveInterval is null || totalCarryOverDaysTaken == carryOverLeaveDays
                 ? decimal.Zero
                 : Math.Min(carryOverLeaveDays!.Value - totalCarryOverDaysTaken, Convert.ToDecimal(
-                    validLeaveInterval.Intersect(carryOverInterval).WorkDays(workFreeDays, additionalWorkDays)));
+                    carryOverLeaveInterval.WorkDays(workFreeDays, additionalWorkDays)) * dayFraction);
             
             // PART 2 - Calculate regular leave days (exclude previously calculated carry over days)
             
-            var leaveDaysTaken = (decimal)validLeaveInterval.WorkDays(workFreeDays, additionalWorkDays)
+            var leaveDaysTaken = (decimal)validLeaveInterval.WorkDays(workFreeDays, additionalWorkDays) * dayFraction
                                  - carryOverLeaveDaysTaken;
 
             // update accumulated number of days taken
-            totalLeaveDaysTaken += leaveDaysTaken * leave.DayFractionType.ToDayFractionValue();
-            // The cap is checked against half-weighted totals, so with 2 carry-over days a
-            // half-day leave of 3 workdays takes 2, adds 1, and later leaves can still draw more.
-            totalCarryOverDaysTaken += carryOverLeaveDaysTaken * leave.DayFractionType.ToDayFractionValue();
+            totalLeaveDaysTaken += leaveDaysTaken;
+            // Both values are already weighted by the day fraction, so the cap is checked
+            // against the same weighted days that are accumulated.
+            totalCarryOverDaysTaken += carryOverLeaveDaysTaken;
         }
         
         return new AnnualLeaveTaken(totalLeaveDaysTaken, totalCarryOverDaysTaken);
