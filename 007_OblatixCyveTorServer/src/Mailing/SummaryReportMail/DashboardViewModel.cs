@@ -223,7 +223,7 @@ public class DashboardViewModel
 			WorkedLessThanRequiredTimeDaysByUsers = dayWorkSummaries.Select(x => new UserNoOfDays()
 			{
 				Name = x.Key.DisplayName,
-				NoOfDays = x.Value.Count(d => d.ShouldBeAtWork && d.WorkTime < d.ExpectedWorkTime),
+				NoOfDays = x.Value.Count(d => d.ShouldBeAtWork && d.Date <= today && d.WorkTime < d.ExpectedWorkTime),
 			}).Where(g => g.NoOfDays > 0).OrderByDescending(g => g.NoOfDays).ToArray(),
 			
 			OvertimeOnWorkDays = allDayWorkSummaries.Where(wd => wd.ShouldBeAtWork && wd.Date <= today).Sum(w => (long) w.Overtime),
