@@ -196,7 +196,7 @@ public class PersonalDailyMailReport
         // The remote share is a percentage of office plus remote active time, for example 3600 s
         // remote and 10800 s office gives 25. With no remote entry the share is 0. The divisor is
         // cast to int, so a total past int range overflows.
-        var remote = remoteTime is null ? 0 : Convert.ToInt32(100 * (decimal)(long)remoteTime.Value / (int)(long)(officeTime + remoteTime)!.Value);
+        var remote = remoteTime is null || (long)(officeTime + remoteTime.Value) == 0 ? 0 : Convert.ToInt32(100 * (decimal)(long)remoteTime.Value / (int)(long)(officeTime + remoteTime)!.Value);
 
         // A day with no recorded interval reports midnight for both start and end.
         return new(overTime, dayDuration, activeTime, dayIntervalStart ?? TimeOnlyMinutes.Midnight, dayData.ArrivedLate, dayIntervalEnd ?? TimeOnlyMinutes.Midnight, dayData.LeftEarly,
