@@ -195,12 +195,12 @@ namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report
 
 		public TeamReportUserEfficiency[] GetTop3ProductiveUsers()
 		{
-			// Ranks users by total tracked time for today, not by productive time alone. Users
+			// Ranks users by productive time for today. Users
 			// without a display name are excluded before taking the top three.
 			var usersEfficiency = _productivityTimes!
 				.Where(d => d.Date == _today && _displayNamesByUserId.ContainsKey(d.UserId))
 				.GroupBy(d => d.UserId)
-				.Select(g => new { UserId = g.Key, ProductiveTime = g.Sum(p => p.TotalTime) })
+				.Select(g => new { UserId = g.Key, ProductiveTime = (long)g.ToArray().SumProductivityTimes((p, _) => p) })
 				.OrderByDescending(g => g.ProductiveTime)
 				.Take(3)
 				.Select(g => new TeamReportUserEfficiency(_displayNamesByUserId[g.UserId]))
@@ -240,11 +240,10 @@ namespace Oblatix.CyveTor.Server.Mailing.SummaryReportMail.Team.Daily.Report
 			var todayDayWorkSummary = daySummaries.SingleOrDefault(d => d.Date == _today);
 
 			// If the user is on leave today, the next leave is the first later day whose leave
-			// type differs from today's, so today's ongoing leave is not reported again. A later
-			// workday with no leave also differs, and then usually finds no leave starting on that
-			// date. Otherwise it is the first later day with any leave. Both rely on the summaries
+			// type is set and differs from today's, so today's ongoing leave is not reported again.
+			// Otherwise it is the first later day with any leave. Both rely on the summaries
 			// being in date order.
-			var nextLeaveDaySummary = (todayDayWorkSummary?.LeaveType != null) ? daySummaries.FirstOrDefault(d => d.Date > _today && d.LeaveType?.Id != todayDayWorkSummary.LeaveType.Id) : daySummaries.FirstOrDefault(d => d.Date > _today && d.LeaveType != null);
+			var nextLeaveDaySummary = (todayDayWorkSummary?.LeaveType != null) ? daySummaries.FirstOrDefault(d => d.Date > _today && d.LeaveType != null && d.LeaveType.Id != todayDayWorkSummary.LeaveType.Id) : daySummaries.FirstOrDefault(d => d.Date > _today && d.LeaveType != null);
 
 			if (nextLeaveDaySummary == null)
 			{
