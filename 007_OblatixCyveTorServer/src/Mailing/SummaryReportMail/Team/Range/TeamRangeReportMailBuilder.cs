@@ -289,7 +289,7 @@ public class TeamRangeReportMailBuilder
         {
             MailReportPeriod.Weekly => new (translation.Translate("emailMessage.weeklyReport"),
                 translation.Translate("emailMessage.weeklyReportFor"),
-                $"{mailPeriod.Current.Start.ToString("O")} {translation.Translate("emailMessage.monthlyReport")} {mailPeriod.Current.End.ToString("O")} ",
+                $"{mailPeriod.Current.Start.ToString("O")} - {mailPeriod.Current.End.ToString("O")} ",
                 translation.Translate("emailMessage.thisWeek"),
                 translation.Translate("emailMessage.previousWeek")),
             MailReportPeriod.Monthly => new (translation.Translate("emailMessage.monthlyReport"),
