@@ -52,10 +52,10 @@ public class WebMailSender : IMailSender
                 {
                     var content = JsonConvert.SerializeObject(webMail, JsonSettings.Default);
 
-                    // The response status is not inspected; only an exception from the call counts
-                    // as a failure.
-                    await client.PostAsync(url, new StringContent(content, Encoding.UTF8, MediaTypes.ApplicationJson),
+                    // An exception from the call or an unsuccessful response status counts as a failure.
+                    using var response = await client.PostAsync(url, new StringContent(content, Encoding.UTF8, MediaTypes.ApplicationJson),
                         cancellationToken).ConfigureAwait(false);
+                    response.EnsureSuccessStatusCode();
 
                     // Batch recipients are recorded as sent only after their POST returns.
                     successfullySentTo.AddRange(mailAddresses);
