@@ -55,7 +55,8 @@ public class LongRunningTaskCancellationManager
 				throw new InvalidOperationException("Task '" + key + "' already started");
 			}
 
-			task.ContinueWith(_ => OnTaskCompleted(key));
+			var cts = _cancellationTokenSources[key];
+			task.ContinueWith(_ => OnTaskCompleted(key, task, cts));
 		}
 	}
 
@@ -84,7 +85,23 @@ public class LongRunningTaskCancellationManager
 		}
 
 		// Waits until the task has finished and its entries are removed.
-		await task.ContinueWith(_ => OnTaskCompleted(key));
+		await task.ContinueWith(_ => OnTaskCompleted(key, task, null));
+	}
+
+	private void OnTaskCompleted(string key, Task task, CancellationTokenSource? cts)
+	{
+		lock (_syncRoot)
+		{
+			if (cts != null && _cancellationTokenSources.TryGetValue(key, out var currentCts) && currentCts == cts)
+			{
+				RemoveAndDisposeCancellationTokenSource(key, cts);
+			}
+
+			if (_startedTasks.TryGetValue(key, out var currentTask) && currentTask == task)
+			{
+				_startedTasks.Remove(key);
+			}
+		}
 	}
 
 	private void OnTaskCompleted(string key)
