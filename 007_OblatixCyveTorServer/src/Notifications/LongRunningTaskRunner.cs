@@ -106,7 +106,15 @@ public class LongRunningTaskRunner
 
 			// RunAsync is called inside the lock, so it runs synchronously up to its first await
 			// while the lock is held.
-			_runningTasks.Add(RunAsync(singleInstanceKey, inProgressNotification, executeAsync, cancellationToken));
+			var runTask = RunAsync(singleInstanceKey, inProgressNotification, executeAsync, cancellationToken);
+			_runningTasks.Add(runTask);
+			runTask.ContinueWith(t =>
+			{
+				lock (_syncRoot)
+				{
+					_runningTasks.Remove(t);
+				}
+			}, TaskScheduler.Default);
 		}
 	}
 
@@ -122,11 +130,23 @@ public class LongRunningTaskRunner
 
 			try
 			{
-				var task = executeAsync(cancellationToken);
+				Task task;
+				try
+				{
+					task = executeAsync(cancellationToken);
+				}
+				catch
+				{
+					if (singleInstanceKey != null)
+					{
+						_cancellationManager.RemoveCancellationToken(singleInstanceKey);
+					}
+					throw;
+				}
 				if (singleInstanceKey != null)
 				{
-					// Registered only after executeAsync returns, so a synchronous throw from it
-					// never reaches the manager.
+					// Registered only after executeAsync returns; a synchronous throw from it
+					// releases the key above instead.
 					_cancellationManager.TaskStarted(singleInstanceKey, task);
 				}
 				await task.ConfigureAwait(false);
