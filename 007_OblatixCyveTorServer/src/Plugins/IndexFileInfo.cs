@@ -28,9 +28,9 @@ public class IndexFileInfo : IFileInfo
         _pathBase = pathBase;
         OriginalFileInfo = originalFileInfo;
 
-        // One character is swapped for the path base, so a 10-character path base makes the
-        // reported length 9 larger.
-        Length = originalFileInfo.Length + pathBase.Length - 1;
+        // One character is swapped for the path base, so the reported length is the byte count
+        // of the rewritten content as it is served.
+        Length = Encoding.UTF8.GetBytes(UpdatePathBase(ReadOriginalFileContent())).LongLength;
         // The rewritten content is dated when this wrapper is built, not by the source file.
         LastModified = Clock.System.Now();
     }
