@@ -37,7 +37,7 @@ public static class ProductivityAndCategoriesActivityReaderExtensions
 			// An activity crossing a day boundary yields one slice per shifted day; slices falling
 			// outside the requested dates are dropped.
 			foreach (var (date, timeOnlyInterval) in interval.GetTimeIntervalsByShiftedDay(dayStartShift)
-				.Where(ti => ti.Key >= realDayStartTime.Date && ti.Key <= realDayEndTime.Date))
+				.Where(ti => ti.Key >= from && ti.Key <= to))
 			{
 				yield return new ProductivityActivity(productivityActivity.Group.ProductivityType, date, timeOnlyInterval);
 			}
