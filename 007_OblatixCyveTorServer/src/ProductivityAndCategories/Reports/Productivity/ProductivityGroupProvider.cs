@@ -23,10 +23,10 @@ public class ProductivityGroupProvider : IProductivityAndCategoriesActivityReade
 		var translation = await _translationCache.GetTranslationAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
 		var productivityTypeNameById = ProductivityTypeNames.Get(translation).ToDictionary(p => p.ProductivityType);
 		// Duplicate assignment values are removed first so ToDictionary does not throw; only
-		// productive and neutral values get a group.
+		// productive and unproductive values get a group.
 		return assignmentValues
 			.Distinct()
-			.Where(av => av.ProductivityType is ProductivityType.Productive or ProductivityType.Neutral)
+			.Where(av => av.ProductivityType is ProductivityType.Productive or ProductivityType.Unproductive)
 			.Select(av => new { AssignmentValue = av, Productivity = productivityTypeNameById[av.ProductivityType!.Value] })
 			.ToDictionary(x => x.AssignmentValue, x => new ProductivityGroup(x.Productivity.ProductivityType, x.Productivity.Name, x.Productivity.Color));
 	}
