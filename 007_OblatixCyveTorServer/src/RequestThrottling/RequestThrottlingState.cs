@@ -246,10 +246,12 @@ public class RequestThrottlingState
     /// </summary>
     private void RemovePendingRequest(LinkedListNode<PendingRequest> pendingRequest)
     {
-        if (pendingRequest.List != null)
+        if (pendingRequest.List == null)
         {
-            _pendingRequests.Remove(pendingRequest);
+            return;
         }
+
+        _pendingRequests.Remove(pendingRequest);
 
         pendingRequest.Value.CancellationTokenRegistration.Unregister();
 
