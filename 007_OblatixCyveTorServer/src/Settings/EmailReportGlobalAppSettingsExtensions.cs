@@ -38,6 +38,11 @@ public static class EmailReportGlobalAppSettingsExtensions
         return null;
       }
 
+      if (report.RecipientIds?.Contains(deleteForUserId) != true)
+      {
+        return report;
+      }
+
       // This loops over other users that share the same report that we delete and remove the deleted user from the sharing.
       var updated = report with
       {
@@ -64,12 +69,16 @@ public static class EmailReportGlobalAppSettingsExtensions
         anythingDeleted = true;
         logger.LogInformation("Deleting email report '{EmailReport}' because it is not associated with any team or user", report);
       }
+      else if (!ReferenceEquals(updated, report))
+      {
+        anythingDeleted = true;
+      }
 
       return updated;
     }).WhereNotNull().ToArray();
 
-    // Recipient removals alone do not trigger a save; reports and states are written only when at
-    // least one report was deleted.
+    // Reports and states are written only when at least one report was deleted or replaced by an
+    // edited one.
     if (!anythingDeleted)
     {
       return;
