@@ -106,7 +106,9 @@ public class SetupDatabaseServiceProviderInitializer(
         var databaseInitializationService = this.GetRequiredService<DatabaseInitializationService>();
         await databaseInitializationService.UninitializeAsync(cancellationToken).ConfigureAwait(false);
 
-        // The provider is dropped without being disposed here.
+        // The provider is dropped and disposed here.
+        var serviceProvider = _serviceProvider;
         _serviceProvider = null;
+        (serviceProvider as IDisposable)?.Dispose();
     }
 }
