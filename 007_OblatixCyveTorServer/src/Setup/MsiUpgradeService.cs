@@ -79,7 +79,7 @@ namespace Oblatix.CyveTor.Server.Setup
                 {
                     await databaseServiceProvider.GetRequiredService<ISqlDatabaseProvider>().GetDatabase(connectionInfo).OpenConnectionAsync(CancellationToken.None).ConfigureAwait(false);
                 }
-                catch (SqlException sqlException) when (sqlException.ErrorCode == -2146232060) // The certificate chain was issued by an authority that is not trusted.
+                catch (SqlException sqlException) when (sqlException.Number == -2146893019 || sqlException.InnerException is System.Security.Authentication.AuthenticationException) // The certificate chain was issued by an authority that is not trusted.
                 {
                     updates.Add((settingsPath, connectionString.TrimEnd(';', ' ') + $"; {nameof(SqlConnectionStringBuilder.TrustServerCertificate)}=True;"));
                     _logger.LogInformation("MsSql connection string '{settingsPath}' patched", settingsPath);
