@@ -94,10 +94,10 @@ public class ConnectionStrings : ComponentBase
             var result = await DatabaseConnectionHandler.HandleExistingDatabaseAndGetNavigationUrl(settings, async (ct) =>
             {
                 using var updater = await SettingsFileUpdater.GetUpdaterAsync(ct).ConfigureAwait(false);
-                // UpdateEmptyOnly leaves a key alone if the file already holds a value for it, so
-                // only connection strings that are still empty get written here.
-                updater.Update("database.connectionString", Core, UpdateOptions.UpdateEmptyOnly);
-                updater.Update("reporting.database.connectionString", Reports, UpdateOptions.UpdateEmptyOnly);
+                // Both connection strings are written as entered, replacing any value already in
+                // the file.
+                updater.Update("database.connectionString", Core);
+                updater.Update("reporting.database.connectionString", Reports);
                 await updater.CommitAsync(ct).ConfigureAwait(false);
             }).ConfigureAwait(false);
 
