@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 /// Shared frame for a settings page. It provides the title and back link, a loading overlay with
 /// optional cancel, child content, and at most one primary OK/Finish/Next button.
 /// </summary>
-public class SettingsLayout : ComponentBase
+public class SettingsLayout : ComponentBase, IDisposable
 {
     private const string ScopeAttribute = "b-3aos6213il";
 
@@ -121,11 +121,12 @@ public class SettingsLayout : ComponentBase
 
     public Translation Translation;
     public string LoadingText = null;
+    private IDisposable _logSubscription;
 
     protected override async Task OnInitializedAsync()
     {
         // Every loading message published on the shared observable updates the overlay text.
-        LogObservable.Subscribe(OnLoadingContextChanged);
+        _logSubscription = LogObservable.Subscribe(OnLoadingContextChanged);
 
         Translation = await TranslationCache.GetTranslationAsync();
 
@@ -156,6 +157,11 @@ public class SettingsLayout : ComponentBase
         // Notifications can arrive off the renderer's context, so the re-render is marshalled
         // through InvokeAsync.
         InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        _logSubscription?.Dispose();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
