@@ -13,10 +13,9 @@ public class SpaIndexFileInfo(string name, string content, string pathBase, int 
 
     public bool Exists => true;
     /// <summary>
-    /// This is a character count, so it matches the byte length of the UTF-8 stream only when all
-    /// content is ASCII.
+    /// This is the byte count of the UTF-8 stream returned by CreateReadStream.
     /// </summary>
-    public long Length { get; } = content.Length + pathBase.Length;
+    public long Length { get; } = Encoding.UTF8.GetByteCount(content) + Encoding.UTF8.GetByteCount(pathBase);
     public string PhysicalPath => null;
     public string Name { get; } = name;
     /// <summary>
