@@ -102,7 +102,13 @@ public class ExternalSourceTeamRefreshService
         var utcNow = Clock.DateTimeUtcNow();
         // With a ten-minute minimum, a team last refreshed at 12:05 is skipped at 12:12 and
         // refreshed again at 12:15.
-        if (_lastRefreshUtcTimeByTeamId.TryGetValue(team.TeamId, out var lastRefreshTime) &&
+        DateTime lastRefreshTime;
+        bool hasLastRefreshTime;
+        lock (_lastRefreshUtcTimeByTeamId)
+        {
+            hasLastRefreshTime = _lastRefreshUtcTimeByTeamId.TryGetValue(team.TeamId, out lastRefreshTime);
+        }
+        if (hasLastRefreshTime &&
             utcNow - lastRefreshTime < minRefreshAge)
         {
             return team;
@@ -136,7 +142,10 @@ public class ExternalSourceTeamRefreshService
 
         // The time is recorded even when the source returned no team, so a missing remote team is
         // not asked for again until the minimum age passes.
-        _lastRefreshUtcTimeByTeamId[team.TeamId] = utcNow;
+        lock (_lastRefreshUtcTimeByTeamId)
+        {
+            _lastRefreshUtcTimeByTeamId[team.TeamId] = utcNow;
+        }
 
         return refreshedTeam;
     }
