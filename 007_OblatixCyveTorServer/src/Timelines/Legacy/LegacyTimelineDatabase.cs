@@ -55,7 +55,10 @@ public class LegacyTimelineDatabase : IDocumentDatabase
             // Dropping the cache makes the next call rebuild it from the timeline service and the
             // stored documents.
             ClearCache();
-            return await GetTimelineAsync(timelineIdOrKey, cancellationToken).ConfigureAwait(false);
+            cache = await EnsureCacheCreatedAsync(cancellationToken).ConfigureAwait(false);
+            legacyTimeline = cache.GetTimeline(timelineIdOrKey);
+            return await _timelineService.GetTimelineAsync(
+                legacyTimeline?.TimelineKey ?? timelineIdOrKey, cancellationToken).ConfigureAwait(false);
         }
 
         return timeline;
