@@ -78,10 +78,11 @@ public class SaveDeploymentFileDataUserSettingsRequestHandler : IRequestHandler<
         }
         else
         {
-            // Clearing sets empty strings rather than null. Any stored access token is left as it
-            // is.
+            // Clearing sets empty strings rather than null. Any stored access token is removed as
+            // well.
             deploymentFile.Server.Username = string.Empty;
             deploymentFile.Server.Password = string.Empty;
+            deploymentFile.Server.AccessToken = null;
         }
 
         // Applied before saving so the stored content is already in the form the transformer
