@@ -35,8 +35,8 @@ public class GetProductivityAssignmentsRequestHandler(
     {
         var assignments = await productivityAssignmentsReader.GetAsync(cancellationToken).ConfigureAwait(false);
         // Per group, the entry with no assignee is the default and the rest count as overrides.
-        // First throws if a group has only assignee entries.
-        var assignmentsDic = assignments.AllExcludingBrowsers.GroupBy(a => a.Key.Group).ToDictionary(a => a.Key, a => new AssignmentValueInfo(a.First(x => x.Key.Assignee == null).Value, a.Count(x => x.Key.Assignee != null)));
+        // A group with only assignee entries gets a null default.
+        var assignmentsDic = assignments.AllExcludingBrowsers.GroupBy(a => a.Key.Group).ToDictionary(a => a.Key, a => new AssignmentValueInfo(a.Where(x => x.Key.Assignee == null).Select(x => x.Value).FirstOrDefault(), a.Count(x => x.Key.Assignee != null)));
         var assignedCount = 0;
         var unassignedCount = 0;
         await foreach (var group in adminTopGroupReport.GetAsync(new(GroupTypesExtensions.ReportGroupTypes, filter), cancellationToken).ConfigureAwait(false))
