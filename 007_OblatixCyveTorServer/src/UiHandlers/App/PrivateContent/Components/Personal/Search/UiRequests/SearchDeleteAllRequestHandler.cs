@@ -9,13 +9,15 @@ public class SearchDeleteAllRequestHandler(IUserAccessor userAccessor, SearchSer
 
   public async Task<Unit> Handle(SearchDeleteAllRequest request, CancellationToken cancellationToken) {
     // Device is passed as the environment id. MaxEndTime and MaxCount stay null, so the deletion
-    // is bounded only by the user, dates, timeline type and filter.
+    // is bounded only by the user, dates, timeline type, filter and the untagged-only flag.
     var q = new SearchQuery(userAccessor.User.UserId,
       request.SearchParams.Device,
       request.SearchParams.TimelineType,
       request.SearchParams.From,
       request.SearchParams.To, null, 
-      request.SearchParams.Filter, null);
+      request.SearchParams.Filter, null) {
+      OnlyUntagged = request.SearchParams.OnlyUntagged
+    };
     await searchService.DeleteAllAsync(q, 1000, cancellationToken).ConfigureAwait(false);
     return Unit.Value;
   }
