@@ -173,7 +173,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
             var dayStartShift = (TimeSpan)GetDayStartShift();
 
             var shouldContinue = await exporter.ExportActivityAsync(activity,
-                    environments[query.EnvironmentId ?? timelines.Single(t => t.PublishKey == activity.TimelinePublishKey).EnvironmentId]
+                    environments[string.IsNullOrEmpty(query.EnvironmentId) ? timelines.Single(t => t.PublishKey == activity.TimelinePublishKey).EnvironmentId : query.EnvironmentId]
                         .Name, query.From.StartDateTime(dayStartShift), query.To.EndDateTime(dayStartShift), cancellationToken)
                 .ConfigureAwait(false);
             return shouldContinue;
@@ -371,10 +371,10 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
                         break;
                     }
 
-                    // MaxEndTime is exclusive. Activities ending at or after it were already
+                    // MaxEndTime is inclusive. Activities ending after it were already
                     // returned on an earlier page, so they are skipped here, although they still
                     // count toward MaxCount.
-                    if (query.MaxEndTime is not null && matchedProgress.Activity.EndTime.DateTime >= query.MaxEndTime)
+                    if (query.MaxEndTime is not null && matchedProgress.Activity.EndTime.DateTime > query.MaxEndTime)
                     {
                         continue;
                     }
