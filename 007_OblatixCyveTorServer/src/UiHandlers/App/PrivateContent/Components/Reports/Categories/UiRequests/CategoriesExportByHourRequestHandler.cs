@@ -93,7 +93,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
             var groupBy = (GroupByProductivityCategoriesData)request.GroupBy;
             // Ids arrive as strings. A non-numeric id makes int.Parse throw when enumeration
             // starts, and an empty list gives an empty array.
-            var userIds = request.UserIds.Select(int.Parse).ToArray();
+            var userIds = (request.UserIds ?? Array.Empty<string>()).Select(int.Parse).ToArray();
 
             // The header goes out before any data is loaded. Its columns must match CreateRow one
             // for one: name, date, then one column per report category in the order of the
