@@ -55,7 +55,9 @@ public static class ProductivityByTimeRowFactory
                 while (time.Date > currentInterval.End) {
                     yield return CreateRow();
 
-                    MoveNext();
+                    if (!MoveNext()) {
+                        yield break;
+                    }
                 }
             }
 
