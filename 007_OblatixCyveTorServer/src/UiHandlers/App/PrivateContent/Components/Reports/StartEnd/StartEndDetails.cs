@@ -57,13 +57,18 @@ public class StartEndDetails
 						(TimeSpan?)daySummaries.AverageStartTime(x => x.DayInterval?.Start, dayStartShift)?.ToTimeSpanSeconds(),
 						(TimeSpan?)daySummaries.AverageEndTime(x => x.DayInterval?.End, dayStartShift)?.ToTimeSpanSeconds());
 
+				var expectedDurationForDiff = userIds.Length == 1
+					? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userIds[0], expectedUserWorkHoursByUser)
+					?? expectedUserWorkInSeconds
+					: expectedUserWorkInSeconds;
+
 				var item = new StartEndDetailsItem
 				{
 					Date = d.ToDateTime(),
 					DayType = DayWorkTypeInfoModel.Create(d, workFreeDays, additionalWorkDays, d.IsWeekend()),
 					Duration = activeTime,
-					DurationDiff = expectedUserWorkInSeconds is null ? null :
-						!rangeService.IsWorkDay(d) ? activeTime : activeTime - expectedUserWorkInSeconds,
+					DurationDiff = expectedDurationForDiff is null ? null :
+						!rangeService.IsWorkDay(d) ? activeTime : activeTime - expectedDurationForDiff,
 					LeaveType = shouldIncludeLeaveType ? daySummaries?.FirstOrDefault()?.LeaveType : null
 				};
 
