@@ -12,6 +12,12 @@ public static class WorkplaceReportCalculator
         if (productiveTime == TimeSpanSeconds.Zero && unproductiveTime == TimeSpanSeconds.Zero)
             return isProductivityDefined ? 0 : null;
 
+        if (productiveTime == TimeSpanSeconds.Zero)
+            return 0;
+
+        if (unproductiveTime == TimeSpanSeconds.Zero)
+            return 100;
+
         var percentage = Convert.ToInt32(
             (double)(long)productiveTime /
             (long)(productiveTime + unproductiveTime) *
