@@ -372,6 +372,10 @@ namespace Oblatix.CyveTor.Server.Web.ScopedTasks
                 {
                     registration = registration.As(scopeInstance.Types);
                 }
+                else
+                {
+                    registration = registration.As(scopeInstance.Instance.GetType());
+                }
                 // An externally owned instance is not disposed along with the scope.
                 if (scopeInstance.ExternallyOwned)
                 {
