@@ -66,7 +66,7 @@ public static class WorkplaceActivityReaderExtensions
             // Slices falling on days outside the requested range are dropped, since an activity
             // overlapping the window edge can extend into neighbouring days.
             foreach (var (date, timeOnlyInterval) in timeInterval.GetTimeIntervalsByShiftedDay(dayStartShift).
-                Where(ti => ti.Key >= realDayStartTime.Date && ti.Key <= realDayEndTime.Date))
+                Where(ti => ti.Key >= from && ti.Key <= to))
             {
                 yield return new WorkplaceActivity(workplace, date, timeOnlyInterval);
             }
