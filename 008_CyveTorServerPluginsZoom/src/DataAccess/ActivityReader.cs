@@ -34,10 +34,13 @@ public class ActivityReader(DataProvider dataProvider) : IExternalSourceActivity
             {
                 if (meeting.StartTime.HasValue)
                 {
-                    // FindSystemTimeZoneById throws for an unknown meeting.Timezone ID. The offset
+                    // A meeting whose meeting.Timezone ID cannot be resolved is skipped. The offset
                     // is taken for the start instant, so a meeting that crosses a DST change keeps
                     // the starting offset for its end.
-                    var localTimezoneOffset = TimeZoneInfo.FindSystemTimeZoneById(meeting.Timezone).GetUtcOffset(meeting.StartTime.Value);
+                    if (TryGetUtcOffset(meeting.Timezone, meeting.StartTime.Value) is not TimeSpan localTimezoneOffset)
+                    {
+                        continue;
+                    }
                     // The start is shifted by the zone offset and labelled with that offset. For
                     // example, a 10:00 start with a +02:00 offset becomes 12:00+02:00.
                     var meetingStart = new DateTimeOffset(meeting.StartTime.Value.Add(localTimezoneOffset).Ticks, localTimezoneOffset);
@@ -56,5 +59,17 @@ public class ActivityReader(DataProvider dataProvider) : IExternalSourceActivity
         // Materialized here so the lazy iterator runs once, before the method returns.
         var activities = GetActivities().ToArray();
         return activities;
+    }
+
+    private static TimeSpan? TryGetUtcOffset(string timezone, DateTime time)
+    {
+        try
+        {
+            return TimeZoneInfo.FindSystemTimeZoneById(timezone).GetUtcOffset(time);
+        }
+        catch (Exception e) when (e is TimeZoneNotFoundException or InvalidTimeZoneException or ArgumentException)
+        {
+            return null;
+        }
     }
 }
