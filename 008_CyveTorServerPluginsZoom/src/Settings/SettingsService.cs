@@ -116,11 +116,11 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
         public async Task<ConnectionAction> SaveConfigurationFormAsync(Configuration configuration)
         {
             var savedConfiguration = _globalAppSettings.GetSnapshot().GetZoomConfiguration(_ie);
-            // Equals is called on the saved values, so a saved configuration with a null ClientId
-            // or ClientSecret throws here.
+            // The static string.Equals is used, so a saved configuration with a null ClientId
+            // or ClientSecret is compared without throwing.
             if (savedConfiguration != null &&
-                (!savedConfiguration.ClientSecret.Equals(configuration.ClientSecret) ||
-                 !savedConfiguration.ClientId.Equals(configuration.ClientId)))
+                (!string.Equals(savedConfiguration.ClientSecret, configuration.ClientSecret) ||
+                 !string.Equals(savedConfiguration.ClientId, configuration.ClientId)))
             {
                 var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
                 var warning = translation.Mapper.GetValueOrDefault("zoom.saveConfigurationWarning") ?? "Client ID and/or Client secret changed. All user data will be deleted. Are you sure?";
