@@ -204,9 +204,11 @@ public class SyncService
                 {
                     await _freshBooksUpdater.UpdateTimeEntryWithCyveTorTagAsync(timeEntry, cancellationToken).ConfigureAwait(false);
                 }
-                // The adopted ids are added to the set after remoteTimeEntries was already built
-                // from it, so they are not in remoteTimeEntries for this run.
+                // The adopted ids are added to the set and remoteTimeEntries is built again from
+                // it, with the notes as rewritten above, so they are in remoteTimeEntries for this run.
                 cyveTorTimeEntriesIds.UnionWith(cyveTorTagTimeEntryIds.Select(x => x.TimeEntryId));
+                remoteTimeEntries = freshBooksTimeEntries.Where(t => cyveTorTimeEntriesIds.Contains(t.Id.Value))
+                    .Select(t => t with { Note = t.Note.RemoveEnd(" [CyveTor]") }).ToArray();
             }
             var localTimeEntries = LocalTimeEntryFactory
                 .CreateLocalTimeEntries(daySummaries, projectAndServicesById);
