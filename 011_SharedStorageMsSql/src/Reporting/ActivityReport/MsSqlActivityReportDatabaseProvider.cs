@@ -895,7 +895,7 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
                 if (first) {
                     builder.AppendLine("union all");
                 }
-                builder.AppendLine("select gt.CommonId, sum(gt.TotalSeconds) TotalSeconds");
+                builder.AppendLine("select gt.CommonId, sum(cast(gt.TotalSeconds as bigint)) TotalSeconds");
                 builder.AppendLine($"from {GetGroupTimeTableName(ActivityReportTimeGrouping.Year, groupType)} gt");
                 if (timelineOwner) {
                     builder.AppendLine($"join {TablePrefix}Timeline ti on ti.ReportId = gt.ReportId");
