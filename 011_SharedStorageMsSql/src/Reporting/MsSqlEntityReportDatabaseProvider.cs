@@ -118,7 +118,7 @@ namespace Shared.Storage.MsSql.Reporting
         /// </summary>
         public string GetUnreferencedGroupsSql()
         {
-            return "select g.GroupId from ar_group g where g.reportid = @ReportId and not exists ( select 1 from ar_activity a where a.GroupId = g.GroupId and a.reportid = g.reportid);";
+            return $"select g.GroupId from {_tablePrefix}Group g where g.reportid = @ReportId and not exists ( select 1 from {_tablePrefix}Activity a where a.GroupId = g.GroupId and a.reportid = g.reportid);";
         }
 
         public string UpdateGroupSql()
