@@ -146,7 +146,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
                     yield return new ConnectionAction(translation.GetValueOrDefault("scoro.syncReport"), _connectionUrls.SyncReports(), default(ConnectionActionType));
                 }
                 yield return new ConnectionAction(translation["scoro.editSettings"], _connectionUrls.MyConnectionsForm("settings"), default(ConnectionActionType));
-                yield return new ConnectionAction(translation["scoro.editConfiguration"], _connectionUrls.ConnectionsConfigurationForm("configure"), default(ConnectionActionType));
+                yield return new ConnectionAction(translation["scoro.editConfiguration"], _connectionUrls.MyConnectionsForm("configure"), default(ConnectionActionType));
             }
 
             yield return new ConnectionAction(translation.GetValueOrDefault("scoro.disconnect"), _connectionUrls.ApiAction("disconnect"), ConnectionActionType.Link);
