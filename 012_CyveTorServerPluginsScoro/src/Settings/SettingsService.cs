@@ -463,7 +463,8 @@ public class SettingsService
         }
 
         var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
-        var existingUsersData = users.Select(user => _globalAppSettings.GetSnapshot(SettingsScopes.User(user.UserId)).GetScoroUserData(_ie));
+        var existingUsersData = users.Where(user => user.UserId != _userAccessor.User.UserId)
+            .Select(user => _globalAppSettings.GetSnapshot(SettingsScopes.User(user.UserId)).GetScoroUserData(_ie));
 
         // Entries with no stored data give a null UserId, so they never match.
         return existingUsersData.Any(userData => userData?.UserId == userId);
