@@ -152,7 +152,7 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
             yield return new ConnectionAction(translation.GetValueOrDefault("connectWise.editSettings")!,
                 _connectionUrls.MyConnectionsForm("settings"), ConnectionActionType.StandardPost);
             yield return new ConnectionAction(name: translation.GetValueOrDefault("connectWise.editConfiguration")!,
-                url: _connectionUrls.ConnectionsConfigurationForm("configure"), type: ConnectionActionType.StandardPost);
+                url: _connectionUrls.MyConnectionsForm("configure"), type: ConnectionActionType.StandardPost);
 
             if (syncToConnectWise)
             {
