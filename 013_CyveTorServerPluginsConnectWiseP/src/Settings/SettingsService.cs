@@ -510,6 +510,7 @@ public class SettingsService
             updater.DeleteConnectWise();
             await updater.CommitAsync().ConfigureAwait(false);
             await _syncReportDatabase.DeleteAllForTenantAsync().ConfigureAwait(false);
+            await _syncedTimeEntriesDatabase.DeleteAllForTenantAsync().ConfigureAwait(false);
             // The tag combinations are deleted per user with multitenancy and for the whole tenant
             // (null user id) without it.
             await _tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(_multitenancySettings.Enabled ? _userAccessor.User.UserId : default(int?)).ConfigureAwait(false);
