@@ -17,7 +17,7 @@ public record CreateTimeEntryTimestampDto(
 {
     /// <summary>
     /// With the flag off both times are null and only Hours applies. With it on, a missing end is
-    /// start-of-day plus Hours, so 1.5 hours gives "1:30"; a null or midnight start falls back to
+    /// the start (or midnight) plus Hours, so a midnight start with 1.5 hours gives "1:30"; a null or midnight start falls back to
     /// midnight formatted with the current culture's short time pattern.
     /// </summary>
     public static CreateTimeEntryTimestampDto CreateDto(TimeEntry timeEntry, bool useStartEndForTimeEntry) =>
@@ -34,7 +34,7 @@ public record CreateTimeEntryTimestampDto(
                 : null,
             // EndedTime
             useStartEndForTimeEntry
-                ? (timeEntry.EndTime ?? TimeOnly.MinValue.AddHours(timeEntry.Hours)).ToString("H:mm")
+                ? (timeEntry.EndTime ?? (timeEntry.StartTime ?? TimeOnly.MinValue).AddHours(timeEntry.Hours)).ToString("H:mm")
                 : null,
             timeEntry.Hours,
             timeEntry.Notes
