@@ -24,7 +24,7 @@ public static class UpdateFactory
 
     foreach (TimeEntry remote in remoteEntries)
     {
-      TimeEntryKey key = CreateKey(remote);
+      TimeEntryKey key = CreateKey(remote with { Notes = StripMarker(remote.Notes) });
       decimal remoteDuration = CreateRounded(remote.Hours);
       if (localTimeEntries.TryGetValue(key, out LocalTimeEntry? local))
       {
@@ -86,6 +86,12 @@ public static class UpdateFactory
   {
     // Empty notes become null so that empty and missing notes produce the same key.
     return new TimeEntryKey(localTimeEntry.UserId, localTimeEntry.ProjectId, localTimeEntry.TaskId, localTimeEntry.SpentDate, string.IsNullOrEmpty(localTimeEntry.Notes) ? null : localTimeEntry.Notes);
+  }
+
+  private static string? StripMarker(string? notes)
+  {
+    const string marker = " [CyveTor]";
+    return notes != null && notes.EndsWith(marker, StringComparison.Ordinal) ? notes[..^marker.Length] : notes;
   }
 
   private static decimal CreateRounded(double value)
