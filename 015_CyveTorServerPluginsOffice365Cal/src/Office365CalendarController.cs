@@ -49,10 +49,10 @@ public class Office365CalendarController : ControllerBase
     /// </summary>
     [HttpGet("callback")]
     public async Task<IActionResult> GetAuthCallback(
-        string state, string code, string? error, string? error_description, CancellationToken cancellationToken)
+        string state, string? code, string? error, string? error_description, CancellationToken cancellationToken)
     {
         var result = await _serverAuthenticationSessionService.HandleCallbackAsync(
-            state, code, _userAccessor.User, error, error_description, cancellationToken).ConfigureAwait(false);
+            state, code ?? string.Empty, _userAccessor.User, error, error_description, cancellationToken).ConfigureAwait(false);
 
         // The session service returns an app-relative path; "~/" anchors it to the application
         // root.
