@@ -36,6 +36,18 @@ public class IntervalTests
     }
 
     [Fact]
+    public void AHalfDayLeaveSpendsHalfADayOfCarryOverPerWorkDay()
+    {
+        // Tue 2 .. Thu 4 Jan 2024: 3 work days at half a day each are 1.5 days, all from carry-over.
+        var leaves = new[] { new UserLeaveInterval(1, new DateOnly(2024, 1, 2), new DateOnly(2024, 1, 4), DayFractionType.HalfDay) };
+
+        var taken = AnnualLeaveTaken.Create(2024, 2m, new DateOnly(2024, 1, 31), leaves, None, None);
+
+        Assert.Equal(1.5m, taken.CarryOverDays);
+        Assert.Equal(0m, taken.Days);
+    }
+
+    [Fact]
     public void DateIntervalsIncludeBothEndsAndIntersectToNullWhenApart()
     {
         var january = Interval.Create(new DateOnly(2024, 1, 1), new DateOnly(2024, 1, 31));
