@@ -193,8 +193,8 @@ public class SettingsService
             // Any difference in either credential triggers the confirmation path instead of
             // saving; the new values are not stored here, only carried back through the edit
             // action once the user confirms.
-            if (!currentConfiguration.ClientSecret.Equals(configuration.ClientSecret) ||
-                !currentConfiguration.ClientId.Equals(configuration.ClientId))
+            if (!string.Equals(currentConfiguration.ClientSecret, configuration.ClientSecret) ||
+                !string.Equals(currentConfiguration.ClientId, configuration.ClientId))
             {
                 var translation = await _translationCache.GetTranslationAsync().ConfigureAwait(false);
 
