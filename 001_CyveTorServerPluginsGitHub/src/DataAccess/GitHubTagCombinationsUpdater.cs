@@ -149,7 +149,14 @@ namespace CyveTor.Server.Plugins.GitHub.DataAccess
                             // Tenants with no GitHub admin access token are skipped.
                             if (snapshot.GetGitHubAdminUser(_ie)?.AccessToken != null)
                             {
-                                await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+                                try
+                                {
+                                    await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+                                }
+                                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+                                {
+                                    _logger.LogError(ex, "Updating GitHub issues failed for user {UserId}.", user.Key);
+                                }
                             }
                         }
                     }
