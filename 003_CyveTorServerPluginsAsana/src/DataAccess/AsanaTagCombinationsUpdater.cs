@@ -114,7 +114,14 @@ public class AsanaTagCombinationsUpdater
 						// Tenants whose admin user has no refresh token are skipped.
 						if (adminUser?.RefreshToken != null)
 						{
-							await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+							try
+							{
+								await UpdateTagCombinations(cancellationToken).ConfigureAwait(false);
+							}
+							catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+							{
+								_logger.LogError(ex, "Updating Asana tasks failed for user {UserId}.", user.Key);
+							}
 						}
 					}
 				}
