@@ -46,6 +46,8 @@ public sealed class ZoomAndGoogleCalendarTests : IClassFixture<ZoomAndGoogleCale
                     Meeting("m2", "Review", Day + "T14:00:00Z", 60),
                     Meeting("m3", "Standup", "2026-12-11T09:00:00Z", 15),
                     Meeting("m4", "Customer call", "2026-12-11T15:00:00Z", 45),
+                    // Zoom leaves the time zone of some meetings empty; the other meetings still show.
+                    new { uuid = "m5", topic = "Quick sync", agenda = "", start_time = "2026-12-11T16:00:00Z", duration = 10, timezone = "" },
                 },
             },
             google = new
