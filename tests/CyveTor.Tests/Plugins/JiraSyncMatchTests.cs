@@ -43,4 +43,14 @@ public class JiraSyncMatchTests
         var created = Assert.Single(updates, u => u.Before == null).After!;
         Assert.Equal(("ABC-3", 3600, (string?)null, "acc1"), (created.IssueKey, created.TimeSpentSeconds, created.Comment, created.Author!.AccountId));
     }
+
+    [Fact]
+    public void AWorklogWhoseCommentJiraGivesAsAnEmptyDocumentMatchesTimeWithoutANote()
+    {
+        var local = LocalTimeEntryFactory.CreateLocalTimeEntries([new("acc1", Day, "ABC-3", false, "", TimeSpanMinutes.FromMinutes(60))], new HashSet<string?> { "ABC-3" });
+        var started = Day.ToDateTime(new TimeOnly(9, 0));
+        var remote = WorklogDto.ToWorklog(new WorklogDto("7", 3600, started, started, started, new CommentDto([], null), new JiraUserDto("Ann", null, "acc1"), false, "13", 0, []), "ABC-3");
+
+        Assert.Empty(UpdateFactory.CreateUpdates(local.Entries, [remote]));
+    }
 }
