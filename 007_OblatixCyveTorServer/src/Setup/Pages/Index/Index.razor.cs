@@ -16,7 +16,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Index;
 
 [Authorize(Roles = "Admin")]
 [Route("/")]
-public partial class Index
+public partial class Index : IDisposable
 {
     [Inject]
     public required ISetupDatabaseServiceProvider SetupDatabaseServiceProvider { get; set; }
@@ -46,6 +46,7 @@ public partial class Index
     public ConfigSummaryViewModel[] ConfigSummaryViewModel = [];
     public bool IsLoading;
     public string? LoadingText;
+    private IDisposable? _logSubscription;
 
     protected override async Task OnInitializedAsync()
     {
@@ -59,7 +60,7 @@ public partial class Index
 
         try
         {
-            LogObservable.Subscribe(OnLoadingContextChanged);
+            _logSubscription = LogObservable.Subscribe(OnLoadingContextChanged);
             Translation = await TranslationCache.GetTranslationAsync();
             var summaries = new List<ConfigSummaryViewModel>();
             foreach (var configSummary in ConfigSummaries)
@@ -114,5 +115,10 @@ public partial class Index
     {
         LoadingText = loadingContextChanged.LoadingText;
         InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        _logSubscription?.Dispose();
     }
 }
