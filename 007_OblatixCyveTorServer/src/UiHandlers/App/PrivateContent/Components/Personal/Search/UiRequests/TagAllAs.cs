@@ -43,7 +43,8 @@ public class SearchTagAllAsRequestHandler : IRequestHandler<SearchTagAllAsReques
                 request.SearchParams.From,
                 request.SearchParams.To,
                 null,
-                request.SearchParams.Filter
+                request.SearchParams.Filter,
+                OnlyUntagged: request.SearchParams.OnlyUntagged
             ),
             request.ActivityId,
             request.Notes,
