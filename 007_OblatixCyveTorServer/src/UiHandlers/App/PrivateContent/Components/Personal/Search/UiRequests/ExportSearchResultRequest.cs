@@ -28,7 +28,7 @@ public class ExportSearchResultRequestHandler : IRequestHandler<ExportSearchResu
         // keeps the enum's default value.
         Enum.TryParse(request.ExportType, true, out ExportType exportType);
 
-        var query = new SearchQuery(_userAccessor.User.UserId,request.SearchParams.Device,request.SearchParams.TimelineType,request.SearchParams.From,request.SearchParams.To,null,request.SearchParams.Filter);
+        var query = new SearchQuery(_userAccessor.User.UserId,request.SearchParams.Device,request.SearchParams.TimelineType,request.SearchParams.From,request.SearchParams.To,null,request.SearchParams.Filter,OnlyUntagged: request.SearchParams.OnlyUntagged);
 
         // Only the extension of the supplied name is used. GetFileName strips any directory part
         // first, and a random temp name keeps concurrent exports from colliding.
