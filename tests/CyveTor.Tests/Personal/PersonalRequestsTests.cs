@@ -169,6 +169,12 @@ public sealed class PersonalRequestsTests : IAsyncLifetime
         var activity = Assert.Single((await timelines.GetSnapshotAsync(tagTimeline.TimelineKey)).Values, c => c.EntityType == EntityTypes.Activity);
         var interval = ActivityTimeInterval.FromValues(activity.NewValues)!;
         Assert.Equal((nine, nine.AddMinutes(30)), (interval.Start, interval.End));
+
+        // Deleting all untagged ones that the search finds leaves the activity just tagged.
+        var untagged = search with { OnlyUntagged = true };
+        Assert.DoesNotContain("\"activity\"", Assert.IsType<string>(await PostAsync(new SearchRequest(untagged))));
+        await PostAsync(new SearchDeleteAllRequest(untagged));
+        Assert.Contains("\"Outlook\"", Assert.IsType<string>(await PostAsync(new SearchRequest(search))));
     }
 
     [Fact]
