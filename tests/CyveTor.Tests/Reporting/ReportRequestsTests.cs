@@ -156,6 +156,10 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         var report = await _data.UiAsync("GetWorkplaceReportRequest", new { userId = 1, from = TwoUsersReportServer.Monday, to = TwoUsersReportServer.Monday });
         Assert.Equal((60, 1), ((int)report["office"]!["activeTime"]!, (int)report["office"]!["allWorkingDays"]!));
         Assert.Equal(JTokenType.Null, report["remote"]!.Type);
+        // The office hour was Word alone: with Word productive, the office shows 100 % productive.
+        await _data.UiAsync("AssignProductivityToGroupsRequest", new { groups = new[] { new { groupType = 1, groupKey = "winword.exe" } }, productivityType = 1, categoryId = (int?)null });
+        report = await _data.UiAsync("GetWorkplaceReportRequest", new { userId = 1, from = TwoUsersReportServer.Monday, to = TwoUsersReportServer.Monday });
+        Assert.Equal(100, (int)report["office"]!["productivePercentage"]!);
         var dashboard = await _data.UiAsync("GetTeamDashboardWorkplaceRequest", new
         {
             currentPeriodFrom = TwoUsersReportServer.Monday, currentPeriodTo = TwoUsersReportServer.Monday,
