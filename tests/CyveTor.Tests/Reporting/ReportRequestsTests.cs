@@ -203,6 +203,8 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
             daysOfWeek = (string?)null, hoursOfDay = (string?)null,
         });
         Assert.All(productivity["productivityByUsers"]!, u => Assert.Equal((1.0, 1.5), ((double)u["productiveHours"]!, (double)u["unproductiveHours"]!)));
+        // An application assigned for Bob alone has no default assignment; the list still loads.
+        await _data.UiAsync("AssignProductivityToGroupRequest", new { groupType = 1, groupKey = "excel.exe", assignments = new[] { new { assignee = new { type = 0, id = 2 }, productivityType = 1, categoryId = (int?)null } } });
         var assignments = await _data.UiAsync("GetProductivityAssignmentsRequest", new { filter = (string?)null });
         Assert.Equal([("outlook.exe", 2), ("winword.exe", 1)], assignments["groups"]!.Select(g => ((string)g["key"]!, (int)g["productivityType"]!)).Order());
     }
