@@ -142,11 +142,10 @@ public class AlertsController : Controller
 	{
 		var groupAlerts = dayWorkSummariesMap.Select(g =>
 		{
-			// This uses the same per-user lookup as the early-leave report, and its result
-			// replaces the global start time, so a per-user custom value changes the threshold for
-			// late arrival.
+			// A per-user custom presence start, when one exists, overrides the global start time
+			// of day.
 			var userRequiredPresenceFrom = CustomWorkTimeSettingsHelper
-				.GetRequiredPresenceToForUser(g.Key.UserId, expectedPresenceByUser)
+				.GetRequiredPresenceFromForUser(g.Key.UserId, expectedPresenceByUser)
 				?? expectedPresenceFrom;
 
 			var groupItems = g.Value
