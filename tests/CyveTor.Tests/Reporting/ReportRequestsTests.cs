@@ -3,6 +3,9 @@ using System.Text;
 using CyveTor.Tests.Api;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Server.Settings;
+using Oblatix.CyveTor.Shared.Time;
 using Xunit;
 
 namespace CyveTor.Tests.Reporting;
@@ -229,5 +232,28 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         Assert.Equal(100, (int)progress["progressPercentage"]!);
         var totals = await _data.UiAsync("TotalHoursRequest", TwoUsersReportServer.Range(new { groupBy = 2 }));
         Assert.Equal([9000, 9000], totals["items"]!.Select(r => (int)r["totalWorkTime"]!));
+    }
+
+    [Fact]
+    public async Task LateArrivalAlertsGiveTheArrivalTime()
+    {
+        // Required presence from 8:00: both users arrived late at 9:00 on Monday (and left at 12:00).
+        var before = _data.Server.AppSettings.GetSnapshot().GetWorkTimeRequiredPresence();
+        using (var updater = await _data.Server.AppSettings.GetUpdaterForGlobalScopeAsync())
+        {
+            updater.SetWorkTimeRequiredPresence(new RequiredPresenceSettings(true, new TimeOnlySeconds(8, 0, 0), new TimeOnlySeconds(17, 0, 0)));
+            await updater.CommitAsync();
+        }
+        try
+        {
+            var alerts = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync($"ui-api/analytics/alerts?from={TwoUsersReportServer.Monday}&to=2026-12-08&alertType=2"));
+            Assert.Equal([9 * 3600, 9 * 3600], alerts["groups"]!.Select(g => (int)Assert.Single(g["alerts"]!)["endTime"]!));
+        }
+        finally
+        {
+            using var updater = await _data.Server.AppSettings.GetUpdaterForGlobalScopeAsync();
+            updater.SetWorkTimeRequiredPresence(before);
+            await updater.CommitAsync();
+        }
     }
 }
