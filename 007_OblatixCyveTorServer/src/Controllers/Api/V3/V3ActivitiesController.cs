@@ -188,7 +188,7 @@ public class V3ActivitiesController(
             {
                 deleteActivityResource = null;
             }
-            else if (Request.ContentType.IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.cyvetor.v3+json"))
+            else if ((Request.ContentType?.Split(';')[0].Trim()).IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.cyvetor.v3+json"))
             {
                 deleteActivityResource = JsonConvert.DeserializeObject<V3DeleteActivityResource>(content);
             }
