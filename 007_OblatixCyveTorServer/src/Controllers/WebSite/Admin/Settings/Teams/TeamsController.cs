@@ -52,7 +52,7 @@ public class TeamsController : Controller {
 		return new SaveTeamGetModel {
 			Name     = !teamId.HasValue ? "" : team.Name,
 			AllUsers = allUsers.Select (u => u.Username).Distinct (StringComparer.OrdinalIgnoreCase).Order ().ToArray (),
-			Users    = team.Members.Select (gm => new { User = allUsers.FirstOrDefault (u => u.UserId == gm.UserId), SourceName = string.IsNullOrEmpty (gm.EnvironmentId) ? null : deviceDisplayNamesByEnvironmentIds [gm.EnvironmentId] }).Where (x => x.User != null).Select (x => FormatTeamMember (x.User.Username, x.SourceName)).ToArray (),
+			Users    = team.Members.Select (gm => new { User = allUsers.FirstOrDefault (u => u.UserId == gm.UserId), SourceName = string.IsNullOrEmpty (gm.EnvironmentId) ? null : deviceDisplayNamesByEnvironmentIds.GetValueOrDefault (gm.EnvironmentId) }).Where (x => x.User != null).Select (x => FormatTeamMember (x.User.Username, x.SourceName)).ToArray (),
 		};
 	}
 
