@@ -89,7 +89,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared
             // environment is known are kept; the environment check keeps later lookups by
             // environment id from failing.
             var timelines = timelinesResult.Timelines
-                .Where(t => timelineKeys.Contains(t.TimelineKey) && environmentByEnvironmentId.ContainsKey(t.EnvironmentId));
+                .Where(t => timelineKeys.Contains(t.TimelineKey) && t.EnvironmentId != null && environmentByEnvironmentId.ContainsKey(t.EnvironmentId));
             var timelinesArray = timelines.ToArray();
             return timelinesArray;
         }
