@@ -256,20 +256,20 @@ public class PersonalSummaryReportMailBuilder
             MailReportPeriod.Weekly => new MailPeriodTranslations(
                     Subject: translation.Translate("emailMessage.weeklyReport"),
                     Title: translation.Translate("emailMessage.weeklyReportFor"),
-                    Subtitle: currentDate.WeekStart(firstDayOfWeek).ToString("O") + " - " + currentDate.WeekEnd(firstDayOfWeek).ToString(
+                    Subtitle: mailPeriod.Current.Start.WeekStart(firstDayOfWeek).ToString("O") + " - " + mailPeriod.Current.Start.WeekEnd(firstDayOfWeek).ToString(
                         "O") + " ",
                     CurrentPeriodText: translation.Translate("emailMessage.thisWeek"),
                     PreviousPeriodText: translation.Translate("emailMessage.previousWeek")),
             MailReportPeriod.Monthly => new MailPeriodTranslations(
                     Subject: translation.Translate("emailMessage.monthlyReport"),
                     Title: translation.Translate("emailMessage.monthlyReportFor"),
-                    Subtitle: currentDate.ToString("Y"),
+                    Subtitle: mailPeriod.Current.Start.ToString("Y"),
                     CurrentPeriodText: translation.Translate("emailMessage.thisMonth"),
                     PreviousPeriodText: translation.Translate("emailMessage.previousMonth")),
             MailReportPeriod.Annual => new MailPeriodTranslations(
                     Subject: translation.Translate("emailMessage.annualReport"),
                     Title: translation.Translate("emailMessage.annualReportFor"),
-                    Subtitle: currentDate.ToString("yyyy"),
+                    Subtitle: mailPeriod.Current.Start.ToString("yyyy"),
                     CurrentPeriodText: translation.Translate("emailMessage.thisYear"),
                     PreviousPeriodText: translation.Translate("emailMessage.previousYear")),
             _ => throw new ArgumentOutOfRangeException(nameof(mailPeriod))
