@@ -125,6 +125,7 @@ public partial class AddAdministrator : ComponentBase
         await InvokeAsync(StateHasChanged);
         try
         {
+            Username = null;
             await AddDbAdmin();
         }
         catch (Exception e)
