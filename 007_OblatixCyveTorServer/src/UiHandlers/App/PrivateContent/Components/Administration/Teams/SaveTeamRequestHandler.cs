@@ -13,7 +13,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Admini
 
 /// <summary>
 /// Saves a team after checking rights, rejecting a duplicate name and refusing to edit a team that
-/// has a source, then rebuilds members only when the request lists any.
+/// has a source, then rebuilds members from the selection; an empty selection clears them.
 /// </summary>
 public class SaveTeamRequestHandler : IRequestHandler<SaveTeamRequest>
 {
@@ -74,8 +74,8 @@ public class SaveTeamRequestHandler : IRequestHandler<SaveTeamRequest>
 			throw new InvalidOperationException("Can no edit external team.");
 		}
 
-		// With an empty selection the existing members are left as they are rather than cleared.
-		if (request.SelectedUsers.Any())
+		// An empty selection clears the members.
+		if (request.SelectedUsers != null)
 		{
 			var parsedTeamMembers = request.SelectedUsers.Select(ParseTeamMember).ToArray();
 			var parsedUsernames = parsedTeamMembers
@@ -103,8 +103,8 @@ public class SaveTeamRequestHandler : IRequestHandler<SaveTeamRequest>
 		if (getEnvironmentIdAsValue)
 		{
 			var allTimelineEnvironments = await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-			// Duplicate device display names make ToDictionary throw, failing the whole save.
-			return allTimelineEnvironments.ToDictionary(e => e.DeviceDisplayName, e => e.Environment.EnvironmentId);
+			// Environments that share a device display name resolve to a single id.
+			return allTimelineEnvironments.GroupBy(e => e.DeviceDisplayName).ToDictionary(g => g.Key, g => g.Last().Environment.EnvironmentId);
 		}
 
 		var allTimelines = await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
