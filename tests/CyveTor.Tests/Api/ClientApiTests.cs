@@ -92,6 +92,9 @@ public abstract class ClientApiTests<TServer> : IClassFixture<TServer> where TSe
                 .Where(e => (string?)e["entityType"] == "Activity").ToArray();
         Assert.Equal([3, 4], activities.Select(a => (int)a["entityId"]!).Order());
         Assert.All(activities, a => Assert.Equal("Project A", (string?)a["values"]!["name"]));
+
+        // The client deletes one, naming the last change it saw, in its media type with a charset.
+        await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Delete, "api/timelines/c4-1/activities/3", """{"expectedLastChangeId":"4-44"}"""));
     }
 
     [Fact]
