@@ -156,6 +156,14 @@ public abstract class ClientApiTests<TServer> : IClassFixture<TServer> where TSe
         var settingsEtag = settings.Headers.GetValues("CyveTor-Env-ClientSettings-ETag").Single();
         Assert.Equal(HttpStatusCode.NotModified, (await _server.SendAsync(HttpMethod.Get, "api/clientsettings", ifNoneMatch: settingsEtag)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _server.SendAsync(HttpMethod.Get, "api/clientsettings", ifNoneMatch: "\"other\"")).StatusCode);
+
+        // Blurring that the administrator turns on reaches the clients as new settings.
+        using (var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync())
+        {
+            updater.Update("screenshots.blur", true);
+            await updater.CommitAsync();
+        }
+        Assert.Contains("blurScreenshots", (await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/clientsettings", ifNoneMatch: settingsEtag))).ToString());
     }
 
     [Fact]
