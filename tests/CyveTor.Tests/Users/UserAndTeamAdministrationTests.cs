@@ -6,6 +6,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.Users;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Teams;
+using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 
@@ -70,6 +71,13 @@ public sealed class UserAndTeamAdministrationTests : IAsyncLifetime
             var dev = Assert.Single(await _db.Teams.GetAllAsync());
             Assert.Equal([admin.UserId, ann.UserId], dev.Members.Select(m => m.UserId).Order());
             await Assert.ThrowsAnyAsync<Exception>(() => save.Handle(new SaveTeamRequest(null, "dev", []), CancellationToken.None));
+
+            // Two devices of one name don't stop a save, and an empty selection clears the members.
+            var environments = _db.Container.Resolve<TimelineEnvironmentDatabase>();
+            await environments.CreateOrUpdateDeviceDisplayNameAsync("env-1", "Laptop", admin.UserId);
+            await environments.CreateOrUpdateDeviceDisplayNameAsync("env-2", "Laptop", ann.UserId);
+            await save.Handle(new SaveTeamRequest(dev.TeamId, "Dev", []), CancellationToken.None);
+            Assert.Empty(Assert.Single(await _db.Teams.GetAllAsync()).Members);
 
             await teams.Delete(dev.TeamId);
             Assert.Empty(await _db.Teams.GetAllAsync());
