@@ -235,9 +235,12 @@ public class SyncService
 						.UpdateTimeEntryWithCyveTorTagAsync(timeEntry, useStartEndForTimeEntry, cancellationToken)
 						.ConfigureAwait(false);
 				}
-				// Ids saved above join the set in memory. They are not used again in this run,
-				// because timeEntriesFromCyveTor was already built from the old set.
+				// Ids saved above join the set in memory and timeEntriesFromCyveTor is built again
+				// from it, so they are updated in this run rather than created a second time.
 				cyveTorTimeEntriesIds.UnionWith(notSavedIds.Select(x => x.TimeEntryId));
+				timeEntriesFromCyveTor = harvestTimeEntries
+					.Where(t => cyveTorTimeEntriesIds.Contains(t.Id!.Value) && harvestUsersByServerUserId.Values.Any(u => u.UserId == t.UserId))
+					.ToArray();
 			}
 
 			// Create the local time entries from the day summaries
