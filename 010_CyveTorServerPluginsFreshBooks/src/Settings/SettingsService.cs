@@ -446,8 +446,8 @@ public class SettingsService(
     }
 
     /// <summary>
-    /// User data is removed before the configuration, then the tenant's sync reports and all tag
-    /// combinations.
+    /// User data is removed before the configuration, then the tenant's sync reports, synced entries
+    /// and all tag combinations.
     /// </summary>
     public async Task<ConnectionAction> RemovePluginConfigurationAndAllDataAsync(CancellationToken cancellationToken)
     {
@@ -455,6 +455,7 @@ public class SettingsService(
         await RemoveConfigurationAsync().ConfigureAwait(false);
 
         await syncReportDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
+        await syncedTimeEntriesDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
         await tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(multitenancySettings.Enabled ? userAccessor.User.UserId : null).ConfigureAwait(false);
 
         return new ConnectionAction(
