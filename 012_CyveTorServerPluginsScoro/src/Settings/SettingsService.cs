@@ -414,6 +414,7 @@ public class SettingsService
             updater.DeleteScoro();
             await updater.CommitAsync().ConfigureAwait(false);
             await _syncReportDatabase.DeleteAllAsync().ConfigureAwait(false);
+            await _syncedTimeEntriesDatabase.DeleteAllForTenantAsync().ConfigureAwait(false);
             // With multitenancy, the cached tag combinations of the current user are removed.
             // Without it, null is passed instead of a user id.
             await _tagCombinationsCache.DeleteFromCacheAndDatabaseAsync(_multitenancySettings.Enabled ? _userAccessor.User.UserId : null)
