@@ -81,6 +81,24 @@ public sealed class FreshBooksPluginTests : IClassFixture<FreshBooksPluginTests.
         Assert.Equal((1, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
         var item = Assert.Single((await _server.UiAsync(HttpMethod.Get, $"ui-api/freshbooks/reportItems?id={report["reportId"]}"))["reportItems"]!.ToArray());
         Assert.Equal(5400, (int)item["newDurationInSeconds"]!);
+
+        // An entry the sync made whose id was never recorded (its note still ends in " [CyveTor]")
+        // is adopted and kept for the matching time, not deleted nor created a second time.
+        await _server.UiAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", new
+        {
+            tagCombination = "FreshBooks, Shop Ltd, Web shop #12", isBillable = true, date = DateTime.Today.ToString("yyyy-MM-dd"),
+            timeIntervals = new[] { new { fromMilliSeconds = start.AddHours(2).ToUnixTimeMilliseconds(), toMilliSeconds = start.AddHours(3).ToUnixTimeMilliseconds() } },
+        });
+        var unrecorded = entry.DeepClone().AsObject();
+        (unrecorded["service_id"], unrecorded["duration"], unrecorded["note"]) = (null, 3600, " [CyveTor]");
+        var url = _server.FreshBooksUrl;
+        using (var browser = await PluginServer.StandInClientAsync($"{url}/oauth/authorize", $"{url}/auth/oauth/token"))
+            unrecorded = JsonNode.Parse(await (await browser.PostAsync($"{url}/timetracking/business/5/time_entries",
+                System.Net.Http.Json.JsonContent.Create(new JsonObject { ["time_entry"] = unrecorded }))).Content.ReadAsStringAsync())!["time_entry"]!.AsObject();
+        await _server.UiAsync(HttpMethod.Get, "ui-api/freshbooks/sync");
+        var entries = await TimeEntriesAsync();
+        Assert.Equal(2, entries.Length);
+        Assert.Contains(entries, e => (int)e["id"]! == (int)unrecorded["id"]! && (long)e["duration"]! == 3600);
     }
 
     private async Task<JsonNode[]> TimeEntriesAsync()
