@@ -74,5 +74,9 @@ public sealed class ScoroPluginTests : IClassFixture<ScoroPluginTests.Server>
         Assert.DoesNotContain("[CyveTor]", (string?)entry["description"] ?? "");
         var report = Assert.Single((await _server.UiAsync(HttpMethod.Get, "ui-api/scoro/reports"))["reports"]!.ToArray());
         Assert.Equal((1, 0), ((int)report["numberOfItems"]!, (int)report["numberOfErrors"]!));
+
+        // The user logs in again with the password typed anew: the user's own link is no other user's.
+        var again = await _server.UiAsync(HttpMethod.Post, "ui-api/scoro/userSettings", new { username = "ann", password = "pw" });
+        Assert.Equal("private/administration/connections-settings/my-connections", (string?)again["url"]);
     }
 }
