@@ -121,6 +121,14 @@ public sealed class GitHubAndOffice365CalendarTests : IClassFixture<GitHubAndOff
         await _server.UiAsync(HttpMethod.Post, "ui-api/office365calendar/configure", new { clientSecret = "secret" }, HttpStatusCode.BadRequest);
         await _server.UiAsync(HttpMethod.Post, "ui-api/office365calendar/configure", new { clientId = "client", clientSecret = "secret" });
 
+        // A sign-in the user refuses comes back with an error and no code: the user is shown the error.
+        using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _server.Client.BaseAddress })
+        {
+            browser.DefaultRequestHeaders.Authorization = _server.Client.DefaultRequestHeaders.Authorization;
+            var refusal = await browser.GetAsync("ui-api/office365calendar/callback?state=s&error=access_denied&error_description=declined");
+            Assert.Contains("messageType=error", refusal.Headers.Location?.OriginalString);
+        }
+
         var types = await _server.UiAsync(HttpMethod.Post, "ui-api/requests/GetUserConnectionTypesRequest", new { });
         var connect = types["connectionTypes"]!.Single(t => (string?)t["name"] == "Office 365 Calendar")["action"]!;
         var signIn = await _server.UiAsync(HttpMethod.Get, (string)connect["url"]!);
