@@ -98,7 +98,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
             if (!_authorizationTokenAccessor.Token.IsAuthorized(Operation.EditClientSettings))
                 return;
 
-            var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+            var updater = await (_multitenancySettings.Enabled ? _globalAppSettings.GetUpdaterAsync(CancellationToken.None) : _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None));
             try
             {
                 var clientSettings = updater.GetClientSettings();
@@ -139,7 +139,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
             if (!_authorizationTokenAccessor.Token.IsAuthorized(Operation.EditClientSettings))
                 return;
             
-            var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+            var updater = await (_multitenancySettings.Enabled ? _globalAppSettings.GetUpdaterAsync(CancellationToken.None) : _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None));
             try
             {
                 var clientSettings = updater.GetClientSettings();
@@ -603,8 +603,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.ClientSettin
                 var modifyWeekStart = clientSettingsViewModel is { DailyBackup: true, BackupScheduleOverride: true };
                 var fixNullForLegacyTagConflictStrategyForbidden = clientSettingsViewModel is { TagConflictStrategy: TagConflictStrategy.Ask, TagConflictStrategyOverride: true };
 
-                // With multitenancy the tenant-scoped updater is used; otherwise the global one.
-                // Clone and Delete always use the global scope.
+                // With multitenancy the tenant-scoped updater is used; otherwise the global one,
+                // as in ToggleEnabled, Clone and Delete.
                 var globalAppSettingsUpdater = _multitenancySettings.Enabled
                     ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
                     : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
