@@ -163,6 +163,13 @@ public sealed class PersonalRequestsTests : IAsyncLifetime
         Assert.Equal(["date", "activity", "loadMore"], lines.Select(l => l.GetProperty("$type").GetString()));
         Assert.Equal("Outlook", lines[1].GetProperty("title").GetString());
 
+        // One activity a page: the page the load-more query asks for holds the activity the first page left out.
+        var page = search with { Filter = "", MaxCount = 1 };
+        var first = Assert.IsType<string>(await PostAsync(new SearchRequest(page))).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement).ToArray();
+        page = page with { MaxEndTime = first[^1].GetProperty("nextSearchQuery").GetProperty("maxEndTime").GetDateTime() };
+        var second = Assert.IsType<string>(await PostAsync(new SearchRequest(page))).Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonDocument.Parse(l).RootElement);
+        Assert.Equal(["Code", "Outlook"], first.Concat(second).Where(l => l.GetProperty("$type").GetString() == "activity").Select(l => l.GetProperty("title").GetString()));
+
         await PostAsync(new SearchTagAllAsRequest(search, null, "inbox", "Mail", false, "Overwrite"));
         var timelines = _container.Resolve<ITimelineService>();
         var tagTimeline = (await timelines.GetTimelinesAsync()).Single(t => t.OwnerId == user.UserId && t.Schema.Type.Name == "CyveTor/Tags");
