@@ -64,6 +64,8 @@ public sealed class WebHostStartTests : IAsyncLifetime
         // The API home needs a signed-in client: its bearer challenge answers.
         var api = await _client.SendAsync(Get("api", "application/vnd.cyvetor.v3+json"));
         Assert.Equal(HttpStatusCode.Unauthorized, api.StatusCode);
+        // Also when the client accepts two of the types the server writes.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _client.SendAsync(Get("api", "application/vnd.cyvetor.v3+json, application/json"))).StatusCode);
         // A version the server does not speak is not acceptable.
         Assert.Equal(HttpStatusCode.NotAcceptable, (await _client.SendAsync(Get("api", "application/vnd.cyvetor.v9+json"))).StatusCode);
 
