@@ -17,7 +17,7 @@ using Xunit;
 namespace CyveTor.Tests.Leave;
 
 /// <summary>
-/// A leave request (U8, W13, M7) through the server's LeaveService over PostgreSQL: an employee asks,
+/// A leave request through the server's LeaveService over PostgreSQL: an employee asks,
 /// the approver gets a notification and a mail, approves, and the employee gets the answer. The
 /// mails go to an in-memory sender.
 /// </summary>

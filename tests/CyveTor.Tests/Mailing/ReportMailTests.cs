@@ -13,7 +13,7 @@ using Xunit;
 namespace CyveTor.Tests.Mailing;
 
 /// <summary>
-/// The scheduled report mails (M1): ReportsEmailSender, as its scheduler runs it, builds each due
+/// The scheduled report mails: ReportsEmailSender, as its scheduler runs it, builds each due
 /// report from the database, mails it and records the period as sent. Over PostgreSQL, with the
 /// mails kept in memory.
 /// </summary>

@@ -36,7 +36,7 @@ using Xunit;
 namespace CyveTor.Tests.Personal;
 
 /// <summary>
-/// A user's own requests (auto tags U4 and U5, search U6) posted to ui-api/requests as the web app
+/// A user's own requests (auto tags and search) posted to ui-api/requests as the web app
 /// posts them, over PostgreSQL, with the server's modules and handlers registered as the server
 /// registers them.
 /// </summary>

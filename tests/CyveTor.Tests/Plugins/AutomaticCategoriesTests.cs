@@ -6,9 +6,9 @@ using CyveTor.Tests.Api;
 namespace CyveTor.Tests.Plugins;
 
 /// <summary>
-/// Automatic categories (B6, U25) from the server's start against the categorisation stand-in: refused
+/// Automatic categories from the server's start against the categorisation stand-in: refused
 /// without a licence, then under the trial the uploaded applications and websites get categories
-/// that the categories report (U18) shows; a second run with unchanged categories gets 304.
+/// that the categories report shows; a second run with unchanged categories gets 304.
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class AutomaticCategoriesTests : IClassFixture<AutomaticCategoriesTests.Server>

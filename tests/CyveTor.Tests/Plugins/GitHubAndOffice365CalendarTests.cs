@@ -7,7 +7,7 @@ using CyveTor.Tests.Api;
 namespace CyveTor.Tests.Plugins;
 
 /// <summary>
-/// The GitHub (G1, G2) and Office 365 Calendar (G11) plugins from the server's start, against the
+/// The GitHub and Office 365 Calendar plugins from the server's start, against the
 /// stand-ins of GitHub and Microsoft: the administrator configures, a user connects and picks, the
 /// jobs run.
 /// </summary>

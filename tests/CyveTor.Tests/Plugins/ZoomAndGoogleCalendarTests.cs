@@ -9,7 +9,7 @@ using CyveTor.Tests.Api;
 namespace CyveTor.Tests.Plugins;
 
 /// <summary>
-/// The Zoom (G9) and Google Calendar (G10) plugins from the server's start, against the stand-ins of
+/// The Zoom and Google Calendar plugins from the server's start, against the stand-ins of
 /// Zoom and Google: the administrator configures, a user connects (and picks calendars), the
 /// meetings and events show in the day view, the user disconnects or Zoom de-authorizes.
 /// </summary>

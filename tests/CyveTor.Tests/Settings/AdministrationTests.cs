@@ -14,9 +14,9 @@ using Xunit;
 namespace CyveTor.Tests.Settings;
 
 /// <summary>
-/// The administrator's settings pages on a whole server: client settings profiles (W26), general
-/// settings (W23), favourite links (U36), the deployment file (W28), invoices (W15), work-free
-/// days from the public-holiday stand-in (W24, B5) and the annual leave of a fresh database (U7, U29).
+/// The administrator's settings pages on a whole server: client settings profiles, general
+/// settings, favourite links, the deployment file, invoices, work-free
+/// days from the public-holiday stand-in and the annual leave of a fresh database.
 /// </summary>
 [Collection(ApiServer.Collection)]
 public sealed class AdministrationTests : IClassFixture<ApiServer>
@@ -135,7 +135,7 @@ public sealed class AdministrationTests : IClassFixture<ApiServer>
         Assert.Equal("DE", (string?)saved["selectedCountry"]!["countryCode"]);
         Assert.Equal(holidays.Count(), saved["workFreeDays"]!.Count());
 
-        // The automatic load (B5) adds the country's holidays of this year and the ten after it.
+        // The automatic load adds the country's holidays of this year and the ten after it.
         Startup.Container.Resolve<WorkFreeDaysAutomaticLoadScheduler>().Schedule(TimeSpan.Zero);
         var lastYear = (DateTime.UtcNow.Year + 10).ToString();
         for (var i = 0; i < 100 && !(await _server.UiAsync(HttpMethod.Get, "ui-api/workFreeDays"))["workFreeDays"]!.Any(d => ((string)d["date"]!).StartsWith(lastYear)); i++)

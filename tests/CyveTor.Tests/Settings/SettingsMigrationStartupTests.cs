@@ -11,7 +11,7 @@ using Xunit;
 namespace CyveTor.Tests.Settings;
 
 /// <summary>
-/// The settings migrations of a server start (B11): a fresh database gets the default client
+/// The settings migrations of a server start: a fresh database gets the default client
 /// settings, and the tag key shortcuts of the legacy user settings move into each user's settings
 /// scope, once.
 /// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace CyveTor.Tests.Timelines;
 
 /// <summary>
-/// The allowed tag list can come from a file (B9): once the source is set to the file, the list is
+/// The allowed tag list can come from a file: once the source is set to the file, the list is
 /// read from it, and a change of the file is read again.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]

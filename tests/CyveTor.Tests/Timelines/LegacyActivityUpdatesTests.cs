@@ -11,7 +11,7 @@ using Xunit;
 namespace CyveTor.Tests.Timelines;
 
 /// <summary>
-/// A legacy (V2) device uploads its entities by its own source ids (C5): the change generator turns
+/// A legacy (V2) device uploads its entities by its own source ids: the change generator turns
 /// them into changes numbered after the timeline's last ones, updates and deletes find their entity
 /// through the source id map, and a repeated source id is refused.
 /// </summary>

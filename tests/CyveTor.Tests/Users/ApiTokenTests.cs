@@ -11,7 +11,7 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// A desktop client asks POST /api/token for its bearer token with the OAuth2 password grant (A1).
+/// A desktop client asks POST /api/token for its bearer token with the OAuth2 password grant.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]
 public sealed class ApiTokenTests : IAsyncLifetime

@@ -9,8 +9,8 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// The rights a request's user gets (A7): UserContextFactory builds the token from the role
-/// memberships (W21), the default role, team roles and the archived state.
+/// The rights a request's user gets: UserContextFactory builds the token from the role
+/// memberships, the default role, team roles and the archived state.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]
 public sealed class AuthorizationTests : IAsyncLifetime

@@ -14,7 +14,7 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// API calls carry the token as "Authorization: Bearer ..." (A2); the OAuth scheme finds its user
+/// API calls carry the token as "Authorization: Bearer ..."; the OAuth scheme finds its user
 /// through the user cache.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]

@@ -16,7 +16,7 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// The browser sign-in cookie (A3): AccountControllerService issues it with the user's cookie
+/// The browser sign-in cookie: AccountControllerService issues it with the user's cookie
 /// secret, and CookieValidator keeps accepting it only while that secret holds and the account is
 /// not locked.
 /// </summary>

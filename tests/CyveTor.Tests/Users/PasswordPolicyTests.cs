@@ -7,7 +7,7 @@ namespace CyveTor.Tests.Users;
 
 /// <summary>
 /// The password policy (passwordPolicy.minLength, passwordPolicy.minCharacterGroups) that every
-/// password set, reset or changed (A4) and the administrator added at start (H5) must pass.
+/// password set, reset or changed and the administrator added at start must pass.
 /// </summary>
 public class PasswordPolicyTests
 {

@@ -10,7 +10,7 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// Teams in the administration: the team list (U23) and a user's teams with the primary team (U24),
+/// Teams in the administration: the team list and a user's teams with the primary team,
 /// kept in the document database.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]

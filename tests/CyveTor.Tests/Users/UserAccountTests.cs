@@ -11,9 +11,9 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// Accounts through UserService as the server joins it: the administrator added at start (H5), the
-/// set-password link of a new user and the forgotten password (A4), the licence's user limit in the
-/// user administration (W19) and the hourly clean-up of expired password resets (B10).
+/// Accounts through UserService as the server joins it: the administrator added at start, the
+/// set-password link of a new user and the forgotten password, the licence's user limit in the
+/// user administration and the hourly clean-up of expired password resets.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]
 public sealed class UserAccountTests : IAsyncLifetime

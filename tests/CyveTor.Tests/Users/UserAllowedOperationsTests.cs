@@ -5,7 +5,7 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// What an administrator may do to a user in the user administration (W19), as UsersController and
+/// What an administrator may do to a user in the user administration, as UsersController and
 /// UserService ask UsersAllowedOperationsBuilder.
 /// </summary>
 public class UserAllowedOperationsTests

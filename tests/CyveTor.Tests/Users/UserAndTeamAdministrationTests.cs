@@ -13,8 +13,8 @@ using Xunit;
 namespace CyveTor.Tests.Users;
 
 /// <summary>
-/// The administrator manages users through ui-api/users (W19) and teams through the team UI request
-/// and ui-api/teams (U23, W20); a user without the administrator role is refused (A7).
+/// The administrator manages users through ui-api/users and teams through the team UI request
+/// and ui-api/teams; a user without the administrator role is refused.
 /// </summary>
 [Collection(UsersTestDatabase.Collection)]
 public sealed class UserAndTeamAdministrationTests : IAsyncLifetime
