@@ -1,32 +1,46 @@
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Ui;
+using Oblatix.CyveTor.Shared.Workplaces.Settings;
 
-namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Workplace
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Workplace;
+
+public class GetWorkplaceSettingsRequestHandler : IRequestHandler<GetWorkplaceSettingsRequest, GetWorkplaceSettingsResponse>
 {
-    /// <summary>
-    /// RuleType, IpAddress and Workplace are sent as strings for display and editing in the UI.
-    /// </summary>
-    public record WorkplaceRuleSettingsModel(
-        string RuleType,
-        string IpAddress,
-        string Workplace);
+    private readonly GlobalAppSettings _appSettings;
+    private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
 
-    [UiRequestAttribute(UiRequestAccess.Admin)]
-    public record GetWorkplaceSettingsRequest : IRequest<GetWorkplaceSettingsResponse>;
+    public GetWorkplaceSettingsRequestHandler(GlobalAppSettings appSettings, IAuthorizationTokenAccessor authorizationTokenAccessor)
+    {
+        _appSettings = appSettings;
+        _authorizationTokenAccessor = authorizationTokenAccessor;
+    }
+
+    public Task<GetWorkplaceSettingsResponse> Handle(GetWorkplaceSettingsRequest request, CancellationToken cancellationToken)
+    {
+        // Reading needs the same permission as saving, so users who cannot edit workplace settings
+        // cannot see the rules either.
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditWorktimeSettings);
+        // All values come from one snapshot, so enabled flag, default and rules in the response
+        // are mutually consistent.
+        var snapshot = _appSettings.GetSnapshot();
+
+        return Task.FromResult(new GetWorkplaceSettingsResponse(
+            snapshot.GetWorkplaceEnabled(),
+            snapshot.GetDefaultWorkplace(),
+            snapshot.GetWorkplaceRules().Select(sr => new WorkplaceRuleSettingsModel(sr.RuleType, sr.IpAddress, sr.Workplace)).ToArray(),
+            WorkplaceUiSettingsOptionValues.DefaultWorkplaceOptions.Select(ToModel).ToArray(),
+            WorkplaceUiSettingsOptionValues.RuleWorkplaceOption.Select(ToModel).ToArray(),
+            WorkplaceUiSettingsOptionValues.RuleWorkplaceTypeOption.Select(ToModel).ToArray()
+        ));
+    }
 
     /// <summary>
-    /// The option arrays supply the choices for the default workplace and for each rule's workplace
-    /// and workplace type.
+    /// Maps the shared option list to the UI model; the fields carry over one to one.
     /// </summary>
-    public record GetWorkplaceSettingsResponse(
-        bool Enabled,
-        string DefaultWorkplace,
-        WorkplaceRuleSettingsModel[] Rules,
-        WorkplaceOptionItemModel[] DefaultWorkplaceOptions,
-        WorkplaceOptionItemModel[] WorkplaceRuleWorkplaceOption,
-        WorkplaceOptionItemModel[] WorkplaceRuleWorkplaceTypeOption);
+    private static WorkplaceOptionItemModel ToModel(WorkplaceOptionItem item)
+    {
+        return new WorkplaceOptionItemModel(item.Id, item.TranslationKey);
+    }
 
 }
