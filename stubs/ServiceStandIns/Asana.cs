@@ -1,4 +1,4 @@
-// Stands in for Asana (sign-in and the REST API on app.asana.com) for the Asana plugin (003): the OAuth app sign-in,
+// Stands in for Asana (sign-in and the REST API on app.asana.com) for the Asana plugin: the OAuth app sign-in,
 // whose token answer names the signed-in user, and the listings the plugin reads: workspaces, a workspace's projects
 // and a project's tasks (open ones, completed ones since a date, changed ones since a time), paged by offset.
 // Data section "asana": { "users": [{ "gid" (digits), "name", "email" }] (the first one signs in),

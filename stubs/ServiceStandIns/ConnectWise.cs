@@ -1,4 +1,4 @@
-// Stands in for ConnectWise PSA's REST API for the ConnectWise PSA plugin (013), which reaches it through the
+// Stands in for ConnectWise PSA's REST API for the ConnectWise PSA plugin, which reaches it through the
 // stand-in SDK (stubs/Connectwise): under {site}/v4_6_release/apis/3.0 the service and project tickets, the
 // charge codes, the members, the member the API keys belong to, and the time entries (list, create, patch, delete).
 // Every call needs the Basic authorization "company+publicKey:privateKey" of the data's keys (else 401). Lists

@@ -1,4 +1,4 @@
-// Stands in for FreshBooks (its sign-in and its API) for the FreshBooks plugin (010): the OAuth sign-in, the
+// Stands in for FreshBooks (its sign-in and its API) for the FreshBooks plugin: the OAuth sign-in, the
 // signed-in user with their businesses, a business's projects (with services and members) and clients, and its
 // time entries, read by day range, created, updated and deleted.
 // Data section "freshbooks": { "users": [{ "id", "email" }] (the first one signs in),

@@ -1,4 +1,4 @@
-// Stands in for GitHub (sign-in on github.com and the REST API on api.github.com) for the GitHub plugin (001):
+// Stands in for GitHub (sign-in on github.com and the REST API on api.github.com) for the GitHub plugin:
 // the OAuth app sign-in, the signed-in user, the user's repositories and the issues list, paged by Link headers.
 // Data section "github": { "users": [{ "id", "login" }] (the first one signs in),
 //   "repositories": [{ "id", "name", "full_name" }],

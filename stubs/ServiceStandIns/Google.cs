@@ -1,5 +1,5 @@
 // Stands in for Google's sign-in (accounts.google.com, oauth2.googleapis.com) and Calendar API (www.googleapis.com)
-// for the Google Calendar plugin (009): the sign-in, the user's calendar list, and the events of a calendar that
+// for the Google Calendar plugin: the sign-in, the user's calendar list, and the events of a calendar that
 // overlap timeMin..timeMax, by start; collections paged by maxResults and nextPageToken.
 // Data section "google": { "accessTokenSeconds" (3600), "calendars": [{ "id", "summary", "backgroundColor", "description",
 //   "events": [{ "id", "summary", "description", "start", "end" (date-times with their offset, or dates for all-day events) }] }] }

@@ -1,5 +1,5 @@
 // Stands in for Harvest (its sign-in on id.getharvest.com and its API on api.harvestapp.com) for the Harvest
-// plugin (014): the OAuth sign-in (granting the scope "harvest:{account_id}"), the signed-in user, the projects'
+// plugin: the OAuth sign-in (granting the scope "harvest:{account_id}"), the signed-in user, the projects'
 // user and task assignments, the account's settings, and time entries read by day range, created, updated and
 // deleted. Data calls need the Harvest-Account-Id header of the account.
 // Data section "harvest": { "account_id": "4711", "wants_timestamp_timers": false,

@@ -1,5 +1,5 @@
 // Stands in for Atlassian's Jira Cloud (sign-in on auth.atlassian.com and the REST API on api.atlassian.com) for the
-// Jira plugin (002): the OAuth (3LO) sign-in, the accessible resources (one cloud site), the signed-in user, the project
+// Jira plugin: the OAuth (3LO) sign-in, the accessible resources (one cloud site), the signed-in user, the project
 // list, the issue search by the JQL the plugin writes, and the worklogs of an issue (read with their properties,
 // create, update, delete), kept in memory.
 // Data section "jira": { "cloudId", "users": [{ "accountId", "displayName", "emailAddress" }] (the first one signs in),

@@ -1,5 +1,5 @@
 // Stands in for Microsoft's sign-in (login.microsoftonline.com) and Microsoft Graph (graph.microsoft.com) for the
-// Office 365 Calendar plugin (015 with 006): the sign-in, the user's calendars, the events of a calendar in a time
+// Office 365 Calendar plugin: the sign-in, the user's calendars, the events of a calendar in a time
 // range (calendar view), and the mailbox time zone; collections paged by @odata.nextLink.
 // Data section "microsoft": { "timeZone": "UTC", "calendars": [{ "id", "name", "hexColor", "isDefaultCalendar",
 //   "events": [{ "id", "subject", "start", "end" (UTC date-times), "location", "categories": [..], "isAllDay" }] }] }

@@ -1,4 +1,4 @@
-// Stands in for Scoro's API (a company's address, https://{subdomain}.scoro.com/api/v2) for the Scoro plugin (012):
+// Stands in for Scoro's API (a company's address, https://{subdomain}.scoro.com/api/v2) for the Scoro plugin:
 // every call is a POST whose body carries the company account id and the API key (a user's login carries a
 // username and password instead); lists are paged by page and per_page and filtered as the plugin's filters ask.
 // Answers are { "status": "OK" | "ERROR", "statusCode", "messages": { "error": [] }, "data" }.

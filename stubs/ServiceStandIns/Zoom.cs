@@ -1,4 +1,4 @@
-// Stands in for Zoom's sign-in (zoom.us) and API (api.zoom.us) for the Zoom plugin (008): the sign-in, whose
+// Stands in for Zoom's sign-in (zoom.us) and API (api.zoom.us) for the Zoom plugin: the sign-in, whose
 // access tokens are JWTs that carry the Zoom user's id in the "uid" claim (as the plugin reads them), and the
 // signed-in user's meetings, paged by next_page_token.
 // Data section "zoom": { "accessTokenSeconds" (3600), "userId": "...", "meetings": [{ "uuid", "topic", "agenda", "start_time" (UTC),

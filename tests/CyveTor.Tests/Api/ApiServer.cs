@@ -193,9 +193,9 @@ public class ApiServer : IAsyncLifetime
         var pluginDir = Path.Combine(bin, "Plugins", "Storage.PostgreSql");
         Directory.CreateDirectory(pluginDir);
         var project = bin;
-        while (!File.Exists(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json")))
-            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
-        File.Copy(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
+        while (!File.Exists(Path.Combine(project, "Shared.Storage.PostgreSql", "plugin.json")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("Shared.Storage.PostgreSql not found above " + bin);
+        File.Copy(Path.Combine(project, "Shared.Storage.PostgreSql", "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
         File.Copy(Path.Combine(bin, "Shared.Storage.PostgreSql.dll"), Path.Combine(pluginDir, "Shared.Storage.PostgreSql.dll"), true);
     }
 
@@ -216,7 +216,7 @@ public class ApiServer : IAsyncLifetime
     internal static string ServerProgramFolder()
     {
         var bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        return Path.Combine(ProjectRoot(bin), "007_OblatixCyveTorServer", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!, Path.GetFileName(bin));
+        return Path.Combine(ProjectRoot(bin), "Oblatix.CyveTor.Server", "bin", Path.GetFileName(Path.GetDirectoryName(bin))!, Path.GetFileName(bin));
     }
 
     private static string ProjectRoot(string bin)

@@ -154,9 +154,9 @@ public sealed class PostgreSqlTestDatabase(string provider = PostgreSqlTestDatab
         var pluginsDir = PluginsDir;
         var bin = Path.GetDirectoryName(typeof(PostgreSqlTestDatabase).Assembly.Location)!;
         var project = bin;
-        while (!File.Exists(Path.Combine(project, "005_SharedStoragePostgreSql", "plugin.json")))
-            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("005_SharedStoragePostgreSql not found above " + bin);
-        foreach (var (folder, name) in new[] { ("005_SharedStoragePostgreSql", "PostgreSql"), ("SharedStorageSqlite", "Sqlite") })
+        while (!File.Exists(Path.Combine(project, "Shared.Storage.PostgreSql", "plugin.json")))
+            project = Path.GetDirectoryName(project) ?? throw new InvalidOperationException("Shared.Storage.PostgreSql not found above " + bin);
+        foreach (var (folder, name) in new[] { ("Shared.Storage.PostgreSql", "PostgreSql"), ("Shared.Storage.Sqlite", "Sqlite") })
         {
             var pluginDir = Directory.CreateDirectory(Path.Combine(pluginsDir, "Storage." + name)).FullName;
             File.Copy(Path.Combine(project, folder, "plugin.json"), Path.Combine(pluginDir, "plugin.json"), true);
