@@ -42,8 +42,8 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 	public ConnectionType[] GetConnectionTypes(ConnectionContext context)
 	{
 		Configuration zoomConfiguration = context.AppSettingsSnapshot.GetZoomConfiguration(_ie);
-		bool flag = zoomConfiguration != null && zoomConfiguration.ClientId != null && zoomConfiguration.ClientSecret != null;
-		if (IsConnected(context) || !flag)
+		bool isConfigured = zoomConfiguration != null && zoomConfiguration.ClientId != null && zoomConfiguration.ClientSecret != null;
+		if (IsConnected(context) || !isConfigured)
 		{
 			return Array.Empty<ConnectionType>();
 		}
@@ -53,10 +53,10 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 	public OnboardingConnection? GetHelpConnection(ConnectionContext context)
 	{
 		IGlobalAppSettingsSnapshot appSettingsSnapshot = context.AppSettingsSnapshot;
-		bool flag = GlobalAppSettingsExtensions.AuthenticationType(appSettingsSnapshot) == "OpenIdConnect";
+		bool isOpenIdConnect = GlobalAppSettingsExtensions.AuthenticationType(appSettingsSnapshot) == "OpenIdConnect";
 		Configuration zoomConfiguration = appSettingsSnapshot.GetZoomConfiguration(_ie);
-		bool flag2 = zoomConfiguration != null && zoomConfiguration.ClientId != null && zoomConfiguration.ClientSecret != null;
-		if (flag && !flag2)
+		bool isConfigured = zoomConfiguration != null && zoomConfiguration.ClientId != null && zoomConfiguration.ClientSecret != null;
+		if (isOpenIdConnect && !isConfigured)
 		{
 			return null;
 		}
@@ -64,13 +64,13 @@ public class ConnectionProvider : IConnectionProvider, IConnectionConfigurationP
 		{
 			return GetOnboardingConnection(context, disableButton: true, new ConnectionAction(context.Translation["administration.plugins.connected"]));
 		}
-		if (flag2)
+		if (isConfigured)
 		{
 			return GetOnboardingConnection(context, disableButton: false, new ConnectionAction(context.Translation["zoom.connect"], _connectionUrls.OAuthUri(), ConnectionActionType.SubmitForm));
 		}
 		if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins))
 		{
-			return GetOnboardingConnection(context, disableButton: false, flag ? new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ApiAction("adminConnect"), ConnectionActionType.SubmitForm) : new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ConnectionsConfigurationForm("configure"), ConnectionActionType.OpenForm));
+			return GetOnboardingConnection(context, disableButton: false, isOpenIdConnect ? new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ApiAction("adminConnect"), ConnectionActionType.SubmitForm) : new ConnectionAction(context.Translation["zoom.configure"], _connectionUrls.ConnectionsConfigurationForm("configure"), ConnectionActionType.OpenForm));
 		}
 		return GetOnboardingConnection(context, disableButton: false, new ConnectionAction(context.Translation["zoom.connect"], null, null, context.Translation["administration.plugins.contactAdministratorMessage"]));
 	}
