@@ -82,13 +82,13 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
             var globalSettingsSnapshot = context.AppSettingsSnapshot;
             // Builds the onboarding card; only the button state and action differ between the
             // cases below.
-            OnboardingConnection fw(bool disableButton, ConnectionAction action) => new(ScoroPlugin.Id, localization["scoro.name"], localization["scoro.onboardingDescription"], disableButton, action, ScoroPlugin.IconName);
+            OnboardingConnection CreateOnboardingConnection(bool disableButton, ConnectionAction action) => new(ScoroPlugin.Id, localization["scoro.name"], localization["scoro.onboardingDescription"], disableButton, action, ScoroPlugin.IconName);
 
             {
                 var userData = globalSettingsSnapshot.GetScoroUserData(_ie);
                 if (userData?.UserToken != null)
                 {
-                    return fw(true, new(localization["administration.plugins.connected"], null, null));
+                    return CreateOnboardingConnection(true, new(localization["administration.plugins.connected"], null, null));
                 }
             }
 
@@ -96,7 +96,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
                 var configuration = globalSettingsSnapshot.GetScoroConfiguration(this._ie);
                 if (configuration is { ApiKey: not null })
                 {
-                    return fw(false, new(localization["scoro.connect"], this._connectionUrls.MyConnectionsForm("userSettings"), ConnectionActionType.Link));
+                    return CreateOnboardingConnection(false, new(localization["scoro.connect"], this._connectionUrls.MyConnectionsForm("userSettings"), ConnectionActionType.Link));
                 }
             }
 
@@ -105,7 +105,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
             if (this._authorizationTokenAccessor.Token.IsAuthorized(Operation.ManagePlugins)
                 || this._multitenancySettings.Enabled)
             {
-                return fw(false, new ConnectionAction(
+                return CreateOnboardingConnection(false, new ConnectionAction(
                     this._multitenancySettings.Enabled ? localization["scoro.connect"] : localization["scoro.configure"],
                     this._multitenancySettings.Enabled ? this._connectionUrls.MyConnectionsForm("configure") : this._connectionUrls.ConnectionsConfigurationForm("configure"),
                     default(ConnectionActionType)));
@@ -113,7 +113,7 @@ namespace CyveTor.Server.Plugins.Scoro.Settings
 
             // Single-tenant user without permission and no configuration: the action has no link
             // and shows a message instead.
-            return fw(false, new ConnectionAction(
+            return CreateOnboardingConnection(false, new ConnectionAction(
                 localization["scoro.connect"],
                 null,
                 null,
