@@ -268,13 +268,13 @@ public class SyncReportService
         foreach (var reportItem in reportItems)
         {
             // Only the CyveTor user id is logged, not the Harvest user or any username.
-            var makUserId = reportItem.CyveTorUser.UserId;
+            var serverUserId = reportItem.CyveTorUser.UserId;
 
             if (reportItem.Exception == null)
             {
                 _logger.LogInformation("OK " +
                                        $"Sync time: {reportItem.SyncUtcTime}, " +
-                                       $"User: CyveTorUsers: {makUserId};" +
+                                       $"User: CyveTorUsers: {serverUserId};" +
                                        $"Tag: {reportItem.Tag}, " +
                                        $"ProjectId: {reportItem.ProjectId}, " +
                                        $"ServiceId: {reportItem.TaskId}, " +
@@ -286,7 +286,7 @@ public class SyncReportService
             {
                 _logger.LogInformation("Error " +
                                        $"Sync time: {reportItem.SyncUtcTime}, " +
-                                       $"User: CyveTorUsers: {makUserId};" +
+                                       $"User: CyveTorUsers: {serverUserId};" +
                                        $"Tag: {reportItem.Tag}, " +
                                        $"ProjectId: {reportItem.ProjectId}, " +
                                        $"ServiceId: {reportItem.TaskId}, " +
