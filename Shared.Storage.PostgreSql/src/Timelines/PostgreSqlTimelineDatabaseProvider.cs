@@ -47,11 +47,11 @@ namespace Shared.Storage.PostgreSql.Timelines
         {
             // Only the connection string is checked; a null value stops construction so no
             // statement is ever built for a missing database.
-            var databaseProvider = appSettingsSnapshot.GetConnectionInfo(DatabaseTypes.Core);
-            if (databaseProvider.ConnectionString == null)
+            var connectionInfo = appSettingsSnapshot.GetConnectionInfo(DatabaseTypes.Core);
+            if (connectionInfo.ConnectionString == null)
                 throw new InvalidOperationException("Sql Server connection string missing at timeline.database.connectionString");
 
-            ConnectionInfo = databaseProvider;
+            ConnectionInfo = connectionInfo;
         }
 
         /// <summary>

@@ -42,10 +42,10 @@ public class PostgreSqlActivityReportDatabaseProvider : ISqlActivityReportDataba
     {
         // The reporting connection must have a connection string, or construction fails
         // immediately rather than on first query.
-        var c = appSettingsSnapshot.GetConnectionInfo(DatabaseTypes.Reporting);
-        if (c.ConnectionString == null) throw new InvalidOperationException("Sql Server connection string missing at activityReport.database.connectionString");
+        var connectionInfo = appSettingsSnapshot.GetConnectionInfo(DatabaseTypes.Reporting);
+        if (connectionInfo.ConnectionString == null) throw new InvalidOperationException("Sql Server connection string missing at activityReport.database.connectionString");
             
-        ConnectionInfo = c;
+        ConnectionInfo = connectionInfo;
             
         ActivityTable = ActivityReportTables.ActivityTable(TablePrefix);
 
