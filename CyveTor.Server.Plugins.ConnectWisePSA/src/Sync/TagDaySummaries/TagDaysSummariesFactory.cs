@@ -86,7 +86,7 @@ public static class TagDaysSummariesFactory
                 var key = new TagDaySummaryKey(
                     connectWiseUserId,
                     date,
-                    isParsed ? (int)chargeToId : null,
+                    isParsed ? chargeToId : null,
                     isParsed ? chargeToType : null,
                     activity.IsBillable ?? false, 
                     activity.Notes);
