@@ -67,8 +67,8 @@ public class ScoroSyncReportDatabase : IDocumentDatabase
             // than updated, so an id never stored goes through CreateAsync.
             if (previous?.Timestamp == null)
             {
-                var document1 = await _documentDatabase.CreateAsync(syncReport.CreateDto(tenant), cancellationToken).ConfigureAwait(false);
-                return document1.CreateFromDocument();
+                var created = await _documentDatabase.CreateAsync(syncReport.CreateDto(tenant), cancellationToken).ConfigureAwait(false);
+                return created.CreateFromDocument();
             }
 
             // A report stored under another tenant is reported as not found instead of being
