@@ -566,9 +566,9 @@ public class LeaveControllerService
 			userId = users.Select(x => x.UserId).ToArray();
 		}
 
-		var oneUserHOP = _globalAppSettings.GetSnapshot().GetUsersCanSeeOtherUsersLeaves();
+		var usersCanSeeOtherUsersLeaves = _globalAppSettings.GetSnapshot().GetUsersCanSeeOtherUsersLeaves();
 
-		if (oneUserHOP == true)
+		if (usersCanSeeOtherUsersLeaves == true)
 		{
 			return new LeaveQuery(userId, from, to, true);
 		}
