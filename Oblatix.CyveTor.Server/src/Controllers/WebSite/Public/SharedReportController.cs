@@ -81,8 +81,8 @@ public class SharedReportController : Controller
 		if (report == null)
 			return (IActionResult)new StatusCodeResult(403);
 		string[] serverIds;
-		Date date1;
-		Date date2;
+		Date fromDate;
+		Date toDate;
 		SharedReportViewModel viewModel;
 		// Everything inside runs as the report owner. This lets an anonymous caller holding the
 		// link see that owner's data.
@@ -93,8 +93,8 @@ public class SharedReportController : Controller
 			// GetTimeSheetTotalByFromGroupByParam applies the same rule.
 			if (!Enum.TryParse<TagReportTotalBy>(groupBy, out tagReportTotalBy))
 				tagReportTotalBy = TagReportTotalBy.Day;
-			date1 = from.ToDate();
-			date2 = to.ToDate();
+			fromDate = from.ToDate();
+			toDate = to.ToDate();
 			// When multitenancy is off, null serverIds leaves the server set unrestricted. When it
 			// is on, the query is limited to the owner's server.
 			serverIds = this._multitenancySettings.Enabled ? new string[1]
@@ -107,7 +107,7 @@ public class SharedReportController : Controller
 			{
 				// One tag query runs per combination, each with the same range, grouping and
 				// billable filter. The results keep the combination order.
-				TagReportResult tagReportResult = await this._tagReports.GetAsync(new GetTagsQuery(date1, date2, (DayOfWeek[])null, (int[])null, tagCombination, tagReportTotalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType)report.BillableFilterType), commonReportQuery), cancellationToken);
+				TagReportResult tagReportResult = await this._tagReports.GetAsync(new GetTagsQuery(fromDate, toDate, (DayOfWeek[])null, (int[])null, tagCombination, tagReportTotalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType)report.BillableFilterType), commonReportQuery), cancellationToken);
 				tagReportResultByTagCombination.Add(Tuple.Create<string, TagReportResult>(tagCombination, tagReportResult));
 			}
 			viewModel = SharedReportViewModel.Create(report.Name, tagReportResultByTagCombination.ToArray());
