@@ -112,9 +112,9 @@ public class TagCombinationListControllerHelper(
             .GetUserTagCombinationsAsync(tagCombinationListDocument, userAccessor.User.UserId,
                 userAccessor.User.Username, CancellationToken.None)
             .ConfigureAwait(false);
-        var tagCombinationList2 = tagCombinationListAndHash.Item2;
+        var savedTagCombinations = tagCombinationListAndHash.Item2;
 
-        return new ObjectResult(V3TagCombinationListResource.Create(uris, tagCombinationList2));
+        return new ObjectResult(V3TagCombinationListResource.Create(uris, savedTagCombinations));
     }
 
     /// <summary>
