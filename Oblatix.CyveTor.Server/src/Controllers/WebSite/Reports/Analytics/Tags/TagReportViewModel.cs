@@ -118,16 +118,16 @@ public class TagReportViewModel
 		if (labels.Any())
 			split = split.GetDisplayKeyWithoutLabels();
 
-		var split2 = startTags.GetAllSingleTagsInSingleCasingFromTagCombination();
+		var startTagsSplit = startTags.GetAllSingleTagsInSingleCasingFromTagCombination();
 
 		// When the row has no more tags than startTags, it is the start tag itself and is shown as
 		// "[startTags]"; otherwise the name is the next tag one level below startTags, e.g.
 		// startTags "a" and row "a, b, c" gives "b".
-		var lastName = split.Length <= split2.Length ? split2[^1] : split[split2.Length];
+		var lastName = split.Length <= startTagsSplit.Length ? startTagsSplit[^1] : split[startTagsSplit.Length];
 		var color = lastName.GetRandomColor();
-		var isLast = split.Length <= split2.Length;
+		var isLast = split.Length <= startTagsSplit.Length;
 
-		return Tuple.Create(isLast ? "[" + startTags + "]" : split[split2.Length], color, labels,
+		return Tuple.Create(isLast ? "[" + startTags + "]" : split[startTagsSplit.Length], color, labels,
 		 isLast,
 		 isLast ? startTags : null);
 	}
