@@ -158,8 +158,8 @@ public class TimelinesControllerService
             .Values
             .Select(a => new TimelineDetailsActivityViewModel(
                 a,
-                a.StartTime.DateTime < fromTime ? (DateTime)fromTime : a.StartTime.DateTime,
-                a.EndTime.DateTime > toTime ? (DateTime)toTime : a.EndTime.DateTime,
+                a.StartTime.DateTime < fromTime ? fromTime : a.StartTime.DateTime,
+                a.EndTime.DateTime > toTime ? toTime : a.EndTime.DateTime,
                 isTagTimeline,
                 timeline.Schema.Type.Name,
                 translation,
@@ -220,8 +220,8 @@ public class TimelinesControllerService
                 activities.AddRange(foundActivities
                     .Select(a => new TimelineDetailsActivityViewModel(
                         a,
-                        a.StartTime.DateTime < fromTime ? (DateTime)fromTime : a.StartTime.DateTime,
-                        a.EndTime.DateTime > toTime ? (DateTime)toTime : a.EndTime.DateTime,
+                        a.StartTime.DateTime < fromTime ? fromTime : a.StartTime.DateTime,
+                        a.EndTime.DateTime > toTime ? toTime : a.EndTime.DateTime,
                         isTagTimeline,
                         timeline.Schema.Type.Name,
                         translation,
@@ -266,8 +266,8 @@ public class TimelinesControllerService
                 activities = foundActivities
                     .Select(a => new TimelineDetailsActivityViewModel(
                         a,
-                        a.StartTime.DateTime < fromTime ? (DateTime)fromTime : a.StartTime.DateTime,
-                        a.EndTime.DateTime > toTime ? (DateTime)toTime : a.EndTime.DateTime,
+                        a.StartTime.DateTime < fromTime ? fromTime : a.StartTime.DateTime,
+                        a.EndTime.DateTime > toTime ? toTime : a.EndTime.DateTime,
                         isTagTimeline,
                         timeline.Schema.Type.Name,
                         translation,
@@ -288,8 +288,8 @@ public class TimelinesControllerService
                 {
                     activities.Add(new TimelineDetailsActivityViewModel(
                         activity,
-                        activity.StartTime.DateTime < fromTime ? (DateTime)fromTime : activity.StartTime.DateTime,
-                        activity.EndTime.DateTime > toTime ? (DateTime)toTime : activity.EndTime.DateTime,
+                        activity.StartTime.DateTime < fromTime ? fromTime : activity.StartTime.DateTime,
+                        activity.EndTime.DateTime > toTime ? toTime : activity.EndTime.DateTime,
                         false));
 
                     externalGroups.TryAdd(activity.Group.GroupId, new TimelineDetailsGroupViewModel
