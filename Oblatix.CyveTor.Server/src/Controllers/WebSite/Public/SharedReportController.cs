@@ -100,14 +100,14 @@ public class SharedReportController : Controller
 			serverIds = this._multitenancySettings.Enabled ? new string[1]
 			{
 				report.OwnerId
-			} : (string[])null;
+			} : null;
 			CommonReportQuery commonReportQuery = await this._analyticsService.CreateReportQueryAsync(ReportGroupType.Tags, default(int?), serverIds, cancellationToken, true);
 			List<Tuple<string, TagReportResult>> tagReportResultByTagCombination = new List<Tuple<string, TagReportResult>>();
 			foreach (string tagCombination in report.TagCombinations)
 			{
 				// One tag query runs per combination, each with the same range, grouping and
 				// billable filter. The results keep the combination order.
-				TagReportResult tagReportResult = await this._tagReports.GetAsync(new GetTagsQuery(fromDate, toDate, (DayOfWeek[])null, (int[])null, tagCombination, tagReportTotalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType)report.BillableFilterType), commonReportQuery), cancellationToken);
+				TagReportResult tagReportResult = await this._tagReports.GetAsync(new GetTagsQuery(fromDate, toDate, null, null, tagCombination, tagReportTotalBy, new TagLabelFilter(TagLabels.Billable, (TagLabelFilterType)report.BillableFilterType), commonReportQuery), cancellationToken);
 				tagReportResultByTagCombination.Add(Tuple.Create<string, TagReportResult>(tagCombination, tagReportResult));
 			}
 			viewModel = SharedReportViewModel.Create(report.Name, tagReportResultByTagCombination.ToArray());
@@ -131,7 +131,7 @@ public class SharedReportController : Controller
 			QueryToActivityMatcher queryMatcher;
 			TimeSheetTreeBuilder timeSheetTreeBuilder;
 			if (!this._multitenancySettings.Enabled)
-				serverIds = (string[])null;
+				serverIds = null;
 			else
 				serverIds = new string[1] { report.OwnerId };
 			query = await this._analyticsService.CreateReportQueryAsync(ReportGroupType.Tags, default(int?), serverIds, cancellationToken, true);
@@ -152,7 +152,7 @@ public class SharedReportController : Controller
 			List<TagNode> treeList = timeSheetTreeBuilder.GetTreeList(true, false, (ITranslation)translation);
 			// When no activity matches, the body is null rather than an empty group list.
 			if (treeList == null || !((IReadOnlyCollection<TagNode>)treeList).Any<TagNode>())
-				return (IActionResult)new ObjectResult((object)null);
+				return (IActionResult)new ObjectResult(null);
 			groups = this.GetSharedReportTableGroups(totalsColumnGenerator, treeList, maxResultCount, dayStartShift);
 		}
 		return (IActionResult)new ObjectResult((object)new SharedReportTableViewModel()
@@ -218,7 +218,7 @@ public class SharedReportController : Controller
 				DateTime? nextColumnStart = totalsColumnGenerator.Columns.Count <= columnIndex + 1 ? new DateTime?() : new DateTime?((DateTime)totalsColumnGenerator.Columns[columnIndex + 1].Date.RealDayStartTime(shiftDayStart));
 				IEnumerable<string> distinctCommentsInRange = n.GetDistinctCommentsInRange(columnStart, nextColumnStart);
 				// Totals are in seconds, so 5400 becomes 1.5 hours.
-				return new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n, (List<string>)null), NotesUtil.CombineNotes(distinctCommentsInRange, ";", true), TimeSpan.FromSeconds((double)n.RoundedPartialTotals[columnIndex]).TotalHours);
+				return new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n, null), NotesUtil.CombineNotes(distinctCommentsInRange, ";", true), TimeSpan.FromSeconds((double)n.RoundedPartialTotals[columnIndex]).TotalHours);
 			})).OrderByDescending<SharedReportTableGroupItemViewModel, double>((Func<SharedReportTableGroupItemViewModel, double>)(x => x.TotalHours)).ToArray<SharedReportTableGroupItemViewModel>();
 			if (items.Length == 0)
 			{
@@ -276,7 +276,7 @@ public class SharedReportController : Controller
 		CancellationToken cancellationToken = default (CancellationToken))
 	{
 		if (!this._multitenancySettings.Enabled)
-			return (UserContext) null;
+			return null;
 		if (userId == null)
 			throw new InvalidOperationException("Shared report owner is null.");
 		ServerUser[] source = await this._userDatabase.GetUsersAsync(cancellationToken, int.Parse(userId));
@@ -293,7 +293,7 @@ public class SharedReportController : Controller
 	/// </summary>
 	private IDisposable CreateUserContextScope(UserContext? userContext)
 	{
-		if (!(userContext == (UserContext) null))
+		if (!(userContext == null))
 			return this._userContextScopeFactory.Create(userContext);
 		return (IDisposable)Disposable.Empty;
 	}

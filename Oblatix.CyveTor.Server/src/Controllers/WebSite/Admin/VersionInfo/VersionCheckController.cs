@@ -27,8 +27,8 @@ public class VersionCheckController : Controller
 		string currentVersion = SystemInfo.Current.ApplicationVersionString;
 		string? latestVersion;
 		// A null LatestVersion means no released version is known yet, so the client gets null.
-		if (this._latestVersionChecker.LatestVersion == (Version) null)
-			latestVersion = (string) null;
+		if (this._latestVersionChecker.LatestVersion == null)
+			latestVersion = null;
 		else if (this._latestVersionChecker.LatestVersion > SystemInfo.Current.ApplicationVersion)
 			latestVersion = this._latestVersionChecker.LatestVersion.ToString();
 		else
@@ -36,7 +36,7 @@ public class VersionCheckController : Controller
 		AuthorizationToken token = this._authorizationTokenAccessor.Token;
 		IReadOnlySet<Operation> authorizedOperations = AuthorizationTokenExtensions.GetAuthorizedOperations(token);
 		// Only callers allowed to edit settings are reported as admins.
-		bool isAdmin = authorizedOperations.Any<Operation>((Func<Operation, bool>) (o => o == Operation.EditSettings));
+		bool isAdmin = authorizedOperations.Any<Operation>(o => o == Operation.EditSettings);
 		return new VersionInfo()
 		{
 			CurrentVersion = currentVersion,

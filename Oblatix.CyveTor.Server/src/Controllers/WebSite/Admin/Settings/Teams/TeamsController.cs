@@ -43,7 +43,7 @@ public class TeamsController : Controller {
 		// Without a teamId, an unsaved team is built only to supply an empty member list. Name is
 		// then sent as "" rather than the placeholder title.
 		var team = !teamId.HasValue
-			? Team.CreateNew ("new team", (TeamSource) null)
+			? Team.CreateNew ("new team", null)
 			: await _teamDatabase.GetAsync (teamId.Value, cancellationToken);
 		// Maps environment id to device display name. ToDictionary throws if two environments
 		// share an id.
