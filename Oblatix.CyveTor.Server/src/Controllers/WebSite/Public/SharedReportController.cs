@@ -181,8 +181,7 @@ public class SharedReportController : Controller
 			// Throws unless exactly one user exists for the timeline owner.
 			ServerUser user = ((IEnumerable<ServerUser>)source).Single<ServerUser>();
 			Timeline timeline = await this._timelineService.GetTimelineAsync(commonTimeline.TimelineKey, cancellationToken);
-			TimelineEnvironment environment = await this._timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken);
-			TimelineEnvironment timelineEnvironment = environment;
+			TimelineEnvironment timelineEnvironment = await this._timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken);
 			// The window runs from the start of fromDate to the end of toDate, both moved by the
 			// day-start shift. Activities after midnight but before the shift count toward the
 			// previous day.
@@ -280,11 +279,9 @@ public class SharedReportController : Controller
 		if (userId == null)
 			throw new InvalidOperationException("Shared report owner is null.");
 		ServerUser[] source = await this._userDatabase.GetUsersAsync(cancellationToken, int.Parse(userId));
-		ServerUser user;
 		// A missing owner fails the request instead of running the report without a context.
-		if (!(((IEnumerable<ServerUser>)source).SingleOrDefault<ServerUser>() is ServerUser serverUser))
+		if (!(((IEnumerable<ServerUser>)source).SingleOrDefault<ServerUser>() is ServerUser user))
 			throw new InvalidOperationException($"User {userId} not found.");
-		user = serverUser;
 		return await this._userContextFactory.CreateAsync(user, cancellationToken);
 	}
 

@@ -87,7 +87,7 @@ public static class UsageChartDataCalc
 
             // For each slot, counts the active days on which any active period touches it, divided
             // by the number of active days. For example, 3 of 4 days gives 0.75.
-            var pp = intervals.Select(i =>
+            return intervals.Select(i =>
             {
                 var res = intervalsByActiveDay.Count(iad =>
                     iad.Any(di => IntervalOverlap(
@@ -103,7 +103,6 @@ public static class UsageChartDataCalc
                     AverageActivityCount = noOfActiveDays == 0 ? 0 : (double)res / noOfActiveDays
                 };
             });
-            return pp;
         }).ToArray().Pipe(list => list.GroupBy(x => x.IntervalStartInMinute)
             .ToDictionary(g => g.Key, g => g.ToArray())
             .Select(g => new UsageChartDataItem()
@@ -126,7 +125,7 @@ public static class UsageChartDataCalc
             var intervalsByActiveDay = group.Value.Select(v => v.Value.Where(d => d.ActiveTime > TimeSpanSeconds.Zero)
                 .SelectMany(i => i.ActiveTimes));
 
-            var pp = intervals.Select(i =>
+            return intervals.Select(i =>
             {
                 var res = intervalsByActiveDay.Count(iad =>
                     iad.Any(di => IntervalOverlap(
@@ -140,7 +139,6 @@ public static class UsageChartDataCalc
                     AverageActivityCount = noOfActiveDays == 0 ? 0 : (double)res / noOfActiveDays
                 };
             });
-            return pp;
         }).ToArray().Pipe(list => list.GroupBy(x => x.IntervalStartInMinute)
             .ToDictionary(g => g.Key, g => g.ToArray())
             .Select(g => new UsageChartDataItem()
