@@ -177,9 +177,9 @@ public class SharedReportController : Controller
 	{
 		foreach (CommonReportTimeline commonTimeline in reportQuery.Timelines)
 		{
-			ServerUser[] source = await this._userDatabase.GetUsersAsync(cancellationToken, commonTimeline.Owner.UserId);
+			ServerUser[] owners = await this._userDatabase.GetUsersAsync(cancellationToken, commonTimeline.Owner.UserId);
 			// Throws unless exactly one user exists for the timeline owner.
-			ServerUser user = ((IEnumerable<ServerUser>)source).Single<ServerUser>();
+			ServerUser user = ((IEnumerable<ServerUser>)owners).Single<ServerUser>();
 			Timeline timeline = await this._timelineService.GetTimelineAsync(commonTimeline.TimelineKey, cancellationToken);
 			TimelineEnvironment timelineEnvironment = await this._timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken);
 			// The window runs from the start of fromDate to the end of toDate, both moved by the
@@ -278,9 +278,9 @@ public class SharedReportController : Controller
 			return null;
 		if (userId == null)
 			throw new InvalidOperationException("Shared report owner is null.");
-		ServerUser[] source = await this._userDatabase.GetUsersAsync(cancellationToken, int.Parse(userId));
+		ServerUser[] owners = await this._userDatabase.GetUsersAsync(cancellationToken, int.Parse(userId));
 		// A missing owner fails the request instead of running the report without a context.
-		if (!(((IEnumerable<ServerUser>)source).SingleOrDefault<ServerUser>() is ServerUser user))
+		if (!(((IEnumerable<ServerUser>)owners).SingleOrDefault<ServerUser>() is ServerUser user))
 			throw new InvalidOperationException($"User {userId} not found.");
 		return await this._userContextFactory.CreateAsync(user, cancellationToken);
 	}
