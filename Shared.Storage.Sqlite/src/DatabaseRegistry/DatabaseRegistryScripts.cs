@@ -1,4 +1,3 @@
-using System.Reflection;
 using Oblatix.CyveTor.Shared;
 
 namespace Shared.Storage.Sqlite.DatabaseRegistry;
@@ -8,5 +7,5 @@ public static class DatabaseRegistryScripts
 	/// <summary>
 	/// Loaded once, when the type is first used, from an embedded resource.
 	/// </summary>
-	public static readonly string CreateDatabaseRegistry = ResourceHelper.GetStringResource("DatabaseRegistry.Scripts.CreateDatabaseRegistry.sql", (Assembly)null);
+	public static readonly string CreateDatabaseRegistry = ResourceHelper.GetStringResource("DatabaseRegistry.Scripts.CreateDatabaseRegistry.sql");
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Oblatix.CyveTor.Shared;
 
 namespace Shared.Storage.Sqlite.DocumentDb;
@@ -8,9 +7,9 @@ namespace Shared.Storage.Sqlite.DocumentDb;
 /// </summary>
 public static class DocumentDbScripts
 {
-	public static readonly string V1_0_0_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_0_0.sql", (Assembly)null);
+	public static readonly string V1_0_0_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_0_0.sql");
 
-	public static readonly string V1_0_2_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_2_0.sql", (Assembly)null);
+	public static readonly string V1_0_2_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_2_0.sql");
 
-	public static readonly string V1_0_4_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_4_0.sql", (Assembly)null);
+	public static readonly string V1_0_4_0 = ResourceHelper.GetStringResource("DocumentDb.Scripts.V1_0_4_0.sql");
 }
