@@ -343,10 +343,10 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
         sb.AppendLine("select t.CommonId, cg.ReportGroupType, cg.Key, cg.Name, cg.Color, cg.Icon16 is not null HasIcon, t.TotalSeconds");
         sb.AppendLine("from (");
 
-        var first = false;
+        var afterFirst = false;
         foreach (var reportGroupType in reportGroupTypes)
         {
-            if (first)
+            if (afterFirst)
                 sb.AppendLine("union all");
 
             const ActivityReportTimeGrouping timeGrouping = ActivityReportTimeGrouping.Year;
@@ -361,7 +361,7 @@ public class SqliteActivityReportDatabaseProvider : ISqlActivityReportDatabasePr
             }
 
             sb.AppendLine("group by gt.CommonId");
-            first = true;
+            afterFirst = true;
         }
 
         sb.AppendLine(") t");
