@@ -890,9 +890,9 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             var builder = new StringBuilder();
             builder.AppendLine("select t.CommonId, cg.ReportGroupType, cg.[Key], cg.Name, cg.Color, case when cg.Icon16 is not null then 1 else 0 end HasIcon, t.TotalSeconds");
             builder.AppendLine("from (");
-            var first = false;
+            var afterFirst = false;
             foreach (var groupType in reportGroupTypes) {
-                if (first) {
+                if (afterFirst) {
                     builder.AppendLine("union all");
                 }
                 builder.AppendLine("select gt.CommonId, sum(cast(gt.TotalSeconds as bigint)) TotalSeconds");
@@ -903,7 +903,7 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
                 }
 
                 builder.AppendLine("group by gt.CommonId");
-                first = true;
+                afterFirst = true;
             }
 
             builder.AppendLine(") t");

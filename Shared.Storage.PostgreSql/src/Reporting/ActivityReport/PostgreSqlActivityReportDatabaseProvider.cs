@@ -689,10 +689,10 @@ public class PostgreSqlActivityReportDatabaseProvider : ISqlActivityReportDataba
         sb.AppendLine("select t.CommonId, cg.ReportGroupType, cg.Key, cg.Name, cg.Color, cg.Icon16 is not null HasIcon, t.TotalSeconds");
         sb.AppendLine("from (");
 
-        var first = false;
+        var afterFirst = false;
         foreach (var reportGroupType in reportGroupTypes)
         {
-            if (first)
+            if (afterFirst)
                 sb.AppendLine("union all");
 
             const ActivityReportTimeGrouping timeGrouping = ActivityReportTimeGrouping.Year;
@@ -707,7 +707,7 @@ public class PostgreSqlActivityReportDatabaseProvider : ISqlActivityReportDataba
             }
 
             sb.AppendLine("group by gt.CommonId");
-            first = true;
+            afterFirst = true;
         }
 
         sb.AppendLine(") t");
