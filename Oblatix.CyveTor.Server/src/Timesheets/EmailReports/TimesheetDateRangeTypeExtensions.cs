@@ -36,9 +36,9 @@ public static class TimesheetDateRangeTypeExtensions
             case TimesheetDateRangeType.PreviousWeek:
                 // Step back one day from this week's start to land inside the previous week, then
                 // take that week's bounds. This keeps the configured first day of week intact.
-                var today2 = today.WeekStart(firstDayOfWeek).AddDays(-1);
-                var startOfWeek2 = today2.WeekStart(firstDayOfWeek);
-                var endOfWeek2 = today2.WeekEnd(firstDayOfWeek);
+                var dayInPreviousWeek = today.WeekStart(firstDayOfWeek).AddDays(-1);
+                var startOfWeek2 = dayInPreviousWeek.WeekStart(firstDayOfWeek);
+                var endOfWeek2 = dayInPreviousWeek.WeekEnd(firstDayOfWeek);
 
                 return new Interval<DateOnly>(startOfWeek2, endOfWeek2);
 
@@ -52,9 +52,9 @@ public static class TimesheetDateRangeTypeExtensions
                 // The day before this half month's start falls in the previous half month, even
                 // across a month boundary. For example, from the 5th it lands on the last day of
                 // the previous month.
-                var today3 = today.HalfMonthStart().AddDays(-1);
-                var startOfHalfMonth2 = today3.HalfMonthStart();
-                var endOfHalfMonth2 = today3.HalfMonthEnd();
+                var dayInPreviousHalfMonth = today.HalfMonthStart().AddDays(-1);
+                var startOfHalfMonth2 = dayInPreviousHalfMonth.HalfMonthStart();
+                var endOfHalfMonth2 = dayInPreviousHalfMonth.HalfMonthEnd();
 
                 return new Interval<DateOnly>(startOfHalfMonth2, endOfHalfMonth2);
 
@@ -67,9 +67,9 @@ public static class TimesheetDateRangeTypeExtensions
             case TimesheetDateRangeType.PreviousMonth:
                 // The day before the month start lands in the previous month, so month lengths and
                 // the year rollover are taken from that date.
-                var today4 = today.MonthStart().AddDays(-1);
-                var startOfMonth2 = today4.MonthStart();
-                var endOfMonth2 = today4.MonthEnd();
+                var dayInPreviousMonth = today.MonthStart().AddDays(-1);
+                var startOfMonth2 = dayInPreviousMonth.MonthStart();
+                var endOfMonth2 = dayInPreviousMonth.MonthEnd();
 
                 return new Interval<DateOnly>(startOfMonth2, endOfMonth2);
 
@@ -82,9 +82,9 @@ public static class TimesheetDateRangeTypeExtensions
             case TimesheetDateRangeType.PreviousYear:
                 // With today in 2024, the day before the year start is Dec 31 2023, which gives
                 // Jan 1 to Dec 31 2023.
-                var today5 = today.YearStart().AddDays(-1);
-                var startOfYear2 = today5.YearStart();
-                var endOfYear2 = today5.YearEnd();
+                var dayInPreviousYear = today.YearStart().AddDays(-1);
+                var startOfYear2 = dayInPreviousYear.YearStart();
+                var endOfYear2 = dayInPreviousYear.YearEnd();
 
                 return new Interval<DateOnly>(startOfYear2, endOfYear2);
 
