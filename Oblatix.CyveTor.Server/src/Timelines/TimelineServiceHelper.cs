@@ -39,8 +39,7 @@ public class TimelineServiceHelper
 	{
 		using (Profiler.Task($"{nameof(TimelineServiceHelper)}.{nameof(GetTimelinesVisibleToCurrentUserAsync)}.{nameof(Timelines)}"))
 		{
-			var result = await GetAuthorizedTimelinesAsync(timelines, Operation.ViewTimelines, cancellationToken);
-			return result;
+			return await GetAuthorizedTimelinesAsync(timelines, Operation.ViewTimelines, cancellationToken);
 		}
 	}
 
@@ -172,13 +171,11 @@ public class TimelineServiceHelper
 			// need ownership or EditTimelines; any other type is refused.
 			if(accessType == TimelineAccessType.Read)
 			{
-				var isAuthorized = await IsAuthorizedForTimelineAsync(Operation.ViewTimelines, ownerId, environmentId, cancellationToken).ConfigureAwait(false);
-				return isAuthorized;
+				return await IsAuthorizedForTimelineAsync(Operation.ViewTimelines, ownerId, environmentId, cancellationToken).ConfigureAwait(false);
 			}
 			else if (accessType == TimelineAccessType.EditContent)
 			{
-				var isAuthorized = await IsAuthorizedForTimelineAsync(Operation.EditContent, ownerId, environmentId, cancellationToken).ConfigureAwait(false);
-				return isAuthorized;
+				return await IsAuthorizedForTimelineAsync(Operation.EditContent, ownerId, environmentId, cancellationToken).ConfigureAwait(false);
 			}
 			else
 			{

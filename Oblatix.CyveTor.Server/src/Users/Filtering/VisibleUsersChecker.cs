@@ -36,8 +36,7 @@ public class VisibleUsersChecker
         CancellationToken cancellationToken = default
     )
     {
-        var returnUsers = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-        return returnUsers;
+        return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser[]> GetUsersVisibleToCurrentUserAsync(

@@ -83,9 +83,8 @@ public class WebCatClient
         using var response = await SendAsync(request, cancellationToken)
             .ConfigureAwait(false);
 
-        var getGroupsResponsetent = await response.Content.ReadFromJsonAsync<GetGroupsResponseModel>(cancellationToken)
-            .ConfigureAwait(false);
-        var content = getGroupsResponsetent ??
+        var content = await response.Content.ReadFromJsonAsync<GetGroupsResponseModel>(cancellationToken)
+                          .ConfigureAwait(false) ??
                       throw new InvalidOperationException("Invalid GetGroups response");
 
         foreach (var group in content.Groups)
