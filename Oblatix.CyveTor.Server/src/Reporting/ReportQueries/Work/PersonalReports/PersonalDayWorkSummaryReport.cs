@@ -60,7 +60,7 @@ public class PersonalDayWorkSummaryReport
         var expectedHours = summariesInRange.Sum(d => (decimal)d.DayDuration.TotalHours);
         var expectedTime = expectedHours == 0M 
         ? 0 
-        : (int)Convert.ToInt32((decimal)summariesInRange.Sum(d => d.ActiveTime).TotalHours * 100M / expectedHours);
+        : Convert.ToInt32((decimal)summariesInRange.Sum(d => d.ActiveTime).TotalHours * 100M / expectedHours);
 
         int numberOfDaysWorkedWhenExpected = 0;
         int numberOfDaysOnLeave = 0;
