@@ -30,11 +30,11 @@ namespace Oblatix.CyveTor.Server.Web
 			: this(
 				appSettingsSnapshot.Get<string>("web.host.protocol") ?? "http",
 				appSettingsSnapshot.Get<string>("web.host.hostName") ?? "+",
-				appSettingsSnapshot.Get<int?>("web.host.portNumber") ?? 8080,
+				appSettingsSnapshot.Get<int?>("web.host.portNumber") ?? DefaultAppSettings.DefaultPortNumber,
 				appSettingsSnapshot.Get<string>("web.host.virtualDir") ?? "")
 		{ }
 
-		public WebHostConfiguration(string protocol = "http", string hostName = "+", int portNumber = 8080, string virtualDir = "")
+		public WebHostConfiguration(string protocol = "http", string hostName = "+", int portNumber = DefaultAppSettings.DefaultPortNumber, string virtualDir = "")
 		{
 			// Only http or https are accepted, compared case-insensitively; the original casing is
 			// kept in Protocol.

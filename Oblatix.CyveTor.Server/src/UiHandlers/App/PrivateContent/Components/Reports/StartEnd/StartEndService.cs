@@ -239,8 +239,8 @@ public class StartEndService
             [
                 x.Key.Name,
                 ServerExportHelper.GetDateString(x.Item.Date, gsSnapshot.GetExportDateTimeFormat(), gsSnapshot.GetDisplayDateFormat()),
-                ServerExportHelper.GetTimeOfDayString((x.Item.StartTime % 86400 + 86400) % 86400, timeFormat),
-                ServerExportHelper.GetTimeOfDayString((x.Item.EndTime % 86400 + 86400) % 86400, timeFormat),
+                ServerExportHelper.GetTimeOfDayString((x.Item.StartTime % TimeOnlySeconds.SecondsPerDay + TimeOnlySeconds.SecondsPerDay) % TimeOnlySeconds.SecondsPerDay, timeFormat),
+                ServerExportHelper.GetTimeOfDayString((x.Item.EndTime % TimeOnlySeconds.SecondsPerDay + TimeOnlySeconds.SecondsPerDay) % TimeOnlySeconds.SecondsPerDay, timeFormat),
                 ServerExportHelper.GetTimespanString(x.Item.AverageActiveTime, displayStatisticsTimeSpanFormat, decimalSeparator),
                 ServerExportHelper.GetTimespanString(x.Item.Duration is null || x.Item.AverageActiveTime is null ? null : x.Item.Duration.Value - x.Item.AverageActiveTime.Value, displayStatisticsTimeSpanFormat, decimalSeparator),
                 ServerExportHelper.GetTimespanString(x.Item.Duration, displayStatisticsTimeSpanFormat, decimalSeparator),
