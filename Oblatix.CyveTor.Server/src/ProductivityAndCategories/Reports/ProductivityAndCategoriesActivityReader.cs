@@ -106,13 +106,13 @@ public class ProductivityAndCategoriesActivityReader
         // Intervals are joined per group, so overlapping activities from the application and
         // document timelines count once. For example, 9:00–9:30 and 9:20–10:00 in one group come
         // out as 9:00–10:00. Output is ordered by group, not by time.
-        var activities2 = activities.Select(x => (Group: x.Group!, Interval: Interval.Create(x.Activity.StartTime, x.Activity.EndTime)))
+        var joinedActivities = activities.Select(x => (Group: x.Group!, Interval: Interval.Create(x.Activity.StartTime, x.Activity.EndTime)))
             .GroupBy(x => x.Group)
             .Select(g => (Group: g.Key, Intervals: g.Select(x => x.Interval).JoinIntervals()))
             .SelectMany(x => x.Intervals.Select(i => new ProductivityAndCategoriesActivity<TGroup>(x.Group!, i.Start, i.End)))
         ;
 
-        foreach (var a in activities2)
+        foreach (var a in joinedActivities)
         {
             yield return a;
         }

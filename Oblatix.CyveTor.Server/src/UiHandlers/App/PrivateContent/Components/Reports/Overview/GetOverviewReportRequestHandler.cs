@@ -117,7 +117,7 @@ public class GetOverviewReportRequestHandler
 
         var translations = await _translationCache.GetTranslationAsync(cancellationToken: cancellationToken);
 
-        var users2 = OverviewUserModel.Create(
+        var userModels = OverviewUserModel.Create(
             dayDate,
             now,
             weekStart,
@@ -134,7 +134,7 @@ public class GetOverviewReportRequestHandler
 
         // The final list is sorted by display name with the default string comparer, and people
         // with equal names keep their order.
-        var response = new GetOverviewReportResponse(users2.OrderBy(u => u.UserDisplayName).ToArray());
+        var response = new GetOverviewReportResponse(userModels.OrderBy(u => u.UserDisplayName).ToArray());
 
         return response;
     }
