@@ -67,6 +67,13 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
         await _server.RequestAsync("SendMailReportRequest", new { mailReportId = id });
     }
 
+    private async Task SetFirstDayOfWeekAsync(DayOfWeek day)
+    {
+        using var updater = await _server.AppSettings.GetUpdaterForGlobalScopeAsync();
+        updater.SetGeneralFirstDayOfWeek(day);
+        await updater.CommitAsync();
+    }
+
     private static string Html(MimeMessage mail) => WebUtility.HtmlDecode(mail.HtmlBody);
 
     /// <summary>The mail's text as a reader sees it, without markup and with single spaces.</summary>
@@ -138,8 +145,18 @@ public sealed class MailJobTests : IClassFixture<MailServer>, IAsyncLifetime
             ["shiftDayStart"] = "0", ["requiredPresenceEnabled"] = "true", ["requiredPresenceFrom"] = "09:30", ["requiredPresenceTo"] = "15:30",
             ["expectedUserWorkHours"] = "8", ["expectedUserWorkHoursEnabled"] = "true", ["activeTimeSource"] = "0", ["activeTagsType"] = "0",
         });
-        await SendReportAsync("presence@example.com", userId: null, type: 1, daily: false, weekly: true, monthly: false);
-        await SendReportAsync("overtime@example.com", userId: null, type: 2, daily: false, weekly: true, monthly: false);
+        // On the first day of a week the week has no finished day, so its overtime report lists no one: on a
+        // Monday, the week of these reports starts on the Sunday before it.
+        await SetFirstDayOfWeekAsync(Today == Monday ? DayOfWeek.Sunday : DayOfWeek.Monday);
+        try
+        {
+            await SendReportAsync("presence@example.com", userId: null, type: 1, daily: false, weekly: true, monthly: false);
+            await SendReportAsync("overtime@example.com", userId: null, type: 2, daily: false, weekly: true, monthly: false);
+        }
+        finally
+        {
+            await SetFirstDayOfWeekAsync(DayOfWeek.Monday);
+        }
 
         var presence = Assert.Single(_server.MailsTo("presence@example.com"));
         Assert.StartsWith("Arrive late / leave early violations - week", presence.Subject);
