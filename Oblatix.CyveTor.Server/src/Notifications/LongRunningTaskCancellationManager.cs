@@ -104,15 +104,6 @@ public class LongRunningTaskCancellationManager
 		}
 	}
 
-	private void OnTaskCompleted(string key)
-	{
-		lock (_syncRoot)
-		{
-			RemoveCancellationToken(key);
-			_startedTasks.Remove(key);
-		}
-	}
-
 	/// <summary>
 	/// Callers may already hold the lock; Lock is re-entrant so nested locking does not deadlock.
 	/// </summary>
