@@ -15,9 +15,9 @@ internal static class Base32Helpers
         if (source == null)
             return null;
         var output = new byte[source.Length];
-        // Only even positions are read and filled; odd positions stay zero and the length matches
-        // the source, e.g. "CD" gives [2, 0].
-        for (var i = 0; i < output.Length; i += 2)
+        // Each character gives one byte, its value 0 to 31, so the length matches the source,
+        // e.g. "CD" gives [2, 3].
+        for (var i = 0; i < output.Length; i++)
             output[i] = GetByte(source[i]);
         return output;
     }

@@ -90,4 +90,13 @@ public class HelperRulesTests
         Assert.Null(png.ApiVersion);
         Assert.Equal("png", png.Format);
     }
+
+    [Fact]
+    public void Base32TextGivesOneValueForEachCharacter()
+    {
+        var getBytes = typeof(Oblatix.CyveTor.Server.Users.UserService).Assembly
+            .GetType("Oblatix.CyveTor.Server.Base32Helpers")!.GetMethod("GetBytes")!;
+
+        Assert.Equal(new byte[] { 2, 3, 31 }, (byte[])getBytes.Invoke(null, ["cD7"])!);
+    }
 }
