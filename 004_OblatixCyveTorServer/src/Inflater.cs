@@ -393,8 +393,10 @@ internal sealed class Inflater
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            BitPosition += read << 3;
+            // A stream may return fewer bytes than asked, so this reads until all are in and
+            // throws if the stream ends first.
+            stream.ReadExactly(buffer, offset, count);
+            BitPosition += count << 3;
         }
     }
 
