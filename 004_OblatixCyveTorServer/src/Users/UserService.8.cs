@@ -37,10 +37,10 @@ public partial class UserService : IUserService {
             foreach (AnnualLeave annualLeave in (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
                          .Where(p => p.UserIdsWithAssignedQuota.Contains(user.UserId)).ToArray())
                 await _annualLeaveDatabase.DeleteAsync(annualLeave.Id, CancellationToken.None).ConfigureAwait(false);
-            // On single-organisation installs, leave types, tag lists and all assignments are
-            // tenant-wide and are cleared entirely. With multitenancy only this user's assignments
-            // are removed, further down.
-            if (!_multitenancySettings.Enabled) {
+            // With multitenancy, leave types, tag lists and all assignments of the user's tenant
+            // are cleared here. On single-organisation installs only this user's assignments are
+            // removed, further down.
+            if (_multitenancySettings.Enabled) {
                 await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                 await _tagCombinationListDatabase.DeleteAllForTenantAsync(cancellationToken).ConfigureAwait(false);
                 using (AssignmentUpdater assignments = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false)) {
@@ -69,7 +69,7 @@ public partial class UserService : IUserService {
             await appSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        if (_multitenancySettings.Enabled) {
+        if (!_multitenancySettings.Enabled) {
             using AssignmentUpdater assignments = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
             assignments.DeleteRange(a => a.UserId == user.UserId);
             await assignments.CommitAsync(cancellationToken).ConfigureAwait(false);
