@@ -325,13 +325,12 @@ public class SettingsService
         var updater = await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false);
         try
         {
+            // The timeline is created before its key is committed to settings, so a failed or
+            // cancelled creation stores no key and the next save in SaveSettingsFormAsync tries again.
+            await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
+
             updater.SetGoogleCalendarTimelineKey(timelineKey);
             await updater.CommitAsync().ConfigureAwait(false);
-
-            // The key is committed to settings before the timeline is created. If timeline
-            // creation fails, the settings still hold a key with no timeline behind it, and the
-            // null check in SaveSettingsFormAsync will not create it again.
-            await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
