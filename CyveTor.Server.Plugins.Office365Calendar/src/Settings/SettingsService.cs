@@ -321,14 +321,13 @@ public class SettingsService
 	    var updater = await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false);
 	    try
 	    {
-		    // The new key is committed before the timeline is created. If creation fails, the key
-		    // still points at a timeline that does not exist, and later saves will not create it
-		    // again, because they only check whether the key is null.
+		    // The timeline is created before the new key is committed, so if creation fails no key
+		    // is stored and the next save creates the timeline again.
+		    await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
+		    
 		    updater.SetOffice365CalendarTimelineKey(timelineKey);
 		    
 		    await updater.CommitAsync().ConfigureAwait(false);
-		    
-		    await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
 	    }
 	    finally
 	    {
