@@ -161,8 +161,8 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
         }
 
         /// <summary>
-        /// The refresh token and timeline key are committed before the timeline exists. If
-        /// CreateTimelineAsync fails, the settings point to a key that has no timeline.
+        /// The refresh token and timeline key are committed only after the timeline exists. If
+        /// CreateTimelineAsync fails, neither is stored.
         /// </summary>
         public async Task CreateTimelineAndSaveRefreshTokenAsync(ServerUser user, SystemEnvironment homeEnvironment, string? zoomUserId, string refreshToken, CancellationToken cancellationToken)
         {
@@ -185,12 +185,12 @@ namespace CyveTor.Server.Plugins.Zoom.Settings
                 createdFromEnvironment: SystemEnvironment.CreateCurrent(SystemInfo.Current, _globalAppSettings.GetSnapshot().GetEnvironment()),
                 source);
 
+            await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
+
             using var updater = await _globalAppSettings.GetUpdaterAsync().ConfigureAwait(false);
             updater.SetZoomRefreshToken(refreshToken, _ie);
             updater.SetZoomTimelineKey(timelineKey);
             await updater.CommitAsync();
-
-            await _timelineService.CreateTimelineAsync(createTimeline, cancellationToken).ConfigureAwait(false);
         }
 
         public ConnectionAction GetOAuthUriAction()
