@@ -207,12 +207,6 @@ public class SyncService
             var cyveTorTimeEntriesIds = await _syncedTimeEntriesProvider
                 .GetSyncedTimeEntryIdsAsync(fromDate, today, cancellationToken).ConfigureAwait(false);
 
-            // Only entries recorded as synced, of the members being synced, are compared with
-            // local time. Other ConnectWise entries are never touched.
-            var timeEntriesFromCyveTor = connectWiseTimeEntries
-                .Where(t => cyveTorTimeEntriesIds.Contains(t.Id) && connectWiseUsersByServerUserId.ContainsValue(t.Member.Identifier))
-                .ToArray();
-
             // Entries carrying this note suffix but missing from the synced-id store were written
             // to ConnectWise without being recorded. They are recorded first, then each flagged
             // entry is updated through UpdateTimeEntryWithCyveTorTagAsync.
@@ -231,6 +225,12 @@ public class SyncService
 
                 cyveTorTimeEntriesIds.UnionWith(notSavedIds.Select(x => x.TimeEntryId));
             }
+
+            // Only entries recorded as synced (those just recorded above included), of the members
+            // being synced, are compared with local time. Other ConnectWise entries are never touched.
+            var timeEntriesFromCyveTor = connectWiseTimeEntries
+                .Where(t => cyveTorTimeEntriesIds.Contains(t.Id) && connectWiseUsersByServerUserId.ContainsValue(t.Member.Identifier))
+                .ToArray();
 
             var localTimeEntries = LocalTimeEntryFactory.CreateLocalTimeEntries(daySummaries);
             _logger.LogDebug("ConnectWise sync: All local time entries " + localTimeEntries.ToJson());

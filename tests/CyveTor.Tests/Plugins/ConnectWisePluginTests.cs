@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using CyveTor.Tests.Api;
@@ -118,6 +119,13 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
         await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
         Assert.Equal([(12, "ann"), (13, "ann"), (21, "bob")], (await TimeEntriesAsync()).Select(e => ((int)e["chargeToId"]!, (string)e["member"]!["identifier"]!)).Order());
         Assert.Equal(4, (await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/reports"))["reports"]!.Count());
+
+        // An entry the sync wrote but did not record (its note still tagged) is taken over, not written twice.
+        await SaveTagAsync("ConnectWise, Launch site #ProjectTicket;21", start.AddHours(8), 1);
+        await PostTimeEntryAsync(new { chargeToType = "ProjectTicket", chargeToId = 21, member = new { identifier = "ann" },
+            timeStart = (string)entry["timeStart"]!, actualHours = 1, notes = " [CyveTor]" });
+        await _server.UiAsync(HttpMethod.Get, "ui-api/connectwise/sync");
+        Assert.Equal([(12, "ann"), (13, "ann"), (21, "ann"), (21, "bob")], (await TimeEntriesAsync()).Select(e => ((int)e["chargeToId"]!, (string)e["member"]!["identifier"]!)).Order());
     }
 
     /// <summary>Tags the time from start on, today; the id of the activity saved.</summary>
@@ -130,6 +138,13 @@ public sealed class ConnectWisePluginTests : IClassFixture<ConnectWisePluginTest
         }, token: token);
         Assert.Matches("^#[0-9A-Fa-f]{6}$", (string)timeline["groups"]!.Single(g => (string?)g!["displayName"] == tag)!["color"]!);
         return (string)timeline["activities"]!.Last(a => (string?)a["displayName"] == tag)["activityId"]!;
+    }
+
+    private async Task PostTimeEntryAsync(object timeEntry)
+    {
+        using var client = new HttpClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("acme+pub:priv")));
+        (await client.PostAsJsonAsync($"{_server.ConnectWiseUrl}/v4_6_release/apis/3.0/time/entries", timeEntry)).EnsureSuccessStatusCode();
     }
 
     private async Task<JsonNode[]> TimeEntriesAsync()
