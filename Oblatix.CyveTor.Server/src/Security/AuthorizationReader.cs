@@ -18,9 +18,11 @@ public class AuthorizationReader(AuthorizerCache authorizerCache, TeamDatabase t
     {
         using var _ = Profiler.Task($"{nameof(AuthorizationReader)}.CreateAuthorizationToken");
         // Null check kept despite the non-null type; a null user gets an empty token that
-        // authorizes nothing.
+        // authorizes nothing. New dictionaries keep it unequal to NotSet, which passes every check.
         if (user == null!)
-            return AuthorizationToken.NotSet;
+            return new AuthorizationToken(
+                new Dictionary<ResourceKey, IReadOnlySet<Operation>>(),
+                new Dictionary<ResourceTypeOperation, IReadOnlySet<string>>());
         
         // Refresh before reading so both lookups below see the same cache state.
         await authorizerCache.RefreshIfStaleAsync(AuthorizerCacheMaxAge, cancellationToken).ConfigureAwait(false);
