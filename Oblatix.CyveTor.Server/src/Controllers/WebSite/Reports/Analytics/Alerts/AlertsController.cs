@@ -159,7 +159,7 @@ public class AlertsController : Controller
 					(int)ad.DayInterval.Start.ToTimeSpanSeconds()))
 				.ToArray();
 
-			return AlertGroupViewModel.CreateEarlyLeaveAlertGroup(
+			return AlertGroupViewModel.CreateLateArrivalAlertGroup(
 				g.Key.UserId.ToString(), g.Key.DisplayName, userRequiredPresenceFrom, groupItems);
 		}).ToArray();
 		return AlertViewModel.CreateLateArrivalAlert(groupAlerts);
