@@ -97,9 +97,9 @@ public class StartEndDetails
 
 				item.StartTime = durationStartInShiftTime;
 				item.EndTime = durationEndInShiftTime;
-				// Summed as long so the addition itself cannot overflow, but the cast back to int
-				// can still wrap for very large totals.
-				item.AverageActiveTime = (int)daySummaries.Sum(c => (long)c.ActiveTime);
+				// Averaged over the day's summaries with activity (one per user when several users
+				// are reported), so idle users do not pull the average toward zero.
+				item.AverageActiveTime = (int)daySummaries.Where(c => c.ActiveTime > TimeSpanSeconds.Zero).Average(c => (long)c.ActiveTime);
 
 				item.ExpectedStartTime = expectedPresence.FromTotalSeconds;
 				item.ExpectedEndTime = expectedPresence.ToTotalSeconds;
