@@ -117,6 +117,7 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         Assert.Equal([-11 * 3600, -16 * 3600], overtime.Select(d => (int)d["overtime"]!));
         var startEnd = await _data.UiAsync("StartEndReportDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null }));
         Assert.Equal((9 * 3600, 12 * 3600), ((int)startEnd["header"]!["averageStartTime"]!, (int)startEnd["header"]!["averageEndTime"]!));
+        Assert.Equal(9000, (int)startEnd["items"]![0]!["averageActiveTime"]!);
         var usage = await _data.UiAsync("UsageDetailsRequest", TwoUsersReportServer.Range(new { groupBy = (int?)null, hoursOfDay = (string?)null }));
         Assert.Equal((9000, 1800), ((int)usage["usageGridData"]!["items"]![0]!["averageActiveTime"]!, (int)usage["usageGridData"]!["items"]![0]!["averageAwayTime"]!));
     }
@@ -248,6 +249,8 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         {
             var alerts = await ApiServer.ReadAsync(await _data.Server.Client.GetAsync($"ui-api/analytics/alerts?from={TwoUsersReportServer.Monday}&to=2026-12-08&alertType=2"));
             Assert.Equal([9 * 3600, 9 * 3600], alerts["groups"]!.Select(g => (int)Assert.Single(g["alerts"]!)["endTime"]!));
+            // The threshold is the required presence start.
+            Assert.Equal([8 * 3600, 8 * 3600], alerts["groups"]!.Select(g => (int?)g["requiredPresenceFromInSeconds"]));
         }
         finally
         {
