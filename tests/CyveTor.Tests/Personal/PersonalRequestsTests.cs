@@ -11,7 +11,9 @@ using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines.ViewProperties;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Calendar;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Leave;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Ui;
@@ -196,6 +198,23 @@ public sealed class PersonalRequestsTests : IAsyncLifetime
         Assert.Empty(calendar.Leaves);
         Assert.Equal((new DateOnly(2025, 9, 1), new DateOnly(2026, 9, 30)), (calendar.DateInfoItems[0].Date, calendar.DateInfoItems[^1].Date));
         Assert.Equal(DayWorkTypeEnumModel.Weekend, calendar.DateInfoItems.Single(d => d.Date == new DateOnly(2026, 3, 7)).DayType.Type);
+    }
+
+    [Fact]
+    public async Task TheLeaveChartCountsWeekendDaysAsWeekends()
+    {
+        // A content editor too, who may edit leave.
+        var (user, _) = await AddUserAsync("eve@example.com");
+        await _container.Resolve<ServerRoleDatabase>().AddMembersAsync(new ResourceRoleKey(ResourceKey.Server, ServerRole.ContentEditor.ServerRoleId), default, user.UserId);
+        using var signIn = _container.Resolve<IUserContextScopeFactory>().Create(await _container.Resolve<UserContextFactory>().CreateAsync(user));
+        var vacation = await _container.Resolve<LeaveTypeDatabase>().SaveAsync(LeaveType.CreateNew("Vacation", "#03C988"), default);
+        // Friday to Monday: two workdays and a weekend.
+        await _container.Resolve<LeaveService>().CreateAsync(user.UserId, new DateOnly(2026, 3, 6), new DateOnly(2026, 3, 9), vacation.Id, DayFractionType.FullDay, null);
+
+        var chart = Assert.IsType<GetPersonalLeaveChartResponse>(await PostAsync(new GetPersonalLeaveChartRequest(2026)));
+
+        var header = Assert.Single(chart.HeaderItems);
+        Assert.Equal((4, 2, 2, 0), (header.TotalDays, header.TotalWorkdays, header.TotalWeekendsDays, header.TotalWorkFreeDays));
     }
 
     /// <summary>An applications timeline as the client uploads it: Outlook 09:00-09:30, then Code 09:30-10:00 (+01:00).</summary>

@@ -55,8 +55,8 @@ public static class GetPersonalLeaveChartResponseFactory
             new LeaveChartLeaveTypeModel(type.Key.Id, type.Key.Name, type.Key.Color, type.Key.SpecialType, type.Key.IsEditable),
             type.Count(),
             type.Count(x => x.DayType.Type == DayWorkType.WorkDay),
-            type.Count(x => x.DayType.Type == DayWorkType.Weekend),
-            type.Count(x => x.DayType.Type == DayWorkType.WorkFreeDay))
+            type.Count(x => x.DayType.Type == DayWorkType.WorkFreeDay),
+            type.Count(x => x.DayType.Type == DayWorkType.Weekend))
         ).ToArray();
 
         return new GetPersonalLeaveChartResponse(leaveTypeLegends, items.ToArray());
