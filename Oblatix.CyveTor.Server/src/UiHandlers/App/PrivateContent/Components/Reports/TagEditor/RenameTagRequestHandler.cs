@@ -29,7 +29,7 @@ public class RenameTagRequestHandler : IRequestHandler<RenameTagRequest, Unit>
     public Task<Unit> Handle(RenameTagRequest request, CancellationToken cancellationToken)
     {
         // The runner calls the lambda once for each user whose group id could be resolved.
-        _tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.Group, request, "RenameTag", "CancelTagCombinationRename", "tagEditor.tagRenameInProgress", "tagEditor.tagRenameError",
+        _tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.Group, request, "RenameTag", "CancelTagRename", "tagEditor.tagRenameInProgress", "tagEditor.tagRenameError",
             (userId, groupId, updateCancellationToken) => _tagEditorService.RenameTag(groupId, request.NewName, userId, updateCancellationToken));
         return Task.FromResult(Unit.Default);
     }
