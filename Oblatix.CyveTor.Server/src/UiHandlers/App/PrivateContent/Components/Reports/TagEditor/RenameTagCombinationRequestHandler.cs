@@ -30,7 +30,7 @@ public class RenameTagCombinationRequestHandler : IRequestHandler<RenameTagCombi
     {
         // The runner passes in the user's group list id for the CommonId. Users where no id is
         // found are skipped.
-        _tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.GroupList, request, "RenameTagCombination", "CancelTagRename", "tagEditor.tagCombinationRenameInProgress", "tagEditor.tagCombinationRenameError",
+        _tagEditorLongUpdateTaskRunner.StartAndForget(TagEditorUpdateType.GroupList, request, "RenameTagCombination", "CancelTagCombinationRename", "tagEditor.tagCombinationRenameInProgress", "tagEditor.tagCombinationRenameError",
             (userId, groupListId, updateCancellationToken) => _tagEditorService.RenameTagCombination(groupListId, request.NewName, userId, updateCancellationToken));
         return Task.FromResult(Unit.Default);
     }
