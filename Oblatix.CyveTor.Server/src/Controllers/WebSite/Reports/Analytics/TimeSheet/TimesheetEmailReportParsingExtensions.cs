@@ -15,7 +15,7 @@ public static class TimesheetEmailReportParsingExtensions
     {
         return new TimesheetEmailReportModel(
             settings.Id, settings.Name, settings.Timesheet.DataSources?.SingleOrDefault(ds => ds.TeamId.HasValue)?.TeamId,
-            settings.Timesheet.DataSources?.Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray(),
+            settings.Timesheet.DataSources?.Where(ds => ds.UserId.HasValue).Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray(),
             settings.Timesheet.GroupBy, (int) Enum.Parse<TotalType>(settings.Timesheet.TotalBy, true), settings.Timesheet.IncludeFirstLastOccurrence,
             settings.Timesheet.IncludeNotes, settings.Timesheet.Rounding != null, settings.Timesheet.Rounding?.NeverRoundToZero ?? false,
             settings.Timesheet.Rounding?.IncludeNotRounded ?? false, (int?) settings.Timesheet.Rounding?.Accuracy ?? 0, (int) Enum.Parse<RoundingOption>(settings.Timesheet.Rounding?.Type ?? "nearest", true), settings.Timesheet.Filter,
