@@ -46,7 +46,7 @@ public record SavedTimesheetEmailReportModel(
 			settings.Id,
 			settings.Name,
 			settings.Timesheet.DataSources?.SingleOrDefault(ds => ds.TeamId.HasValue)?.TeamId,
-			settings.Timesheet.DataSources?.Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray(),
+			settings.Timesheet.DataSources?.Where(ds => ds.UserId.HasValue).Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray(),
 			settings.Timesheet.GroupBy,
 			(int)Enum.Parse<TotalType>(settings.Timesheet.TotalBy, ignoreCase: true),
 			settings.Timesheet.IncludeFirstLastOccurrence,
