@@ -1,3 +1,6 @@
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.TimeSheet;
+using Oblatix.CyveTor.Server.Timesheets.EmailReports;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Timesheet;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.Tags;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TimeSheet;
@@ -35,6 +38,20 @@ public class TimeSheetTests
         Assert.Equal(0, builder.GetTreeList(false, false, new NoTranslation())[1].RoundedPartialTotals[1]);
         builder.UpdateRoundedTotals(new TimeSheetRounding(true, 900, RoundingOption.Nearest, true));
         Assert.Equal(900, builder.GetTreeList(false, false, new NoTranslation())[1].RoundedPartialTotals[1]);
+    }
+
+    [Fact]
+    public void A_saved_team_report_loads_into_the_form_and_saves_again_with_the_team_alone()
+    {
+        var settings = new TimesheetEmailReportSettings("1", "Weekly",
+            new TimesheetEmailReportTimesheetSettings([new TimesheetDataSource(5, null, null)], "lastWeek", "tags", "day", false, false, null!, "", false),
+            new TimesheetEmailReportEmailSettings(["ann@example.com"], "Csv"), new ScheduleSettings("weekly", null, null, [1], new TimeOnlyMinutes(8, 0)), DateTime.UtcNow);
+
+        var model = settings.CreateModel();
+
+        Assert.Equal((5, 0), (model.TeamId, model.UserIds.Length));
+        Assert.Equal([new TimesheetDataSource(5, null, null)], model.CreateSettings(new HashSet<string>(), null!).Timesheet.DataSources);
+        Assert.Empty(SavedTimesheetEmailReportModel.Create(settings).UserIds);
     }
 
     private static TimeSheetActivity Activity(string tags, int day, int h1, int m1, int h2, int m2) => new()
