@@ -24,7 +24,7 @@ public static class TimesheetEmailReportParsingExtensions
         => new(settings.Id,
             settings.Name,
             settings.Timesheet.DataSources?.SingleOrDefault(a => a.TeamId.HasValue)?.TeamId,
-            settings.Timesheet.DataSources?.Select(a => $"{a.UserId};{a.EnvironmentId}").ToArray(),
+            settings.Timesheet.DataSources?.Where(a => a.UserId.HasValue).Select(a => $"{a.UserId};{a.EnvironmentId}").ToArray(),
             settings.Timesheet.GroupBy,
             (int)Enum.Parse<TotalType>(settings.Timesheet.TotalBy, true),
             settings.Timesheet.IncludeFirstLastOccurrence,
