@@ -75,10 +75,10 @@ public class AnalyticsService
         CancellationToken cancellationToken,
         bool ignorePermissions = false)
     {
-        // SingleOrDefault throws if more than one data source carries a TeamId. Every source
+        // SingleOrDefault throws if more than one data source carries a TeamId. Every user source
         // contributes a "userId;environmentId" member entry.
         var teamId = dataSources.SingleOrDefault(ds => ds.TeamId != null)?.TeamId;
-        var teamMembers = dataSources.Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray();
+        var teamMembers = dataSources.Where(ds => ds.UserId != null).Select(ds => $"{ds.UserId};{ds.EnvironmentId}").ToArray();
         return await CreateReportQueryAsync(new[] { groupType }, teamId, teamMembers, cancellationToken, ignorePermissions).ConfigureAwait(false);
     }
 
