@@ -82,6 +82,15 @@ public class TimelinesController : Controller
         Timeline timeline;
         try
         {
+            // Type and generic type names must match a known schema; an unknown pair gets a 422
+            // before a timeline of the same key is deleted for a republish.
+            var schema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
+            if (schema == null)
+            {
+                return StatusCode(422, "Invalid timeline type or generic type " +
+                    $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
+            }
+
             //remove previous timeline, if republish
             timeline = await _timelineService.GetTimelineAsync(timelineResource.TimelineKey);
             // The old timeline is deleted only if the helper allows a republish for this user.
@@ -90,14 +99,6 @@ public class TimelinesController : Controller
             if (timeline != null && _timelinesHandlerHelper.CanTimelineBeRepublished(timeline, _userAccessor.User.UserId))
             {
                 await _timelineService.DeleteTimelineAsync(timelineResource.TimelineKey, "Republish", SystemEnvironment.CreateFromLegacy(timelineResource.ClientEnvironment));
-            }
-
-            // Type and generic type names must match a known schema; an unknown pair gets a 422.
-            var schema = LegacyTimelineTypeSchemaMap.GetSchema(timelineResource.TimelineType.TypeName, timelineResource.TimelineType.GenericTypeName);
-            if (schema == null)
-            {
-                return StatusCode(422, "Invalid timeline type or generic type " +
-                    $"('{timelineResource.TimelineType.TypeName}', '{timelineResource.TimelineType.GenericTypeName}'.");
             }
 
             // Creates a master timeline with no activities, an empty source id map, and the
