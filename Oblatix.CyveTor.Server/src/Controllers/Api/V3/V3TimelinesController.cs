@@ -124,6 +124,14 @@ public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper
                 {
                     try
                     {
+                        // Schema is checked before the duplicate handling, so a republish with an
+                        // unsupported schema gets 422 and keeps the old timeline.
+                        ChangeLogSchema schema = timelineResource.Schema?.CreateSchema();
+                        if (schema == null)
+                        {
+                            return StatusCode(422, "Unsupported schema.");
+                        }
+
                         // duplicate timeline key
                         Timeline duplicateCandidate = await timelineService.GetTimelineAsync(timelineResource.TimelineKey, CancellationToken.None);
 
@@ -136,8 +144,7 @@ public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper
                                 && timelinesHandlerHelper.CanTimelineBeRepublished(duplicateCandidate, userAccessor.User.UserId))
                             {
                                 // The old timeline is deleted under the same lock before the new
-                                // one is created. If the schema check below then fails with 422,
-                                // the old timeline is already gone.
+                                // one is created.
                                 await timelineService.DeleteTimelineAsync(timelineResource.TimelineKey, "Republish", clientEnvironment, CancellationToken.None);
                             }
                             else
@@ -148,14 +155,6 @@ public class V3TimelinesController(TimelinesHandlerHelper timelinesHandlerHelper
                                                          $"timelineKey: {timelineResource.TimelineKey}");
                                 return StatusCode(409, "Timeline with the same key already exist.");
                             }
-                        }
-
-                        // Schema is checked only after the duplicate handling, so a conflicting
-                        // key gets 409 even when its schema is unsupported.
-                        ChangeLogSchema schema = timelineResource.Schema?.CreateSchema();
-                        if (schema == null)
-                        {
-                            return StatusCode(422, "Unsupported schema.");
                         }
 
                         CreateTimeline createTimeline = CreateTimeline.ServerMaster(timelineResource.TimelineKey, null,
