@@ -71,6 +71,17 @@ public abstract class ClientApiTests<TServer> : IClassFixture<TServer> where TSe
     }
 
     [Fact]
+    public async Task ARepublishWithAnUnknownSchemaOrTypeKeepsTheOldTimeline()
+    {
+        await CreateTagTimelineAsync("c2-2");
+        Assert.Equal((HttpStatusCode)422, (await _server.SendAsync(HttpMethod.Post, "api/timelines", """{"timelineKey":"c2-2","name":"Tags","republish":true}""")).StatusCode);
+        await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/timelines/c2-2"));
+        Assert.Equal((HttpStatusCode)422, (await _server.SendAsync(HttpMethod.Post, "api/timelines",
+            """{"timelineKey":"c2-2","name":"Tags","timelineType":{"typeName":"Unknown","genericTypeName":"Unknown"},"clientEnvironment":{"databaseId":"env-1"}}""", ApiServer.V2)).StatusCode);
+        await ApiServer.ReadAsync(await _server.SendAsync(HttpMethod.Get, "api/timelines/c2-2"));
+    }
+
+    [Fact]
     public async Task UploadedChangesAreReadBackAsChangesAndActivitiesAndAStaleUploadIsRefused()
     {
         await CreateTagTimelineAsync("c4-1");
