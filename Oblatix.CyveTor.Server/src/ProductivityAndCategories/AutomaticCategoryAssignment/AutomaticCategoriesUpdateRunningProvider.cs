@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Oblatix.CyveTor.Server.ClientEvents;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared;
@@ -8,13 +9,17 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
 
 /// <summary>
 /// Relays running-state changes of automatic category assignment to users allowed to edit
-/// productivity on the server, and caches the latest state for readers.
+/// productivity on the server, and caches the latest state for readers, per tenant (user) with
+/// multitenancy.
 /// </summary>
 public class AutomaticCategoriesUpdateRunningProvider : IDisposable
 {
 	const string AutomaticCategoriesUpdateRunningChangedEventName = "AutomaticCategoriesUpdateRunningChanged";
 
-	public bool IsAutomaticCategoriesUpdateRunning { get; private set; }
+	public bool IsAutomaticCategoriesUpdateRunning => _isRunningByTenant.GetValueOrDefault(TenantKey);
+
+	readonly ConcurrentDictionary<int, bool> _isRunningByTenant = new();
+	int TenantKey => _multitenancySettings.Enabled ? _userAccessor.User.UserId : -1;
 
 	readonly ClientEventSender _clientEventSender;
 	readonly IObservable<AutomaticCategoriesUpdateRunningChanged> _isServiceRunningObservable;
@@ -62,6 +67,7 @@ public class AutomaticCategoriesUpdateRunningProvider : IDisposable
 	async Task SendClientEventForUsers(AutomaticCategoriesUpdateRunningChanged isRunningEvent) 
 	{
 		ServerUser[] users;
+		int tenantKey = TenantKey;
 		// With multitenancy the event is raised inside the tenant's user context scope, so only
 		// the current user is checked; otherwise every user is a candidate.
 		if (_multitenancySettings.Enabled)
@@ -76,7 +82,7 @@ public class AutomaticCategoriesUpdateRunningProvider : IDisposable
 		var ownerUsers = await _authorizationReader.GetAuthorizedUsersAsync(ResourceKey.Server, Operation.EditProductivity, users, CancellationToken.None);
 		// The state is set only after the authorization lookup, so readers see the new value no
 		// earlier than the recipients are known.
-		IsAutomaticCategoriesUpdateRunning = isRunningEvent.IsRunning;
+		_isRunningByTenant[tenantKey] = isRunningEvent.IsRunning;
 
 		foreach (var user in ownerUsers)
 		{
