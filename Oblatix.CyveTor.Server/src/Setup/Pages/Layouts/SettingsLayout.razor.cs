@@ -182,10 +182,9 @@ public class SettingsLayout : ComponentBase, IDisposable
             builder.AddAttribute(9, "class", "is-loading");
             builder.AddAttribute(10, ScopeAttribute);
 
-            // The inner block is shown when there is no text at all, or when cancel is possible.
-            // When text is present and there is no token source, only the empty overlay div is
-            // rendered.
-            if (string.IsNullOrEmpty(LoadingText) || CancellationTokenSource != null)
+            // The inner block is shown when there is a loading text, or when cancel is possible.
+            // With neither, only the empty overlay div is rendered.
+            if (!string.IsNullOrEmpty(LoadingText) || CancellationTokenSource != null)
             {
                 builder.OpenElement(11, "div");
                 builder.AddAttribute(12, "class", "d-flex justify-content-between load");
