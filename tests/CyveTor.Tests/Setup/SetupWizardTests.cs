@@ -8,12 +8,14 @@ using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Setup;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Server.Setup.Pages;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Language;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.PortNumber;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.SetLicense;
+using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Logging;
@@ -159,6 +161,14 @@ public sealed class SetupWizardTests : IAsyncLifetime
         // A placeholder repeats its key: "License title", "Database provider description", ...
         foreach (var shown in new[] { Shown<SetupIndex>(), Shown<Language>(), Shown<DatabaseProviders>(), Shown<PortNumber>(), Shown<SetLicense>() })
             Assert.DoesNotMatch(@"\w (title|description|label|button text|option|warning)\b", shown);
+    }
+
+    [Fact]
+    public void ALoadingMessageIsShownAlsoWhereThePageHasNoCancelButton()
+    {
+        var layout = _browser.Render<SettingsLayout>(p => p.Add(l => l.IsLoading, true));
+        _app.Services.GetRequiredService<IObserver<LoadingContextChanged>>().OnNext(new LoadingContextChanged("Creating the database"));
+        layout.WaitForAssertion(() => Assert.Equal("Creating the database", layout.Find("p.loading-text").TextContent));
     }
 
     /// <summary>
