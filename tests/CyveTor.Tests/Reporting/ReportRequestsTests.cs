@@ -223,6 +223,28 @@ public sealed class ReportRequestsTests : IClassFixture<TwoUsersReportServer>
         }));
         Assert.Equal((4, 2), ((int)details["header"]!["totalWorkdays"]!, (int)details["header"]!["totalAbsentWorkdays"]!));
         Assert.Equal([2, 2], details["items"]![1]!["users"]!.Select(u => (int)u["attendanceStatus"]!));
+
+        // With Monday a work-free day, the users' activity on it counts as active work-free days only.
+        var before = _data.Server.AppSettings.GetSnapshot().GetWorkFreeDaysSettings();
+        using (var updater = await _data.Server.AppSettings.GetUpdaterForGlobalScopeAsync())
+        {
+            updater.SetWorkFreeDays([new SpecialWorkDaySettings(DateOnly.Parse(TwoUsersReportServer.Monday), "Holiday")]);
+            await updater.CommitAsync();
+        }
+        try
+        {
+            var header = (await _data.UiAsync("GetAttendanceDetailsReportRequest", TwoUsersReportServer.Range(new
+            {
+                groupBy = 2, hoursOfDay = (string?)null, attendanceFilter = "0", singleUserDetails = false,
+            })))["header"]!;
+            Assert.Equal((0, 2), ((int)header["totalActiveWorkdays"]!, (int)header["totalActiveWorkFreeDays"]!));
+        }
+        finally
+        {
+            using var updater = await _data.Server.AppSettings.GetUpdaterForGlobalScopeAsync();
+            updater.SetWorkFreeDays(before);
+            await updater.CommitAsync();
+        }
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public class AttendanceHeader
         TotalWorkdays = items.Sum(x => x.Users?.Count(_ => x.DayType.Type == DayWorkType.WorkDay) ?? 0);
 
         TotalActiveWorkdays =
-            items.Sum(x => x.Users?.Count(u => u?.AttendanceStatus == AttendanceStatus.Active) ?? 0);
+            items.Sum(x => x.Users?.Count(u => u?.AttendanceStatus == AttendanceStatus.Active && x.DayType.Type == DayWorkType.WorkDay) ?? 0);
         
         TotalAbsentWorkdays =
             items.Sum(x => x.Users?.Count(u => u?.AttendanceStatus == AttendanceStatus.Absent && x.DayType.Type == DayWorkType.WorkDay) ??
